@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx;
+using UnityEngine;
+
+namespace Altarex.Valheim.LivingCompanion
+{
+    public sealed partial class Plugin : BaseUnityPlugin
+    {
+        private void Spawn(Terminal.ConsoleEventArgs args)
+        {
+            var player = Player.m_localPlayer;
+            // Spawning needs the host with zero peer connections, which is a single-player world,
+            // and a loaded prefab.
+            if (player == null || ZNet.instance == null || !ZNet.instance.IsServer() || ZNet.instance.GetPeerConnections() != 0 ||
+                Prefab == null)
+            {
+                args.Context.AddString(PluginText.T("plugin.a_singleplayer_world_and_a_loaded_area_nearby"));
+                return;
+            }
+
+            var companions = new List<ZDO>();
+            var index = 0;
+            // The iterative scan returns false until it has walked every object, so this loops to
+            // completion and also finds companions outside loaded areas.
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(PrefabName, companions, ref index)) { }
+            // One companion per player ID; archived dead companions don't block a new spawn.
+            if (companions.Any(z => z.GetLong("lc_commander", 0L) == player.GetPlayerID() &&
+                                   !z.GetBool("lc_dead_archived_v1", false)))
+            {
+                args.Context.AddString(PluginText.T("plugin.this_character_already_has_a_companion_in_the"));
+                return;
+            }
+
+            var site = BedRespawn.Choose(player, out var bedPosition);
+            var spawnPosition = site.Kind == Core.BedSleep.BedRespawnKind.AtBed
+                ? bedPosition
+                : player.transform.position + player.transform.forward * 3f + Vector3.up;
+            var body = UnityEngine.Object.Instantiate(Prefab, spawnPosition, Quaternion.identity);
+            body.SetActive(true);
+            body.GetComponent<CompanionHumanoid>().Initialize(player.GetPlayerID());
+            args.Context.AddString(PluginText.T("plugin.the_companion_appeared_with_an_empty_inventory"));
+        }
+
+        internal void OpenPanel(CompanionHumanoid body)
+        {
+            RemotePanel = false;
+            if (Panel == null)
+            {
+                // Save the cursor state only when no panel is open, so switching companions keeps
+                // the state from before the first panel rather than the released dialogue cursor.
+                previousLock = Cursor.lockState;
+                previousCursor = ZCursor.IsRequested;
+            }
+
+            // Switching to a different Companion restarts the present turn.
+            if (Panel != body)
+            {
+                BeginConversation(body);
+            }
+
+            Panel = body;
+            ConfigureDialogue(body);
+            ReleaseDialogueCursor();
+            var player = Player.m_localPlayer;
+            if (player != null)
+            {
+                player.m_autoRun = false;
+                player.SetMoveDir(Vector3.zero);
+                player.SetRun(false);
+            }
+        }
+
+        private static void ConfigureDialogue(CompanionHumanoid body)
+        {
+            var dialogue = body.GetComponent<Dialogue.CompanionDialogue>();
+            if (dialogue == null)
+            {
+                return;
+            }
+
+            dialogue.SupportedCapabilities =
+                PluginText.T("plugin.capabilities_a") + " " +
+                PluginText.T("plugin.capabilities_b");
+            dialogue.Dispatch = intent => Dispatch(body, intent);
+            ConfigureLanguageModule(body, dialogue);
+        }
+    }
+}
