@@ -1,0 +1,9 @@
+namespace Altarex.Valheim.LivingCompanion.Core;
+
+/// <summary>What the boss chain asks the host to do.</summary>
+public enum BossChainActionKind
+{
+    Start,
+    GoHome,
+    CancelCampaign,
+}
