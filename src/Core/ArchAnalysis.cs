@@ -8,57 +8,6 @@ namespace Altarex.Valheim.LivingCompanion.Core;
 // on these numbers, not on how it looks rendered.  Most figures rank and explain
 // rather than gate.
 
-public sealed class ArchFacts
-{
-    public int PieceCount;
-    public double CostUnits;
-    public double UsableAreaM2;
-    public double CostPerSquareMetre;
-    public int SlotClashes;
-    public int BoxOverlaps;
-    public int Floating;            // pieces with no support path to a grounded piece
-    public int MaxLoadPathDepth;    // furthest a load has to travel
-    // Enclosure.
-    public int EdgesExpected;
-    public int EdgesOpen;
-    public int WallEdges;           // edges, not slots: one doorway is one thing
-    public int Doors;               // doors and gates
-    public int Windows;
-    public int RoofCellsExpected;
-    public int RoofCellsOpen;
-    public int GableColumnsExpected;
-    public int GableColumnsOpen;    // edge columns with no gable wall closing them
-    // Rhythm and proportion.
-    public double WindowRatio;      // windows per solid wall edge
-    public double AspectRatio;      // long side over short side
-    public double Proportion;       // 0..1, how near the house stays to a household's proportions
-    public double Symmetry;         // bilateral symmetry over both axes,
-                                    // the mirror along the door's side weighted most
-    public bool EntranceCentred;    // the door sits mid-width (shapes with a centre line)
-    // Material and composition.
-    public ArchFamily DominantFamily;
-    public int FamiliesUsed;
-    public double MaterialCoherence; // 1 when one family dominates, falling as it scatters
-    public double GridAlignment;     // 1 when every piece sits on the build grid
-    // Function: checks the kind and theme imply.
-    public double Function;          // 0..1, the share of applicable checks met
-    public readonly List<ArchCheck> Checks = new();
-    // The recipe, in the mod's own item ids, and with it what it takes to build.
-    public Dictionary<string, int> Cost = new();
-    public readonly List<string> Stations = new();
-    // A short list of where the geometry failed, so the iteration log can say
-    // something better than "box clash".
-    public readonly List<string> OverlapSamples = new();
-}
-
-public sealed class ArchCheck
-{
-    public string Key = "";
-    public bool Satisfied;
-    public double Weight;
-    public ArchCheck(string key, bool satisfied, double weight) { Key = key; Satisfied = satisfied; Weight = weight; }
-}
-
 public static class ArchAnalysis
 {
     // A wall's join piece overlapping the wall it joins is by design; two whole

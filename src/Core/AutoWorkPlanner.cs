@@ -2,27 +2,6 @@ using System;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    /// <summary>
-    /// The byte values index the ledger's per-kind slots, so reordering members moves stored
-    /// backoffs.
-    /// </summary>
-    public enum AutoWorkKind : byte
-    {
-        None = 0,
-        ReturnHome,   // walk back to the post; Then is the job after
-        Rest,
-        Deposit,
-        CookStock,
-        GatherWood,
-        GatherStone,
-        Fish,
-        Refuel,
-        TendSmelter,
-        Collect,
-        RepairBase,
-        KeepStock
-    }
-
     // One gate's verdict. `Delegated` means another agent already covers the want --
     // Acts is then false but the reason is still data worth logging.
     public readonly struct AutoWorkDecision

@@ -51,16 +51,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
     }
 
-    // How a running task finished.
-    public enum AutoWorkEnd : byte
-    {
-        None = 0,
-        Done,
-        Failed,
-        Interrupted,
-        TimedOut
-    }
-
     /// <summary>
     /// Tracks one running automatic task and charges how it ended to the ledger, against its
     /// Subject and lane.

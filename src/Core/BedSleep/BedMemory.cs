@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-public enum BedKind : byte { Home, Field }
 public readonly struct BedRecord {
     public float X { get; }
     public float Y { get; }
