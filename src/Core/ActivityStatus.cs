@@ -107,7 +107,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             if (f.RestingSafely) return A(ActivityReason.Resting, b, mayContinue: true);
             switch (f.Intent)
             {
-                case ActivityIntent.Stay: return A(ActivityReason.WaitingHere, f.WaitingSeated ? ActivityCause.WaitSeated : ActivityCause.None, mayContinue: true, weather: weather);
+                case ActivityIntent.Stay: return A(ActivityReason.WaitingForCommand, f.WaitingSeated ? ActivityCause.WaitSeated : ActivityCause.None, mayContinue: true, weather: weather);
                 case ActivityIntent.Guard: return A(ActivityReason.Guarding, mayContinue: true, weather: weather);
                 case ActivityIntent.Follow: return A(ActivityReason.FollowingPlayer, mayContinue: true, weather: weather);
                 case ActivityIntent.Task: return A(ActivityReason.Working, mayContinue: true, weather: weather);

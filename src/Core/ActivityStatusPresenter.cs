@@ -31,7 +31,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             if (status.Reason == ActivityReason.Stuck)
                 return L(translate, ActivityStatusTexts.Headline(ActivityReason.Stuck, ActivityCause.None)) + ": " + text;
             // While working, name the kind too: "Выполняю поручение: добыча и доставка в сундук".
-            if (status.Reason == ActivityReason.Working && status.Task != ActivityTask.Idle)
+            if (status.Reason == ActivityReason.Working && status.Task != ActivityTask.None)
                 text += ": " + L(translate, ActivityStatusTexts.Task(status.Task));
             return text;
         }

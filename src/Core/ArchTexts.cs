@@ -343,7 +343,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // gives "arch.kind.workshop.acc", which is "мастерскую" or "a workshop". The
             // accusative forms carry the English article and go after "build"; the nominative
             // forms go where the English text already has "the".
-            return "arch.kind." + (kind == ArchKind.House ? "house" : kind.ToString().ToLowerInvariant())
+            return "arch.kind." + (kind == ArchKind.SmallHouse ? "house" : kind.ToString().ToLowerInvariant())
                 + (accusative ? ".acc" : ".nom");
         }
 

@@ -1,4 +1,3 @@
-using Object = UnityEngine.Object;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {

@@ -69,7 +69,7 @@ public static class AutomaticFoodRules
                 return D(false, CoreText.Text(AutomaticFoodTexts.SlotsFull));
             if (healingNeeded)
                 return D(true, CoreText.Text(AutomaticFoodTexts.HealingNeeded));
-            if (activeFoods == 0 && context != AutomaticFoodContext.None)
+            if (activeFoods == 0 && context != AutomaticFoodContext.Idle)
                 return D(true, CoreText.Text(AutomaticFoodTexts.OnePortionForWork));
             return D(false, CoreText.Text(AutomaticFoodTexts.EnoughNutrition));
         }
@@ -86,7 +86,7 @@ public static class AutomaticFoodRules
             return D(false, CoreText.Text(AutomaticFoodTexts.SmallLoss));
 
         bool activeRegenerates = candidateRegen > 0f;
-        bool unfinishedWork = !otherSustainedFood && (context != AutomaticFoodContext.None || observedDanger);
+        bool unfinishedWork = !otherSustainedFood && (context != AutomaticFoodContext.Idle || observedDanger);
         bool criticalRegen = lossSignificant && activeRegenerates;
         // A refresh is allowed only in the last 60 s, and only for critical health with
         // regeneration, or for work or danger with no other sustained food.

@@ -170,7 +170,7 @@ public static class BiomeReadinessRules
         if (!f.Known)
         {
             // Факты не собраны: доказательство слабое, вход не разрешается.
-            lack = BiomeLack.WeakInventoryEvidence | ((biome & FrostBiomes) != 0
+            lack = BiomeLack.Unknown | ((biome & FrostBiomes) != 0
                 ? BiomeLack.FrostProtection
                 : biome == SurvivalBiome.Mistlands ? BiomeLack.WispLight : BiomeLack.FireResistance);
             return new BiomeReadiness(biome, BiomeVerdict.Refuse, lack, BiomePrep.None, hazards, 0.0, planned);

@@ -278,7 +278,7 @@ public static class BossChainPrepTable
         List<BossPrepLine> lines = new List<BossPrepLine>();
         int tier = HonestTier(boss);
 
-        lines.Add(new BossPrepLine(BossPrepSlot.Altar, boss.Summon.Item, boss.Summon.Count, SummonGate(boss), SummonVerb(boss), required: true,
+        lines.Add(new BossPrepLine(BossPrepSlot.Summon, boss.Summon.Item, boss.Summon.Count, SummonGate(boss), SummonVerb(boss), required: true,
             note: boss.Summon.Count + " " + boss.Summon.Item + (boss.Altar.OnStands ? " for the item stands" : " for the bowl") + " of " + boss.Altar.Location + " (" + string.Join(", ", boss.Summon.Sources) + ")",
             station: SummonVerb(boss) == BossPrepVerb.Craft ? "blackforge" : "",
             stationLevel: SummonVerb(boss) == BossPrepVerb.Craft ? 1 : 0));
@@ -411,7 +411,7 @@ public static class BossChainPrepTable
             // The hammer is always one crafted item, whatever the bill says; every other kit entry
             // is gathered in the billed amount.
             bool hammer = string.Equals(kit.Key, "Hammer", System.StringComparison.Ordinal);
-            lines.Add(new BossPrepLine(BossPrepSlot.Camp, kit.Key, hammer ? 1 : kit.Value, BossChainCamp.KitGate(kit.Key), hammer ? BossPrepVerb.Craft : BossPrepVerb.Gather, required: false,
+            lines.Add(new BossPrepLine(BossPrepSlot.CampKit, kit.Key, hammer ? 1 : kit.Value, BossChainCamp.KitGate(kit.Key), hammer ? BossPrepVerb.Craft : BossPrepVerb.Gather, required: false,
                 note: "staging camp 25-40 m from the altar (workbench, roof, fire pit)"));
         }
 

@@ -34,7 +34,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     /// </summary>
     public sealed class BossPrepLine
     {
-        public BossPrepLine(BossPrepSlot slot, string item, int units, int gate, BossPrepVerb verb, bool mandatory, string why, IReadOnlyList<string> alternatives = null, string station = "", int stationLevel = 0)
+        public BossPrepLine(BossPrepSlot slot, string item, int units, int gate, BossPrepVerb verb, bool required, string why, IReadOnlyList<string> alternatives = null, string station = "", int stationLevel = 0)
         {
             Slot = slot;
             Item = item ?? "";
@@ -43,7 +43,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // Gate and StationLevel are kept as given, without clamping.
             Gate = gate;
             Verb = verb;
-            Mandatory = mandatory;
+            Mandatory = required;
             Why = why ?? "";
             Station = station ?? "";
             StationLevel = stationLevel;
