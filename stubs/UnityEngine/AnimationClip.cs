@@ -1,0 +1,9 @@
+// Stand-in for the Unity engine: UnityEngine.AnimationClip.
+namespace UnityEngine
+{
+    public class AnimationClip : Object
+    {
+        public float length { get; set; }
+        public float frameRate { get; set; } = 30f;
+    }
+}

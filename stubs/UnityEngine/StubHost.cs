@@ -1,0 +1,68 @@
+// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) and reads what the last frame drew (Screen).
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public static class StubHost
+    {
+        internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+        static readonly List<(double at, Action run)> timers = new List<(double, Action)>();
+        static readonly Dictionary<(System.Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
+
+        internal static void Later(double at, Action run) => timers.Add((at, run));
+
+        internal static void Send(MonoBehaviour b, string message)
+        {
+            var key = (b.GetType(), message);
+            if (!methods.TryGetValue(key, out var m))
+            {
+                for (System.Type t = b.GetType(); t != null && m == null; t = t.BaseType)
+                    m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
+                methods[key] = m;
+            }
+            if (m == null) return;
+            try { m.Invoke(b, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+        }
+
+        public static void RunFrames(int count, float deltaTime = 0.02f)
+        {
+            for (int i = 0; i < count; i++) RunFrame(deltaTime);
+        }
+
+        public static void RunFrame(float deltaTime = 0.02f)
+        {
+            Time.frameCount++;
+            Time.unscaledDeltaTime = deltaTime;
+            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.unscaledTimeAsDouble += deltaTime;
+            Time.timeAsDouble += Time.deltaTime;
+            Time.fixedTimeAsDouble = Time.timeAsDouble;
+            Input.BeginFrame();
+            foreach (var t in timers.ToArray()) if (t.at <= Time.timeAsDouble) { timers.Remove(t); t.run(); }
+            foreach (var b in Live()) if (!b.started) { b.started = true; Send(b, "Start"); }
+            foreach (var b in Live()) Send(b, "FixedUpdate");
+            foreach (var b in Live()) Send(b, "Update");
+            foreach (var b in Live()) Send(b, "LateUpdate");
+            GUI.BeginFrame();
+            foreach (var b in Live()) Send(b, "OnGUI");
+            GUI.EndFrame();
+            Input.EndFrame();
+        }
+
+        static List<MonoBehaviour> Live()
+        {
+            var list = new List<MonoBehaviour>();
+            foreach (var b in Behaviours.ToArray()) if (b && b.isActiveAndEnabled) list.Add(b);
+            return list;
+        }
+
+        public static void Click(string label) => GUI.pendingClicks.Add(label);
+        public static void Type(string text) { GUI.typed = text; Input.typedBuffer += text; }
+        public static void Press(KeyCode key) => Input.pressed.Add(key);
+        public static IReadOnlyList<string> Screen => GUI.lastFrame;
+        public static string PrintScreen() => string.Join(Environment.NewLine, GUI.lastFrame);
+    }
+}
