@@ -4,7 +4,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 using Math = System.Math;

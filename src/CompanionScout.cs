@@ -8,7 +8,6 @@ using Altarex.Valheim.LivingCompanion.Core.Places;
 using Altarex.Valheim.LivingCompanion.Core.Sources;
 using Altarex.Valheim.LivingCompanion.Dialogue;
 using UnityEngine;
-using UnityEngine.AI;
 
 namespace Altarex.Valheim.LivingCompanion
 {

@@ -19,7 +19,6 @@ using HarmonyLib;
 
 using UnityEngine;
 
-using UnityEngine.UI;
 
 using Altarex.Valheim.LivingCompanion.Core;
 

@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine: UnityEngine.GUI (IMGUI); records what each frame draws, answers the host's clicks (by label) and typed text.
+// Stand-in for the Unity engine: UnityEngine.GUI (IMGUI). Each frame runs OnGUI passes (Layout, KeyDown per pressed key, MouseUp when the host clicked, Repaint); the Repaint pass is recorded as lines of text, a button whose label the host clicked returns true once, the host's typed text lands in the focused (else the first) text field.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -8,27 +9,136 @@ namespace UnityEngine
         internal static List<string> lastFrame = new List<string>();
         static List<string> frame = new List<string>();
         internal static readonly List<string> pendingClicks = new List<string>();
+        static readonly List<string> clicks = new List<string>();
         internal static string typed;
-        static List<string> clicks = new List<string>();
-
-        internal static void BeginFrame() { frame = new List<string>(); clicks = new List<string>(pendingClicks); pendingClicks.Clear(); }
-        internal static void EndFrame() { lastFrame = frame; typed = null; }
-        internal static void Draw(string line) => frame.Add(line);
-        internal static bool Clicked(string label)
-        {
-            if (!enabled || label == null) return false;
-            int i = clicks.IndexOf(label);
-            if (i < 0) i = clicks.IndexOf(label.Trim());
-            if (i < 0) return false;
-            clicks.RemoveAt(i);
-            return true;
-        }
-        internal static string Field(string text)
-        {
-            if (typed == null) return text ?? "";
-            var t = typed; typed = null; return t;
-        }
+        static int fieldIndex, typedTarget = -1;
+        static string nextControlName, focused = "";
+        static readonly List<string> row = new List<string>();
+        static int rowDepth;
 
         public static bool enabled { get; set; } = true;
+        public static bool changed { get; set; }
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static int depth { get; set; }
+        public static string tooltip { get; set; } = "";
+        static GUISkin defaultSkin;
+        static GUISkin currentSkin;
+        public static GUISkin skin { get => currentSkin ?? (currentSkin = defaultSkin ?? (defaultSkin = new GUISkin())); set => currentSkin = value; }
+
+        internal static void RunFrame(List<MonoBehaviour> behaviours, IEnumerable<KeyCode> keys)
+        {
+            var passes = new List<Event> { new Event { type = EventType.Layout } };
+            foreach (var k in keys) passes.Add(new Event { type = EventType.KeyDown, keyCode = k });
+            clicks.Clear(); clicks.AddRange(pendingClicks); pendingClicks.Clear();
+            if (clicks.Count > 0) passes.Add(new Event { type = EventType.MouseUp });
+            passes.Add(new Event { type = EventType.Repaint });
+            foreach (var e in passes)
+            {
+                Event.current = e;
+                if (e.type == EventType.Repaint) frame = new List<string>();
+                fieldIndex = 0; tooltip = "";
+                foreach (var b in behaviours)
+                {
+                    if (!b) continue;
+                    enabled = true; changed = false; color = backgroundColor = contentColor = Color.white; matrix = Matrix4x4.identity; depth = 0; currentSkin = null;
+                    rowDepth = 0; row.Clear();
+                    StubHost.Send(b, "OnGUI");
+                    FlushRow();
+                }
+                if (e.type == EventType.Layout && typed != null && typedTarget < 0) typedTarget = fieldIndex > 0 ? 0 : -1;
+            }
+            lastFrame = frame;
+            clicks.Clear();
+            typedTarget = -1;
+            Event.current = new Event { type = EventType.Layout };
+        }
+
+        static bool Recording => Event.current != null && Event.current.type == EventType.Repaint;
+        internal static void Draw(string line)
+        {
+            if (!Recording || string.IsNullOrEmpty(line)) return;
+            if (rowDepth > 0) row.Add(line); else frame.Add(line);
+        }
+        internal static void BeginRow() { if (rowDepth++ == 0) row.Clear(); }
+        internal static void EndRow() { if (rowDepth > 0 && --rowDepth == 0) FlushRow(); }
+        static void FlushRow() { if (row.Count > 0 && Recording) frame.Add(string.Join("  ", row)); row.Clear(); rowDepth = 0; }
+
+        internal static bool Clicked(string label)
+        {
+            if (!enabled || label == null || Event.current == null || Event.current.type != EventType.MouseUp) return false;
+            int i = clicks.FindIndex(c => c == label || c == label.Trim());
+            if (i < 0) return false;
+            clicks.RemoveAt(i);
+            changed = true;
+            return true;
+        }
+        internal static string Field(string text, int maxLength)
+        {
+            string name = nextControlName; nextControlName = null;
+            int index = fieldIndex++;
+            bool mine = typed != null && ((name != null && name == focused) || (typedTarget >= 0 && index == typedTarget));
+            if (mine && enabled)
+            {
+                text = typed; typed = null; typedTarget = -1; changed = true;
+                if (name != null) focused = name;
+            }
+            text = text ?? "";
+            if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
+            Draw("[" + text + "_]");
+            return text;
+        }
+        internal static bool ToggleAt(bool value, string text)
+        {
+            if (Clicked(text)) value = !value;
+            Draw((value ? "[x] " : "[ ] ") + text);
+            return value;
+        }
+        internal static string Text(GUIContent c) => c?.text ?? "";
+
+        public static void Label(Rect position, string text) => Draw(text);
+        public static void Label(Rect position, string text, GUIStyle style) => Draw(text);
+        public static void Label(Rect position, GUIContent content) => Draw(Text(content));
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Draw(Text(content));
+        public static void Label(Rect position, Texture image) { }
+        public static void Box(Rect position, string text) => Draw(text);
+        public static void Box(Rect position, string text, GUIStyle style) => Draw(text);
+        public static void Box(Rect position, GUIContent content) => Draw(Text(content));
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Draw(Text(content));
+        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
+        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
+        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style)
+        {
+            var text = Text(content);
+            Draw("[" + text + "]");
+            return Clicked(text);
+        }
+        public static bool Toggle(Rect position, bool value, string text) => ToggleAt(value, text);
+        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => ToggleAt(value, text);
+        public static string TextField(Rect position, string text) => Field(text, -1);
+        public static string TextField(Rect position, string text, int maxLength) => Field(text, maxLength);
+        public static string TextField(Rect position, string text, GUIStyle style) => Field(text, -1);
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Field(text, maxLength);
+        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
+        public static void BeginGroup(Rect position) { }
+        public static void BeginGroup(Rect position, GUIStyle style) { }
+        public static void EndGroup() { }
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) => scrollPosition;
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar) => scrollPosition;
+        public static void EndScrollView() { }
+        public static void EndScrollView(bool handleScrollWheel) { }
+        public static void SetNextControlName(string name) => nextControlName = name;
+        public static void FocusControl(string name) => focused = name ?? "";
+        public static string GetNameOfFocusedControl() => focused;
     }
 }

@@ -14,6 +14,7 @@ namespace UnityEngine
         internal static void BeginFrame() { down.Clear(); down.UnionWith(pressed); pressed.Clear(); frameString = typedBuffer; typedBuffer = ""; }
         internal static void EndFrame() { down.Clear(); frameString = ""; }
 
+        internal static KeyCode[] KeysDown => new List<KeyCode>(down).ToArray();
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => false;

@@ -46,9 +46,7 @@ namespace UnityEngine
             foreach (var b in Live()) Send(b, "FixedUpdate");
             foreach (var b in Live()) Send(b, "Update");
             foreach (var b in Live()) Send(b, "LateUpdate");
-            GUI.BeginFrame();
-            foreach (var b in Live()) Send(b, "OnGUI");
-            GUI.EndFrame();
+            GUI.RunFrame(Live(), Input.KeysDown);
             Input.EndFrame();
         }
 
