@@ -1,0 +1,31 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CampaignNeedKind : byte
+    {
+        None,
+        PctHealth,
+        PctStamina,
+        Food,
+        Potion,
+        Armor,
+        Weapon,
+        Ammo,
+        Tool,
+        Space,
+        Workstation,
+        Weather,
+        Unknown,
+        Item,
+        Station,
+        Location,
+        Skill,
+        HealingFood,
+        StaminaFood,
+        Repair,
+        CarrySpace,
+        Daylight,
+        Health,
+        Rest,
+        Capacity
+    }
+}

@@ -1,0 +1,29 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CampaignPhaseKind : byte
+    {
+        None,
+        SummonBoss,
+        FightBoss,
+        DungeonExpedition,
+        DefeatCreature,
+        HuntCreature,
+        ChainItem,
+        FindLocation,
+        Explore,
+        BuildStation,
+        BuildStructure,
+        Prepare,
+        StarterKit,
+        Smelt,
+        Craft,
+        Brew,
+        Deliver,
+        Recover,
+        Wait,
+        ReturnToRole,
+        TakeTrophy,
+        BuildKit,
+        FoodProvide
+    }
+}

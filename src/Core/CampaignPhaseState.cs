@@ -1,0 +1,12 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CampaignPhaseState : byte
+    {
+        Pending,
+        Running,
+        Done,
+        Blocked,
+        Failed,
+        Skipped
+    }
+}

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CampaignPortResult : byte
+    {
+        Ok,
+        NotReady,
+        Busy,
+        Refused
+    }
+}

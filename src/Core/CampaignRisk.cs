@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CampaignRisk : byte
+    {
+        None,
+        Low,
+        Medium,
+        High,
+        Extreme
+    }
+}
