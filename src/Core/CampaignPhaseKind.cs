@@ -1,29 +1,29 @@
-namespace Altarex.Valheim.LivingCompanion.Core
+namespace Altarex.Valheim.LivingCompanion.Core;
+
+/// <summary>The kind of one phase of a campaign; None is never stored.</summary>
+public enum CampaignPhaseKind
 {
-    public enum CampaignPhaseKind : byte
-    {
-        None,
-        SummonBoss,
-        FightBoss,
-        DungeonExpedition,
-        DefeatCreature,
-        HuntCreature,
-        ChainItem,
-        FindLocation,
-        Explore,
-        BuildStation,
-        BuildStructure,
-        Prepare,
-        StarterKit,
-        Smelt,
-        Craft,
-        Brew,
-        Deliver,
-        Recover,
-        Wait,
-        ReturnToRole,
-        TakeTrophy,
-        BuildKit,
-        FoodProvide
-    }
+    None,
+    Prepare,
+    Explore,
+    FindLocation,
+    Craft,
+    Smelt,
+    Brew,
+    FoodProvide,
+    StarterKit,
+    BuildKit,
+    BuildStation,
+    BuildStructure,
+    ChainItem,
+    HuntCreature,
+    DefeatCreature,
+    TakeTrophy,
+    DungeonExpedition,
+    SummonBoss,
+    FightBoss,
+    Deliver,
+    Recover,
+    Wait,
+    ReturnToRole,
 }

@@ -1,11 +1,11 @@
-namespace Altarex.Valheim.LivingCompanion.Core
+namespace Altarex.Valheim.LivingCompanion.Core;
+
+/// <summary>How risky a campaign phase is, from None up to Extreme.</summary>
+public enum CampaignRisk
 {
-    public enum CampaignRisk : byte
-    {
-        None,
-        Low,
-        Medium,
-        High,
-        Extreme
-    }
+    None,
+    Low,
+    Medium,
+    High,
+    Extreme,
 }

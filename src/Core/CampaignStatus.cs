@@ -1,16 +1,16 @@
-namespace Altarex.Valheim.LivingCompanion.Core
+namespace Altarex.Valheim.LivingCompanion.Core;
+
+/// <summary>Where a campaign stands.</summary>
+public enum CampaignStatus
 {
-    public enum CampaignStatus : byte
-    {
-        None,
-        Proposed,
-        Running,
-        Paused,
-        Blocked,
-        NeedHelp,
-        Done,
-        Cancelled,
-        Failed,
-        Idle
-    }
+    None,
+    Proposed,
+    Idle,
+    Running,
+    Paused,
+    Blocked,
+    NeedHelp,
+    Done,
+    Failed,
+    Cancelled,
 }
