@@ -105,3 +105,12 @@ public readonly struct CombatPostureInput {
         StrikeEta = strikeEta; OwnSwingSeconds = ownSwingSeconds; CounterWaited = counterWaited;
     }
 }
+
+/// <summary>What the companion does in a fight right now, as decided by CombatPostureRules.</summary>
+public enum CombatPosture : byte {
+    None,
+    Engage,
+    Counter,
+    HoldGround,
+    Retreat
+}

@@ -78,4 +78,15 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
         public static bool Changes(CombatStance current, CombatStance wanted) { return current != wanted; }
     }
+
+    /// <summary>The player-chosen combat stance; the value is stored as its number.</summary>
+    public enum CombatStance : byte
+    {
+        Balanced,
+        Ranged,
+        Melee,
+        Passive,
+        GuardCommander,
+        HoldFire
+    }
 }

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum BossImpactKind : byte
+    {
+        Melee,
+        Area,
+        Summon,
+        Projectile
+    }
+}

@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CampNightAction : byte
+    {
+        None,
+        Nothing,
+        Build,
+        Suggest,
+        Offer
+    }
+}

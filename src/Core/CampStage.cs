@@ -1,0 +1,14 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CampStage : byte
+    {
+        Idle,
+        Planning,
+        Gathering,
+        WalkToCamp,
+        Building,
+        Paused,
+        Done,
+        Abandoned
+    }
+}

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CampVerdict : byte
+    {
+        Continue,
+        Wait,
+        Suspend,
+        Abandon
+    }
+}

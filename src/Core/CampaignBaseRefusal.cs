@@ -1,0 +1,12 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CampaignBaseRefusal : byte
+    {
+        None,
+        NotFinite,
+        Interior,
+        NoBuild,
+        Threat,
+        Water
+    }
+}

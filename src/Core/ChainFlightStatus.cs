@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum ChainFlightStatus : byte
+    {
+        None,
+        Completed,
+        Failed,
+        Interrupted,
+        Running
+    }
+}

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum ChestGoodsGroup : byte
+    {
+        Basic,
+        FuelAndBars,
+        FarmGoods,
+        AnimalFeed
+    }
+}

@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum ChestPrepGroup : byte
+    {
+        Food,
+        Health,
+        Ammo,
+        HealthMead,
+        Arrows
+    }
+}

@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum ChestRightAction : byte
+    {
+        None,
+        Forbid,
+        Deposit,
+        Grant,
+        Take
+    }
+}

@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum ChestSortSource : byte
+    {
+        None,
+        Claimed,
+        Label,
+        Contents,
+        Sign
+    }
+}

@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CollectEnd : byte
+    {
+        None,
+        Cancelled,
+        Timeout,
+        Done,
+        Full
+    }
+}

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CollectRefusal : byte
+    {
+        None,
+        NothingReady,
+        BelowThreshold,
+        NoRoom
+    }
+}

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CommanderRole : byte
+    {
+        None,
+        Guest,
+        Trusted,
+        Owner
+    }
+}

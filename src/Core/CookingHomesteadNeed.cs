@@ -1,0 +1,29 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CookingHomesteadNeed : byte
+    {
+        None,
+        Observation,
+        ModuleOff,
+        ReceiptCustody,
+        Permission,
+        Commander,
+        Body,
+        Safety,
+        Inventory,
+        Base,
+        OutsideHome,
+        Station,
+        StationCoverage,
+        Recipe,
+        ForeignContent,
+        Visibility,
+        Route,
+        Input,
+        Fire,
+        Roof,
+        Ownership,
+        Access,
+        Capacity
+    }
+}

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CookingOperationKind : byte
+    {
+        Load,
+        Refuel,
+        Release,
+        Pickup
+    }
+}

@@ -1,0 +1,35 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CookingReason : byte
+    {
+        None,
+        Reloaded,
+        Unverified,
+        NotReady,
+        InventoryBusy,
+        PermissionOff,
+        NoCapacity,
+        Unsupported,
+        Burnt,
+        MissingFire,
+        ForeignSlot,
+        MissingMaterial,
+        MissingStation,
+        Cancelled,
+        InvalidObservation,
+        MissingFuel,
+        UnsafeWood,
+        Combat,
+        Finished,
+        MissingRoof,
+        Ownership,
+        Forbidden,
+        Full,
+        TooFar,
+        Invisible,
+        Timeout,
+        DropMissing,
+        Taken,
+        CommanderMismatch
+    }
+}

@@ -1,0 +1,12 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CookingState : byte
+    {
+        Active,
+        Running,
+        Established,
+        Interrupted,
+        Failed,
+        Done
+    }
+}

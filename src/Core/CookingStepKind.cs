@@ -1,0 +1,18 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CookingStepKind : byte
+    {
+        None,
+        Blocked,
+        Taken,
+        Complete,
+        Walk,
+        Pickup,
+        Wait,
+        Load,
+        Burnt,
+        Release,
+        Maintain,
+        Refuel
+    }
+}

@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CraftNameStatus : byte
+    {
+        None,
+        Unique,
+        Ambiguous,
+        Unknown,
+        NoMatch
+    }
+}

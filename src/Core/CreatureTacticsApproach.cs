@@ -1,0 +1,12 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CreatureTacticsApproach : byte
+    {
+        Unknown,
+        KeepDistance,
+        Military,
+        Melee,
+        Ranged,
+        Distance
+    }
+}
