@@ -1419,40 +1419,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Retired
     }
 
-    // One slot of the readiness kit. Order is the card order and is never
-    // reordered. Other is not a slot the committed kit has: it is _Need's path
-    // for a name that resolves to neither weapon nor armor nor food, which the
-    // parser still admits.
-    public enum StarterKitSlot : byte
-    {
-        Weapon = 0,
-        Bow,
-        Arrows,
-        Chest,
-        Legs,
-        Helmet,
-        Cape,
-        Food,
-        Other
-    }
-
-    // What KitStep decided for one slot. Held sits before every other question, so
-    // a readily worn or carried item can never also be checked for its station, its
-    // drop, or its own crafting. Blocked and NoCandidate are read by a column that
-    // the committed kit never uses — _Prepare exists and names a concrete drop —
-    // but KitStep is a total function; a later chain decides which combinations
-    // may reach it.
-    public enum StarterKitStepState : byte
-    {
-        Held = 0,
-        Make,
-        Hunt,
-        Station,
-        Scout,
-        Blocked,
-        NoCandidate
-    }
-
     public enum StationCraftStep
     {
         Disabled = 0,

@@ -4,7 +4,6 @@ using System.Globalization;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    public enum SitStandReason : byte { None, Other, Post, Clamped }
 
     /// <summary>
     /// Единый профиль посадки: досягаемость, проверка возможности сесть, причина отказа и точки

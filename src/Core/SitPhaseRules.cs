@@ -2,7 +2,6 @@ using System;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    public enum SitAction : byte { None, Walk, Face, MountStart, Levitate, MountFrame, Dismount, Touchdown, Cancel, Assess, PinFrame }
 
     /// <summary>
     /// Решение одного обновления фазы посадки.

@@ -2,14 +2,6 @@ using System.Collections.Generic;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    public interface IStationCatalog
-    {
-        IReadOnlyList<StationPieceInfo> Pieces { get; }
-        StationPieceInfo Find(string prefab);
-        StationPieceInfo ForStation(string stationId);
-        IReadOnlyList<StationPieceInfo> ExtensionsOf(string stationId);
-    }
-
     public interface IStationWorld
     {
         double NowSeconds { get; }

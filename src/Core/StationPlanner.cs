@@ -27,16 +27,6 @@ public sealed class StationMaterialNeed
     }
 }
 
-/// <summary>What a part of the plan is FOR, rather than what it is.</summary>
-public enum StationPartRole
-{
-    /// <summary>Makes the station work at all.</summary>
-    Core,
-
-    /// <summary>Grafted on to raise the station's level.</summary>
-    UpgradeOnly,
-}
-
 /// <summary>One placeable part of the plan, in the order it must be built.</summary>
 public sealed class StationPlanPart
 {
@@ -54,34 +44,6 @@ public sealed class StationPlanPart
     public StationStanding? ParentStanding;
 
     public string Prefab => this.Piece.Prefab;
-}
-
-/// <summary>Why a plan refuses to be made, in the words the chat would use.</summary>
-public enum StationPlanStatus
-{
-    /// <summary>A plan was made and the companion may start it.</summary>
-    Ready,
-
-    /// <summary>The station is standing already - nothing to do.</summary>
-    AlreadyStanding,
-
-    /// <summary>There is no way to build it from nothing.</summary>
-    NoPlacementRecipe,
-
-    /// <summary>Nothing in the pack plants that.</summary>
-    UnknownStation,
-
-    /// <summary>There is nowhere to stand to build it.</summary>
-    NowhereToStand,
-
-    /// <summary>The level to build at is out of range.</summary>
-    InvalidTarget,
-
-    /// <summary>The pack planted an upgrade to a station that reports no level at all.</summary>
-    WrongStationKind,
-
-    /// <summary>Placing it there would need the hero at a place nothing could send the companion.</summary>
-    NotReachable,
 }
 
 /// <summary>Everything the planner needs to know that is not a piece - the companion's own life.</summary>

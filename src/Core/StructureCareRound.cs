@@ -5,39 +5,6 @@ using System;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    /// <summary>What a round does with one piece of a structure.</summary>
-    public enum StructureCareFate
-    {
-        /// <summary>Not admitted, not removable, or whole. Leave it be.</summary>
-        Ignored,
-        /// <summary>Damaged and reachable: the companion can repair it with a hammer.</summary>
-        Workable,
-        /// <summary>
-        /// Fate returns these only for admitted, removable, damaged pieces. Resting wins over
-        /// NoStation, and NoStation wins over NoAccess.
-        /// </summary>
-        Resting,
-        NoStation,
-        NoAccess
-    }
-
-    /// <summary>Why one round stops.</summary>
-    public enum StructureCareRoundEnd
-    {
-        /// <summary>
-        /// EndOf returns None while the round may go on. Only EndOfLook returns Done.
-        /// </summary>
-        None,
-        Done,
-        Right,
-        Danger,
-        Command,
-        Owner,
-        Time,
-        Lease,
-        Budget
-    }
-
     /// <summary>Pure half of structure care. Every fate and duration decision lives here, so tests can pin them down without a game loop.</summary>
     public static class StructureCareRound
     {

@@ -6,19 +6,6 @@ using System.Text;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    /// <summary>
-    /// Values are stored as int in journals, so renumbering changes the meaning of saved data.
-    /// </summary>
-    public enum TradeAction { Buy = 0, Sell = 1 }
-    public enum TradePhase
-    {
-        Idle, Approaching, Prepared, Completed, AppliedUnconfirmed, Conflict, Cancelled
-    }
-    public enum TradeStop
-    {
-        None, Absent, NoPath, Unloaded, Wounded, Inventory, Price, MerchantCoins, Reserve, NoCoin, Uncertain, Partial, History, Authority
-    }
-
     public sealed class TradeReceipt
     {
         public string Operation { get; }

@@ -133,6 +133,4 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public bool Owns { get { return Move == TradeTripMove.Hold || Move == TradeTripMove.Walk; } }
     }
 
-    /// <summary>The state of one trip line's deal.</summary>
-    public enum TradeTripDeal { Running, Stopped, Completed, Unknown, Held }
 }

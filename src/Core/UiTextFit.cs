@@ -5,12 +5,6 @@ using System.Text;
 namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
-    /// Width estimator for a text at a font size. Callers may pass their own
-    /// so the text-fit decisions do not need Unity.
-    /// </summary>
-    public delegate float UiTextMeasure(string text, int fontSize);
-
-    /// <summary>
     /// Pure text-fit decisions for the IMGUI dialogue panel.
     /// </summary>
     public static class UiTextFit

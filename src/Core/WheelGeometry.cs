@@ -1,20 +1,5 @@
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    /// <summary>One thing the wheel can do, one per slot; None is the centre.</summary>
-    public enum WheelAction : byte
-    {
-        None,
-        // stances
-        ModeBalanced, ModeRanged, ModePassive, ModeMelee,
-        // orders
-        Follow, Stay, Guard, Work, Recall, Rest, Sleep,
-        Haul,
-        // haul resources
-        HaulWood, HaulStone, HaulOre, HaulFood,
-        // work directions
-        Hunt, Build, Scout, Markers, Trips,
-    }
-
     /// <summary>
     /// The wheel's concentric bands around the cursor centre: stances, then orders, then work.
     /// </summary>

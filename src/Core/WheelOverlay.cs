@@ -6,8 +6,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
     /// Outside is 0, so default(WheelHit) reads as Outside with no action, which WheelStep.Idle
     /// relies on.
     /// </summary>
-    public enum WheelHitKind : byte { Outside, Ring, Centre }
-
     public readonly struct WheelHit
     {
         public WheelHitKind Kind { get; }

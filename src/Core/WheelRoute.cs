@@ -19,13 +19,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
     }
 
-    public enum WheelRouteKind
-    {
-        None,
-        CommandTurn,
-        Pointed,
-        Intent,
-    }
 
     /// <summary>What a wheel slot is delivered as and, with Intent, its protocol parts.</summary>
     public readonly struct WheelRoute

@@ -7,8 +7,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
     public enum VillageLootKind : byte { Chest, Totem, WildCrop, Pickable }
 
-    public enum WaitDecision : byte { None, Idle, SeekSeat, Seated, Cooldown }
-
     public struct WaitInput
     {
         public double Now;
@@ -23,17 +21,4 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public float IdleSeconds;
     }
 
-    /// <summary>
-    /// None is the zero value, so an unset action does nothing.
-    /// </summary>
-    public enum WarmAction : byte
-    {
-        None,
-        SeekFire,
-        WarmStanding,
-        WarmSeated,
-        DryStanding,
-        DrySeated,
-        SeekRoof
-    }
 }
