@@ -1,0 +1,14 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Knowledge;
+
+/// <summary>How far an acquisition graph node was resolved.</summary>
+public enum NodeState
+{
+    Resolved,
+    Obtainable,
+    Routed,
+    Partial,
+    Incomplete,
+    NoRoute,
+    UnknownId,
+    BudgetCut,
+}
