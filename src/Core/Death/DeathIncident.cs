@@ -126,7 +126,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
             // Drowning with a load of 285 or more.
             if (confirmedLethal && lethal.Kind == DeathSourceKind.Drowning && incident.CargoWeight >= 285f)
                 f.Add(new DeathFinding(DeathFindingKind.Inference, DeathFindingCode.HeavyLoadWater, incident.CargoWeight, 300));
-            if (incident.RetreatPathKnown == DeathTri.Unknown) f.Add(new DeathFinding(DeathFindingKind.Unknown, DeathFindingCode.RetreatUnknown));
+            if (incident.RetreatPathKnown == DeathTriState.Unknown) f.Add(new DeathFinding(DeathFindingKind.Unknown, DeathFindingCode.RetreatUnknown));
             // Always added: nothing is recorded about what happened after the death.
             f.Add(new DeathFinding(DeathFindingKind.Unknown, DeathFindingCode.SituationAfter));
             int observed = 0;

@@ -252,7 +252,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
                 var entry = DeathLedger.Clone(incident);
                 entry.Phase = DeathPhase.Recorded;
                 // Any outcome other than Rejected counts as success.
-                return ledger.Add(entry) != DeathAddResult.Rejected;
+                return ledger.Add(entry) != DeathLedgerChange.Rejected;
             }, out ledgerReason, out recovered))
                 return new DeathCommitResult { Status = DeathCommitStatus.LedgerWriteFailed, Reason = ledgerReason, LedgerRecovered = recovered };
             incident.Phase = DeathPhase.Recorded;

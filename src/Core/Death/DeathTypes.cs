@@ -26,7 +26,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
     /// </summary>
     public enum AutoRecoveryVerdict : byte { Skip, Wait, Start, AskCommander, Decline, Finished }
 
-    public enum DeathAttemptOutcome : byte { Started, Completed, Died, Aborted, Refused }
+    public enum DeathAttemptOutcome : byte { Started, Completed, Died, Aborted, Refused, Stranded }
 
     /// <summary>
     /// Recorded is the zero value, so a default status reads as recorded; failures must be set
@@ -39,7 +39,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
     /// </summary>
     public enum DeathCommitStatus { Recorded, PendingWriteFailed, LedgerUnavailable, LedgerWriteFailed }
 
-    public enum DeathConfidence : byte { Unknown, Low, Medium, High }
+    public enum DeathConfidence : byte { Unknown, Low, Medium, High, Inferred }
 
     public struct DeathDropFacts
     {
@@ -51,7 +51,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
         public long WorldTicks;
     }
 
-    public enum DeathEventKind : byte { Damage, Threat, Decision, Vitals, Task, Journal }
+    public enum DeathEventKind : byte { Damage, Threat, Decision, Vitals, Task, Journal, HitTaken, ThreatCount, Notice, Portal }
 
     /// <summary>
     /// Values follow declaration order from Place at 0; inserting a member renumbers every later
@@ -78,7 +78,8 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
         ThreatsUnknown,
         StageUnknown,
         RetreatUnknown,
-        SituationAfter
+        SituationAfter,
+        MultiSource
     }
 
     /// <summary>
@@ -127,7 +128,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
 
     public enum DeathHoldVerdict : byte { Finish, RetainState, RetainJournal, Release, Archive }
 
-    public enum DeathIncidentStatus : byte { Open, Recovered, Partial, Abandoned, ItemsGone }
+    public enum DeathIncidentStatus : byte { Pending, Recovered, Abandoned, ItemsGone, Partial }
 
     public enum DeathInteriorLeg : byte { Ordinary, WalkToDoor, Cross, WaitCrossing, NoDoor }
 
@@ -140,11 +141,10 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
 
     public enum DeathMode : byte { Final, DelayedReturn, PlayerAssisted, SoulReturn }
 
-    public enum DeathPhase : byte { Captured, ItemsDropped, Recorded }
+    public enum DeathPhase : byte { Captured, ItemsDropped, Recorded, Committed, GhostSpawned }
 
-    public enum DeathQuery : byte { Where, What, Why }
 
-    public enum DeathRecoveryStrategy : byte { None, Quick, Prepared, Evasive, WithPlayer }
+    public enum DeathRecoveryStrategy : byte { None, Quick, Prepared, Evasive, WithPlayer, Take }
 
     public enum DeathRisk : byte { Low, Medium, High }
 
@@ -197,13 +197,13 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
     /// <summary>
     /// Unknown is zero, so an unset answer reads as Unknown, not No.
     /// </summary>
-    public enum DeathTriState : byte { Unknown, No, Yes }
+    public enum DeathTriState : byte { Unknown, Yes, No }
 
     public enum GoalResume : byte { Nothing, RoleReturn, Campaign, ReportOnly }
 
     public enum GraveDoorState : byte { Busy, Inside, Refused, Approach }
 
-    public enum GraveState : byte { Created, Filled, Emptied, Lost }
+    public enum GraveState : byte { Created, Waiting, Filled, Emptied, Lost, Missing }
 
     /// <summary>
     /// Every method passes a whole byte array, so a packet moves as one buffer, not as a stream.
@@ -258,7 +258,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
         public bool Acknowledged;
     }
 
-    public enum RecoveryAuto : byte { None, Waiting, Started, Finished, Declined }
+    public enum RecoveryAuto : byte { None, Waiting, Started, Finished, Declined, Observed }
 
     public enum RespawnAction : byte { None, Wait, Spawn, Adopt, Cancel, Fail }
 
@@ -276,7 +276,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
     /// <summary>
     /// FollowConfig is the zero value, so an unset preference defers to the config.
     /// </summary>
-    public enum RespawnPreference : byte { FollowConfig, ForceOn, ForceOff }
+    public enum RespawnPreference : byte { FollowConfig, ForceOn, ForceOff, UntilRelit }
 
     public enum RespawnReason : byte
     {
@@ -290,7 +290,9 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
         SpawnFailed,
         SoulMissing,
         SoulDamaged,
-        SoulOtherActor
+        SoulOtherActor,
+        Unknown,
+        RoofCaseDestroyed
     }
 
     public struct RespawnSiteFacts
@@ -306,7 +308,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
     /// </summary>
     public enum RespawnSiteKind : byte { Bed, Home, CommanderSpawn, NextToCommander }
 
-    public enum RespawnState : byte { Pending, Spawning, Spawned, Cancelled, Failed }
+    public enum RespawnState : byte { Pending, Waiting, Spawning, Spawned, Cancelled, Failed, Abandoned }
 
     public enum SoulEntryKind : byte { Int, Long, Bool, Float, Vec3, Text, Blob }
 
