@@ -1,0 +1,17 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Exploration
+{
+    /// <summary>
+    /// The line the panel shows for an exploration trip. Waiting is zero, the default.
+    /// </summary>
+    public enum ExplorationStatusCode
+    {
+        Waiting,
+        Walking,
+        Exploring,
+        Relocating,
+        Returning,
+        Paused,
+        Blocked,
+        Done,
+    }
+}
