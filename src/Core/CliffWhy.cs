@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum CliffWhy
+    {
+        None,
+        Unknown,
+        TooHigh,
+        TooDeep
+    }
+}

@@ -1,0 +1,9 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
+{
+    public enum KbBiomeArea
+    {
+        Edge,
+        Median,
+        Everything
+    }
+}

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
+{
+    public enum KnowledgeMode
+    {
+        Unavailable,
+        Base,
+        ValidatedPack,
+        Full
+    }
+}

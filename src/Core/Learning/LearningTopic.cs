@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Learning
+{
+    public enum LearningTopic
+    {
+        ResourceChoice,
+        PlaceChoice,
+        RestMinute,
+        FollowDistance
+    }
+}

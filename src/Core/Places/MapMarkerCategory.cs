@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Places
+{
+    public enum MapMarkerCategory
+    {
+        None,
+        Food,
+        Resource,
+        Danger,
+        Death
+    }
+}

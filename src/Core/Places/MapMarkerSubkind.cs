@@ -1,0 +1,36 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Places
+{
+    public enum MapMarkerSubkind
+    {
+        None,
+        Raspberry,
+        Blueberry,
+        Cloudberry,
+        Mushroom,
+        Flint,
+        Stone,
+        Wood,
+        CopperOre,
+        TinOre,
+        IronScrap,
+        SilverOre,
+        OtherOre,
+        GreydwarfNest,
+        UndeadSpawner,
+        OtherSpawner,
+        Crypt,
+        Cave,
+        Dungeon,
+        Camp,
+        BossAltar,
+        Creature,
+        Tombstone,
+        IronDeposit,
+        Tin,
+        Silver,
+        BlackMetal,
+        Trove,
+        Workbench,
+        Cookingstation
+    }
+}

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Places
+{
+    public enum MapPinOpKind
+    {
+        Add,
+        Recreate,
+        Move,
+        Remove
+    }
+}

@@ -1,0 +1,12 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Places
+{
+    public enum ObservedPlaceChange
+    {
+        None,
+        Rejected,
+        Added,
+        Unchanged,
+        Upgraded,
+        Refreshed
+    }
+}

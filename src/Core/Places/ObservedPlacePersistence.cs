@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Places
+{
+    public enum ObservedPlacePersistence
+    {
+        Renewable,
+        Deposit,
+        Transient,
+        Permanent,
+        Stable
+    }
+}

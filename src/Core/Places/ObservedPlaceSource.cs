@@ -1,0 +1,8 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Places
+{
+    public enum ObservedPlaceSource
+    {
+        ObservedByNpc,
+        GivenByPlayer
+    }
+}

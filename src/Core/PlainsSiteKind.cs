@@ -1,0 +1,12 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum PlainsSiteKind
+    {
+        None,
+        FulingSite,
+        Lox,
+        Deathsquito,
+        TarPit,
+        Outing
+    }
+}

@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum PortalArrivalAction
+    {
+        None,
+        Wait,
+        Abandon,
+        Settle,
+        Finalize
+    }
+}

@@ -1,0 +1,31 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum PortalBuildRefusal
+    {
+        None,
+        Busy,
+        NotReady,
+        NoRight,
+        RecipeUnknown,
+        NoHome,
+        AlreadyHome,
+        NotAtBase,
+        Interior,
+        OnShip,
+        Water,
+        NoBuildZone,
+        Ward,
+        NoWorkbench,
+        NoSite,
+        RegistryFull,
+        NothingToConfirm,
+        NotOurs,
+        NoPortalNear,
+        TagUnknown,
+        TooFar,
+        TagTaken,
+        NoSpot,
+        UnknownDestination,
+        NotInReach
+    }
+}

@@ -1,0 +1,8 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum PortalHomeAsk
+    {
+        None,
+        Declined
+    }
+}

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum PortalTravelMode
+    {
+        None,
+        Home,
+        Goto,
+        Cross
+    }
+}

@@ -1,0 +1,12 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum PortalTravelOutcome
+    {
+        Deferred,
+        Walk,
+        Refused,
+        Cancelled,
+        WaitExit,
+        Transit
+    }
+}

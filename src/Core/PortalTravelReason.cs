@@ -1,0 +1,35 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum PortalTravelReason
+    {
+        None,
+        Corrupt,
+        Expired,
+        CrossingFailed,
+        NewCommand,
+        Stuck,
+        Danger,
+        Busy,
+        Cargo,
+        BiomeUnready,
+        NoPortalNear,
+        Unpaired,
+        ExitNotLoaded,
+        Persistence,
+        NotReady,
+        TagUnknown,
+        TooFar,
+        WorldBlocked,
+        BossBlocked,
+        Interval,
+        Ready,
+        InvalidFacts,
+        NotExecutor,
+        NoPath,
+        TagTooFar,
+        NoKnownPortal,
+        NoUsefulPortal,
+        TimedOut,
+        MalformedOrder
+    }
+}

@@ -1,0 +1,12 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum PreparationClass
+    {
+        Executable,
+        OverBudget,
+        Blocked,
+        NeedsHunt,
+        NeedsStation,
+        NeedsScout
+    }
+}

@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum RaidPost
+    {
+        Follow,
+        Stay,
+        Guard,
+        Retreat,
+        Work
+    }
+}

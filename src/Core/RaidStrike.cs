@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum RaidStrike
+    {
+        Any,
+        Fire,
+        Pierce,
+        Blunt,
+        Ranged
+    }
+}

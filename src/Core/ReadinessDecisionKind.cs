@@ -1,0 +1,11 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum ReadinessDecisionKind
+    {
+        Go,
+        NeedPlayer,
+        Wait,
+        Act,
+        Blocked
+    }
+}

@@ -1,0 +1,8 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum ReadinessMode
+    {
+        Start,
+        Hold
+    }
+}

@@ -1,0 +1,38 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum ReadinessNeed
+    {
+        None,
+        Health,
+        Stamina,
+        MaxHealth,
+        MaxStamina,
+        FoodActive,
+        FoodStock,
+        FoodBurn,
+        HealingPotion,
+        Armor,
+        ArmorPieces,
+        Weapon,
+        Shield,
+        Bow,
+        Ammo,
+        Repair,
+        Tool,
+        ToolDurability,
+        FreeSlots,
+        Weight,
+        Home,
+        HomeChest,
+        Daylight,
+        Weather,
+        Cold,
+        Danger,
+        Knowledge,
+        RepeatedDeath,
+        Alive,
+        Permission,
+        CombatSkill,
+        Rain
+    }
+}

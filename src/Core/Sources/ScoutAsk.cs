@@ -1,0 +1,9 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Sources
+{
+    public enum ScoutAsk
+    {
+        LeadMe,
+        UseSource,
+        WhereIs
+    }
+}

@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Sources
+{
+    public enum ScoutRequestKind
+    {
+        None,
+        Survey,
+        Reverify,
+        AskPlayer
+    }
+}

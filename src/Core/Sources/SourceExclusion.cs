@@ -1,0 +1,14 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Sources
+{
+    public enum SourceExclusion
+    {
+        None,
+        Exhausted,
+        Untrusted,
+        Blocked,
+        Unreachable,
+        NeedsBetterTool,
+        TooFar,
+        TooRisky
+    }
+}

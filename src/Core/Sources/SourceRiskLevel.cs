@@ -1,0 +1,9 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Sources
+{
+    public enum SourceRiskLevel
+    {
+        Low,
+        Moderate,
+        High
+    }
+}

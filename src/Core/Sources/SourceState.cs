@@ -1,0 +1,10 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Sources
+{
+    public enum SourceState
+    {
+        Exhausted,
+        Depleted,
+        Present,
+        Active
+    }
+}

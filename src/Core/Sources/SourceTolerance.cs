@@ -1,0 +1,8 @@
+namespace Altarex.Valheim.LivingCompanion.Core.Sources
+{
+    public enum SourceTolerance
+    {
+        Careful,
+        Normal
+    }
+}
