@@ -85,5 +85,44 @@ namespace Altarex.Valheim.LivingCompanion
             dialogue.Dispatch = intent => Dispatch(body, intent);
             ConfigureLanguageModule(body, dialogue);
         }
+
+        /// <summary>
+        /// A companion spoken to from afar (remote talk) may never have had its panel opened, so its
+        /// dialogue has no dispatcher yet: set it up the same way the panel does.
+        /// </summary>
+        internal static void EnsureDialogueDispatch(CompanionHumanoid body)
+        {
+            var dialogue = body != null ? body.GetComponent<Dialogue.CompanionDialogue>() : null;
+            if (dialogue != null && dialogue.Dispatch == null)
+            {
+                ConfigureDialogue(body);
+            }
+        }
+
+        /// <summary>
+        /// The language module answers after the turn that asked. Its reply goes into the open panel
+        /// of this companion, else to the commander's messages; its request carries the panel's
+        /// last turns with this companion.
+        /// </summary>
+        private static void ConfigureLanguageModule(CompanionHumanoid body, Dialogue.CompanionDialogue dialogue)
+        {
+            dialogue.DeferredReply = text =>
+            {
+                if (Instance != null && Panel == body) Instance.AddReply(text);
+                else if (body != null) body.TellCommander(text);
+            };
+            dialogue.RecentTurns = () =>
+            {
+                if (Instance == null || Panel != body || Instance.talkView == null)
+                {
+                    return new Core.LanguageTurn[0];
+                }
+                return Instance.talkView.History
+                    .Select(turn => new Core.LanguageTurn(
+                        turn.Speaker == Core.ConversationSpeaker.Player ? Core.LanguageSpeaker.Player : Core.LanguageSpeaker.Companion,
+                        turn.Text))
+                    .ToArray();
+            };
+        }
     }
 }

@@ -16,6 +16,7 @@ using UnityEngine;
 
 namespace Altarex.Valheim.LivingCompanion
 {
+    [BepInPlugin("altarex.valheim.livingcompanion", "Living Companion", "0.3.4")]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         private void Awake()
