@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Altarex.Valheim.LivingCompanion.Core;
 
 /// <summary>One planning run: expands the AND/OR graph of routes, propagates costs, solves quantities in topological order

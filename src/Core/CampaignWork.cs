@@ -23,42 +23,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Lost = 4,
     }
 
-    // The addressable side: the harvest missions, the task queue and the recipe catalogue of the
-    // body. Asynchronous; states travel through tokens.
-    public interface ICampaignWorkPort
-    {
-        bool CanGather(string inv);
-        bool CanCraft(string result, out string detail);
-        int GatherPortion(string inv, int remaining);
-        int CraftBatches(string result, int remaining); // batches that fit the declared limit
-        IEnumerable<KeyValuePair<string, int>> CraftInputs(string result); // input item, amount per batch
-
-        CampaignPortResult ArmGather(string inv, int portion, float radius, CampaignPoint anchor,
-            out long token, out string detail);
-        void ReadGather(long token, out bool replaced, out bool running, out int collected);
-        CampaignGatherStop GatherStop();
-        void ReleaseGather(long token);
-
-        CampaignPortResult QueueCraft(string result, int batches, out string taskId, out string detail);
-        CampaignCraftState PollCraft(string taskId, out string detail);
-        void AbortCraft(string taskId, string reason);
-
-        bool StationNear(string result, out CampaignPoint point);
-        bool JournalHeld { get; }
-        bool Ready(out string reason); // no order in the way
-    }
-
-    // Optional capability: one phase of carrying from the player's own permitted chests to the
-    // personal inventory. Kept apart from the work port so older ports stay valid; the executor
-    // tries it when the port is this type.
-    public interface ICampaignChestPort
-    {
-        int ChestAvailable(string inv, int remaining); // ≥0 items in the permitted chests, -1 unknown
-        bool BeginChestTake(string inv, int amount, out string detail);
-        bool ChestTakeRunning { get; }
-        void CancelChestTake(string reason);
-    }
-
     // --- the executor ---------------------------------------------------------------------
     //  ChainItem: a resource by the declared route - the recipe named, or a gatherer for a raw
     //  material. The executor does not guess a recipe: unnamed and unknown means a missing

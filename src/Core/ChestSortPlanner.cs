@@ -228,14 +228,14 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     ChestSortLeftReason? reason = null;
                     if (labelled.Count > 0)
                     {
-                        if (!labelled.Any(h => byCategory.Any(g => h.Fit(g.Item) > 0))) reason = ChestSortLeftReason.Closed;
+                        if (!labelled.Any(h => byCategory.Any(g => h.Fit(g.Item) > 0))) reason = ChestSortLeftReason.Full;
                     }
                     else if (closedLabelled.TryGetValue(category, out var closedSkip))
                     {
                         // Skip reasons other than NoRight produce no report.
                         if (closedSkip == ChestSortSkip.NoRight) reason = ChestSortLeftReason.NoRight;
                     }
-                    else reason = ChestSortLeftReason.NoHome;
+                    else reason = ChestSortLeftReason.NoChest;
                     // Only the first SortMe chest's units are recorded for each category and
                     // reason pair. Later chests with the same pair are not added.
                     if (reason != null && !left.Any(l => l.Category == category && l.Reason == reason.Value))
