@@ -1,0 +1,9 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public enum ProgressionSourceStatus : byte
+    {
+        Unknown,
+        Known,
+        Exhausted
+    }
+}
