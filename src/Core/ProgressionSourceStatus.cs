@@ -1,6 +1,6 @@
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    public enum ProgressionSourceStatus : byte
+    public enum ProgressionSourceStatus
     {
         Unknown,
         Known,
