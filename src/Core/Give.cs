@@ -20,6 +20,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
         LiveEndpointsDiffer = 15,
         NpcSaveNotAcknowledged = 16,
         CallbackChangedGameplay = 17,
+        RecipientFull = 18,
+        WeightExceeded = 19,
+        NotEnoughRoom = 20,
     }
 
     /// <summary>

@@ -3,18 +3,6 @@ using System.Collections.Generic;
 
 namespace Altarex.Valheim.LivingCompanion.Core;
 
-/// <summary>Причина отказа в обмене. None разрешает операцию.</summary>
-public enum GiveReason
-{
-    None,
-    AmountInvalid,
-    QuestItem,
-    EquippedWholeStack,
-    RecipientFull,
-    WeightExceeded,
-    NotEnoughRoom,
-}
-
 /// <summary>Чистые проверки обмена предметом между рюкзаками.</summary>
 public static class InventoryGiveRules
 {

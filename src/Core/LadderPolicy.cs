@@ -1,34 +1,6 @@
 namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
-    /// Why the companion will not approach a ladder, or will not stay near one.
-    /// </summary>
-    public enum LadderRefusal : byte
-    {
-        /// <summary>
-        /// None is 0, so a zeroed refusal means nothing refused.
-        /// </summary>
-        None = 0,
-        BadNumbers,
-        /// <summary>The switch is off.</summary>
-        Disabled,
-        NotFollowing,
-        Danger,
-        /// <summary>Another action already owns the body.</summary>
-        Busy,
-        /// <summary>Following has been failing here for a while.</summary>
-        Cooldown,
-        NotBlocked,
-        /// <summary>Spent attempts on this same ladder.</summary>
-        Attempts,
-        /// <summary>Too far away to count as something in the way.</summary>
-        TooFar,
-        NotOnTheWay,
-        /// <summary>No usable piece outside it to grip.</summary>
-        NoLanding,
-    }
-
-    /// <summary>
     /// Ladder and target positions are kept as separate floats. Attempts counts tries on the ladder
     /// with this Id, the count the Attempts refusal refers to.
     /// </summary>
@@ -63,15 +35,5 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public float GoalX;
         public float GoalY;
         public float GoalZ;
-    }
-
-    /// <summary>
-    /// Refuse is 0, so a zeroed verdict keeps the companion away from the ladder.
-    /// </summary>
-    public enum LadderVerdict : byte
-    {
-        Refuse = 0,
-        Approach,
-        Use,
     }
 }

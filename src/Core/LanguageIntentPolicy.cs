@@ -3,14 +3,6 @@ using System.Collections.Generic;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    /// <summary>
-    /// Unlisted is the default value. Classify returns it for kinds missing from the table.
-    /// </summary>
-    public enum LanguageIntentRisk { Unlisted, Query, SafeControl, Task, Confirm, Forbidden }
-    /// <summary>
-    /// Selects which intent arguments are allowed and how the command phrase is rebuilt from them.
-    /// </summary>
-    public enum LanguageIntentShape { None, Harvest, TargetGather, Craft }
     public sealed class LanguageIntentRule
     {
         public DialogueIntentKind Kind { get; private set; }

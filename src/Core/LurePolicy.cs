@@ -16,20 +16,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         End,
     }
 
-    /// <summary>
-    /// OpenGate is 0, so a zeroed phase starts by opening the gate.
-    /// </summary>
-    public enum LurePhase : byte
-    {
-        OpenGate = 0,
-        Provoke,
-        Lead,
-        Exit,
-        Close,
-        WaitPlayer,
-        Ended,
-    }
-
     public enum LureEnd : byte
     {
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Altarex.Valheim.LivingCompanion.DialogueIntents;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {

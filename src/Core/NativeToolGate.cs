@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 namespace Altarex.Valheim.LivingCompanion.Core;
 
 // The tool table a native source statement writes down, on the game's

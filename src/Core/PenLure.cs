@@ -3,7 +3,6 @@ using System;
 namespace Altarex.Valheim.LivingCompanion.Core
 {
     public enum LurePhase : byte { Create, OpenGate, Provoke, Lead, Exit, Close, WaitPlayer, Ended }
-    public enum LureEnd : byte { None, Penned, NotClosed, Cancelled, NoAggro, Unsafe, LowHealth, OtherHostile, Escaped, GateFailed, LostAnimal, TooFar, Timeout }
 
     public readonly struct LureAction
     {

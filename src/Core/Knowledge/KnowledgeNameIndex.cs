@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Altarex.Valheim.LivingCompanion.Core.Conversation;
 
 namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
 {

@@ -2,7 +2,6 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge;
 
 using System.Collections.Generic;
 
-using Altarex.Valheim.LivingCompanion.Companion;
 
 public static class KnowledgeLimits
 {
