@@ -1,6 +1,7 @@
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    public enum RaidPost
+    /// <summary>Where the companion's order puts her when a raid comes: the post she defends from.</summary>
+    public enum RaidPost : byte
     {
         Follow,
         Stay,
