@@ -75,7 +75,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Sources
                     // A fresh timestamp alone is not a confirmation. The target must also be
                     // Active, and its knowledge must no longer be SharedByPlayer.
                     bool seenBack = target.LastSeenTicks >= startTicks
-                                 && target.State == SourceState.Active
+                                 && target.State == SourceState.Present
                                  && target.Knowledge != SourceKnowledge.SharedByPlayer;
                     if (seenBack) targetConfirmed = true;
                     else if (coverage >= MissCoverage && target.State != SourceState.Exhausted)
