@@ -1,8 +1,9 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    public enum SourceResource
+    /// <summary>What a remembered source yields. Stored as a byte; None is no resource and the ten after it are the valid ones (ResourceSourceRules.ValidResource).</summary>
+    public enum SourceResource : byte
     {
-        None,
+        None = 0,
         Wood,
         Stone,
         Flint,
@@ -10,8 +11,8 @@ namespace Altarex.Valheim.LivingCompanion.Core.Sources
         TinOre,
         IronScrap,
         SilverOre,
-        Coal,
         Obsidian,
+        Coal,
         OtherOre
     }
 }

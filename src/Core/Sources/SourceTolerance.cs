@@ -1,8 +1,9 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    public enum SourceTolerance
+    /// <summary>How much risk an errand accepts: Normal stops only at high risk, Careful already at moderate.</summary>
+    public enum SourceTolerance : byte
     {
-        Careful,
-        Normal
+        Normal = 0,
+        Careful
     }
 }

@@ -1,9 +1,10 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    public enum SourceTrust
+    /// <summary>How far a remembered source can be believed without looking again.</summary>
+    public enum SourceTrust : byte
     {
-        Trusted,
+        Untrusted = 0,
         VerifyFirst,
-        Untrusted
+        Trusted
     }
 }
