@@ -1,8 +1,9 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    public enum SourceProbeOrigin
+    /// <summary>Why an area was looked over. Stored as a byte.</summary>
+    public enum SourceProbeOrigin : byte
     {
-        Survey,
+        Survey = 0,
         Reverify,
         HarvestScan,
         Asked

@@ -1,10 +1,10 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    public enum SourceState
+    /// <summary>What is left at a source. Stored as a byte; a sighting may report Present or Depleted, never Exhausted.</summary>
+    public enum SourceState : byte
     {
-        Exhausted,
+        Present = 0,
         Depleted,
-        Present,
-        Active
+        Exhausted
     }
 }
