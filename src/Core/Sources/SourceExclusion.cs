@@ -1,8 +1,9 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    public enum SourceExclusion
+    /// <summary>Why a source was left out of a query's answer, in the order the checks run.</summary>
+    public enum SourceExclusion : byte
     {
-        None,
+        None = 0,
         Exhausted,
         Untrusted,
         Blocked,

@@ -1,8 +1,9 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    public enum SourceKnowledge
+    /// <summary>How the companion came to know a source. Stored as a byte.</summary>
+    public enum SourceKnowledge : byte
     {
-        SelfSeen,
+        SelfSeen = 0,
         Survey,
         SharedByPlayer
     }
