@@ -280,7 +280,7 @@ public static class ArchAnalysis
             double mean = doors.Average(d => alongX ? d.X : d.Z);
             // Shapes without a centre line do not promise centred doors, so the
             // check is relaxed there rather than failed.
-            f.EntranceCentred = Math.Abs(mean - centreQ) < 0.5 || bp.Spec.Shape != ArchShape.Rectangle;
+            f.EntranceCentred = Math.Abs(mean - centreQ) < 0.5 || bp.Spec.Shape != ArchShape.Rect;
         }
     }
 

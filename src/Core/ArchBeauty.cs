@@ -51,7 +51,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             var r = new ArchBeautyReport();
             var pieces = bp.Pieces;
 
-            r.Pitch = bp.Spec.Roof == ArchRoofMode.Flat ? 0.0 : (bp.Spec.Pitch >= 45 ? 1.0 : 0.6);
+            r.Pitch = bp.Spec.Roof == ArchRoofMode.None ? 0.0 : (bp.Spec.Pitch >= 45 ? 1.0 : 0.6);
 
             // Overhang: eave tiles that project past the wall plane (one tile, not a board).
             r.OverhangTiles = pieces.Count(p => p.Group == "roof.rake" && p.Slots.Length == 1 && p.Slots[0].Kind == ArchSlotKind.Roof);

@@ -163,7 +163,7 @@ namespace Altarex.Valheim.LivingCompanion.Core {
             ArchStage stage, int level, int phase, int sub, string group,
             params ArchSlot[] slotList) {
             if (Failed) return null;
-            if (pieces.Count >= 420) { Fail(ArchFailure.TooComplex, "more than " + 420 + " pieces"); return null; }
+            if (pieces.Count >= 420) { Fail(ArchFailure.TooLarge, "more than " + 420 + " pieces"); return null; }
             foreach (ArchSlot sl in slotList) {
                 if (slots.ContainsKey(sl)) { Fail(ArchFailure.InvalidSpec, "slot clash " + sl.ToString() + " " + role.ToString()); return null; }
             }
@@ -796,7 +796,7 @@ namespace Altarex.Valheim.LivingCompanion.Core {
 
         // ------------------------------------------------------------ roof
         private void BuildRoofAndGables(ArchPieceSpec wallSpec) {
-            if (spec.Roof == ArchRoofMode.Flat) { apexQ = EaveY; return; }
+            if (spec.Roof == ArchRoofMode.None) { apexQ = EaveY; return; }
             int pitch = spec.Pitch;
             ArchPieceSpec tile = Get(ArchRole.Roof, palette.Roof, pitch);
             if (tile == null) return;
@@ -952,7 +952,7 @@ namespace Altarex.Valheim.LivingCompanion.Core {
         /// value. Items that need clearance can never go on such a cell.
         /// </summary>
         private int Ceiling(int sx, int sz) {
-            if (spec.Roof == ArchRoofMode.Flat && levels == 1) return 0;
+            if (spec.Roof == ArchRoofMode.None && levels == 1) return 0;
             int ug = undersideQ.Length == 0 ? 0 : undersideQ[sx / 2, sz / 2];
             if (ug <= 0) return 0;
             return ug - floorTop;

@@ -60,7 +60,7 @@ public static class ArchExplain
       Palette(sp, t), foundation, roof));
 
     // Any shape that is neither Block nor L takes the "t" key.
-    if (sp.Shape != ArchShape.Block)
+    if (sp.Shape != ArchShape.Rect)
       sb.Append(F(t, "arch.explain.shape", t("arch.shape." + (sp.Shape == ArchShape.L ? "l" : "t"))));
 
     // Style returns either nothing or text with a leading space, so it can be appended directly.

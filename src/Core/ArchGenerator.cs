@@ -68,7 +68,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 spec.Levels = Math.Max(2, Math.Min(3, spec.Levels));
                 spec.Shape = ArchShape.Rect;
             }
-            else if (spec.Kind == ArchKind.House || spec.Kind == ArchKind.Hall || spec.Kind == ArchKind.Workshop || spec.Kind == ArchKind.Storehouse)
+            else if (spec.Kind == ArchKind.SmallHouse || spec.Kind == ArchKind.Hall || spec.Kind == ArchKind.Workshop || spec.Kind == ArchKind.Storehouse)
             {
                 spec.Levels = 1;
             }
@@ -136,7 +136,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // Shed roofs are built as gables.
             if (spec.Roof == ArchRoofMode.Shed) spec.Roof = ArchRoofMode.Gable;
             // Any other kind asking for a flat roof gets a gable.
-            if (spec.Kind != ArchKind.Shelter && spec.Kind != ArchKind.Tower && spec.Roof == ArchRoofMode.Flat)
+            if (spec.Kind != ArchKind.Shelter && spec.Kind != ArchKind.Tower && spec.Roof == ArchRoofMode.None)
             {
                 spec.Roof = ArchRoofMode.Gable;
             }
@@ -157,7 +157,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 return;
             }
 
-            bool ok = (spec.Kind == ArchKind.House || spec.Kind == ArchKind.Hall)
+            bool ok = (spec.Kind == ArchKind.SmallHouse || spec.Kind == ArchKind.Hall)
                       && spec.Shape == ArchShape.Rect && spec.Roof == ArchRoofMode.Gable && spec.Levels == 1;
             if (!ok)
             {

@@ -80,7 +80,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 // drops two (0.4).
                 foreach (int level in bases) if (level < y) slabs++;
             }
-            else if (stage >= ArchStage.Walls && stage <= ArchStage.Roofs)
+            else if (stage >= ArchStage.Walls && stage <= ArchStage.Roof)
             {
                 foreach (int level in bases) if (level <= y) slabs++;
             }

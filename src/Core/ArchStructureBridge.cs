@@ -174,7 +174,7 @@ public static class ArchStructureBridge
         // cells away from it.
         List<StructureVec3> pts = new List<StructureVec3>();
         // Only these five kinds get interior points; other kinds add none.
-        if (bp.Spec.Kind == ArchKind.House || bp.Spec.Kind == ArchKind.Hall
+        if (bp.Spec.Kind == ArchKind.SmallHouse || bp.Spec.Kind == ArchKind.Hall
             || bp.Spec.Kind == ArchKind.Workshop || bp.Spec.Kind == ArchKind.Storehouse || bp.Spec.Kind == ArchKind.Tower)
         {
             // The centroid is in cell units, using each present cell's centre (x + 0.5).

@@ -97,7 +97,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // The cap applies to the whole ring. An oversized wall fails outright instead of being
             // built in part.
             if (bp.Pieces.Count > 420)
-                return ArchGenResult.Fail(ArchFailure.TooMany, bp.Pieces.Count + " pieces",
+                return ArchGenResult.Fail(ArchFailure.TooLarge, bp.Pieces.Count + " pieces",
                     ArchRole.Floor, ArchFamily.Wood);
             // The identity must be taken after the last piece is added.
             bp.Id = ArchIdentity.Of(bp);

@@ -275,7 +275,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             foreach (var p in pieces)
             {
                 if (p == null || !Finite(p.Yaw)
-                    || (p.Kind != BaseFortKind.Frame && p.Kind != BaseFortKind.Door && p.Kind != BaseFortKind.Station))
+                    || (p.Kind != BaseFortKind.Structure && p.Kind != BaseFortKind.Door && p.Kind != BaseFortKind.Station))
                 {
                     continue;
                 }

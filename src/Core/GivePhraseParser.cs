@@ -427,7 +427,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// Words that after a giving verb ask for something other than an item
         /// ("give me a minute", "give me a hand", "give me a break").
         /// </summary>
-        static readonly HashSet<string> EnNotItems = new HashSet<string>(StringComparer.Ordinal)
+        internal static readonly HashSet<string> EnNotItems = new HashSet<string>(StringComparer.Ordinal)
         {
             "hand", "hands", "minute", "minutes", "moment", "moments", "second",
             "seconds", "sec", "secs", "break", "breaks", "chance", "chances", "hint",
