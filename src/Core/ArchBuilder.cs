@@ -408,7 +408,7 @@ namespace Altarex.Valheim.LivingCompanion.Core {
                             ArchPieceSpec pick = stones.FirstOrDefault(s => s.SizeY <= gap - total + 3) ?? stones[stones.Count - 1];
                             int by = floorBottom - total - pick.SizeY;
                             Place(pick, ArchRole.BasePillar, n.Nx * 8, by, n.Nz * 8, 0, ArchStage.Foundation, 0, 0, 0, "pillar",
-                                new ArchSlot(ArchSlotKind.Pillar, n.Nx, n.Nz, 100 + idx, 0));
+                                new ArchSlot(ArchSlotKind.Stilt, n.Nx, n.Nz, 100 + idx, 0));
                             total += pick.SizeY;
                             idx++;
                         }
@@ -1918,7 +1918,7 @@ namespace Altarex.Valheim.LivingCompanion.Core {
                 if (clearEnough) {
                     PlaceAtMin(s, ArchRole.Banner, box.X0, box.Y0, box.Z0, turns,
                         ArchStage.Interior, 0, 2, 2, "decor",
-                        new ArchSlot(ArchSlotKind.Banner, end == ArchSide.West ? 0 : cx, RidgeRow, 50, 1));
+                        new ArchSlot(ArchSlotKind.Obj, end == ArchSide.West ? 0 : cx, RidgeRow, 50, 1));
                 }
             }
         }

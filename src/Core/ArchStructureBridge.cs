@@ -320,8 +320,7 @@ public static class ArchStructureBridge
             ArchPiece host = at >= 0 && at < before.Count ? before[at] : null;
             switch (s.Kind)
             {
-                case StructureSuggestionKind.AddSupport:
-                case StructureSuggestionKind.AddBrace:
+                case StructureSuggestionKind.AddPillar:
                 case StructureSuggestionKind.AddBeam:
                 case StructureSuggestionKind.AddSupportOnGround:
                 {
@@ -346,7 +345,7 @@ public static class ArchStructureBridge
                     // this pass also block later ones.
                     if (System.Linq.Enumerable.Any(pieces, (ArchPiece q) => q.Box.Clashes(candidateBox, 2))) continue;
                     // Each inserted piece gets its own slot number, counting up from 200.
-                    ArchSlot sl = new ArchSlot(ArchSlotKind.Post, x, z, 200 + extra++, y);
+                    ArchSlot sl = new ArchSlot(ArchSlotKind.Node, x, z, 200 + extra++, y);
                     ArchPiece ins = new ArchPiece
                     {
                         Prefab = spec.Prefab, Role = spec.Role, Family = spec.Family,
