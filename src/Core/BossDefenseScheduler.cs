@@ -151,7 +151,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             if (!first.Valid)
             {
                 // For example, 0.05 s after the windup, the wait is 0.15 s.
-                if (first.Source == BossAttackSource.None && Finite(sinceWindup) &&
+                if (first.Source == BossImpactSource.Unknown && Finite(sinceWindup) &&
                     sinceWindup >= 0f && sinceWindup < UnknownGrace)
                 {
                     plan.Action = BossDefenseAction.Wait;

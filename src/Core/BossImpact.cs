@@ -7,7 +7,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public struct BossImpact
     {
         public BossImpactKind Kind;
-        public BossAttackSource Source;
+        public BossImpactSource Source;
         public bool Valid;
         public bool Pending;
         public bool Triggered;

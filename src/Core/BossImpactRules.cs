@@ -77,7 +77,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
 
             // Without a source there is nothing to date the impact from.
-            if (impact.Source == BossAttackSource.None || !Finite(i.TriggerIn) ||
+            if (impact.Source == BossImpactSource.Unknown || !Finite(i.TriggerIn) ||
                 i.TriggerIn > MaximumTrigger)
             {
                 return impact;
