@@ -11,6 +11,7 @@ namespace UnityEngine
         public float length { get; }
         public float normalizedTime { get; }
         public float speed { get; }
+        public float speedMultiplier => 1f;
         public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash;
         public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash;
     }

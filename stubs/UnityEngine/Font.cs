@@ -7,6 +7,7 @@ namespace UnityEngine
         public Font(string name) { this.name = name; }
         public int fontSize { get; set; }
         public bool dynamic { get; set; } = true;
+        public bool HasCharacter(char c) => dynamic;
         public static string[] GetOSInstalledFontNames() => new string[0];
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
     }

@@ -16,6 +16,7 @@ namespace UnityEngine
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
             padding = other.padding.Copy(); margin = other.margin.Copy(); border = other.border.Copy(); overflow = other.overflow.Copy();
         }
+        public static implicit operator GUIStyle(string str) => GUI.skin.GetStyle(str);
         public static GUIStyle none => new GUIStyle();
         public string name { get; set; } = "";
         public Font font { get; set; }

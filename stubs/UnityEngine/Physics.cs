@@ -36,7 +36,7 @@ namespace UnityEngine
         }
         static int Fill<T>(IEnumerable<T> found, T[] results) { int n = 0; foreach (var f in found) { if (n >= results.Length) break; results[n++] = f; } return n; }
 
-        static bool RayBox(Bounds b, Vector3 o, Vector3 d, float radius, out float dist, out Vector3 normal)
+        internal static bool RayBox(Bounds b, Vector3 o, Vector3 d, float radius, out float dist, out Vector3 normal)
         {
             b.Expand(radius * 2f);
             var mn = b.min; var mx = b.max; float tmin = 0f, tmax = float.MaxValue; dist = 0f; normal = -d;

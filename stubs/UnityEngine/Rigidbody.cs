@@ -11,6 +11,7 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public bool IsSleeping() => linearVelocity.sqrMagnitude < 1e-4f && angularVelocity.sqrMagnitude < 1e-4f;
         public void MovePosition(Vector3 p) => position = p;
         public void MoveRotation(Quaternion r) => rotation = r;
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
