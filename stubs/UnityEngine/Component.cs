@@ -30,7 +30,6 @@ namespace UnityEngine
 
         internal virtual void Activated() { }
         internal virtual void Deactivated() { }
-        internal virtual void ResetCopy() { }
         internal override void DestroyNow()
         {
             if (destroyed) return;

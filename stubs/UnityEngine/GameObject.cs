@@ -111,8 +111,8 @@ namespace UnityEngine
             foreach (var c in components)
             {
                 if (c is Transform || c.destroyed) continue;
-                var cc = (Component)c.CopyOf();
-                cc.ResetCopy();
+                var cc = (Component)Activator.CreateInstance(c.GetType(), true);
+                SerializedCopy.CopyFields(c, cc);
                 copy.Attach(cc);
                 map[c] = cc;
             }

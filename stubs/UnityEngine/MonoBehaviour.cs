@@ -3,7 +3,7 @@ namespace UnityEngine
 {
     public class MonoBehaviour : Behaviour
     {
-        internal bool awoken, started;
+        [System.NonSerialized] internal bool awoken, started;
 
         internal override void Activated()
         {
@@ -13,7 +13,6 @@ namespace UnityEngine
         internal override void Deactivated() { if (awoken && enabled) StubHost.Send(this, "OnDisable"); }
         internal override void Enabled() { if (!awoken) Activated(); else StubHost.Send(this, "OnEnable"); }
         internal override void Disabled() { if (awoken) StubHost.Send(this, "OnDisable"); }
-        internal override void ResetCopy() { awoken = false; started = false; }
         internal override void Destroyed() { if (awoken) StubHost.Send(this, "OnDestroy"); StubHost.Behaviours.Remove(this); }
     }
 }

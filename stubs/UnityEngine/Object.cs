@@ -85,19 +85,11 @@ namespace UnityEngine
             root.name = source.name + "(Clone)";
             if (position.HasValue) root.transform.position = position.Value;
             if (rotation.HasValue) root.transform.rotation = rotation.Value;
-            foreach (var pair in map) if (pair.Value is Component c) RemapFields(c, map);
+            foreach (var pair in map) if (pair.Value is Component c && !(c is Transform)) SerializedCopy.Remap(c, map);
             root.Activated();
             return original is GameObject ? root : map[original];
         }
 
-        internal Object CopyOf() { var copy = (Object)MemberwiseClone(); copy.InitCopy(); return copy; }
         void InitCopy() { typeof(Object).GetField("id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, ++nextId); destroyed = false; Live.Add(this); }
-
-        static void RemapFields(Component c, Dictionary<Object, Object> map)
-        {
-            for (var t = c.GetType(); t != null && t != typeof(Component); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out var n)) f.SetValue(c, n);
-        }
     }
 }

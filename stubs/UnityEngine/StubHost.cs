@@ -11,6 +11,8 @@ namespace UnityEngine
         static readonly List<(double at, Action run)> timers = new List<(double, Action)>();
         static readonly Dictionary<(System.Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
+        static double fixedAccumulated;
+
         internal static void Later(double at, Action run) => timers.Add((at, run));
 
         internal static void Send(MonoBehaviour b, string message)
@@ -39,11 +41,19 @@ namespace UnityEngine
             Time.deltaTime = deltaTime * Time.timeScale;
             Time.unscaledTimeAsDouble += deltaTime;
             Time.timeAsDouble += Time.deltaTime;
-            Time.fixedTimeAsDouble = Time.timeAsDouble;
             Input.BeginFrame();
             foreach (var t in timers.ToArray()) if (t.at <= Time.timeAsDouble) { timers.Remove(t); t.run(); }
             foreach (var b in Live()) if (!b.started) { b.started = true; Send(b, "Start"); }
-            foreach (var b in Live()) Send(b, "FixedUpdate");
+            fixedAccumulated += Time.deltaTime;
+            float frameDelta = Time.deltaTime;
+            while (Time.fixedDeltaTime > 0f && fixedAccumulated >= Time.fixedDeltaTime - 1e-6)
+            {
+                fixedAccumulated -= Time.fixedDeltaTime;
+                Time.fixedTimeAsDouble += Time.fixedDeltaTime;
+                Time.deltaTime = Time.fixedDeltaTime;
+                foreach (var b in Live()) Send(b, "FixedUpdate");
+            }
+            Time.deltaTime = frameDelta;
             foreach (var b in Live()) Send(b, "Update");
             foreach (var b in Live()) Send(b, "LateUpdate");
             GUI.RunFrame(Live(), Input.KeysDown);
