@@ -10,6 +10,7 @@ namespace UnityEngine
         static List<string> frame = new List<string>();
         internal static readonly List<string> pendingClicks = new List<string>();
         static readonly List<string> clicks = new List<string>();
+        internal static List<string> unanswered = new List<string>();
         internal static string typed;
         static int fieldIndex, typedTarget = -1;
         static string nextControlName, focused = "";
@@ -51,6 +52,7 @@ namespace UnityEngine
                 if (e.type == EventType.Layout && typed != null && typedTarget < 0) typedTarget = fieldIndex > 0 ? 0 : -1;
             }
             lastFrame = frame;
+            unanswered = new List<string>(clicks);
             clicks.Clear();
             typedTarget = -1;
             Event.current = new Event { type = EventType.Layout };

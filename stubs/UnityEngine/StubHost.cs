@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) and reads what the last frame drew (Screen).
+// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) and reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -26,6 +26,7 @@ namespace UnityEngine
             }
             if (m == null) return;
             try { m.Invoke(b, null); }
+            catch (TargetInvocationException e) when (e.InnerException is ExitGUIException) { }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
@@ -71,6 +72,7 @@ namespace UnityEngine
         public static void Type(string text) { GUI.typed = text; Input.typedBuffer += text; }
         public static void Press(KeyCode key) => Input.pressed.Add(key);
         public static IReadOnlyList<string> Screen => GUI.lastFrame;
+        public static IReadOnlyList<string> UnansweredClicks => GUI.unanswered;
         public static string PrintScreen() => string.Join(Environment.NewLine, GUI.lastFrame);
     }
 }
