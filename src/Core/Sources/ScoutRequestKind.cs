@@ -1,8 +1,9 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    public enum ScoutRequestKind
+    /// <summary>What a scouting request asks for.</summary>
+    public enum ScoutRequestKind : byte
     {
-        None,
+        None = 0,
         Survey,
         Reverify,
         AskPlayer

@@ -1,11 +1,12 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    public enum SourceChange
+    /// <summary>What one sighting did to source memory.</summary>
+    public enum SourceChange : byte
     {
-        Rejected,
-        Added,
+        Rejected = 0,
         Unchanged,
-        Upgraded,
-        Refreshed
+        Added,
+        Refreshed,
+        Upgraded
     }
 }

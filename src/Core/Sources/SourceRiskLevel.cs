@@ -1,8 +1,9 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    public enum SourceRiskLevel
+    /// <summary>How risky the trip to a source is, by its risk points.</summary>
+    public enum SourceRiskLevel : byte
     {
-        Low,
+        Low = 0,
         Moderate,
         High
     }
