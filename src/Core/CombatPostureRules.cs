@@ -106,7 +106,7 @@ public static class CombatPostureRules {
             return new(CombatPosture.Retreat, RetreatCause.Crowd, risk, swingFits);
         }
         if (risk == SurvivalRisk.Lethal) {
-            return new(CombatPosture.Retreat, onlyAggregateLethal ? RetreatCause.Aggregate : RetreatCause.SurvivalLethal, risk, swingFits);
+            return new(CombatPosture.Retreat, onlyAggregateLethal ? RetreatCause.Aggregate : RetreatCause.LethalHit, risk, swingFits);
         }
 
         // Outside the attack zone, a ranged threat still drives a retreat, while a melee one only

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using Altarex.Valheim.LivingCompanion.Core.Places;
-using Altarex.Valheim.LivingCompanion.Game;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
