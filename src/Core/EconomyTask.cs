@@ -23,6 +23,11 @@ public enum EconomyTaskKind
     Take,
     Deposit,
     Craft,
+    ChestTake,
+    Fetch,
+    Load,
+    TakeFromContainer,
+    TakeItems,
 }
 
 /// <summary>
@@ -37,4 +42,5 @@ public enum EconomyTaskStatus
     Completed,
     Cancelled,
     Failed,
+    Pending,
 }

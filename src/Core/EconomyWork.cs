@@ -381,7 +381,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public static bool FireAreaRefuses(bool fireType, bool burningType, bool belongsToBurningFireplace, bool companionStandsInIt) => burningType || (fireType && !belongsToBurningFireplace && !companionStandsInIt);
     }
 
-    public enum RouteFault { None, Invalid, Water, SteepGround, Ledge, Rise }
     /// <summary>
     /// A struct, so Admit updates only the instance it is called on, and advancing a copy leaves
     /// the original where it was. A default instance, or one built from a non-finite origin,

@@ -37,4 +37,5 @@ public enum FoeState : byte
     Idle,
     Sleeping,
     Busy,
+    Aggro,
 }

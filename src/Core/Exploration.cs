@@ -36,4 +36,5 @@ public enum ExplorationStatus
     Blocked,
     Completed,
     Cancelled,
+    Scouting,
 }

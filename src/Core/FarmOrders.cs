@@ -120,6 +120,10 @@ public enum FarmRefusal : byte
     PlotTooFar,
     TooSteep,
     Night,
+    ChestUnavailable,
+    SupplyChanged,
+    SupplyMismatch,
+    SupplyTimeout,
 }
 
 /// <summary>What was decided with the roster in hand.</summary>
@@ -209,6 +213,8 @@ public enum FarmSupplyState : byte
     Working,
     Ready,
     Blocked,
+    Usable,
+    Proven,
 }
 
 public struct FarmTick

@@ -66,7 +66,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 summary.Growing++;
                 // Only plants still in the Growing phase with a computable ETA compete. The strict
                 // < keeps the first plant found when two plants tie.
-                if (plant.Phase == FarmPhase.Growing
+                if (plant.Phase == FarmPhase.Sapling
                     && FarmReadiness.TryEta(plant.AgeSeconds, plant.GrowMin, plant.GrowMax, out float remaining, out float of)
                     && (!summary.HasEta || remaining < summary.EarliestSeconds))
                 {

@@ -253,7 +253,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 // number.
                 if (!Enum.IsDefined(typeof(FarmWindow), Window))
                     return Conclude(FarmOutcome.Fault, FarmRefusal.NotReady, tick2);
-                if (Window != FarmWindow.Open) return FarmCommand.Hold();
+                if (Window != FarmWindow.Work) return FarmCommand.Hold();
             }
 
             if (Order.Kind == FarmOrderKind.Plant && Order.SeedSupply && !supplied)

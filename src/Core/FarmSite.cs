@@ -45,7 +45,7 @@ public static class FarmSite
         markers.Add(new FarmMarker(FarmMarkerKind.Corner, west, south, 3));
         // The four corners come first, so at most eight row markers fit; row numbers start at 1.
         for (int row = 0; row < full.Count && markers.Count < MaximumMarkers; row++)
-            markers.Add(new FarmMarker(FarmMarkerKind.Row, full[row].Min(p => p.X), full[row][0].Z, row + 1));
+            markers.Add(new FarmMarker(FarmMarkerKind.RowStart, full[row].Min(p => p.X), full[row][0].Z, row + 1));
         return markers;
     }
 

@@ -167,7 +167,7 @@ public static class FarmTexts
         // brackets only when the outcome is not Done. It must be non-null, because its Length is
         // read.
         var reason = Refusal(run.Reason, template, run.Reason == FarmRefusal.PlotFull ? new object[] { 24 } : Array.Empty<object>())
-                     + (run.SoilDetail.Length > 0 && run.Outcome != FarmOutcome.Done ? " (" + run.SoilDetail + ")" : "");
+                     + (run.SoilDetail.Length > 0 && run.Outcome != FarmOutcome.Complete ? " (" + run.SoilDetail + ")" : "");
         // The return note is added only for orders that need a return. It is left off after Fault
         // or Aborted.
         var tail = run.Order.NeedsReturn && run.Outcome is not FarmOutcome.Fault and not FarmOutcome.Aborted
@@ -183,12 +183,12 @@ public static class FarmTexts
             FarmOutcome.Aborted => Message("farm.result.aborted", reason, run.Planted, run.CropsPicked),
             FarmOutcome.TimedOut => Message("farm.result.timeout", run.Planted, run.CropsPicked),
             FarmOutcome.Fault => Message("farm.result.fault", reason),
-            _ when run.Order.Kind == FarmOrderKind.Plant => run.Outcome == FarmOutcome.Done
+            _ when run.Order.Kind == FarmOrderKind.Plant => run.Outcome == FarmOutcome.Complete
                 ? Message("farm.result.plant.complete", run.Planted, run.Order.Amount, seedsLeft)
                 : run.Outcome == FarmOutcome.Partial
                     ? Message("farm.result.plant.partial", run.Planted, run.Order.Amount, reason)
                     : Message("farm.result.plant.nothing", reason),
-            _ => run.Outcome == FarmOutcome.Done
+            _ => run.Outcome == FarmOutcome.Complete
                 ? Message("farm.result.harvest.complete", run.CropsPicked, run.HarvestedUnits,
                     (run.Growing > 0 ? Message("farm.result.harvest.growing", run.Growing) : "")
                     + (run.Replanted > 0 ? Message("farm.result.replanted", run.Replanted) : ""))

@@ -39,7 +39,7 @@ public sealed class FieldShelterPlan
     /// Executable needs both the EXECUTING outcome and a blueprint, so an EXECUTING plan without a
     /// design still cannot be built.
     /// </summary>
-    public bool Executable => Outcome == FieldShelterOutcome.EXECUTING && Blueprint != null;
+    public bool Executable => Outcome == FieldShelterOutcome.Ready && Blueprint != null;
     /// <summary>
     /// A design can exist while the outcome blocks execution, so HasDesign may be true when
     /// Executable is false.

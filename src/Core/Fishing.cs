@@ -60,6 +60,7 @@ public enum FishingSignal
     HookConfirmed,
     LandConfirmed,
     AttemptFailed,
+    Cast,
 }
 
 public enum FishingStage
@@ -132,9 +133,9 @@ public enum FishingSpotVerdict
 public enum FishingSiteReason
 {
     /// <summary>
-    /// Recommended is zero, so a default reason reads as a recommendation.
+    /// Ready is zero, so a default reason reads as a recommendation.
     /// </summary>
-    Recommended,
+    Ready,
     Disabled,
     Invalid,
     NotAuthorized,
@@ -142,7 +143,7 @@ public enum FishingSiteReason
     Threat,
     Night,
     TooManySites,
-    NoUsableSite,
+    NoSite,
 }
 
 /// <summary>One moment of a standing fishing order, as the caller gathered it.</summary>
@@ -215,6 +216,7 @@ public enum FishingOrderEnd
     RodUnavailable,
     Disabled,
     Cancelled,
+    Unknown,
 }
 
 public enum FishingMarkerAction
@@ -260,6 +262,13 @@ public enum FishingCatchGuardStop
     Cancelled,
     Reload,
     SaveUncertain,
+    DriverDisabled,
+    ActorOrOwnerLost,
+    IdentityMismatch,
+    ThreatSeen,
+    DaylightChanged,
+    InventoryChanged,
+    RestoredUncertain,
 }
 
 public struct FishingCatchProvenance
@@ -278,13 +287,3 @@ public struct FishingCatchProvenance
     public bool InventoryUnlocked;
 }
 
-/// <summary>What is done with a freshly caught fish.</summary>
-public enum FishingCatchUse : byte
-{
-    /// <summary>
-    /// KeepFishing is zero and is the default use.
-    /// </summary>
-    KeepFishing,
-    Store,
-    Cook,
-}

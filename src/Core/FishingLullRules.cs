@@ -7,32 +7,32 @@ namespace Altarex.Valheim.LivingCompanion.Core;
 public readonly struct FishingLullFacts
 {
     /// <summary>The setting is on.</summary>
-    public bool Enabled { get; }
+    public bool Enabled { get; init; }
     /// <summary>The companion has fishing relieved and may fish. Off means stand by.</summary>
-    public bool Granted { get; }
+    public bool Granted { get; init; }
     /// <summary>She is mid job, in a fight, or without survival bounds.</summary>
-    public bool OtherWork { get; }
+    public bool OtherWork { get; init; }
     /// <summary>A creature or spawner is near enough to be a risk.</summary>
-    public bool Threat { get; }
+    public bool Threat { get; init; }
     /// <summary>Seconds since she did any deliberate work.</summary>
-    public double IdleSeconds { get; }
+    public double IdleSeconds { get; init; }
     /// <summary>
     /// This only matters together with Night. Night alone never stops her.
     /// </summary>
-    public bool DaylightOnly { get; }
-    public bool Night { get; }
+    public bool DaylightOnly { get; init; }
+    public bool Night { get; init; }
     /// <summary>She is within reach of the Commander.</summary>
-    public bool CommanderNear { get; }
+    public bool CommanderNear { get; init; }
     /// <summary>A rod she can use has durability left.</summary>
-    public bool RodReady { get; }
+    public bool RodReady { get; init; }
     /// <summary>Bait in the pack.</summary>
-    public int Bait { get; }
+    public int Bait { get; init; }
     /// <summary>0..1.</summary>
-    public double StaminaFraction { get; }
-    public bool Overweight { get; }
-    public int FishStock { get; }
+    public double StaminaFraction { get; init; }
+    public bool Overweight { get; init; }
+    public int FishStock { get; init; }
     /// <summary>A body of water is close enough to fish from or swim to.</summary>
-    public bool WaterNear { get; }
+    public bool WaterNear { get; init; }
 
     public FishingLullFacts(
         bool enabled, bool granted, bool otherWork, bool threat,

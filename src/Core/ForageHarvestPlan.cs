@@ -26,8 +26,8 @@ public sealed class ForageHarvestPlan
     public static bool TryKind(string prefab,out ForageHarvestKind kind)
     {
         // Only these three exact names get a dedicated kind. Every other name yields None.
-        kind=prefab=="Wood"?ForageHarvestKind.Wood:prefab=="CopperOre"?ForageHarvestKind.CopperOre:
-            prefab=="IronScrap"?ForageHarvestKind.IronScrap:ForageHarvestKind.None;
+        kind=prefab=="Wood"?ForageHarvestKind.Wood:prefab=="CopperOre"?ForageHarvestKind.Copper:
+            prefab=="IronScrap"?ForageHarvestKind.Iron:ForageHarvestKind.None;
         return kind!=ForageHarvestKind.None;
     }
     public static bool TryKindFor(string prefab,out ForageHarvestKind kind)

@@ -3,6 +3,7 @@ namespace Altarex.Valheim.LivingCompanion.Core;
 /// <summary>Which ordinary harvest route a piece belongs to after our source gate.</summary>
 public enum ForageHarvestKind
 {
+    None = 0,
     /// <summary>
     /// Values start at 1, so default(ForageHarvestKind), which is zero, is no named member.
     /// </summary>

@@ -75,13 +75,3 @@ public static class ForagingRules
     static bool Finite(float value){return !float.IsNaN(value)&&!float.IsInfinity(value);}
 }
 
-public sealed class ForageSearchCoverage
-{
-    public readonly bool Active;
-    public readonly bool Finished;
-    public readonly int Planned,Visited,Skipped;
-    public ForageSearchCoverage(bool active,bool finished,int planned,int visited,int skipped)
-    {
-        Active=active;Finished=finished;Planned=planned;Visited=visited;Skipped=skipped;
-    }
-}

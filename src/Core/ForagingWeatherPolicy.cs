@@ -20,7 +20,7 @@ public readonly struct ForageWeatherDecision
     {
         Verdict = verdict;
         Reason = reason;
-        Allowed = verdict == ForageWeatherVerdict.None ||
+        Allowed = verdict == ForageWeatherVerdict.Allowed ||
                   verdict == ForageWeatherVerdict.AllowedOrdinaryWeather;
     }
 }

@@ -51,6 +51,9 @@ public enum FulingRaidReason : byte
     RaisedArchersNoBow = 20,
     Respawning = 21,
     StarredDefenders = 22,
+    RaisesUnscouted = 23,
+    Respawns = 24,
+    StarredVillage = 25,
 }
 
 /// <summary>What part a camp defender plays.</summary>

@@ -13,6 +13,7 @@ public enum GaitGoal
     Return,
     Flee,
     Precise,
+    Combat,
 }
 
 /// <summary>Everything the pace judgement reads for one moment.</summary>
@@ -96,4 +97,10 @@ public enum GaitReason
     Fatigue,
     Platform,
     Edge,
+    CloseEnough,
+    NearEnough,
+    TiredRunStop,
+    TiredNoRun,
+    GoalFar,
+    InsufficientStamina,
 }

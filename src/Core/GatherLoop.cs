@@ -95,6 +95,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         BatchCut = 5,
         Cluster = 6,
         Conditions = 7,
+        RouteShorter = 8,
     }
 
     /// <summary>

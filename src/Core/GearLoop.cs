@@ -25,6 +25,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Legs = 4,
         Helmet = 5,
         Shoulder = 6,
+        MainHand = 7,
     }
 
     /// <summary>
@@ -107,5 +108,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Safe = 0,
         Combat = 1,
         Work = 2,
+        Idle = 3,
     }
 }

@@ -108,13 +108,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public bool AmmoSmart => AmmoMultipliers != null && AmmoMultipliers.Length == 8;
     }
 
-    /// <summary>Whether a belt change puts an item on or takes it off.</summary>
-    public enum GearStepKind
-    {
-        Equip = 0,
-        Unequip = 1,
-    }
-
     /// <summary>A single belt change: which item, what kind, its group,
     /// the reason, the item's name (may be empty), whether the step was
     /// forced, and its equip delay.</summary>

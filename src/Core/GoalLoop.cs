@@ -115,6 +115,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Done = 3,
         Blocked = 4,
         Cancelled = 5,
+        Planning = 6,
     }
 
     public enum GoalPortionStop : byte

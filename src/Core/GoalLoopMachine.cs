@@ -621,7 +621,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 // reported finish or a running trip.
                 bool settling = !o.TripFinished && !o.TripRunning;
                 GoalCommand tripStep = TripStep(g, o, dt);
-                if (g.TripActive || tripStep.Kind != GoalCommandKind.None) return tripStep;
+                if (g.TripActive || tripStep.Kind != GoalCommandKind.Wait) return tripStep;
 
                 // The accepted trip settled; continue in this same frame.
                 g.Phase = GoalPhase.Deliver;

@@ -54,6 +54,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Key = 4,
         Place = 5,
         Structure = 6,
+        Raw = 7,
     }
 
     /// <summary>
@@ -103,6 +104,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Ready = 1,
         Blocked = 2,
         Invalid = 3,
+        Already = 4,
+        Reached = 5,
     }
 
     public enum GoalStepKind : byte

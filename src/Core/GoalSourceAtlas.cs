@@ -6,49 +6,6 @@ using Altarex.Valheim.LivingCompanion.Core.Knowledge;
 namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
-    /// One way a goal item can be acquired, reduced to the figures the sources screen writes into a cell.
-    /// </summary>
-    public sealed class GoalSourceRow
-    {
-        public RouteKind Kind;
-        public string Source = "";
-        public string Via = "";
-        /// <summary>Units per attempt.</summary>
-        public double Yield;
-        public double Cost;
-        public bool Complete;
-        /// <summary>True when no place for the route is known.</summary>
-        public bool NoKnownPlace;
-        public int Biomes;
-        public int Tier;
-        public readonly List<string> Locations = new List<string>();
-        public bool Dungeon;
-        /// <summary>Inputs as "id:amount".</summary>
-        public readonly List<string> Inputs = new List<string>();
-        public string Tool = "";
-        public int ToolTier;
-        public string Station = "";
-        public int StationLevel;
-        public string Key;
-        public string DoorKey;
-    }
-
-    /// <summary>
-    /// The coverage verdict for one goal item.
-    /// </summary>
-    public enum GoalCoverage { Obtainable, Incomplete, NoRoute, Unknown }
-
-    public sealed class GoalCoverageRow
-    {
-        public string Id = "";
-        public GoalCoverage State;
-        public RouteKind? Best;
-        public int Routes;
-        /// <summary>Why the item is not plainly obtainable.</summary>
-        public string Reason = "";
-    }
-
-    /// <summary>
     /// Caches the solver's answer per goal item and adds the routes the corpus lacks — destructible
     /// harvests, fishing, Mistlands field devices and dvergr props, boss altars with item stands —
     /// for the goal screens to read sources, coverage and boss tiers from.

@@ -52,7 +52,7 @@ public sealed class GoalTracker
     {
         // Finished, cancelled and empty goals stay as they are. Blocked is not final: it is
         // resolved again on every update.
-        if (Phase is GoalTrackPhase.Cancelled or GoalTrackPhase.Done or GoalTrackPhase.None) return Phase;
+        if (Phase is GoalTrackPhase.Cancelled or GoalTrackPhase.Done or GoalTrackPhase.Idle) return Phase;
         var plan = resolver.Resolve(Effective(), world);
         Last = plan;
         if (plan.Status == GoalStatus.Reached)

@@ -3,22 +3,6 @@ using System.Collections.Generic;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    public enum HandFeedPhase : byte { Approach, Hand, Ended }
-
-    public enum HandFeedEnd : byte
-    {
-        None,
-        Fed,
-        NoFood,
-        NothingReachable,
-        Timeout,
-        Cancelled
-    }
-
-    public enum HandFeedSkip : byte { Unreachable, Refused, NoFood, Stalled }
-
-    public enum HandFeedActionKind : byte { Hold, Walk, Face, Hand, FetchFood, End }
-
     public readonly struct HandFeedAction
     {
         public HandFeedActionKind Kind { get; }

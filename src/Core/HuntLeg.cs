@@ -1,7 +1,5 @@
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    public enum HuntLegKind { None = 0, Approach, Sweep, FlyToEdge }
-
     /// <summary>
     /// The leg that drives the hunter's next move.
     /// </summary>

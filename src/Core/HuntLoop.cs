@@ -47,15 +47,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Failed = 2,
     }
 
-    public enum HuntGround : byte
-    {
-        Unknown = 0,
-        Habitat = 1,
-        Land = 2,
-        Water = 3,
-        Forbidden = 4,
-    }
-
     /// <summary>
     /// Known is false in a default instance, and the other fields are then zero or null.
     /// </summary>
@@ -74,6 +65,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Running = 1,
         Done = 2,
         Failed = 3,
+        Idle = 4,
     }
 
     public enum HuntLegKind : byte

@@ -2,37 +2,6 @@ using System.Collections.Generic;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    public enum HusbandryPhase : byte
-    {
-        Approach,
-        Hand,
-        Retrieve,
-        Ended
-    }
-
-    public enum HusbandryEnd : byte
-    {
-        /// <summary>
-        /// Ещё не кончилось.
-        /// </summary>
-        None,
-        Fed,
-        NoFood,
-        NothingReachable,
-        Timeout,
-        Cancelled
-    }
-
-    public enum HusbandryActionKind : byte
-    {
-        Hold,
-        Walk,
-        Face,
-        Hand,
-        Retrieve,
-        End
-    }
-
     /// <summary>
     /// Immutable command built by a job and carried out by the caller. End is meaningful only when
     /// Kind is End.

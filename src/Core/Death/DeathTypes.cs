@@ -201,7 +201,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
 
     public enum GoalResume : byte { Nothing, RoleReturn, Campaign, ReportOnly }
 
-    public enum GraveDoorState : byte { Busy, Inside, Refused, Approach }
+    public enum GraveDoorState : byte { Busy, Inside, Refused, Approach, NoDoor }
 
     public enum GraveState : byte { Created, Waiting, Filled, Emptied, Lost, Missing }
 
@@ -245,7 +245,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
         public string Reason;
     }
 
-    public enum KillerApproach : byte { Go, Together, HoldForKiller, WaitForCommander }
+    public enum KillerApproach : byte { Go, Together, HoldForKiller, WaitForCommander, Wait, Warn }
 
     public struct KillerApproachFacts
     {
@@ -343,9 +343,9 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
         public GraveRules.GraveItemClass Class;
     }
 
-    public enum UnloadVerdict : byte { Return, NothingMoved, StillFull }
+    public enum UnloadVerdict : byte { Return, NothingMoved, StillFull, Done }
 
-    public enum WornRestoreKind : byte { Equip, Worn, Taken, Broken, Missing, NotGear }
+    public enum WornRestoreKind : byte { Equip, Worn, Taken, Broken, Missing, NotGear, Wear }
 
     public struct WornRestoreStep
     {

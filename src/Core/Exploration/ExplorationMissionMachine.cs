@@ -711,7 +711,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Exploration
         {
             ExplorationIslandState isl = m.Island;
             // An island that is stopped or not started is never probed.
-            if (isl.Phase == ExplorationIslandPhase.Stopped || isl.Phase == ExplorationIslandPhase.NotStarted) return;
+            if (isl.Phase == ExplorationIslandPhase.Stopped || isl.Phase == ExplorationIslandPhase.Disabled) return;
             double cell = isl.Options.CellMeters;
             ExplorationCell here = ExplorationCell.At(f.X, f.Z, cell);
             // Past 400 entries the whole memory is cleared, so every nearby cell is probed again
