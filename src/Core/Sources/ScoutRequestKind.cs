@@ -1,9 +1,8 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    /// <summary>What a scouting request asks for.</summary>
-    public enum ScoutRequestKind : byte
+    public enum ScoutRequestKind
     {
-        None = 0,
+        None,
         Survey,
         Reverify,
         AskPlayer
