@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Altarex.Valheim.LivingCompanion.DialogueIntents;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {

@@ -1,6 +1,5 @@
 using System;
 using Altarex.Valheim.LivingCompanion.Core.Knowledge;
-using Altarex.Valheim.LivingCompanion.Core.Save;
 
 namespace Altarex.Valheim.LivingCompanion.Core;
 
