@@ -4,14 +4,14 @@ using System.Collections.Generic;
 namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
-    /// An oriented box: centre C, unit axes Ux, Uy, Uz and half extents Hx, Hy, Hz along them.
+    /// An oriented box: centre C, unit axes Ax, Ay, Az and half extents Hx, Hy, Hz along them.
     /// </summary>
     public struct Obb
     {
         public V3 C;
-        public V3 Ux;
-        public V3 Uy;
-        public V3 Uz;
+        public V3 Ax;
+        public V3 Ay;
+        public V3 Az;
         public double Hx;
         public double Hy;
         public double Hz;
@@ -22,9 +22,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
             return new Obb
             {
                 C = center,
-                Ux = rotation.Rotate(new V3(1, 0, 0)).Normalized(),
-                Uy = rotation.Rotate(new V3(0, 1, 0)).Normalized(),
-                Uz = rotation.Rotate(new V3(0, 0, 1)).Normalized(),
+                Ax = rotation.Rotate(new V3(1, 0, 0)).Normalized(),
+                Ay = rotation.Rotate(new V3(0, 1, 0)).Normalized(),
+                Az = rotation.Rotate(new V3(0, 0, 1)).Normalized(),
                 Hx = Math.Abs(size.X) * 0.5,
                 Hy = Math.Abs(size.Y) * 0.5,
                 Hz = Math.Abs(size.Z) * 0.5,
@@ -32,7 +32,13 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>The highest point of the box.</summary>
-        public double MaxY { get { return C.Y + Math.Abs(Ux.Y) * Hx + Math.Abs(Uy.Y) * Hy + Math.Abs(Uz.Y) * Hz; } }
+        public double MaxY { get { return C.Y + Math.Abs(Ax.Y) * Hx + Math.Abs(Ay.Y) * Hy + Math.Abs(Az.Y) * Hz; } }
+
+        /// <summary>The lowest point of the box.</summary>
+        public double MinY { get { return C.Y - Math.Abs(Ax.Y) * Hx - Math.Abs(Ay.Y) * Hy - Math.Abs(Az.Y) * Hz; } }
+
+        /// <summary>The same box made wider by r on every side (contact bounds).</summary>
+        public Obb Inflated(double r) { return Grown(r); }
 
         /// <summary>The same box with every half extent grown by r.</summary>
         public Obb Grown(double r)
@@ -48,23 +54,23 @@ namespace Altarex.Valheim.LivingCompanion.Core
             for (int sx = -1; sx <= 1; sx += 2)
                 for (int sy = -1; sy <= 1; sy += 2)
                     for (int sz = -1; sz <= 1; sz += 2)
-                        into.Add(C + Ux * (sx * Hx) + Uy * (sy * Hy) + Uz * (sz * Hz));
+                        into.Add(C + Ax * (sx * Hx) + Ay * (sy * Hy) + Az * (sz * Hz));
         }
 
         public bool Contains(V3 p)
         {
             V3 d = p - C;
             const double eps = 1e-9;
-            return Math.Abs(d.Dot(Ux)) <= Hx + eps && Math.Abs(d.Dot(Uy)) <= Hy + eps && Math.Abs(d.Dot(Uz)) <= Hz + eps;
+            return Math.Abs(d.Dot(Ax)) <= Hx + eps && Math.Abs(d.Dot(Ay)) <= Hy + eps && Math.Abs(d.Dot(Az)) <= Hz + eps;
         }
 
         public V3 ClosestPoint(V3 p)
         {
             V3 d = p - C;
-            double x = Math.Max(-Hx, Math.Min(Hx, d.Dot(Ux)));
-            double y = Math.Max(-Hy, Math.Min(Hy, d.Dot(Uy)));
-            double z = Math.Max(-Hz, Math.Min(Hz, d.Dot(Uz)));
-            return C + Ux * x + Uy * y + Uz * z;
+            double x = Math.Max(-Hx, Math.Min(Hx, d.Dot(Ax)));
+            double y = Math.Max(-Hy, Math.Min(Hy, d.Dot(Ay)));
+            double z = Math.Max(-Hz, Math.Min(Hz, d.Dot(Az)));
+            return C + Ax * x + Ay * y + Az * z;
         }
 
         /// <summary>
@@ -76,9 +82,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
             tmin = double.NegativeInfinity;
             tmax = double.PositiveInfinity;
             V3 d = origin - C;
-            if (!Slab(d.Dot(Ux), direction.Dot(Ux), Hx, ref tmin, ref tmax)) return false;
-            if (!Slab(d.Dot(Uy), direction.Dot(Uy), Hy, ref tmin, ref tmax)) return false;
-            if (!Slab(d.Dot(Uz), direction.Dot(Uz), Hz, ref tmin, ref tmax)) return false;
+            if (!Slab(d.Dot(Ax), direction.Dot(Ax), Hx, ref tmin, ref tmax)) return false;
+            if (!Slab(d.Dot(Ay), direction.Dot(Ay), Hy, ref tmin, ref tmax)) return false;
+            if (!Slab(d.Dot(Az), direction.Dot(Az), Hz, ref tmin, ref tmax)) return false;
             return tmin <= tmax;
         }
 
@@ -117,8 +123,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// <summary>Separating-axis test between two oriented boxes (touching counts as overlap).</summary>
         public static bool Overlap(Obb a, Obb b)
         {
-            V3[] aa = { a.Ux, a.Uy, a.Uz };
-            V3[] ba = { b.Ux, b.Uy, b.Uz };
+            V3[] aa = { a.Ax, a.Ay, a.Az };
+            V3[] ba = { b.Ax, b.Ay, b.Az };
             V3 t = b.C - a.C;
             for (int i = 0; i < 3; i++) if (Separated(aa[i], a, b, t)) return false;
             for (int i = 0; i < 3; i++) if (Separated(ba[i], a, b, t)) return false;
@@ -134,7 +140,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
         private static double Radius(Obb o, V3 axis)
         {
-            return Math.Abs(o.Ux.Dot(axis)) * o.Hx + Math.Abs(o.Uy.Dot(axis)) * o.Hy + Math.Abs(o.Uz.Dot(axis)) * o.Hz;
+            return Math.Abs(o.Ax.Dot(axis)) * o.Hx + Math.Abs(o.Ay.Dot(axis)) * o.Hy + Math.Abs(o.Az.Dot(axis)) * o.Hz;
         }
 
         private static bool Separated(V3 axis, Obb a, Obb b, V3 t)

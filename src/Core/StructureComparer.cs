@@ -57,7 +57,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     entry.Outcome = !observation.HaveSupport
                         || (observation.MinSupport > 0.0f && observation.Support < observation.MinSupport)
                         ? StructureComparisonOutcome.Match
-                        : StructureComparisonOutcome.ModelTooHarsh;
+                        : StructureComparisonOutcome.ModelStricter;
                     result.Entries.Add(entry);
                     continue;
                 }
@@ -72,8 +72,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 entry.Outcome = Math.Abs(delta) <= tolerance && observation.HaveSupport
                     ? StructureComparisonOutcome.Match
                     : (delta < 0.0f || !observation.HaveSupport
-                        ? StructureComparisonOutcome.ModelTooOptimistic
-                        : StructureComparisonOutcome.ModelTooHarsh);
+                        ? StructureComparisonOutcome.GameStricter
+                        : StructureComparisonOutcome.ModelStricter);
                 result.Entries.Add(entry);
             }
 

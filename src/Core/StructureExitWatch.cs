@@ -38,7 +38,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public ExitAction Decide(string session, int sessionIndex, ExitVerdict verdict, bool removalNamed,
                                  int removalsDone, double now)
         {
-            if (verdict == ExitVerdict.None) { Clear(); return ExitAction.Proceed; }
+            if (verdict == ExitVerdict.Clear) { Clear(); return ExitAction.Proceed; }
             if (double.IsNaN(now) || double.IsInfinity(now) || now < 0) return ExitAction.Block;
             string key = session ?? "";
             // Enclosed and Marooned are keyed to -1, so a change of piece index does not restart

@@ -99,6 +99,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Aborted,
         TimedOut,
         Fault,
+        /// <summary>Only a hint to Conclude: the run decides Complete or Nothing by its progress.</summary>
+        None,
     }
 
     public enum TerraformPlaceState : byte

@@ -374,7 +374,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             var state = world.Tool(kind);
             // A missing or worn tool ends the whole run, even after an earlier phase placed
             // something.
-            if (state == TerraformToolState.None) return Conclude(TerraformOutcome.Partial, TerraformRefusal.NoTool, tick);
+            if (state == TerraformToolState.Missing) return Conclude(TerraformOutcome.Partial, TerraformRefusal.NoTool, tick);
             if (state == TerraformToolState.Worn) return Conclude(TerraformOutcome.Partial, TerraformRefusal.ToolWorn, tick);
 
             var facts = world.Facts(kind);

@@ -16,6 +16,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
         public static V3 From(StructureVec3 v) { return new V3(v.X, v.Y, v.Z); }
 
+        /// <summary>Back to the float vector the structure model carries.</summary>
+        public StructureVec3 ToPublic() { return new StructureVec3((float)X, (float)Y, (float)Z); }
+
         public double Length { get { return Math.Sqrt(X * X + Y * Y + Z * Z); } }
 
         /// <summary>The unit vector in the same direction; a zero or non-finite vector gives zero.</summary>
