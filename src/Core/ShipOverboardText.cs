@@ -42,16 +42,16 @@ namespace Altarex.Valheim.LivingCompanion.Core
             (OverboardEnd.Recovered, "ship.over.end.recovered",
                 "Упал за борт, но сам вернулся на палубу",
                 "I fell overboard but climbed back onto the deck on my own"),
-            (OverboardEnd.TooFast, "ship.over.end.fast",
+            (OverboardEnd.ShipTooFast, "ship.over.end.fast",
                 "Упал за борт, а корабль идёт слишком быстро, чтобы догнать его вплавь: плыву к берегу и пойду за тобой по суше",
                 "I fell overboard and the ship is too fast to catch by swimming: I swim to the shore and follow by land"),
-            (OverboardEnd.TooFar, "ship.over.end.far",
+            (OverboardEnd.ShipTooFar, "ship.over.end.far",
                 "Упал за борт, корабль уже слишком далеко: плыву к берегу и жду тебя там",
                 "I fell overboard and the ship is too far away: I swim to the shore and wait for you there"),
-            (OverboardEnd.NoPoint, "ship.over.end.nopoint",
+            (OverboardEnd.NoBoardingPoint, "ship.over.end.nopoint",
                 "Упал за борт и не вижу, где можно влезть на корабль: борт слишком высокий, плыву к берегу",
                 "I fell overboard and see no place to climb onto the ship: the side is too high, I swim to the shore"),
-            (OverboardEnd.TooTired, "ship.over.end.tired",
+            (OverboardEnd.TiredOut, "ship.over.end.tired",
                 "Упал за борт, но сил доплыть до корабля и запрыгнуть не хватит: плыву к ближайшему берегу",
                 "I fell overboard but I lack the stamina to swim to the ship and jump: I swim to the nearest shore"),
             (OverboardEnd.ClimbFailed, "ship.over.end.climbfailed",
@@ -111,7 +111,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             (OverboardEnd.ClimbFailed, "ship.over.board.end.climbfailed",
                 "Доплыл до лодки, но на борт не залез: плыву обратно к берегу, телепорта вместо этого не делаю",
                 "I reached the boat but could not climb aboard: I swim back to the shore and do not teleport instead"),
-            (OverboardEnd.TooTired, "ship.over.board.end.tired",
+            (OverboardEnd.TiredOut, "ship.over.board.end.tired",
                 "Сил доплыть до лодки и залезть на борт не хватило: плыву обратно к берегу",
                 "I ran short of stamina to swim to the boat and climb aboard: I swim back to the shore"),
             (OverboardEnd.Danger, "ship.over.board.end.danger",
@@ -258,9 +258,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
             switch (end)
             {
-                case OverboardEnd.TooFast:
-                case OverboardEnd.TooFar:
-                case OverboardEnd.NoPoint:
+                case OverboardEnd.ShipTooFast:
+                case OverboardEnd.ShipTooFar:
+                case OverboardEnd.NoBoardingPoint:
                     return OverboardEnd.Timeout;
                 default:
                     return end;

@@ -67,16 +67,16 @@ public static class ShipPassengerText
     /// </summary>
     private static readonly (ShipBoardVerdict v, string key, string ru, string en)[] Refusals =
     {
-        (ShipBoardVerdict.TooFast, "ship.reason.fast",
+        (ShipBoardVerdict.ShipTooFast, "ship.reason.fast",
             "Корабль идёт слишком быстро: на ходу на борт не лезу, остаюсь на берегу и иду за тобой по суше",
             "The ship is moving too fast: I do not climb aboard underway, I stay ashore and follow by land"),
         (ShipBoardVerdict.TooFar, "ship.reason.far",
             "До корабля слишком далеко: на борт не иду, следую за тобой по суше",
             "The ship is too far away: I do not go aboard, I follow by land"),
-        (ShipBoardVerdict.NoStandingSpot, "ship.reason.nodeck",
+        (ShipBoardVerdict.NoDeckPoint, "ship.reason.nodeck",
             "Не вижу на корабле надёжного места, где можно встать: на борт не иду",
             "I see no solid place to stand on the ship: I do not go aboard"),
-        (ShipBoardVerdict.NoApproach, "ship.reason.noapproach",
+        (ShipBoardVerdict.NoDryApproach, "ship.reason.noapproach",
             "К кораблю не подойти по суше: пришлось бы плыть. Вплавь на борт я не лезу, жду на берегу",
             "The ship cannot be reached on foot: I would have to swim. I do not swim aboard, I wait ashore"),
         (ShipBoardVerdict.TooHigh, "ship.reason.toohigh",

@@ -218,7 +218,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public void ArmDebit(string ore,int oreUnits,string fuel,int fuelUnits,byte[] stagedAfter)
         {Disarm(); if(ore==null || fuel==null || stagedAfter==null || stagedAfter.Length==0 || oreUnits<1 || fuelUnits<0) return; kind=Armed.Debit;this.ore=ore;this.fuel=fuel;this.oreUnits=oreUnits;this.fuelUnits=fuelUnits;staged=stagedAfter;}
         public bool TakeDebit(SmeltRecord record,string ore,int oreUnits,string fuel,int fuelUnits)
-        {var p=record?.Pending; bool ok=kind==Armed.Debit && p!=null && p.Phase==SmeltPhase.Pending && ore==this.ore && fuel==this.fuel && oreUnits==this.oreUnits && fuelUnits==this.fuelUnits && p.PlannedOre==oreUnits && p.PlannedFuel==fuelUnits && staged!=null && p.ActorAfter!=null && p.ActorAfter.SequenceEqual(staged); Disarm(); return ok;}
+        {var p=record?.Pending; bool ok=kind==Armed.Debit && p!=null && p.Phase==SmeltPendingPhase.Prepared && ore==this.ore && fuel==this.fuel && oreUnits==this.oreUnits && fuelUnits==this.fuelUnits && p.PlannedOre==oreUnits && p.PlannedFuel==fuelUnits && staged!=null && p.ActorAfter!=null && p.ActorAfter.SequenceEqual(staged); Disarm(); return ok;}
         public void ArmPickup(string identity,int units) {Disarm(); if(string.IsNullOrEmpty(identity)||units<1) return; kind=Armed.Pickup; this.identity=identity; this.units=units;}
         public bool TakePickup(StationProcessingRecord state,string identity)
         {bool ok=kind==Armed.Pickup && state!=null && identity==this.identity && state.PendingPickup==identity && state.PendingPickupUnits==units; Disarm(); return ok;}

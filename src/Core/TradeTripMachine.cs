@@ -130,7 +130,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
             string reason;
             TradeTripTravel travel = port.Travel(r.Id, r.CampX, r.CampY, r.CampZ, out reason);
-            if (travel == TradeTripTravel.Far)
+            if (travel == TradeTripTravel.Refused)
                 return Pause(r, port, TradeTripStop.FarTrip, F(port, "tradetrip.stop.far", reason));
             if (travel == TradeTripTravel.Prepare)
                 return Hold(r, tick, F(port, "tradetrip.status.prepare", CampName(r, port)));

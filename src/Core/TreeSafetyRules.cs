@@ -270,10 +270,10 @@ public static class TreeSafetyRules
         // Precedence when nothing survives: no usable stand, then base protection, then occupied.
         // Stands lost only to the cone, the roll path or a missing heading report NoCandidate.
         if (point.Count == 0)
-            refusal = seen == 0 ? TreeStandRefusal.NoCandidate
-                : baseHit > 0 ? TreeStandRefusal.BaseProtected
-                : personHit > 0 ? TreeStandRefusal.CharacterOccupied
-                : TreeStandRefusal.NoCandidate;
+            refusal = seen == 0 ? TreeStandRefusal.NoSafeStand
+                : baseHit > 0 ? TreeStandRefusal.BaseInEveryCone
+                : personHit > 0 ? TreeStandRefusal.CharacterInEveryCone
+                : TreeStandRefusal.NoSafeStand;
         // refusal stays None whenever at least one stand survives.
         point.Sort((a, b) =>
         {

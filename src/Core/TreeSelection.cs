@@ -53,7 +53,7 @@ public static class TreeSelectionRules
         {
             bool remembered = alreadySkipped != null && index < alreadySkipped.Count && alreadySkipped[index];
             TreeRefusalKind kind = kinds[index];
-            if (kind == TreeRefusalKind.Eligible)
+            if (kind == TreeRefusalKind.None)
             {
                 if (remembered)
                     result.Temporary++;

@@ -184,8 +184,8 @@ public sealed class TripWeatherCatalog
     private static bool Mask(TripWeatherBiome biome)
     {
         return biome != TripWeatherBiome.None &&
-               (biome & ~(TripWeatherBiome.Meadow | TripWeatherBiome.Swamp | TripWeatherBiome.Mountain |
-                          TripWeatherBiome.BlackForest | TripWeatherBiome.Plains | TripWeatherBiome.Ashlands |
+               (biome & ~(TripWeatherBiome.Meadows | TripWeatherBiome.Swamp | TripWeatherBiome.Mountain |
+                          TripWeatherBiome.BlackForest | TripWeatherBiome.Plains | TripWeatherBiome.AshLands |
                           TripWeatherBiome.DeepNorth | TripWeatherBiome.Ocean | TripWeatherBiome.Mistlands)) == 0;
     }
 

@@ -56,6 +56,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
         WaitForEventEnd = 256,
         SafeRoute = 512,
         RemainInShelter = 1024,
+        /// <summary>Wet: get the water off (dry at a fire or under a roof) before it chills.</summary>
+        WaterCleansing = 2048,
+        /// <summary>Cold: keep the body warm (fire, warm clothing, warming food).</summary>
+        BodyWarmth = 4096,
     }
 
     /// <summary>

@@ -55,7 +55,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             bar.ValueText = Math.Round(Math.Max(0f, value)).ToString("0", CultureInfo.InvariantCulture) + "/" + Math.Round(maximum).ToString("0", CultureInfo.InvariantCulture);
             // These thresholds (25% and 50%) are higher than those of MakeFractionBar (15% and
             // 35%).
-            bar.Tone = fraction < 0.25f ? UiTone.Error : fraction < 0.5f ? UiTone.Warning : UiTone.Neutral;
+            bar.Tone = fraction < 0.25f ? UiTone.Danger : fraction < 0.5f ? UiTone.Warn : UiTone.Neutral;
             return bar;
         }
 
@@ -64,7 +64,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public static UiBar MakeFractionBar(string labelKey, float fraction, string text)
         {
             float clamped = float.IsNaN(fraction) ? 0f : Math.Max(0f, Math.Min(1f, fraction));
-            return new UiBar { LabelKey = labelKey, Fraction = clamped, ValueText = text ?? "", Tone = clamped < 0.15f ? UiTone.Error : clamped < 0.35f ? UiTone.Warning : UiTone.Neutral };
+            return new UiBar { LabelKey = labelKey, Fraction = clamped, ValueText = text ?? "", Tone = clamped < 0.15f ? UiTone.Danger : clamped < 0.35f ? UiTone.Warn : UiTone.Neutral };
         }
 
         public static UiStatusModel Build(UiStatusFacts facts, float activityWidth, int fontSize, UiTextMeasure? measure = null)
