@@ -1,9 +1,8 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    /// <summary>What a remembered source yields. Stored as a byte; None is no resource and the ten after it are the valid ones (ResourceSourceRules.ValidResource).</summary>
-    public enum SourceResource : byte
+    public enum SourceResource
     {
-        None = 0,
+        None,
         Wood,
         Stone,
         Flint,
@@ -11,8 +10,8 @@ namespace Altarex.Valheim.LivingCompanion.Core.Sources
         TinOre,
         IronScrap,
         SilverOre,
-        Obsidian,
         Coal,
+        Obsidian,
         OtherOre
     }
 }
