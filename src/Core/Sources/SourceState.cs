@@ -1,10 +1,10 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    /// <summary>What is left at a source. Stored as a byte; a sighting may report Present or Depleted, never Exhausted.</summary>
-    public enum SourceState : byte
+    public enum SourceState
     {
-        Present = 0,
+        Exhausted,
         Depleted,
-        Exhausted
+        Present,
+        Active
     }
 }
