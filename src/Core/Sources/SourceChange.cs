@@ -1,12 +1,11 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    /// <summary>What one sighting did to source memory.</summary>
-    public enum SourceChange : byte
+    public enum SourceChange
     {
-        Rejected = 0,
-        Unchanged,
+        Rejected,
         Added,
-        Refreshed,
-        Upgraded
+        Unchanged,
+        Upgraded,
+        Refreshed
     }
 }

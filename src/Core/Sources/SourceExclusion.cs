@@ -1,9 +1,8 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    /// <summary>Why a source was left out of a query's answer, in the order the checks run.</summary>
-    public enum SourceExclusion : byte
+    public enum SourceExclusion
     {
-        None = 0,
+        None,
         Exhausted,
         Untrusted,
         Blocked,

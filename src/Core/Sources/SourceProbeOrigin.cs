@@ -1,9 +1,8 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    /// <summary>Why an area was looked over. Stored as a byte.</summary>
-    public enum SourceProbeOrigin : byte
+    public enum SourceProbeOrigin
     {
-        Survey = 0,
+        Survey,
         Reverify,
         HarvestScan,
         Asked

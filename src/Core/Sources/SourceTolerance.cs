@@ -1,9 +1,8 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    /// <summary>How much risk an errand accepts: Normal stops only at high risk, Careful already at moderate.</summary>
-    public enum SourceTolerance : byte
+    public enum SourceTolerance
     {
-        Normal = 0,
-        Careful
+        Careful,
+        Normal
     }
 }
