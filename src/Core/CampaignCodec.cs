@@ -543,7 +543,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             return new CampaignPhaseProgress(CampaignPhaseState.Skipped, detail, 1f, CampaignBlock.None, false, "", 0);
         }
 
-        public static CampaignPhaseProgress Blocked(CampaignBlock block, string detail, bool retryable, float fraction = 0f, int amountDone = 0)
+        public static CampaignPhaseProgress Blocked(CampaignBlock block, string detail, bool retryable = false, float fraction = 0f, int amountDone = 0)
         {
             // A blocked result always carries a reason: None is replaced by Other.
             return new CampaignPhaseProgress(CampaignPhaseState.Blocked, detail, fraction, block == CampaignBlock.None ? CampaignBlock.Other : block, retryable, "", amountDone);
@@ -557,7 +557,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 CampaignBlock.NeedHelp, false, question, amountDone);
         }
 
-        public static CampaignPhaseProgress Failed(CampaignBlock block, string detail, bool retryable, float fraction = 0f, int amountDone = 0)
+        public static CampaignPhaseProgress Failed(CampaignBlock block, string detail, bool retryable = false, float fraction = 0f, int amountDone = 0)
         {
             return new CampaignPhaseProgress(CampaignPhaseState.Failed, detail, fraction, block == CampaignBlock.None ? CampaignBlock.Other : block, retryable, "", amountDone);
         }
