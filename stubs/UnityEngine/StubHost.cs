@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) and reads what the last frame drew (Screen).
+// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) and reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -10,6 +10,8 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         static readonly List<(double at, Action run)> timers = new List<(double, Action)>();
         static readonly Dictionary<(System.Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
+
+        static double fixedAccumulated;
 
         internal static void Later(double at, Action run) => timers.Add((at, run));
 
@@ -24,6 +26,7 @@ namespace UnityEngine
             }
             if (m == null) return;
             try { m.Invoke(b, null); }
+            catch (TargetInvocationException e) when (e.InnerException is ExitGUIException) { }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
@@ -39,11 +42,19 @@ namespace UnityEngine
             Time.deltaTime = deltaTime * Time.timeScale;
             Time.unscaledTimeAsDouble += deltaTime;
             Time.timeAsDouble += Time.deltaTime;
-            Time.fixedTimeAsDouble = Time.timeAsDouble;
             Input.BeginFrame();
             foreach (var t in timers.ToArray()) if (t.at <= Time.timeAsDouble) { timers.Remove(t); t.run(); }
             foreach (var b in Live()) if (!b.started) { b.started = true; Send(b, "Start"); }
-            foreach (var b in Live()) Send(b, "FixedUpdate");
+            fixedAccumulated += Time.deltaTime;
+            float frameDelta = Time.deltaTime;
+            while (Time.fixedDeltaTime > 0f && fixedAccumulated >= Time.fixedDeltaTime - 1e-6)
+            {
+                fixedAccumulated -= Time.fixedDeltaTime;
+                Time.fixedTimeAsDouble += Time.fixedDeltaTime;
+                Time.deltaTime = Time.fixedDeltaTime;
+                foreach (var b in Live()) Send(b, "FixedUpdate");
+            }
+            Time.deltaTime = frameDelta;
             foreach (var b in Live()) Send(b, "Update");
             foreach (var b in Live()) Send(b, "LateUpdate");
             GUI.RunFrame(Live(), Input.KeysDown);
@@ -61,6 +72,7 @@ namespace UnityEngine
         public static void Type(string text) { GUI.typed = text; Input.typedBuffer += text; }
         public static void Press(KeyCode key) => Input.pressed.Add(key);
         public static IReadOnlyList<string> Screen => GUI.lastFrame;
+        public static IReadOnlyList<string> UnansweredClicks => GUI.unanswered;
         public static string PrintScreen() => string.Join(Environment.NewLine, GUI.lastFrame);
     }
 }

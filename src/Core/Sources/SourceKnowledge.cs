@@ -1,9 +1,8 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    /// <summary>How the companion came to know a source. Stored as a byte.</summary>
-    public enum SourceKnowledge : byte
+    public enum SourceKnowledge
     {
-        SelfSeen = 0,
+        SelfSeen,
         Survey,
         SharedByPlayer
     }

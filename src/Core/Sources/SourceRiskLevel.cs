@@ -1,9 +1,8 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    /// <summary>How risky the trip to a source is, by its risk points.</summary>
-    public enum SourceRiskLevel : byte
+    public enum SourceRiskLevel
     {
-        Low = 0,
+        Low,
         Moderate,
         High
     }

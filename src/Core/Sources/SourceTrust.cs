@@ -1,10 +1,9 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Sources
 {
-    /// <summary>How far a remembered source can be believed without looking again.</summary>
-    public enum SourceTrust : byte
+    public enum SourceTrust
     {
-        Untrusted = 0,
+        Trusted,
         VerifyFirst,
-        Trusted
+        Untrusted
     }
 }
