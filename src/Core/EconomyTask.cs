@@ -15,6 +15,7 @@ public enum EconomyContainerRights
     Deposit = 2,
     /// <summary>Fuel or ore for a production place.</summary>
     Production = 4,
+    All = Take | Deposit | Production,
 }
 
 /// <summary>What handling a document asks of a container.</summary>

@@ -628,10 +628,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
             foreach (ObservedPlace p in nearBuffer)
             {
                 if (p.Kind != ObservedPlaceKind.Danger) continue;
-                if (p.Condition != ObservedPlaceCondition.Active) continue;
+                if (p.Condition != ObservedPlaceCondition.Present) continue;
                 // A place still marked Active is reassessed at the observation's time, and boss
                 // altars never block a cell.
-                if (ObservedPlaceRules.Assess(p, obs.NowTicks) != ObservedPlaceCondition.Active) continue;
+                if (ObservedPlaceRules.Assess(p, obs.NowTicks) != ObservedPlaceCondition.Present) continue;
                 if (string.Equals(p.Detail, BossAltarDetail, StringComparison.Ordinal)) continue;
                 return true;
             }

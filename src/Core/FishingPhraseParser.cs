@@ -145,7 +145,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
 
             result = DialogueParseResult.Parsed(new DialogueIntent(DialogueIntentKind.FishingOrder,
-                amount: amount, hasExplicitAmount: goal.Success));
+                amount: amount, explicitAmount: goal.Success));
             return true;
         }
     }

@@ -150,7 +150,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Homestead
                         input.Distance > 2.5f && station.CorridorProven)
                     {
                         var visibleInput = input; visibleInput.Distance = 0;
-                        if (BaseKeepingRules.Gate(quote.Spec, visibleInput) == BaseKeepingReason.Ready)
+                        if (BaseKeepingRules.Gate(quote.Spec, visibleInput) == BaseKeepingReason.None)
                             step = HomesteadFuelStepKind.ApproachThenRecheck;
                     }
                     entries.Add(new HomesteadFuelEntry(quote.Key, fuel, step,
