@@ -89,7 +89,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 				if (ctx.Carried(target.Key) < target.Value)
 					return CampaignPhaseProgress.Failed(CampaignBlock.MissingMaterial, CampaignWorkText.Clip(target.Key + " " + ctx.Carried(target.Key) + "/" + target.Value + " is not in my pack"));
 			}
-			if (!ctx.CommanderPresent) return CampaignPhaseProgress.Blocked(CampaignBlock.CommanderAway, "the commander is not here", partial: true);
+			if (!ctx.CommanderPresent) return CampaignPhaseProgress.Blocked(CampaignBlock.CommanderAway, "the commander is not here", retryable: true);
 			stage = Stage.Approach;
 			return TickApproach();
 		}
@@ -109,7 +109,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 			if (!context.CommanderPresent)
 			{
 				stage = Stage.Idle;
-				return CampaignPhaseProgress.Blocked(CampaignBlock.CommanderAway, "the commander left", partial: true);
+				return CampaignPhaseProgress.Blocked(CampaignBlock.CommanderAway, "the commander left", retryable: true);
 			}
 			float distance = context.CommanderDistance;
 			// A NaN distance means unknown and keeps the walk going. The hand-over also needs a
@@ -130,7 +130,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 		private CampaignPhaseProgress BeginChest()
 		{
 			string busy;
-			if (!port.Ready(out busy)) return CampaignPhaseProgress.Blocked(CampaignBlock.ExecutorBusy, CampaignWorkText.Clip("the body cannot take a trip: " + busy), partial: true);
+			if (!port.Ready(out busy)) return CampaignPhaseProgress.Blocked(CampaignBlock.ExecutorBusy, CampaignWorkText.Clip("the body cannot take a trip: " + busy), retryable: true);
 			stage = Stage.Trip;
 			return TickTrip();
 		}
@@ -154,7 +154,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 				if (aborted && moved <= 0)
 				{
 					stage = Stage.Idle;
-					return CampaignPhaseProgress.Failed(CampaignBlock.ExecutorRefused, CampaignWorkText.Clip("the trip to the chest was aborted: " + aborter), partial: true);
+					return CampaignPhaseProgress.Failed(CampaignBlock.ExecutorRefused, CampaignWorkText.Clip("the trip to the chest was aborted: " + aborter), retryable: true);
 				}
 			}
 			// Each finished trip counts toward the cap. Passing MaximumTrips is treated as a full
@@ -162,7 +162,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 			if (trips > MaximumTrips)
 			{
 				stage = Stage.Idle;
-				return CampaignPhaseProgress.Failed(CampaignBlock.NoSpace, MaximumTrips + " trips and the chest still lacks units", partial: false);
+				return CampaignPhaseProgress.Failed(CampaignBlock.NoSpace, MaximumTrips + " trips and the chest still lacks units", retryable: false);
 			}
 			int delivered = 0;
 			foreach (KeyValuePair<string, int> target in targets)
@@ -190,7 +190,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 							// to the commander.
 							return CampaignPhaseProgress.NeedHelp(CampaignWorkText.Clip(CampaignWorkText.Format(template, refusal == CampaignDeliverRefusal.NoChest ? "campaign.work.nochest" : "campaign.work.chestfull", Name(target.Key))), "chest: " + refusal);
 						case CampaignDeliverRefusal.NoCargo: return CampaignPhaseProgress.Failed(CampaignBlock.MissingMaterial, CampaignWorkText.Clip(target.Key + ": nothing to carry"));
-						default: return CampaignPhaseProgress.Blocked(CampaignBlock.ExecutorBusy, CampaignWorkText.Clip("the haul cannot start: " + refusal), partial: true);
+						default: return CampaignPhaseProgress.Blocked(CampaignBlock.ExecutorBusy, CampaignWorkText.Clip("the haul cannot start: " + refusal), retryable: true);
 					}
 				}
 				tripStarted = true;
