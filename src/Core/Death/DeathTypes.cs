@@ -168,7 +168,6 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
 
     public enum DeathSourceKind : byte
     {
-        Unknown,
         Creature,
         Player,
         Fall,
@@ -179,7 +178,8 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
         Water,
         Smoke,
         Structure,
-        Other
+        Other,
+        Unknown
     }
 
     public struct DeathSwimMeasure
