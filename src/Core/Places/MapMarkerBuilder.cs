@@ -30,7 +30,7 @@ public static class MapMarkerBuilder
         foreach (var place in places)
         {
             if (place is null || place.Source != ObservedPlaceSource.ObservedByNpc ||
-                place.Condition != ObservedPlaceCondition.StillThere ||
+                place.Condition != ObservedPlaceCondition.Present ||
                 !MapMarkerRules.TryClassify(place, out var category, out var subkind) ||
                 !policy.Allows(category, subkind) ||
                 MapMarkerRules.IsExpired(place, subkind, nowTicks)) continue;

@@ -136,7 +136,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Places
             // "[LC] Flint x3 ?".
             if (marker.Count > 1)
                 builder.Append(" x").Append(marker.Count.ToString(CultureInfo.InvariantCulture));
-            if (marker.Freshness != MapMarkerFreshness.Fresh)
+            if (marker.Freshness != ObservedPlaceFreshness.Current)
                 builder.Append(" ?");
             // Filtering runs after translation, so translated text is filtered too. Only kept
             // characters count toward 48, and a long label can push the " xN ?" tail past the cut.

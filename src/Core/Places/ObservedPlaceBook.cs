@@ -50,7 +50,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Places
         /// </summary>
         public bool Valid =>
             Id > 0 &&
-            Kind != ObservedPlaceKind.None && Kind <= ObservedPlaceKind.DestroyedBase &&
+            Kind != ObservedPlaceKind.None && Kind <= ObservedPlaceKind.Camp &&
             (Source == ObservedPlaceSource.ObservedByNpc || Source == ObservedPlaceSource.GivenByPlayer) &&
             Persistence <= ObservedPlacePersistence.Stable &&
             Condition <= ObservedPlaceCondition.Depleted &&

@@ -1,8 +1,8 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Places
 {
+    /// <summary>How far a place's last sighting can still be trusted (ObservedPlaceRules.Assess).</summary>
     public enum ObservedPlaceFreshness
     {
-        Fresh,
         Current,
         NeedsRecheck,
         Old

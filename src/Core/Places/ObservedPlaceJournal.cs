@@ -101,7 +101,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Places
                 // Player-given places always get confidence 60. Any result other than Rejected is
                 // counted.
                 if (Book.Record(reported[i], ObservedPlaceSource.GivenByPlayer,
-                    ObservedPlaceRules.ConfidenceFor(ObservedPlaceSource.GivenByPlayer, 0f), nowTicks, out saved) != ObservedPlaceCommitResult.Rejected) added++;
+                    ObservedPlaceRules.ConfidenceFor(ObservedPlaceSource.GivenByPlayer, 0f), nowTicks, out saved) != ObservedPlaceChange.Rejected) added++;
             }
             if (added > 0) Dirty = true;
             return added;

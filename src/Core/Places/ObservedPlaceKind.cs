@@ -1,9 +1,12 @@
 namespace Altarex.Valheim.LivingCompanion.Core.Places
 {
-    public enum ObservedPlaceKind
+    /// <summary>
+    /// What kind of place was seen. Stored as a byte: None is 0 and the valid kinds run from 1 to
+    /// ObservedPlaceRules.LastKind (Camp); new kinds go after Camp.
+    /// </summary>
+    public enum ObservedPlaceKind : byte
     {
-        None,
-        Camp,
+        None = 0,
         BerryBush,
         Plant,
         Flint,
@@ -15,7 +18,6 @@ namespace Altarex.Valheim.LivingCompanion.Core.Places
         DungeonEntrance,
         Danger,
         Water,
-        Wood,
-        DestroyedBase
+        Camp
     }
 }

@@ -37,6 +37,8 @@ namespace Altarex.Valheim.LivingCompanion.Core.Places
         /// </summary>
         public const ObservedPlaceKind LastKind = ObservedPlaceKind.Camp;
         public static bool ValidKind(ObservedPlaceKind kind) { return (byte)kind != 0 && (byte)kind <= (byte)LastKind; }
+        /// <summary>A condition a stored place may hold: None through Depleted, the same limit ObservedPlace.Valid keeps.</summary>
+        public static bool ValidCondition(ObservedPlaceCondition condition) { return condition <= ObservedPlaceCondition.Depleted; }
         public static bool ValidPosition(float x, float y, float z)
         {
             // x and z must lie within ±25000, and height between -1000 and 10000. NaN and infinity

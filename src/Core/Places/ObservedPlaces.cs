@@ -236,7 +236,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Places
                     continue;
                 }
                 recorded++;
-                int confidence = ObservedPlaceRules.ConfidenceFor(ObservedPlaceSource.ObservedByNpc, candidate.Distance);
+                byte confidence = ObservedPlaceRules.ConfidenceFor(ObservedPlaceSource.ObservedByNpc, candidate.Distance);
                 ObservedPlaceChange change = book.Record(sighting, ObservedPlaceSource.ObservedByNpc, confidence, nowTicks, out ObservedPlace _);
                 switch (change)
                 {
@@ -451,7 +451,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Places
             // when recently seen.
             foreach (ObservedPlace place in shown)
                 if (ObservedPlaceRules.Assess(place, now) != ObservedPlaceFreshness.Current ||
-                    place.Condition != ObservedPlaceCondition.Full) stale++;
+                    place.Condition != ObservedPlaceCondition.Present) stale++;
 
             text.Append(CoreText.Format(danger ? ObservedPlaceTexts.SeenDangers : ObservedPlaceTexts.FoundPlaces, shown.Count)).Append(' ');
             if (stale > 0) text.Append(CoreText.Format(ObservedPlaceTexts.Stale, stale)).Append(' ');

@@ -90,9 +90,9 @@ public static class RespawnPlanner
                 source, 0, nowTicks);
         // A source still seen needs no timer. It is ready only while the last sighting is fresh,
         // and its return time is that sighting itself.
-        if (place.Condition == ObservedPlaceCondition.StillThere)
+        if (place.Condition == ObservedPlaceCondition.Present)
             return Make(worldUid, place, ObservedPlaceRules.Assess(place, nowTicks) ==
-                    ObservedPlaceFreshness.Fresh ? RespawnForecastState.ObservedReady :
+                    ObservedPlaceFreshness.Current ? RespawnForecastState.ObservedReady :
                     RespawnForecastState.LowConfidence, source,
                     place.LastObservedTicks, nowTicks);
         // 600,000,000 ticks make one minute. Example: 5.5 minutes gives 3,300,000,000 ticks, with
