@@ -170,12 +170,12 @@ namespace Altarex.Valheim.LivingCompanion.Core.Sources
         {
             switch (reason)
             {
-                case HarvestBlockReason.Invulnerable:
-                case HarvestBlockReason.PlayerBase:
-                case HarvestBlockReason.BlockingNpc:
+                case HarvestBlockReason.SwingDenied:
+                case HarvestBlockReason.NoPath:
+                case HarvestBlockReason.ApproachStalled:
                     return SourceFailure.Unreachable;
-                case HarvestBlockReason.LockedTarget:
-                case HarvestBlockReason.ToolTooWeak:
+                case HarvestBlockReason.Unusable:
+                case HarvestBlockReason.Futile:
                     // The source was seen, but the current tool/level/target is unusable.
                     return SourceFailure.Unusable;
                 default:
