@@ -95,7 +95,7 @@ public static class TripWeatherRules
     private static TripWeatherDecision Delay(TripWeatherFacts f, TripWeatherReason reason, TripWeatherAdvice advice)
     {
         TripWeatherAction action = f.TripInProgress && f.SafeReturnRoute
-            ? TripWeatherAction.ReturnHome
+            ? TripWeatherAction.Return
             : TripWeatherAction.Wait;
         if (!f.SafeWaitingPlace) advice |= TripWeatherAdvice.SafeRoute;
         else advice |= TripWeatherAdvice.RemainInShelter;
