@@ -288,7 +288,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 if (receipt.Kind == StationProcessingReceiptKind.FuelSpent && (receipt.Item != state.Smelt.Fuel || receipt.Other != state.Smelt.SmelterKey)) return false;
                 if (receipt.Kind == StationProcessingReceiptKind.Pickup && (receipt.Item != state.Smelt.Output || receipt.Other != state.Smelt.SmelterKey)) return false;
                 if (receipt.Kind == StationProcessingReceiptKind.Deposit && receipt.Item != state.Smelt.Output) return false;
-                if (receipt.Kind == StationProcessingReceiptKind.Withdraw && receipt.Item != state.Smelt.Ore && receipt.Item != state.Smelt.Fuel) return false;
+                if (receipt.Kind == StationProcessingReceiptKind.Take && receipt.Item != state.Smelt.Ore && receipt.Item != state.Smelt.Fuel) return false;
                 // Only pickup receipts may carry a source. A pickup passes only if
                 // UnverifiedPickup is set or its source names a picked output with equal units. An
                 // empty source never matches, because WorldKey rejects empty keys.
