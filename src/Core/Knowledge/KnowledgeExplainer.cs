@@ -352,7 +352,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
             if (b == null || !b.TryGetCreature(creature, out var c)) return 0d;
             // DefaultIfEmpty keeps Max from throwing when the creature has no row for the item.
             // With several rows, the highest chance wins.
-            return c.Drops.Where(d => d.Item == item).Select(d => d.Chance).DefaultIfEmpty(0d).Max();
+            return c.Drops.Where(d => d.Item == item).Select(d => d.Chance).DefaultIfEmpty(0f).Max();
         }
 
         public string RouteText(AcquisitionRoute route, string item)
@@ -447,7 +447,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
                 return F("kb.how.noroute", name);
             // Any non-default state blocks the item. The expedition plan is asked only to name
             // what is unknown.
-            if (root.State != default(AcquisitionState))
+            if (root.State != default(NodeState))
             {
                 ExpeditionPlan blocked = knowledge.ExpeditionRequirements(item, 1);
                 return F("kb.how.blocked", name, UnknownText(blocked.Unknowns));
