@@ -1,0 +1,71 @@
+// Stand-in for the game: BaseAI, a creature's mind: senses, enemies by faction, moving toward a point.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class BaseAI : MonoBehaviour
+{
+    static readonly List<BaseAI> s_instances = new List<BaseAI>();
+
+    public float m_viewRange = 50f;
+    public float m_viewAngle = 90f;
+    public float m_hearRange = 9999f;
+    public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
+    protected Character m_character;
+    protected ZNetView m_nview;
+    protected bool m_alerted;
+    protected bool m_sleeping;
+    protected Character m_targetCreature;
+
+    protected virtual void Awake()
+    {
+        s_instances.Add(this);
+        m_character = GetComponent<Character>();
+        m_nview = GetComponent<ZNetView>();
+        if (m_character != null) m_character.m_onDamaged += OnDamaged;
+    }
+    protected virtual void OnDestroy() => s_instances.Remove(this);
+    void FixedUpdate() { if (m_nview == null || m_nview.IsOwner()) UpdateAI(Time.fixedDeltaTime); }
+
+    public static List<BaseAI> GetAllInstances() => s_instances;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool IsEnemy(Character a, Character b)
+    {
+        if (a == null || b == null || a == b) return false;
+        var fa = a.GetFaction();
+        var fb = b.GetFaction();
+        if (a.IsTamed() && b.IsTamed()) return false;
+        if (a.IsTamed()) return fb != Character.Faction.Players && fb != Character.Faction.AnimalsVeg;
+        if (b.IsTamed()) return fa != Character.Faction.Players && fa != Character.Faction.AnimalsVeg;
+        if (fa == fb) return false;
+        if (fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg) return false;
+        if (fa == Character.Faction.Players || fb == Character.Faction.Players) return true;
+        return fa == Character.Faction.Boss || fb == Character.Faction.Boss;
+    }
+    public bool IsEnemy(Character other) => IsEnemy(m_character, other);
+
+    public virtual bool UpdateAI(float dt) => m_nview == null || m_nview.IsOwner();
+    protected virtual void OnDamaged(float damage, Character attacker) { if (attacker != null && IsEnemy(attacker)) { m_alerted = true; m_targetCreature = attacker; } }
+    public virtual Character GetTargetCreature() => m_targetCreature;
+    public bool IsAlerted() => m_alerted;
+    public void SetAlerted(bool alert) => m_alerted = alert;
+    public bool IsSleeping() => m_sleeping;
+
+    public bool MoveTo(float dt, Vector3 point, float dist, bool run)
+    {
+        if (m_character == null) return true;
+        var delta = point - transform.position;
+        delta.y = 0f;
+        if (delta.magnitude <= dist) { m_character.SetMoveDir(Vector3.zero); return true; }
+        m_character.SetRun(run);
+        m_character.SetMoveDir(delta.normalized);
+        m_character.SetLookDir(delta.normalized);
+        return false;
+    }
+    public bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_viewRange;
+    public bool HavePath(Vector3 target) => Pathfinding.instance == null || Pathfinding.instance.HavePath(transform.position, target, m_pathAgentType);
+    public void LookTowards(Vector3 dir) { if (m_character != null) m_character.SetLookDir(dir); }
+    public void MoveTowards(Vector3 dir, bool run) { if (m_character == null) return; dir.y = 0f; m_character.SetRun(run); m_character.SetMoveDir(dir.normalized); m_character.SetLookDir(dir); }
+    public void StopMoving() { if (m_character != null) m_character.SetMoveDir(Vector3.zero); }
+}

@@ -1,0 +1,54 @@
+// Stand-in for the game: Fermenter, turns a mead base into mead over time.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Fermenter : MonoBehaviour, Hoverable, Interactable
+{
+    [Serializable]
+    public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public int m_producedItems = 4; }
+
+    public float m_fermentationDuration = 2400f;
+    public Transform m_outputPoint;
+    public Transform m_roofCheckPoint;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    ZNetView m_nview;
+
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_outputPoint == null) m_outputPoint = transform;
+        if (m_roofCheckPoint == null) m_roofCheckPoint = transform;
+    }
+    string Content() => m_nview.GetZDO().GetString(ZDOVars.s_content, "");
+    double StartTime() => m_nview.GetZDO().GetLong(ZDOVars.s_startTime, 0L) / (double)TimeSpan.TicksPerSecond;
+    bool Ready() => Content() != "" && ZNet.instance.GetTimeSeconds() - StartTime() >= m_fermentationDuration;
+    ItemConversion GetConversion(string from) { foreach (var c in m_conversion) if (c.m_from != null && c.m_from.gameObject.name == from) return c; return null; }
+
+    public string GetHoverName() => "Fermenter";
+    public string GetHoverText() => Content() == "" ? "Fermenter (empty)" : Ready() ? "Fermenter (ready)" : "Fermenter (fermenting)";
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !Ready()) return false;
+        DelayedTap();
+        return true;
+    }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (Content() != "" || item.m_dropPrefab == null || GetConversion(item.m_dropPrefab.name) == null) return false;
+        if (!user.GetInventory().RemoveItem(item, 1)) return false;
+        m_nview.GetZDO().Set(ZDOVars.s_content, item.m_dropPrefab.name);
+        m_nview.GetZDO().Set(ZDOVars.s_startTime, (long)(ZNet.instance.GetTimeSeconds() * TimeSpan.TicksPerSecond));
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void DelayedTap()
+    {
+        var conversion = GetConversion(Content());
+        m_nview.GetZDO().Set(ZDOVars.s_content, "");
+        if (conversion == null || conversion.m_to == null) return;
+        for (int i = 0; i < conversion.m_producedItems; i++) Instantiate(conversion.m_to.gameObject, m_outputPoint.position, m_outputPoint.rotation);
+    }
+}

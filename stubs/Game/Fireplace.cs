@@ -1,0 +1,35 @@
+// Stand-in for the game: Fireplace, a fire that burns fuel.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Fireplace : MonoBehaviour
+{
+    public float m_maxFuel = 10f;
+    public float m_secPerFuel = 3f;
+    public bool m_infiniteFuel;
+    public bool m_canRefill = true;
+    public bool m_disableCoverCheck;
+    public float m_coverCheckOffset = 0.5f;
+    public ItemDrop m_fuelItem;
+    public SmokeSpawner m_smokeSpawner;
+    public float m_igniteInterval;
+    public float m_igniteChance;
+    public float m_igniteCapsuleRadius;
+    public Vector3 m_igniteCapsuleStart;
+    public Vector3 m_igniteCapsuleEnd;
+    ZNetView m_nview;
+
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, 0f);
+    }
+    void Update()
+    {
+        if (m_infiniteFuel || m_nview == null || !m_nview.IsOwner()) return;
+        float fuel = m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
+        if (fuel > 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel - Time.deltaTime / m_secPerFuel));
+    }
+    public bool IsBurning() => m_infiniteFuel || (m_nview != null && m_nview.GetZDO() != null && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) > 0f);
+    public bool CanIgnite() => m_igniteInterval > 0f;
+}

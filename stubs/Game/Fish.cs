@@ -1,0 +1,32 @@
+// Stand-in for the game: Fish, a fish swimming in water that bites a bait and can be hooked.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Fish : MonoBehaviour
+{
+    [Serializable]
+    public class BaitSetting { public ItemDrop m_bait; public float m_chance; }
+
+    public static readonly List<Fish> Instances = new List<Fish>();
+    public List<BaitSetting> m_baits = new List<BaitSetting>();
+    public float m_minDepth = 1f;
+    public float m_maxDepth = 4f;
+    public float m_height = 0.2f;
+    public float m_staminaUse = 1f;
+    public float m_escapeStaminaUse = 2f;
+    ZNetView m_nview;
+    FishingFloat m_hooked;
+    bool m_escaping;
+
+    void Awake() { Instances.Add(this); m_nview = GetComponent<ZNetView>(); }
+    void OnDestroy() => Instances.Remove(this);
+
+    public static float GetPointDepth(Vector3 p) => (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) - WorldGenerator.instance.GetHeight(p.x, p.z);
+    public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public bool IsHooked() => m_hooked != null;
+    public bool IsEscaping() => m_escaping && IsHooked();
+    public bool IsOutOfWater() => transform.position.y > (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f);
+    public float GetStaminaUse() => IsEscaping() ? m_escapeStaminaUse : m_staminaUse;
+    public void OnHooked(FishingFloat ff) { m_hooked = ff; m_escaping = false; }
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game: FootStep.
+using UnityEngine;
+
+public class FootStep : MonoBehaviour
+{
+}

@@ -1,0 +1,28 @@
+// Stand-in for the game: ItemStand, a stand that holds one item.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ItemStand : MonoBehaviour
+{
+    public ZNetView m_netViewOverride;
+    public List<ItemDrop> m_supportedItems = new List<ItemDrop>();
+    public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
+    public List<ItemDrop> m_unsupportedItems = new List<ItemDrop>();
+    ZNetView m_nview;
+
+    void Awake() => m_nview = m_netViewOverride != null ? m_netViewOverride : GetComponent<ZNetView>();
+    public string GetAttachedItem() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetString(ZDOVars.s_item, "") : "";
+    public bool HaveAttachment() => GetAttachedItem() != "";
+    public static GameObject GetAttachPrefab(GameObject item) => item;
+    public bool IsSupported(ItemDrop.ItemData item)
+    {
+        if (m_supportedItems.Count == 0) return true;
+        foreach (var s in m_supportedItems) if (s != null && s.m_itemData.m_shared.m_name == item.m_shared.m_name) return true;
+        return false;
+    }
+    public bool IsUnsupported(ItemDrop.ItemData item)
+    {
+        foreach (var s in m_unsupportedItems) if (s != null && s.m_itemData.m_shared.m_name == item.m_shared.m_name) return true;
+        return false;
+    }
+}

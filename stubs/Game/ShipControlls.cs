@@ -1,0 +1,6 @@
+// Stand-in for the game: ShipControlls, the helm of a ship.
+using UnityEngine;
+
+public class ShipControlls : MonoBehaviour
+{
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game: ZRoutedRpc.
+public class ZRoutedRpc
+{
+}

@@ -1,0 +1,61 @@
+// Stand-in for the game: ZoneSystem, 64 m zones, the ground height, global keys and placed locations; every zone counts as loaded.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ZoneSystem : MonoBehaviour
+{
+    public class LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed = true;
+    }
+
+    public static ZoneSystem instance;
+    public const float c_ZoneSize = 64f;
+    public float m_waterLevel = 30f;
+    [Serializable]
+    public class ZoneVegetation { public GameObject m_prefab; public bool m_enable = true; }
+
+    public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
+    public List<LocationInstance> m_locationInstances = new List<LocationInstance>();
+    readonly HashSet<string> globalKeys = new HashSet<string>();
+
+    void Awake() { instance = this; }
+    void OnDestroy() { if (instance == this) instance = null; }
+
+    public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
+    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
+
+    public bool IsZoneLoaded(Vector3 point) => true;
+    public bool IsZoneLoaded(Vector2s zoneID) => true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CreateLocalZones(Vector3 refPoint) => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool PokeLocalZone(Vector2s zoneID) => false;
+    public bool ZonesWithinRadius(Vector2s a, Vector2s b, int radius, bool checkDistant) => Mathf.Abs(a.x - b.x) <= radius && Mathf.Abs(a.y - b.y) <= radius;
+
+    public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
+    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = GetGroundHeight(p); return true; }
+    public bool FindFloor(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
+    public bool IsLava(Vector3 worldPos, bool defaultTrue = false) => false;
+    public static bool IsLavaPreHeightmap(Vector3 position, float lavaValue = 0.6f) => false;
+
+    public bool GetGlobalKey(GlobalKeys key) => globalKeys.Contains(key.ToString().ToLowerInvariant());
+    public bool GetGlobalKey(string name) => globalKeys.Contains(name.ToLowerInvariant());
+    public void SetGlobalKey(string name) => globalKeys.Add(name.ToLowerInvariant());
+    public List<string> GetGlobalKeys() => new List<string>(globalKeys);
+
+    public List<LocationInstance> GetLocationList() => m_locationInstances;
+    public bool GetLocationIcon(string name, out Vector3 pos)
+    {
+        foreach (var l in m_locationInstances)
+            if (l.m_location != null && l.m_location.m_prefabName == name) { pos = l.m_position; return true; }
+        pos = Vector3.zero;
+        return false;
+    }
+}
