@@ -14,7 +14,7 @@ internal static class ShipPassengerTranslationDefaults
     {
         foreach (var entry in ShipPassengerText.Entries())
         {
-            CompanionLocalization.RegisterDefaults(entry.Key, entry.Ru, entry.En);
+            CompanionLocalization.RegisterDefaults(entry.key, entry.ru, entry.en);
         }
 
         foreach (var entry in ShipOverboardText.Entries())
