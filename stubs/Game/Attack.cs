@@ -60,7 +60,7 @@ public class Attack
     public Attack Clone() => (Attack)MemberwiseClone();
     public ItemDrop.ItemData GetWeapon() => m_weapon;
     public bool CanStartChainAttack() => false;
-    public static bool StartDraw(Humanoid character, ItemDrop.ItemData weapon) => weapon != null && weapon.m_shared.m_attack.m_bowDraw && character.HaveStamina();
+    public bool StartDraw(Humanoid character, ItemDrop.ItemData weapon) => weapon != null && weapon.m_shared.m_attack.m_bowDraw && character.HaveStamina();
 
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
     {

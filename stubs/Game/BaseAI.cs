@@ -65,6 +65,7 @@ public class BaseAI : MonoBehaviour
     }
     public bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_viewRange;
     public bool HavePath(Vector3 target) => Pathfinding.instance == null || Pathfinding.instance.HavePath(transform.position, target, m_pathAgentType);
+    public bool IsLookingAt(Vector3 point, float minAngle) { var d = point - transform.position; d.y = 0f; var look = m_character != null ? m_character.GetLookDir() : transform.forward; look.y = 0f; return Vector3.Angle(d, look) < minAngle; }
     public void LookTowards(Vector3 dir) { if (m_character != null) m_character.SetLookDir(dir); }
     public void MoveTowards(Vector3 dir, bool run) { if (m_character == null) return; dir.y = 0f; m_character.SetRun(run); m_character.SetMoveDir(dir.normalized); m_character.SetLookDir(dir); }
     public void StopMoving() { if (m_character != null) m_character.SetMoveDir(Vector3.zero); }

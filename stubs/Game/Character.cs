@@ -32,7 +32,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Action m_onDeath;
     public Action<float, Character> m_onDamaged;
     public HitData.DamageModifiers m_damageModifiers;
+    public bool m_mistVision;
     protected ZNetView m_nview;
+    protected ZSyncAnimation m_zanim;
+    protected Animator m_animator;
     protected Rigidbody m_body;
     protected BaseAI m_baseAI;
     protected SEMan m_seman;
@@ -50,6 +53,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
+        m_zanim = GetComponent<ZSyncAnimation>();
+        m_animator = GetComponentInChildren<Animator>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
         if (m_eye == null) m_eye = transform;
@@ -147,6 +152,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool IsKnockedBack() => false;
     public float GetTimeSinceLastAttack() => Time.time - m_lastAttackTime;
     public float GetStealthFactor() => 1f;
+    public GameObject GetVisual() => m_animator != null ? m_animator.gameObject : gameObject;
     public Collider GetCollider() => GetComponent<Collider>();
     public virtual Vector3 GetAimDir(Vector3 fromPoint) => GetLookDir();
     public virtual float GetBodyArmor() => 0f;

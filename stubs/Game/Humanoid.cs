@@ -36,6 +36,9 @@ public class Humanoid : Character
     protected bool m_currentAttackIsSecondary;
     protected Attack m_previousAttack;
     protected VisEquipment m_visEquipment;
+    public float m_blockStaminaDrain = 10f;
+    protected bool m_blocking;
+    protected float m_attackDrawTime;
 
     protected override void Awake()
     {
@@ -110,6 +113,8 @@ public class Humanoid : Character
         if (autoequip && item.IsEquipable() && GetCurrentWeapon() == m_unarmedWeapon && item.IsWeapon()) EquipItem(item);
         return true;
     }
+    public virtual bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false) => item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && (!checkWorldLevel || item.m_worldLevel <= Game.m_worldLevel);
+    protected void DoInteractAnimation(GameObject target) { if (target != null) SetLookDir(target.transform.position - transform.position); m_zanim?.SetTrigger("interact"); }
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui) { }
 
     public virtual bool StartAttack(Character target, bool secondaryAttack)
@@ -126,6 +131,22 @@ public class Humanoid : Character
     public override bool InAttack() => m_currentAttack != null;
     public override void OnAttackTrigger() { if (m_currentAttack != null) { m_currentAttack.OnAttackTrigger(); m_previousAttack = m_currentAttack; m_currentAttack = null; } }
     protected virtual bool HaveQueuedChain() => false;
+    public float GetAttackDrawPercentage()
+    {
+        var weapon = GetCurrentWeapon();
+        if (weapon == null || !weapon.m_shared.m_attack.m_bowDraw || m_attackDrawTime <= 0f) return 0f;
+        return Mathf.Clamp01(m_attackDrawTime / Mathf.Max(0.01f, weapon.m_shared.m_attack.m_drawDurationMin));
+    }
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (amount <= 0 || item == null || !inventory.ContainsItem(item)) return false;
+        if (IsItemEquiped(item)) UnequipItem(item, false);
+        var drop = ItemDrop.DropItem(item, amount, transform.position + transform.forward * 0.7f + Vector3.up * 0.5f, transform.rotation);
+        if (drop == null) return false;
+        inventory.RemoveItem(item, amount);
+        return true;
+    }
+    public override bool IsBlocking() => m_blocking;
     public bool IsDrawingBow() => m_currentAttack != null && m_currentAttack.m_bowDraw;
     public virtual bool IsWeaponLoaded() => true;
     public virtual void ResetLoadedWeapon() { }

@@ -43,5 +43,7 @@ public class Minimap : MonoBehaviour
         m_pinUpdateRequired = true;
         return pin;
     }
+    public int m_saves;
+    public void SaveMapData() => m_saves++;
     public void RemovePin(PinData pin) { m_pins.Remove(pin); m_pinUpdateRequired = true; }
 }

@@ -58,6 +58,7 @@ public class SEMan
     public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { foreach (var se in m_statusEffects) if (se is SE_Stats s) staminaUse += baseStaminaUse * s.m_attackStaminaUseModifier; if (minZero && staminaUse < 0f) staminaUse = 0f; }
     public void ModifyHomeItemStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { if (minZero && staminaUse < 0f) staminaUse = 0f; }
     public void ModifyRunStaminaDrain(float baseDrain, ref float drain, UnityEngine.Vector3 dir, bool minZero = true) { foreach (var se in m_statusEffects) if (se is SE_Stats s) drain += baseDrain * s.m_runStaminaDrainModifier; if (minZero && drain < 0f) drain = 0f; }
+    public void ModifyDodgeStaminaUsage(float baseStaminaUse, ref float staminaUse, bool subtractSkillFactor = true) { if (staminaUse < 0f) staminaUse = 0f; }
     public void ModifySwimStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { if (minZero && staminaUse < 0f) staminaUse = 0f; }
     public void ModifyMaxCarryWeight(float baseLimit, ref float limit) { foreach (var se in m_statusEffects) if (se is SE_Stats s) limit += s.m_addMaxCarryWeight; }
     public void ApplyDamageMods(ref HitData.DamageModifiers mods) { foreach (var se in m_statusEffects) se.ModifyDamageMods(ref mods); }

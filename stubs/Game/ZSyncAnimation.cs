@@ -9,6 +9,7 @@ public class ZSyncAnimation : MonoBehaviour
 
     public static int GetHash(string name) => Animator.StringToHash(name);
     public void SetTrigger(string name) { if (m_animator != null) m_animator.SetTrigger(name); }
+    public void SetFloat(string name, float value) { if (m_animator != null) m_animator.SetFloat(name, value); }
     public void SetBool(string name, bool value) { if (m_animator != null) m_animator.SetBool(name, value); }
     public bool HasParameter(string name, AnimatorControllerParameterType type)
     {
