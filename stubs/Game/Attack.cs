@@ -1,5 +1,6 @@
 // Stand-in for the game: Attack, how a weapon strikes: kind, reach, stamina cost and projectiles.
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -34,6 +35,24 @@ public class Attack
     public AnimationCurve m_drawVelocityCurve;
     public float m_damageMultiplier = 1f;
     public float m_attackRange = 1.5f;
+
+    // Kept as the 28th member: the plug-in finds its local function by the compiler-made name <DoAreaAttack>g__checkHits|27_0.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void DoAreaAttack()
+    {
+        var hits = new List<Character>();
+        Character.GetCharactersInRange(Origin(), m_attackRange, hits);
+        for (int i = 0; i < hits.Count; i++) checkHits(i);
+
+        void checkHits(int index)
+        {
+            Character victim = hits[index];
+            if (victim == m_character || victim.IsDead()) return;
+            bool dodged = victim.IsDodgeInvincible() && victim.IsPlayer() && (victim as Player).HitWhileDodging();
+            if (!dodged) Hit(victim);
+        }
+    }
+
     public float m_attackHeight = 0.6f;
     public float m_attackHeightChar1;
     public float m_attackHeightChar2;
@@ -83,15 +102,66 @@ public class Attack
     {
         if (m_attackType == AttackType.Projectile || m_attackType == AttackType.TriggerProjectile) ProjectileAttackTriggered();
         else if (m_attackType == AttackType.None) DoNonAttack();
+        else if (m_attackType == AttackType.Area) DoAreaAttack();
         else DoMeleeAttack();
     }
     public void Stop() { m_character = null; }
     public void Abort() { m_character = null; }
 
+    bool DrainWeapon() { m_weapon.m_durability = Mathf.Max(0f, m_weapon.m_durability - m_weapon.m_shared.m_useDurabilityDrain); return true; }
+    Vector3 Origin() => m_character.transform.position + Vector3.up * m_attackHeight + m_character.transform.forward * m_attackOffset;
+    HitData MakeHit()
+    {
+        var hit = new HitData { m_damage = m_weapon.GetDamage(), m_toolTier = m_weapon.m_shared.m_toolTier, m_skill = m_weapon.m_shared.m_skillType, m_dodgeable = m_weapon.m_shared.m_dodgeable };
+        hit.m_damage.Modify(m_damageMultiplier);
+        hit.SetAttacker(m_character);
+        return hit;
+    }
+    void Hit(Character victim)
+    {
+        var hit = MakeHit();
+        hit.m_point = victim.GetCenterPoint();
+        hit.m_dir = (victim.transform.position - m_character.transform.position).normalized;
+        victim.Damage(hit);
+    }
+    Character FindMeleeTarget()
+    {
+        var near = new List<Character>();
+        Character.GetCharactersInRange(Origin(), m_attackRange + 0.5f, near);
+        Character best = null;
+        float bestDistance = float.MaxValue;
+        foreach (var c in near)
+        {
+            if (c == m_character || c.IsDead() || !BaseAI.IsEnemy(m_character, c) && !m_character.IsPlayer()) continue;
+            float d = Vector3.Distance(c.transform.position, m_character.transform.position);
+            if (d < bestDistance && Vector3.Angle(m_character.transform.forward, c.transform.position - m_character.transform.position) <= m_attackAngle / 2f + 1f) { best = c; bestDistance = d; }
+        }
+        return best;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void ProjectileAttackTriggered() { if (m_weapon != null && m_weapon.m_shared.m_useDurability) m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain; }
+    void ProjectileAttackTriggered()
+    {
+        bool wear = m_weapon.m_shared.m_useDurability && m_character.IsPlayer() && DrainWeapon();
+        if (m_attackProjectile == null) return;
+        var projectile = UnityEngine.Object.Instantiate(m_attackProjectile, Origin(), m_character.transform.rotation).GetComponent<Projectile>();
+        if (projectile != null) projectile.Setup(m_character, m_character.GetAimDir(Origin()) * m_projectileVel, 0f, MakeHit(), m_weapon, null);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void DoNonAttack() { if (m_weapon != null && m_weapon.m_shared.m_useDurability) m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain; }
+    void DoNonAttack()
+    {
+        bool wear = m_weapon.m_shared.m_useDurability && m_character.IsPlayer() && DrainWeapon();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void DoMeleeAttack() { if (m_weapon != null && m_weapon.m_shared.m_useDurability) m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain; }
+    void DoMeleeAttack()
+    {
+        bool wear = m_weapon.m_shared.m_useDurability && m_character.IsPlayer() && DrainWeapon();
+        Character target = FindMeleeTarget();
+        if (target == null) return;
+        bool dodged = target.IsDodgeInvincible() && target.IsPlayer() && (target as Player).HitWhileDodging();
+        if (!dodged) Hit(target);
+    }
+
 }

@@ -176,7 +176,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         var vel = m_moveDir * speed;
         ApplyRootMotion(ref vel);
         if (IsSwimming()) OnSwimming(vel, dt);
-        if (CanMove()) transform.position += vel * dt;
+        if (!CanMove()) vel = Vector3.zero;
+        if (m_body == null) { transform.position += vel * dt; return; }
+        m_body.AddForce(vel - m_body.linearVelocity, ForceMode.VelocityChange);
+        transform.position += m_body.linearVelocity * dt;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ApplyRootMotion(ref Vector3 vel) { }
@@ -196,8 +199,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (IsDead()) return;
         var attacker = hit.GetAttacker();
         if (BlockAttack(hit, attacker)) return;
-        var mods = GetDamageModifiers();
-        float damage = hit.GetTotalDamage() * (1f - Mathf.Clamp01(GetBodyArmor() / 100f));
+        bool armored = IsPlayer() && GetBodyArmor() > 0f;
+        float damage = hit.GetTotalDamage() * (armored ? 1f - Mathf.Clamp01(GetBodyArmor() / 100f) : 1f);
         if (damage <= 0f) return;
         DamageArmorDurability(hit);
         OnDamaged(hit);

@@ -41,13 +41,12 @@ public class Projectile : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     bool IsValidTarget(IDestructible destr)
     {
-        if (destr is Character character)
-        {
-            if (character == m_owner) return false;
-            if (m_owner != null && !m_owner.IsPlayer() && !BaseAI.IsEnemy(m_owner, character)) return false;
-            if (m_dodgeable && character.IsDodgeInvincible()) return false;
-        }
-        return true;
+        Character character = destr as Character;
+        if (character == null) return true;
+        if (character == m_owner) return false;
+        if (m_owner != null && !m_owner.IsPlayer() && !BaseAI.IsEnemy(m_owner, character)) return false;
+        bool dodged = m_dodgeable && character.IsDodgeInvincible() && character.IsPlayer() && (character as Player).HitWhileDodging();
+        return !dodged;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
