@@ -1121,7 +1121,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                         // CommanderAway outrank NoChest here.
                         OfferBase(
                             AutoWorkKind.Collect,
-                            AutoWorkReason.CollectResin,
+                            AutoWorkReason.CollectReady,
                             f.CollectFull > 0
                                 ? AutonomousWorkChooser.ScoreCollectFull
                                 : AutonomousWorkChooser.ScoreCollect,
@@ -1221,7 +1221,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     var verdict = FishingLullRules.Decide(
                         in lull,
                         f.FishTarget);
-                    if (verdict != FishingLullVerdict.Act)
+                    if (verdict != FishingLullVerdict.Fish)
                     {
                         var why = AutonomousWorkChooser.LullReason(verdict);
                         // A verdict with no mapped reason is not noted, so it cannot hide a later
