@@ -130,7 +130,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
         // Whether the session holds anything schema 1 cannot carry: a style other than
         // the default, explicit furnishings or a known floor height.
-        private static bool Extended(BuildSession s) { return s.Spec.Style != ArchStyle.Timber || s.Spec.Furnish != null || s.FloorKnown; }
+        private static bool Extended(BuildSession s) { return s.Spec.Style != ArchStyle.Plain || s.Spec.Furnish != null || s.FloorKnown; }
         /// <summary>
         /// BinaryReader.ReadString reads a length-prefixed UTF-8 string. The limit counts UTF-16
         /// chars after reading, and the 16 KiB blob size bounds the read itself.
