@@ -6,16 +6,16 @@ namespace Altarex.Valheim.LivingCompanion.Core
     /// <summary>
     /// Free is the default, value 0, for a new entry.
     /// </summary>
-    public enum PlaybookBand : byte { Free, Flank, Shield, KeepRange, NeverMelee, Ranged, Hold }
+    public enum PlaybookBand : byte { Free, Flank, Shield, KeepRange, NeverMelee, Ranged, Hold, Melee }
     /// <summary>
     /// Auto is the default, value 0.
     /// </summary>
     public enum PlaybookDefence { Auto, Parry, Block, Roll, StepOut, Ignore, KeepRange }
-    public enum PlaybookNeed : byte { Optional, Advised, Required }
+    public enum PlaybookNeed : byte { None, Useful, Required }
     /// <summary>
     /// Unknown and Support attacks are never treated as damaging.
     /// </summary>
-    public enum PlaybookShape : byte { Unknown, Melee, Lunge, Projectile, Hitscan, Area, Cloud, Volley, Support }
+    public enum PlaybookShape : byte { Unknown, Melee, Lunge, Projectile, Hitscan, Area, Cloud, Volley, Support, Hazard, Utility }
 
     // Куда уходить из линии его удара при кувырке или выходе из зоны.
     public enum PlaybookRoll : byte { None, Through, Back, Aside }

@@ -85,7 +85,7 @@ public static class CombatPlaybookOverlay
         // than None; otherwise the derived ones stay. Troll's line sets Defence, Fallback and Roll
         // together.
         var fields = PlaybookField.Defence;
-        if (fallback != PlaybookDefence.None) { fields |= PlaybookField.Fallback; }
+        if (fallback != PlaybookDefence.Auto) { fields |= PlaybookField.Fallback; }
         if (roll != PlaybookRoll.None) { fields |= PlaybookField.Roll; }
         return new PlaybookOverlayLine
         {

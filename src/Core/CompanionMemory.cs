@@ -57,7 +57,7 @@ namespace Altarex.Valheim.LivingCompanion.Core {
             if ((category == MemoryCategory.WorkConfirmed || category == MemoryCategory.SocialEvent) &&
                 source != MemorySource.VerifiedGameResult)
                 throw new ArgumentException("Completed work and social events require a verified game result");
-            if (category == MemoryCategory.PlaceVisited && source != MemorySource.PersonalObservation)
+            if (category == MemoryCategory.PlaceVisited && source != MemorySource.DirectObservation)
                 throw new ArgumentException("A player report cannot become a personal visit");
             Id = id; WorldUid = worldUid; Category = category; Source = source; Value = value;
             ObservedUtcTicks = observedUtcTicks; RecheckUtcTicks = recheckUtcTicks;

@@ -85,7 +85,7 @@ public sealed class CompanionMemoryJournal
         var category = kind switch
         {
             MemoryGameEvent.RouteBlocked => MemoryCategory.RouteFailure,
-            MemoryGameEvent.WorkCompleted => MemoryCategory.TaskCompleted,
+            MemoryGameEvent.WorkCompleted => MemoryCategory.WorkConfirmed,
             MemoryGameEvent.CommandAccepted => MemoryCategory.TaskAccepted,
             _ => MemoryCategory.PlaceVisited
         };
