@@ -46,6 +46,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected bool m_crouchToggled;
     protected float m_lastAttackTime = -9999f;
     protected bool m_dead;
+    HitData m_lastHit;
     int m_level = 1;
 
     protected virtual void Awake()
@@ -202,6 +203,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         bool armored = IsPlayer() && GetBodyArmor() > 0f;
         float damage = hit.GetTotalDamage() * (armored ? 1f - Mathf.Clamp01(GetBodyArmor() / 100f) : 1f);
         if (damage <= 0f) return;
+        m_lastHit = hit;
         DamageArmorDurability(hit);
         OnDamaged(hit);
         m_onDamaged?.Invoke(damage, attacker);

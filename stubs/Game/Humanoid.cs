@@ -38,6 +38,7 @@ public class Humanoid : Character
     protected VisEquipment m_visEquipment;
     public float m_blockStaminaDrain = 10f;
     protected bool m_blocking;
+    float m_blockTimer = 9999f;
     protected float m_attackDrawTime;
 
     protected override void Awake()

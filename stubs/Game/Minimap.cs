@@ -1,5 +1,6 @@
 // Stand-in for the game: Minimap, the map's pins and explored area; nothing is drawn.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using Splatform;
 using UnityEngine;
@@ -29,9 +30,25 @@ public class Minimap : MonoBehaviour
     public float m_pixelSize = 64f;
     public bool m_open;
     List<PinData> m_pins = new List<PinData>();
+    BitArray m_explored;
+    BitArray m_exploredOthers;
+    Texture2D m_fogTexture;
     bool m_pinUpdateRequired;
 
-    void Awake() { instance = this; }
+    void Awake()
+    {
+        instance = this;
+        m_explored = new BitArray(m_textureSize * m_textureSize);
+        m_exploredOthers = new BitArray(m_textureSize * m_textureSize);
+        m_fogTexture = new Texture2D(m_textureSize, m_textureSize);
+    }
+    bool ExploreOthers(int x, int y)
+    {
+        int i = y * m_textureSize + x;
+        if (i < 0 || i >= m_exploredOthers.Length || m_exploredOthers[i]) return false;
+        m_exploredOthers[i] = true;
+        return true;
+    }
     void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsOpen() => instance != null && instance.m_open;

@@ -3,4 +3,6 @@ public class SE_Finder : SE_Stats
 {
     public float m_closeFrequency = 1f;
     public float m_distantFrequency = 5f;
+    float m_pingTimer;
+    Beacon m_beacon;
 }

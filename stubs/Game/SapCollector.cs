@@ -7,8 +7,10 @@ public class SapCollector : MonoBehaviour, Interactable
     public ItemDrop m_spawnItem;
     public int m_maxLevel = 10;
     ZNetView m_nview;
+    ResourceRoot m_root;
 
     void Awake() => m_nview = GetComponent<ZNetView>();
+    int GetLevel() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetInt(ZDOVars.s_level) : 0;
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || m_nview == null || m_nview.GetZDO() == null || m_spawnItem == null) return false;
