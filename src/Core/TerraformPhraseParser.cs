@@ -197,7 +197,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 }
 
                 result = DialogueParseResult.Parsed(new DialogueIntent(DialogueIntentKind.TerraformLevel,
-                    side: side));
+                    radius: side));
                 return true;
             }
 
@@ -221,7 +221,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     || verb == "высади" || verb == "plant" || verb == "sow")
                 {
                     result = DialogueParseResult.Parsed(new DialogueIntent(DialogueIntentKind.TerraformTill,
-                        side: tillSide, resource: TerraformPhraseParser.PlantPrefix));
+                        radius: tillSide, resource: TerraformPhraseParser.PlantPrefix));
                     return true;
                 }
 
@@ -243,7 +243,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
 
             result = DialogueParseResult.Parsed(new DialogueIntent(DialogueIntentKind.TerraformTill,
-                amount: count, resource: plant, side: tillSide));
+                amount: count, resource: plant, radius: tillSide));
             return true;
         }
     }
