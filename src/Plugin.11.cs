@@ -40,8 +40,11 @@ namespace Altarex.Valheim.LivingCompanion
         private const string UiStateFile = "altarex.valheim.livingcompanion.window.txt";
         /// <summary>How many item names a listing shows before it says "(+N)".</summary>
         private const int EconomyListedNames = 5;
-        internal static bool UiProbeEnabled;
         internal static UiPanelLayout LastUiLayout;
+        /// <summary>The HUD plate hangs this far above the companion's feet, over its head.</summary>
+        private const float HudHeadHeight = 2.2f;
+        /// <summary>Measures a line's height: a capital with an accent and a descender, Latin and Cyrillic.</summary>
+        private const string HudSample = "ÁgЙу";
         internal static float LastUiScale;
         private float nextLanguageRefresh;
         private float nextUpdateFaultLog;
@@ -235,7 +238,7 @@ namespace Altarex.Valheim.LivingCompanion
         private bool economyGrantFits = true;
         private string giveSelectedAmount = "1";
         private string permissionsLastReply = "";
-        private readonly SkillPresentation.SkillUiCache skillUiCache = new SkillPresentation.SkillUiCache();
+        private readonly Core.SkillPresentation.SkillUiCache skillUiCache = new Core.SkillPresentation.SkillUiCache();
         private string uiCampaignHeadline = "";
         private string hudName = "";
         private string hudStatus = "";
