@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Altarex.Valheim.LivingCompanion.Configuration;
 using Altarex.Valheim.LivingCompanion.Core;
 using UnityEngine;
 

@@ -32,7 +32,6 @@ public sealed partial class CompanionAI : BaseAI {
     internal bool PiecesRead;
   }
 
-  private enum ForestryChoice : byte { Chosen, Wait, None }
 
   private sealed class ForestrySlot {
     internal ForestryTree Tree;

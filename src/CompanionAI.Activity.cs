@@ -1,7 +1,5 @@
 using System;
-using Altarex.Valheim.LivingCompanion.Combat;
 using Altarex.Valheim.LivingCompanion.Core;
-using Altarex.Valheim.LivingCompanion.Mode;
 using UnityEngine;
 
 namespace Altarex.Valheim.LivingCompanion

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using Altarex.Valheim.LivingCompanion.Core;
-using Altarex.Valheim.LivingCompanion.Vanilla;
 using UnityEngine;
 
 namespace Altarex.Valheim.LivingCompanion;

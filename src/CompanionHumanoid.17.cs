@@ -91,6 +91,13 @@ namespace Altarex.Valheim.LivingCompanion
                 => item.m_equipped || player.IsItemEquiped(item);
             public bool ScopeCurrent() => body.GiveScopeCurrent(quote);
             public byte[] CaptureInventory() => body.CaptureInventoryBytes();
+            public byte[] SavedInventory() => body.m_nview.GetZDO()?.GetByteArray(InventoryKey, null);
+            public void RestoreSaved(byte[] bytes)
+            {
+                body.m_nview.GetZDO().Set(InventoryKey, bytes);
+                body.inventoryProvenance.Remember(bytes, body.NativeInventoryBytes(), body.InventoryDurability());
+                body.dirty = true;
+            }
             /// <summary>
             /// dirty is set first so SaveState has pending changes to write.
             /// </summary>
