@@ -131,6 +131,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Backoff,
         Oversize,
         ProviderError,
+        IntervalBlocked,
     }
 
     public enum LanguageWireFormat

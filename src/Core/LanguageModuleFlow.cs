@@ -118,7 +118,7 @@ public sealed class LanguageModuleFlow
             env.Diagnostic("language-duplicate", "reason=replay");
             return;
         }
-        if (completion.Status != LanguageCompletionStatus.Completed)
+        if (completion.Status != LanguageCompletionStatus.Succeeded)
         {
             env.Diagnostic("language-failed", "status=" + completion.Status + "; code=" + completion.FailureCode + "; ms=" + completion.ElapsedMs);
             string reason = completion.Status == LanguageCompletionStatus.TimedOut
@@ -133,7 +133,7 @@ public sealed class LanguageModuleFlow
             return;
         }
         var decision = LanguageModuleValidator.Decide(response);
-        env.Diagnostic("language-decision", "kind=" + decision.Kind + (decision.Kind == LanguageDecisionKind.Invalid ? "; reason=" + decision.Rejection : "; risk=" + decision.Risk));
+        env.Diagnostic("language-decision", "kind=" + decision.Kind + (decision.Kind == LanguageDecisionKind.Reject ? "; reason=" + decision.Rejection : "; risk=" + decision.Risk));
 
         string outcome;
         switch (decision.Kind)

@@ -31,7 +31,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 case LanguageIntentRisk.Query: return LanguageDecision.WithIntent(LanguageDecisionKind.Query,response.Reply,parsed.Intent,rule.Risk,phrase);
                 case LanguageIntentRisk.SafeControl:
                 case LanguageIntentRisk.Task:
-                    return LanguageDecision.WithIntent(confident?LanguageDecisionKind.CandidateAction:LanguageDecisionKind.Suggest,response.Reply,parsed.Intent,rule.Risk,phrase);
+                    return LanguageDecision.WithIntent(confident?LanguageDecisionKind.Execute:LanguageDecisionKind.Confirm,response.Reply,parsed.Intent,rule.Risk,phrase);
                 // Confirm intents always wait for the player, whatever the confidence.
                 default: return LanguageDecision.WithIntent(LanguageDecisionKind.Confirm,response.Reply,parsed.Intent,rule.Risk,phrase);
             }

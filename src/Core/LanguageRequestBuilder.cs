@@ -463,7 +463,7 @@ public static class LanguageRequestBuilder
         {
             json.BeginObject().Key("kind").String(rule.Name).Key("risk").String(rule.RiskLabel);
             // ArgumentDescription is written raw and must be valid JSON.
-            if (rule.Shape != LanguageArgShape.None) json.Key("args").Raw(rule.ArgumentDescription);
+            if (rule.Shape != LanguageIntentShape.None) json.Key("args").Raw(rule.ArgumentDescription);
             json.EndObject();
         }
         json.EndArray();

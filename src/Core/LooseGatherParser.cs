@@ -271,7 +271,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             string item = family == "Stone" ? "камня" : "кремня";
             string canonicalTargeted = "собери " + amount.ToString(CultureInfo.InvariantCulture) + " " + item + (english && radiusText.Length > 0 ? " в радиусе " + radiusText + " м" : "");
             TargetGatherParseResult targeted = ExactGatherParser.Parse(canonicalTargeted);
-            if (targeted.Matched && targeted.Success && targeted.Request.Scope == TargetGatherScope.Local)
+            if (targeted.Matched && targeted.Success && targeted.Request.Scope == TargetGatherScope.Nearby)
             {
                 result = DialogueParseResult.Parsed(new DialogueIntent(DialogueIntentKind.TargetGather, targeted.Request.MaximumUnits, targeted.Request.CanonicalPrefab, targeted.Request, 0, false));
                 return true;

@@ -588,7 +588,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             TargetGatherParseResult exactGather = ExactGatherParser.Parse(Altarex.Valheim.LivingCompanion.Core.SpokenNumbers.ToDigitsEnglish(input, true));
             // A request that parses successfully but is not scoped to an exact target is still
             // refused, with a hint to phrase it more simply.
-            if (exactGather.Matched && exactGather.Success && exactGather.Request.Scope != TargetGatherScope.Exact)
+            if (exactGather.Matched && exactGather.Success && exactGather.Request.Scope != TargetGatherScope.Nearby)
                 return DialogueParseResult.Rejected(CoreText.Text(DialogueParserTexts.GatherSimpler));
             // When the phrase is recognized but invalid, loose gathering and then a mission
             // request get a chance before the parser's own error is returned.
