@@ -5,6 +5,8 @@ public class MineRock : MonoBehaviour
 {
     public float m_health = 100f;
     public int m_minToolTier;
+    public HitData.DamageModifiers m_damageModifiers;
+    public float GetHealth() => m_health;
     public DropTable m_dropItems = new DropTable();
     Collider[] m_hitAreas = new Collider[0];
     ZNetView m_nview;

@@ -5,4 +5,6 @@ public class SmokeSpawner : MonoBehaviour
 {
     public float m_testRadius = 0.5f;
     public LayerMask m_testMask;
+    public bool m_blocked;
+    public bool IsBlocked() => m_blocked;
 }

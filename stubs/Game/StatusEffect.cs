@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class StatusEffect : UnityEngine.Object
 {
-    public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4 }
+    public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4, TamingBoost = 8 }
 
     public string m_name = "";
     public float m_ttl;

@@ -47,6 +47,9 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => globalKeys.Contains(key.ToString().ToLowerInvariant());
     public bool GetGlobalKey(string name) => globalKeys.Contains(name.ToLowerInvariant());
+    readonly Dictionary<string, float> globalValues = new Dictionary<string, float>();
+    public bool GetGlobalKey(GlobalKeys key, out float value) => globalValues.TryGetValue(key.ToString().ToLowerInvariant(), out value);
+    public void SetGlobalKey(GlobalKeys key, float value) => globalValues[key.ToString().ToLowerInvariant()] = value;
     public void SetGlobalKey(string name) => globalKeys.Add(name.ToLowerInvariant());
     public List<string> GetGlobalKeys() => new List<string>(globalKeys);
 
