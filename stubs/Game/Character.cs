@@ -59,6 +59,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
         if (m_eye == null) m_eye = transform;
+        RegisterDamage();
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             m_level = m_nview.GetZDO().GetInt(ZDOVars.s_level, 1);
