@@ -27,7 +27,6 @@ public class BaseAI : MonoBehaviour
     protected virtual void OnDestroy() => s_instances.Remove(this);
     void FixedUpdate() { if (m_nview == null || m_nview.IsOwner()) UpdateAI(Time.fixedDeltaTime); }
 
-    public static List<BaseAI> GetAllInstances() => s_instances;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)

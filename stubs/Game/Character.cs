@@ -14,7 +14,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_tamed;
     public float m_health = 10f;
@@ -73,11 +72,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
     {
         foreach (var c in s_characters) if (c != null && Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
-    }
-    public static bool IsCharacterInRange(Vector3 point, float range)
-    {
-        foreach (var c in s_characters) if (c != null && Vector3.Distance(c.transform.position, point) < range) return true;
-        return false;
     }
     public static bool InInterior(Vector3 position) => position.y > 3000f;
     public bool InInterior() => InInterior(transform.position);

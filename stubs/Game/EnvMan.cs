@@ -19,7 +19,6 @@ public class EnvMan : MonoBehaviour
     public int GetDay() => (int)(Seconds() / m_dayLengthSec);
     public float GetDayFraction() => (float)(Seconds() % m_dayLengthSec / m_dayLengthSec);
     public static bool IsNight() { if (instance == null) return false; float f = instance.GetDayFraction(); return f < 0.25f || f > 0.75f; }
-    public static bool IsDay() => !IsNight();
     public static bool CanSleep() => IsNight();
     public static bool IsWet() => instance != null && instance.m_currentEnv.m_isWet;
     public static bool IsCold() => instance != null && instance.m_currentEnv.m_isCold;

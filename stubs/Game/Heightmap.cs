@@ -33,7 +33,6 @@ public class Heightmap : MonoBehaviour
     static Vector2i Cell(Vector3 p) => new Vector2i(Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.z));
     public bool IsCultivated(Vector3 worldPoint) => cultivated.Contains(Cell(worldPoint));
     public bool IsCleared(Vector3 worldPoint) => cleared.Contains(Cell(worldPoint));
-    public void SetCultivated(Vector3 worldPoint, bool on) { if (on) cultivated.Add(Cell(worldPoint)); else cultivated.Remove(Cell(worldPoint)); }
     public bool IsLava(Vector3 worldPoint, float lavaValue = 0.6f) => false;
     public Color GetPaintMask(Vector3 point) => GetPaintMask(Mathf.FloorToInt(point.x), Mathf.FloorToInt(point.z));
     public Color GetPaintMask(int x, int y) => new Color(IsCleared(new Vector3(x, 0f, y)) ? 1f : 0f, IsCultivated(new Vector3(x, 0f, y)) ? 1f : 0f, 0f, 0f);

@@ -70,10 +70,7 @@ public class HitData
 
     public DamageTypes m_damage;
     public bool m_dodgeable;
-    public bool m_blockable;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
-    public float m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
     public int m_toolTier;

@@ -18,7 +18,6 @@ public class Humanoid : Character
     public ItemSet[] m_randomSets = new ItemSet[0];
     public RandomItem[] m_randomItems = new RandomItem[0];
     public ItemDrop.ItemData m_unarmedWeapon;
-    public EffectList m_pickupEffects = new EffectList();
     public EffectList m_consumeItemEffects = new EffectList();
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected ItemDrop.ItemData m_rightItem;
@@ -50,7 +49,6 @@ public class Humanoid : Character
     public override Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public bool IsItemEquiped(ItemDrop.ItemData item) =>
         item != null && (item == m_rightItem || item == m_leftItem || item == m_chestItem || item == m_legItem || item == m_ammoItem || item == m_helmetItem || item == m_shoulderItem || item == m_utilityItem || item == m_trinketItem);
@@ -98,10 +96,6 @@ public class Humanoid : Character
     }
     protected void SetupEquipment() { if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false); }
     protected virtual void SetupVisEquipment(VisEquipment visEq, bool isRagdoll) { }
-    public void GiveDefaultItems()
-    {
-        foreach (var prefab in m_defaultItems) { var item = m_inventory.AddItem(prefab, 1); if (item != null) EquipItem(item, false); }
-    }
 
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {

@@ -107,7 +107,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         };
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
         public bool IsConsumable() => m_shared.m_itemType == ItemType.Consumable;
-        public bool IsTwoHanded() => m_shared.m_itemType is ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Bow;
         public bool HavePrimaryAttack() => !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
         public bool HaveSecondaryAttack() => !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
         public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);

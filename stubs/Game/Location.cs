@@ -7,7 +7,6 @@ public class Location : MonoBehaviour
     static readonly List<Location> s_allLocations = new List<Location>();
     public float m_exteriorRadius = 20f;
     public bool m_noBuild = true;
-    public bool m_hasInterior;
 
     void Awake() => s_allLocations.Add(this);
     void OnDestroy() => s_allLocations.Remove(this);

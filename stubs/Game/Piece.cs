@@ -6,7 +6,6 @@ using UnityEngine;
 public class Piece : StaticTarget
 {
     public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
-    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
 
     [Serializable]
     public class Requirement
@@ -15,7 +14,6 @@ public class Piece : StaticTarget
         public int m_amount = 1;
         public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         public bool m_upgraderResource;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
@@ -23,7 +21,6 @@ public class Piece : StaticTarget
     static readonly List<Piece> s_allPieces = new List<Piece>();
 
     public string m_name = "";
-    public PieceCategory m_category;
     public bool m_enabled = true;
     public bool m_isUpgrade;
     public int m_comfort;

@@ -66,16 +66,13 @@ public class Player : Humanoid
         if (m_nview != null && m_nview.GetZDO() != null) { m_nview.GetZDO().Set("playerID", playerID); m_nview.GetZDO().Set("playerName", name); }
     }
     public override float GetMaxStamina() => m_maxStamina;
-    public float GetStamina() => m_stamina;
     public override float GetStaminaPercentage() => m_stamina / m_maxStamina;
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public override void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
     public override void AddStamina(float v) => m_stamina = Mathf.Min(m_maxStamina, m_stamina + v);
     public override Skills GetSkills() => GetComponent<Skills>();
-    public float GetMaxCarryWeight() => m_maxCarryWeight;
     public override bool IsEncumbered() => m_inventory.GetTotalWeight() > m_maxCarryWeight;
     public bool InBed() => m_inBed;
-    public void SetSleeping(bool sleep) => m_inBed = sleep;
     public GameObject GetHoverObject() => null;
     public Ship GetControlledShip() => null;
 

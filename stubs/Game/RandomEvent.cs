@@ -6,7 +6,6 @@ using UnityEngine;
 public class RandomEvent
 {
     public string m_name = "";
-    public float m_duration = 60f;
     public float m_eventRange = 96f;
     public string m_startMessage = "";
     public Vector3 m_pos;

@@ -3,6 +3,4 @@ using UnityEngine;
 
 public class WorldTextInstance
 {
-    public Vector3 m_position;
-    public string m_text = "";
 }

@@ -52,7 +52,6 @@ public class ZDO
     public void Set(int hash, Vector3 value) => Put(hash, value);
     public void Set(int hash, Quaternion value) => Put(hash, value);
     public void Set(int hash, byte[] value) => Put(hash, value);
-    public void Set(KeyValuePair<int, int> hashPair, ZDOID id) => Put(hashPair.Key, id);
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
@@ -72,11 +71,7 @@ public class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
     public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => Get(("connection" + (int)type).GetStableHashCode(), ZDOID.None);
-    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => Put(("connection" + (int)type).GetStableHashCode(), target);
     public bool RemoveString(int hash) => values.Remove(hash);
-    public bool RemoveInt(int hash) => values.Remove(hash);
-    public bool RemoveFloat(int hash) => values.Remove(hash);
-    public bool RemoveLong(int hash) => values.Remove(hash);
     public bool RemoveByteArray(int hash) => values.Remove(hash);
     public bool RemoveByteArray(string name) => values.Remove(name.GetStableHashCode());
 }

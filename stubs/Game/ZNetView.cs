@@ -11,7 +11,6 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent = true;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     ZDO zdo;
     readonly Dictionary<string, Delegate> rpcs = new Dictionary<string, Delegate>();
 
@@ -38,7 +37,6 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => zdo != null && zdo.GetOwner() == ZDOMan.GetSessionID();
     public bool HasOwner() => zdo != null && zdo.HasOwner();
     public void ClaimOwnership() { if (zdo != null) zdo.SetOwner(ZDOMan.GetSessionID()); }
-    public void SetPersistent(bool persistent) { m_persistent = persistent; if (zdo != null) zdo.Persistent = persistent; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetZDO() { zdo = null; }

@@ -14,10 +14,8 @@ public class ZPackage
     public byte[] GetArray() { writer.Flush(); return stream.ToArray(); }
     public int GetPos() => (int)stream.Position;
     public int Size() { writer.Flush(); return (int)stream.Length; }
-    public void SetPos(int pos) => stream.Position = pos;
 
     public void Write(int data) => writer.Write(data);
-    public void Write(uint data) => writer.Write(data);
     public void Write(ushort data) => writer.Write(data);
     public void Write(long data) => writer.Write(data);
     public void Write(float data) => writer.Write(data);
@@ -25,10 +23,8 @@ public class ZPackage
     public void Write(byte data) => writer.Write(data);
     public void Write(string data) => writer.Write(data ?? "");
     public void Write(Vector2i data) { writer.Write(data.x); writer.Write(data.y); }
-    public void Write(Vector3 data) { writer.Write(data.x); writer.Write(data.y); writer.Write(data.z); }
 
     public int ReadInt() => reader.ReadInt32();
-    public uint ReadUInt() => reader.ReadUInt32();
     public ushort ReadUShort() => reader.ReadUInt16();
     public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
@@ -36,5 +32,4 @@ public class ZPackage
     public byte ReadByte() => reader.ReadByte();
     public string ReadString() => reader.ReadString();
     public Vector2i ReadVector2i() => new Vector2i(reader.ReadInt32(), reader.ReadInt32());
-    public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
 }

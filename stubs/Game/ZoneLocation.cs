@@ -4,5 +4,4 @@ public class ZoneLocation
     public string m_prefabName = "";
     public bool m_enable = true;
     public float m_exteriorRadius = 20f;
-    public float m_interiorRadius;
 }

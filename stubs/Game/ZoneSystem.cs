@@ -10,7 +10,6 @@ public class ZoneSystem : MonoBehaviour
     {
         public ZoneLocation m_location;
         public Vector3 m_position;
-        public bool m_placed = true;
     }
 
     public static ZoneSystem instance;
@@ -27,7 +26,6 @@ public class ZoneSystem : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
 
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
 
     public bool IsZoneLoaded(Vector3 point) => true;
     public bool IsZoneLoaded(Vector2s zoneID) => true;
