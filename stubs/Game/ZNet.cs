@@ -7,7 +7,7 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     public long m_worldUID = 1L;
-    public double m_netTime = 2040.0;
+    public double m_netTime = 2700.0;
     public SimulationDistance m_simulationDistance = new SimulationDistance(2, 4, true);
 
     void Awake() { instance = this; if (ZDOMan.instance == null) new ZDOMan(); }
