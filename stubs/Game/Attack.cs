@@ -75,6 +75,7 @@ public class Attack
     public float m_launchAngle;
     Humanoid m_character;
     ItemDrop.ItemData m_weapon;
+    ItemDrop.ItemData m_ammoItem;
 
     public Attack Clone() => (Attack)MemberwiseClone();
     public ItemDrop.ItemData GetWeapon() => m_weapon;

@@ -3,6 +3,8 @@ using UnityEngine;
 
 public class TerrainModifier : MonoBehaviour
 {
+    public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation }
+
     public static bool s_triggerOnPlaced;
     public static void SetTriggerOnPlaced(bool trigger) => s_triggerOnPlaced = trigger;
 }
