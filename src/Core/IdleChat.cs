@@ -214,7 +214,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// The key comes from the lower-cased enum name, so renaming a biome member changes its
         /// key. None gives "" and no biome line.
         /// </summary>
-        public static string BiomeSuffix(IdleBiome biome) => biome == IdleBiome.None ? "" : biome.ToString().ToLowerInvariant();
+        public static string BiomeSuffix(IdleBiome biome) => biome == IdleBiome.Unknown ? "" : biome.ToString().ToLowerInvariant();
 
         /// <summary>The deterministic core of <see cref="Say"/>: which candidate a given roll picks.</summary>
         public static IdleChatCandidate Pick(in IdleChatContext ctx, IdleState state, double roll)

@@ -78,7 +78,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
             // The 1.3 m jump applies only to a Usable link; a 1 m rise without one goes round as
             // TooHigh.
-            if (link == JumpLinkVerdict.Usable && rise <= 1.3f)
+            if (link == JumpLinkVerdict.Link && rise <= 1.3f)
             {
                 return new CliffDecision { Move = CliffMove.JumpLink };
             }

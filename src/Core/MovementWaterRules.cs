@@ -151,7 +151,7 @@ public static class MovementWaterRules
             MaxReleaseFraction * i.MaxStamina,
             d.RequiredStamina + ReleaseMarginFraction * i.MaxStamina);
         // Eligibility tests the required mark. The higher release mark only ends a wait.
-        d.Verdict = i.Stamina >= d.RequiredStamina ? WaterCrossVerdict.Eligible : WaterCrossVerdict.Wait;
+        d.Verdict = i.Stamina >= d.RequiredStamina ? WaterCrossVerdict.Swim : WaterCrossVerdict.WaitForStamina;
         return d;
     }
 

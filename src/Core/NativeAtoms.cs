@@ -153,7 +153,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// <summary>
         /// Known covers every route except Unknown, so a known plan need not be a harvest.
         /// </summary>
-        public bool Known => Route != NativeResourceRoute.Unknown;
+        public bool Known => Route != NativeResourceRoute.None;
 
         public bool IsHarvest => Route == NativeResourceRoute.Harvest;
     }

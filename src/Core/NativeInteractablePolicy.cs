@@ -49,6 +49,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Tree = 4,
         TreeLog = 5,
         Destructible = 6,
+        TreeStump = 7,
     }
 
     /// <summary>

@@ -249,7 +249,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                         YieldMax = fact.Amount,
                         ExpectedYield = (pickMin + (float)fact.Amount) / 2f,
                         Danger = fact.AggravateRange > 0f
-                            ? NativeDanger.Ambush
+                            ? NativeDanger.Aggravates
                             : NativeDanger.None,
                         Executable = pickWhy.Length == 0,
                         Why = pickWhy
@@ -296,8 +296,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // Any skill other than axes, including None, defaults to Mine. Rows with no known
             // skill are reset to None where they are built.
             var mode = skill == NativeToolSkill.Axes
-                ? NativeHarvestMode.Chop
-                : NativeHarvestMode.Mine;
+                ? NativeHarvestMode.Fell
+                : NativeHarvestMode.ToolHit;
 
             // The drop tables this node can roll: its own table, plus for a
             // tree or log every log prefab it leads to.
@@ -424,7 +424,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                         Chain = entry.Chain == fact.Prefab ? "" : entry.Chain,
                         Kind = fact.Kind,
                         Mode = skillKnown
-                            ? (hangingOre ? NativeHarvestMode.Mine : mode)
+                            ? (hangingOre ? NativeHarvestMode.ToolHit : mode)
                             : NativeHarvestMode.None,
                         Skill = rowSkill,
                         MinTier = fact.MinToolTier,
@@ -635,8 +635,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                         Mode = row.Kind == NativeSourceKind.Pickable
                             ? NativeHarvestMode.Pick
                             : row.Skill == NativeToolSkill.Axes
-                                ? NativeHarvestMode.Chop
-                                : NativeHarvestMode.Mine,
+                                ? NativeHarvestMode.Fell
+                                : NativeHarvestMode.ToolHit,
                         Skill = row.Skill,
                         MinTier = Math.Max(0, row.MinTier),
                         YieldMin = Math.Max(0, row.AmountMin),
@@ -717,8 +717,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     : toolRows.Min(r => r.MinTier);
                 var routeMode = legacyRoute == NativeResourceRoute.Harvest
                     ? (routeSkill == NativeToolSkill.Axes
-                        ? NativeHarvestMode.Chop
-                        : NativeHarvestMode.Mine)
+                        ? NativeHarvestMode.Fell
+                        : NativeHarvestMode.ToolHit)
                     : NativeHarvestMode.Pick;
                 return new NativeResourcePlan(
                     item,

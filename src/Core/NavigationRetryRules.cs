@@ -1,3 +1,4 @@
+using System;
 namespace Altarex.Valheim.LivingCompanion.Core;
 
 public static class NavigationRetryRules

@@ -17,7 +17,7 @@ public static class ObstacleTerrainRules
     public static TerrainPlan Plan(in TerrainJob j, float protectRadius)
     {
         TerrainPlan p = default;
-        if (j.Action == ObstacleAction.None || !Finite(j.DepthMetres) || j.DepthMetres <= 0.05f) { p.Outcome = TerrainOutcome.NotNeeded; return p; }
+        if (j.Action == TerrainAction.None || !Finite(j.DepthMetres) || j.DepthMetres <= 0.05f) { p.Outcome = TerrainOutcome.NotNeeded; return p; }
         if (!Finite(j.LengthMetres) || !Finite(j.WidthMetres) || j.LengthMetres < 0f || j.WidthMetres < 0f ||
             !Finite(j.ChangePerOpMetres) || j.ChangePerOpMetres <= 0f || !Finite(j.OpRadiusMetres) || j.OpRadiusMetres <= 0f) { p.Outcome = TerrainOutcome.Unsupported; return p; }
         if (!j.TerrainWorkAvailable) { p.Outcome = TerrainOutcome.NotAvailable; return p; }

@@ -161,7 +161,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                         return End(LureEnd.GateFailed);
                     }
                     GateUses++; lastGateUse = v.Now;
-                    return new LureAction(LureActionKind.ToggleGate, Phase, Pen.GateX, Pen.GateZ);
+                    return new LureAction(LureActionKind.UseGate, Phase, Pen.GateX, Pen.GateZ);
                 }
 
                 case LurePhase.Provoke:
@@ -302,7 +302,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     if (v.Now - lastGateUse < PenLureRules.GateWaitSeconds) { return Face(Pen.GateX, Pen.GateZ); }
                     if (GateUses >= PenLureRules.MaximumGateUses) { return End(LureEnd.GateFailed); }
                     GateUses++; lastGateUse = v.Now;
-                    return new LureAction(LureActionKind.ToggleGate, Phase, Pen.GateX, Pen.GateZ);
+                    return new LureAction(LureActionKind.UseGate, Phase, Pen.GateX, Pen.GateZ);
                 }
 
                 case LurePhase.WaitPlayer:

@@ -13,7 +13,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public int Amount { get; }
         public string Resource { get; }
 
-        public PermissionAction(DialogueIntentKind kind, int amount, string resource)
+        public PermissionAction(DialogueIntentKind kind, int amount, string resource = "")
         {
             HasIntent = true;
             Kind = kind;

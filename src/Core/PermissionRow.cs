@@ -27,7 +27,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public bool CanChange { get { return Control != PermissionControl.Display && Block == PermissionBlock.None && Action.HasIntent; } }
 
         internal PermissionRow(PermissionId id, PermissionSection section, PermissionControl control, PermissionValue value, PermissionBlock block,
-                               string stem, string stateKey, string[] stateArgs, string noteKey, PermissionAction action, string buttonKey)
+                               string stem, string stateKey, string[] stateArgs, string noteKey, PermissionAction action, string buttonKey = "")
         {
             Id = id;
             Section = section;

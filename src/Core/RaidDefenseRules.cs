@@ -134,7 +134,7 @@ public static class RaidDefenseRules
     /// <summary>
     /// Null facts count as winnable. Any verdict other than Safe counts as unwinnable.
     /// </summary>
-    public static bool Unwinnable(DangerFacts facts) => facts != null && FightAvoidRules.Decide(facts) != DangerVerdict.Safe;
+    public static bool Unwinnable(DangerFacts facts) => facts != null && FightAvoidRules.Decide(facts) != FightVerdict.Fight;
     /// <summary>
     /// While defending a structure, the observed count is capped at the raid opponents, so
     /// bystanders near the walls do not inflate the crowd. For example, observed 5 with 1

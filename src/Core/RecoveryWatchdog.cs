@@ -24,7 +24,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // Bad clock or vitals leave the episode untouched and keep waiting; only a cleared
             // requirement resets it.
             if (!recoveryRequired || double.IsNaN(now) || double.IsInfinity(now) || !SurvivalRules.Finite(health) || !SurvivalRules.Finite(stamina))
-            { if (!recoveryRequired) Reset(); return Decision = recoveryRequired ? RecoveryWaitDecision.Wait : RecoveryWaitDecision.NotWaiting; }
+            { if (!recoveryRequired) Reset(); return Decision = recoveryRequired ? RecoveryWaitDecision.Waiting : RecoveryWaitDecision.NotWaiting; }
             // A clock earlier than the episode start begins a new episode instead of producing
             // negative waits.
             if (!active || now < start)
@@ -40,16 +40,16 @@ namespace Altarex.Valheim.LivingCompanion.Core
             WaitedSeconds = now - start; SecondsWithoutGain = now - lastGain;
             // Danger pins lastGain to now, so stall and no-shelter timers start fresh once it
             // clears.
-            if (unsafeEnvironment) { lastGain = now; return Decision = RecoveryWaitDecision.Wait; }
+            if (unsafeEnvironment) { lastGain = now; return Decision = RecoveryWaitDecision.Waiting; }
             bool critical = health < CriticalHealth || stamina < CriticalStamina;
             // Needs both 15 s without shelter and 15 s without gain.
             bool noShelter = !double.IsNaN(noShelterSince) && now - noShelterSince >= NoShelterGraceSeconds && SecondsWithoutGain >= NoShelterGraceSeconds;
             bool stalled = SecondsWithoutGain >= StallSeconds;
             // A critical companion never declines and the episode cap does not apply; it only
             // degrades.
-            if (critical) return Decision = noShelter || stalled ? RecoveryWaitDecision.Degrade : RecoveryWaitDecision.Wait;
-            if (noShelter || stalled || WaitedSeconds >= episodeCap) return Decision = RecoveryWaitDecision.Decline;
-            return Decision = RecoveryWaitDecision.Wait;
+            if (critical) return Decision = noShelter || stalled ? RecoveryWaitDecision.CriticalStuck : RecoveryWaitDecision.Waiting;
+            if (noShelter || stalled || WaitedSeconds >= episodeCap) return Decision = RecoveryWaitDecision.ReleaseToWork;
+            return Decision = RecoveryWaitDecision.Waiting;
         }
     }
 

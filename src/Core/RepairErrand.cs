@@ -84,7 +84,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 				return false;
 			}
 
-			if (permission == RepairPermission.Missing)
+			if (permission == RepairPermission.None)
 			{
 				reason = RepairReason.NoPermission;
 				return false;
@@ -317,7 +317,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 		{
 			if (!Running)
 			{
-				return new RepairStep(RepairStepKind.None, Reason, -1, new RepairStationFacts());
+				return new RepairStep(RepairStepKind.Idle, Reason, -1, new RepairStationFacts());
 			}
 
 			if (!success)

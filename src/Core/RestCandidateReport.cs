@@ -68,7 +68,7 @@ public sealed class RestCandidateReport
         text.Append(" dry=").Append(Clean(Dry, 50))
             .Append(" route=").Append(Clean(Route, 30))
             .Append(" path=").Append(Clean(Path, 20))
-            .Append(" => ").Append(Refusal == RestRefusal.Accepted ? "OK" : Refusal.ToString());
+            .Append(" => ").Append(Refusal == RestRefusal.None ? "OK" : Refusal.ToString());
         if (Detail.Length != 0) text.Append(" (").Append(Clean(Detail, 50)).Append(')');
         // An overlong line keeps 219 characters plus '~', so it stays at 220.
         return text.Length <= MaximumText ? text.ToString() : text.ToString(0, MaximumText - 1) + "~";

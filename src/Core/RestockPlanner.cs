@@ -54,7 +54,7 @@ public static class BaseLogisticsNeeds
             needs.Add(new LogisticsNeed("logistics.need.potions", roles.HealthPotions, Math.Min(profile.MinHealthPotions, 20), roles.PotionWeight));
 
         // Asks for a single tool, and only when the severity is at least Wrong.
-        if (toolKind != ToolKind.None && profile.ToolSeverity >= ToolSeverity.Wrong && roles.Tools.Count > 0)
+        if (toolKind != ToolKind.None && profile.ToolSeverity >= ReadinessSeverity.Useful && roles.Tools.Count > 0)
             needs.Add(new LogisticsNeed("logistics.need.tool", roles.Tools, 1, roles.ToolWeight));
 
         return needs;
