@@ -1,60 +1,57 @@
+using System;
 using System.Collections.Generic;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
-    /// One parsed JSON value from a language-module reply. Members keeps an object's keys in the
-    /// order they came; Items an array's values. Text is the string of a String, Number the value
-    /// of a Number, Boolean the value of a Boolean.
+    /// One value read by <see cref="LanguageJsonParser"/>: null, a boolean, a number, a string, an
+    /// array of values or an object whose members keep the order they were written in.
     /// </summary>
     public sealed class LanguageJsonValue
     {
-        private static readonly KeyValuePair<string, LanguageJsonValue>[] NoMembers = new KeyValuePair<string, LanguageJsonValue>[0];
-        private static readonly LanguageJsonValue[] NoItems = new LanguageJsonValue[0];
+        private static readonly IReadOnlyList<LanguageJsonValue> NoItems = System.Array.Empty<LanguageJsonValue>();
+        private static readonly IReadOnlyList<KeyValuePair<string, LanguageJsonValue>> NoMembers = System.Array.Empty<KeyValuePair<string, LanguageJsonValue>>();
 
         public LanguageJsonKind Kind { get; }
-        public string Text { get; }
-        public double Number { get; }
         public bool Boolean { get; }
-        public IReadOnlyList<KeyValuePair<string, LanguageJsonValue>> Members { get; }
+        public double Number { get; }
+        public string Text { get; }
         public IReadOnlyList<LanguageJsonValue> Items { get; }
+        public IReadOnlyList<KeyValuePair<string, LanguageJsonValue>> Members { get; }
 
-        /// <summary>A Number with no fraction part, such as 3 or -12 (3.0 counts as well).</summary>
-        public bool IsInteger => Kind == LanguageJsonKind.Number && Number == System.Math.Floor(Number);
+        /// <summary>A number with no fraction that a long holds exactly.</summary>
+        public bool IsInteger => Kind == LanguageJsonKind.Number && Math.Floor(Number) == Number && Math.Abs(Number) <= 9007199254740992d;
 
-        private LanguageJsonValue(LanguageJsonKind kind, string text, double number, bool boolean,
-            IReadOnlyList<KeyValuePair<string, LanguageJsonValue>> members, IReadOnlyList<LanguageJsonValue> items)
+        private LanguageJsonValue(LanguageJsonKind kind, bool boolean, double number, string text,
+            IReadOnlyList<LanguageJsonValue> items, IReadOnlyList<KeyValuePair<string, LanguageJsonValue>> members)
         {
             Kind = kind;
-            Text = text ?? "";
-            Number = number;
             Boolean = boolean;
-            Members = members ?? NoMembers;
+            Number = number;
+            Text = text ?? "";
             Items = items ?? NoItems;
+            Members = members ?? NoMembers;
         }
 
-        public static readonly LanguageJsonValue Null = new LanguageJsonValue(LanguageJsonKind.Null, "", 0d, false, null, null);
-        public static LanguageJsonValue Of(bool value) => new LanguageJsonValue(LanguageJsonKind.Boolean, "", 0d, value, null, null);
-        public static LanguageJsonValue Of(double value) => new LanguageJsonValue(LanguageJsonKind.Number, "", value, false, null, null);
-        public static LanguageJsonValue Of(string value) => new LanguageJsonValue(LanguageJsonKind.String, value, 0d, false, null, null);
-        public static LanguageJsonValue Object(IReadOnlyList<KeyValuePair<string, LanguageJsonValue>> members) =>
-            new LanguageJsonValue(LanguageJsonKind.Object, "", 0d, false, members, null);
-        public static LanguageJsonValue Array(IReadOnlyList<LanguageJsonValue> items) =>
-            new LanguageJsonValue(LanguageJsonKind.Array, "", 0d, false, null, items);
+        public static LanguageJsonValue Null() => new LanguageJsonValue(LanguageJsonKind.Null, false, 0, "", null, null);
+        public static LanguageJsonValue Of(bool value) => new LanguageJsonValue(LanguageJsonKind.Boolean, value, 0, "", null, null);
+        public static LanguageJsonValue Of(double value) => new LanguageJsonValue(LanguageJsonKind.Number, false, value, "", null, null);
+        public static LanguageJsonValue Of(string value) => new LanguageJsonValue(LanguageJsonKind.String, false, 0, value, null, null);
+        public static LanguageJsonValue Array(IReadOnlyList<LanguageJsonValue> items) => new LanguageJsonValue(LanguageJsonKind.Array, false, 0, "", items, null);
+        public static LanguageJsonValue Object(IReadOnlyList<KeyValuePair<string, LanguageJsonValue>> members) => new LanguageJsonValue(LanguageJsonKind.Object, false, 0, "", null, members);
 
-        /// <summary>The value under an object's key (ordinal match); false for a missing key or a non-object.</summary>
-        public bool TryGetMember(string key, out LanguageJsonValue value)
+        /// <summary>The member of an object by its exact name; false for a missing name or a non-object.</summary>
+        public bool TryGetMember(string name, out LanguageJsonValue value)
         {
-            value = null;
-            if (Kind != LanguageJsonKind.Object) return false;
-            for (int i = 0; i < Members.Count; i++)
+            foreach (KeyValuePair<string, LanguageJsonValue> member in Members)
             {
-                if (string.Equals(Members[i].Key, key, System.StringComparison.Ordinal))
+                if (string.Equals(member.Key, name, StringComparison.Ordinal))
                 {
-                    value = Members[i].Value;
+                    value = member.Value;
                     return true;
                 }
             }
+            value = null;
             return false;
         }
     }
