@@ -189,7 +189,7 @@ public sealed class StationProcessingSession
         // landed. Count 10 with the drop gone means it left some other way and is counted lost.
         // Count 10 with the drop still present means the pickup never ran, and the pending entry
         // is cleared. Any other count, such as 12, stays unresolved.
-        if (count == record.PickupBefore + output.Units && state == StationProcessingDropState.Gone)
+        if (count == record.PickupBefore + output.Units && state == StationProcessingDropState.Missing)
         {
             // A pickup receipt is appended below, so the 128-receipt cap is checked first.
             if (record.Receipts.Count >= 128 || !port.PersistLive())
@@ -201,7 +201,7 @@ public sealed class StationProcessingSession
             record.Smelt.Pickups++;
             AddReceipt(StationProcessingReceiptKind.Pickup, Guid.NewGuid().ToString("N"), record.Smelt.Output, output.Units, record.Smelt.SmelterKey, output.Key);
         }
-        else if (count != record.PickupBefore || state == StationProcessingDropState.Gone)
+        else if (count != record.PickupBefore || state == StationProcessingDropState.Missing)
         {
             if (count == record.PickupBefore)
             {
@@ -476,7 +476,7 @@ public sealed class StationProcessingSession
                 }
                 if (station.Observation.Queued > 0)
                 {
-                    return new StationProcessingStep(StationProcessingAction.Observe, station.Smoke ? SmeltReason.SmelterBlocked : SmeltReason.Ok, -1);
+                    return new StationProcessingStep(StationProcessingAction.Wait, station.Smoke ? SmeltReason.SmelterBlocked : SmeltReason.Ok, -1);
                 }
                 if (station.Observation.Processed > 0)
                 {
@@ -616,7 +616,7 @@ public sealed class StationProcessingSession
         {
             // The pending pickup is skipped; ReconcilePickup decides whether it was picked or
             // lost.
-            if (!output.Picked && !output.Gone && output.Key != Record.PendingPickup && port.DropState(output.Key) == StationProcessingDropState.Gone)
+            if (!output.Picked && !output.Gone && output.Key != Record.PendingPickup && port.DropState(output.Key) == StationProcessingDropState.Missing)
             {
                 output.Gone = true;
                 Record.Smelt.Lost += output.Units;

@@ -28,7 +28,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // Without a ground-stage pole, beam or base pillar there is no footprint.
             bool raised = false;
             foreach (var p in session.Pieces)
-                if (p.Stage == ArchStage.Ground && (p.Role == ArchRole.Pole || p.Role == ArchRole.Beam || p.Role == ArchRole.BasePillar)) { raised = true; break; }
+                if (p.Stage == ArchStage.Foundation && (p.Role == ArchRole.Pole || p.Role == ArchRole.Beam || p.Role == ArchRole.BasePillar)) { raised = true; break; }
             if (!raised) return o;
             // Every floor piece marks the square it was laid on.
             for (int i = 0; i < session.Pieces.Count; i++)
