@@ -189,8 +189,8 @@ public static class RepairRules
         return scope switch
         {
             RepairScope.All => true,
-            RepairScope.Gear => kind != RepairKind.None,
-            _ => kind == RepairKind.None,
+            RepairScope.Gear => kind != RepairKind.Tool,
+            _ => kind == RepairKind.Tool,
         };
     }
 

@@ -142,9 +142,9 @@ namespace Altarex.Valheim.LivingCompanion.Core {
                     return WorkAdvisorTexts.Format("workadv.act.own", t, what);
                 case AutoWorkKind.TendSmelter:
                     // Ore is reported ahead of coal.
-                    if (full && a.TendNeed != SmelterWorkAction.None && a.TendUnits > 0)
+                    if (full && a.TendNeed != UpkeepNeed.None && a.TendUnits > 0)
                         return WorkAdvisorTexts.Format("workadv.act.own.ore", t, what, a.TendUnits);
-                    if (full && a.CoalNeed != SmelterWorkAction.None && a.CoalUnits > 0)
+                    if (full && a.CoalNeed != UpkeepNeed.None && a.CoalUnits > 0)
                         return WorkAdvisorTexts.Format("workadv.act.own.coal", t, what,
                             Math.Max(0, a.CoalStock), a.CoalTarget);
                     return WorkAdvisorTexts.Format("workadv.act.own", t, what);
