@@ -631,7 +631,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 if (p.Condition != ObservedPlaceCondition.Present) continue;
                 // A place still marked Active is reassessed at the observation's time, and boss
                 // altars never block a cell.
-                if (ObservedPlaceRules.Assess(p, obs.NowTicks) != ObservedPlaceCondition.Present) continue;
+                if (ObservedPlaceRules.Assess(p, obs.NowTicks) != ObservedPlaceFreshness.Current) continue;
                 if (string.Equals(p.Detail, BossAltarDetail, StringComparison.Ordinal)) continue;
                 return true;
             }
