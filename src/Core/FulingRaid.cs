@@ -310,8 +310,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     continue;
                 }
 
-                int alone = GroupPullRules.Joiners(all, count, idx, selfX, selfZ, ownRanged);
-                if (GroupPullRules.Refuse(0, alone, trusted: true)) { pick.Crowded++; continue; }
+                int alone = GroupPullRules.Joiners(all, count, idx, selfX, selfZ, ownRanged, false);
+                if (GroupPullRules.Refuse(0, alone, targetHarmful: true)) { pick.Crowded++; continue; }
                 // A berserker is pulled only if no other foe would join it.
                 if (f.Role == FulingRole.Berserker && alone > 0) { pick.Crowded++; continue; }
 

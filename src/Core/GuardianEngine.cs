@@ -70,6 +70,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         NightWaiting = 5,
         AtHome = 6,
         Stopped = 7,
+        Gone = 8,
     }
 
     public enum GuardianReason : byte
@@ -100,6 +101,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         DepositRefused = 23,
         EatRefused = 24,
         NoPath = 25,
+        Report = 26,
     }
 
     public enum HandFeedActionKind : byte
