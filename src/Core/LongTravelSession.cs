@@ -267,7 +267,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
 
             // --- Hold while the path to the stretch is not ready yet.
-            if (f.Path == TravelPath.None || f.Path == TravelPath.NotReady)
+            if (f.Path == TravelPath.Unknown || f.Path == TravelPath.NotReady)
             {
                 Status = TravelStatus.WarmingUp;
                 return new TravelStep(Status, targetX, targetZ, SegmentIsFinal ? stopDistance : 1.5f,

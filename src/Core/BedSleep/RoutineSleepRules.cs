@@ -1,9 +1,5 @@
 namespace Altarex.Valheim.LivingCompanion.Core.BedSleep;
 
-public enum RoutineSleepReason {
-    None, Disabled, NoPermission, Role, TimeUnknown, NotNight, NoHome, CommanderAway, NoBed, HomeTooFar, BedFarFromHome, Wanted, RecentCommand
-}
-
 // Pure decision: whether an idle companion goes to his own bed for the night.
 public static class RoutineSleepRules {
     public const float BedNearHomeMetres = 25f;
