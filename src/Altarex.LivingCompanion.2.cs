@@ -349,7 +349,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
             // Presence blocks are already shown once in the banner, so rows show only their other
             // blocks.
-            if (row.Block != WorldBlock.None && !PermissionsView.IsPresenceBlock(row.Block))
+            if (row.Block != PermissionBlock.None && !PermissionsView.IsPresenceBlock(row.Block))
                 GUILayout.Label(PermissionText(PermissionsViewTexts.BlockKey(row.Block)), theme.Hint);
             if (row.NoteKey.Length != 0)
                 GUILayout.Label(PermissionText(row.NoteKey), theme.Hint);

@@ -42,7 +42,7 @@ internal static class SkillUiTranslationDefaults
             "skills.total_cap", "Общий предел игры: {0} / {1}",
             "Native total cap: {0} / {1}");
         // Skill names come from SkillUiNames.All, so adding a skill there needs no change here.
-        foreach (SkillPresentation.SkillName name in SkillPresentation.SkillUiNames.All)
+        foreach (Core.SkillPresentation.SkillName name in Core.SkillPresentation.SkillUiNames.All)
         {
             CompanionLocalization.RegisterDefaults(
                 name.Key, name.Russian, name.English);

@@ -121,7 +121,7 @@ namespace Altarex.Valheim.LivingCompanion.Dialogue
                 Deliverable = deliverable,
                 Muted = !ConfigEnabled || reports != null && !reports.PlayerAllowsReports,
                 HealthFraction = body.GetMaxHealth() > 0f ? body.GetHealth() / body.GetMaxHealth() : 1f,
-                AlertsCoverHealth = RemoteTalkSettings.AlertLevel != RemoteTalkAlerts.Off
+                AlertsCoverHealth = RemoteTalkSettings.AlertLevel != RemoteAlertLevel.Off
             };
 
             var inventory = body.GetInventory();

@@ -97,7 +97,7 @@ namespace Altarex.Valheim.LivingCompanion.Dialogue
                     logger.LogWarning("Language module stays off: Model name has invalid characters.");
                     return;
                 }
-                LanguageWireFormat format = formatEntry.Value == "chat" ? LanguageWireFormat.ChatCompletion : LanguageWireFormat.Contract;
+                LanguageWireFormat format = formatEntry.Value == "chat" ? LanguageWireFormat.ChatCompletions : LanguageWireFormat.Contract;
                 HttpJsonLanguageProvider provider = new HttpJsonLanguageProvider(new LanguageHttpOptions
                 {
                     Endpoint = endpoint,
