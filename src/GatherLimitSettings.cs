@@ -81,6 +81,20 @@ namespace Altarex.Valheim.LivingCompanion
             }
         }
 
+        /// <summary>
+        /// Sets one limit (0 lifts it) and writes the table back to the config text, so it holds
+        /// after a restart. False when the key or value is invalid or the table is full.
+        /// </summary>
+        internal static bool TrySetLimit(string key, int limit)
+        {
+            GatherLimitTable current = Table;
+            GatherLimitTable next = current.With(key, limit);
+            if (ReferenceEquals(next, current)) return false;
+            if (limits != null) limits.Value = next.ToConfigString();
+            table = next;
+            return true;
+        }
+
         internal static LogisticsPolicy LogisticsPolicy
         {
             get
