@@ -149,7 +149,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
             // The margin must be set before the hold point is chosen, since it shapes which cells
             // qualify. The previous hold index is passed into that choice.
-            shipDeck.EdgeMargin = ShipOverboardRules.HoldEdgeMargin(ShipSpeedOfActive());
+            shipDeck.EdgeMargin = ShipPassengerRules.HoldEdgeMargin(ShipSpeedOfActive());
             if (ShipDeckPlanner.FollowOffset(
                     localCommander.x, localCommander.z, localForward.x, localForward.z,
                     out float offsetX, out float offsetZ))

@@ -309,7 +309,7 @@ namespace Altarex.Valheim.LivingCompanion
                 float draw = ShipBoardingAssist.StaminaCost(body.m_jumpStaminaUsage);
                 // The jump's draw is scaled by the move stamina rate, and a rate of zero or below
                 // counts as 1. For example, a draw of 10 at a rate of 0.5 asks for 5.
-                overAssistPaid = haveBoard && ShipOverboardRules.Finite(draw)
+                overAssistPaid = haveBoard && ShipPassengerRules.Finite(draw)
                     && StaminaQuoteRules.TryRaw(draw * (Game.m_moveStaminaRate > 0f ? Game.m_moveStaminaRate : 1f), out RawStaminaCost raw)
                     && body.TryStaminaQuote(raw, out StaminaQuote quote) && body.TrySpendStaminaQuote(quote);
                 CompanionDiagnostics.Record(body, "ship-overboard", "assist " + overSession.Assists
@@ -461,9 +461,9 @@ namespace Altarex.Valheim.LivingCompanion
             if (!point) { frame.NpcToBoardPoint = 0f; frame.BoardRise = 0f; }
             // Only these five values are checked for being finite; a failure here rejects the
             // whole frame.
-            return ShipOverboardRules.Finite(frame.ShipSpeed) && ShipOverboardRules.Finite(frame.Stamina)
-                && ShipOverboardRules.Finite(frame.MaxStamina) && ShipOverboardRules.Finite(frame.SwimSpeed)
-                && ShipOverboardRules.Finite(frame.JumpStamina);
+            return ShipPassengerRules.Finite(frame.ShipSpeed) && ShipPassengerRules.Finite(frame.Stamina)
+                && ShipPassengerRules.Finite(frame.MaxStamina) && ShipPassengerRules.Finite(frame.SwimSpeed)
+                && ShipPassengerRules.Finite(frame.JumpStamina);
         }
 
         // ------------------------------------------------------------------ //
