@@ -107,7 +107,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 if (t.MovedMeters < StuckMeters)
                 {
                     if (stuckSince < 0f) stuckSince = t.Now;
-                    if (t.Now - stuckSince >= StuckSeconds) return RockDecision.Of(RockStep.Reposition);
+                    if (t.Now - stuckSince >= StuckSeconds) return Reposition();
                 }
                 else stuckSince = -1f;
                 return RockDecision.Of(RockStep.Walk);
@@ -121,7 +121,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 {
                     characterStands++;
                     if (characterStands >= MaxCharacterStands) return End(RockFail.Character);
-                    return RockDecision.Of(RockStep.Reposition);
+                    return Reposition();
                 }
                 return RockDecision.Of(RockStep.Wait);
             }
@@ -130,7 +130,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             if (t.SwingDenied)
             {
                 if (deniedSince < 0f) deniedSince = t.Now;
-                if (t.Now - deniedSince >= DeniedSeconds) return RockDecision.Of(RockStep.Reposition);
+                if (t.Now - deniedSince >= DeniedSeconds) return Reposition();
             }
             else deniedSince = -1f;
 
@@ -156,6 +156,13 @@ namespace Altarex.Valheim.LivingCompanion.Core
             SubRound++;
             BeginPart(lastNow);
             return true;
+        }
+
+        /// <summary>Another stand is wanted; the timers of this one start over.</summary>
+        private RockDecision Reposition()
+        {
+            stuckSince = deniedSince = characterSince = -1f;
+            return RockDecision.Of(RockStep.Reposition);
         }
 
         private RockDecision End(RockFail fail)
