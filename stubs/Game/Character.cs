@@ -32,7 +32,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Action m_onDeath;
     public Action<float, Character> m_onDamaged;
     public HitData.DamageModifiers m_damageModifiers;
+    public bool m_mistVision;
     protected ZNetView m_nview;
+    protected ZSyncAnimation m_zanim;
+    protected Animator m_animator;
     protected Rigidbody m_body;
     protected BaseAI m_baseAI;
     protected SEMan m_seman;
@@ -43,6 +46,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected bool m_crouchToggled;
     protected float m_lastAttackTime = -9999f;
     protected bool m_dead;
+    HitData m_lastHit;
     int m_level = 1;
 
     protected virtual void Awake()
@@ -50,6 +54,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
+        m_zanim = GetComponent<ZSyncAnimation>();
+        m_animator = GetComponentInChildren<Animator>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
         if (m_eye == null) m_eye = transform;
@@ -147,6 +153,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool IsKnockedBack() => false;
     public float GetTimeSinceLastAttack() => Time.time - m_lastAttackTime;
     public float GetStealthFactor() => 1f;
+    public GameObject GetVisual() => m_animator != null ? m_animator.gameObject : gameObject;
     public Collider GetCollider() => GetComponent<Collider>();
     public virtual Vector3 GetAimDir(Vector3 fromPoint) => GetLookDir();
     public virtual float GetBodyArmor() => 0f;
@@ -170,7 +177,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         var vel = m_moveDir * speed;
         ApplyRootMotion(ref vel);
         if (IsSwimming()) OnSwimming(vel, dt);
-        if (CanMove()) transform.position += vel * dt;
+        if (!CanMove()) vel = Vector3.zero;
+        if (m_body == null) { transform.position += vel * dt; return; }
+        m_body.AddForce(vel - m_body.linearVelocity, ForceMode.VelocityChange);
+        transform.position += m_body.linearVelocity * dt;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ApplyRootMotion(ref Vector3 vel) { }
@@ -190,9 +200,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (IsDead()) return;
         var attacker = hit.GetAttacker();
         if (BlockAttack(hit, attacker)) return;
-        var mods = GetDamageModifiers();
-        float damage = hit.GetTotalDamage() * (1f - Mathf.Clamp01(GetBodyArmor() / 100f));
+        bool armored = IsPlayer() && GetBodyArmor() > 0f;
+        float damage = hit.GetTotalDamage() * (armored ? 1f - Mathf.Clamp01(GetBodyArmor() / 100f) : 1f);
         if (damage <= 0f) return;
+        m_lastHit = hit;
         DamageArmorDurability(hit);
         OnDamaged(hit);
         m_onDamaged?.Invoke(damage, attacker);
