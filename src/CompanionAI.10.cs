@@ -493,7 +493,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (chosen < 0) return false;
             LadderCandidate best = ladCandidates[chosen];
             LadderVerdict verdict = LadderRules.Decide(in situation, in best, out LadderRefusal refusal);
-            if (verdict != LadderVerdict.None)
+            if (verdict != LadderVerdict.Refuse)
             {
                 ladTarget = ladSources[chosen];
                 ladTargetId = best.Id;
@@ -546,7 +546,7 @@ namespace Altarex.Valheim.LivingCompanion
             // way.
             situation.BlockedSeconds = Math.Max(situation.BlockedSeconds, 3f);
             LadderVerdict verdict = LadderRules.Decide(in situation, in candidate, out LadderRefusal refusal);
-            if (verdict == LadderVerdict.None)
+            if (verdict == LadderVerdict.Refuse)
             {
                 LadderEnd(false, "refused: " + LadderRules.RefusalText(refusal));
                 return false;

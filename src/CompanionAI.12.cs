@@ -507,8 +507,8 @@ namespace Altarex.Valheim.LivingCompanion
             // the current fight.
             RolePriority priority = observedEnemies > 0 || defenseThreat != null || enemy != null
                 || needs.UnsafeEnvironment
-                ? RolePriority.CurrentFight
-                : RolePriority.AmbientTask;
+                ? RolePriority.Danger
+                : RolePriority.Role;
             body.NoteMissionInterrupted(priority, reason);
         }
 

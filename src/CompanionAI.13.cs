@@ -512,7 +512,7 @@ public sealed partial class CompanionAI : BaseAI
             }
         }
         Altarex.Valheim.LivingCompanion.Core.ThreatRole role = Altarex.Valheim.LivingCompanion.Core.ThreatRoleRules.Classify(candidate.name, candidate.GetMaxHealth(), UsesRangedAttack(candidate), candidate.IsBoss());
-        if (role == Altarex.Valheim.LivingCompanion.Core.ThreatRole.Unknown)
+        if (role == Altarex.Valheim.LivingCompanion.Core.ThreatRole.Normal)
         {
             role = PlaybookRole(candidate);
         }

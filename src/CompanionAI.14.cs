@@ -280,7 +280,7 @@ namespace Altarex.Valheim.LivingCompanion
             // Nothing is gathered in the first two seconds after the last shot.
             if (sinceShot < 2f || !AmmoRecoveryRules.Wanted(true, true, sinceShot, ammoRecPicked, body.TaskOwnsHands))
                 return false;
-            if (body.Mode != CompanionMode.Combat && body.Mode != CompanionMode.Guard)
+            if (body.Mode != CompanionMode.Follow && body.Mode != CompanionMode.Guard)
                 return false;
             if (body.InventoryMutationLocked || body.InAttack() || body.IsDead() || !body.StateReady)
                 return false;

@@ -863,7 +863,7 @@ namespace Altarex.Valheim.LivingCompanion
                     return true;
                 default:
                     // End.Completed returns to the leader on the normal follow path
-                    if (yieldStep.End != Altarex.Valheim.LivingCompanion.Core.YieldEnd.Completed)
+                    if (yieldStep.End != Altarex.Valheim.LivingCompanion.Core.YieldEnd.Passed)
                     {
                         StopMoving();
                         CompanionDiagnostics.Record(body, "yield-end", yieldStep.End.ToString());
@@ -1088,7 +1088,7 @@ namespace Altarex.Valheim.LivingCompanion
             CompanionPortalFollow portal;
             portal = Portal;
             // Only in mode IS does a portal pose become the anchor.
-            return body.Mode == CompanionMode.IS && portal != null && portal.TryCombatAnchor(out anchor);
+            return body.Mode == CompanionMode.Follow && portal != null && portal.TryCombatAnchor(out anchor);
         }
 
         // Appends the portal follower's status, if any

@@ -723,7 +723,7 @@ public sealed partial class CompanionAI : BaseAI
             return farm.CountSeed(seed) + onGround;
         }, reserve, ForestrySettings.SaplingsPerTree);
         var start = ForestryRules.Start(ForestryRules.TotalSaplings(useful), forestryDrops.Count);
-        if (start == ForestryStart.None)
+        if (start == ForestryStart.Nothing)
         {
             CompanionDiagnostics.Record(body, "forestry", "no round: " + forestryTrees.Count
                 + " felled tree(s), but no seed above the reserve of " + reserve + " and none lying about ("

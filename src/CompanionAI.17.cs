@@ -355,7 +355,7 @@ public sealed partial class CompanionAI
             default:
                 // A non-placed result that still reads OK is treated as PlaceRefused, so
                 // RefusalWait and the checks below get a concrete reason.
-                FarmRefusal why = result.Reason == FarmRefusal.OK ? FarmRefusal.PlaceRefused : result.Reason;
+                FarmRefusal why = result.Reason == FarmRefusal.None ? FarmRefusal.PlaceRefused : result.Reason;
                 double holdFor = ForestryRules.RefusalWait(why);
                 // A refusal that may clear by itself is waited out for RefusalWait before the spot is given up.
                 if (holdFor > 0 && (forestryBusySince <= 0 || now - forestryBusySince < holdFor))
@@ -474,7 +474,7 @@ public sealed partial class CompanionAI
             }
 
             FarmRefusal reason = farm.ProbeFree(slot.Def, new FarmPoint(point.X, groundY, point.Z), out bool retry);
-            if (reason == FarmRefusal.OK)
+            if (reason == FarmRefusal.None)
             {
                 forestrySpotIndex = index;
                 forestrySpotPoint = point;
@@ -533,12 +533,12 @@ public sealed partial class CompanionAI
             ForestrySpot verdict = ForestryRules.Judge(facts, ForestrySettings.PlantRadius);
             judged.TryGetValue(verdict, out int n);
             judged[verdict] = n + 1;
-            if (verdict == ForestrySpot.Usable) spots.Add(point);
+            if (verdict == ForestrySpot.Ok) spots.Add(point);
         }
 
         List<string> why = new List<string>();
         foreach (KeyValuePair<ForestrySpot, int> pair in judged)
-            if (pair.Key != ForestrySpot.Usable) why.Add(pair.Key + " x" + pair.Value);
+            if (pair.Key != ForestrySpot.Ok) why.Add(pair.Key + " x" + pair.Value);
         why.Sort(StringComparer.Ordinal);
         CompanionDiagnostics.Record(body, "forestry",
             "spots round the stump of the " + tree.Prefab + " at " + tree.Point + ": " + spots.Count + " of "

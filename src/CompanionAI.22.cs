@@ -182,7 +182,7 @@ public sealed partial class CompanionAI
 			MvWaterReset();
 			return false;
 		}
-		if (body.Mode != CompanionMode.Combat)
+		if (body.Mode != CompanionMode.Follow)
 		{
 			MvWaterReset();
 			return false;
@@ -280,7 +280,7 @@ public sealed partial class CompanionAI
 			SwimDrainPerSecond = MvPlanDrain()
 		};
 		mvDecision = MovementWaterRules.Decide(in input);
-		if (mvDecision.Verdict == WaterCrossVerdict.Refuse || mvDecision.Verdict == WaterCrossVerdict.NotFinite || mvDecision.Verdict == WaterCrossVerdict.TooFar || mvRoute.RunEndsRoute)
+		if (mvDecision.Verdict == WaterCrossVerdict.NotFinite || mvDecision.Verdict == WaterCrossVerdict.TooFar || mvRoute.RunEndsRoute)
 		{
 			mvProbeAt = time + AreaHeldNoteSeconds;
 			return false;

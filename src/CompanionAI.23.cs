@@ -197,7 +197,7 @@ namespace Altarex.Valheim.LivingCompanion
                     this.stuckLadder.JumpIndex.ToString()
                 }));
 
-                if (ledgeGateReason != LedgeGateReason.Accept)
+                if (ledgeGateReason != LedgeGateReason.Jump)
                 {
                     this.mvLastJump = JumpOutcome.Refused;
                     return;

@@ -139,7 +139,7 @@ namespace Altarex.Valheim.LivingCompanion
             CompanionTerraform terraform = GetComponent<CompanionTerraform>();
             // Filling needs the plan from the latest facts pass with an Ok outcome; a plan with
             // any other outcome is never executed.
-            if (terraform == null || !obsFillPlanned || obsFillPlan.Outcome != Core.TerrainOutcome.Ok)
+            if (terraform == null || !obsFillPlanned || obsFillPlan.Outcome != Core.TerrainOutcome.Ready)
             {
                 refusal = ObsEnglish ? "no executable plan" : "нет исполнимого плана";
             }

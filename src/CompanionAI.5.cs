@@ -22,7 +22,7 @@ namespace Altarex.Valheim.LivingCompanion
                 commander.GetHealth(), commander.GetMaxHealth(), hit);
             // The 2 s journal throttle is shared by all candidates, so during one scan only the
             // first engaging threat is logged.
-            if (result.Urgency >= GuardUrgency.Engaging && Time.time - guardJournalAt >= 2f)
+            if (result.Urgency >= GuardUrgency.Aimed && Time.time - guardJournalAt >= 2f)
             {
                 guardJournalAt = Time.time;
                 Journal("guard", candidate.m_name + " is " + result.Urgency

@@ -307,7 +307,7 @@ private bool UpdateExecutor(float dt)
             return true;
         }
         bool huntedFoe = HuntPermits.Allows(body, enemy);
-        if (body.AdjustGear(Core.GearSituation.CombatDefend, enemy,
+        if (body.AdjustGear(Core.GearSituation.Combat, enemy,
                 observedEnemies, huntedFoe || RaidDefends(enemy, near) ||
                 Core.RuntimePolicyRules.MayApproachTarget(body.Mode == CompanionMode.Stay,
                     commanderPresent, GuardNoChase(),
@@ -568,7 +568,7 @@ private bool UpdateExecutor(float dt)
         Journal("gear", gearNote);
     }
     if (AmmoRecoveryTick(dt, near)) return true;
-    if (body.Mode == CompanionMode.Team && PortalDriveTick(dt)) return true;
+    if (body.Mode == CompanionMode.Follow && PortalDriveTick(dt)) return true;
     // Without the commander, only catch-up, campaign and routine work may run. All other tasks
     // pause.
     if (!commanderPresent)
@@ -598,8 +598,8 @@ private bool UpdateExecutor(float dt)
         GetComponent<CompanionChestSort>()?.Hold();
         return true;
     }
-    if (body.Mode == CompanionMode.Team && ShipOverboardEarly(dt, near)) return true;
-    if (body.Mode == CompanionMode.Team && MvEarly(dt, near)) return true;
+    if (body.Mode == CompanionMode.Follow && ShipOverboardEarly(dt, near)) return true;
+    if (body.Mode == CompanionMode.Follow && MvEarly(dt, near)) return true;
     if (TryActiveWorldDrive(dt, near)) return true;
     if (TryCampaign(dt, near)) return true;
     CompanionGoalLoop goalLoop = cGoalLoop != null ? cGoalLoop : (cGoalLoop = GetComponent<CompanionGoalLoop>());
@@ -791,7 +791,7 @@ private bool UpdateExecutor(float dt)
     bool criticalStuckRelease =
         recoveryWait == Core.RecoveryWaitDecision.CriticalStuck &&
         (body.GetHealthPercentage() >= 0.2f ||
-         body.Mode == CompanionMode.Team || body.Mode == CompanionMode.Stay ||
+         body.Mode == CompanionMode.Follow || body.Mode == CompanionMode.Stay ||
          body.Mode == CompanionMode.Guard);
     if (criticalStuckRelease)
     {
@@ -1170,9 +1170,9 @@ private bool UpdateExecutor(float dt)
             return true;
         }
     }
-    if (body.Mode == CompanionMode.Team && ShipPassengerDrive(dt, near)) return true;
-    if (body.Mode == CompanionMode.Team) ObstacleFollowStep(near);
-    if (body.Mode == CompanionMode.Team && TryFollowingActivity(dt, near)) return true;
+    if (body.Mode == CompanionMode.Follow && ShipPassengerDrive(dt, near)) return true;
+    if (body.Mode == CompanionMode.Follow) ObstacleFollowStep(near);
+    if (body.Mode == CompanionMode.Follow && TryFollowingActivity(dt, near)) return true;
     // near is never null here. Every path where the commander is absent has already returned at
     // the !commanderPresent block.
     holdingFollowPosition = Core.RuntimePolicyRules.HoldFollowPosition(
@@ -1185,14 +1185,14 @@ private bool UpdateExecutor(float dt)
                          near.transform.right;
     bool polishedHold = false, polishedSprint = false;
     Vector3 polishedGoal = default;
-    bool polished = body.Mode == CompanionMode.Team &&
+    bool polished = body.Mode == CompanionMode.Follow &&
                     PolishedFollowPlan(near, out polishedHold, out polishedGoal, out polishedSprint);
     if (polished)
     {
         holdingFollowPosition = polishedHold;
         followGoal = polishedGoal;
     }
-    bool nearBlocked = body.Mode == CompanionMode.Team && FollowNearBlocked(near);
+    bool nearBlocked = body.Mode == CompanionMode.Follow && FollowNearBlocked(near);
     // A blocked approach overrides the polished hold. When it is not settled, the previous hold
     // state is forgotten.
     if (nearBlocked)
@@ -1214,7 +1214,7 @@ private bool UpdateExecutor(float dt)
     }
     else
     {
-        if (body.Mode == CompanionMode.Team && AllyYieldStep(dt, near, false))
+        if (body.Mode == CompanionMode.Follow && AllyYieldStep(dt, near, false))
             return true;
         StopMoving();
         // Collect mode reaches here only with no item to fetch, so it follows the player.

@@ -291,7 +291,7 @@ namespace Altarex.Valheim.LivingCompanion {
       linkBook.NoteJump(jlId, now);
       string say = ObsT("obstacle.status.jump", "Перепрыгиваю: {0}", "Jumping over: {0}").Replace("{0}", jlWhat);
       body.Status = say;
-      CompanionStatusReporter.Note(this, ActivityHintKind.Obstacle, say);
+      CompanionStatusReporter.Note(this, ActivityHintKind.NoPath, say);
       CompanionDiagnostics.Record(body, "jump-link-start", "h=" + JlF(probe.Facts.Height)
         + "; t=" + JlF(probe.Facts.Thickness) + "; usable=" + JlF(plan.UsableHeight)
         + "; takeoff=" + JlF(plan.TakeoffDistance) + "; try " + linkBook.JumpTries(jlId) + "/"
@@ -378,7 +378,7 @@ namespace Altarex.Valheim.LivingCompanion {
       CompanionDiagnostics.Record(body, "jump-link-failed", why + "; goal " + JlV(jlGoal));
       JumpLinkNote(jlGoal, note, now + JlFailedSeconds);
       body.Status = note;
-      CompanionStatusReporter.Note(this, ActivityHintKind.Obstacle, note);
+      CompanionStatusReporter.Note(this, ActivityHintKind.NoPath, note);
       jlActive = false;
       jlSession = false;
     }

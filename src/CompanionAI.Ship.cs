@@ -90,7 +90,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (overSession.Active)
                 return ShipOverboardStep(now, commander, commanderShip, npcShip);
 
-            if (body.Mode != CompanionHumanoid.FollowMode.Follow || npcShip != null || !OverboardWet()
+            if (body.Mode != CompanionMode.Follow || npcShip != null || !OverboardWet()
                 || commanderShip == null || overBook.CooldownActive(now))
                 return false;
             // a boarding that is still approaching or climbing owns the wade
@@ -430,7 +430,7 @@ namespace Altarex.Valheim.LivingCompanion
                 Now = now,
                 Executor = m_nview.IsValid() && m_nview.IsOwner(),
                 NpcAlive = !body.IsDead(),
-                Cancelled = body.Mode != CompanionHumanoid.FollowMode.Follow,
+                Cancelled = body.Mode != CompanionMode.Follow,
                 Danger = ShipDangerNow,
                 CommanderAlive = !commander.IsDead(),
                 CommanderOnShip = commanderShip == ship,

@@ -499,7 +499,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 // Combat walks, hauling, non-order movement, disabled water settings and phases
                 // that own the body end any running leg.
-                if (!taskMovement || combatWalk || body.Mode == CompanionMode.Hauling || !MovementExtraSettings.Water || MvPhaseForbidsSwim())
+                if (!taskMovement || combatWalk || body.Mode == CompanionMode.Economy || !MovementExtraSettings.Water || MvPhaseForbidsSwim())
                 {
                     if (tsActive)
                     {

@@ -217,8 +217,8 @@ namespace Altarex.Valheim.LivingCompanion
         /// <summary>
         /// Held as an int of SurvivalBiome, starting at Unknown like bsTarget.
         /// </summary>
-        private int bsAvoid = (int)SurvivalBiome.Unknown;
-        private SurvivalBiome bsTarget = SurvivalBiome.Unknown;
+        private int bsAvoid = (int)SurvivalBiome.None;
+        private SurvivalBiome bsTarget = SurvivalBiome.None;
         private bool bsReported;
         private BossImpact bossImpactNow;
         private BossImpact bossNextImpact;
@@ -269,7 +269,7 @@ namespace Altarex.Valheim.LivingCompanion
         private static bool lastHitFieldRead;
         private float flankNextAt;
         private bool bossSight;
-        private ImpactDefence impactMode = ImpactDefence.General;
+        private ImpactDefence impactMode = ImpactDefence.Full;
         private bool impactOrdinary;
         private Attack timedMeleeAnswered;
         private Character timedMeleeTarget;

@@ -492,7 +492,7 @@ namespace Altarex.Valheim.LivingCompanion
 
             if (end == ShipEnd.Disembarked)
             {
-                string ashore = ShipPassengerText.StatusText(ShipStatus.Ashore, ShipText);
+                string ashore = ShipPassengerText.StatusText(ShipStatus.Landed, ShipText);
                 body.Status = ashore;
                 shipNote = ashore;
                 shipNoteUntil = now + 4f;

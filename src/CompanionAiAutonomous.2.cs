@@ -117,7 +117,7 @@ namespace Altarex.Valheim.LivingCompanion
                 d.Units, 2400, d.Lane);
             AutoWorkAnnounce(in d, in f);
             CompanionDiagnostics.Record(body, "autowork",
-                "tend: " + d.Reason + (!coal && plan != null && plan.Mode >= TendMode.BlastAnalyzed
+                "tend: " + d.Reason + (!coal && plan != null && plan.Mode >= TendMode.FuelOnly
                         ? " [" + plan.Mode + "]" : "") + " x" + d.Units
                     + (coal ? " (wood for the kiln, above the reserve of "
                         + AutoWorkSettings.CoalWoodReserve + ")"

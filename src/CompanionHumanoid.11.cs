@@ -362,7 +362,7 @@ namespace Altarex.Valheim.LivingCompanion
             Capture("mission", delegate
             {
                 CommandProgress work = CommandProgress.FromZdo(zdo, UnityEngine.Time.time);
-                bool waiting = (CompanionMode)zdo.GetInt("lc_mode", 0) == CompanionMode.Wait
+                bool waiting = (CompanionMode)zdo.GetInt("lc_mode", 0) == CompanionMode.Stay
                     || now < zdo.GetFloat("lc_wait_until", 0f);
                 IEnumerable<string> resources = DeathIncident.OrderedResources((int)zdo.GetLong("lc_focus_bits", 0L));
                 incident.Mission = DeathIncident.ClipProper(LaborOrders.Base

@@ -265,7 +265,7 @@ namespace Altarex.Valheim.LivingCompanion
             bool tripOpen = mode == CompanionMode.Build
                 && GetComponent<CompanionBuilding>() is CompanionBuilding building && building.TripOpen;
 #pragma warning restore IDE0055
-            if (mode != CompanionMode.FollowAbsorb && mode != CompanionMode.Stay
+            if (mode != CompanionMode.Follow && mode != CompanionMode.Stay
                 && mode != CompanionMode.Guard && mode != CompanionMode.Forage && !tripOpen)
             {
                 reason = "mode"; return GoalArmResult.Busy;

@@ -82,8 +82,8 @@ public sealed partial class CompanionHumanoid : Humanoid, Interactable
         int goal = (int)Mode;
         // During death recovery the stored role is the goal rather than the current mode.
         if (rec.Mission == MissionKind.DeathRecovery && rec.HasRole) goal = (int)rec.Role;
-        // A goal outside -1 through MapExploration is recorded as -1.
-        r.GoalMode = goal >= -1 && goal <= (int)CompanionMode.MapExploration ? goal : -1;
+        // A goal outside -1 through Retreat is recorded as -1.
+        r.GoalMode = goal >= -1 && goal <= (int)CompanionMode.Retreat ? goal : -1;
         r.GoalLabel = DeathIncident.Clean(Status, 80);
         try { r.CampaignOpen = GetComponent<CompanionCampaign>()?.Open == true; }
         catch (System.Exception) { r.CampaignOpen = false; }

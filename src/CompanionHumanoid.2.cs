@@ -557,7 +557,7 @@ namespace Altarex.Valheim.LivingCompanion
         private void ObserveExecutorLease(bool owner)
         {
             var lease = ExecLease.Observe(owner);
-            if (lease == Core.LeaseEvent.Kept) return;
+            if (lease == Core.LeaseEvent.None) return;
             // Dropping the cached arbiter makes the next access reload it from the ZDO.
             commandArbiter = null;
             OwnershipTransfer.Invalidate();

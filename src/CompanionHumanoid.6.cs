@@ -121,9 +121,9 @@ namespace Altarex.Valheim.LivingCompanion
                 if (RuntimePolicyRules.IsWorkMode(mode)) m_nview.GetZDO().Set("lc_resume_mode", -1);
                 else if (RuntimePolicyRules.IsWorkMode((int)Mode)) m_nview.GetZDO().Set("lc_resume_mode", (int)Mode);
             }
-            // Unequip and Drop act once and do not change lc_mode or the anchor, so the previous
+            // Equip and Drop act once and do not change lc_mode or the anchor, so the previous
             // mode keeps running afterwards.
-            if (mode == (int)CompanionMode.Unequip) EquipAvailable();
+            if (mode == (int)CompanionMode.Equip) EquipAvailable();
             else if (mode == (int)CompanionMode.Drop) foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray()) DropItem(m_inventory, item, item.m_stack);
             else { m_nview.GetZDO().Set("lc_mode", mode); m_nview.GetZDO().Set("lc_anchor", mode == (int)CompanionMode.Guard ? player.transform.position : transform.position); }
             RecordRoleOnCommand(mode, nonce);

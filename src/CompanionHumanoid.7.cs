@@ -412,7 +412,7 @@ namespace Altarex.Valheim.LivingCompanion
                 {
                     // A secondary found by the aim search is recorded as PrimaryBlocked. A primary
                     // found there is recorded as Clear.
-                    found_why = found_kind == HarvestSwingKind.Secondary ? HarvestSwingWhy.PrimaryBlocked : HarvestSwingWhy.Clear;
+                    found_why = found_kind == HarvestSwingKind.Secondary ? HarvestSwingWhy.PrimaryDeniedSecondaryClear : HarvestSwingWhy.Default;
                     // The clear flags are overwritten with the aim-search result so the stamina
                     // fallback below only drops back to a primary that was actually clear.
                     clearPrimary = found_kind == HarvestSwingKind.Primary;

@@ -235,7 +235,7 @@ namespace Altarex.Valheim.LivingCompanion
                 request.CanonicalPrefab != intent.Resource || request.MaximumUnits != intent.Amount)
                 return DialogueExecutionResult.Rejected(DialogueLiveText.Get("dlg.target.mismatch"));
             // Only the current area is confirmed here, and this is refused before anything else is checked.
-            if (request.Scope != TargetGatherScope.CurrentArea)
+            if (request.Scope != TargetGatherScope.Nearby)
                 return DialogueExecutionResult.Rejected(DialogueLiveText.Get("dlg.target.escort_missing"));
             // The original wording is parsed again and must give the same request.
             TargetGatherParseResult reparsed = ExactGatherParser.Parse(request.OriginalText);
