@@ -132,7 +132,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 combatJournalCount++;
             }
-            if (BossFightNow() || Time.time < dangerFightUntil)
+            if (BossFightNow(null) || Time.time < dangerFightUntil)
             {
                 CompanionDiagnostics.RecordCombat(body, "combat-" + kind, "gt=" + F2(Time.time) + "; " + detail);
                 return;

@@ -247,7 +247,7 @@ namespace Altarex.Valheim.LivingCompanion
             // is what the advisors below work from.
             DefenseEvaluation wider = new DefenseEvaluation(choice, evaluation.BlockSafe,
                 evaluation.DodgeUsable, evaluation.BlockCost, evaluation.DodgeCost, false);
-            TacticsDefense applied = CreatureTacticsDefenseAdvisor.AdviseDefense(wider, in advice,
+            TacticsDefense applied = CreatureTacticsDefenseAdvisor.AdviseDefense(wider, advice,
                 ranged, !changedByMemory);
             reason = applied.Reason;
             if (applied.KeepDistance)

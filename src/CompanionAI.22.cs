@@ -765,7 +765,7 @@ public sealed partial class CompanionAI
 		int index = Mathf.Min(MvSampleCount - 1, mvRoute.FirstEntry + 3);
 		int index2 = Mathf.Min(MvSampleCount - 1, mvRoute.FirstEntry + 5);
 		float liquidLevel = Floating.GetLiquidLevel(mvPoints[mvRoute.FirstEntry], 0f, LiquidType.All);
-		bool flag = MovementJumpRules.EntryJumpAllowed(ledgeOwnsTakeoff: true, mvEntry.y - liquidLevel, mvDepths[index], mvDepths[index2], threshold, MvRunUp(mvEntry, vector, threshold), body.Stamina, body.GetMaxStamina(), mvDecision.RequiredStamina, MvJumpCost(), body.IsEncumbered());
+		bool flag = MovementJumpRules.EntryJumpAllowed(swimApproved: true, mvEntry.y - liquidLevel, mvDepths[index], mvDepths[index2], threshold, MvRunUp(mvEntry, vector, threshold), body.Stamina, body.GetMaxStamina(), mvDecision.RequiredStamina, MvJumpCost(), body.IsEncumbered());
 		CompanionDiagnostics.Record(body, "water-jump-plan", "entry jump allowed=" + flag + "; drop=" + F1(mvEntry.y - liquidLevel) + "; depth2=" + F1(mvDepths[index]) + "; depth3.5=" + F1(mvDepths[index2]));
 		if (!flag)
 		{

@@ -272,7 +272,7 @@ public sealed partial class CompanionAI : BaseAI
         // cost 10, stamina 45 leaves 35, under 40, so no jump.
         if (float.IsNaN(cost) || body.Stamina - cost < body.GetMaxStamina() * .4f || body.IsEncumbered() || !body.IsOnGround()) return false;
         var r = MvPaidJump();
-        if (r != MvJumpResult.Fired) { CompanionDiagnostics.Record(body, "obstacle-jump-refused", r.ToString()); return false; }
+        if (r != MvJumpResult.Jumped) { CompanionDiagnostics.Record(body, "obstacle-jump-refused", r.ToString()); return false; }
         obsFired = true;
         CompanionDiagnostics.Record(body, "obstacle-jump", "h=" + f.Height.ToString("0.00") + "; t=" + f.Thickness.ToString("0.00")
             + "; speed=" + obsPeakSpeed.ToString("0.0") + "; stamina=" + body.Stamina.ToString("0"));

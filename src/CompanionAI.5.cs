@@ -514,7 +514,7 @@ namespace Altarex.Valheim.LivingCompanion
             friendWaitSince = -1f;
             sideStepStatus = PluginText.T("ai.shifting_so_enemies_do_not_get_behind_me_keeping");
             flankNextAt = now + 4f;
-            NoteWhy(CombatWhyKind.Flank);
+            NoteWhy(CombatWhyKind.Flank, null, "");
             Journal("flank", count + " melee opponents spread over " + F1(spread)
                 + " deg; step " + F1(2.5f) + " m to bearing " + F1(bearing));
             return true;
@@ -530,7 +530,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (DangerousEnemyRules.MayApply(DangerPlan(enemy))) return true;
             if (CampaignOwnsFight()) return false;
             return CombatSurvivalRules.Assess(body.GetHealth(), body.GetMaxHealth(),
-                EstimateThreat(enemy), personality.RetreatHealthFraction) != CombatSurvivalGoal.Normal;
+                EstimateThreat(enemy), personality.RetreatHealthFraction, 1) != SurvivalRisk.Acceptable;
         }
 
         private bool BossFightNow(Character threat)

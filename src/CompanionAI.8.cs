@@ -292,8 +292,7 @@ namespace Altarex.Valheim.LivingCompanion
                     if (attemptedSideways)
                         foreach (float step in WindupSteps(bossThreat, bossWindupSeconds))
                             if (didEvade = ObservedEvasionSite.TryFind(body, direction.normalized,
-                                step, out evasionTarget, out squeeze,
-                                forceStructure: false)) break;
+                                step, out evasionTarget, out squeeze)) break;
                 }
                 if (didEvade)
                 {
@@ -434,7 +433,7 @@ namespace Altarex.Valheim.LivingCompanion
             float hitEta = CommittedSwingRules.HitEta(enemyTiming.Known,
                 enemyTiming.Eta, Time.time - incomingAttackSince);
             bool endangering = CombatSurvivalRules.Assess(body.GetHealth(), body.GetMaxHealth(),
-                EstimateThreat(target), personality.RetreatHealthFraction, 1) != SurvivalDecision.Healthy;
+                EstimateThreat(target), personality.RetreatHealthFraction, 1) != SurvivalRisk.Acceptable;
             // The body may have released the trigger by the time logic runs,
             // so the committed window, not a same-tick attack read, is what
             // authorises discarding the strike.
@@ -457,8 +456,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // Widest first, without forcing structure reads.
                 foreach (float distance in new[] { 2f, 1.5f })
                     if (found = ObservedEvasionSite.TryFind(body, away.normalized,
-                        distance, out evasionTarget, out squeeze,
-                        forceStructure: false)) break;
+                        distance, out evasionTarget, out squeeze)) break;
                 // The refusal is stamped with the episode start time. A new episode rescans, the
                 // same one does not.
                 if (!found)

@@ -470,7 +470,7 @@ namespace Altarex.Valheim.LivingCompanion
                 return false;
             body.Status = stateLine;
             if (moving)
-                Go(dt, dest, speed, true, noCrowd: Vector3.Distance(transform.position, dest) > 3f, goal: GaitGoal.Task);
+                Go(dt, dest, speed, true, goal: GaitGoal.Task);
             else StopMoving();
             return true;
         }

@@ -585,7 +585,7 @@ namespace Altarex.Valheim.LivingCompanion
             // round, not a player's order.
             GoalArmResult result = body.TryArmGoalPortion(prefab,
                 AutonomousWorkChooser.ClampPortion(d.Units), AutoWorkSettings.WorkRadius,
-                home, out long stamp, out string why, owned: false);
+                home, out long stamp, out string why, handOnly: false);
             if (result != GoalArmResult.Armed)
             {
                 autoLedger.NoteFailure(kind, now, 0);
@@ -616,7 +616,7 @@ namespace Altarex.Valheim.LivingCompanion
         {
             CompanionLogistics logistics = GetComponent<CompanionLogistics>();
             LogisticsDepositPlan plan = logistics == null ? null
-                : BaseLogisticsAdapter.PlanSort(body, out _, out _, respectWorkTools: false, null);
+                : BaseLogisticsAdapter.PlanSort(body, out _, out _, keepJob: false, null);
             string why = "";
             if (logistics == null || plan == null || !plan.Any || !logistics.Begin(plan, out why))
             {
