@@ -41,7 +41,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 return new AutoUnloadDecision(AutoUnloadTrigger.None, AutoUnloadRefusal.BadInput, f.WasOverloaded, 0);
             // Load is judged as at home with no junk box. Of its action only DepositTrip is used
             // here; Overloaded and Percent are passed through.
-            var load = BaseLogisticsRules.DecideLoad(f.Weight, f.CarryLimit, f.WasOverloaded, atHome: true, junkBox: false, f.Policy);
+            var load = BaseLogisticsRules.DecideLoad(f.Weight, f.CarryLimit, f.WasOverloaded, chestAvailable: true, junkAllowed: false, f.Policy);
             // Surplus gear counts only with logistics on, at home, and not occupied.
             var surplus = f.LogisticsOn && f.AtHome && f.SurplusGear > 0 && !f.Occupied;
             // With auto-unload off, surplus gear is the only thing that can still lead to a trip.

@@ -208,7 +208,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 return s != null && s.Confidence(now) == StorageConfidence.Fresh ? s.Count(item.Prefab) : 0;
             };
             foreach (var c in usable.Where(c => held(c) > 0).OrderByDescending(held).ThenBy(c => c.Distance).ThenBy(c => c.Key, StringComparer.Ordinal))
-                if (yielded.Add(c.Key)) yield return (c, LogisticsReason.Holds);
+                if (yielded.Add(c.Key)) yield return (c, LogisticsReason.Merge);
             foreach (var c in usable.Where(c => category.TryGetValue(c.Key, out var k) && k == item.Category && item.Category != StorageCategory.Other))
                 if (yielded.Add(c.Key)) yield return (c, LogisticsReason.Category);
             if (claimed.TryGetValue(item.Category, out var claimedKey))
@@ -219,9 +219,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
             foreach (var c in unassigned.OrderBy(c => c.Distance).ThenBy(c => c.Key, StringComparer.Ordinal).ToArray())
                 if (yielded.Add(c.Key)) yield return (c, LogisticsReason.Claim);
             foreach (var c in usable.Where(c => category.TryGetValue(c.Key, out var k) && k == StorageCategory.Other))
-                if (yielded.Add(c.Key)) yield return (c, LogisticsReason.Empty);
+                if (yielded.Add(c.Key)) yield return (c, LogisticsReason.Mixed);
             foreach (var c in usable.Where(c => c.AllowAll))
-                if (yielded.Add(c.Key)) yield return (c, LogisticsReason.Empty);
+                if (yielded.Add(c.Key)) yield return (c, LogisticsReason.Mixed);
         }
 
         public static LogisticsRestockPlan PlanRestock(StorageBook book, IReadOnlyList<LogisticsNeed> needs,
@@ -331,7 +331,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     var confidence = snapshot.Confidence(now);
                     // Expired snapshots are ignored. Stale ones count toward the total but not
                     // toward the safe amount, and they mark the result degraded.
-                    if (count <= 0 || confidence == StorageConfidence.Expired) continue;
+                    if (count <= 0 || confidence == StorageConfidence.Unknown) continue;
                     hits.Add(new StorageHit(snapshot, count, now));
                     total += count;
                     if (confidence == StorageConfidence.Fresh) safe += count; else degraded = true;
