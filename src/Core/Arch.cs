@@ -119,7 +119,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
         South,
         East,
         North,
-        West
+        West,
+        Auto
     }
     public enum ArchSlotKind : byte
     {

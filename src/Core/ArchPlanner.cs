@@ -520,7 +520,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // Choose can still make it Best when nothing is usable.
             if(!result.Facts.Valid)
             {
-                result.Score = ArchScoring.Score(bp, result.Facts);
+                result.Score = ArchScoring.Score(bp, result.Facts, null);
                 result.Failure = ArchFailure.InvalidSpec;
                 result.FailureDetail = result.Score.Rejection;
                 return result;
