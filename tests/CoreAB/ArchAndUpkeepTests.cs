@@ -99,3 +99,19 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreAB
             => Assert.Equal(BossOfferBlock.Invalid, BossOffering.Check(new BossAltarFacts(), "", "", 0).Block);
     }
 }
+
+namespace Altarex.Valheim.LivingCompanion.Tests.CoreAB
+{
+    public class ArchPlannerTests
+    {
+        [Fact]
+        public void OrderedHouseGetsADesignWithItsDoorChosen()
+        {
+            var plan = ArchPlanner.Plan(new ArchRequest { Kind = ArchKind.SmallHouse, WidthMetres = 8, DepthMetres = 6, Entrance = ArchSide.Auto, Candidates = 4 });
+            Assert.NotNull(plan.Best);
+            Assert.NotNull(plan.Best.Blueprint);
+            Assert.True(plan.Best.Facts.Valid);
+            Assert.NotEqual(ArchSide.Auto, plan.Best.Spec.Entrance);
+        }
+    }
+}
