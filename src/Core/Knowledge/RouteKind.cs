@@ -12,6 +12,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
         BossDrop,
         LocationLoot,
         LocationPickup,
-        Trade
+        Trade,
+        Fishing,
     }
 }
