@@ -2,47 +2,6 @@ using System;
 
 namespace Altarex.Valheim.LivingCompanion.Core
 {
-    /// <summary>Which of the three rings a point is on.</summary>
-    public enum WheelRing { None, Stances, Orders, Work }
-
-    /// <summary>Why the open session ended.</summary>
-    public enum WheelExit : byte
-    {
-        /// <summary>
-        /// Error = 13 is the value counting from KeyReleased = 3 already gives, so the unnumbered
-        /// members run 4–12 and 14–16. Adding a member before Error would give two members the same
-        /// value.
-        /// </summary>
-        None = 0, Tapped = 1, Chosen = 2, KeyReleased = 3, Escape, Blocked, DialogueOpened, TooFar,
-        NpcGone, PlayerDead, FocusLost, Disabled, KeyConflict, Error = 13, StaleRequest, CentreCovered, SpaceTaken,
-    }
-
-    public enum WheelPhase : byte { Closed, Pending, Open }
-
-    /// <summary>One frame of the driver's readings.</summary>
-    public readonly struct WheelInput
-    {
-        public double Now { get; }
-        public bool KeyHeld { get; }
-        public bool Disabled { get; }
-        public bool Blocked { get; }
-        public bool DialogueOpen { get; }
-        public bool NpcGone { get; }
-        public bool NpcTooFar { get; }
-        public bool PlayerDead { get; }
-        public bool FocusLost { get; }
-        public bool Escape { get; }
-        public bool Click { get; }
-        public WheelHit Hover { get; }
-
-        public WheelInput(double now, bool keyHeld, bool disabled, bool blocked, bool dialogueOpen, bool npcGone, bool npcTooFar, bool playerDead, bool focusLost, bool escape, bool click, WheelHit hover)
-        {
-            Now = now; KeyHeld = keyHeld; Disabled = disabled; Blocked = blocked; DialogueOpen = dialogueOpen;
-            NpcGone = npcGone; NpcTooFar = npcTooFar; PlayerDead = playerDead; FocusLost = focusLost;
-            Escape = escape; Click = click; Hover = hover;
-        }
-    }
-
     public readonly struct WheelStep
     {
         public bool Opened { get; }
@@ -92,7 +51,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public WheelStep Update(in WheelInput input)
         {
             // When the session is already closed, Close returns Idle and changes nothing.
-            if (double.IsNaN(input.Now) || double.IsInfinity(input.Now)) return Close(WheelExit.Error);
+            if (double.IsNaN(input.Now) || double.IsInfinity(input.Now)) return Close(WheelExit.Exception);
 
             if (Phase == WheelPhase.Closed)
             {
@@ -124,7 +83,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             {
                 // Released before the wheel opened: reported as Tapped so the caller can run the
                 // ordinary order.
-                if (!input.KeyHeld) return Close(WheelExit.Tapped);
+                if (!input.KeyHeld) return Close(WheelExit.Tap);
                 if (input.Now < pressedAt)
                 {
                     pressedAt = input.Now;                                          // the clock stepped back
@@ -148,7 +107,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             if (!input.KeyHeld)
             {
                 return input.Hover.Kind == WheelHitKind.Outside
-                    ? Close(WheelExit.KeyReleased)
+                    ? Close(WheelExit.Released)
                     : Close(WheelExit.Chosen, input.Hover);
             }
             return WheelStep.Idle;
@@ -186,7 +145,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         {
             // Any exception is caught. Close(Error) has effect only if the session was still open.
             try { operation(); return true; }
-            catch (Exception) { Close(WheelExit.Error); return false; }
+            catch (Exception) { Close(WheelExit.Exception); return false; }
         }
     }
 }
