@@ -616,7 +616,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 // key disappearing from the snapshot does not look like progress.
                 sb.Append(';').Append(item).Append('=').Append(snapshot.Inventory.TryGetValue(item, out have) ? have : 0);
             }
-            return ProgressionPlanner.Hash(sb.ToString());
+            return ProgressionPlanner.Hash(new[] { sb.ToString() });
         }
     }
 
