@@ -10,6 +10,8 @@ public class BaseAI : MonoBehaviour
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;
     public float m_hearRange = 9999f;
+    public bool m_mistVision;
+    public float m_moveMinAngle = 10f;
     public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
     protected Character m_character;
     protected ZNetView m_nview;

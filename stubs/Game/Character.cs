@@ -31,7 +31,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Action m_onDeath;
     public Action<float, Character> m_onDamaged;
     public HitData.DamageModifiers m_damageModifiers;
-    public bool m_mistVision;
     protected ZNetView m_nview;
     protected ZSyncAnimation m_zanim;
     protected Animator m_animator;

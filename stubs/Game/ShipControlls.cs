@@ -3,4 +3,5 @@ using UnityEngine;
 
 public class ShipControlls : MonoBehaviour
 {
+    public Transform m_attachPoint;
 }

@@ -1,6 +1,17 @@
-// Stand-in for the game: TombStone, a grave holding a dead player's items.
+// Stand-in for the game: TombStone, a grave holding a dead character's items and its owner.
 using UnityEngine;
 
 public class TombStone : MonoBehaviour
 {
+    ZNetView m_nview;
+
+    void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public void Setup(string ownerName, long ownerUID)
+    {
+        var zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo == null) return;
+        zdo.Set(ZDOVars.s_ownerName, ownerName);
+        zdo.Set(ZDOVars.s_owner, ownerUID);
+    }
 }
