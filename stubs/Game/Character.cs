@@ -73,6 +73,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         foreach (var c in s_characters) if (c != null && Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
     }
     public static bool InInterior(Vector3 position) => position.y > 3000f;
+    public static bool InInterior(Transform transform) => InInterior(transform.position);
     public bool InInterior() => InInterior(transform.position);
 
     [MethodImpl(MethodImplOptions.NoInlining)]

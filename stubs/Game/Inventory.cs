@@ -129,7 +129,7 @@ public class Inventory
         item.m_stack = Mathf.Min(amount, item.m_shared.m_maxStackSize);
         return AddItem(item) ? item : null;
     }
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, int worldLevel = 0)
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool cheated = false, bool pickedUp = false)
     {
         var prefab = ObjectDB.instance?.GetItemPrefab(name);
         var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
@@ -146,7 +146,7 @@ public class Inventory
             item.m_crafterID = crafterID;
             item.m_crafterName = crafterName;
             item.m_pickedUp = pickedUp;
-            item.m_worldLevel = worldLevel;
+            item.m_cheated = cheated;
             stack -= item.m_stack;
             if (!AddItem(item)) break;
             last = item;

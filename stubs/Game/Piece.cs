@@ -46,7 +46,7 @@ public class Piece : StaticTarget
     public Heightmap.Biome m_onlyInBiome;
     public string m_dlc = "";
     public Piece m_mustConnectTo;
-    public GameObject[] m_blockingPieces = new GameObject[0];
+    public List<Piece> m_blockingPieces = new List<Piece>();
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     public EffectList m_placeEffect = new EffectList();

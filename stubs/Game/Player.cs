@@ -76,9 +76,9 @@ public class Player : Humanoid
     public GameObject GetHoverObject() => null;
     public Ship GetControlledShip() => null;
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showAmountOne = false)
     {
-        if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon, showAmountOne);
     }
 
     public bool HaveRequirements(Piece piece, RequirementMode mode)

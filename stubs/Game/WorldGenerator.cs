@@ -10,7 +10,7 @@ public class WorldGenerator
     public float m_landRadius = 10000f;
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
 
-    public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
+    public Heightmap.Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => GetBiome(point.x, point.z, oceanLevel, waterAlwaysOcean);
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) =>
         Mathf.Sqrt(wx * wx + wy * wy) > m_landRadius ? Heightmap.Biome.Ocean : m_biome;
     public BiomeSector GetBiomeSector(Vector3 point, bool waterAlwaysOcean = false) => new BiomeSector { Biome = GetBiome(point.x, point.z) };

@@ -65,6 +65,7 @@ public class ZDO
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
+    public bool GetVec3(string name, out Vector3 value) { bool have = values.TryGetValue(name.GetStableHashCode(), out var v) && v is Vector3; value = have ? (Vector3)v : Vector3.zero; return have; }
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => Get(name.GetStableHashCode(), defaultValue);
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
