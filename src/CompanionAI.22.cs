@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Altarex.Valheim.LivingCompanion.Configuration;
 using Altarex.Valheim.LivingCompanion.Core;
 using UnityEngine;
 
@@ -183,7 +182,7 @@ public sealed partial class CompanionAI
 			MvWaterReset();
 			return false;
 		}
-		if (body.Mode != CompanionMode.Combat)
+		if (body.Mode != CompanionMode.Follow)
 		{
 			MvWaterReset();
 			return false;
@@ -281,7 +280,7 @@ public sealed partial class CompanionAI
 			SwimDrainPerSecond = MvPlanDrain()
 		};
 		mvDecision = MovementWaterRules.Decide(in input);
-		if (mvDecision.Verdict == WaterCrossVerdict.Refuse || mvDecision.Verdict == WaterCrossVerdict.NotFinite || mvDecision.Verdict == WaterCrossVerdict.TooFar || mvRoute.RunEndsRoute)
+		if (mvDecision.Verdict == WaterCrossVerdict.NotFinite || mvDecision.Verdict == WaterCrossVerdict.TooFar || mvRoute.RunEndsRoute)
 		{
 			mvProbeAt = time + AreaHeldNoteSeconds;
 			return false;
@@ -766,7 +765,7 @@ public sealed partial class CompanionAI
 		int index = Mathf.Min(MvSampleCount - 1, mvRoute.FirstEntry + 3);
 		int index2 = Mathf.Min(MvSampleCount - 1, mvRoute.FirstEntry + 5);
 		float liquidLevel = Floating.GetLiquidLevel(mvPoints[mvRoute.FirstEntry], 0f, LiquidType.All);
-		bool flag = MovementJumpRules.EntryJumpAllowed(ledgeOwnsTakeoff: true, mvEntry.y - liquidLevel, mvDepths[index], mvDepths[index2], threshold, MvRunUp(mvEntry, vector, threshold), body.Stamina, body.GetMaxStamina(), mvDecision.RequiredStamina, MvJumpCost(), body.IsEncumbered());
+		bool flag = MovementJumpRules.EntryJumpAllowed(swimApproved: true, mvEntry.y - liquidLevel, mvDepths[index], mvDepths[index2], threshold, MvRunUp(mvEntry, vector, threshold), body.Stamina, body.GetMaxStamina(), mvDecision.RequiredStamina, MvJumpCost(), body.IsEncumbered());
 		CompanionDiagnostics.Record(body, "water-jump-plan", "entry jump allowed=" + flag + "; drop=" + F1(mvEntry.y - liquidLevel) + "; depth2=" + F1(mvDepths[index]) + "; depth3.5=" + F1(mvDepths[index2]));
 		if (!flag)
 		{

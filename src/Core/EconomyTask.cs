@@ -15,6 +15,7 @@ public enum EconomyContainerRights
     Deposit = 2,
     /// <summary>Fuel or ore for a production place.</summary>
     Production = 4,
+    All = Take | Deposit | Production,
 }
 
 /// <summary>What handling a document asks of a container.</summary>
@@ -23,6 +24,11 @@ public enum EconomyTaskKind
     Take,
     Deposit,
     Craft,
+    ChestTake,
+    Fetch,
+    Load,
+    TakeFromContainer,
+    TakeItems,
 }
 
 /// <summary>
@@ -37,4 +43,5 @@ public enum EconomyTaskStatus
     Completed,
     Cancelled,
     Failed,
+    Pending,
 }
