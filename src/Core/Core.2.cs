@@ -231,7 +231,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
         NeedsHelp,
         Danger,
         Death,
-        Found
+        Found,
+        Heard,
+        Threatened
     }
 
     /// <summary>
