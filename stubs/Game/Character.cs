@@ -14,7 +14,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_tamed;
     public float m_health = 10f;
@@ -59,6 +58,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
         if (m_eye == null) m_eye = transform;
+        RegisterDamage();
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             m_level = m_nview.GetZDO().GetInt(ZDOVars.s_level, 1);
@@ -72,11 +72,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
     {
         foreach (var c in s_characters) if (c != null && Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
-    }
-    public static bool IsCharacterInRange(Vector3 point, float range)
-    {
-        foreach (var c in s_characters) if (c != null && Vector3.Distance(c.transform.position, point) < range) return true;
-        return false;
     }
     public static bool InInterior(Vector3 position) => position.y > 3000f;
     public bool InInterior() => InInterior(transform.position);
