@@ -43,7 +43,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             {
                 if (!report.Accepted)
                 {
-                    StructureSuggestion[] defects = StructureAdvisor.Suggest(model, report, options, margin);
+                    List<StructureSuggestion> defects = StructureAdvisor.Suggest(model, report, options, margin);
                     foreach (StructureSuggestion defect in defects)
                         report.Suggestions.Add(defect);
                 }
@@ -185,7 +185,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 result.Verdict = StructureVerdict.Unknown;
                 // The piece is unknown either way; the reason tells a valid pose missing from the
                 // graph apart from a pose that is not a placement.
-                result.Reason = node.ValidPose ? StructureReason.NotInGraph : StructureReason.NotAPlacement;
+                result.Reason = node.ValidPose ? StructureReason.UnknownPrefab : StructureReason.InvalidPose;
                 return result;
             }
 
@@ -226,8 +226,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 // Cause 3 maps to NoSupportsFound and cause 2 to WeightType. Any other cause is
                 // reported as BelowMinimumSupport.
                 int cause = solution.DeathCause[node.Index];
-                result.Reason = cause == 3 ? StructureReason.NoSupportsFound
-                              : cause == 2 ? StructureReason.WeightType : StructureReason.BelowMinimumSupport;
+                result.Reason = cause == 3 ? StructureReason.Floating
+                              : cause == 2 ? StructureReason.SupportersCollapse : StructureReason.BelowMinimumSupport;
                 return result;
             }
 
