@@ -53,7 +53,7 @@ namespace Altarex.Valheim.LivingCompanion
                 ItemDrop.ItemData item = live[step.ItemId];
                 if (item == null || item.m_shared == null || item.m_shared.m_questItem || !body.Owns(item))
                 { Memory.NoteRefused(); break; }
-                if (step.Kind == GearStep.StepType.Equip)
+                if (step.Kind == GearStepKind.Equip)
                 {
                     // A step already in the wanted state is skipped, and it is neither recorded
                     // nor counted.

@@ -99,7 +99,7 @@ namespace Altarex.Valheim.LivingCompanion
                         var missing = global::Altarex.Valheim.LivingCompanion.Core.Death
                             .GraveRules.MissingObject(entry.State, known, packEmpty);
                         if (missing == global::Altarex.Valheim.LivingCompanion.Core.Death
-                            .GraveRules.MissingGraveVerdict.KeepForStreaming)
+                            .GraveRules.MissingGraveVerdict.KeepFilled)
                         {
                             CompanionDiagnostics.Record(this, "tombstone",
                                 "the filled tombstone is not loaded right now; the book keeps it"
@@ -213,7 +213,7 @@ namespace Altarex.Valheim.LivingCompanion
                 var fillGate = global::Altarex.Valheim.LivingCompanion.Core.Death.GraveRules.FillGate(
                     ZNet.instance.GetPeerConnections() == 0, graveView.IsOwner(),
                     graveView.GetZDO().HasOwner(), container.IsInUse());
-                if (fillGate != global::Altarex.Valheim.LivingCompanion.Core.Death.GraveRules.GraveGate.Allowed)
+                if (fillGate != global::Altarex.Valheim.LivingCompanion.Core.Death.GraveRules.GraveGate.Open)
                 {
                     CompanionDiagnostics.Record(this, "tombstone", "the tombstone is not filled now ("
                         + fillGate + "); falling back to the ground drop for what is still in the pack");

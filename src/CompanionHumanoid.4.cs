@@ -491,7 +491,7 @@ namespace Altarex.Valheim.LivingCompanion
             bool scouting = task == 9 && scout?.HasActiveTask == true;
             if (scouting) scout.Cancel();
             // Cancelling an active scout keeps Scout mode instead of switching to None.
-            if (!Command(scouting ? CompanionMode.Scout : CompanionMode.None))
+            if (!Command(scouting ? CompanionMode.Scout : CompanionMode.Follow))
                 return DialogueExecutionResult.Rejected(PluginText.T("body.the_cancel_was_not_accepted"));
             // The saved resume mode is cleared only after the command was accepted.
             m_nview.GetZDO().Set("lc_resume_mode", -1);SaveState();

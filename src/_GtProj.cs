@@ -614,7 +614,7 @@ namespace Altarex.Valheim.LivingCompanion
 			DialogueExecutionResult result;
 			if (flag)
 			{
-				result = this.ActiveWorldRights.Apply(this, grant);
+				result = ActiveWorldRights.Apply(this, grant);
 			}
 			else
 			{
@@ -622,7 +622,7 @@ namespace Altarex.Valheim.LivingCompanion
 				bool flag2 = CampaignRightCodes.TryParse(code, out campaignRight);
 				if (flag2)
 				{
-					result = this.CampaignRightsAccess.Apply(this, campaignRight, grant);
+					result = CampaignRightsAccess.Apply(this, campaignRight, grant);
 				}
 				else
 				{
