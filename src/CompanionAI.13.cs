@@ -589,7 +589,7 @@ public sealed partial class CompanionAI : BaseAI
             Known = estimate.Confidence > 0.5f || candidate.IsBoss(),
             HasRanged = UsesRangedAttack(candidate)
         };
-        if (FightAvoidRules.Decide(facts) == FightAvoidVerdict.Decline)
+        if (FightAvoidRules.Decide(facts) != FightVerdict.Fight)
         {
             // One 5 s throttle is shared by all three decline reasons, so only the first of them
             // within that window is logged.

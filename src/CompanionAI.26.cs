@@ -382,7 +382,7 @@ namespace Altarex.Valheim.LivingCompanion
             long marker = body.RoutineMissionToken;
             if ((rights & (RoutinePermissions.RestAtHome
                     | RoutinePermissions.WorkNearHome)) == 0 && marker == 0L
-                && routine.Phase == DailyRoutinePhase.Relaxed
+                && routine.Phase == RoutinePhase.Idle
                 && !routineWasActive && routineEndingToken == 0L)
             {
                 // Dropping the cached decision makes the next enabled tick evaluate at once.

@@ -19,7 +19,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 // With no routine rights and no chosen action there is nothing to report, so the
                 // card line stays empty.
-                if (!fresh || (rights == RoutinePermissions.None && routineDecision.Action == DailyRoutineAction.None))
+                if (!fresh || (rights == RoutinePermissions.None && routineDecision.Action == RoutineAction.None))
                     return "";
                 return DailyRoutineTexts.Line(in routineDecision, routineRestSpot, routineCycles, RoutineText);
             }

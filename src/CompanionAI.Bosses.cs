@@ -182,7 +182,7 @@ namespace Altarex.Valheim.LivingCompanion
                     }
                     break;
             }
-            if (bossZoneNow.Shape != BossDangerShape.None)
+            if (bossZoneNow.Shape != BossZoneShape.None)
             {
                 float ahead = bossZoneNow.ExitDistance(here.x, here.z, away.x, away.z);
                 // A non-finite exit distance leaves the caller's value in place.

@@ -94,7 +94,7 @@ public sealed partial class CompanionAI
             // state, lease search, open work, portal check) are gathered only when that pass
             // already allows a claim. Ownership is claimed only if the second pass, with the full
             // picture, still allows it.
-            if (FollowReclaimRules.Evaluate(facts) != FollowReclaimOutcome.Claim) return false;
+            if (FollowReclaimRules.Evaluate(facts) != FollowReclaimReason.Reclaim) return false;
             facts.BodyHeld = body.PersistenceError
                 || zdo.GetBool("lc_dead_retained", false)
                 || zdo.GetBool("lc_dead_archived_v1", false)
@@ -104,7 +104,7 @@ public sealed partial class CompanionAI
             facts.OpenWork = FollowReclaimOpenWork();
             facts.PortalHeld = CompanionPortalFollow.CatchUpHeldByPortal(
                 zdo, bodyPosition, commanderId, commanderPosition);
-            if (FollowReclaimRules.Evaluate(facts) != FollowReclaimOutcome.Claim) return false;
+            if (FollowReclaimRules.Evaluate(facts) != FollowReclaimReason.Reclaim) return false;
             // Stamped before the claim so the next evaluation sees the time since this one.
             followReclaimAt = now;
             m_nview.ClaimOwnership();

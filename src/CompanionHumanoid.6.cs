@@ -477,6 +477,31 @@ namespace Altarex.Valheim.LivingCompanion
             return RunGear(situation, threat, opponents, canApproach, threatRanged, expectedHit, false, out journal, hunting, holdDraw);
         }
 
+        // One pass of the gear loop: snapshot the pack, plan for the situation, apply the plan's
+        // steps, persist the last applied step and hold further swaps while the hands re-equip.
+        // A held draw is let go first when the plan changes the hands.
+        private bool RunGear(GearSituation situation, Character threat, int opponents, bool canApproach,
+            bool threatRanged, float expectedHit, bool ordered, out string journal, bool hunting = false, bool holdDraw = false)
+        {
+            journal = "";
+            float now = Time.time;
+            Gear.Collect(m_inventory.GetAllItems(), GetSkillFactor, GearAttackCost, Game.m_durabilityRate);
+            GearContext context = GearContextFor(situation, threat, opponents, canApproach, threatRanged, expectedHit,
+                ordered, hunting, holdDraw);
+            GearPlan plan = Gear.Plan(context);
+            gearLastHold = plan.Hold;
+            NoteToolDecision(situation, plan);
+            if (plan.Empty) { journal = plan.Detail; return false; }
+            if (holdDraw) StopCombatDraw();
+            int applied = Gear.Apply(gearBody ?? (gearBody = new GearBodyAdapter(this)), plan, now, ordered);
+            journal = plan.Detail;
+            if (applied == 0) return false;
+            gearSwapHoldUntil = now + plan.HandsEquipSeconds;
+            if (m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(GearKey, Gear.Persisted);
+            CompanionDiagnostics.Record(this, "gear", situation + ": " + applied + " step(s); " + plan.Detail);
+            return true;
+        }
+
         internal DialogueExecutionResult OrderGear()
         {
             if (!CanInteractLocally()) return DialogueExecutionResult.Rejected(CompanionLocalization.Text("gear.order.unavailable", "Команда недоступна: нужны разрешённый живой командир, расстояние и исправное состояние.", "Unavailable: I need my commander nearby and a ready state."));
