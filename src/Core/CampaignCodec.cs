@@ -516,7 +516,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public string Question { get; }
         public int AmountDone { get; }
 
-        public CampaignPhaseProgress(CampaignPhaseState state, string detail, float fraction, CampaignBlock block, bool retryable, string question, int amountDone)
+        public CampaignPhaseProgress(CampaignPhaseState state, string detail, float fraction, CampaignBlock block, bool retryable, string question, int amountDone = 0)
         {
             State = state;
             Detail = detail ?? "";
