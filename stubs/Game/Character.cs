@@ -14,7 +14,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_tamed;
     public float m_health = 10f;
@@ -32,7 +31,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Action m_onDeath;
     public Action<float, Character> m_onDamaged;
     public HitData.DamageModifiers m_damageModifiers;
-    public bool m_mistVision;
     protected ZNetView m_nview;
     protected ZSyncAnimation m_zanim;
     protected Animator m_animator;
@@ -59,6 +57,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
         if (m_eye == null) m_eye = transform;
+        RegisterDamage();
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             m_level = m_nview.GetZDO().GetInt(ZDOVars.s_level, 1);
@@ -73,12 +72,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         foreach (var c in s_characters) if (c != null && Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
     }
-    public static bool IsCharacterInRange(Vector3 point, float range)
-    {
-        foreach (var c in s_characters) if (c != null && Vector3.Distance(c.transform.position, point) < range) return true;
-        return false;
-    }
     public static bool InInterior(Vector3 position) => position.y > 3000f;
+    public static bool InInterior(Transform transform) => InInterior(transform.position);
     public bool InInterior() => InInterior(transform.position);
 
     [MethodImpl(MethodImplOptions.NoInlining)]

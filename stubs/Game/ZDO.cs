@@ -52,7 +52,6 @@ public class ZDO
     public void Set(int hash, Vector3 value) => Put(hash, value);
     public void Set(int hash, Quaternion value) => Put(hash, value);
     public void Set(int hash, byte[] value) => Put(hash, value);
-    public void Set(KeyValuePair<int, int> hashPair, ZDOID id) => Put(hashPair.Key, id);
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
@@ -66,17 +65,14 @@ public class ZDO
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
+    public bool GetVec3(string name, out Vector3 value) { bool have = values.TryGetValue(name.GetStableHashCode(), out var v) && v is Vector3; value = have ? (Vector3)v : Vector3.zero; return have; }
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => Get(name.GetStableHashCode(), defaultValue);
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
     public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => Get(("connection" + (int)type).GetStableHashCode(), ZDOID.None);
-    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => Put(("connection" + (int)type).GetStableHashCode(), target);
     public bool RemoveString(int hash) => values.Remove(hash);
-    public bool RemoveInt(int hash) => values.Remove(hash);
-    public bool RemoveFloat(int hash) => values.Remove(hash);
-    public bool RemoveLong(int hash) => values.Remove(hash);
     public bool RemoveByteArray(int hash) => values.Remove(hash);
     public bool RemoveByteArray(string name) => values.Remove(name.GetStableHashCode());
 }
