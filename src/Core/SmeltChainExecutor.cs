@@ -465,7 +465,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 ? new SmeltChainVerdict(SmeltChainAction.Replan, CampaignBlock.None, true, false, "")
                 : SmeltChainRules.Classify(view.Reason);
             if (verdict.Action == SmeltChainAction.Restart) { chain.Restarts++; }
-            chain.Reason = view.Reason == SmeltReason.None || view.Reason == SmeltReason.Finished ? "" : view.Reason.ToString();
+            chain.Reason = view.Reason == SmeltReason.Ok || view.Reason == SmeltReason.Finished ? "" : view.Reason.ToString();
 
             // A blocking verdict is checked before the restart and empty-batch limits.
             if (verdict.Action == SmeltChainAction.Block)
