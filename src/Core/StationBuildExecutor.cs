@@ -219,7 +219,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             {
                 string off = Text("station.block.permission", Label(plan.Target.Prefab), wantedLevel);
                 return End(new CampaignPhaseProgress(CampaignPhaseState.Blocked, "building stations is not allowed (Build right is off)", 0,
-                    CampaignBlock.PermissionOff, false, off), off);
+                    CampaignBlock.PermissionOff, false, off, 0), off);
             }
 
             CampaignPoint anchor = baseAt;
