@@ -54,7 +54,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public int OriginalQuota { get; }
         public int Confirmed { get { return received; } }
         public int ModuleCalls { get; private set; }
-        public bool Open { get { return State == BaseKeepingProductionState.Initial || State == BaseKeepingProductionState.Waiting; } }
+        public bool Open { get { return State == BaseKeepingProductionState.Planning || State == BaseKeepingProductionState.Waiting; } }
         public BaseKeepingProductionOrder Order
         {
             // A fresh copy each time, so a port given this object cannot change the loop's own
@@ -107,7 +107,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 State = BaseKeepingProductionState.Blocked;
                 return State;
             }
-            if (State == BaseKeepingProductionState.Initial)
+            if (State == BaseKeepingProductionState.Planning)
             {
                 if (!value.InventoryReady || value.ForeignExecutor || !CookingRules.Id(value.Input) || value.HeldInput < 0 || value.ReservedInput < 0
                     || value.NativeYield < 1 || value.NativeYield > 64)

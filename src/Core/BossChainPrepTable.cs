@@ -34,7 +34,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     /// </summary>
     public sealed class BossPrepLine
     {
-        public BossPrepLine(BossPrepSlot slot, string item, int units, int gate, BossPrepVerb verb, bool required, string why, IReadOnlyList<string> alternatives = null, string station = "", int stationLevel = 0)
+        public BossPrepLine(BossPrepSlot slot, string item, int units, int gate, BossPrepVerb verb, bool required, string note, IReadOnlyList<string> better = null, string station = "", int stationLevel = 0)
         {
             Slot = slot;
             Item = item ?? "";
@@ -44,14 +44,14 @@ namespace Altarex.Valheim.LivingCompanion.Core
             Gate = gate;
             Verb = verb;
             Mandatory = required;
-            Why = why ?? "";
+            Why = note ?? "";
             Station = station ?? "";
             StationLevel = stationLevel;
             // Item goes first even when empty, so Alternatives is never empty.
             List<string> all = new List<string> { Item };
-            if (alternatives != null)
+            if (better != null)
             {
-                foreach (string alternative in alternatives)
+                foreach (string alternative in better)
                 {
                     // Duplicates are removed case-sensitively, so "A" and "a" both stay, while
                     // Accepts treats them as one.
