@@ -160,7 +160,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
                     // Jobs are listed only when BossChainDriver.Unsupported answers World for this
                     // target.
-                    if (BossChainDriver.Unsupported(target, opts) != BossChainCommitKind.World)
+                    if (BossChainDriver.Unsupported(target, opts) != BossChainStop.None)
                     {
                         return decision;
                     }
