@@ -5,6 +5,21 @@ public class Chat : Terminal
 {
     public static Chat instance;
     public bool m_focused;
+    public float m_pingDuration = 8f;
+    readonly System.Collections.Generic.List<WorldTextInstance> m_worldTexts = new System.Collections.Generic.List<WorldTextInstance>();
+
+    void Update()
+    {
+        foreach (var t in m_worldTexts.ToArray()) { t.m_timer += Time.deltaTime; if (t.m_timer > m_pingDuration) m_worldTexts.Remove(t); }
+    }
+
+    public WorldTextInstance AddPing(Vector3 position, string text)
+    {
+        var ping = new WorldTextInstance { m_position = position, m_text = text };
+        m_worldTexts.Add(ping);
+        return ping;
+    }
+    public void GetPingWorldTexts(System.Collections.Generic.List<WorldTextInstance> output) => output.AddRange(m_worldTexts);
 
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }

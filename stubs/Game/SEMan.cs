@@ -54,6 +54,11 @@ public class SEMan
     public static readonly int s_statusEffectSmoked = "Smoked".GetStableHashCode();
 
     public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) { foreach (var se in m_statusEffects) if ((se.m_attributes & value) != 0) return true; return false; }
+    public void ModifyRaiseSkill(Skills.SkillType skill, ref float value)
+    {
+        foreach (var se in m_statusEffects)
+            if (se is SE_Stats s && (s.m_raiseSkill == skill || s.m_raiseSkill == Skills.SkillType.All)) value += s.m_raiseSkillModifier;
+    }
     public void ApplyArmorMods(ref float armor) { }
     public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { foreach (var se in m_statusEffects) if (se is SE_Stats s) staminaUse += baseStaminaUse * s.m_attackStaminaUseModifier; if (minZero && staminaUse < 0f) staminaUse = 0f; }
     public void ModifyHomeItemStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { if (minZero && staminaUse < 0f) staminaUse = 0f; }

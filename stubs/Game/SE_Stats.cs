@@ -14,6 +14,8 @@ public class SE_Stats : StatusEffect
     public float m_attackStaminaUseModifier;
     public float m_runStaminaDrainModifier;
     public float m_addMaxCarryWeight;
+    public Skills.SkillType m_raiseSkill = Skills.SkillType.None;
+    public float m_raiseSkillModifier;
 
     public override void Setup(Character character)
     {
