@@ -58,7 +58,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 		/// Starts as a plan built from no book and no needs. Plan returns it unchanged on invalid
 		/// input.
 		/// </summary>
-		public LogisticsRestockPlan Restock = BaseLogisticsRules.PlanRestock(null, null, null, 0f, 0f, null, 0d);
+		public LogisticsRestockPlan Restock = BaseLogisticsRules.PlanRestock(null, null, null, 0f, 0f, null, 0d, 0f, 0f);
 		public bool Any { get { return Restock.Any; } }
 		public IEnumerable<ChestPrepWant> Unavailable { get { return Wants.Where(delegate(ChestPrepWant w) { return w.Unavailable; }); } }
 	}

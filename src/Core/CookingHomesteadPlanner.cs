@@ -602,7 +602,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 // agree.
                 brewing.RouteReady &= station.RouteReady;
                 // Existing fermenter content blocks the goal without consulting the brewing job.
-                if (brewing.Content != BrewingContent.None)
+                if (brewing.Content != 0)
                 {
                     need = CookingHomesteadNeed.ForeignContent;
                     brewReason = BrewingReason.StationBusy;
@@ -876,7 +876,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // The fuel plan must have been built for this exact world, companion, clock, radius
             // and home point. Floats are compared exactly, so any drift sends the caller back to
             // observe.
-            if (fuel.Reason != Homestead.HomesteadFuelPlanReason.Ready || r == null ||
+            if (fuel.Reason != Homestead.HomesteadFuelPlanReason.Evaluated || r == null ||
                 r.WorldUid != request.World || r.NpcId != request.NpcId ||
                 r.Now != request.Now || r.BaseRadius != request.HomeRadius ||
                 r.BasePoint.X != request.Home.X || r.BasePoint.Y != request.Home.Y ||
