@@ -10,8 +10,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
         {
             // Gather and PinTree are transient: valid on the wire, but not persisted.
             return mode >= 0 && mode <= MaximumCommandMode
-                && mode != (int)LivingCompanion.CompanionCommand.Gather
-                && mode != (int)LivingCompanion.CompanionCommand.PinTree;
+                && mode != RoleMissionRules.Equip
+                && mode != RoleMissionRules.Drop;
         }
 
         static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);

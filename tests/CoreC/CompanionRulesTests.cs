@@ -120,5 +120,14 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreC
         [InlineData(6, CombatStance.Balanced)]
         [InlineData(-1, CombatStance.Balanced)]
         public void StoredStanceNumberReadsBack(int raw, CombatStance stance) => Assert.Equal(stance, CombatStanceRules.FromInt(raw));
+
+        [Theory]
+        [InlineData(RoleMissionRules.Follow, true)]
+        [InlineData(RoleMissionRules.Retreat, true)]
+        [InlineData(RoleMissionRules.Equip, false)]
+        [InlineData(RoleMissionRules.Drop, false)]
+        [InlineData(11, false)]
+        [InlineData(-1, false)]
+        public void OnlyLastingModesArePersisted(int mode, bool persisted) => Assert.Equal(persisted, CompanionRules.IsPersistentMode(mode));
     }
 }
