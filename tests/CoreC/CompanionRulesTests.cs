@@ -129,5 +129,16 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreC
         [InlineData(11, false)]
         [InlineData(-1, false)]
         public void OnlyLastingModesArePersisted(int mode, bool persisted) => Assert.Equal(persisted, CompanionRules.IsPersistentMode(mode));
+
+        [Theory]
+        [InlineData(CommanderRole.Trusted, RoleMissionRules.Follow, true)]
+        [InlineData(CommanderRole.Guest, RoleMissionRules.Follow, false)]
+        [InlineData(CommanderRole.Trusted, RoleMissionRules.Build, false)]
+        [InlineData(CommanderRole.Owner, RoleMissionRules.Build, true)]
+        [InlineData(CommanderRole.None, RoleMissionRules.Stay, false)]
+        [InlineData(CommanderRole.Owner, 42, true)]
+        [InlineData(CommanderRole.Trusted, 42, false)]
+        public void CommandsNeedTheRoleTheirClassAsks(CommanderRole role, int mode, bool allowed)
+            => Assert.Equal(allowed, CommanderPolicy.AllowsMode(role, mode));
     }
 }
