@@ -133,7 +133,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 // lower value wins before distance does, so a proven village 500 m away beats an
                 // unproven one 100 m away.
                 int proven = FulingVillageModel.FromKnowledge(knowledge, site.Location).Loot.Exists(
-                    (VillageLoot l) => l.Kind == VillageLoot.Kinds.Container && l.Table.Contains("BlackMetalScrap")) ? 0 : 1;
+                    (VillageLoot l) => l.Kind == VillageLootKind.Chest && l.Table.Contains("BlackMetalScrap")) ? 0 : 1;
                 // With no known origin every distance is 0, and the choice falls to list order
                 // among equally proven sites.
                 float distance = origin.Known ? site.Point.DistanceTo(origin) : 0f;
@@ -809,7 +809,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             {
                 foreach (VillageLoot entry in model.Loot)
                 {
-                    if (entry.Kind != VillageLoot.Kinds.Container || entry.Ref.Length == 0) continue;
+                    if (entry.Kind != VillageLootKind.Chest || entry.Ref.Length == 0) continue;
                     if (!prefabs.Contains(entry.Ref)) prefabs.Add(entry.Ref);
                 }
             }
