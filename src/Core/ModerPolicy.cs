@@ -148,4 +148,108 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public float HarasserAimedDistance;
         public CampaignPoint HighGround;
     }
+
+    /// <summary>
+    /// The numbers the Moder fight rules play by: the breath and volley cones, dodging, where to
+    /// stand, when to melee on the ground and when to give up. Distances in metres, angles in
+    /// degrees, health and stamina as shares of the maximum (0..1), times in seconds.
+    /// </summary>
+    public sealed class ModerPolicy
+    {
+        // Breath and volley cones.
+        public float BreathRange = 30f;
+        public float BreathSweep = 60f;
+        public float BreathSpread = 10f;
+        public float BreathHalfWidth = 2f;
+        public float VolleyRange = 40f;
+        public float VolleyHalfAngle = 15f;
+        public float VolleyHalfWidth = 4f;
+
+        // Dodging out of a cone.
+        public float DodgeMargin = 1f;
+        public float MinSideStep = 3f;
+        public float MaxSideStep = 10f;
+        public float RollLength = 4f;
+        public double DodgeHoldSeconds = 1.5;
+        public float DodgeRunStamina = 0.25f;
+
+        // Arrows.
+        public float HitRate = 0.5f;
+        public float TightShare = 1.5f;
+        public int MinStartArrows = 50;
+        public double NoArrowsNoMeleeSeconds = 30.0;
+        public double NoArrowsAirSeconds = 60.0;
+
+        // Flight and landing.
+        public double DefaultGroundSeconds = 20.0;
+        public float LandedAltitude = 3f;
+        public float KeepAwayDistance = 15f;
+        public float UnderRadius = 8f;
+        public float OutFromUnderStep = 4f;
+
+        // High ground to shoot from.
+        public float StandRingNear = 10f;
+        public float StandRingFar = 20f;
+        public int StandHeadings = 8;
+        public float StandMinGain = 2f;
+        public float StandWalkMax = 30f;
+        public float StandAltarMax = 50f;
+        public float StandBossMin = 12f;
+        public float StandWalkCost = 0.1f;
+        public float StandLullDistance = 20f;
+        public float StandStamina = 0.4f;
+
+        // Frost.
+        public int MaxWarmUps = 3;
+        public double FreezeGiveUpSeconds = 60.0;
+        public double WarmHoldSeconds = 10.0;
+        public double ColdBlameSeconds = 10.0;
+
+        // Melee while he is on the ground.
+        public float MeleeHealth = 0.6f;
+        public float MeleeKeepHealth = 0.4f;
+        public float MeleeStamina = 0.5f;
+        public float MeleeKeepStamina = 0.25f;
+        public double MeleeMinWindow = 5.0;
+        public double TakeoffWarnSeconds = 2.0;
+        public float MeleeWalkFrom = 4f;
+        public float FlankDistance = 6f;
+        public float FlankTolerance = 2f;
+        public float FrontHalfAngle = 60f;
+        public float ClawRange = 6f;
+        public float GroundBowMargin = 4f;
+
+        // Harassers (other enemies on the companion).
+        public float BossCloseDistance = 10f;
+        public float HarasserReach = 8f;
+        public float HarasserLeave = 12f;
+        public double HarasserMaxSeconds = 20.0;
+        public double HarasserCooldownSeconds = 30.0;
+        public float HarasserCreditHealth = 0.5f;
+        public int HarasserCredit = 2;
+
+        /// <summary>Every number finite and in range; the fight refuses a policy that is not.</summary>
+        public bool Valid =>
+            Pos(BreathRange) && Pos(BreathSweep) && NonNeg(BreathSpread) && Pos(BreathHalfWidth)
+            && Pos(VolleyRange) && Pos(VolleyHalfAngle) && Pos(VolleyHalfWidth)
+            && NonNeg(DodgeMargin) && Pos(MinSideStep) && MaxSideStep >= MinSideStep && Pos(RollLength)
+            && NonNeg(DodgeHoldSeconds) && Share(DodgeRunStamina)
+            && Pos(HitRate) && HitRate <= 1f && TightShare >= 1f && MinStartArrows >= 0
+            && NonNeg(NoArrowsNoMeleeSeconds) && NonNeg(NoArrowsAirSeconds)
+            && Pos(DefaultGroundSeconds) && NonNeg(LandedAltitude) && Pos(KeepAwayDistance) && Pos(UnderRadius) && Pos(OutFromUnderStep)
+            && Pos(StandRingNear) && StandRingFar >= StandRingNear && StandHeadings >= 1 && NonNeg(StandMinGain)
+            && Pos(StandWalkMax) && Pos(StandAltarMax) && NonNeg(StandBossMin) && NonNeg(StandWalkCost)
+            && NonNeg(StandLullDistance) && Share(StandStamina)
+            && MaxWarmUps >= 0 && Pos(FreezeGiveUpSeconds) && NonNeg(WarmHoldSeconds) && NonNeg(ColdBlameSeconds)
+            && Share(MeleeHealth) && Share(MeleeKeepHealth) && Share(MeleeStamina) && Share(MeleeKeepStamina)
+            && NonNeg(MeleeMinWindow) && NonNeg(TakeoffWarnSeconds) && NonNeg(MeleeWalkFrom)
+            && Pos(FlankDistance) && NonNeg(FlankTolerance) && Pos(FrontHalfAngle) && FrontHalfAngle <= 180f
+            && Pos(ClawRange) && NonNeg(GroundBowMargin)
+            && Pos(BossCloseDistance) && Pos(HarasserReach) && HarasserLeave >= HarasserReach
+            && NonNeg(HarasserMaxSeconds) && NonNeg(HarasserCooldownSeconds) && Share(HarasserCreditHealth) && HarasserCredit >= 0;
+
+        private static bool Pos(double v) => !double.IsNaN(v) && !double.IsInfinity(v) && v > 0;
+        private static bool NonNeg(double v) => !double.IsNaN(v) && !double.IsInfinity(v) && v >= 0;
+        private static bool Share(double v) => NonNeg(v) && v <= 1;
+    }
 }
