@@ -384,7 +384,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
 
             var choice = PreparationSelector.Best(candidates,
-                c => ProgressionGoal.ForItem(c.Id, 1, ProgressionQuantityMode.Craft, carriesStock: false),
+                c => ProgressionGoal.ForItem(c.Id, 1, ProgressionQuantityMode.Craft, countExisting: false),
                 recipes, snapshot, budget, minValue);
             if (choice == null) { plan.Notes.Add("no " + role + " the chain can reach within the budget"); return false; }
             AddChain(plan, gap.Need, gap.Severity, choice, order, "make " + choice.Item.Id, 1);
@@ -441,7 +441,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     continue;
                 }
                 var choice = PreparationSelector.Best(candidates,
-                    c => ProgressionGoal.ForItem(c.Id, 1, ProgressionQuantityMode.Craft, carriesStock: false),
+                    c => ProgressionGoal.ForItem(c.Id, 1, ProgressionQuantityMode.Craft, countExisting: false),
                     recipes, snapshot, budget, 0f);
                 if (choice == null) { plan.Notes.Add("no " + slot + " armor the chain can reach within the budget"); continue; }
                 AddChain(plan, ReadinessNeed.Armor, severity, choice, OArmor, "make " + choice.Item.Id, 1);
