@@ -10,7 +10,7 @@ namespace Altarex.Valheim.LivingCompanion
             // match that table.
             foreach (var row in GatherLiveText.Table.Rows)
             {
-                CompanionLocalization.RegisterDefaults(row.Key, row.Ru, row.En);
+                CompanionLocalization.RegisterDefaults(row.Key, row.Russian, row.English);
             }
         }
     }

@@ -12,7 +12,7 @@ internal sealed class LiveTextTable
     private readonly (string Key, string Russian, string English)[] rows;
     private readonly Dictionary<string, int> index;
 
-    internal LiveTextTable((string Key, string Russian, string English)[] rows)
+    internal LiveTextTable(params (string Key, string Russian, string English)[] rows)
     {
         this.rows = rows;
         index = new Dictionary<string, int>(rows.Length, StringComparer.Ordinal);
