@@ -597,7 +597,7 @@ namespace Altarex.Valheim.LivingCompanion
 
                 AreaLeashAnswer answer = ActiveAreaLeash.Decide(x, z, area,
                     mixed, me.x, me.z, target.x, target.z, areaPlaceWalk);
-                if (answer.Kind == AreaLeashKind.None)
+                if (answer.Kind == AreaLeashKind.Free)
                 {
                     return false;
                 }

@@ -145,7 +145,7 @@ public sealed partial class CompanionAI : BaseAI
         if (!act && !obsBook.MayAnnounce(id, now)) return; // same blocker too soon: quiet
         body.Status = text;
         CompanionDiagnostics.Record(body, "obstacle-" + code, text);
-        CompanionStatusReporter.Note(this, ActivityHintKind.Blocked, text);
+        CompanionStatusReporter.Note(this, ActivityHintKind.NoPath, text);
         // The memory key joins the navigation command and the blocker id, one event per blocker
         // per command.
         if (memory && dialogue != null)

@@ -244,7 +244,7 @@ namespace Altarex.Valheim.LivingCompanion
         private BossBlockLatch bossBlock;
         private Attack bossBlockAbandonedAttack;
         private Attack bossBlockLoggedAttack;
-        private BossBlockAction bossBlockLoggedAction = BossBlockAction.None;
+        private BossBlockAction bossBlockLoggedAction = BossBlockAction.Legacy;
         private bool campWasDriving;
         private GuardView enemyGuard;
         private Character guardFar;

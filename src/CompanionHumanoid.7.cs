@@ -193,7 +193,7 @@ namespace Altarex.Valheim.LivingCompanion
                     : target.RequiredSkill == Skills.SkillType.Axes
                         ? PluginText.F("body.chopping_needs_a_working_axe_of_my_own_of_level", target.ToolTier, SpeciesAxe(target))
                         : PluginText.F("body.mining_needs_a_working_pickaxe_of_my_own_of", target.ToolTier);
-                CompanionStatusReporter.Note(this, ActivityHintKind.OwnTool, reason);
+                CompanionStatusReporter.Note(this, ActivityHintKind.NoTool, reason);
                 if (owned != null)
                 {
                     CompanionDiagnostics.Record(this, "harvest-tool-reject", ToolRejectWhy(owned, target));

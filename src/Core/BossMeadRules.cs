@@ -17,5 +17,25 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 default: return BossMeadKind.Health;
             }
         }
+
+        /// <summary>
+        /// A drink's grade from its prefab name: Major 3, Medium and Lingering 2, Minor or an
+        /// ungraded drink 1, no name 0.
+        /// </summary>
+        public static int Strength(string prefab)
+        {
+            if (string.IsNullOrEmpty(prefab)) return 0;
+            if (prefab.IndexOf("Major", System.StringComparison.OrdinalIgnoreCase) >= 0) return 3;
+            if (prefab.IndexOf("Medium", System.StringComparison.OrdinalIgnoreCase) >= 0
+                || prefab.IndexOf("Lingering", System.StringComparison.OrdinalIgnoreCase) >= 0) return 2;
+            return 1;
+        }
+
+        /// <summary>
+        /// The rank a drink is picked by, higher first: the strongest first when strongFirst, else
+        /// the weakest first so the strong ones are kept for the fight.
+        /// </summary>
+        public static int Preference(string prefab, bool strongFirst)
+            => strongFirst ? Strength(prefab) : -Strength(prefab);
     }
 }
