@@ -44,5 +44,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Updated,
         Unchanged,
         Full,
+        NotFound,
     }
 }
