@@ -129,5 +129,57 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreIR
             }
             Assert.Equal(expected, LongTripRules.Recall(f, s));
         }
+
+        // 1000 m from home; a confirmed pair with its entry 30 m away and its exit 20 m from home.
+        static PortalTripFacts FarAway() => new PortalTripFacts
+        {
+            Npc = new PortalPoint(1000f, 30f, 0f), Base = new PortalPoint(0f, 30f, 0f), CargoTeleportable = true,
+            BlockingItems = "", SecondsSinceLastTransit = float.PositiveInfinity,
+        };
+
+        static PortalTripPair[] Pairs(bool confirmed = true, bool allowsAll = false) => new[]
+        {
+            new PortalTripPair { Entry = new PortalPoint(970f, 30f, 0f), Exit = new PortalPoint(20f, 30f, 0f), Tag = "home", Confirmed = confirmed, AllowsAllItems = allowsAll },
+        };
+
+        [Fact]
+        public void AFarCompanionGoesHomeThroughAKnownPortalPair()
+        {
+            PortalTripChoice c = PortalTripPlanner.BackLeg(Pairs(), FarAway());
+            Assert.True(c.ViaPortal);
+            Assert.Equal(0, c.Pair);
+            Assert.Equal(62f, c.CostMeters, 1);
+        }
+
+        [Theory]
+        [InlineData("near", PortalTripReason.NotShorter)]
+        [InlineData("unconfirmed", PortalTripReason.NoPair)]
+        [InlineData("cargo", PortalTripReason.Cargo)]
+        [InlineData("boss", PortalTripReason.BossBlocked)]
+        [InlineData("soon", PortalTripReason.Interval)]
+        public void TheWayHomeIsWalkedWhenThePortalDoesNotServe(string why, PortalTripReason expected)
+        {
+            var f = FarAway();
+            var pairs = Pairs();
+            switch (why)
+            {
+                case "near": f.Npc = new PortalPoint(60f, 30f, 0f); break;
+                case "unconfirmed": pairs = Pairs(confirmed: false); break;
+                case "cargo": f.CargoTeleportable = false; f.BlockingItems = "CopperOre"; break;
+                case "boss": f.BossBlocks = true; break;
+                case "soon": f.SecondsSinceLastTransit = 5f; break;
+            }
+            PortalTripChoice c = PortalTripPlanner.BackLeg(pairs, f);
+            Assert.False(c.ViaPortal);
+            Assert.Equal(expected, c.Reason);
+        }
+
+        [Fact]
+        public void AnAllowAllPortalCarriesOre()
+        {
+            var f = FarAway();
+            f.CargoTeleportable = false;
+            Assert.True(PortalTripPlanner.BackLeg(Pairs(allowsAll: true), f).ViaPortal);
+        }
     }
 }
