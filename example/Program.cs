@@ -7,7 +7,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
     {
         public static void Main(string[] args)
         {
-            Console.WriteLine("Living Companion example host");
+            System.Console.WriteLine("Living Companion example host");
         }
     }
 }

@@ -17,7 +17,7 @@ namespace BepInEx.Configuration
         public void SetSerializedValue(string value)
         {
             try { BoxedValue = TomlValue.Read(value, SettingType); }
-            catch (Exception e) { Console.WriteLine("[Warning:   BepInEx] Config value of setting \"" + Definition + "\" could not be parsed and will be ignored. Reason: " + e.Message + "; Value: " + value); }
+            catch (Exception e) { System.Console.WriteLine("[Warning:   BepInEx] Config value of setting \"" + Definition + "\" could not be parsed and will be ignored. Reason: " + e.Message + "; Value: " + value); }
         }
         protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
         protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);

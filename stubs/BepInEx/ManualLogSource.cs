@@ -7,7 +7,7 @@ namespace BepInEx.Logging
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
-        public void Log(LogLevel level, object data) => Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
+        public void Log(LogLevel level, object data) => System.Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);

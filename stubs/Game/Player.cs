@@ -98,5 +98,5 @@ public class Player : Humanoid
     public bool HitWhileDodging() => InDodge();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TakeInput() => !Menu.IsVisible() && !InventoryGui.IsVisible() && !TextInput.IsVisible();
+    public bool TakeInput() => !Console.IsVisible() && !Menu.IsVisible() && !InventoryGui.IsVisible() && !TextInput.IsVisible();
 }

@@ -1,7 +1,7 @@
 // Stand-in for the game: Recipe, what an item costs to craft and where.
 using UnityEngine;
 
-public class Recipe : UnityEngine.Object
+public class Recipe : UnityEngine.ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;

@@ -1,7 +1,7 @@
 // Stand-in for the game: StatusEffect, a timed effect on a character.
 using UnityEngine;
 
-public class StatusEffect : UnityEngine.Object
+public class StatusEffect : UnityEngine.ScriptableObject
 {
     public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4, TamingBoost = 8 }
 

@@ -5,9 +5,9 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception e) => Console.Error.WriteLine(e);
+        public static void Log(object message) => System.Console.WriteLine(message);
+        public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
+        public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
+        public static void LogException(Exception e) => System.Console.Error.WriteLine(e);
     }
 }
