@@ -43,6 +43,23 @@ public class Player : Humanoid
     }
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
 
+    // The local player hovers the nearest interactable it faces within reach; the "Use" key interacts with it.
+    GameObject m_hovering;
+    public GameObject GetHoverObject() => m_hovering;
+    void Update()
+    {
+        if (this != m_localPlayer) return;
+        m_hovering = null;
+        float best = 3f;
+        foreach (var b in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            if (!(b is Interactable) || b.gameObject == gameObject) continue;
+            Vector3 to = b.transform.position - transform.position;
+            if (to.magnitude < best && Vector3.Dot(transform.forward, to.normalized) > 0.7f) { best = to.magnitude; m_hovering = b.gameObject; }
+        }
+        if (m_hovering != null && TakeInput() && ZInput.GetButtonDown("Use")) m_hovering.GetComponent<Interactable>().Interact(this, false, false);
+    }
+
     public static List<Player> GetAllPlayers() => s_players;
     public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
     {
@@ -73,7 +90,6 @@ public class Player : Humanoid
     public override Skills GetSkills() => GetComponent<Skills>();
     public override bool IsEncumbered() => m_inventory.GetTotalWeight() > m_maxCarryWeight;
     public bool InBed() => m_inBed;
-    public GameObject GetHoverObject() => null;
     public Ship GetControlledShip() => null;
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showAmountOne = false)
