@@ -303,7 +303,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             if (places == null) return result;
             foreach (var place in places)
             {
-                if (place == null || place.Condition != MapMarkerCondition.Current) continue;
+                if (place == null || place.Condition != ObservedPlaceCondition.Present) continue;
                 if (!MapMarkerRules.TryClassify(place, out _, out var subkind) || subkind == MapMarkerSubkind.None) continue;
                 result.Add(new TalkPlace(subkind, place.X, place.Z, place.LastObservedTicks));
             }
