@@ -140,5 +140,31 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreC
         [InlineData(CommanderRole.Trusted, 42, false)]
         public void CommandsNeedTheRoleTheirClassAsks(CommanderRole role, int mode, bool allowed)
             => Assert.Equal(allowed, CommanderPolicy.AllowsMode(role, mode));
+
+        [Fact]
+        public void LowHealthIsRemarkedOnceUntilHealthRecovers()
+        {
+            var engine = new CompanionRemarkEngine();
+            var f = new CompanionRemarkFacts { Alive = true, Deliverable = true, HealthFraction = 0.3f };
+
+            Assert.Equal(CompanionRemarkKind.LowHealth, Assert.Single(engine.Poll(f, 1.0)).Kind);
+            Assert.Empty(engine.Poll(f, 2.0));
+            f.HealthFraction = 0.7f;
+            engine.Poll(f, 3.0);
+            f.HealthFraction = 0.2f;
+            Assert.Single(engine.Poll(f, 4.0));
+        }
+
+        [Fact]
+        public void AmmoRunningOutIsRemarkedOnlyAfterItWasThere()
+        {
+            var engine = new CompanionRemarkEngine();
+            var f = new CompanionRemarkFacts { Alive = true, HealthFraction = 1f, HasRanged = true, Ammo = 0 };
+            Assert.Empty(engine.Poll(f, 1.0));
+            f.Ammo = 3;
+            Assert.Equal(CompanionRemarkKind.AmmoLow, Assert.Single(engine.Poll(f, 2.0)).Kind);
+            f.Ammo = 0;
+            Assert.Equal(CompanionRemarkKind.AmmoOut, Assert.Single(engine.Poll(f, 3.0)).Kind);
+        }
     }
 }
