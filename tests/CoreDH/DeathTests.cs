@@ -81,5 +81,48 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreDH
             Assert.Equal(38, item.DurabilityPercent);
             Assert.Equal(-1, DeathWornCapture.Item("Wood", 5, 1, false, false, false, 0f, 0f).DurabilityPercent);
         }
+
+        static DeathIncident Earlier(float x, float z)
+        {
+            var i = Incident();
+            i.Id = DeathIncident.NewId();
+            i.X = x; i.Z = z;
+            i.Killer = null;
+            i.Lethal = new DeathDamageSource { Kind = DeathSourceKind.Drowning, Name = "Water" };
+            return i;
+        }
+
+        static DeathRecoveryFacts Facts(DeathIncident incident, params DeathIncident[] others) => new DeathRecoveryFacts
+        {
+            Incident = incident, StartX = 5, StartZ = -75, StartY = 30, SiteLoaded = true, ThreatsNow = 0, Others = others,
+        };
+
+        [Fact]
+        public void RecoveryHoldsForABossKillerUnlessTheCommanderComes()
+        {
+            DeathIncident incident = Incident();
+            incident.Killer.Boss = true;
+            DeathRecoveryPlan alone = DeathRecoveryPlanner.Plan(Facts(incident));
+            Assert.True(alone.KillerGuard);
+            Assert.True(alone.NeedsEscort);
+            Assert.Equal("death.rec.boss", alone.RefusalKey);
+        }
+
+        [Fact]
+        public void RecoveryRouteBendsAroundAnEarlierDeath()
+        {
+            DeathIncident incident = Incident();
+            incident.Killer = null;
+            incident.Lethal = new DeathDamageSource { Kind = DeathSourceKind.Fall, Name = "Fall" };
+            DeathRecoveryPlan plan = DeathRecoveryPlanner.Plan(Facts(incident, Earlier(5, -40)));
+            Assert.True(plan.Allowed);
+            Assert.True(plan.AvoidedHotspot);
+            Assert.Equal(1, plan.HotspotDeaths);
+            Assert.True(plan.HasWaypoint);
+            Assert.True(System.Math.Abs(plan.WaypointX - 5f) >= 20f);
+
+            DeathRecoveryPlan clear = DeathRecoveryPlanner.Plan(Facts(incident, Earlier(200, 200)));
+            Assert.False(clear.AvoidedHotspot || clear.ThroughHotspot);
+        }
     }
 }
