@@ -71,7 +71,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// <summary>True when the item is gathered by tapping a root.</summary>
         public static bool IsTapItem(string item)
         {
-            MistlandsWay[] ways = MistlandsGatherRules.WaysOf(item);
+            MistlandsWay[] ways = MistlandsGatherRules.WaysOf(item).ToArray();
             for (int i = 0; i < ways.Length; i++)
             {
                 if (ways[i].Method == MistlandsMethod.TapSap)
