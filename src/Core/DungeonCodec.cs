@@ -19,7 +19,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public const int DigestBytes = 32;
         public const int MinimumBytes = 64;
         public const int MaximumBytes = 32 * 1024;
-        public const int MaximumList = 24;
+        public const int MaximumList = 64;
         public const int MaximumVisited = 1024;
         public const int MaximumHandled = 160;
 
