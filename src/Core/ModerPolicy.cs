@@ -158,8 +158,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
     {
         // Breath and volley cones.
         public float BreathRange = 30f;
-        public float BreathSweep = 60f;
-        public float BreathSpread = 10f;
+        public float BreathSweep = 20f;
+        public float BreathSpread = 5f;
         public float BreathHalfWidth = 2f;
         public float VolleyRange = 40f;
         public float VolleyHalfAngle = 15f;
