@@ -535,7 +535,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             {
                 // Candidates need a damaging primary, no ammo and a tier within maxTier. Prefabs
                 // containing "Cheat" are dropped.
-                if (candidate.Obtain == AtlasObtain.Unobtainable || candidate.Primary == null || candidate.Damage.Total <= 0f
+                if (candidate.Obtain == AtlasObtain.None || candidate.Primary == null || candidate.Damage.Total <= 0f
                     || candidate.AmmoType.Length > 0 || candidate.Tier > maxTier || candidate.Prefab.IndexOf("Cheat", StringComparison.Ordinal) >= 0)
                 {
                     continue;
