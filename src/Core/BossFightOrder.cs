@@ -1,9 +1,10 @@
 namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
-    /// One tick's order from the boss-fight director: the mode it is in, whether to attack and
-    /// what, where to move, whether to run or eat, the abort cause when the fight is given up,
-    /// and a short reason for the journal.
+    /// One tick's order of the boss fight director: the mode it is in, whether an attack is
+    /// allowed and on what, where to move and whether to run, whether to eat, rest or see to
+    /// upkeep, whether the bow's window is open, whether to walk until the boss is in sight, the
+    /// abort cause once the fight is given up, and why.
     /// </summary>
     public struct BossFightOrder
     {
@@ -13,6 +14,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public BossMove Move;
         public bool Run;
         public bool Eat;
+        public bool Rest;
+        public bool Upkeep;
+        public bool BowWindow;
+        public bool IntoSight;
         public BossAbortCause Abort;
         public string Why;
     }

@@ -1,5 +1,8 @@
-namespace Altarex.Valheim.LivingCompanion.Core
+namespace Altarex.Valheim.LivingCompanion.Core;
+
+/// <summary>What the companion strikes in a boss fight: the boss, or a summoned add.</summary>
+public enum BossTarget
 {
-    /// <summary>What a boss-fight order strikes at: the boss itself (the default) or one of its summons.</summary>
-    public enum BossTarget : byte { Boss, Summon }
+    Boss,
+    Summon,
 }
