@@ -492,11 +492,18 @@ namespace Altarex.Valheim.LivingCompanion
             gearLastHold = plan.Hold;
             NoteToolDecision(situation, plan);
             if (plan.Empty) { journal = plan.Detail; return false; }
-            if (holdDraw) StopCombatDraw();
+            if (holdDraw)
+            {
+                // A draw near its release is let fly; a draw is dropped at most once a gap.
+                if (GetAttackDrawPercentage() >= GearDrawKeepFraction || now - gearDrawDroppedAt < GearDrawDropGap)
+                { journal = plan.Detail; return false; }
+                StopCombatDraw();
+                gearDrawDroppedAt = now;
+            }
             int applied = Gear.Apply(gearBody ?? (gearBody = new GearBodyAdapter(this)), plan, now, ordered);
             journal = plan.Detail;
             if (applied == 0) return false;
-            gearSwapHoldUntil = now + plan.HandsEquipSeconds;
+            gearSwapHoldUntil = now + Math.Max(GearSwapHoldSeconds, plan.HandsEquipSeconds);
             if (m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(GearKey, Gear.Persisted);
             CompanionDiagnostics.Record(this, "gear", situation + ": " + applied + " step(s); " + plan.Detail);
             return true;
