@@ -386,7 +386,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (!BrewingRuntimePolicy.Enabled) return DialogueExecutionResult.Rejected(Text("off"));
             if (!player || player != Player.m_localPlayer || !body.CanInteractLocally() || player.GetPlayerID() != body.Commander || !ActorReady(out string why)) return DialogueExecutionResult.Rejected(Text("authority"));
             if (!SpokenRight) return DialogueExecutionResult.Rejected(Text("right"));
-            if ((body.Mode != CompanionMode.Idle && body.Mode != CompanionMode.Stay && body.Mode != CompanionMode.Guard)
+            if ((body.Mode != CompanionMode.Follow && body.Mode != CompanionMode.Stay && body.Mode != CompanionMode.Guard)
                 || GetComponent<CompanionCampaign>()?.Open == true || GetComponent<CompanionGoalLoop>()?.Open == true || GetComponent<CompanionCharcoal>()?.Open == true) return DialogueExecutionResult.Rejected(Text("busy"));
             // A spoken order is refused while another batch runs or a supply Take is still
             // recorded.
@@ -451,7 +451,7 @@ namespace Altarex.Valheim.LivingCompanion
         {
             return body.StateReady && !body.PersistenceError && !body.Survival.Failed && !body.IsDead() && ZNet.instance != null
                 && ZNet.instance.GetPeerConnections() == 0 && Player.m_localPlayer && !Player.m_localPlayer.IsDead() && Player.m_localPlayer.GetPlayerID() == body.Commander
-                && (body.Mode == CompanionMode.Idle || body.Mode == CompanionMode.Stay || body.Mode == CompanionMode.Guard)
+                && (body.Mode == CompanionMode.Follow || body.Mode == CompanionMode.Stay || body.Mode == CompanionMode.Guard)
                 && GetComponent<CompanionCampaign>()?.Open != true && GetComponent<CompanionGoalLoop>()?.Open != true && GetComponent<CompanionCharcoal>()?.Open != true;
         }
         public void ServiceSpoken(float dt, bool threat)

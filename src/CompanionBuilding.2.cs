@@ -846,7 +846,7 @@ namespace Altarex.Valheim.LivingCompanion
                 block == BuildStructureBlock.Interrupted);
             // The camp moves only after a place block when nothing stands yet, meaning no phase is
             // done and no bench is up. Moving then would leave built parts behind.
-            bool resettled = kind == CampKeeping.BlockKind.Place && campDone == 0
+            bool resettled = kind == CampKeeping.BlockKind.Site && campDone == 0
                 && !(campLast != null && (campLast.Standing & CampParts.Bench) != 0);
             if (resettled)
             {

@@ -856,7 +856,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 // Detail is appended only for outcomes where the planner's reason helps explain a
                 // refusal.
-                if (result.Outcome != FieldShelterOutcome.Planned)
+                if (result.Outcome != FieldShelterOutcome.Ready)
                 {
                     status = FS(
                         FieldShelterTexts.KeyOf(result.Outcome),

@@ -420,7 +420,7 @@ public sealed partial class CompanionBuilding
         if (campLookOnly)
         {
             // Dry run: the verdict is known already.
-            return camp.Outcome != Core.CampOutcome.Work
+            return camp.Outcome != Core.CampOutcome.Ready
                     ? CampStep.Done : CampStep.Working;
         }
 
@@ -469,7 +469,7 @@ public sealed partial class CompanionBuilding
 
         // Weight is checked only when work or materials are due. A failed inventory read returns
         // false and never refuses.
-        bool watchPack = camp.Outcome == Core.CampOutcome.Work
+        bool watchPack = camp.Outcome == Core.CampOutcome.Ready
             || camp.Outcome == Core.CampOutcome.NeedMaterials;
         if (watchPack && SafeEncumbered(out var packKg, out var limitKg))
         {
@@ -533,7 +533,7 @@ public sealed partial class CompanionBuilding
             return CampStep.Working;
         }
 
-        if (camp.Outcome != Core.CampOutcome.Work)
+        if (camp.Outcome != Core.CampOutcome.Ready)
         {
             text = CT(Core.CampTexts.KeyOf(camp.Outcome),
                 Core.CampTexts.ArgsOf(camp, nm, 35f, CampEnglish));

@@ -126,7 +126,7 @@ namespace Altarex.Valheim.LivingCompanion
                 parts.Add(new StationBatchPart(needs, provides, part.Status == BuildingPartStatus.Existing));
             }
             StationCut cut = StructureStationRules.Cut(parts);
-            if (cut.Kind == StationCutKind.None) return false;
+            if (cut.Kind == StationCutKind.Clear) return false;
             if (cut.Keep > 0)
             {
                 CompanionDiagnostics.Record(body, "structure-station",

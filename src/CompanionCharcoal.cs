@@ -306,7 +306,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
 
                 var mode = body.Mode;
-                bool idlePost = mode == CompanionMode.Ask || mode == CompanionMode.Stay || mode == CompanionMode.Guard;
+                bool idlePost = mode == CompanionMode.Follow || mode == CompanionMode.Stay || mode == CompanionMode.Guard;
                 var action = loop.Step(this, DecisionSeconds, idlePost);
                 Execute(action);
                 if (loop.Dirty) Save();

@@ -789,7 +789,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
             try
             {
-                CompanionStatusReporter.Note(this, ActivityHintKind.WorkCompleted, text);
+                CompanionStatusReporter.Note(this, ActivityHintKind.Finished, text);
             }
             catch (Exception) { }
             QueueNotes(finished, text);

@@ -92,7 +92,7 @@ namespace Altarex.Valheim.LivingCompanion
             CompanionMode mode = kind == DialogueIntentKind.Guard
                 ? CompanionMode.Guard
                 : kind == DialogueIntentKind.Stay ? CompanionMode.Stay
-                : kind == DialogueIntentKind.Follow ? CompanionMode.Follow : CompanionMode.Invalid;
+                : kind == DialogueIntentKind.Follow ? CompanionMode.Follow : (CompanionMode)(-1);
             if (!body.CommandAsTrusted(mode, out string refusal))
             {
                 return DialogueExecutionResult.Rejected(refusal);

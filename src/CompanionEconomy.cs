@@ -2108,7 +2108,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (!EconomyInventory.Craft(EconomyInventory.Copy(body.GetInventory()), recipe, body.Commander, body.GetHoverName(), false))
                 return false;
             var step = building.RequestCamp(new CampOptions(), transform.position, out string text);
-            if (step == CampStep.Working || step == CampStep.Ready)
+            if (step == CampStep.Working || step == CampStep.Done)
             {
                 craftTimer = 0f;
                 status = text;

@@ -186,7 +186,7 @@ internal sealed class CompanionEnvironment
         SEMan sem = body.GetSEMan();
         StatusEffect current = sem.GetStatusEffect(SEMan.s_statusEffectRested);
         if (RestedKeepRules.Decide(true, rested != null, current != null,
-                current != null ? current.GetRemaningTime() : 0f) == RestedKeepRules.Action.Nothing)
+                current != null ? current.GetRemaningTime() : 0f) == RestedKeepAction.None)
         { return; }
         // The template is copied lazily from the native Rested effect and then reused.
         if (restedTemplate == null) { restedTemplate = CopyStats(rested); }

@@ -718,7 +718,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
             // First match wins: completed, then tool, capacity and path problems, then any
             // progress; a run that did nothing reports nothing found.
-            ActivityHintKind hint = finished.Outcome == FarmOutcome.Completed
+            ActivityHintKind hint = finished.Outcome == FarmOutcome.Complete
                 ? ActivityHintKind.Finished
                 : finished.Reason == FarmRefusal.NoTool || finished.Reason == FarmRefusal.ToolWorn
                     ? ActivityHintKind.NoTool
@@ -2219,7 +2219,7 @@ namespace Altarex.Valheim.LivingCompanion
             // plant registry or the garden accounting
             bool foreign = ForestryRules.ForSapling(pending.Sapling) != null
                 || FarmCatalog.FindTree(pending.Sapling) != null;
-            if (resolution == FarmPendingResolution.Adopt && !foreign)
+            if (resolution == FarmPendingResolution.AdoptPlant && !foreign)
             {
                 ZDOID id = view.GetZDO().m_uid;
                 state.AddPlant(new FarmPlantEntry

@@ -180,7 +180,7 @@ namespace Altarex.Valheim.LivingCompanion
             // Core classification decides; native only needs the bindings present.
             if (!FishingSettings.InstallPatches()) return "fishing.refuse.nobinding";
             FishingRodState rod = driver.PrepareRod(false);
-            if (rod == FishingRodState.NoRod) return "fishing.refuse.norod";
+            if (rod == FishingRodState.Missing) return "fishing.refuse.norod";
             if (rod == FishingRodState.Broken) return "fishing.refuse.rodbroken";
             if (rod == FishingRodState.Unsupported) return "fishing.refuse.norodparts";
             if (driver.CountBait() < 1) return "fishing.refuse.nobait";
@@ -224,7 +224,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (driver == null || driver.CatchHeld) return false;
             FishingRodState state = driver.PrepareRod(false);
             // Any rod state except these three counts as ready for the checker.
-            rodReady = state != FishingRodState.NoRod
+            rodReady = state != FishingRodState.Missing
                 && state != FishingRodState.Broken && state != FishingRodState.Unsupported;
             bait = driver.CountBait();
             // Water is only searched when both a usable rod and bait are present.
@@ -391,7 +391,7 @@ namespace Altarex.Valheim.LivingCompanion
                 ModeOk = ModeAllowsOrder(body.Mode),
                 Danger = needs.RequiresShelter || needs.RequiresRecovery || needs.UnsafeEnvironment,
                 Night = FishingSettings.DaylightOnly && EnvMan.IsNight(),
-                HasRod = rod != FishingRodState.NoRod && rod != FishingRodState.Broken
+                HasRod = rod != FishingRodState.Missing && rod != FishingRodState.Broken
                     && rod != FishingRodState.Unsupported,
                 RodBroken = rod == FishingRodState.Broken,
                 RodReady = rod == FishingRodState.Ready,
@@ -438,7 +438,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 lastStopSerial = d.StopSerial;
                 if (d.LastRefusal == FishingRuntimeAdmission.Threat) run.NoteThreatInterrupt();
-                if (d.Status.Length != 0 && d.LastRefusal != FishingRuntimeAdmission.None)
+                if (d.Status.Length != 0 && d.LastRefusal != FishingRuntimeAdmission.Ready)
                     lastRefusal = d.Status;
             }
             FishingOrderInput input = Observe(d, needs);

@@ -649,7 +649,7 @@ namespace Altarex.Valheim.LivingCompanion
                     : "";
                 status = PluginText.F("forage.gathering_finished_actually_picked_up",
                     collected, targetLimit, beyondTask, GatherSummaryTail());
-                CompanionStatusReporter.Note(this, ActivityHintKind.WaitingPlayer, status);
+                CompanionStatusReporter.Note(this, ActivityHintKind.Finished, status);
                 return false;
             }
             if (!following && filter != null &&
@@ -708,7 +708,7 @@ namespace Altarex.Valheim.LivingCompanion
                 if (hasTargetCounterpart && scanFacts.PathPending == 0) { return false; }
                 status = ForagingSearchReport.NoTarget(scanFacts, SearchCoverage(hasTargetCounterpart),
                     scopeRadius, collected, targetLimit);
-                CompanionStatusReporter.Note(this, ActivityHintKind.NoObjectFound, status);
+                CompanionStatusReporter.Note(this, ActivityHintKind.NothingFound, status);
                 return false;
             }
             destination = target.transform.position;
@@ -730,7 +730,7 @@ namespace Altarex.Valheim.LivingCompanion
                 nextScan = Time.unscaledTime + 1f;
                 GetComponent<CompanionAI>()?.ResetForageNavigationForSearch();
                 status = PluginText.F("forage.the_target_is_found_but_its_path_is_blocked_no", collected, targetLimit);
-                CompanionStatusReporter.Note(this, ActivityHintKind.PathBlocked, status);
+                CompanionStatusReporter.Note(this, ActivityHintKind.NoPath, status);
                 return false;
             }
             // Beyond 2 m the companion only walks. Scope, sight and ownership are checked at close
@@ -786,7 +786,7 @@ namespace Altarex.Valheim.LivingCompanion
                     receiveWeightBlocked)
                 {
                     status = PluginText.T("forage.not_taking_the_stack_the_task_limit_weight_or");
-                    CompanionStatusReporter.Note(this, ActivityHintKind.InventoryFullOrOverweight, status);
+                    CompanionStatusReporter.Note(this, ActivityHintKind.CapacityRefused, status);
                     // Weight or capacity refusals tell the commander once per task and block the
                     // drop for 30 s. A quota refusal does neither.
                     if (receiveWeightBlocked)
@@ -928,7 +928,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (normalAmount > targetLimit - collected || sourceWeightBlocked)
             {
                 status = PluginText.T("forage.not_gathering_the_source_the_whole_yield_does");
-                CompanionStatusReporter.Note(this, ActivityHintKind.InventoryFullOrOverweight, status);
+                CompanionStatusReporter.Note(this, ActivityHintKind.CapacityRefused, status);
                 if (sourceWeightBlocked) { PackFullOnce(); }
                 BlockTarget(plant);
                 plant = null;
@@ -1173,7 +1173,7 @@ namespace Altarex.Valheim.LivingCompanion
                 float distance = Vector3.Distance(transform.position, loose.transform.position);
                 bool visible = Visible(loose);
                 ForageSelection selection = ForagingTargetPerception.Classify(true, visible, distance);
-                if (selection == ForageSelection.HiddenBeyondPerception)
+                if (selection == ForageSelection.Rejected)
                 {
                     scanFacts.HiddenBeyondPerception++; continue;
                 }
@@ -1703,7 +1703,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (nativeTool == null && loose.Count < 2 && zones.Count == 0
                 && !conditions.IsNight && !conditions.IsWet && !conditions.IsCold
                 && !GatherLoadRules.AtDepositLine(in load, YieldPrioritySettings.DepositFraction))
-            { board.Loose.Note(plant.GetInstanceID(), nativeHarvestPresentation ? SourceYieldReason.Harvest : SourceYieldReason.OnTheWay, YieldBypassReason.None); return; }
+            { board.Loose.Note(plant.GetInstanceID(), nativeHarvestPresentation ? SourceYieldReason.ToolSource : SourceYieldReason.OnTheWay, YieldBypassReason.None); return; }
             int remainder = OrderRemainder(task, item);
             SourceYieldRequest request = new SourceYieldRequest(true, false, remainder, p.x, p.z,
                 YieldPriorityRuntime.ToolsOf(body));
@@ -1833,7 +1833,7 @@ namespace Altarex.Valheim.LivingCompanion
                 searchFinished = true;
                 status = ForagingSearchReport.NoTarget(scanFacts, SearchCoverage(true),
                     scopeRadius, collected, targetLimit);
-                CompanionStatusReporter.Note(this, ActivityHintKind.NoObjectFound, status);
+                CompanionStatusReporter.Note(this, ActivityHintKind.NothingFound, status);
                 return false;
             }
             if (Time.unscaledTime < searchProbeAfter)

@@ -360,7 +360,7 @@ namespace Altarex.Valheim.LivingCompanion
             // driver.
             if (economy == null || haul == null || !economy.HaulReady(out why)) { return true; }
             CompanionMode mode = body.Mode;
-            if (mode != CompanionMode.None
+            if (mode != CompanionMode.Follow
                 && mode != CompanionMode.Stay
                 && mode != CompanionMode.Guard
                 && mode != CompanionMode.Forage)
@@ -924,7 +924,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 body.TellCommander(text);
             }
-            CompanionStatusReporter.Note(this, ActivityHintKind.Completed, text);
+            CompanionStatusReporter.Note(this, ActivityHintKind.Finished, text);
             pendingMemoryId = "goal:" + goal.Id;
             // The memory text is cut to 180 characters.
             pendingMemoryText = text.Length <= 180 ? text : text.Substring(0, 180);
@@ -1047,7 +1047,7 @@ namespace Altarex.Valheim.LivingCompanion
                 case GoalBlock.NothingFound: kind = ActivityHintKind.NothingFound; break;
                 case GoalBlock.NeedContainer:
                 case GoalBlock.ContainerFull:
-                case GoalBlock.NoCapacity: kind = ActivityHintKind.InventoryIssue; break;
+                case GoalBlock.NoCapacity: kind = ActivityHintKind.CapacityRefused; break;
             }
             // Only blocks with a matching hint kind are noted. The others are only told to the
             // commander.
@@ -1384,7 +1384,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 CompanionMode mode = body.Mode;
                 // Forage is refused here, unlike in ExecutorBusy and TryAcceptPart.
-                if (mode != CompanionMode.None && mode != CompanionMode.Stay && mode != CompanionMode.Guard)
+                if (mode != CompanionMode.Follow && mode != CompanionMode.Stay && mode != CompanionMode.Guard)
                 { return DialogueExecutionResult.Rejected(Cap(T("goal.refuse.mode"))); }
             }
             if (haul.Active || economy.HaulBusy || GetComponent<ProgressionDriver>()?.Active == true
@@ -1562,7 +1562,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (goal != null && !goal.Terminal) { why = "a goal is open"; return false; }
 
             CompanionMode mode = body.Mode;
-            if (mode != CompanionMode.None && mode != CompanionMode.Stay && mode != CompanionMode.Guard && mode != CompanionMode.Forage)
+            if (mode != CompanionMode.Follow && mode != CompanionMode.Stay && mode != CompanionMode.Guard && mode != CompanionMode.Forage)
             { why = "mode " + mode; return false; }
             if (haul.Active || economy.HaulBusy || GetComponent<ProgressionDriver>()?.Active == true
                 || (GetComponent<CompanionBuilding>()?.HasActiveTask ?? false) || body.InventoryMutationLocked)

@@ -333,7 +333,7 @@ namespace Altarex.Valheim.LivingCompanion
             AbandonTarget(0.5f);
             status = PluginText.F("harvest.source_is_temporarily_unavailable_for_s_choosing", name, seconds.ToString("0"), why);
             lastRefusal = status;
-            CompanionStatusReporter.Note(this, ActivityHintKind.RepeatedRefusal, status);
+            CompanionStatusReporter.Note(this, ActivityHintKind.StrikeObstructed, status);
             return false;
         }
 
@@ -383,7 +383,7 @@ namespace Altarex.Valheim.LivingCompanion
             // Feeds the absence clock behind the NothingFound outcome.
             NoteNoSource(true, status);
             // The reporter only hears of a settled empty scan, never of a retry.
-            if (!NativeHarvestTargets.LastScanRetry) CompanionStatusReporter.Note(this, ActivityHintKind.WaitingForReachableSource, status);
+            if (!NativeHarvestTargets.LastScanRetry) CompanionStatusReporter.Note(this, ActivityHintKind.NoPath, status);
             return false;
         }
 
@@ -446,7 +446,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 body.ClearHarvestAttack();
                 status = PluginText.F("harvest.harvesting_finished_physically_picked_up", collected, plan.Limit);
-                CompanionStatusReporter.Note(this, ActivityHintKind.HarvestFinished, status);
+                CompanionStatusReporter.Note(this, ActivityHintKind.Finished, status);
                 return false;
             }
             var foraging = GetComponent<CompanionForaging>();
@@ -500,7 +500,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 body.ClearHarvestAttack();
                 status = lastTerminal;
-                CompanionStatusReporter.Note(this, ActivityHintKind.RepeatedRefusal, status);
+                CompanionStatusReporter.Note(this, ActivityHintKind.StrikeObstructed, status);
                 return false;
             }
             // A rise of the accepted counter is one landed swing, whatever the size of the jump
@@ -610,7 +610,7 @@ namespace Altarex.Valheim.LivingCompanion
                 var repair = GetComponent<CompanionRepair>();
                 if (repair != null && repair.TryBeginForHarvest(target.RequiredSkill, target.ToolTier, plan.Task, ref status))
                 {
-                    if (!repair.Active) CompanionStatusReporter.Note(this, ActivityHintKind.ToolTooWeak, status);
+                    if (!repair.Active) CompanionStatusReporter.Note(this, ActivityHintKind.NoTool, status);
                     return false;
                 }
                 status = HarvestChainAdvice.Explain(this, body, target, plan, status);
@@ -1098,7 +1098,7 @@ namespace Altarex.Valheim.LivingCompanion
             inPlaceDeniedStreak = inPlaceStill = 0f;
             InPlaceEpisodes++;
             CompanionDiagnostics.Record(body, "harvest-inplace", "enter trigger=" + trigger + " usable=" + usable + " logs=" + inPlaceNear.Count + " standingOn=" + standingOn + " sectors=" + sectors + " reach=" + F2(reach) + " from=" + from + " episode=" + InPlaceEpisodes + " npc=" + Vec(body.transform.position));
-            CompanionStatusReporter.Clear(this, ActivityHintKind.RepeatedRefusal);
+            CompanionStatusReporter.Clear(this, ActivityHintKind.StrikeObstructed);
             CompanionStatusReporter.Clear(this, ActivityHintKind.StrikeObstructed);
             CompanionStatusReporter.Clear(this, ActivityHintKind.StrikeOnTerrain);
             // With the target dropped, the next frame picks through InPlaceSelect.
@@ -1130,7 +1130,7 @@ namespace Altarex.Valheim.LivingCompanion
             bool held = HarvestInPlaceRules.BlockedByLogs(standingOn, sectors);
             // Next decides from freed logs, strikes, usable count, episode age and refused count.
             HarvestInPlaceStep step = HarvestInPlaceRules.Next(inPlaceFreed, inPlaceStrikes, usable, now - inPlaceSince, inPlaceRefused.Count);
-            if (step != HarvestInPlaceStep.Continue)
+            if (step != HarvestInPlaceStep.Strike)
             {
                 ExitInPlace(step, "held=" + held + " usable=" + usable + " sectors=" + sectors + " standingOn=" + standingOn);
                 return false;
@@ -1927,12 +1927,12 @@ namespace Altarex.Valheim.LivingCompanion
             string need = NativeToolGate.NeedMessage(packSkill, packTier);
             // For a known tree kind, the generic need message is replaced by the axe note for that
             // tree. Any text the gate added after the generic need is kept.
-            if (packSkill == NativeToolSkill.Axes && TreeKindRules.KindOf(packName) != TreeKindRules.Kind.None)
+            if (packSkill == NativeToolSkill.Axes && TreeKindRules.KindOf(packName) != TreeKind.None)
                 gate = TreeKindRules.NeedAxe(packName, packTier) + (gate.StartsWith(need, StringComparison.Ordinal) ? gate.Substring(need.Length) : "");
             string done = PluginText.F("harvest.pack_terminal", gate, packName, collected, plan.Limit);
             terminalLatched = true;
             status = lastTerminal = done;
-            CompanionStatusReporter.Note(this, ActivityHintKind.ToolTooWeak, done);
+            CompanionStatusReporter.Note(this, ActivityHintKind.NoTool, done);
             CompanionDiagnostics.Record(body, "harvest-tool-tier", "nothing in reach of the pack: skill=" + packSkill + " tier=" + packTier + " source=" + packName + " vetoed=" + packVetoed);
             return true;
         }
@@ -2400,7 +2400,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 return false;
             }
-            if (verdict != HarvestTrialVerdict.Proceed) return false;
+            if (verdict != HarvestTrialVerdict.Allowed) return false;
 
             // Health is sampled right before the strike; NoteLandedSwing compares against it on
             // landing.

@@ -332,7 +332,7 @@ public sealed class CompanionHaul : MonoBehaviour, IHaulObserver
     // --- readers -----------------------------------------------------------
 
     private static bool ModeAllowsOrder(CompanionMode mode) =>
-        mode == CompanionMode.Assist || mode == CompanionMode.Stay ||
+        mode == CompanionMode.Follow || mode == CompanionMode.Stay ||
         mode == CompanionMode.Guard || mode == CompanionMode.Collect ||
         mode == CompanionMode.Forage;
 
@@ -785,7 +785,7 @@ public sealed class CompanionHaul : MonoBehaviour, IHaulObserver
             });
         }
         if (!goalCaptured)
-            CompanionStatusReporter.Note(this, ActivityHintKind.Completed, lastSummary);
+            CompanionStatusReporter.Note(this, ActivityHintKind.Finished, lastSummary);
     }
 
     /// <summary>Automatic system owner (the mission driver's shape): called
@@ -827,7 +827,7 @@ public sealed class CompanionHaul : MonoBehaviour, IHaulObserver
             && TryBuildPlan(false, true, needs, out var offer, out _, out _) && offer != null)
         {
             nextOffer = Time.time + 30f;
-            CompanionStatusReporter.Note(this, ActivityHintKind.Retry,
+            CompanionStatusReporter.Note(this, ActivityHintKind.CapacityRefused,
                 F("haul.offer", HaulTexts.CargoLine(offer.Cargo, Name)));
         }
         // NotNeeded and NotReady leave the last refusal text unchanged.

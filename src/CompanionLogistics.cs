@@ -816,7 +816,7 @@ public sealed class CompanionLogistics : MonoBehaviour
 
             LoadLoan();
             // No fetch while any loan record exists, so at most one tool is out at a time.
-            if (Loan.State != BorrowState.None) return false;
+            if (Loan.State != BorrowState.Idle) return false;
 
             ToolKind kind;
             switch (skill)
@@ -909,15 +909,15 @@ public sealed class CompanionLogistics : MonoBehaviour
             case ItemDrop.ItemData.ItemType.Bow:
             case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
             case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
-                return GearUpgradeSlot.Weapon;
+                return GearUpgradeSlot.Hands;
             case ItemDrop.ItemData.ItemType.Shield:
-                return GearUpgradeSlot.Shield;
+                return GearUpgradeSlot.OffHand;
             case ItemDrop.ItemData.ItemType.Shoulder:
-                return GearUpgradeSlot.Back;
+                return GearUpgradeSlot.Shoulder;
             case ItemDrop.ItemData.ItemType.Helmet:
-                return GearUpgradeSlot.Head;
+                return GearUpgradeSlot.Helmet;
             case ItemDrop.ItemData.ItemType.Chest:
-                return GearUpgradeSlot.Body;
+                return GearUpgradeSlot.Chest;
             case ItemDrop.ItemData.ItemType.Legs:
                 return GearUpgradeSlot.Legs;
             default:

@@ -471,7 +471,7 @@ namespace Altarex.Valheim.LivingCompanion
             // No cargo, no place or no body: nothing wants the order parked and
             // nothing will become able to start without it.
             if (refusal == HaulRefusal.NoCargo || refusal == HaulRefusal.NoChest
-                || refusal == HaulRefusal.NotHome || refusal == HaulRefusal.RootedHome)
+                || refusal == HaulRefusal.TooFar || refusal == HaulRefusal.Faulted)
             {
                 byProductDue = false;
                 Diag("by-products stay aboard (" + refusal + "): " + Describe(cargo));
