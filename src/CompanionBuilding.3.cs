@@ -123,7 +123,7 @@ public sealed partial class CompanionBuilding : MonoBehaviour
         { SayCamp(CT("camp.keep.giveup", place)); return; }
         if (next.Repair)
         {
-            var outcome = OrderCamp(options, anchor, announce: true, quiet: false);
+            var outcome = OrderCamp(options, anchor, maintenance: true, noGather: false);
             if (!outcome.Success) SayCamp(outcome.Message);
             return;
         }
@@ -147,7 +147,7 @@ public sealed partial class CompanionBuilding : MonoBehaviour
         text = "";
         // While a job runs, its current text is returned and no new order is placed.
         if (campActive) { text = campText; return CampStep.Working; }
-        var outcome = OrderCamp(options, anchor, announce: false, quiet: false);
+        var outcome = OrderCamp(options, anchor, maintenance: false, noGather: false);
         text = outcome.Message;
         // Done means the order succeeded without leaving a job running.
         return outcome.Success ? (campActive ? CampStep.Working : CampStep.Done) : CampStep.Refused;
@@ -495,7 +495,7 @@ public sealed partial class CompanionBuilding : MonoBehaviour
         if (match >= 0)
         {
             // Site 0 is the requested spot, so it gets no moved description.
-            var description = match == 0 ? "" : BuildingSiteSearch.DescribeMoved(BuildingSiteSearch.Distance(match), moved.x, moved.z, history, report: false);
+            var description = match == 0 ? "" : BuildingSiteSearch.DescribeMoved(BuildingSiteSearch.Distance(match), moved.x, moved.z, history, afterCommit: false);
             plan.Reason = Limit(lead + description + StandingNote());
             var prerequisites = BuildingPrerequisiteProbe.Check(body!, plan.Parts.Where(p => p.Status == BuildingPartStatus.Planned).ToList());
             if (!prerequisites.Ready)

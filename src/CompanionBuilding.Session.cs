@@ -464,7 +464,7 @@ namespace Altarex.Valheim.LivingCompanion
                 && !(staged && cause == StructureBlockCause.Materials)
                 && CauseGone(cause);
             // A companion that is busy or in a conversation is passed to the recheck as not free.
-            bool free = body.CanInteractLocally() && !Plugin.IsConversationOpenFor(body);
+            bool free = body.CanInteractLocally() && Plugin.Panel != body;
             StructureRecheckAction action = recheck.Decide(new StructureRecheckFacts(
                 current.Id, cause, true, staged, causeGone, free, current.Done));
             if (action != StructureRecheckAction.Resume) return;

@@ -1006,7 +1006,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // Scout reports remembered in THIS body's dungeon state. One shared adapter would
                 // serve the first companion's memory to every other companion this module lands on.
                 hunt = HuntBossRuntime.Create(
-                    body, ai, new CampaignHuntScoutSink(body),
+                    body, ai, new CampaignHuntScoutSink(body, new HuntScoutBudget(), () => Time.time),
                     rules, CampaignKnowledgeSource.HuntBoss, CampaignKnowledgeSource.HuntBoss);
                 hunt.Register(registry);
             });
@@ -1311,7 +1311,7 @@ namespace Altarex.Valheim.LivingCompanion
                 UnsafeEnvironment = unsafeEnvironment,
                 ThreatNear = ai != null && ai.DungeonThreatNear,
                 InCombat = ai != null && ai.DungeonInCombat,
-                ConversationOpen = Plugin.IsConversationOpenFor(body),
+                ConversationOpen = Plugin.Panel == body,
                 LeaseHeld = body.ExecLease.IsCurrent(token),
                 LeaseEpoch = token.Epoch,
                 DeathRecoveryActive = RecoveryActive(),

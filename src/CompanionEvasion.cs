@@ -722,7 +722,7 @@ internal sealed class CompanionEvasion
             bound = ExplorationEvasionPolicy.DodgeCorridor(index);
             found = ObservedEvasionSite.TryFind(
                 body, preferredDirection.normalized, bound, out destination, out reason, avoid,
-                direct: true);
+                roll: false);
             if (index == 0 && !found) shortRejected = reason;
         }
         if (!found)

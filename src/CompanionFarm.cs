@@ -1524,7 +1524,7 @@ namespace Altarex.Valheim.LivingCompanion
             // Ripe means enabled, active, marked enabled in the pickable's own state, pickable now
             // and not already picked.
             return p != null && p.enabled && p.gameObject.activeInHierarchy
-                && p.GetEnabled == 1 && p.CanBePicked() && !p.GetPicked();
+                && p.GetEnabled() && p.CanBePicked() && !p.GetPicked();
         }
 
         private static string CropId(Pickable p)

@@ -565,7 +565,7 @@ public sealed class CompanionHusbandry : MonoBehaviour
 
         // Only stalled or refused targets are counted and passed to the report.
         int budget = ended.Skips.Count(s =>
-            s.Reason == CollectSkip.Stalled || s.Reason == CollectSkip.Refused);
+            s.Item2 == CollectSkip.Stalled || s.Item2 == CollectSkip.Refused);
         Dictionary<string, int> lying = new(StringComparer.Ordinal);
         if (collectScan != null && collectPlan != null)
         {
@@ -594,7 +594,7 @@ public sealed class CompanionHusbandry : MonoBehaviour
             : "";
         CompanionDiagnostics.RecordDecision(body, "husbandry",
             "collect round end " + end + "; done=" + ended.Done + "/" + ended.Targets
-            + "; skipped=" + string.Join(",", ended.Skips.Select(s => s.Reason))
+            + "; skipped=" + string.Join(",", ended.Skips.Select(s => s.Item2))
             + "; got=" + string.Join(",", got.Select(p => p.Key + ":" + p.Value))
             + "; deposited=" + string.Join(",", deposited.Select(p => p.Key + ":" + p.Value))
             + "; kept=" + string.Join(",", kept.Select(p => p.Key + ":" + p.Value))
@@ -1867,7 +1867,7 @@ public sealed class CompanionHusbandry : MonoBehaviour
                 // animals were skipped.
                 tell = standingPacer.NoteRound(done,
                     StandingFeedPacer.HandReason(end, done,
-                        ended.Skips.Select(s => s.Reason)));
+                        ended.Skips.Select(s => s.Item2)));
                 if (standingPacer.Failures > 0)
                 {
                     nextStandingCheck = Time.time + (float)standingPacer.NextDelaySeconds;
@@ -1881,7 +1881,7 @@ public sealed class CompanionHusbandry : MonoBehaviour
 
         CompanionDiagnostics.Record(body, "husbandry",
             "hand-feed round end " + end + "; fed=" + done + "/" + ended.Targets
-            + "; skipped=" + string.Join(",", ended.Skips.Select(s => s.Reason))
+            + "; skipped=" + string.Join(",", ended.Skips.Select(s => s.Item2))
             + (handStanding
                 ? "; standing: failures=" + standingPacer.Failures
                     + ", next check in "

@@ -94,6 +94,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
     public float GetHealthPercentage() => GetMaxHealth() <= 0f ? 0f : GetHealth() / GetMaxHealth();
     public void Heal(float hp, bool showText = true) { if (!IsDead()) SetHealth(GetHealth() + hp); }
+    protected float m_noiseRange;
+    public void AddNoise(float range) { if (range > m_noiseRange) m_noiseRange = range; }
     public virtual bool IsDead() => m_dead;
     public int GetLevel() => m_level;
     public void SetLevel(int level) { m_level = Mathf.Max(1, level); if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_level, m_level); SetupMaxHealth(); }

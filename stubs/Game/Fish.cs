@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Fish : MonoBehaviour
+public class Fish : MonoBehaviour, IMonoUpdater
 {
     [Serializable]
     public class BaitSetting { public ItemDrop m_bait; public float m_chance; }

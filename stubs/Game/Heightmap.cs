@@ -28,7 +28,7 @@ public class Heightmap : MonoBehaviour
     public bool IsPointInside(Vector3 point, float radius = 0f) => true;
     public float GetWorldHeight(Vector3 point) => WorldGenerator.instance.GetHeight(point.x, point.z);
     public bool GetWorldHeight(Vector3 point, out float height) { height = GetWorldHeight(point); return true; }
-    public Biome GetBiome(Vector3 point) => WorldGenerator.instance.GetBiome(point);
+    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => WorldGenerator.instance.GetBiome(point);
     public bool HaveBiome(Biome biome) => (WorldGenerator.instance.GetBiome(transform.position) & biome) != 0;
     static Vector2i Cell(Vector3 p) => new Vector2i(Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.z));
     public bool IsCultivated(Vector3 worldPoint) => cultivated.Contains(Cell(worldPoint));
