@@ -771,7 +771,7 @@ namespace Altarex.Valheim.LivingCompanion
                 Interrupted = Interrupted()
             }, this);
 
-            string phase = run.Window != FarmScheduleState.Idle ? T(FarmSchedule.Key(run.Window))
+            string phase = run.Window != FarmWindow.Work ? T(FarmSchedule.Key(run.Window))
                 : T(run.Returning ? "farm.phase.returning" : run.Order.Kind == FarmOrderKind.Plant ? "farm.phase.planting" : "farm.phase.harvesting");
             switch (command.Kind)
             {

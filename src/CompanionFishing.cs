@@ -709,7 +709,7 @@ namespace Altarex.Valheim.LivingCompanion
                             LineOfSight = !Physics.Linecast(feet + Vector3.up, fp, Solids()),
                             HasPath = true,
                         };
-                        if (FishingSpotRules.Judge(c, cast, walkLimit) != FishingSpotObstacle.None) continue;
+                        if (FishingSpotRules.Judge(c, cast, walkLimit) != FishingSpotVerdict.Accepted) continue;
                         candidates.Add(c);
                         points.Add(feet);
                         owners.Add(f);

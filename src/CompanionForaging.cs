@@ -1635,7 +1635,7 @@ namespace Altarex.Valheim.LivingCompanion
             int open = Math.Max(0, targetLimit - collected);
             CompanionGoalLoop loop = GetComponent<CompanionGoalLoop>();
             GoalLoopGoal goal = loop != null && loop.Open ? loop.Current : null;
-            bool mine = goal != null && goal.Phase == GoalLoopPhase.Open &&
+            bool mine = goal != null && goal.Phase == GoalPhase.Harvest &&
                 goal.PortionToken == requested && string.Equals(goal.Resource, item, StringComparison.OrdinalIgnoreCase);
             // The remainder comes from an open goal-loop portion only when that goal is open,
             // shares this task's token and names the same item, ignoring case.

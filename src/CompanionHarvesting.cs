@@ -2874,7 +2874,7 @@ namespace Altarex.Valheim.LivingCompanion
         {
             float radX, radZ;
             if (!TreeSafetyRules.FallDirection(stand.x, stand.z, facts.Stump.x, facts.Stump.z, out radX, out radZ)) return true;
-            if (TreeSafetySettings.FallSafety && TreeSafetyRules.AssessPoint(facts.Stump.x, facts.Stump.z, radX, radZ, facts.Length, facts.DownX, facts.DownZ, facts.Slope, stand.x, stand.z) != FallVerdict.OutOfZone) return false;
+            if (TreeSafetySettings.FallSafety && TreeSafetyRules.AssessPoint(facts.Stump.x, facts.Stump.z, radX, radZ, facts.Length, facts.DownX, facts.DownZ, facts.Slope, stand.x, stand.z) != TreeStandVerdict.Safe) return false;
             return !baseProtect
                 || !TreeSafetyRules.BaseInCone(facts.Stump.x, facts.Stump.z, radX, radZ, facts.Length, facts.PieceX, facts.PieceZ, facts.PieceR)
                 && !TreeSafetyRules.BaseInRoll(facts.Stump.x, facts.Stump.z, radX, radZ, facts.Length, facts.DownX, facts.DownZ, facts.Slope, facts.PieceX, facts.PieceZ, facts.PieceR);
@@ -3344,7 +3344,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
             status = settleStatus = TreeSafetyTranslationDefaults.Text(TreeSafetyTexts.KeyOf(decision));
             Vector3 npc = body.transform.position;
-            if (TreeSafetyRules.AssessPoint(settleStump.x, settleStump.z, settleDirX, settleDirZ, settleLength, settleDownX, settleDownZ, settleSlope, npc.x, npc.z) != FallVerdict.OutOfZone)
+            if (TreeSafetyRules.AssessPoint(settleStump.x, settleStump.z, settleDirX, settleDirZ, settleLength, settleDownX, settleDownZ, settleSlope, npc.x, npc.z) != TreeStandVerdict.Safe)
             {
                 // The retreat is picked once per settle and then reused.
                 if (!settleHasRetreat) settleHasRetreat = PickRetreat(out settleRetreat);

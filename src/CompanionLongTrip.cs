@@ -249,7 +249,7 @@ namespace Altarex.Valheim.LivingCompanion
                             StationReady(found), PrivateArea.CheckAccess(place, 0f, false, false));
                         // Only a station whose verdict is Accepted and that is strictly nearer
                         // wins; at equal distance the first one found stays.
-                        if (RepairRules.StationVerdict(in repair, in fact) != RepairPrecondition.Accepted
+                        if (RepairRules.StationVerdict(in repair, in fact) != RepairReason.Ok
                             || metres >= nearest)
                         {
                             continue;

@@ -81,8 +81,10 @@ public class Player : Humanoid
         if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon, showAmountOne);
     }
 
+    public readonly System.Collections.Generic.HashSet<string> m_knownRecipes = new System.Collections.Generic.HashSet<string>();
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
+        if (mode == RequirementMode.IsKnown) return m_knownRecipes.Contains(piece.m_name);
         foreach (var req in piece.m_resources)
             if (req.m_resItem != null && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount) return false;
         return true;
