@@ -307,6 +307,21 @@ namespace Altarex.Valheim.LivingCompanion
             return count;
         }
 
+        /// The last creature or player that hit the body, while that hit is recent enough to
+        /// count for the death; null otherwise.
+        internal DeathKiller RememberedKiller =>
+            Time.time - LastAttackerAt <= DeathDamageLog.WindowSeconds ? LastAttacker : null;
+
+        /// Puts the enemies in sight at the moment of death into the incident: the count
+        /// (-1 when the scan could not run) and the nearest ones.
+        internal void CaptureThreats(DeathIncident incident, Vector3 position)
+        {
+            incident.VisibleThreatCount = ScanThreats(ThreatRange, scratch);
+            incident.Threats.Clear();
+            for (int i = 0; i < scratch.Count && i < DeathIncident.MaximumThreats; i++)
+                incident.Threats.Add(scratch[i]);
+        }
+
         private void Sample(float now)
         {
             try

@@ -1,0 +1,57 @@
+using System.Collections.Generic;
+using Altarex.Valheim.LivingCompanion.Core;
+
+namespace Altarex.Valheim.LivingCompanion
+{
+    /// <summary>
+    /// The stock building pieces (ArchStockCatalog) that this world really has: a piece counts only
+    /// when its prefab is registered with the scene, carries a Piece and is enabled. The others are
+    /// listed in Excluded. Rebuilt when the scene or its prefab count changes.
+    /// </summary>
+    internal sealed class NativeArchCatalog : IArchPieceCatalog
+    {
+        private static NativeArchCatalog cached;
+        private static ZNetScene cachedScene;
+        private static int cachedPrefabs = -1;
+
+        private readonly ArchPieceCatalog pieces;
+        private readonly List<string> excluded;
+
+        private NativeArchCatalog(ArchPieceCatalog pieces, List<string> excluded)
+        {
+            this.pieces = pieces;
+            this.excluded = excluded;
+        }
+
+        /// <summary>Null until the scene exists.</summary>
+        internal static NativeArchCatalog Current()
+        {
+            ZNetScene scene = ZNetScene.instance;
+            if (scene == null) return null;
+            if (cached != null && ReferenceEquals(cachedScene, scene) && cachedPrefabs == scene.m_prefabs.Count) return cached;
+            var excluded = new List<string>();
+            ArchPieceCatalog live = ArchStockCatalog.Default.Without(spec =>
+            {
+                Piece piece = scene.GetPrefab(spec.Prefab)?.GetComponent<Piece>();
+                if (piece != null && piece.m_enabled) return false;
+                excluded.Add(spec.Prefab);
+                return true;
+            });
+            cached = new NativeArchCatalog(live, excluded);
+            cachedScene = scene;
+            cachedPrefabs = scene.m_prefabs.Count;
+            return cached;
+        }
+
+        public IReadOnlyList<ArchPieceSpec> All => pieces.All;
+
+        internal IReadOnlyList<string> Excluded => excluded;
+
+        public string Fingerprint => pieces.Fingerprint;
+
+        public bool TryGet(string prefab, out ArchPieceSpec spec) => pieces.TryGet(prefab, out spec);
+
+        public bool TryFind(ArchRole role, ArchFamily family, int pitch, out ArchPieceSpec spec) =>
+            pieces.TryFind(role, family, pitch, out spec);
+    }
+}
