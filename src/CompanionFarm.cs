@@ -718,7 +718,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
             // First match wins: completed, then tool, capacity and path problems, then any
             // progress; a run that did nothing reports nothing found.
-            ActivityHintKind hint = finished.Outcome == FarmOutcome.Completed
+            ActivityHintKind hint = finished.Outcome == FarmOutcome.Complete
                 ? ActivityHintKind.Finished
                 : finished.Reason == FarmRefusal.NoTool || finished.Reason == FarmRefusal.ToolWorn
                     ? ActivityHintKind.NoTool
@@ -771,7 +771,7 @@ namespace Altarex.Valheim.LivingCompanion
                 Interrupted = Interrupted()
             }, this);
 
-            string phase = run.Window != FarmScheduleState.Idle ? T(FarmSchedule.Key(run.Window))
+            string phase = run.Window != FarmWindow.Work ? T(FarmSchedule.Key(run.Window))
                 : T(run.Returning ? "farm.phase.returning" : run.Order.Kind == FarmOrderKind.Plant ? "farm.phase.planting" : "farm.phase.harvesting");
             switch (command.Kind)
             {
@@ -1524,7 +1524,7 @@ namespace Altarex.Valheim.LivingCompanion
             // Ripe means enabled, active, marked enabled in the pickable's own state, pickable now
             // and not already picked.
             return p != null && p.enabled && p.gameObject.activeInHierarchy
-                && p.GetEnabled == 1 && p.CanBePicked() && !p.GetPicked();
+                && p.GetEnabled() && p.CanBePicked() && !p.GetPicked();
         }
 
         private static string CropId(Pickable p)
@@ -2219,7 +2219,7 @@ namespace Altarex.Valheim.LivingCompanion
             // plant registry or the garden accounting
             bool foreign = ForestryRules.ForSapling(pending.Sapling) != null
                 || FarmCatalog.FindTree(pending.Sapling) != null;
-            if (resolution == FarmPendingResolution.Adopt && !foreign)
+            if (resolution == FarmPendingResolution.AdoptPlant && !foreign)
             {
                 ZDOID id = view.GetZDO().m_uid;
                 state.AddPlant(new FarmPlantEntry

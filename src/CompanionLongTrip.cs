@@ -249,7 +249,7 @@ namespace Altarex.Valheim.LivingCompanion
                             StationReady(found), PrivateArea.CheckAccess(place, 0f, false, false));
                         // Only a station whose verdict is Accepted and that is strictly nearer
                         // wins; at equal distance the first one found stays.
-                        if (RepairRules.StationVerdict(in repair, in fact) != RepairPrecondition.Accepted
+                        if (RepairRules.StationVerdict(in repair, in fact) != RepairReason.Ok
                             || metres >= nearest)
                         {
                             continue;
@@ -471,7 +471,7 @@ namespace Altarex.Valheim.LivingCompanion
             // No cargo, no place or no body: nothing wants the order parked and
             // nothing will become able to start without it.
             if (refusal == HaulRefusal.NoCargo || refusal == HaulRefusal.NoChest
-                || refusal == HaulRefusal.NotHome || refusal == HaulRefusal.RootedHome)
+                || refusal == HaulRefusal.TooFar || refusal == HaulRefusal.Faulted)
             {
                 byProductDue = false;
                 Diag("by-products stay aboard (" + refusal + "): " + Describe(cargo));
