@@ -387,7 +387,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // A fresh GUID in "N" form, 32 hex digits without hyphens, gives each accepted
                 // order its own event id.
                 dialogue?.RecordVerifiedGameEvent(Guid.NewGuid().ToString("N"),
-                    MemoryGameEvent.CommandAccepted, body.Commander, CompanionDialogue.AcceptedNote(intent.Kind));
+                    MemoryGameEvent.CommandAccepted, body.Commander, CompanionDialogue.AcceptedNote(intent.Kind, !body.CanControlLocally()));
                 dialogue?.Flush();
                 CampaignDialogueAdapter.NoteAccepted(body, intent);
             }
