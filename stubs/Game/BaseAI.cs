@@ -64,6 +64,16 @@ public class BaseAI : MonoBehaviour
         m_character.SetLookDir(delta.normalized);
         return false;
     }
+    public static bool CanSeeTarget(Transform me, Vector3 eyePoint, float viewRange, float viewAngle, bool isAlerted, bool mistVision, Character target)
+    {
+        if (me == null || target == null) return false;
+        Vector3 point = target.GetCenterPoint();
+        Vector3 to = point - eyePoint;
+        if (to.magnitude > viewRange) return false;
+        if (!isAlerted && Vector3.Angle(me.forward, to) > viewAngle * 0.5f) return false;
+        if (Physics.Linecast(eyePoint, point, out RaycastHit hit) && hit.collider != null && hit.collider.GetComponentInParent<Character>() != target) return false;
+        return true;
+    }
     public bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_viewRange;
     public bool HavePath(Vector3 target) => Pathfinding.instance == null || Pathfinding.instance.HavePath(transform.position, target, m_pathAgentType);
     public bool IsLookingAt(Vector3 point, float minAngle) { var d = point - transform.position; d.y = 0f; var look = m_character != null ? m_character.GetLookDir() : transform.forward; look.y = 0f; return Vector3.Angle(d, look) < minAngle; }

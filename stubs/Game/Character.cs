@@ -27,6 +27,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_jumpForce = 10f;
     public float m_jumpForceForward;
     public float m_jumpStaminaUsage = 10f;
+    public float m_maxAirAltitude = 1000f;
     public Transform m_eye;
     public Action m_onDeath;
     public Action<float, Character> m_onDamaged;
@@ -142,6 +143,23 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool InDodge() => false;
     public virtual bool IsDodgeInvincible() => false;
     public virtual bool InAttack() => false;
+    protected float m_minorActionUntil = -1f;
+    public bool InMinorAction() => Time.time < m_minorActionUntil;
+    public void Jump(bool force = false)
+    {
+        if (!force && (!IsOnGround() || InAttack() || !HaveStamina(m_jumpStaminaUsage))) return;
+        if (!force) UseStamina(m_jumpStaminaUsage);
+        Vector3 v = m_body != null ? m_body.linearVelocity : Vector3.zero;
+        v.y = m_jumpForce;
+        if (m_body != null) m_body.linearVelocity = v + m_moveDir * m_jumpForceForward;
+        m_zanim?.SetTrigger("jump");
+    }
+    public void ForceJump(Vector3 force, bool useStamina = true)
+    {
+        if (useStamina) { if (!HaveStamina(m_jumpStaminaUsage)) return; UseStamina(m_jumpStaminaUsage); }
+        if (m_body != null) m_body.linearVelocity = force;
+        m_zanim?.SetTrigger("jump");
+    }
     public virtual bool IsBlocking() => false;
     public bool IsStaggering() => false;
     public bool IsTeleporting() => false;

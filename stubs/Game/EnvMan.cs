@@ -16,6 +16,7 @@ public class EnvMan : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
 
     double Seconds() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.timeAsDouble;
+    public int GetDay(double time) => (int)(time / m_dayLengthSec);
     public int GetDay() => (int)(Seconds() / m_dayLengthSec);
     public float GetDayFraction() => (float)(Seconds() % m_dayLengthSec / m_dayLengthSec);
     public static bool IsNight() { if (instance == null) return false; float f = instance.GetDayFraction(); return f < 0.25f || f > 0.75f; }

@@ -31,5 +31,6 @@ public class Fireplace : MonoBehaviour
         if (fuel > 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel - Time.deltaTime / m_secPerFuel));
     }
     public bool IsBurning() => m_infiniteFuel || (m_nview != null && m_nview.GetZDO() != null && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) > 0f);
+    public void SetFuel(float fuel) { if (m_nview != null && m_nview.GetZDO() != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Clamp(fuel, 0f, m_maxFuel)); }
     public bool CanIgnite() => m_igniteInterval > 0f;
 }

@@ -109,7 +109,7 @@ public class Humanoid : Character
         return true;
     }
     public virtual bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false) => item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && (!checkWorldLevel || item.m_worldLevel <= Game.m_worldLevel);
-    protected void DoInteractAnimation(GameObject target) { if (target != null) SetLookDir(target.transform.position - transform.position); m_zanim?.SetTrigger("interact"); }
+    protected void DoInteractAnimation(GameObject target) { if (target != null) SetLookDir(target.transform.position - transform.position); m_zanim?.SetTrigger("interact"); m_minorActionUntil = Time.time + 1f; }
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui) { }
 
     public virtual bool StartAttack(Character target, bool secondaryAttack)

@@ -61,6 +61,7 @@ public class SEMan
     }
     public void ApplyArmorMods(ref float armor) { }
     public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { foreach (var se in m_statusEffects) if (se is SE_Stats s) staminaUse += baseStaminaUse * s.m_attackStaminaUseModifier; if (minZero && staminaUse < 0f) staminaUse = 0f; }
+    public void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { foreach (var se in m_statusEffects) if (se is SE_Stats s) staminaUse += baseStaminaUse * s.m_jumpStaminaUseModifier; if (minZero && staminaUse < 0f) staminaUse = 0f; }
     public void ModifyHomeItemStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { if (minZero && staminaUse < 0f) staminaUse = 0f; }
     public void ModifyRunStaminaDrain(float baseDrain, ref float drain, UnityEngine.Vector3 dir, bool minZero = true) { foreach (var se in m_statusEffects) if (se is SE_Stats s) drain += baseDrain * s.m_runStaminaDrainModifier; if (minZero && drain < 0f) drain = 0f; }
     public void ModifyDodgeStaminaUsage(float baseStaminaUse, ref float staminaUse, bool subtractSkillFactor = true) { if (staminaUse < 0f) staminaUse = 0f; }

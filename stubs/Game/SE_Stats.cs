@@ -12,6 +12,7 @@ public class SE_Stats : StatusEffect
     public Skills.SkillType m_skillLevel2 = Skills.SkillType.None;
     public float m_skillLevelModifier2;
     public float m_attackStaminaUseModifier;
+    public float m_jumpStaminaUseModifier;
     public float m_runStaminaDrainModifier;
     public float m_addMaxCarryWeight;
     public Skills.SkillType m_raiseSkill = Skills.SkillType.None;
