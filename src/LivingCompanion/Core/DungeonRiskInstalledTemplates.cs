@@ -7,7 +7,7 @@ namespace LivingCompanion.Core
         /// when it changes.
         /// </summary>
         public const string AssemblySha256 = "25A0A107DCE4D834C44C2B72D0EAFD5CB7793933BDA81816ACCFA1EA9543DACE";
-        private static readonly DungeonRiskCatalog Catalog;
+        private static readonly DungeonRiskCatalog Catalog = new DungeonRiskCatalog(new DungeonRiskLocation[0], new DungeonRiskPart[0], new DungeonRiskEnemy[0]);
         /// <summary>
         /// Every caller gets the same shared instance.
         /// </summary>
