@@ -5,7 +5,6 @@ using HarmonyLib;
 using UnityEngine;
 using Altarex.Valheim.LivingCompanion.Dialogue;
 using Altarex.Valheim.LivingCompanion.Core;
-using Altarex.Valheim.LivingCompanion.Core.Survival;
 using Altarex.Valheim.LivingCompanion.Core.SkillProgression;
 using Altarex.Valheim.LivingCompanion.Core.SkillPresentation;
 

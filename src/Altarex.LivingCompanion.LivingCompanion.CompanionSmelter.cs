@@ -31,7 +31,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		(bool occluded, bool edge) = Senses(smelter, vector);
 		// Within 2.5 m the smelter counts as reachable without checking a route.
 		bool flag = distance <= 2.5f || MachineRouteReady(smelter, vector);
-		return new SmelterFacts(Worked: true, spec, obs, distance, occluded, val.IsOwner(), edge, roofed, blocked, flag);
+		return new SmelterFacts(found: true, spec, obs, distance, occluded, val.IsOwner(), edge, roofed, blocked, flag);
 	}
 
 	private Smelter FindFor(string ore, string prefab, out string refusal)
@@ -122,7 +122,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 			}
 			else
 			{
-				if (MachineGoal(smelter, need: true, out destination, out stopDistance, out var status) == WorkApproachVerdict.GiveUp)
+				if (MachineGoal(smelter, enforce: true, out destination, out stopDistance, out var status) == WorkApproachVerdict.GiveUp)
 				{
 					job.Interrupt(SmeltReason.Unreachable);
 					return Conclude(out text);
@@ -337,7 +337,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 			return;
 		}
 		SmeltLoadOutcome smeltLoadOutcome = SmeltLoader.Load(this, record, plan, SpecOf(smelter));
-		if (smeltLoadOutcome.Status == SmeltLoadStatus.Committed)
+		if (smeltLoadOutcome.Status == SmeltLoadStatus.Loaded)
 		{
 			smeltJob.LoadCommitted();
 			DetachAfterCommit(smeltJob, record);
@@ -368,13 +368,13 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		SmeltRecord record = smeltJob.Record;
 		if (step.DropIndex < 0 || step.DropIndex >= drops.Count || drops[step.DropIndex] == null)
 		{
-			smeltJob.Collected(counted: false, 0);
+			smeltJob.Collected(ok: false, 0);
 			return;
 		}
 		ItemDrop.ItemData itemData = drops[step.DropIndex].m_itemData;
 		// The step already picked this drop, so it is passed on as known, natural and in reach at
 		// zero distance.
-		SmeltDropFact drop = new SmeltDropFact(step.DropIndex, itemData.m_stack, 0f, 0.0, Known: true, Natural: true, InReach: true);
+		SmeltDropFact drop = new SmeltDropFact(step.DropIndex, itemData.m_stack, 0f, 0.0, true, true, true);
 		SmeltLoader.PickupOutcome pickupOutcome = SmeltLoader.Pickup(this, record, drop);
 		smeltJob.Collected(pickupOutcome.Counted, pickupOutcome.Units);
 		// A pickup that was counted but not saved stops the job, so the record does not run on

@@ -161,7 +161,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (LoadProcessing() && processing != null && (processing.Record.Active || processing.Record.Phase == StationProcessingPhase.Suspended || processing.Record.Held)) return ProcessingStatus();
             if (!EnsureLoaded())
                 return stateFailed ? EconomyLiveText.Format("eco.smelt.state_damaged", stateError) : T("smelt.not_ready");
-            if (job == null || job.Record.Phase == SmeltPhase.None) return T("smelt.status.none");
+            if (job == null || job.Record.Phase == SmeltPhase.Idle) return T("smelt.status.none");
             string text = SmeltTexts.Summary(job.Record, T, Name);
             if (job.Record.Running && status.Length > 0) text += " " + status;
             return text;

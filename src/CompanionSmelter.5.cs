@@ -314,7 +314,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
         // While a wind-powered station is waiting, the wind note replaces the reason text.
         return (state.Phase == StationProcessingPhase.Wait && state.Wind
                    ? text + " " + ProcessingText("stationprocess.wind")
-                   : text + (state.Smelt.Reason == SmeltReason.None ? "" : " " + ReasonText(state.Smelt.Reason))) +
+                   : text + (state.Smelt.Reason == SmeltReason.Ok ? "" : " " + ReasonText(state.Smelt.Reason))) +
                ProcessingHint(state);
     }
 

@@ -705,7 +705,6 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
     private bool sweepNext;
     private bool continuation;
     private CompanionSmelter.FuelFeed? feed;
-    private int roundReceived;
     private Altarex.Valheim.LivingCompanion.Core.StationProcessingSession? processing;
     private CompanionSmelter.ProcessingPort? processingPort;
     private bool processingLoaded;

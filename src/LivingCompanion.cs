@@ -22,9 +22,7 @@ using UnityEngine;
 
 using Altarex.Valheim.LivingCompanion.Core;
 
-using LivingTexts = Altarex.Valheim.LivingCompanion.Core.CompanionTexts;
 
-using Altarex.Valheim.LivingCompanion.Gui;
 
 using Object = UnityEngine.Object;
 

@@ -18,6 +18,11 @@ public static class Cover
         underRoof = Physics.Raycast(startPos, Vector3.up, RayLength);
     }
 
+    public static bool IsUnderRoof(Vector3 startPos)
+    {
+        return Physics.Raycast(startPos, Vector3.up, RayLength);
+    }
+
     // Directions spread over the upper half-sphere and the horizon, as the game samples them.
     private static void Setup()
     {

@@ -4,6 +4,8 @@ namespace Altarex.Valheim.LivingCompanion.Core.Places
     {
         None,
         Present,
+        /// <summary>A danger still there when last seen: the same stored value as Present.</summary>
+        Active = Present,
         Gone,
         Depleted
     }

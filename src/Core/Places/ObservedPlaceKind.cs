@@ -12,6 +12,8 @@ namespace Altarex.Valheim.LivingCompanion.Core.Places
         Flint,
         StoneDeposit,
         TreeGrove,
+        /// <summary>A tree seen on its own; trees group into groves, so the same stored value as TreeGrove.</summary>
+        Wood = TreeGrove,
         CopperOre,
         IronScrap,
         OtherOre,
