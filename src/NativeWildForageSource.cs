@@ -123,7 +123,7 @@ internal static class NativeWildForageSource
                 ZoneSystem.instance == null ||
                 !ZoneSystem.instance.IsZoneLoaded(source.transform.position))
                 return false;
-            if (source.GetEnabled != 1 || source.GetPicked() || !source.CanBePicked() ||
+            if (!source.GetEnabled() || source.GetPicked() || !source.CanBePicked() ||
                 source.m_itemPrefab == null ||
                 source.m_extraDrops is null || !source.m_extraDrops.IsEmpty() ||
                 float.IsNaN(source.m_aggravateRange) ||

@@ -496,7 +496,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
     {
         Other = 0,
         Mergeable = 1,       // single stack within its type's limit
-        Separate = 2         // single, but over the limit: quantity unknowable, dwell
+        Separate = 2,        // single, but over the limit: quantity unknowable, dwell
+        Compatible = Mergeable, // same item and metadata, below its limit: tops up
+        Metadata = 3         // same item, other metadata: takes no more
     }
 
     public enum RouteFault

@@ -34,6 +34,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Done = 1,
         RolledBack = 2,
         Held = 3,
+        RollbackUncertain = 4,
     }
 
     /// <summary>

@@ -29,6 +29,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Pick = 1,
         ToolHit = 2,
         Fell = 3,
+        // The legacy routes' names for the same modes.
+        ChopWood = Fell,
+        Mine = ToolHit,
+        CollectPlant = Pick,
     }
 
     public enum NativeResourceRoute

@@ -151,7 +151,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float GetTimeSinceLastAttack() => Time.time - m_lastAttackTime;
     public float GetStealthFactor() => 1f;
     public GameObject GetVisual() => m_animator != null ? m_animator.gameObject : gameObject;
-    public Collider GetCollider() => GetComponent<Collider>();
+    public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
     public virtual Vector3 GetAimDir(Vector3 fromPoint) => GetLookDir();
     public virtual float GetBodyArmor() => 0f;
     public virtual float GetEquipmentMovementModifier() => 0f;

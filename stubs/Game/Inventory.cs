@@ -191,6 +191,31 @@ public class Inventory
         fromInventory.RemoveItem(item);
         return AddItem(item);
     }
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        amount = Mathf.Min(amount, item.m_stack);
+        if (amount <= 0 || !fromInventory.ContainsItem(item) || x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
+        var at = GetItemAt(x, y);
+        if (at == item) return true;
+        if (at != null)
+        {
+            if (at.m_shared.m_name != item.m_shared.m_name || at.m_quality != item.m_quality) return false;
+            int room = at.m_shared.m_maxStackSize - at.m_stack;
+            if (room <= 0) return false;
+            amount = Mathf.Min(amount, room);
+            at.m_stack += amount;
+            fromInventory.RemoveItem(item, amount);
+            Changed();
+            return true;
+        }
+        var moved = item.Clone();
+        moved.m_stack = amount;
+        moved.m_gridPos = new Vector2i(x, y);
+        m_inventory.Add(moved);
+        fromInventory.RemoveItem(item, amount);
+        Changed();
+        return true;
+    }
     public void MoveAll(Inventory fromInventory)
     {
         foreach (var item in fromInventory.GetAllItems().ToArray())

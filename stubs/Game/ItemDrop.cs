@@ -177,7 +177,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public string m_description = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public string[] m_dlc = new string[0];
+            public string m_dlc = "";
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public int m_variants;

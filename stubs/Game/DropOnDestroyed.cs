@@ -1,0 +1,7 @@
+// Stand-in for the game: DropOnDestroyed, what an object drops when it is destroyed (a felled log).
+using UnityEngine;
+
+public class DropOnDestroyed : MonoBehaviour
+{
+    public DropTable m_dropWhenDestroyed = new DropTable();
+}
