@@ -24,6 +24,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public float SpawnDelay;
         public BossProfile Profile;
 
+        public CampaignPoint Point => new CampaignPoint(X, Y, Z);
+
         /// <summary>The altar names its boss and its item and asks for at least one.</summary>
         public bool Valid => !string.IsNullOrEmpty(BossPrefab) && !string.IsNullOrEmpty(ItemPrefab) && Needed > 0
             && !float.IsNaN(Distance) && Distance >= 0f;

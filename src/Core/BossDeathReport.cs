@@ -8,7 +8,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public float X;
         public float Y;
         public float Z;
-        public float At;
+        public double At;
         public string DefeatKey;
 
         public CampaignPoint Point => new CampaignPoint(X, Y, Z);

@@ -2051,7 +2051,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
             // Armor is asked for when the boss's hit would kill in fewer than 6 blows.
             if (profile != null && profile.Known && profile.HasReadableAttack &&
-                BossMath.HitsToDie(profile.HitAtLevel, self.MaxHealth, self.Armor) < 6f)
+                ReadinessThreats.HitsToDie(profile.HitAtLevel, self.MaxHealth, self.Armor) < 6f)
             {
                 needs.Add(Translate(in NeedArmor));
             }
@@ -3230,7 +3230,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             moderLeased = false;
             try
             {
-                air.SetAirLease(BossAirWeapon.None, default(ModerCone), 0d);
+                air.SetAirLease(BossAirWeapon.Any, default(ModerCone), 0d);
             }
             catch (Exception)
             {
