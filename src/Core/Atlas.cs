@@ -53,7 +53,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             bool avoidWater, float fleeIfLowHealth, bool attackPlayerObjects, bool sleeping,
             bool nightOnly, bool dayOnly, AtlasCreatureItem[] items, string trophy,
             AtlasBiomeSet biomes, AtlasBiomeSet keyedBiomes, AtlasBiomeSet locationBiomes,
-            int tier, string tierBasis, int spawnMinLevel, int spawnMaxLevel)
+            int tier, string tierBasis, int spawnMinLevel = 0, int spawnMaxLevel = 0)
         {
             Prefab = prefab;
             Token = token;

@@ -55,6 +55,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
             float fire, float frost, float lightning, float poison, float spirit) =>
             new AtlasDamage(generic, blunt, slash, pierce, chop, pickaxe, fire, frost, lightning, poison, spirit);
 
+        /// <summary>Short rows: D() is no damage, D(g) and D(g, b) leave the later kinds at zero.</summary>
+        private static AtlasDamage D(float generic = 0f, float blunt = 0f) => D(generic, blunt, 0, 0, 0, 0, 0, 0, 0, 0, 0);
+
         private static AtlasModPair M(AtlasDamageKind kind, AtlasModifier modifier) =>
             new AtlasModPair(kind, modifier);
 

@@ -290,7 +290,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             float armorPerLevel, AtlasModPair[] mods, string setName, int setSize, string setEffect, string equipEffect,
             string consumeEffect, float foodHealth, float foodStamina, float foodEitr, float foodBurnTime, float foodRegen, bool isDrink,
             float movementModifier, float eitrRegenModifier, bool useDurability, float maxDurability, float durabilityPerLevel, string ammoType, float aiRange, float aiRangeMin, float aiInterval,
-            AtlasAttack primary, AtlasAttack secondary)
+            AtlasAttack primary = null, AtlasAttack secondary = null)
         {
             Prefab = prefab;
             Token = token;

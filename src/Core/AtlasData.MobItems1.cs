@@ -1,0 +1,8 @@
+namespace Altarex.Valheim.LivingCompanion.Core
+{
+    public static partial class AtlasData
+    {
+        // The rows of this table are not in the source; the catalogue builds with it empty.
+        private static AtlasItem[] MobItems1() => System.Array.Empty<AtlasItem>();
+    }
+}
