@@ -437,7 +437,7 @@ namespace Altarex.Valheim.LivingCompanion
             // Pings are only for significant alerts, rare finds and stuck companions, and only
             // when the option is on.
             if (RemoteTalkSettings.MinimapPing
-                && (priority == RemoteAlertPriority.Significant || ev.Kind == RemoteAlertKind.RareFind
+                && (priority == RemoteAlertPriority.Critical || ev.Kind == RemoteAlertKind.RareFind
                     || ev.Kind == RemoteAlertKind.Stuck))
             {
                 Ping(position, name);

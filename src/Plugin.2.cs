@@ -42,6 +42,15 @@ namespace Altarex.Valheim.LivingCompanion
             args.Context.AddString(PluginText.T("plugin.the_companion_appeared_with_an_empty_inventory"));
         }
 
+        /// <summary>
+        /// True while the player's conversation window is open on this companion; its behaviours
+        /// hold still and stay quiet then.
+        /// </summary>
+        internal static bool IsConversationOpenFor(CompanionHumanoid body)
+        {
+            return body != null && Panel != null && ReferenceEquals(Panel, body);
+        }
+
         internal void OpenPanel(CompanionHumanoid body)
         {
             RemotePanel = false;

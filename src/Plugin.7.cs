@@ -336,9 +336,9 @@ namespace Altarex.Valheim.LivingCompanion
             GiveReason policy = quantityValid
                 ? (GiveReason)InventoryGiveRules.ItemPolicy(
                     selected.m_shared.m_questItem, selected.m_equipped, givenAmount, selected.m_stack)
-                : GiveReason.WholeStack;
+                : GiveReason.EquippedWholeStack;
             bool enabled = GUI.enabled;
-            GUI.enabled = enabled && nearby && quantityValid && policy == GiveReason.Accepted &&
+            GUI.enabled = enabled && nearby && quantityValid && policy == GiveReason.None &&
                           player.GetInventory().ContainsItem(selected);
             if (GUILayout.Button(L("items.give_selected", "Отдать выбранное", "Give selected"), theme.Primary,
                     GUILayout.MinWidth(120f), GUILayout.ExpandWidth(true)))
@@ -362,7 +362,7 @@ namespace Altarex.Valheim.LivingCompanion
             GUILayout.EndHorizontal();
             if (!quantityValid)
                 GUILayout.Label(L("items.give_invalid", "Укажи целое число от 1 до количества в этой ячейке.", "Enter a whole number from 1 to the quantity in this slot."), theme.Hint);
-            else if (policy != GiveReason.Accepted)
+            else if (policy != GiveReason.None)
                 GUILayout.Label(InventoryGiveTranslationDefaults.Text(policy), theme.Hint);
             if (!nearby) GUILayout.Label(L("items.give_remote", "Издали твой рюкзак только виден. Отдать предмет можно при встрече: до 3 м, с прямой видимостью.", "From afar your pack is view-only. You can hand an item over when we meet: within 3 m and in line of sight."), theme.Hint);
         }
