@@ -51,6 +51,17 @@ namespace Altarex.Valheim.LivingCompanion
             return body != null && Panel != null && ReferenceEquals(Panel, body);
         }
 
+        /// <summary>
+        /// A visible threat or an unsafe place ends the conversation with this companion at once;
+        /// the reason goes to the player's messages.
+        /// </summary>
+        internal static void InterruptConversation(CompanionHumanoid body, string reason)
+        {
+            if (Instance == null || !IsConversationOpenFor(body)) return;
+            Instance.ClosePanel();
+            if (!string.IsNullOrEmpty(reason)) body.TellCommander(reason);
+        }
+
         internal void OpenPanel(CompanionHumanoid body)
         {
             RemotePanel = false;
