@@ -336,7 +336,7 @@ namespace Altarex.Valheim.LivingCompanion
 			else
 			{
 				long request = this.m_nview.GetZDO().GetLong("lc_forage_requested_command", 0L);
-				TargetGatherFilter found;
+				TargetGatherFilter found = null;
 				// A filter is only usable when the requested command is positive and a gather
 				// target exists for it.
 				bool flag3 = request <= 0L || !this.TryReadGatherTarget(request, out found, out string reason) || found == null;
