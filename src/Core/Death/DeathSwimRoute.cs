@@ -3,18 +3,6 @@ using System.Collections.Generic;
 
 namespace Altarex.Valheim.LivingCompanion.Core.Death
 {
-    /// <summary>What a walk along a route to a grave would have to swim.</summary>
-    public struct DeathSwimMeasure
-    {
-        public float RouteMeters;
-        public float SwimMeters;
-        public bool EndsInWater;
-        /// <summary>Every sample was read; false when some ground along the route was unknown.</summary>
-        public bool Complete;
-        public int Samples;
-        public string Note;
-    }
-
     /// <summary>
     /// Measures the water on the way to a grave: the route is sampled at even steps and every
     /// stretch where the water stands deeper than the body's swim depth counts as swum. A sample
@@ -26,7 +14,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
         public static DeathSwimMeasure Measure(IReadOnlyList<RoutePoint> route, Func<float, float, float> depthAt,
             float swimDepth, float step, int maxSamples)
         {
-            var m = new DeathSwimMeasure { Note = "", Complete = false };
+            var m = new DeathSwimMeasure { Note = "", Measured = false };
             if (route == null || route.Count == 0 || depthAt == null || !(step > 0f) || maxSamples < 1)
             {
                 m.Note = "no route";
@@ -40,7 +28,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
             float stride = Math.Max(step, length / maxSamples);
             float swim = 0f, previous = 0f;
             bool deep = false;
-            int samples = 0;
+            int samples = 0, runs = 0;
             for (float d = 0f; ; d = Math.Min(length, d + stride))
             {
                 PointAt(route, d, out float x, out float z);
@@ -52,21 +40,25 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
                     m.Note = "unknown ground at " + x.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "," + z.ToString("0", System.Globalization.CultureInfo.InvariantCulture);
                     return m;
                 }
+                bool wasDeep = deep;
                 deep = depth > swimDepth;
+                if (deep && !wasDeep) runs++;
                 if (deep) swim += d - previous;
                 previous = d;
                 if (d >= length) break;
             }
             m.Samples = samples;
             m.SwimMeters = swim;
+            m.SampledMeters = length;
+            m.Runs = runs;
             m.EndsInWater = deep;
-            m.Complete = true;
+            m.Measured = true;
             m.Note = samples + " samples every " + stride.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m";
             return m;
         }
 
         /// <summary>The swim distance a planner may rely on: NaN for an incomplete measure.</summary>
-        public static float FactValue(in DeathSwimMeasure measure) => measure.Complete ? measure.SwimMeters : float.NaN;
+        public static float FactValue(in DeathSwimMeasure measure) => measure.Measured ? measure.SwimMeters : float.NaN;
 
         private static void PointAt(IReadOnlyList<RoutePoint> route, float d, out float x, out float z)
         {
