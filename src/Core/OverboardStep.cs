@@ -9,7 +9,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
     {
         public OverboardAction Action;
         public OverboardEnd End;
-        public OverboardPhase Phase;
         public bool SwitchedToShore;
         public bool AssistStarted;
     }

@@ -28,7 +28,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public OverboardPhase Phase { get; private set; } = OverboardPhase.Idle;
         /// <summary>Why the ship was given up for the shore; None while the ship is still the goal.</summary>
         public OverboardEnd FallbackReason { get; private set; } = OverboardEnd.None;
-        public OverboardEnd EndReason { get; private set; } = OverboardEnd.None;
         public int Jumps { get; private set; }
         public int Assists { get; private set; }
 
@@ -37,7 +36,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public void Reset()
         {
             Phase = OverboardPhase.Idle;
-            FallbackReason = EndReason = OverboardEnd.None;
+            FallbackReason = OverboardEnd.None;
             Jumps = Assists = 0;
             startedAt = phaseStarted = lastTick = 0f;
             lastJump = noPointSince = noShoreSince = -1000f;
@@ -60,11 +59,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
             return true;
         }
 
-        /// <summary>Ends a running session with the reason; None becomes Cancelled.</summary>
+        /// <summary>Ends a running session; the caller books the reason.</summary>
         public void Abort(OverboardEnd end)
         {
             if (!Active) return;
-            EndReason = end == OverboardEnd.None ? OverboardEnd.Cancelled : end;
             Phase = OverboardPhase.Ended;
         }
 
@@ -87,7 +85,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
         public OverboardStep Step(in OverboardFrame f)
         {
-            if (!Active) return new OverboardStep { Phase = Phase, End = OverboardEnd.None };
+            if (!Active) return new OverboardStep { End = OverboardEnd.None };
             if (!ShipPassengerRules.Finite(f.Now) || f.Now < lastTick) return End(OverboardEnd.BadFacts);
             lastTick = f.Now;
             if (!f.Executor) return End(OverboardEnd.NotExecutor);
@@ -196,13 +194,12 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         private OverboardStep Act(OverboardAction action)
-            => new OverboardStep { Action = action, Phase = Phase, End = OverboardEnd.None };
+            => new OverboardStep { Action = action, End = OverboardEnd.None };
 
         private OverboardStep End(OverboardEnd end)
         {
-            EndReason = end;
             Phase = OverboardPhase.Ended;
-            return new OverboardStep { Action = OverboardAction.None, Phase = Phase, End = end };
+            return new OverboardStep { Action = OverboardAction.None, End = end };
         }
     }
 }
