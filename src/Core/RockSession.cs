@@ -40,7 +40,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         private float lastNow;
 
         public bool Active { get; private set; }
-        public float StartedAt { get; private set; }
         /// <summary>Swings that landed since Start, over all parts.</summary>
         public int Landed { get; private set; }
         public int MaxSwings { get; private set; }
@@ -67,7 +66,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public void Start(float now, float estimatedSwings, int triggersAccepted)
         {
             Active = true;
-            StartedAt = now;
             baseTriggers = triggersAccepted;
             Landed = 0;
             MaxSwings = SwingBudget(estimatedSwings);
