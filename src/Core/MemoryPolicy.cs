@@ -29,6 +29,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
         SocialEvent = 7,
         PlayerPreference = 8,
         Prohibition = 9,
+        /// <summary>A fact held with doubt; the dialogue's fact list leaves these out.</summary>
+        Uncertainty = 10,
     }
 
     public enum MemoryGameEvent : int
