@@ -6,6 +6,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public enum GoalCommandKind : byte
     {
         Wait = 0,
+        /// <summary>Nothing decided yet: the same value as Wait.</summary>
+        None = Wait,
         StartPortion = 1,
         StartTrip = 2,
         GoReturn = 3,
@@ -64,6 +66,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public enum GoalFollowUpAction : byte
     {
         Wait = 0,
+        /// <summary>Nothing decided yet: the same value as Wait.</summary>
+        None = Wait,
         StartGathering = 1,
         ReorderStructure = 2,
         ReportFailed = 3,

@@ -97,7 +97,8 @@ public class Humanoid : Character
     protected void SetupEquipment() { if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false); }
     protected virtual void SetupVisEquipment(VisEquipment visEq, bool isRagdoll) { }
 
-    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    // Nothing is shown here, so playEffects changes nothing; a stack that does not fit whole is never taken.
+    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true, bool playEffects = true, bool failIfFull = false)
     {
         var drop = go != null ? go.GetComponent<ItemDrop>() : null;
         if (drop == null || !drop.CanPickup(autoPickupDelay) || !m_inventory.CanAddItem(drop.m_itemData)) return false;
