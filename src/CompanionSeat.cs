@@ -234,7 +234,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (session.Phase == BedSleepPhase.Inactive && collisionsIgnored && !animLying)
                 RestoreCollisions();
             // The status is written only when the session acts, not on every poll.
-            if (decision.Action != BedSleepAction.Stay && StatusLine.Length > 0)
+            if (decision.Action != BedSleepAction.None && StatusLine.Length > 0)
                 body.Status = StatusLine;
         }
 

@@ -506,11 +506,11 @@ namespace Altarex.Valheim.LivingCompanion
             // Modes not listed here are treated as stationary.
             Core.AutomaticFoodContext context = body.Mode == CompanionMode.Follow || body.Mode == CompanionMode.Scout ||
                   body.Mode == CompanionMode.Retreat
-                ? Core.AutomaticFoodContext.Follow
+                ? Core.AutomaticFoodContext.Travel
                 : body.Mode == CompanionMode.Guard || body.Mode == CompanionMode.Collect ||
                   body.Mode == CompanionMode.Forage || body.Mode == CompanionMode.Economy ||
-                  body.Mode == CompanionMode.Build ? Core.AutomaticFoodContext.Work
-                : Core.AutomaticFoodContext.Stationary;
+                  body.Mode == CompanionMode.Build ? Core.AutomaticFoodContext.LocalWork
+                : Core.AutomaticFoodContext.Idle;
             Core.AutomaticFoodDecision decision = Core.AutomaticFoodRules.Evaluate(
                 body.GetHealth(), MaxHealth, body.Stamina, MaxStamina, foods.Count, healingAlternative,
                 spareFood, context, environment.Threatened, RecoveryInProgress, slot >= 0,

@@ -121,7 +121,7 @@ public sealed class CompanionTrade : MonoBehaviour, ITradeExecutionPort
         status = move ? T("trade.approach") : state.Phase == TradePhase.Completed ? T("trade.complete_hud") : StatusText();
         // Long messages are replaced by a short HUD text once they pass 60 characters.
         if (status.Length > 60) status = T("trade.hold_hud");
-        return outcome != TradeOutcome.Continue;
+        return outcome != TradeOutcome.None;
     }
     /// <summary>
     /// A pending operation left behind by a reload is recovered every frame. This happens only

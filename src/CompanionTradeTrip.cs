@@ -390,7 +390,7 @@ namespace Altarex.Valheim.LivingCompanion
             // Only phase changes are logged, with the stop reason when there is one.
             if (record.Phase != before)
             {
-                Diag(before + " -> " + record.Phase + (record.Stop == TradeStop.None ? "" : " (" + record.Stop + ")")
+                Diag(before + " -> " + record.Phase + (record.Stop == TradeTripStop.None ? "" : " (" + record.Stop + ")")
                     + ": " + tick.Status);
             }
             return tick;

@@ -60,7 +60,9 @@ namespace Altarex.Valheim.LivingCompanion
     {
         NoTool, NoPath, NothingFound, CapacityRefused, Finished,
         StrikeOnTerrain,
-        StrikeObstructed
+        StrikeObstructed,
+        // Names callers use for kinds above; the reporter indexes by value, so no new values.
+        HarvestIssue = NoTool, BlockedPath = NoPath
     }
     internal enum FieldShelterStep : byte { NotNeeded, Working, Done, Refused }
     internal enum CampStep : byte { Idle, Working, Done, Refused, Waiting }

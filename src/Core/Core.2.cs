@@ -1049,6 +1049,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public enum SitPhase : byte
     {
         Standing = 0,
+        Neutral = Standing,   // not sitting: the name the sit adapter reads
         Facing,
         SittingDown,
         Seated,

@@ -189,6 +189,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public enum SurveyStatus : byte
     {
         Outbound,
+        Scouting = Outbound,
         Returning,
         Suspended,
         Blocked,
@@ -202,6 +203,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public enum SurveyStop : byte
     {
         None,
+        Running = None,
         Completed,
         Threat,
         LowHealth,

@@ -29,6 +29,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// None is value 0: no end reason has been recorded for the round.
         /// </summary>
         None,
+        Running = None,   // the round goes on: no end yet
         Done,
         Lease,
         Time,

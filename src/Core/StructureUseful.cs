@@ -38,6 +38,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public enum StructureRole
     {
         Unknown,
+        Other = Unknown,
         Foundation,
         Pillar,
         Beam,

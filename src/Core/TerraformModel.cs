@@ -94,6 +94,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public enum TerraformOutcome : byte
     {
         Complete,
+        Succeeded = Complete,
         Partial,
         Nothing,
         Aborted,

@@ -32,6 +32,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public enum ToolReplacementVerdict : byte
     {
         Craft,
+        FirstCraft = Craft,
         Blocked,
         NoBasicTool,
         Fetch,

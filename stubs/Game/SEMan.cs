@@ -32,6 +32,7 @@ public class SEMan
         var se = ObjectDB.instance?.GetStatusEffect(nameHash);
         return se != null ? AddStatusEffect(se, resetTime, itemLevel, skillLevel) : null;
     }
+    public void ModifySkillLevel(Skills.SkillType skill, ref float level) { foreach (var se in m_statusEffects) se.ModifySkillLevel(skill, ref level); }
     public bool RemoveStatusEffect(int nameHash, bool quiet = false)
     {
         var se = GetStatusEffect(nameHash);

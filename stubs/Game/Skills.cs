@@ -53,6 +53,13 @@ public class Skills : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetSkillLevel(SkillType skillType) => GetSkill(skillType)?.m_level ?? 0f;
     public float GetSkillFactor(SkillType skillType) => skillType == SkillType.None ? 0f : GetSkillLevel(skillType) / 100f;
+    // A roll around the skill: from 0.4 unskilled to 1 at level 100, spread by 0.15 either way.
+    public float GetRandomSkillFactor(SkillType skillType)
+    {
+        float mid = Mathf.Lerp(0.4f, 1f, GetSkillFactor(skillType));
+        return Mathf.Lerp(Mathf.Clamp01(mid - 0.15f), Mathf.Clamp01(mid + 0.15f), UnityEngine.Random.value);
+    }
+    public float GetTotalSkill() { float total = 0f; foreach (var s in m_skillData.Values) total += s.m_level; return total; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RaiseSkill(SkillType skillType, float factor = 1f)

@@ -19,5 +19,6 @@ public class StatusEffect : UnityEngine.ScriptableObject
     public virtual void ResetTime() => m_time = 0f;
     public float GetRemaningTime() => m_ttl - m_time;
     public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
+    public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level) { }
     public virtual void Stop() { }
 }

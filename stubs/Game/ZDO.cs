@@ -57,6 +57,7 @@ public class ZDO
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
+    public bool GetFloat(int hash, out float value) { bool has = values.TryGetValue(hash, out var v) && v is float; value = has ? (float)v : 0f; return has; }
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => values.TryGetValue(hash, out var v) && v is int i ? i != 0 : defaultValue;
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);

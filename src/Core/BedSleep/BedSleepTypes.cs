@@ -141,7 +141,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.BedSleep
     /// <summary>
     /// Awake is the zero value, so a zeroed session starts awake.
     /// </summary>
-    public enum BedSleepPhase : byte { Awake, Walking, LyingDown, Asleep, GettingUp }
+    public enum BedSleepPhase : byte { Awake, Inactive = Awake, Walking, LyingDown, Asleep, GettingUp }
 
     public enum BedStandReason : byte
     {
