@@ -120,7 +120,13 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public static bool Record(PortalPairRegistry registry, PortalBuildDecision d, string id, PortalPoint at, double now)
         {
             if (registry == null || d == null || !d.Executable || d.End == PortalEnd.None) return false;
-            if (!d.NewPair) return registry.SetEnd(d.PairIndex, d.End, id, at);
+            if (!d.NewPair)
+            {
+                if (!registry.SetEnd(d.PairIndex, d.End, id, at)) return false;
+                // A temporary twin makes the pair one a "temporary portal" dismantle finds.
+                if (d.Temporary) registry[d.PairIndex].Temporary = true;
+                return true;
+            }
             if (!PortalPairRegistry.ValidId(id) || !at.Finite || registry.IndexOfId(id, out _) >= 0) return false;
             var pair = new PortalPair { Tag = d.Tag, Place = d.Place, CreatedAt = now, Temporary = d.Temporary };
             if (d.End == PortalEnd.Field) { pair.FieldId = id; pair.Field = at; }
