@@ -49,6 +49,8 @@ namespace Altarex.Valheim.LivingCompanion.Tests.PluginMZ
             DungeonRiskEntryReport report = DungeonRiskEntryGate.Evaluate(profile, facts);
             Assert.False(report.Allowed);
             Assert.Equal(new[] { "CommanderAtEntrance", "CreatureFactsUnavailable", "Light", "Key:CryptKey", "Protection:poison" }, report.Missing);
+            Assert.Equal("Go in first: I follow you inside; Verified dungeon data unavailable; No light; Missing key: CryptKey; No protection from poison",
+                DungeonRiskSafetyTexts.Entry(report, key => DungeonRiskSafetyTexts.Defaults[key][1]));
         }
 
         [Fact]
