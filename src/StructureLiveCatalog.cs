@@ -156,7 +156,7 @@ namespace Altarex.Valheim.LivingCompanion
             template.HasWearNTear = wear != null;
             if (wear != null)
             {
-                template.Material = wear.m_materialType;
+                template.Material = (StructureMaterial)wear.m_materialType;
                 template.Supports = wear.m_supports;
                 template.SupportWear = wear.m_noSupportWear;
                 template.RainWear = wear.m_noRoofWear;

@@ -34,6 +34,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Hunt = 5,
         Blocked = 6,
         Unknown = 7,
+        Gather = 8,
     }
 
     /// <summary>
