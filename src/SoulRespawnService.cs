@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using Altarex.Valheim.LivingCompanion.Bootstrap;
 using Altarex.Valheim.LivingCompanion.Core.BedSleep;
-using Altarex.Valheim.LivingCompanion.Core.Commands;
 using Altarex.Valheim.LivingCompanion.Core.Death;
-using Altarex.Valheim.LivingCompanion.Core.State;
 using UnityEngine;
 
 namespace Altarex.Valheim.LivingCompanion
