@@ -6,6 +6,28 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreBoss
 {
     public class BossFightRulesTests
     {
+        [Fact]
+        public void DirectorEngagesASeenBossAndBreaksOffWhenHealthFalls()
+        {
+            var director = new BossFightDirector(new BossFightPolicy());
+            director.Reset();
+            BossFightOrder order = default;
+            for (int i = 0; i < 12; i++)
+            {
+                var f = new BossFightFacts
+                {
+                    Now = i * 0.5, Hp = i < 10 ? 1f : 0.2f, Sp = 1f, MaxHealth = 200f, FoodUnits = 3, CanEat = true,
+                    BossSeen = true, BossVisible = true, BossHp = 1f - i * 0.01f, BossDistance = 5f, BossTargetsNpc = true,
+                    CommanderDistance = float.PositiveInfinity, CommanderBossDistance = float.PositiveInfinity,
+                    SummonNearest = float.PositiveInfinity, CloudDistance = float.PositiveInfinity, CloudBossDistance = float.PositiveInfinity,
+                };
+                order = director.Update(in f);
+                if (i == 9) { Assert.Equal(BossMode.Engage, order.Mode); Assert.True(order.AllowAttack); }
+            }
+            Assert.Equal(BossMode.Disengage, order.Mode);
+            Assert.False(order.AllowAttack);
+        }
+
         [Theory]
         [InlineData(0.25f, true, false, true, BossMeadKind.Health, true)]
         [InlineData(0.40f, false, false, true, BossMeadKind.Health, false)]
