@@ -5,8 +5,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
     /// <summary>
     /// Builds a boss's hazard profile from his attack rows and escorts. His cloud is the attack
     /// that fires a projectile carrying the most poison; his heavy melee the melee attacks that
-    /// deal at least HeavyHit; his summons the attacks that fire a projectile and deal nothing
-    /// themselves. HeavyHit was chosen here.
+    /// deal at least HeavyHit; his summons, when he has escorts to bring, the attacks that fire
+    /// a projectile and deal nothing themselves (a boss without escorts spawns hazards, not adds). HeavyHit was chosen here.
     /// </summary>
     public static class BossHazardBuilder
     {
@@ -57,7 +57,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     profile.HasHeavyMelee = true;
                     profile.HeavyReach = System.Math.Max(profile.HeavyReach, attack.AttackRange);
                 }
-                if (fires && !(attack.ToCharacters > 0f))
+                if (fires && !(attack.ToCharacters > 0f) && profile.Escorts.Length > 0)
                 {
                     profile.HasSummon = true;
                     profile.SummonRange = System.Math.Max(profile.SummonRange, System.Math.Max(attack.AiRange, attack.AttackRange));

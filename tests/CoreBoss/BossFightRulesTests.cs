@@ -84,7 +84,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreBoss
                 new BossHazardAttack { Item = "punch", IsMelee = true, Slash = 80f, AttackRange = 8.5f },
                 new BossHazardAttack { Item = "spawn", Projectile = "spawn_proj", IsProjectile = true, AiRange = 20f },
             };
-            BossHazardProfile p = BossHazardBuilder.Build("Boss", false, null, attacks, new List<BossEscortKind>(), 7f, 10f);
+            BossHazardProfile p = BossHazardBuilder.Build("Boss", false, null, attacks, new List<BossEscortKind> { new BossEscortKind { Prefab = "Blob" } }, 7f, 10f);
             Assert.True(p.HasCloud);
             Assert.Equal("cloud_proj", p.CloudProjectile);
             Assert.True(p.HasHeavyMelee);
@@ -92,6 +92,17 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreBoss
             Assert.True(p.HasSummon);
             Assert.Equal(20f, p.SummonRange);
             Assert.Equal(0.5f, BossHazardBuilder.Multiplier((byte)AtlasModifier.Resistant));
+            Assert.False(BossHazardBuilder.Build("Boss", false, null, attacks, null, 7f, 10f).HasSummon);
+        }
+
+        [Fact]
+        public void AtlasGivesBonemassHisCloudAndBlobs()
+        {
+            BossHazardProfile p = BossHazardAtlas.For("bonemass");
+            Assert.True(p.HasCloud);
+            Assert.Equal(BossHazardAtlas.CloudRadiusHint, p.CloudRadius);
+            Assert.NotNull(p.Escort("Blob"));
+            Assert.Null(BossHazardAtlas.For("no_such_boss"));
         }
 
         [Fact]
