@@ -82,5 +82,19 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreBoss
             Assert.Equal(clearFirst, BossLateDirector.IsClearFirstAdd(boss, add));
             Assert.Equal(summoned, BossLateDirector.IsSummonedAdd(boss, add));
         }
+
+        [Fact]
+        public void BossTextKeysAreUniqueAndBothLanguagesFormat()
+        {
+            var keys = new System.Collections.Generic.HashSet<string>();
+            object[] args = { "a", 1, 2, 3, 4, 5, 6, 7, 8, 9 };
+            foreach (HuntBossText text in HuntBossTexts.All())
+            {
+                Assert.True(keys.Add(text.Key), text.Key);
+                string.Format(System.Globalization.CultureInfo.InvariantCulture, text.Ru, args);
+                string.Format(System.Globalization.CultureInfo.InvariantCulture, text.En, args);
+            }
+            Assert.Contains(BossLateTexts.FaderArena.Key, keys);
+        }
     }
 }
