@@ -2178,7 +2178,7 @@ public sealed class CompanionRepair : MonoBehaviour
         // The 3 s throttle is set only after the cheap checks pass. In combat or without
         // permission the next frame checks again.
         autoCheckAt = Time.time + 3.0f;
-        if (body.Mode != ControlMode.None || !CommanderGate() || body.InventoryMutationLocked || body.InAttack())
+        if (body.Mode != CompanionMode.Follow || !CommanderGate() || body.InventoryMutationLocked || body.InAttack())
         {
             return;
         }
