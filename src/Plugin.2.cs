@@ -42,6 +42,26 @@ namespace Altarex.Valheim.LivingCompanion
             args.Context.AddString(PluginText.T("plugin.the_companion_appeared_with_an_empty_inventory"));
         }
 
+        /// <summary>
+        /// True while the player's conversation window is open on this companion; its behaviours
+        /// hold still and stay quiet then.
+        /// </summary>
+        internal static bool IsConversationOpenFor(CompanionHumanoid body)
+        {
+            return body != null && Panel != null && ReferenceEquals(Panel, body);
+        }
+
+        /// <summary>
+        /// A visible threat or an unsafe place ends the conversation with this companion at once;
+        /// the reason goes to the player's messages.
+        /// </summary>
+        internal static void InterruptConversation(CompanionHumanoid body, string reason)
+        {
+            if (Instance == null || !IsConversationOpenFor(body)) return;
+            Instance.ClosePanel();
+            if (!string.IsNullOrEmpty(reason)) body.TellCommander(reason);
+        }
+
         internal void OpenPanel(CompanionHumanoid body)
         {
             RemotePanel = false;
