@@ -153,7 +153,7 @@ internal static class GatherBestRuntime
             IGameKnowledge knowledge = Knowledge.GameKnowledgeProvider.Current;
             // Revisits are only offered while the game knowledge reports unmodified vanilla and
             // has a base catalog.
-            if (atlas == null || knowledge.Mode != GameKnowledgeMode.UnmodifiedVanilla || knowledge.Base == null)
+            if (atlas == null || knowledge.Mode != KnowledgeMode.Base || knowledge.Base == null)
             {
                 return Array.Empty<SourceYieldCandidate>();
             }

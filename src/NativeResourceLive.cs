@@ -144,7 +144,7 @@ internal static class NativeResourceLive
         try
         {
             var provider = GameKnowledgeProvider.Current;
-            return provider.Mode == GameKnowledgeMode.Base && provider.Base is not null
+            return provider.Mode == KnowledgeMode.Base && provider.Base is not null
                 ? new KnowledgeBaseResourceRows(provider.Base)
                 : null;
         }

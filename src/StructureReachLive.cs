@@ -24,7 +24,7 @@ namespace Altarex.Valheim.LivingCompanion
             try
             {
                 IGameKnowledge knowledge = GameKnowledgeProvider.Current;
-                KnowledgeBase active = knowledge.Mode == GameKnowledgeMode.Active ? knowledge.Base : null;
+                KnowledgeBase active = knowledge.Mode == KnowledgeMode.Base ? knowledge.Base : null;
                 if (active == null)
                 {
                     return null;
