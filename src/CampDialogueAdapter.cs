@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Altarex.Valheim.LivingCompanion.Core;
-using LivingTexts = Altarex.Valheim.LivingCompanion.Core.CompanionTexts;
 
 namespace Altarex.Valheim.LivingCompanion {
 	internal static class CampDialogueAdapter {
