@@ -565,9 +565,9 @@ namespace Altarex.Valheim.LivingCompanion
             float reach;
             string note;
             CampStep step = building.DriveCamp(dt, out ready, out spot, out reach, out note);
-            // NotMine leaves control to other behaviour without touching the camp navigation
+            // Idle (no camp active) leaves control to other behaviour without touching the camp navigation
             // state.
-            if (step == CampStep.NotMine) return false;
+            if (step == CampStep.Idle) return false;
             if (step == CampStep.Waiting)
             {
                 // A parked builder drops its navigation state so the ordinary idle behaviour takes over.

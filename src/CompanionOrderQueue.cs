@@ -289,8 +289,9 @@ public sealed class CompanionOrderQueue : MonoBehaviour
             default:
                 progressTracked = true;
                 var foraging = body.GetComponent<CompanionForaging>();
-                bool tracked = foraging != null && foraging.TryGetProgress(out var gathered,
-                    out var quota, out _, out _);
+                int gathered = 0, quota = 0;
+                bool tracked = foraging != null && foraging.TryGetProgress(out gathered,
+                    out quota, out _, out _);
                 if (tracked)
                 {
                     observed = true;

@@ -2084,7 +2084,7 @@ public sealed class CompanionRepair : MonoBehaviour
     private DialogueExecutionResult? BeginShelter(CraftingStation? station, RepairScope scope)
     {
         var building = GetComponent<CompanionBuilding>();
-        if (building == null || station == null || !station || !FieldShelterNative.OnlyRoofMissing(station!))
+        if (building == null || station == null || !station || !FieldShelterNative.RoofMissing(station!))
         {
             return null;
         }

@@ -162,6 +162,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
     public virtual bool IsBlocking() => false;
     public bool IsStaggering() => false;
+    public float m_staggerDamageFactor = 0.5f;
+    protected float m_staggerDamage;
+    public float GetStaggerPercentage() => Mathf.Clamp01(m_staggerDamage / Mathf.Max(1f, GetMaxHealth() * m_staggerDamageFactor));
+    public bool IsRunning() => m_run && m_moveDir.magnitude > 0.01f;
     public bool IsTeleporting() => false;
     public virtual bool IsAttached() => false;
     public virtual bool IsSitting() => false;

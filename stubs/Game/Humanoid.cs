@@ -47,6 +47,7 @@ public class Humanoid : Character
     }
 
     public override Inventory GetInventory() => m_inventory;
+    public bool IsTeleportable() => m_inventory.IsTeleportable();
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;

@@ -25,6 +25,7 @@ public class Inventory
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => GetEmptySlots() > 0;
+    public bool IsTeleportable() { foreach (var item in m_inventory) if (!item.m_shared.m_teleportable) return false; return true; }
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) { foreach (var i in m_inventory) if (i.m_gridPos.x == x && i.m_gridPos.y == y) return i; return null; }
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)

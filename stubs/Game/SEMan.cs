@@ -18,7 +18,7 @@ public class SEMan
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect GetStatusEffect(int nameHash) { foreach (var se in m_statusEffects) if (se.NameHash() == nameHash) return se; return null; }
-    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
     {
         var have = GetStatusEffect(statusEffect.NameHash());
         if (have != null) { if (resetTime) have.ResetTime(); return have; }
