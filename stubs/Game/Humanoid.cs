@@ -47,7 +47,7 @@ public class Humanoid : Character
     }
 
     public override Inventory GetInventory() => m_inventory;
-    public bool IsTeleportable() => m_inventory.IsTeleportable();
+    public bool IsTeleportable(bool allowAllItems = false) => allowAllItems || m_inventory.IsTeleportable();
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
