@@ -191,9 +191,9 @@ namespace Altarex.Valheim.LivingCompanion
                 UtcTicks = DateTime.UtcNow.Ticks,
             };
             Vector3 position = transform.position;
-            incident.X = Facts(position.x);
-            incident.Y = Facts(position.y);
-            incident.Z = Facts(position.z);
+            incident.X = position.x;
+            incident.Y = position.y;
+            incident.Z = position.z;
 
             // A failing source is recorded as an omission with its name and exception type, and
             // the remaining sources still run. A null watch therefore shows up as omitted damage,
@@ -212,7 +212,7 @@ namespace Altarex.Valheim.LivingCompanion
                 double netSeconds = net != null ? net.GetTimeSeconds() : 0d;
                 // A missing ZNet gives 0. Negative times are clamped to 0, and the value is
                 // rounded to milliseconds, so 1234.56789 becomes 1234.568.
-                incident.TimeSeconds = Math.Round(Math.Max(0d, netSeconds), 3);
+                incident.WorldSeconds = Math.Round(Math.Max(0d, netSeconds), 3);
                 EnvMan env = EnvMan.instance;
                 if (env != null)
                 {
@@ -243,29 +243,22 @@ namespace Altarex.Valheim.LivingCompanion
             });
             Capture("task", delegate
             {
-                string task = DeathRecoveryRunner.ActiveOperation?.Invoke(this);
+                string task = Mode.ToString();
                 incident.Task = DeathIncident.ClipProper(task);
-            });
-            Capture("stage", delegate
-            {
-                incident.Stage = DeathIncident.ClipProper(CompanionJourney.StageFromZdo(zdo)?.Name ?? "");
             });
             Capture("damage", delegate
             {
-                DeathDamageProjector.Project(watch.Recent.ToArray(), position, out incident.TotalRawDamage, out incident.TargetHp, out incident.ByType, out incident.KillingType);
-                incident.TypeText = "";
+                watch.Damage.CopyTo(incident, now);
             });
             Capture("killer", delegate
             {
                 incident.Killer = watch.RememberedKiller;
-                incident.KillerApproached = watch.KillerApproached;
-                incident.KillerHit = watch.KillerHitThePlayer;
             });
             Capture("vitals", delegate
             {
-                incident.HpLost = Whole(GetMaxHealth() - GetHealth());
-                incident.StaminaMax = Whole(GetMaxStamina());
-                incident.Vitals = Status ?? "";
+                incident.Health = GetHealth(); incident.MaxHealth = GetMaxHealth();
+                incident.Stamina = Stamina; incident.MaxStamina = GetMaxStamina();
+                incident.TaskStatus = DeathIncident.Clean(Status ?? "", DeathIncident.MaximumText);
             });
             Capture("effects", delegate
             {
@@ -330,58 +323,9 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 watch.CaptureThreats(incident, position);
             });
-            Capture("safe place", delegate
-            {
-                var point = CompanionAI.SafeShelterPoint(position, position, ZoneSystem.instance);
-                // An assessed point named "shelter" is stored as an empty station name. An
-                // unassessed point leaves both station fields blank.
-                incident.Station = point.Assessed ? DeathIncident.ClipProper(point.Name != "shelter" ? point.Name : "") : "";
-                incident.StationDistance = point.Assessed ? Whole(point.Gap) : "";
-                bool shelter = point.Assessed && point.KnownShelter;
-                double shelterAppeal = shelter ? Comfort.ShelterAppeal(position) : 0;
-                Comfort comfort = Comfort.Assess(position, shelter, shelterAppeal);
-                incident.Comfort = Whole(comfort.Score);
-                incident.Breath = Whole(comfort.Air);
-                incident.Quiet = Whole(comfort.Quiet);
-                incident.Immediate = Comfort.VerdictText(comfort.Verdict);
-                incident.Space = Comfort.SpaceText(comfort.SpaceLine);
-                incident.Fits = Comfort.FitText(comfort.FitLine);
-                // This reads Sheltered, which the "time" capture sets, so "time" must keep running
-                // before "safe place". The Environment omission is cleared only when comfort,
-                // breath and shelter are all present.
-                if (incident.Comfort.Length > 0 && incident.Sheltered
-                    && incident.Breath.Length > 0) incident.Omissions &= ~DeathOmissions.Environment;
-            });
-            Capture("transport", delegate
-            {
-                var last = GetComponent<CompanionJourney>()?.LastMove;
-                incident.LastMethod = DeathIncident.ClipProper(MovementMethodNames.English(last != null ? last.Method : MovementMethod.None));
-                incident.LastOutcome = DeathIncident.ClipProper(MovementOutcomeNames.English(last != null ? last.Outcome : MovementOutcome.None));
-                incident.LastReason = DeathIncident.ClipProper(MovementReasonNames.English(last != null ? last.Reason : MovementReason.None));
-            });
-            Capture("mission", delegate
-            {
-                CommandProgress work = CommandProgress.FromZdo(zdo, UnityEngine.Time.time);
-                bool waiting = (CompanionMode)zdo.GetInt("lc_mode", 0) == CompanionMode.Stay
-                    || now < zdo.GetFloat("lc_wait_until", 0f);
-                IEnumerable<string> resources = DeathIncident.OrderedResources((int)zdo.GetLong("lc_focus_bits", 0L));
-                incident.Mission = DeathIncident.ClipProper(LaborOrders.Base
-                    ? (work.HasOrder ? LaborOrders.WorkName(work.Order.Kind) : DeathText("Support.Mission.disabled"))
-                    : DeathMission.Describe(watch.HasDelivery, work.Summary,
-                        watch.DeliveryMode != DeliveryMode.Follow, Mind.ActiveCommand(this),
-                        ChosenOrders.AfterThis(this), waiting, CommandStatus.ActiveProgress(this),
-                        resources, DeathText));
-            });
             Capture("events", delegate
             {
-                byte[] data = zdo.GetByteArray("lc_events", null);
-                List<CompanionEvent> list = data != null
-                    ? new ZPackage(data).EventList(zdo.GetInt("lc_ev_n", 0))
-                    : new List<CompanionEvent>();
-                // Only the newest 24 events are kept. With 30 stored events, indices 6 through 29
-                // are copied.
-                for (int i = Mathf.Max(0, list.Count - 24); i < list.Count; i++)
-                    incident.Events.Add(list[i]);
+                watch.Ring.CopyTo(incident.Events, now);
             });
             // Confidence is computed last, from the finished incident including its omissions.
             incident.Confidence = DeathAnalyzer.Analyze(incident).Confidence;

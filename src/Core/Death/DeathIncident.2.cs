@@ -66,6 +66,20 @@ public sealed class DeathIncident
     public readonly List<DeathRecoveryAttempt> Attempts = [];
     public readonly List<DeathEvent> Events = [];
     public DeathKiller? Killer;
+    /// <summary>Day count and fraction of the day (0..1) at the death.</summary>
+    public int GameDay;
+    public float DayTime;
+    public string Weather = "";
+    public float Wind;
+    public bool Sheltered;
+    /// <summary>Share of the sky covered above the head, 0..1.</summary>
+    public float CoverPercent;
+    /// <summary>Facts still unestablished; a capture clears each flag once its fact is in.</summary>
+    public DeathOmissions Omissions = DeathOmissions.Exposure;
+    /// <summary>Inventory entries at death by kind, each counted before stacks merge; 0..255.</summary>
+    public int EquippedItems;
+    public int LooseItems;
+    public int PreservedStationItems;
 
     /// <summary>
     /// A drop site needs both a phase past the default and at least one dropped stack.
@@ -138,6 +152,29 @@ public sealed class DeathIncident
     }
 
     public static string NewId() => Guid.NewGuid().ToString("N");
+
+    /// <summary>
+    /// Records a fact source that failed during capture as a journal line at the moment of death,
+    /// so the record shows what it lacks. A full journal takes no more lines.
+    /// </summary>
+    public void Omit(string what)
+    {
+        if (Events.Count >= MaximumEvents)
+            return;
+        Events.Add(new DeathEvent { SecondsBeforeDeath = 0f, Kind = DeathEventKind.Notice, Text = Clean("omitted " + what, 160) });
+    }
+
+    /// <summary>
+    /// A name or label cleaned as <see cref="Clean"/> does and clipped to 40 characters, the
+    /// shortest text field a record holds, so the result fits any of them.
+    /// </summary>
+    public static string ClipProper(string? value) => Clean(value, 40);
+
+    /// <summary>
+    /// The first slot of a new item line: slot 0, not worn, with the whole stack still pending.
+    /// </summary>
+    public static DeathItemSlot ItemSlot(string prefab, int stack, int quality, float durability, float durabilityMax) =>
+        new DeathItemSlot(prefab, false, 0, stack, stack, quality, durability, durabilityMax);
 
     /// <summary>
     /// Checks run in a fixed order and stop at the first failure. reason receives a short code,
