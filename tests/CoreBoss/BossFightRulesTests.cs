@@ -6,6 +6,28 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreBoss
 {
     public class BossFightRulesTests
     {
+        [Fact]
+        public void DirectorEngagesASeenBossAndBreaksOffWhenHealthFalls()
+        {
+            var director = new BossFightDirector(new BossFightPolicy());
+            director.Reset();
+            BossFightOrder order = default;
+            for (int i = 0; i < 12; i++)
+            {
+                var f = new BossFightFacts
+                {
+                    Now = i * 0.5, Hp = i < 10 ? 1f : 0.2f, Sp = 1f, MaxHealth = 200f, FoodUnits = 3, CanEat = true,
+                    BossSeen = true, BossVisible = true, BossHp = 1f - i * 0.01f, BossDistance = 5f, BossTargetsNpc = true,
+                    CommanderDistance = float.PositiveInfinity, CommanderBossDistance = float.PositiveInfinity,
+                    SummonNearest = float.PositiveInfinity, CloudDistance = float.PositiveInfinity, CloudBossDistance = float.PositiveInfinity,
+                };
+                order = director.Update(in f);
+                if (i == 9) { Assert.Equal(BossMode.Engage, order.Mode); Assert.True(order.AllowAttack); }
+            }
+            Assert.Equal(BossMode.Disengage, order.Mode);
+            Assert.False(order.AllowAttack);
+        }
+
         [Theory]
         [InlineData(0.25f, true, false, true, BossMeadKind.Health, true)]
         [InlineData(0.40f, false, false, true, BossMeadKind.Health, false)]
@@ -62,7 +84,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreBoss
                 new BossHazardAttack { Item = "punch", IsMelee = true, Slash = 80f, AttackRange = 8.5f },
                 new BossHazardAttack { Item = "spawn", Projectile = "spawn_proj", IsProjectile = true, AiRange = 20f },
             };
-            BossHazardProfile p = BossHazardBuilder.Build("Boss", false, null, attacks, new List<BossEscortKind>(), 7f, 10f);
+            BossHazardProfile p = BossHazardBuilder.Build("Boss", false, null, attacks, new List<BossEscortKind> { new BossEscortKind { Prefab = "Blob" } }, 7f, 10f);
             Assert.True(p.HasCloud);
             Assert.Equal("cloud_proj", p.CloudProjectile);
             Assert.True(p.HasHeavyMelee);
@@ -70,6 +92,17 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreBoss
             Assert.True(p.HasSummon);
             Assert.Equal(20f, p.SummonRange);
             Assert.Equal(0.5f, BossHazardBuilder.Multiplier((byte)AtlasModifier.Resistant));
+            Assert.False(BossHazardBuilder.Build("Boss", false, null, attacks, null, 7f, 10f).HasSummon);
+        }
+
+        [Fact]
+        public void AtlasGivesBonemassHisCloudAndBlobs()
+        {
+            BossHazardProfile p = BossHazardAtlas.For("bonemass");
+            Assert.True(p.HasCloud);
+            Assert.Equal(BossHazardAtlas.CloudRadiusHint, p.CloudRadius);
+            Assert.NotNull(p.Escort("Blob"));
+            Assert.Null(BossHazardAtlas.For("no_such_boss"));
         }
 
         [Fact]
