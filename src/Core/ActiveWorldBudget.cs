@@ -26,5 +26,21 @@ public static class ActiveWorldBudget
             && f.LoadedExtraZones <= s.MaxExtraZones;
     }
 
+    /// <summary>Seconds between two zones this keep-alive creates away from the companion's own zone.</summary>
+    public const double ZoneCreationSpacingSeconds = 1.0;
+
+    /// <summary>
+    /// How many zones one poke may create now: none in a frame the player's own zone loading
+    /// already created one (the game makes one a frame); the companion's own zone at once;
+    /// any other zone only once the spacing since the last creation has passed (NaN: never created).
+    /// </summary>
+    public static int ZoneCreationsAllowed(bool playerCreated, double now, double lastCreation, bool ownZone)
+    {
+        if (playerCreated) return 0;
+        if (ownZone) return 1;
+        if (double.IsNaN(lastCreation) || lastCreation <= 0d) return 1;
+        return now - lastCreation >= ZoneCreationSpacingSeconds ? 1 : 0;
+    }
+
     private static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
 }

@@ -333,7 +333,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>The kind of the project as a key, in the given case.</summary>
-        public static string KindKey(ArchKind kind, bool accusative)
+        public static string KindKey(ArchKind kind, bool accusative = false)
         {
             // Only the kinds house, hall, workshop, storehouse, shelter, tower, fence, path and
             // dock have texts. A member whose lowered name is not among them, or an undefined

@@ -6,6 +6,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public enum CampaignGatherStop : byte
     {
         Depleted = 0,
+        /// <summary>No blocking reason: the zero value, read like Depleted (the portion simply ended).</summary>
+        None = Depleted,
         Stopped = 1,
         NoTool = 2,
         NoCapacity = 3,

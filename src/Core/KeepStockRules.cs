@@ -17,6 +17,26 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>
+        /// Batches one run can make after supply, judged only on what arrived above the pack's own
+        /// count before it (<paramref name="kept"/>), so the pack's stock is never spent: the
+        /// fewest batches any input allows, never above <paramref name="planned"/> nor below 0.
+        /// </summary>
+        public static int BatchesAfterSupply(IReadOnlyDictionary<string, int> perBatch,
+            System.Func<string, int> count, IReadOnlyDictionary<string, int> kept, int planned)
+        {
+            int batches = System.Math.Max(0, planned);
+            if (perBatch == null || count == null) return 0;
+            foreach (var input in perBatch)
+            {
+                if (input.Value <= 0) continue;
+                int before = kept != null && kept.TryGetValue(input.Key, out int k) ? k : 0;
+                int arrived = System.Math.Max(0, count(input.Key) - before);
+                batches = System.Math.Min(batches, arrived / input.Value);
+            }
+            return batches;
+        }
+
+        /// <summary>
         /// The line of one order: full, unknown stock, no recipe, no usable station, no right to
         /// cook, no chest for the product, or no input; else how many batches (and units) one run
         /// makes to reach the target, as far as the spendable inputs go. Short names the input

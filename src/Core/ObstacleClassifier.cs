@@ -46,5 +46,56 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 ? ObstacleKind.Ledge
                 : ObstacleKind.Rock;
         }
+
+        /// <summary>
+        /// The kind a prefab name says, clone suffix allowed: altars, ore rocks, logs before the
+        /// trees they come from, stumps, rocks and cliffs, bushes, ships and carts, chests and
+        /// doors. A name that says none of these is Unknown.
+        /// </summary>
+        public static ObstacleKind FromPrefab(string prefab)
+        {
+            string name = Plain(prefab);
+            if (name.Length == 0) return ObstacleKind.Unknown;
+            if (Has(name, "altar", "bossstone", "offeringbowl")) return ObstacleKind.Altar;
+            if (name.StartsWith("minerock") || Has(name, "_ore", "silvervein", "copperdeposit", "rock_meteorite")) return ObstacleKind.MineRock;
+            if (Has(name, "stub", "stump")) return ObstacleKind.Stump;
+            if (Has(name, "_log", "log_") || name.EndsWith("log")) return ObstacleKind.Log;
+            if (IsMistlandsCliffName(name) || Has(name, "rock", "boulder", "cliff")) return ObstacleKind.Rock;
+            if (Has(name, "tree", "beech", "birch", "oak", "pine", "fir_", "yggashoot", "swamptree")) return ObstacleKind.Tree;
+            if (Has(name, "bush", "shrub")) return ObstacleKind.Bush;
+            if (Has(name, "karve", "raft", "vikingship", "longship", "cart")) return ObstacleKind.Ship;
+            if (Has(name, "chest", "barrel")) return ObstacleKind.Container;
+            if (Has(name, "door", "gate")) return ObstacleKind.Door;
+            return ObstacleKind.Unknown;
+        }
+
+        /// <summary>One-of-a-kind world props that are never cleared: guide stones, rune stones, boss stones, trader camps.</summary>
+        public static bool IsUniqueName(string prefab)
+        {
+            string name = Plain(prefab);
+            return name.Length > 0 && Has(name, "vegvisir", "runestone", "bossstone", "haldor", "hildir", "bogwitch", "dragonegg", "treasurechest");
+        }
+
+        /// <summary>Pieces of dungeons, crypts and caves, whose walls and props are not cleared.</summary>
+        public static bool IsDungeonName(string prefab)
+        {
+            string name = Plain(prefab);
+            return name.Length > 0 && (name.StartsWith("dungeon") || name.StartsWith("dg_")
+                || Has(name, "crypt", "trollcave", "cave_", "dvergrtown", "mountaincave", "charred_fortress"));
+        }
+
+        private static string Plain(string prefab)
+        {
+            if (string.IsNullOrEmpty(prefab)) return "";
+            int clone = prefab.IndexOf("(Clone)", StringComparison.Ordinal);
+            return (clone >= 0 ? prefab.Substring(0, clone) : prefab).Trim().ToLowerInvariant();
+        }
+
+        private static bool Has(string name, params string[] words)
+        {
+            foreach (string word in words)
+                if (name.Contains(word)) return true;
+            return false;
+        }
     }
 }
