@@ -108,5 +108,28 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreGaps
         [InlineData(true, false, 0L, 0, false, false)]   // no session
         public void ActiveWorldClaimsOnlyWhatNoOneHolds(bool persistent, bool owned, long session, int peers, bool own, bool expected)
             => Assert.Equal(expected, ActiveWorldClaimRules.MayClaim(persistent, owned, session, peers, true, false, own));
+
+        [Theory]
+        [InlineData("n", 25, new[] { 20, 5 })]      // a dictated number spreads over the stacks in order
+        [InlineData("one", 0, new[] { 20 })]        // no number: one stack's worth
+        [InlineData("all", 0, new[] { 20, 20, 20, 20, 20, 20 })] // everything, but at most six stacks
+        public void HandoverPlansUnitsOverStacks(string mode, int amount, int[] expected)
+        {
+            var movable = new List<int> { 20, 20, 20, 20, 20, 20, 20 };
+            int wanted = ItemHandoverRules.Wanted(mode, amount, 140, 20);
+            int[] plan = ItemHandoverRules.Split(wanted, movable);
+            ItemHandoverRules.CapStacks(plan, 6, out int shortfall, out int planned);
+            Assert.Equal(expected, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(plan, u => u > 0)));
+            Assert.Equal(wanted - planned, shortfall);
+        }
+
+        [Theory]
+        [InlineData(false, false, false, HandoverRefusal.None)]
+        [InlineData(true, false, false, HandoverRefusal.EquippedInFight)]
+        [InlineData(false, true, false, HandoverRefusal.NeededForTask)]
+        [InlineData(false, false, true, HandoverRefusal.EquippedGear)]
+        public void CompanionKeepsWhatHeNeeds(bool fighting, bool lastToolOnTask, bool wornUnnamed, HandoverRefusal expected)
+            => Assert.Equal(expected, ItemHandoverRules.CompanionRefusal(false, fighting || wornUnnamed, fighting, lastToolOnTask,
+                lastToolOnTask, true, 1, !wornUnnamed, false));
     }
 }
