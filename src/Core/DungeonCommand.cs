@@ -16,8 +16,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public bool Far;
         public bool ResetNav;
         public DungeonCrossDirection Direction;
-        /// <summary>The sensed object to act on.</summary>
-        public long ObjectId;
+        /// <summary>The sensed object to act on: the sensor's id of it (SensedLoot.Id).</summary>
+        public int ObjectId;
         /// <summary>The errand's key for the find, echoed back in the result.</summary>
         public long ObjectKey;
         /// <summary>A secondary item to take instead of the wanted one; empty for the wanted one.</summary>
