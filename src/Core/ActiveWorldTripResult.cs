@@ -19,7 +19,4 @@ public readonly struct ActiveWorldTripResult
         Reason = reason;
         Text = text ?? "";
     }
-
-    public static ActiveWorldTripResult Denied(ActiveWorldReason reason, string text)
-        => new ActiveWorldTripResult(false, false, reason, text);
 }
