@@ -57,7 +57,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             string name = Plain(prefab);
             if (name.Length == 0) return ObstacleKind.Unknown;
             if (Has(name, "altar", "bossstone", "offeringbowl")) return ObstacleKind.Altar;
-            if (name.StartsWith("minerock") || Has(name, "_ore", "silvervein", "copperdeposit", "rock_meteorite")) return ObstacleKind.MineRock;
+            if (name.StartsWith("minerock") || Has(name, "_ore", "copper", "_tin", "silver", "obsidian", "meteorite")) return ObstacleKind.MineRock;
             if (Has(name, "stub", "stump")) return ObstacleKind.Stump;
             if (Has(name, "_log", "log_") || name.EndsWith("log")) return ObstacleKind.Log;
             if (IsMistlandsCliffName(name) || Has(name, "rock", "boulder", "cliff")) return ObstacleKind.Rock;

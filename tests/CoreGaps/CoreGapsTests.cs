@@ -64,6 +64,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreGaps
         [InlineData("Pinetree_01_Stub", ObstacleKind.Stump)]
         [InlineData("MineRock_Copper", ObstacleKind.MineRock)]
         [InlineData("Rock_4", ObstacleKind.Rock)]
+        [InlineData("rock4_copper", ObstacleKind.MineRock)]
         [InlineData("Beech1", ObstacleKind.Tree)]
         [InlineData("offeraltar_eikthyr", ObstacleKind.Altar)]
         [InlineData("Pickable_Dandelion", ObstacleKind.Unknown)]
