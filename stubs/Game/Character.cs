@@ -17,6 +17,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_defeatSetGlobalKey = "";
     public bool m_tamed;
     public float m_health = 10f;
+    public float m_regenAllHPTime = 3600f;
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
@@ -174,6 +175,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float GetStealthFactor() => 1f;
     public GameObject GetVisual() => m_animator != null ? m_animator.gameObject : gameObject;
     public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
+    public float GetHeight() { var c = GetCollider(); return c != null ? c.height : 0f; }
     public virtual Vector3 GetAimDir(Vector3 fromPoint) => GetLookDir();
     public virtual float GetBodyArmor() => 0f;
     public virtual float GetEquipmentMovementModifier() => 0f;
@@ -186,7 +188,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected virtual bool CheckRun(Vector3 moveDir, float dt) => m_run;
     public virtual void OnNearFire(Vector3 point) { }
     protected virtual void OnSwimming(Vector3 targetVelocity, float dt) { }
-    public virtual void CustomFixedUpdate(float dt) { m_seman?.Update(dt); UpdateWalking(dt); }
+    public virtual void CustomFixedUpdate(float dt) { m_seman?.Update(dt); UpdateRegen(dt); UpdateWalking(dt); }
+    // A non-player body heals back to full over m_regenAllHPTime seconds.
+    void UpdateRegen(float dt)
+    {
+        if (IsPlayer() || IsDead() || m_regenAllHPTime <= 0f || GetHealth() >= GetMaxHealth()) return;
+        Heal(GetMaxHealth() * dt / m_regenAllHPTime, false);
+    }
     void FixedUpdate() { if (m_nview == null || m_nview.IsOwner()) CustomFixedUpdate(Time.fixedDeltaTime); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -11,8 +11,9 @@ public class ItemStand : MonoBehaviour
     ZNetView m_nview;
 
     void Awake() => m_nview = m_netViewOverride != null ? m_netViewOverride : GetComponent<ZNetView>();
-    public string GetAttachedItem() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetString(ZDOVars.s_item, "") : "";
-    public bool HaveAttachment() => GetAttachedItem() != "";
+    // The attached item is kept in the stand's ZDO as the stable hash of its prefab name (0 = none).
+    public int GetAttachedItem() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetInt(ZDOVars.s_item, 0) : 0;
+    public bool HaveAttachment() => GetAttachedItem() != 0;
     public static GameObject GetAttachPrefab(GameObject item) => item;
     public bool IsSupported(ItemDrop.ItemData item)
     {
