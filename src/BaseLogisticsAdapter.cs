@@ -83,10 +83,10 @@ namespace Altarex.Valheim.LivingCompanion
                     key,
                     item.m_stack,
                     CompanionEconomy.LogisticsCategoryOf(item),
-                    Equipped: item.m_equipped,
-                    QuestItem: item.m_shared.m_questItem,
-                    HealthPotion: food,
-                    Weight: item.m_shared.m_weight));
+                    equipped: item.m_equipped,
+                    quest: item.m_shared.m_questItem,
+                    potion: food,
+                    unitWeight: item.m_shared.m_weight));
             }
             return items;
         }

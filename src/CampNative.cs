@@ -37,7 +37,7 @@ namespace Altarex.Valheim.LivingCompanion
       book.CollectNear(near.x, near.z, DangerSearchRadius, around);
       foreach (var place in around)
       {
-        if (place.Kind != ObservedPlaceKind.Danger || place.Condition != PlaceCondition.Active
+        if (place.Kind != ObservedPlaceKind.Danger || place.Condition != ObservedPlaceCondition.Active
             || place.Source != ObservedPlaceSource.ObservedByNpc)
           continue;
         // The avoided circle is the danger cluster radius widened by 15 m, so the camp keeps that

@@ -102,7 +102,7 @@ namespace Altarex.Valheim.LivingCompanion
             // amount.
             facts.FreeWeight = Mathf.Max(0f, body.MaxCarryWeight() - body.GetInventory().GetTotalWeight());
 
-            var weights = facts.Weights = new Dictionary<string, float>(StringComparer.Ordinal);
+            var weights = new Dictionary<string, float>(StringComparer.Ordinal); facts.Weights = weights;
             var hens = new List<(float, float)>();
             var spoilByItem = new Dictionary<string, List<(float, float)>>(StringComparer.Ordinal);
 

@@ -552,7 +552,7 @@ namespace Altarex.Valheim.LivingCompanion
                 Vector3 post = new Vector3(record.AnchorX, record.AnchorY, record.AnchorZ);
                 float distance = Vector3.Distance(body.transform.position, post);
                 ZoneSystem zone = ZoneSystem.instance;
-                SoulGoalRules.PostWalkKind kind = SoulGoalRules.PostWalk(record.HasRole, record.HasAnchor, record.Mission != RoleMissionKind.None, distance, zone != null && zone.IsZoneLoaded(post), (int)body.Mode);
+                SoulGoalRules.PostWalkKind kind = SoulGoalRules.PostWalk(record.HasRole, record.HasAnchor, record.Mission != MissionKind.None, distance, zone != null && zone.IsZoneLoaded(post), (int)body.Mode);
                 if (kind == SoulGoalRules.PostWalkKind.None)
                 {
                     return;

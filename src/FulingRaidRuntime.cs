@@ -48,7 +48,7 @@ namespace Altarex.Valheim.LivingCompanion
             try
             {
                 IGameKnowledge knowledge = GameKnowledgeProvider.Current;
-                return knowledge != null && knowledge.Mode == KnowledgeLoadMode.Ready ? knowledge.Base : null;
+                return knowledge != null && knowledge.Mode == KnowledgeMode.Ready ? knowledge.Base : null;
             }
             catch (System.Exception) { return null; }
         }

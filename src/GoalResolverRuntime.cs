@@ -22,7 +22,7 @@ namespace Altarex.Valheim.LivingCompanion
                     var knowledge = Knowledge.GameKnowledgeProvider.Current;
                     // Only Runtime capability mode supplies a base; every other mode yields no
                     // resolver.
-                    var b = knowledge != null && knowledge.Mode == LivingCompanion.Core.Knowledge.CapabilityMode.Runtime
+                    var b = knowledge != null && knowledge.Mode == LivingCompanion.Core.Knowledge.KnowledgeMode.Runtime
                         ? knowledge.Base
                         : null;
                     if (b == null) return null;
@@ -231,7 +231,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // Any craft-name match other than Unknown wins, including ambiguous ones, so item
                 // names always take precedence over structures.
                 if (cat != null && LivingCompanion.Core.CraftNameResolver.Resolve(text,
-                        cat.CraftNameEntries()).Status != LivingCompanion.Core.CraftResolveStatus.Unknown) return null;
+                        cat.CraftNameEntries()).Status != LivingCompanion.Core.CraftNameStatus.Unknown) return null;
                 var adapter = CampaignKnowledgeSource.Adapter;
                 if (adapter == null) return null;
                 // The spoken text is tried first, then its variants; the first unique Structure or

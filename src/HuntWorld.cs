@@ -784,7 +784,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 Core.Knowledge.IGameKnowledge knowledge = Knowledge.GameKnowledgeProvider.Current;
                 // Only a live snapshot is read; any other mode counts as no answer.
-                Core.Knowledge.KnowledgeBase truth = knowledge != null && knowledge.Mode == Core.Knowledge.SnapshotMode.Live
+                Core.Knowledge.KnowledgeBase truth = knowledge != null && knowledge.Mode == Core.Knowledge.KnowledgeMode.Live
                     ? knowledge.Base
                     : null;
                 if (truth != null)
@@ -831,7 +831,7 @@ namespace Altarex.Valheim.LivingCompanion
                 try
                 {
                     Core.Knowledge.IGameKnowledge knowledge = Knowledge.GameKnowledgeProvider.Current;
-                    Core.Knowledge.KnowledgeBase truth = knowledge != null && knowledge.Mode == Core.Knowledge.SnapshotMode.Live
+                    Core.Knowledge.KnowledgeBase truth = knowledge != null && knowledge.Mode == Core.Knowledge.KnowledgeMode.Live
                         ? knowledge.Base
                         : null;
                     if (truth != null)

@@ -85,7 +85,7 @@ internal sealed class KeepStockRun
         task = "";
         // Only a line that is short with at least one batch, and a recipe producing that same
         // item, starts a job.
-        if (line == null || recipe == null || line.Need != StockNeed.Short || line.Batches < 1
+        if (line == null || recipe == null || line.Need != KeepStockNeed.None || line.Batches < 1
             || recipe.Output != line.Item)
         {
             refusal = "no top-up in the last read";

@@ -355,7 +355,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // This id must match the "plan:" + index ids added in Report.
                 StructurePieceResult result = report.Result("plan:" + partIndex.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 if (result == null || result.Verdict == StructureVerdict.Unknown) return StructureAdmission.EstimateUnavailable;
-                if (result.Verdict == StructureVerdict.Safe) return StructureAdmission.Allowed;
+                if (result.Verdict == StructureVerdict.Stable) return StructureAdmission.Allowed;
                 advice = StructureTexts.Reason(result, report.SafetyMargin, Say);
                 int offered = 0;
                 foreach (StructureSuggestion suggestion in report.Suggestions) {
@@ -418,7 +418,7 @@ namespace Altarex.Valheim.LivingCompanion
             // A piece that cannot be observed is accepted. Only a verdict that is not Safe, taken
             // from a real observation, refuses it.
             if (!StructureLiveWorld.TryObserve(wear, id, out observation)) return true;
-            if (StructureComparer.Judge(observation, SafetyMargin) == StructureVerdict.Safe) return true;
+            if (StructureComparer.Judge(observation, SafetyMargin) == StructureVerdict.Stable) return true;
             reason = string.Format(System.Globalization.CultureInfo.InvariantCulture, Say("structure.check.real_unsafe"),
                 observation.Support.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture), PrefabName(wear),
                 observation.MinSupport.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture),

@@ -446,7 +446,7 @@ namespace Altarex.Valheim.LivingCompanion
                         knownWeather && CompanionWeather.Freezing(center, EnvMan.IsFreezing()),
                         roofed, ShieldGenerator.IsInsideShield(center),
                         cold, EffectArea.IsPointInsideArea(center, EffectArea.Type.WarmCozyArea, 1f) != null);
-                    if (air != OpenAirVerdict.Acceptable)
+                    if (air != OpenAirVerdict.Usable)
                     {
                         candidate.Refusal = air == OpenAirVerdict.Freezing ? RestRefusal.OpenAirFreezing
                             : air == OpenAirVerdict.Rain ? RestRefusal.OpenAirRain : RestRefusal.OpenAirWeatherUnknown;

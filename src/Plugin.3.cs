@@ -45,12 +45,12 @@ namespace Altarex.Valheim.LivingCompanion
             bool interactHeld = Time.unscaledTime - PointInteractHoldAt < 0.25f;
             // The use-key path is adopted only while the wheel is idle and not awaiting release,
             // so a use press during an open wheel cannot switch which key keeps it held.
-            if (!wheelFromInteract && interactHeld && wheel.Phase == WheelPhase.Idle && !wheel.AwaitingRelease) wheelFromInteract = true;
+            if (!wheelFromInteract && interactHeld && wheel.Phase == WheelPhase.Closed && !wheel.AwaitingRelease) wheelFromInteract = true;
             bool keyHeld = wheelFromInteract ? UseHeld()
                          : Input.GetKey(PointCommandSettings.Key);
             // With nothing held and nothing pending, no wheel work is done this frame; the use-key
             // latch is dropped so the next open decides its key afresh.
-            if (!keyHeld && wheel.Phase == WheelPhase.Idle && !wheel.AwaitingRelease) { wheelFromInteract = false; return; }
+            if (!keyHeld && wheel.Phase == WheelPhase.Closed && !wheel.AwaitingRelease) { wheelFromInteract = false; return; }
 
             Player player = Player.m_localPlayer;
             CompanionHumanoid body = hudCompanion;
@@ -74,7 +74,7 @@ namespace Altarex.Valheim.LivingCompanion
                 Blocked = player == null || !NativeHudAvailable() || remotePointerActive && !pointWheelOpen,
                 DialogueOpen = dialogueOpen,
                 PlayerDead = player == null || player.IsDead(),
-                NpcGone = wheel.Phase != WheelPhase.Idle && body == null,
+                NpcGone = wheel.Phase != WheelPhase.Closed && body == null,
                 NpcTooFar = body != null && player != null
                     && Vector3.Distance(body.transform.position, player.transform.position) > 70f,
                 Hover = wheel.Phase == WheelPhase.Open ? WheelHoverNow() : WheelHit.Outside

@@ -130,7 +130,7 @@ namespace Altarex.Valheim.LivingCompanion
                         // A place counts as worn when its stored condition is not Verified, or
                         // when it no longer assesses as Verified at the current game time.
                         bool worn = place.Condition != ObservedPlaceCondition.Verified
-                            || ObservedPlaceRules.Assess(place, nowGame) != ObservedPlaceCondition.Verified;
+                            || ObservedPlaceRules.Assess(place, nowGame) != ObservedPlaceFreshness.Current;
                         inputs.Add(new UiNoteInput
                         {
                             Group = g, Text = text,

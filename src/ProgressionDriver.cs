@@ -1089,7 +1089,7 @@ public sealed class ProgressionDriver : MonoBehaviour
                 var verdict = GatherFlightJudge.Judge(in facts);
                 // Only a verdict other than Wait is logged, so a long flight polled every half
                 // second leaves one entry per change.
-                if (verdict != GatherFlightVerdict.Wait)
+                if (verdict != GatherFlightVerdict.Running)
                 {
                     // Recorded only when the verdict changes something; quiet polls are not history.
                     CompanionDiagnostics.Record(Body, "chain-flight",

@@ -101,7 +101,7 @@ namespace Altarex.Valheim.LivingCompanion {
             // Reached when logistics finished, the component is gone, or the deadline passed. All
             // three cases report the same way, from the counts actually gained.
             this.running = false;
-            List<string> gained = ChestPrepStock.Gained(before, Held, planned);
+            Dictionary<string, int> gained = ChestPrepStock.Gained(before, Held, planned);
             string summary = ChestPrepStock.Summarize(gained, BaseLogisticsNames.DisplayName, 5);
             if (summary.Length == 0) { said = ReadinessTexts.Get("ready.stock.none"); }
             else if (this.missing.Count > 0) { said = ReadinessTexts.Get("ready.stock.short", summary, Labels(missing)); }

@@ -35,7 +35,7 @@ namespace Altarex.Valheim.LivingCompanion
                 return true;
             }
 
-            if (Stage == GuardStage.Idle)
+            if (Stage == GuardedStage.Inner)
             {
                 ICampaignWalkingExecutor walking = Inner as ICampaignWalkingExecutor;
                 if (walking != null)

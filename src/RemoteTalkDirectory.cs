@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using Altarex.Valheim.LivingCompanion.Core;
 
 namespace Altarex.Valheim.LivingCompanion;
 
@@ -127,7 +128,7 @@ internal static class RemoteTalkDirectory
       catch (Exception exception)
       {
          // An exception ends the pass. Whatever was gathered so far replaces the cache.
-         CompanionDiagnostics.Record((string?)null, "remotetalk-scan", exception.GetType().Name);
+         CompanionDiagnostics.Record(null, "remotetalk-scan", exception.GetType().Name);
       }
 
       cachedUnloaded.Clear();

@@ -197,14 +197,14 @@ internal static class RemoteTalkRuntime
     internal static RemoteTalkSubmit SendQueued(RemoteCompanion target, string phrase)
     {
         // Small talk to an unloaded companion is acknowledged at once, never queued.
-        if (RemoteTalkConversation.Classify(phrase) != RemoteTalkConversation.Kind.NotSmallTalk)
+        if (RemoteTalkConversation.Classify(phrase) != RemoteSmallTalk.None)
         {
             ShowRadio(target, T("rtalk.greet.far", target.Name));
             return RemoteTalkSubmit.Sent;
         }
         // A request to go to sleep is queued in its canonical form.
-        if (BedSleep.SleepPhrases.TryParse(phrase, out BedSleep.SleepIntent unloadedBed)
-            && unloadedBed == BedSleep.SleepIntent.GoToSleep)
+        if (Core.BedSleep.SleepPhrases.TryParse(phrase, out Core.BedSleep.SleepIntent unloadedBed)
+            && unloadedBed == Core.BedSleep.SleepIntent.GoToSleep)
             phrase = "иди спать";
         // Small talk and sleep requests are handled above, so only other phrases reach the parser.
         DialogueParseResult parsed = RussianDialogueParser.Parse(phrase);
