@@ -129,6 +129,9 @@ namespace Altarex.Valheim.LivingCompanion
         internal static int? WoodTargetOverride { get; set; }
         internal static int? StoneTargetOverride { get; set; }
 
+        /// <summary>Fuel units one round keeps in the pack for fires and stations, the round's own cap.</summary>
+        internal const int MaxBurnCycles = BaseUpkeepRules.MaximumUnits;
+
         internal static void Initialize(ConfigFile config, ManualLogSource log = null)
         {
             enabled = config.Bind("Autonomy", "WorkChooser", true,
