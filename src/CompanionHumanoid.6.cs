@@ -477,6 +477,13 @@ namespace Altarex.Valheim.LivingCompanion
             return RunGear(situation, threat, opponents, canApproach, threatRanged, expectedHit, false, out journal, hunting, holdDraw);
         }
 
+        // Spare gear to put away in chests, by prefab, from a fresh snapshot of the pack.
+        internal System.Collections.Generic.Dictionary<string, int> GearSurplusDeposit()
+        {
+            Gear.Collect(m_inventory.GetAllItems(), GetSkillFactor, GearAttackCost, Game.m_durabilityRate);
+            return Gear.SurplusDepositUnits();
+        }
+
         // One pass of the gear loop: snapshot the pack, plan for the situation, apply the plan's
         // steps, persist the last applied step and hold further swaps while the hands re-equip.
         // A held draw is let go first when the plan changes the hands.
