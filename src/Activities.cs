@@ -164,7 +164,7 @@ namespace Altarex.Valheim.LivingCompanion
                 case TravelStatus.Moving:
                     // The status shows the rounded distance left and the segment number counted
                     // from 1.
-                    return new LongTravelAdvance(LongTravelOutcome.Routing,
+                    return new LongTravelAdvance(LongTravelOutcome.Redirect,
                         new Vector3(session.TargetX, session.TargetY, session.TargetZ), step.StopDistance,
                         TrFormat("aw.trip.walk", System.Math.Round((double)step.DistanceToGoal).ToString("0"), step.SegmentIndex + 1));
                 case TravelStatus.WarmingUp:
