@@ -1950,11 +1950,12 @@ namespace Altarex.Valheim.LivingCompanion
             return held != null ? EconomyInventory.Capacity(container.GetInventory(), held) : 0;
         }
 
-        internal System.Collections.Generic.List<Core.HaulChest> HaulObserveChests(System.Collections.Generic.IEnumerable<string> prefabs)
+        internal System.Collections.Generic.List<Core.HaulChest> HaulObserveChests(System.Collections.Generic.IEnumerable<string> prefabs = null)
         {
             var result = new System.Collections.Generic.List<Core.HaulChest>();
             if (!Ready() || state == null) return result;
-            var prefix = prefabs.Distinct().ToArray();
+            // Without prefabs only the rights are read; no capacity is measured.
+            var prefix = (prefabs ?? Enumerable.Empty<string>()).Distinct().ToArray();
             foreach (var grant in state.Grants)
             {
                 if ((grant.Rights & EconomyContainerRights.Deposit) == 0) continue;
