@@ -501,7 +501,7 @@ internal sealed class BossWorld : HuntBossBody, IBossCampWorld, IBossRestWorld, 
     public int ReadyMeads(BossMeadKind kind)
     {
         SupplyKind supply = SupplyOf(kind);
-        return supply == SupplyKind.None ? 0 : body.CountReadyPotions(supply, out _, includeApplied: false);
+        return supply == SupplyKind.None ? 0 : body.CountReadyPotions(supply, out _, strongFirst: false);
     }
 
     public int StrongReadyMeads(BossMeadKind kind)
@@ -535,7 +535,7 @@ internal sealed class BossWorld : HuntBossBody, IBossCampWorld, IBossRestWorld, 
                 + item.m_shared.m_foodRegen * 10.0;
             if (score > bestScore) { best = item; bestScore = score; }
         }
-        return best != null && survival.TryEat(best);
+        return best != null && survival.TryEat(best, explicitlyAuthorized: false);
     }
 
     public void SetBowWindow(bool open, double leaseSeconds)

@@ -77,7 +77,7 @@ namespace Altarex.Valheim.LivingCompanion
 
         private static string Publish(Component owner, string text)
         {
-            CompanionStatusReporter.Note(owner, ActivityHintKind.Plan, text);
+            CompanionStatusReporter.Note(owner, ActivityHintKind.NothingFound, text);
             return text;
         }
 

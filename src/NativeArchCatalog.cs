@@ -23,6 +23,26 @@ namespace Altarex.Valheim.LivingCompanion
             this.excluded = excluded;
         }
 
+        /// <summary>A prefab's extent in its own space, from the colliders it carries.</summary>
+        internal struct Measured { internal UnityEngine.Vector3 Min, Max; }
+
+        /// <summary>False when the prefab has no collider to measure.</summary>
+        internal static bool TryMeasure(UnityEngine.GameObject prefab, out Measured measured)
+        {
+            measured = default;
+            bool any = false;
+            if (prefab == null) return false;
+            foreach (UnityEngine.Collider collider in prefab.GetComponentsInChildren<UnityEngine.Collider>(true))
+            {
+                UnityEngine.Bounds b = collider.bounds;
+                UnityEngine.Vector3 min = prefab.transform.InverseTransformPoint(b.min), max = prefab.transform.InverseTransformPoint(b.max);
+                measured.Min = any ? UnityEngine.Vector3.Min(measured.Min, UnityEngine.Vector3.Min(min, max)) : UnityEngine.Vector3.Min(min, max);
+                measured.Max = any ? UnityEngine.Vector3.Max(measured.Max, UnityEngine.Vector3.Max(min, max)) : UnityEngine.Vector3.Max(min, max);
+                any = true;
+            }
+            return any;
+        }
+
         /// <summary>Null until the scene exists.</summary>
         internal static NativeArchCatalog Current()
         {

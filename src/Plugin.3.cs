@@ -315,7 +315,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // when those would refuse.
                 if (route.Kind == WheelRouteKind.Recall)
                     return PointCommandRuntime.Recall(body, player, false);
-                PointGateFacts gateFacts = PointCommandRuntime.ReadFacts(body, player, true);
+                PointGateFacts gateFacts = PointCommandRuntime.ReadFacts(body, player, true, 0f, false);
                 PointGateResult gate = PointCommandGate.CheckAim(in gateFacts);
                 // A silent gate returns Quiet with no report to the player.
                 if (gate.Silent) return PointOutcome.Quiet;

@@ -34,9 +34,9 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 case DialogueIntentKind.Follow: mode = CompanionMode.Follow; break;
                 case DialogueIntentKind.FollowAndGather:
-                    // Follows with gathering and fishing but no hunting. This returns directly and
+                    // Follows with pickup and foraging. This returns directly and
                     // never passes through Command below.
-                    return body.FollowWithActivities(gather: true, fish: true, hunt: false);
+                    return body.FollowWithActivities(pickup: true, forage: true);
                 case DialogueIntentKind.Harvest:
                     // An exact, case-sensitive match: only "SilverOre" goes to dowsing. Every
                     // other resource, null included, goes to StartHarvest.
@@ -384,7 +384,7 @@ namespace Altarex.Valheim.LivingCompanion
                     ProgressionDriver propose = body.GetComponent<ProgressionDriver>();
                     return propose is null
                         ? DialogueExecutionResult.Rejected(PluginText.T("plugin.the_crafting_chain_module_is_unavailable"))
-                        : propose.Propose(Player.m_localPlayer, intent.Resource, intent.Amount, chaining: false);
+                        : propose.Propose(Player.m_localPlayer, intent.Resource, intent.Amount, exactPrefab: false);
                 case DialogueIntentKind.CraftChainConfirm:
                     ProgressionDriver confirm = body.GetComponent<ProgressionDriver>();
                     return confirm is null

@@ -986,7 +986,7 @@ public sealed class ProgressionDriver : MonoBehaviour
             }
             var outcome = Body.TryArmGoalPortion(action.Item, action.Amount, radius,
                 Body.transform.position, out _, out var message,
-                nativeForage: action.Kind == ChainActionKind.Gather);
+                handOnly: action.Kind == ChainActionKind.Gather);
             switch (outcome)
             {
                 case GoalArmResult.Armed:

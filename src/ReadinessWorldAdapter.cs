@@ -233,7 +233,7 @@ namespace Altarex.Valheim.LivingCompanion
                 if (best == null)
                     return eaten > 0 ? Done : Failed("no food the diet rules accept right now");
                 // A refused TryEat does not count toward the target.
-                if (body.Survival.TryEat(best, hungry: true)) eaten++;
+                if (body.Survival.TryEat(best, explicitlyAuthorized: true)) eaten++;
                 return eaten >= wanted ? Done : Running;
             }
 
@@ -376,8 +376,8 @@ namespace Altarex.Valheim.LivingCompanion
                     applied = true;
                     at = now;
                     body.EquipAvailable();
-                    body.AdjustGear(GearSituation.Safe, null, 1, auto: true, humanOrder: false, load: 0f,
-                        out _, locked: false);
+                    body.AdjustGear(GearSituation.Safe, null, 1, canApproach: true, threatRanged: false, expectedHit: 0f,
+                        out _, hunting: false);
                     // Done comes no sooner than one second after the equip pass.
                     return Running; // gear changes take effect next physics tick
                 }

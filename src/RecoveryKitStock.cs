@@ -33,8 +33,8 @@ namespace Altarex.Valheim.LivingCompanion
                 if (!GatherLimitSettings.LogisticsEnabled || body.IsDead() || body.InventoryMutationLocked)
                     return false;
                 var roles = PackRoles(out int foodUnits);
-                if (!RecoveryKitRules.Wanted(logisticsEnabled: true,
-                                             haveLoot: roles.Contains(ReadinessItemRole.Loot),
+                if (!RecoveryKitRules.Wanted(logisticsOn: true,
+                                             hasWeapon: roles.Contains(ReadinessItemRole.Weapon),
                                              foodUnits))
                     return false;
                 var logistics = body.GetComponent<CompanionLogistics>();

@@ -84,7 +84,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// alert.
         /// </summary>
         Downed = 1, UnderAttack, InventoryFull, ToolBroken, OutOfFood, Stuck,
-        BaseThreat, TaskDone, RareFind, Shelter
+        BaseThreat, TaskDone, RareFind, Shelter, Discovery
     }
 
     public enum RemoteAlertLevel : byte { Off = 0, Important, All }
