@@ -34,13 +34,16 @@ namespace Altarex.Valheim.LivingCompanion.Example
                 drop.m_itemData.m_shared.m_maxStackSize = stack; drop.m_itemData.m_shared.m_weight = weight; drop.m_itemData.m_dropPrefab = item;
                 ObjectDB.instance.m_items.Add(item);
             }
-            var playerPrefab = new GameObject("Player"); playerPrefab.transform.SetParent(prefabs.transform);
+            var playerPrefab = new GameObject("Player"); playerPrefab.transform.SetParent(prefabs.transform); playerPrefab.layer = LayerMask.NameToLayer("character");
             playerPrefab.AddComponent<ZNetView>(); playerPrefab.AddComponent<Rigidbody>(); playerPrefab.AddComponent<CapsuleCollider>();
             playerPrefab.AddComponent<ZSyncTransform>(); playerPrefab.AddComponent<ZSyncAnimation>(); playerPrefab.AddComponent<VisEquipment>(); playerPrefab.AddComponent<FootStep>();
             var visual = new GameObject("Visual"); visual.transform.SetParent(playerPrefab.transform); visual.AddComponent<Animator>(); visual.AddComponent<CharacterAnimEvent>();
             var eye = new GameObject("EyePos"); eye.transform.SetParent(playerPrefab.transform); eye.transform.localPosition = new Vector3(0f, 1.7f, 0f);
             var player = playerPrefab.AddComponent<Player>(); player.m_eye = eye.transform; player.m_name = "Human";
-            playerPrefab.AddComponent<PlayerController>(); playerPrefab.AddComponent<Skills>();
+            playerPrefab.AddComponent<PlayerController>();
+            var skills = playerPrefab.AddComponent<Skills>();
+            foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
+                if (type != Skills.SkillType.None && type != Skills.SkillType.All) skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_increseStep = 1f });
 
             // The loader: finds the plug-in class by its BepInPlugin mark and adds it to a GameObject (Awake runs).
             var pluginType = Assembly.Load("LivingCompanion").GetTypes().FirstOrDefault(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
@@ -76,7 +79,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             }
         }
 
-        // Turns the local player to face the nearest other character, as the player would with the mouse.
+        // Turns the local player to the nearest other character and walks up to it, as a player would.
         static void Look(Player local)
         {
             var target = UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c != local)
@@ -84,7 +87,9 @@ namespace Altarex.Valheim.LivingCompanion.Example
             if (target == null) { System.Console.WriteLine("Nobody to look at."); return; }
             Vector3 to = target.transform.position - local.transform.position; to.y = 0f;
             local.transform.rotation = Quaternion.LookRotation(to.normalized);
-            System.Console.WriteLine("You look at " + target.m_name + ", " + to.magnitude.ToString("0.0") + " m away.");
+            // The player comes close first, as the companion asks ("come close and press E").
+            if (to.magnitude > 2f) local.transform.position += to.normalized * (to.magnitude - 2f);
+            System.Console.WriteLine("You come close and look at " + target.m_name + ".");
         }
     }
 }

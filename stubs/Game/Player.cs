@@ -50,7 +50,7 @@ public class Player : Humanoid
     {
         if (this != m_localPlayer) return;
         m_hovering = null;
-        float best = 3f;
+        float best = 3.5f;
         foreach (var b in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
         {
             if (!(b is Interactable) || b.gameObject == gameObject) continue;
