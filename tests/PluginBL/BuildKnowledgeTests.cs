@@ -26,15 +26,16 @@ namespace Altarex.Valheim.LivingCompanion.Tests.PluginBL
         public void CompanionKnowsAPieceFromGlobalOrCommanderKnowledge(bool knowsAll, bool enabled, string dlc, bool commanderKnows, bool expected)
         {
             bool before = CompanionKnowledgePolicy.KnowsAllRecipes;
+            Player commander = null;
             try
             {
                 CompanionKnowledgePolicy.KnowsAllRecipes = knowsAll;
                 Piece piece = MakePiece("sapling_carrot", enabled, dlc);
-                Player commander = new GameObject("commander").AddComponent<Player>();
+                commander = new GameObject("commander").AddComponent<Player>();
                 if (commanderKnows) commander.m_knownRecipes.Add(piece.m_name);
                 Assert.Equal(expected, CompanionKnowledge.PieceKnown(piece, commander));
             }
-            finally { CompanionKnowledgePolicy.KnowsAllRecipes = before; }
+            finally { CompanionKnowledgePolicy.KnowsAllRecipes = before; if (commander) UnityEngine.Object.DestroyImmediate(commander.gameObject); }
         }
 
         [Fact]
