@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+
+namespace Altarex.Valheim.LivingCompanion.Tests.Start
+{
+    // Runs the host's lines through the start (Example.Program.Main), as tests/Start does, and returns
+    // what it printed. A job's test is one session: the world is fresh each time.
+    public static class Host
+    {
+        // Spawn the companion, come close and open its window.
+        public const string Open = "lc_spawn\nframes 60\nlook\nkey E\nframes 2\n";
+
+        // A typed phrase, sent, answered and the screen printed.
+        public static string Say(string phrase) => "type " + phrase + "\nkey Return\nframes 10\nscreen\n";
+
+        public static string Run(params string[] lines)
+        {
+            var output = new StringWriter();
+            TextReader oldIn = System.Console.In; TextWriter oldOut = System.Console.Out;
+            System.Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
+            System.Console.SetOut(output);
+            try { Example.Program.Main(Array.Empty<string>()); }
+            finally { System.Console.SetIn(oldIn); System.Console.SetOut(oldOut); }
+            return output.ToString();
+        }
+    }
+}
