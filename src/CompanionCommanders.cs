@@ -61,6 +61,12 @@ namespace Altarex.Valheim.LivingCompanion
             CommanderLoad load = body.LoadCommanders();
             CommanderRole role = load.Registry.RoleOf(local.GetPlayerID());
             CommandClass command = CommanderPolicy.Classify(intent.Kind);
+            // Tested before the role check, so anyone, guests included, may try to accept,
+            // and Accept decides whether they are the recipient.
+            if (intent.Kind == DialogueIntentKind.TransferAccept)
+            {
+                return AcceptTransfer(body, local, load);
+            }
             // The owner gets a commander result only for permission commands. Any other order
             // returns null to the native intent path.
             if (role == CommanderRole.Owner)
@@ -70,12 +76,6 @@ namespace Altarex.Valheim.LivingCompanion
                     return null; // owner orders run as ever
                 }
                 return OwnerPermission(body, local, load, intent);
-            }
-            // Tested before the role check, so any non-owner, guests included, may try to accept,
-            // and Accept decides whether they are the recipient.
-            if (intent.Kind == DialogueIntentKind.TransferAccept)
-            {
-                return AcceptTransfer(body, local, load);
             }
             // Relies on the CommanderRole ordering placing roles above Trusted after it.
             if (role >= CommanderRole.Trusted && command == CommandClass.Movement)
