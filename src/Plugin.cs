@@ -244,7 +244,7 @@ namespace Altarex.Valheim.LivingCompanion
                 new Terminal.ConsoleCommand("lc_bed", "lc_bed [status|release|sleep|wake] - the companion's claimed bed; release gives the bed(s) within 8 m of you back so you can claim them; sleep/wake order it to bed or up", args => { BedConsole.Run(args); });
                 new Terminal.ConsoleCommand("lc_sit", "lc_sit [status] - what the sitting behaviour (rest by a fire, waiting beside a seat, polite stand-up) of the companions near you is doing; read only", args => { SitConsole.Run(args); });
                 CompanionCommanders.RegisterConsole();
-                ActiveWorldConsole.Register(); RemoteTalkConsole.Register(); FishingConsole.Register(); SoulConsole.Register(); AutoWorkConsole.Register();
+                ActiveWorldConsole.Register(); RemoteTalkConsole.Register(); FishingConsole.Register(); SoulConsole.Register(); AutoWorkConsole.Register(); HusbandryConsole.EnsureRegistered();
                 commandReady = true;
             }
             // ReferenceEquals sees a Panel whose Unity object has been destroyed, which the
