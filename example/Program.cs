@@ -1,6 +1,7 @@
 // The start: does the host's part (the game's world, the loader) and no more, then loads the plug-in
 // and reads lines from standard input:
-//   frames N | key NAME | type TEXT | click LABEL | screen | look | a console command line (lc_spawn ...)
+//   frames N | key NAME | hold KEY N | type TEXT | click LABEL | screen | look | spawn NAME [N] [tame] [TEXT]
+//   | give NAME [N] | tp X Z | hit NAME N | a console command line (lc_spawn ...)
 using System;
 using System.Linq;
 using System.Reflection;
@@ -19,43 +20,19 @@ namespace Altarex.Valheim.LivingCompanion.Example
             world.AddComponent<ZNet>(); world.AddComponent<ObjectDB>(); world.AddComponent<ZoneSystem>(); world.AddComponent<EnvMan>();
             world.AddComponent<Game>(); world.AddComponent<Pathfinding>(); world.AddComponent<MessageHud>(); world.AddComponent<Chat>();
             world.AddComponent<Minimap>(); world.AddComponent<Menu>(); world.AddComponent<InventoryGui>(); world.AddComponent<TextInput>();
-            world.AddComponent<Hud>(); world.AddComponent<GameCamera>(); world.AddComponent<Console>();
-
-            // Prefabs live under an inactive parent, so they never wake; their clones do.
-            var prefabs = new GameObject("Prefabs"); prefabs.SetActive(false);
-            foreach (var (prefab, name, type, stack, weight) in new[] {
-                ("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f), ("Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 50, 2f),
-                ("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 50, 0.3f), ("Raspberry", "$item_raspberries", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f),
-                ("AxeStone", "$item_axe_stone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f) })
-            {
-                var item = new GameObject(prefab); item.transform.SetParent(prefabs.transform);
-                item.AddComponent<ZNetView>(); var drop = item.AddComponent<ItemDrop>();
-                drop.m_itemData.m_shared.m_name = name; drop.m_itemData.m_shared.m_itemType = type;
-                drop.m_itemData.m_shared.m_maxStackSize = stack; drop.m_itemData.m_shared.m_weight = weight; drop.m_itemData.m_dropPrefab = item;
-                ObjectDB.instance.m_items.Add(item);
-            }
-            var playerPrefab = new GameObject("Player"); playerPrefab.transform.SetParent(prefabs.transform); playerPrefab.layer = LayerMask.NameToLayer("character");
-            playerPrefab.AddComponent<ZNetView>(); playerPrefab.AddComponent<Rigidbody>(); playerPrefab.AddComponent<CapsuleCollider>();
-            playerPrefab.AddComponent<ZSyncTransform>(); playerPrefab.AddComponent<ZSyncAnimation>(); playerPrefab.AddComponent<VisEquipment>(); playerPrefab.AddComponent<FootStep>();
-            var visual = new GameObject("Visual"); visual.transform.SetParent(playerPrefab.transform); visual.AddComponent<Animator>(); visual.AddComponent<CharacterAnimEvent>();
-            var eye = new GameObject("EyePos"); eye.transform.SetParent(playerPrefab.transform); eye.transform.localPosition = new Vector3(0f, 1.7f, 0f);
-            var player = playerPrefab.AddComponent<Player>(); player.m_eye = eye.transform; player.m_name = "Human";
-            playerPrefab.AddComponent<PlayerController>();
-            var skills = playerPrefab.AddComponent<Skills>();
-            foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
-                if (type != Skills.SkillType.None && type != Skills.SkillType.All) skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_increseStep = 1f });
+            world.AddComponent<Hud>(); world.AddComponent<Console>();
+            var playerPrefab = World.Register();
 
             // The loader: finds the plug-in class by its BepInPlugin mark and adds it to a GameObject (Awake runs).
             var pluginType = Assembly.Load("LivingCompanion").GetTypes().FirstOrDefault(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
             if (pluginType == null) System.Console.WriteLine("[Loader] no plug-in found in LivingCompanion.dll");
             else new GameObject("BepInEx_Manager").AddComponent(pluginType);
 
-            // The scene: ZNetScene wakes with its prefabs (the plug-in's patch registers its own), then the local player.
+            // The scene: ZNetScene wakes with its prefabs (the plug-in's patch registers its own), then the world and the local player.
             var sceneObject = new GameObject("_NetScene"); sceneObject.SetActive(false);
-            sceneObject.AddComponent<ZNetScene>().m_prefabs.AddRange(ObjectDB.instance.m_items.Append(playerPrefab));
+            sceneObject.AddComponent<ZNetScene>().m_prefabs.AddRange(World.ScenePrefabs);
             sceneObject.SetActive(true);
-            var local = UnityEngine.Object.Instantiate(playerPrefab, new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
-            local.SetPlayerID(ZDOMan.GetSessionID(), "Host");
+            var local = World.Populate(playerPrefab);
             Terminal.InitTerminal();
             StubHost.RunFrames(1);
 
@@ -65,19 +42,93 @@ namespace Altarex.Valheim.LivingCompanion.Example
                 line = line.Trim();
                 if (line.Length == 0) continue;
                 System.Console.WriteLine("> " + line);
-                string word = line.Split(' ')[0], rest = line.Substring(word.Length).Trim();
+                string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                string word = words[0], rest = line.Substring(word.Length).Trim();
+                int Number(int i, int otherwise) => words.Length > i && int.TryParse(words[i], out int n) ? n : otherwise;
                 switch (word)
                 {
-                    case "frames": StubHost.RunFrames(int.TryParse(rest, out int n) ? n : 1); break;
-                    case "key": StubHost.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); break;
+                    case "frames": StubHost.RunFrames(Number(1, 1)); break;
+                    case "key": StubHost.Press(Key(rest)); break;
+                    case "hold": Hold(Key(words.Length > 1 ? words[1] : ""), Number(2, 1)); break;
                     case "type": StubHost.Type(rest); break;
                     case "click": StubHost.Click(rest); break;
                     case "screen": System.Console.WriteLine(StubHost.PrintScreen()); break;
                     case "look": Look(local); break;
+                    case "spawn" when words.Length > 1: Spawn(local, words[1], Number(2, 1), words.Skip(words.Length > 2 && int.TryParse(words[2], out _) ? 3 : 2).ToArray()); break;
+                    case "give" when words.Length > 1: Give(local, words[1], Number(2, 1)); break;
+                    case "tp" when words.Length > 2: Teleport(local, words[1], words[2]); break;
+                    case "hit" when words.Length > 2: Hit(local, words[1], Number(2, 0)); break;
                     default: Console.instance.TryRunCommand(line); break;
                 }
             }
         }
+
+        static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+        // Holds a key for N frames, then lets it go (the release is seen on the frame after).
+        static void Hold(KeyCode key, int frames)
+        {
+            StubHost.Hold(key);
+            StubHost.RunFrames(Math.Max(1, frames));
+            StubHost.Release(key);
+            StubHost.RunFrames(1);
+        }
+
+        // As the game's spawn command: N of a prefab a few metres ahead of the player, side by side
+        // (items as single drops). "tame" tames a creature; other words are a portal's or sign's text.
+        static void Spawn(Player local, string name, int count, string[] extra)
+        {
+            var prefab = ZNetScene.instance.GetPrefab(name) ?? ZNetScene.instance.m_prefabs.FirstOrDefault(p => string.Equals(p.name, name, StringComparison.OrdinalIgnoreCase));
+            if (prefab == null) { System.Console.WriteLine("Missing object " + name); return; }
+            bool tame = extra.Contains("tame", StringComparer.OrdinalIgnoreCase);
+            string text = string.Join(" ", extra.Where(w => !w.Equals("tame", StringComparison.OrdinalIgnoreCase)));
+            Vector3 forward = local.transform.forward; forward.y = 0f; forward = forward.sqrMagnitude > 0f ? forward.normalized : Vector3.forward;
+            Vector3 right = Vector3.Cross(Vector3.up, forward);
+            for (int i = 0; i < count; i++)
+            {
+                Vector3 at = local.transform.position + forward * (prefab.GetComponent<ItemDrop>() != null ? 2f : 4f) + right * ((i - (count - 1) / 2f) * 1.5f);
+                at.y = WorldGenerator.instance.GetHeight(at.x, at.z);
+                var go = prefab.GetComponent<Piece>() != null ? World.Built(prefab.name, at, local, Quaternion.LookRotation(-forward))
+                    : UnityEngine.Object.Instantiate(prefab, at, Quaternion.LookRotation(-forward));
+                var character = go.GetComponent<Character>();
+                if (character != null && tame) character.SetTamed(true);
+                if (go.GetComponent<Player>() is Player other && other != local) other.SetPlayerID(local.GetPlayerID() + 1 + Player.GetAllPlayers().Count, other.m_name);
+                if (text.Length > 0) go.GetComponent<TeleportWorld>()?.SetText(text);
+            }
+            System.Console.WriteLine("Spawned " + count + " × " + prefab.name + (tame ? " (tame)" : "") + (text.Length > 0 ? " \"" + text + "\"" : ""));
+        }
+
+        static void Give(Player local, string name, int count)
+        {
+            var prefab = ObjectDB.instance.GetItemPrefab(name) ?? ObjectDB.instance.m_items.FirstOrDefault(p => string.Equals(p.name, name, StringComparison.OrdinalIgnoreCase));
+            if (prefab == null) { System.Console.WriteLine("No item " + name); return; }
+            var added = local.GetInventory().AddItem(prefab.name, count, 1, 0, 0L, "");
+            System.Console.WriteLine(added != null ? "Given " + count + " × " + prefab.name : "The pack has no room for " + prefab.name);
+        }
+
+        static void Teleport(Player local, string x, string z)
+        {
+            if (!float.TryParse(x, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float px)
+                || !float.TryParse(z, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float pz))
+            { System.Console.WriteLine("tp X Z: two numbers"); return; }
+            local.transform.position = new Vector3(px, WorldGenerator.instance.GetHeight(px, pz), pz);
+            System.Console.WriteLine("You are at " + px + " " + pz + (local.InWater() ? " in the water." : "."));
+        }
+
+        // The nearest character of that name takes a blow of N damage, as an enemy's hit.
+        static void Hit(Player local, string name, int damage)
+        {
+            var target = Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Named(c, name))
+                .OrderBy(c => Vector3.Distance(c.transform.position, local.transform.position)).FirstOrDefault();
+            if (target == null) { System.Console.WriteLine("Nobody named " + name + " is here."); return; }
+            var hit = new HitData(damage) { m_point = target.GetCenterPoint(), m_dir = (target.transform.position - local.transform.position).normalized, m_hitType = HitData.HitType.EnemyHit };
+            target.Damage(hit);
+            System.Console.WriteLine(Localization.instance.Localize(target.m_name) + " takes " + damage + " damage (health " + Mathf.Max(0f, target.GetHealth()).ToString("0") + ").");
+        }
+        static bool Named(Character c, string name) =>
+            string.Equals(Utils.GetPrefabName(c.gameObject), name, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(Localization.instance.Localize(c.m_name), name, StringComparison.OrdinalIgnoreCase)
+            || (c is Player p && string.Equals(p.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase));
 
         // Turns the local player to the nearest other character and walks up to it, as a player would.
         static void Look(Player local)
@@ -89,7 +140,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             local.transform.rotation = Quaternion.LookRotation(to.normalized);
             // The player comes close first, as the companion asks ("come close and press E").
             if (to.magnitude > 2f) local.transform.position += to.normalized * (to.magnitude - 2f);
-            System.Console.WriteLine("You come close and look at " + target.m_name + ".");
+            System.Console.WriteLine("You come close and look at " + Localization.instance.Localize(target.m_name) + ".");
         }
     }
 }

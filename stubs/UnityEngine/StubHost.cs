@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) and reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks).
+// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses, holds and releases keys (Press, Hold, Release) and reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -71,6 +71,9 @@ namespace UnityEngine
         public static void Click(string label) => GUI.pendingClicks.Add(label);
         public static void Type(string text) { GUI.typed = text; Input.typedBuffer += text; }
         public static void Press(KeyCode key) => Input.pressed.Add(key);
+        // A held key is down on its first frame and stays held until Release, which makes it up for one frame.
+        public static void Hold(KeyCode key) { Input.pressed.Add(key); Input.held.Add(key); }
+        public static void Release(KeyCode key) { if (Input.held.Remove(key)) Input.released.Add(key); }
         public static IReadOnlyList<string> Screen => GUI.lastFrame;
         public static IReadOnlyList<string> UnansweredClicks => GUI.unanswered;
         public static string PrintScreen() => string.Join(Environment.NewLine, GUI.lastFrame);
