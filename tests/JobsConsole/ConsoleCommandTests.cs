@@ -19,8 +19,10 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsConsole
         [Fact]
         public void ReloadLanguageReadsTheOwnersTranslation()
         {
-            string folder = Path.Combine("BepInEx", "config", "LivingCompanion");
+            string folder = Path.Combine(Host.ConfigFolder, "LivingCompanion");
+            if (Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
             Directory.CreateDirectory(folder);
+            Host.Keep();
             File.WriteAllText(Path.Combine(folder, "translation.en.json"),
                 "{\"schema\":1,\"language\":\"en\",\"entries\":[{\"key\":\"soul.console.none\",\"value\":\"Nobody waits to come back.\"}]}");
             string text = Host.Run("lc_spawn", "lc_reload_language", "lc_respawn now");

@@ -13,26 +13,32 @@ namespace Altarex.Valheim.LivingCompanion.Tests.Start
         // A typed phrase, sent, answered and the screen printed.
         public static string Say(string phrase) => "type " + phrase + "\nkey Return\nframes 10\nscreen\n";
 
+        public static readonly string ConfigFolder = Path.Combine("BepInEx", "config");
+        static bool keep;
+
+        // The next session starts with the config folder as it is now (files a test wrote, or what
+        // the last session left); otherwise each session starts with none.
+        public static void Keep() => keep = true;
+
         // A setting written before the session, as a player edits the .cfg ("[Section] Key = Value" lines).
         public static void Config(string text)
         {
-            Directory.CreateDirectory(Path.Combine("BepInEx", "config"));
-            File.WriteAllText(Path.Combine("BepInEx", "config", "altarex.valheim.livingcompanion.cfg"), text);
+            if (!keep && Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
+            Directory.CreateDirectory(ConfigFolder);
+            File.AppendAllText(Path.Combine(ConfigFolder, "altarex.valheim.livingcompanion.cfg"), text);
+            keep = true;
         }
 
         public static string Run(params string[] lines)
         {
+            if (!keep && Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
+            keep = false;
             var output = new StringWriter();
             TextReader oldIn = System.Console.In; TextWriter oldOut = System.Console.Out;
             System.Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
             System.Console.SetOut(output);
             try { Example.Program.Main(Array.Empty<string>()); }
-            finally
-            {
-                System.Console.SetIn(oldIn); System.Console.SetOut(oldOut);
-                // The config folder a session writes does not carry into the next one.
-                if (Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
-            }
+            finally { System.Console.SetIn(oldIn); System.Console.SetOut(oldOut); }
             return output.ToString();
         }
     }
