@@ -29,17 +29,44 @@ namespace Altarex.Valheim.LivingCompanion.Tests.Start
             keep = true;
         }
 
-        public static string Run(params string[] lines)
+        public static string Run(params string[] lines) => Run((object[])lines);
+
+        // Lines, and actions the test takes between them (editing a file the plug-in reads, say).
+        public static string Run(params object[] lines)
         {
             if (!keep && Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
             keep = false;
             var output = new StringWriter();
             TextReader oldIn = System.Console.In; TextWriter oldOut = System.Console.Out;
-            System.Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
+            System.Console.SetIn(new Lines(lines));
             System.Console.SetOut(output);
             try { Example.Program.Main(Array.Empty<string>()); }
             finally { System.Console.SetIn(oldIn); System.Console.SetOut(oldOut); }
             return output.ToString();
+        }
+
+        // Hands the host its lines one at a time; an action runs when the host reaches it.
+        sealed class Lines : TextReader
+        {
+            readonly System.Collections.Generic.Queue<object> items = new System.Collections.Generic.Queue<object>();
+
+            public Lines(object[] lines)
+            {
+                foreach (object item in lines)
+                    if (item is string text) foreach (string line in text.Split('\n')) items.Enqueue(line);
+                    else items.Enqueue(item);
+            }
+
+            public override string ReadLine()
+            {
+                while (items.Count > 0)
+                {
+                    object item = items.Dequeue();
+                    if (item is Action action) action();
+                    else return (string)item;
+                }
+                return null;
+            }
         }
     }
 }
