@@ -3,16 +3,50 @@
 //   frames N | key NAME | hold KEY N | type TEXT | click LABEL | screen | look | spawn NAME [N] [tame] [TEXT]
 //   | give NAME [N] | tp X Z | hit NAME N | a console command line (lc_spawn ...)
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Altarex.Valheim.LivingCompanion.Example
 {
     public static class Program
     {
+        // Each session starts from a fresh world, also when several run in one process: what an earlier
+        // session left (objects, the plug-in's patches, the stand-ins' state) goes first, and the session's
+        // own world and config folder (unless --keep-config) go when its input ends.
         public static void Main(string[] args)
+        {
+            Fresh();
+            try { Run(); }
+            finally
+            {
+                Fresh();
+                if (!args.Contains("--keep-config") && Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
+            }
+        }
+
+        static void Fresh()
+        {
+            new Harmony("example.host").UnpatchAll();
+            StubHost.Reset();
+            new ZDOMan(); Localization.instance = new Localization(); WorldGenerator.instance = new WorldGenerator();
+            Terminal.commands.Clear(); ZNetView.m_initZDO = null; Chainloader.PluginInfos.Clear();
+        }
+
+        // The plug-in comes in its own load context each session, so none of its static state carries over
+        // (the engine, the game and Harmony stay the host's, shared).
+        static Assembly LoadPlugin()
+        {
+            string path = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "LivingCompanion.dll");
+            return File.Exists(path) ? new AssemblyLoadContext("LivingCompanion session").LoadFromAssemblyPath(path) : Assembly.Load("LivingCompanion");
+        }
+
+        static void Run()
         {
             // The world: networking, items, the console and the screens the plug-in looks at.
             new ZDOMan();
@@ -24,7 +58,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var playerPrefab = World.Register();
 
             // The loader: finds the plug-in class by its BepInPlugin mark and adds it to a GameObject (Awake runs).
-            var pluginType = Assembly.Load("LivingCompanion").GetTypes().FirstOrDefault(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
+            var pluginType = LoadPlugin().GetTypes().FirstOrDefault(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
             if (pluginType == null) System.Console.WriteLine("[Loader] no plug-in found in LivingCompanion.dll");
             else new GameObject("BepInEx_Manager").AddComponent(pluginType);
 

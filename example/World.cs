@@ -389,14 +389,14 @@ namespace Altarex.Valheim.LivingCompanion.Example
             local.GetInventory().AddItem("Raspberry", 5, 1, 0, 0L, "");
             local.GetInventory().AddItem("AxeStone", 1, 1, 0, 0L, "");
 
-            // The base, built by the player a few metres to the right.
-            var chest = Built("piece_chest_wood", new Vector3(5f, y, 3f), local).GetComponent<Container>().GetInventory();
+            // The base, built by the player a few metres to the right (trees spawned ahead stand over 10 m from it).
+            var chest = Built("piece_chest_wood", new Vector3(12f, y, 2f), local).GetComponent<Container>().GetInventory();
             chest.AddItem("Wood", 30, 1, 0, 0L, ""); chest.AddItem("Stone", 20, 1, 0, 0L, ""); chest.AddItem("CookedMeat", 5, 1, 0, 0L, "");
             chest.AddItem("AxeStone", 1, 1, 0, 0L, ""); chest.AddItem("AxeStone", 1, 1, 0, 0L, "");
-            Built("piece_workbench", new Vector3(8f, y, 3f), local);
-            var pit = Built("fire_pit", new Vector3(6.5f, y, 6.5f), local).GetComponent<Fireplace>();
+            Built("piece_workbench", new Vector3(15f, y, 2f), local);
+            var pit = Built("fire_pit", new Vector3(13.5f, y, 5.5f), local).GetComponent<Fireplace>();
             pit.SetFuel(pit.m_maxFuel);
-            Built("bed", new Vector3(9f, y, 7f), local);
+            Built("bed", new Vector3(16f, y, 6f), local);
 
             // The boss's altar, far off, where the game's locations list has it.
             var altar = Place("offeraltar_deer", new Vector3(300f, y, 300f));

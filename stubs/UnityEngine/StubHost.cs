@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses, holds and releases keys (Press, Hold, Release) and reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks).
+// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses, holds and releases keys (Press, Hold, Release), reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks), and ends a session's world (Reset).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -66,6 +66,16 @@ namespace UnityEngine
             var list = new List<MonoBehaviour>();
             foreach (var b in Behaviours.ToArray()) if (b && b.isActiveAndEnabled) list.Add(b);
             return list;
+        }
+
+        // The session ends: every object is destroyed (OnDestroy runs) and forgotten; frames, timers, input, IMGUI and time start over.
+        public static void Reset()
+        {
+            foreach (var o in Object.Live.ToArray()) if (o is GameObject g && !g.destroyed && g.transform.parent == null) g.DestroyNow();
+            Object.Live.Clear(); Behaviours.Clear(); timers.Clear(); fixedAccumulated = 0;
+            Input.pressed.Clear(); Input.held.Clear(); Input.released.Clear(); Input.typedBuffer = "";
+            GUI.pendingClicks.Clear(); GUI.typed = null; GUI.lastFrame = new List<string>(); GUI.unanswered = new List<string>();
+            Time.frameCount = 0; Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.fixedTimeAsDouble = 0; Time.timeScale = 1f;
         }
 
         public static void Click(string label) => GUI.pendingClicks.Add(label);
