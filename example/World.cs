@@ -215,7 +215,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
 
             // The workbench first: pieces and recipes name it as their station.
             var bench = Piece("piece_workbench", "$piece_workbench", "Workbench", new Vector3(2f, 1f, 1f), ("Wood", 10));
-            workbench = bench.AddComponent<CraftingStation>(); workbench.m_name = "$piece_workbench"; workbench.m_craftRequireRoof = false; workbench.m_craftRequireFire = false;
+            workbench = bench.AddComponent<CraftingStation>(); workbench.m_name = "$piece_workbench"; workbench.m_craftRequireRoof = false; workbench.m_craftRequireFire = false; workbench.m_rangeBuild = 20f;
             bench.GetComponent<Piece>().m_craftingStation = null;
             var chest = Piece("piece_chest_wood", "$piece_chestwood", "Chest", new Vector3(1f, 0.75f, 1f), ("Wood", 10)).AddComponent<Container>();
             chest.m_name = "$piece_chestwood"; chest.m_width = 5; chest.m_height = 2;
@@ -385,6 +385,9 @@ namespace Altarex.Valheim.LivingCompanion.Example
             float y = WorldGenerator.instance.m_groundHeight;
             var local = UnityEngine.Object.Instantiate(playerPrefab, new Vector3(0f, y, 0f), Quaternion.identity).GetComponent<Player>();
             local.SetPlayerID(ZDOMan.GetSessionID(), "Host");
+            // What the player has learnt: the hammer's pieces and the workbench's recipes.
+            foreach (var piece in ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces) local.m_knownRecipes.Add(piece.GetComponent<Piece>().m_name);
+            foreach (var recipe in ObjectDB.instance.m_recipes) local.m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
             local.GetInventory().AddItem("Wood", 10, 1, 0, 0L, "");
             local.GetInventory().AddItem("Raspberry", 5, 1, 0, 0L, "");
             local.GetInventory().AddItem("AxeStone", 1, 1, 0, 0L, "");
