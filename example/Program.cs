@@ -32,8 +32,9 @@ namespace Altarex.Valheim.LivingCompanion.Example
 
         static void Fresh()
         {
-            new Harmony("example.host").UnpatchAll();
             StubHost.Reset();
+            var harmony = new Harmony("example.host");
+            foreach (var method in Harmony.GetAllPatchedMethods().ToList()) harmony.Unpatch(method, HarmonyPatchType.All, "*");
             new ZDOMan(); Localization.instance = new Localization(); WorldGenerator.instance = new WorldGenerator();
             Terminal.commands.Clear(); ZNetView.m_initZDO = null; Chainloader.PluginInfos.Clear();
         }

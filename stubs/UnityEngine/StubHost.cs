@@ -72,7 +72,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (var o in Object.Live.ToArray()) if (o is GameObject g && !g.destroyed && g.transform.parent == null) g.DestroyNow();
-            Object.Live.Clear(); Behaviours.Clear(); timers.Clear(); fixedAccumulated = 0;
+            Object.Live.Clear(); Behaviours.Clear(); timers.Clear(); methods.Clear(); fixedAccumulated = 0;
             Input.pressed.Clear(); Input.held.Clear(); Input.released.Clear(); Input.typedBuffer = "";
             GUI.pendingClicks.Clear(); GUI.typed = null; GUI.lastFrame = new List<string>(); GUI.unanswered = new List<string>();
             Time.frameCount = 0; Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.fixedTimeAsDouble = 0; Time.timeScale = 1f;
