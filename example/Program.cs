@@ -18,16 +18,12 @@ namespace Altarex.Valheim.LivingCompanion.Example
     {
         // Each session starts from a fresh world, also when several run in one process: what an earlier
         // session left (objects, the plug-in's patches, the stand-ins' state) goes first, and the session's
-        // own world and config folder (unless --keep-config) go when its input ends.
+        // own world goes when its input ends. The config folder stays, as the game's does.
         public static void Main(string[] args)
         {
             Fresh();
             try { Run(); }
-            finally
-            {
-                Fresh();
-                if (!args.Contains("--keep-config") && Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
-            }
+            finally { Fresh(); }
         }
 
         static void Fresh()

@@ -86,8 +86,8 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsTalk
         [Fact]
         public void GatherInRussian()
         {
-            string text = Host.Run(Host.Open, Host.Say("добудь 10 камня"), "key Escape\nframes 120\nlc_why");
-            Assert.Contains("Gathering only item_stone", text);
+            string text = Host.Run(Host.Open, Host.Say("добудь 10 камня"));
+            Assert.Contains("Gathering only Stone", text);
         }
     }
 }

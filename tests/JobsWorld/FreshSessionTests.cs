@@ -1,6 +1,4 @@
-using System.IO;
 using Altarex.Valheim.LivingCompanion.Tests.Start;
-using BepInEx;
 using Xunit;
 
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsWorld
@@ -16,7 +14,6 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsWorld
             Assert.Contains("The companion appeared", first);
             Assert.Contains("A second copy was not created", first);
             Assert.Contains("No item Bogus", first);
-            Assert.False(Directory.Exists(Paths.ConfigPath));
             string second = Host.Run("lc_spawn", "frames 60", "look", "key E", "frames 2");
             Assert.Contains("The companion appeared", second);
             Assert.DoesNotContain("A second copy was not created", second);
