@@ -230,9 +230,9 @@ namespace Altarex.Valheim.LivingCompanion
                 }
             }
             CommanderLoad load = body.LoadCommanders();
-            // Only Missing, Loaded and RestoredFromBackup count as readable. For any other status,
+            // Only Default, Loaded and RestoredFromBackup count as readable. For any other status,
             // TrustedNames and Guests are left unset.
-            facts.TrustedReadable = load.Status == CommanderLoadStatus.Missing || load.Status == CommanderLoadStatus.Loaded || load.Status == CommanderLoadStatus.RestoredFromBackup;
+            facts.TrustedReadable = load.Status == CommanderLoadStatus.Default || load.Status == CommanderLoadStatus.Loaded || load.Status == CommanderLoadStatus.RestoredFromBackup;
             if (facts.TrustedReadable)
             {
                 var names = new string[load.Registry.Trusted.Count];

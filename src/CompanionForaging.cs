@@ -322,7 +322,7 @@ namespace Altarex.Valheim.LivingCompanion
             // receipt loaded and nothing held.
             if (player == null || !body.CanInteractLocally() || player != Player.m_localPlayer ||
                 player.IsDead() || player.GetPlayerID() != body.Commander ||
-                body.Mode != CompanionMode.Forage || !EnsureReceiptLoaded() || InventoryHoldRequired) { return false; }
+                body.Mode != CompanionMode.Follow || !EnsureReceiptLoaded() || InventoryHoldRequired) { return false; }
             ZDO zdo = view.GetZDO();
             // The nonce must be the last accepted command, and the saved follow flags must opt
             // into escort foraging.
@@ -406,7 +406,7 @@ namespace Altarex.Valheim.LivingCompanion
             reason = PluginText.T("forage.a_new_gathering_round_was_not_started_the");
             if (player == null || !body.CanInteractLocally() || player != Player.m_localPlayer ||
                 player.IsDead() || player.GetPlayerID() != body.Commander ||
-                body.Mode != CompanionMode.Forage || !EnsureReceiptLoaded() || InventoryHoldRequired) { return false; }
+                body.Mode != CompanionMode.Follow || !EnsureReceiptLoaded() || InventoryHoldRequired) { return false; }
             ZDO zdo = view.GetZDO();
             bool hadAnchor = zdo.GetVec3("lc_forage_anchor", out Vector3 existingAnchor);
             if (!body.TryReadGatherTarget(zdo.GetLong("lc_forage_command", 0L),
@@ -503,7 +503,7 @@ namespace Altarex.Valheim.LivingCompanion
         {
             return followingCommander != null && followingCommander == Player.m_localPlayer &&
                 !followingCommander.IsDead() && body.Commander == followingCommander.GetPlayerID() &&
-                body.Mode == CompanionMode.Forage && view != null && view.IsValid() &&
+                body.Mode == CompanionMode.Follow && view != null && view.IsValid() &&
                 view.GetZDO().GetInt("lc_follow_activity_schema", 0) == 1 &&
                 view.GetZDO().GetBool("lc_follow_forage", false);
         }

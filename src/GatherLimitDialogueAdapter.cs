@@ -17,6 +17,8 @@ namespace Altarex.Valheim.LivingCompanion
 
         internal static DialogueExecutionResult Set(CompanionHumanoid body, DialogueIntent intent)
         {
+            if (KeepStockPhraseParser.TryUnpack(intent.Resource, out string action, out string phrase))
+                return KeepStockAdapter.Order(body, intent, action, phrase);
             string key = GatherLimitTable.Canonical(intent.Resource ?? "");
             int limit = intent.Amount;
             if (!GatherLimitItems.ValidKey(key) || limit < 0 || limit > GatherLimitTable.MaximumLimit

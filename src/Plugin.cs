@@ -229,7 +229,7 @@ namespace Altarex.Valheim.LivingCompanion
             // Any pump exception is caught so the panel checks below still run. The warning is
             // throttled to once per 30 s, and the game language is refreshed at most once per
             // second.
-            try { TickRemoteAccess(); TickPointCommand(); TickRemoteTalk(); TickPingFollow(); ActiveWorldKeepAlive.Pump(); SoulRespawnService.Pump(); LanguageModuleHost.Pump(); if (Time.unscaledTime >= nextLanguageRefresh) { nextLanguageRefresh = Time.unscaledTime + 1f; CompanionLocalization.RefreshGameLanguage(); } }
+            try { TickRemoteAccess(); TickPointCommand(); TickRemoteTalk(); TickPingFollow(); ActiveWorldKeepAlive.Pump(); SoulRespawnService.Pump(); LanguageModuleHost.Pump(); RemoteTalkRuntime.Pump(); RemoteAlertHub.Pump(); if (Time.unscaledTime >= nextLanguageRefresh) { nextLanguageRefresh = Time.unscaledTime + 1f; CompanionLocalization.RefreshGameLanguage(); } }
             catch (Exception e) { if (Time.unscaledTime >= nextUpdateFaultLog) { nextUpdateFaultLog = Time.unscaledTime + 30f; Logger.LogWarning("Per-frame pump failed, panel checks continue: " + e.GetType().Name + " " + e.Message); } }
             // Console commands need the terminal to be initialised first. The private flag is read
             // by reflection, and commandReady makes registration happen only once.

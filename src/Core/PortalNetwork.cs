@@ -43,7 +43,7 @@ public readonly struct PortalNode
 	/// </summary>
 	public bool Valid
 	{
-		get { return Id.Length > 0 && Position.Finite; }
+		get { return !string.IsNullOrEmpty(Id) && Position.Finite; }
 	}
 
 	/// <summary>
