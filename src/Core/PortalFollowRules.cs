@@ -223,7 +223,8 @@ public static class PortalFollowRules
         if (!f.FollowMode) return Refuse(PortalFollowReason.NotFollowMode);
         if (f.TransitInProgress) return Refuse(PortalFollowReason.TransitBusy);
         if (!f.CommanderAlive) return Refuse(PortalFollowReason.CommanderGone);
-        if (!f.PortalKnown) return Refuse(PortalFollowReason.NotViaPortal);
+        // A jump with no portal behind it is no crossing to refuse: it cancels too.
+        if (!f.PortalKnown) return new PortalFollowVerdict(PortalFollowOutcome.Cancelled, PortalFollowReason.NotViaPortal);
         if (!f.ExitKnown) return Refuse(PortalFollowReason.ExitUnknown);
         // WorldBlocksPortals applies only to world portals. The boss block applies to both kinds,
         // with a kind-specific reason.
