@@ -177,9 +177,8 @@ namespace Altarex.Valheim.LivingCompanion
         {
             var prefab = EconomyInventory.Prefab(item);
             var configured = ChestCategoryFile.Table.Lookup(prefab);
-            // Other means the file has no entry. A file entry of Other therefore cannot override
-            // the built-in category.
-            if (configured != ChestSortCategory.Other) return configured;
+            // None means the file has no entry; then the built-in category decides.
+            if (configured != ChestSortCategory.None) return configured;
             return BuiltInCategory(prefab, item.m_shared);
         }
 
@@ -303,7 +302,7 @@ namespace Altarex.Valheim.LivingCompanion
                 var hintSource = ChestSortSource.Sign;
                 // The sign's category takes precedence. A stored label is used only when the sign
                 // names none.
-                if (hint == ChestSortCategory.Other)
+                if (hint == ChestSortCategory.None)
                 {
                     ChestSortCategory stored;
                     if (labels.TryGetValue(key, out stored)) { hint = stored; hintSource = ChestSortSource.Label; }
@@ -315,7 +314,7 @@ namespace Altarex.Valheim.LivingCompanion
                 if (!ChestSortRules.MayAutoSort(explicitOrder, sortMe, standing, taking))
                 {
                     // Still recorded, so a labelled chest stays known.
-                    if (hint != ChestSortCategory.Other)
+                    if (hint != ChestSortCategory.None)
                     {
                         site.Model = new ChestSortChest { Key = key, Skip = ChestSortSkip.NoRight, Width = 1, Height = 1, Hint = hint, HintSource = hintSource, Distance = Vector3.Distance(body.transform.position, container.transform.position) };
                         sites.Add(site);

@@ -4,9 +4,9 @@ namespace Altarex.Valheim.LivingCompanion.Core;
 public enum BuildingStatus
 {
     Preview,
-    Previewed,
-    Proposed,
-    Planned,
+    Previewed = Preview,
+    Proposed = Preview,
+    Planned = Preview,
     Active,
     Suspended,
     Blocked,

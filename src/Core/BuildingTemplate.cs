@@ -8,6 +8,6 @@ public enum BuildingTemplate
     Chest,
     Structure,
     Foundation,
-    Fence2x2,
-    Platform2x2,
+    Fence2x2 = Fence,
+    Platform2x2 = Platform,
 }

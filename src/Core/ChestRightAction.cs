@@ -6,6 +6,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Forbid,
         Deposit,
         Grant,
-        Take
+        Take = Grant
     }
 }

@@ -18,10 +18,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
             return false;
         }
 
-        /// <summary>The first category a sign names, word by word; Other when it names none.</summary>
+        /// <summary>The first category a sign names, word by word; None when it names none.</summary>
         public static ChestSortCategory FirstCategory(string text)
         {
-            if (string.IsNullOrEmpty(text)) return ChestSortCategory.Other;
+            if (string.IsNullOrEmpty(text)) return ChestSortCategory.None;
             var word = new StringBuilder();
             string low = text.ToLowerInvariant().Replace('ё', 'е');
             for (int i = 0; i <= low.Length; i++)
@@ -32,7 +32,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 if (category != ChestSortCategory.None) return category;
                 word.Clear();
             }
-            return ChestSortCategory.Other;
+            return ChestSortCategory.None;
         }
 
         /// <summary>The code a category is stored and spoken under: its name.</summary>

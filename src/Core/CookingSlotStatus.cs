@@ -2,9 +2,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
 {
     public enum CookingSlotStatus : byte
     {
-        Empty,
         Raw,
         Done,
-        Burnt
+        Burnt,
+        Empty = Raw
     }
 }

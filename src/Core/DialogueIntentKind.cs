@@ -142,15 +142,15 @@ namespace Altarex.Valheim.LivingCompanion.Core
         AnimalOrder,
         AlertsSet,
         SmeltCancel,
-        RepairPreserve,
-        RepairStanding,
-        MarkersOff,
-        MarkersOn,
-        RepairGear,
-        ReportEnable,
-        ReportDisable,
-        BuildStorehouse,
-        SetSneakOrder,
-        ClearSneakOrder
+        RepairPreserve = RepairForbid,
+        RepairStanding = RepairAllow,
+        MarkersOff = MapMarkersOff,
+        MarkersOn = MapMarkersOn,
+        RepairGear = RepairAllow,
+        ReportEnable = ReportsOn,
+        ReportDisable = ReportsOff,
+        BuildStorehouse = BuildStorage,
+        SetSneakOrder = SneakOn,
+        ClearSneakOrder = SneakOff
     }
 }

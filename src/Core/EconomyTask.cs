@@ -24,11 +24,11 @@ public enum EconomyTaskKind
     Take,
     Deposit,
     Craft,
-    ChestTake,
-    Fetch,
-    Load,
-    TakeFromContainer,
-    TakeItems,
+    ChestTake = Take,
+    Fetch = Take,
+    Load = Take,
+    TakeFromContainer = Take,
+    TakeItems = Take,
 }
 
 /// <summary>

@@ -36,5 +36,5 @@ public enum ExplorationStatus
     Blocked,
     Completed,
     Cancelled,
-    Scouting,
+    Scouting = Active,
 }

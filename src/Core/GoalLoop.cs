@@ -119,7 +119,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Done = 3,
         Blocked = 4,
         Cancelled = 5,
-        Planning = 6,
+        Planning = Harvest,
     }
 
     public enum GoalPortionStop : byte

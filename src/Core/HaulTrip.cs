@@ -71,7 +71,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Ammo = 5,
         Trophy = 6,
         Other = 7,
-        Resource = 8,
+        Resource = Material,
     }
 
     /// <summary>

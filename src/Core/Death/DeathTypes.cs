@@ -308,7 +308,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
     /// </summary>
     public enum RespawnSiteKind : byte { Bed, Home, CommanderSpawn, NextToCommander }
 
-    public enum RespawnState : byte { Pending, Waiting, Spawning, Spawned, Cancelled, Failed, Abandoned }
+    public enum RespawnState : byte { Pending, Waiting = Pending, Spawning, Spawned, Cancelled, Failed, Abandoned }
 
     public enum SoulEntryKind : byte { Int, Long, Bool, Float, Vec3, Text, Blob }
 
