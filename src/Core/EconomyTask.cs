@@ -43,5 +43,5 @@ public enum EconomyTaskStatus
     Completed,
     Cancelled,
     Failed,
-    Pending,
+    Pending = Accepted,
 }

@@ -37,5 +37,5 @@ public enum FoeState : byte
     Idle,
     Sleeping,
     Busy,
-    Aggro,
+    Aggro = Engaged,
 }

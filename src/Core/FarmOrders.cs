@@ -213,8 +213,8 @@ public enum FarmSupplyState : byte
     Working,
     Ready,
     Blocked,
-    Usable,
-    Proven,
+    Usable = Ready,
+    Proven = Ready,
 }
 
 public struct FarmTick

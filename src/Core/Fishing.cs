@@ -60,7 +60,7 @@ public enum FishingSignal
     HookConfirmed,
     LandConfirmed,
     AttemptFailed,
-    Cast,
+    Cast = CastConfirmed,
 }
 
 public enum FishingStage
@@ -262,13 +262,13 @@ public enum FishingCatchGuardStop
     Cancelled,
     Reload,
     SaveUncertain,
-    DriverDisabled,
-    ActorOrOwnerLost,
+    DriverDisabled = Disabled,
+    ActorOrOwnerLost = AuthorityLost,
     IdentityMismatch,
-    ThreatSeen,
-    DaylightChanged,
-    InventoryChanged,
-    RestoredUncertain,
+    ThreatSeen = Threat,
+    DaylightChanged = Night,
+    InventoryChanged = InventoryHold,
+    RestoredUncertain = SaveUncertain,
 }
 
 public struct FishingCatchProvenance

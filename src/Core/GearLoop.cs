@@ -25,7 +25,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Legs = 4,
         Helmet = 5,
         Shoulder = 6,
-        MainHand = 7,
+        MainHand = Hands,
     }
 
     /// <summary>

@@ -54,7 +54,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Report = 8,
         AskPlayer = 9,
         HandToDeath = 10,
-        Sheltering = 11,
+        Sheltering = Shelter,
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Cautious = 1,
         Dangerous = 2,
         Forbidden = 3,
-        Calm = 4,
+        Calm = Harmless,
     }
 
     /// <summary>
