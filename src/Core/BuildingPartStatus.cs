@@ -10,5 +10,5 @@ public enum BuildingPartStatus
     Confirmed,
     Existing,
     Lost,
-    Preview,
+    Preview = Planned,
 }

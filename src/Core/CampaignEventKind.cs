@@ -18,7 +18,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Done,
         ReturnToRole,
         Progress,
-        Finished,
-        Failed
+        Failed,
+        Finished = Done
     }
 }

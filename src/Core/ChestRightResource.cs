@@ -18,6 +18,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Copper,
         Iron,
         Everything,
-        Bars
+        Bars = MetalBars
     }
 }

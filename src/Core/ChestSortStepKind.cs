@@ -7,6 +7,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Tidy,
         Take,
         Put,
-        Done
+        Done = Finished
     }
 }

@@ -104,8 +104,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
         Ready = 1,
         Blocked = 2,
         Invalid = 3,
-        Already = 4,
-        Reached = 5,
+        Already = Satisfied,
+        Reached = Satisfied,
     }
 
     public enum GoalStepKind : byte

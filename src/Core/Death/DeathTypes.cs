@@ -203,7 +203,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
 
     public enum GraveDoorState : byte { Busy, Inside, Refused, Approach, NoDoor }
 
-    public enum GraveState : byte { Created, Waiting, Filled, Emptied, Lost, Missing }
+    public enum GraveState : byte { Created, Filled, Waiting = Filled, Emptied, Lost, Missing }
 
     /// <summary>
     /// Every method passes a whole byte array, so a packet moves as one buffer, not as a stream.
@@ -343,9 +343,9 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
         public GraveRules.GraveItemClass Class;
     }
 
-    public enum UnloadVerdict : byte { Return, NothingMoved, StillFull, Done }
+    public enum UnloadVerdict : byte { Return, NothingMoved, StillFull, Done = Return }
 
-    public enum WornRestoreKind : byte { Equip, Worn, Taken, Broken, Missing, NotGear, Wear }
+    public enum WornRestoreKind : byte { Equip, Worn, Taken, Broken, Missing, NotGear, Wear = Equip }
 
     public struct WornRestoreStep
     {
