@@ -21,6 +21,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
+    public float m_turnSpeed = 300f;
     public float m_swimSpeed = 2f;
     public float m_swimDepth = 1.25f;
     public bool m_canSwim = true;
@@ -188,7 +189,15 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected virtual bool CheckRun(Vector3 moveDir, float dt) => m_run;
     public virtual void OnNearFire(Vector3 point) { }
     protected virtual void OnSwimming(Vector3 targetVelocity, float dt) { }
-    public virtual void CustomFixedUpdate(float dt) { m_seman?.Update(dt); UpdateRegen(dt); UpdateWalking(dt); }
+    public virtual void CustomFixedUpdate(float dt) { m_seman?.Update(dt); UpdateRegen(dt); UpdateRotation(m_turnSpeed, dt); UpdateWalking(dt); }
+    // The body turns toward the flat look direction at turnSpeed degrees a second.
+    void UpdateRotation(float turnSpeed, float dt)
+    {
+        if (IsDead() || !CanMove()) return;
+        Vector3 look = m_lookDir; look.y = 0f;
+        if (look.sqrMagnitude < 0.0001f) return;
+        transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(look.normalized), turnSpeed * dt);
+    }
     // A non-player body heals back to full over m_regenAllHPTime seconds.
     void UpdateRegen(float dt)
     {

@@ -11,6 +11,7 @@ public class PlayerController : MonoBehaviour
     void FixedUpdate()
     {
         if (m_character == null || m_character != Player.m_localPlayer) return;
+        m_character.SetLookDir(transform.forward); // the host turns the player as the mouse would
         if (!TakeInput(false)) { m_character.SetMoveDir(Vector3.zero); return; }
         float x = (Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f);
         float z = (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f);
