@@ -76,6 +76,10 @@ public class Attack
     Humanoid m_character;
     ItemDrop.ItemData m_weapon;
     ItemDrop.ItemData m_ammoItem;
+    // The swing's animation, as time: its OnAttackTrigger event at TriggerTime, its end at Duration (seconds).
+    const float TriggerTime = 0.45f, Duration = 0.9f;
+    float m_time;
+    bool m_triggered;
 
     public Attack Clone() => (Attack)MemberwiseClone();
     public ItemDrop.ItemData GetWeapon() => m_weapon;
@@ -89,8 +93,20 @@ public class Attack
         float stamina = GetAttackStamina();
         if (stamina > 0f && !character.HaveStamina(stamina + 0.1f)) return false;
         character.UseStamina(stamina);
+        m_time = 0f;
+        m_triggered = false;
         return true;
     }
+
+    // The animation runs: its trigger event reaches the character (as CharacterAnimEvent passes it on), then the swing ends.
+    public void Update(float dt)
+    {
+        var character = m_character;
+        if (character == null) return;
+        m_time += dt;
+        if (!m_triggered && m_time >= TriggerTime) { m_triggered = true; character.OnAttackTrigger(); }
+    }
+    public bool IsDone() => m_character == null || m_time >= Duration;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetAttackStamina()
@@ -125,21 +141,6 @@ public class Attack
         hit.m_dir = (victim.transform.position - m_character.transform.position).normalized;
         victim.Damage(hit);
     }
-    Character FindMeleeTarget()
-    {
-        var near = new List<Character>();
-        Character.GetCharactersInRange(Origin(), m_attackRange + 0.5f, near);
-        Character best = null;
-        float bestDistance = float.MaxValue;
-        foreach (var c in near)
-        {
-            if (c == m_character || c.IsDead() || !BaseAI.IsEnemy(m_character, c) && !m_character.IsPlayer()) continue;
-            float d = Vector3.Distance(c.transform.position, m_character.transform.position);
-            if (d < bestDistance && Vector3.Angle(m_character.transform.forward, c.transform.position - m_character.transform.position) <= m_attackAngle / 2f + 1f) { best = c; bestDistance = d; }
-        }
-        return best;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ProjectileAttackTriggered()
     {
@@ -159,10 +160,45 @@ public class Attack
     void DoMeleeAttack()
     {
         bool wear = m_weapon.m_shared.m_useDurability && m_character.IsPlayer() && DrainWeapon();
-        Character target = FindMeleeTarget();
-        if (target == null) return;
-        bool dodged = target.IsDodgeInvincible() && target.IsPlayer() && (target as Player).HitWhileDodging();
-        if (!dodged) Hit(target);
+        // Rays swept across the swing's arc from the origin at attack height; each ray stops at the first thing it meets
+        // unless the weapon hits through walls; each object is struck once.
+        Transform body = m_character.transform;
+        Transform joint = string.IsNullOrEmpty(m_attackOriginJoint) ? body : Utils.FindChild(m_character.GetVisual().transform, m_attackOriginJoint, Utils.IterativeSearchType.DepthFirst) ?? body;
+        Vector3 origin = joint.position + Vector3.up * m_attackHeight + body.right * m_attackOffset;
+        Vector3 aim = m_character.GetAimDir(joint.position);
+        aim.x = body.forward.x; aim.z = body.forward.z; aim.Normalize();
+        Vector3 look = Vector3.RotateTowards(body.forward, aim, Mathf.Deg2Rad * m_maxYAngle, 10f);
+        Vector3 local = body.InverseTransformDirection(look);
+        int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "character", "character_net", "character_ghost", "hitbox", "character_noenv", "vehicle") | (m_hitTerrain ? LayerMask.GetMask("terrain") : 0);
+        var struck = new HashSet<GameObject>();
+        var rays = new RaycastHit[128];
+        for (float angle = -m_attackAngle * 0.5f; angle <= m_attackAngle * 0.5f; angle += 4f)
+        {
+            Vector3 dir = body.TransformDirection((m_attackType == AttackType.Horizontal ? Quaternion.Euler(0f, -angle, 0f) : Quaternion.Euler(angle, 0f, 0f)) * local);
+            int count = m_attackRayWidth > 0f ? Physics.SphereCastNonAlloc(origin, m_attackRayWidth, dir, rays, Mathf.Max(0f, m_attackRange - m_attackRayWidth), mask, QueryTriggerInteraction.Ignore)
+                : Physics.RaycastNonAlloc(origin, dir, rays, m_attackRange, mask, QueryTriggerInteraction.Ignore);
+            Array.Sort(rays, 0, count, Comparer<RaycastHit>.Create((a, b) => a.distance.CompareTo(b.distance)));
+            for (int i = 0; i < count; i++)
+            {
+                Collider collider = rays[i].collider;
+                if (collider == null || collider.GetComponentInParent<Character>() == m_character) continue;
+                Vector3 point = rays[i].point == Vector3.zero && rays[i].normal == -dir ? collider.ClosestPoint(origin) : rays[i].point;
+                if (m_attackAngle < 180f && Vector3.Dot(point - origin, look) <= 0f) continue;
+                GameObject go = Projectile.FindHitObject(collider);
+                var destructible = go.GetComponent<IDestructible>();
+                Character target = go.GetComponent<Character>();
+                bool spared = target != null && (target.IsDead() || !BaseAI.IsEnemy(m_character, target) && !m_character.IsPlayer());
+                bool dodged = target != null && target.IsDodgeInvincible() && target.IsPlayer() && (target as Player).HitWhileDodging();
+                if (struck.Add(go) && destructible != null && !spared && !dodged)
+                {
+                    var hit = MakeHit();
+                    hit.m_point = point;
+                    hit.m_dir = dir;
+                    hit.m_hitCollider = collider;
+                    destructible.Damage(hit);
+                }
+                if (!m_hitThroughWalls) break;
+            }
+        }
     }
-
 }

@@ -4,4 +4,6 @@ using UnityEngine;
 public class DropOnDestroyed : MonoBehaviour
 {
     public DropTable m_dropWhenDestroyed = new DropTable();
+
+    public void OnDestroyed() => m_dropWhenDestroyed.DropAround(transform.position, 0.5f);
 }

@@ -16,4 +16,29 @@ public class DropTable
     public bool m_oneOfEach;
 
     public bool IsEmpty() => m_drops.Count == 0;
+
+    // Between m_dropMin and m_dropMax picks by weight (each one once with m_oneOfEach), each a stack of its size; nothing past the drop chance.
+    public List<GameObject> GetDropList()
+    {
+        var list = new List<GameObject>();
+        if (m_drops.Count == 0 || UnityEngine.Random.value > m_dropChance) return list;
+        var pool = new List<DropData>(m_drops);
+        for (int amount = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1); amount > 0 && pool.Count > 0; amount--)
+        {
+            float total = 0f;
+            foreach (var d in pool) total += d.m_weight;
+            float roll = UnityEngine.Random.Range(0f, total);
+            var pick = pool[pool.Count - 1];
+            foreach (var d in pool) { if (roll <= d.m_weight) { pick = d; break; } roll -= d.m_weight; }
+            for (int n = UnityEngine.Random.Range(pick.m_stackMin, pick.m_stackMax + 1); n > 0; n--) list.Add(pick.m_item);
+            if (m_oneOfEach) pool.Remove(pick);
+        }
+        return list;
+    }
+
+    // The drop list spawned as items in the world around point.
+    public void DropAround(Vector3 point, float spread)
+    {
+        foreach (var item in GetDropList()) if (item != null) UnityEngine.Object.Instantiate(item, point + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * spread, Quaternion.identity);
+    }
 }

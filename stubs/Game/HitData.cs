@@ -31,6 +31,18 @@ public class HitData
             m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier; m_pickaxe *= multiplier;
             m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
         }
+        // Each type scaled by the target's modifier for it (immune and ignored types do nothing).
+        public void ApplyResistance(DamageModifiers mods)
+        {
+            m_blunt *= Factor(mods.m_blunt); m_slash *= Factor(mods.m_slash); m_pierce *= Factor(mods.m_pierce); m_chop *= Factor(mods.m_chop);
+            m_pickaxe *= Factor(mods.m_pickaxe); m_fire *= Factor(mods.m_fire); m_frost *= Factor(mods.m_frost); m_lightning *= Factor(mods.m_lightning);
+            m_poison *= Factor(mods.m_poison); m_spirit *= Factor(mods.m_spirit);
+        }
+        static float Factor(DamageModifier mod) => mod switch
+        {
+            DamageModifier.Resistant => 0.5f, DamageModifier.VeryResistant => 0.25f, DamageModifier.SlightlyResistant => 0.75f, DamageModifier.Weak => 1.5f,
+            DamageModifier.VeryWeak => 2f, DamageModifier.SlightlyWeak => 1.25f, DamageModifier.Immune => 0f, DamageModifier.Ignore => 0f, _ => 1f
+        };
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
         public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
@@ -77,11 +89,14 @@ public class HitData
     public HitType m_hitType;
     public Skills.SkillType m_skill;
     public ZDOID m_attacker = ZDOID.None;
+    public Collider m_hitCollider;
 
     public HitData() { }
     public HitData(float damage) { m_damage.m_damage = damage; }
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
+    public void ApplyResistance(DamageModifiers modifiers) => m_damage.ApplyResistance(modifiers);
+    public bool CheckToolTier(int minToolTier) => m_toolTier >= minToolTier;
     public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
     public float GetTotalElementalDamage() => m_damage.GetTotalElementalDamage();
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;

@@ -126,7 +126,15 @@ public class Humanoid : Character
         return true;
     }
     public override bool InAttack() => m_currentAttack != null;
-    public override void OnAttackTrigger() { if (m_currentAttack != null) { m_currentAttack.OnAttackTrigger(); m_previousAttack = m_currentAttack; m_currentAttack = null; } }
+    public override void OnAttackTrigger() { if (m_currentAttack != null) m_currentAttack.OnAttackTrigger(); }
+    public override void CustomFixedUpdate(float dt) { base.CustomFixedUpdate(dt); UpdateAttack(dt); }
+    // The running swing plays on; once over, it becomes the previous attack.
+    void UpdateAttack(float dt)
+    {
+        if (m_currentAttack == null) return;
+        m_currentAttack.Update(dt);
+        if (m_currentAttack != null && m_currentAttack.IsDone()) { m_currentAttack.Stop(); m_previousAttack = m_currentAttack; m_currentAttack = null; }
+    }
     protected virtual bool HaveQueuedChain() => false;
     public float GetAttackDrawPercentage()
     {
