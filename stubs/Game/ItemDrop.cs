@@ -19,7 +19,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void OnCreateNew(ItemDrop go, bool skipLoad) { go.m_itemData.m_pickedUp = false; }
+    public static void OnCreateNew(ItemDrop item, bool skipLoad) { item.m_itemData.m_pickedUp = false; }
 
     public bool CanPickup(bool autoPickupDelay = true) => m_nview == null || m_nview.IsValid();
     public bool IsPiece() => GetComponent<Piece>() != null;
