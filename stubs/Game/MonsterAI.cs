@@ -13,6 +13,44 @@ public class MonsterAI : BaseAI
     public bool m_eventCreature;
     StaticTarget m_targetStatic;
 
+    ItemDrop m_consumeTarget;
+    float m_consumeSearchTimer;
+    readonly Collider[] m_found = new Collider[32];
+
+    public override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt)) return false;
+        UpdateConsumeItem(dt);
+        return true;
+    }
+    // A hungry creature looks about for an item it eats, walks to it and eats one.
+    void UpdateConsumeItem(float dt)
+    {
+        if (m_consumeItems.Count == 0 || m_alerted || m_character == null) return;
+        var tameable = GetComponent<Tameable>();
+        if (tameable != null && !tameable.IsHungry()) { m_consumeTarget = null; return; }
+        m_consumeSearchTimer += dt;
+        if (m_consumeSearchTimer > 1f) { m_consumeSearchTimer = 0f; m_consumeTarget = FindClosestConsumableItem(m_consumeSearchRange); }
+        if (m_consumeTarget == null || !MoveTo(dt, m_consumeTarget.transform.position, 0.5f, false)) return;
+        var item = m_consumeTarget; m_consumeTarget = null;
+        if (item.m_itemData.m_stack > 1) { item.SetStack(item.m_itemData.m_stack - 1); item.Save(); }
+        else if (item.GetComponent<ZNetView>() != null) item.GetComponent<ZNetView>().Destroy(); else Destroy(item.gameObject);
+        m_onConsumedItem?.Invoke(item);
+    }
+    ItemDrop FindClosestConsumableItem(float maxRange)
+    {
+        ItemDrop best = null; float bestDistance = float.MaxValue;
+        int n = Physics.OverlapSphereNonAlloc(transform.position, maxRange, m_found, LayerMask.GetMask("item"));
+        for (int i = 0; i < n; i++)
+        {
+            var drop = m_found[i].GetComponentInParent<ItemDrop>();
+            if (drop == null || !m_consumeItems.Exists(c => c != null && c.m_itemData.m_shared.m_name == drop.m_itemData.m_shared.m_name)) continue;
+            float d = Vector3.Distance(drop.transform.position, transform.position);
+            if (d < bestDistance) { best = drop; bestDistance = d; }
+        }
+        return best;
+    }
+
     public StaticTarget GetStaticTarget() => m_targetStatic;
     public bool IsEventCreature() => m_eventCreature;
 }

@@ -26,4 +26,16 @@ public class TerrainOp : MonoBehaviour
     public Settings m_settings = new Settings();
     public GameObject m_spawnOnPlaced;
     public float m_chanceToSpawn = 0.1f;
+
+    // Placed, the op changes the ground under it (level, then paint) and leaves no object behind.
+    void Awake()
+    {
+        var map = Heightmap.FindHeightmap(transform.position);
+        Vector3 p = transform.position;
+        if (m_settings.m_level) map.Level(p, m_settings.m_levelRadius, m_settings.m_square, p.y + m_settings.m_levelOffset);
+        if (m_settings.m_paintCleared) map.Paint(p, m_settings.m_paintRadius, m_settings.m_square, m_settings.m_paintType);
+        if (m_spawnOnPlaced != null && UnityEngine.Random.value <= m_chanceToSpawn) Instantiate(m_spawnOnPlaced, p, Quaternion.identity);
+        var view = GetComponent<ZNetView>();
+        if (view != null) view.Destroy(); else Destroy(gameObject);
+    }
 }
