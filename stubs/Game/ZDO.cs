@@ -73,6 +73,7 @@ public class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
     public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => Get(("connection" + (int)type).GetStableHashCode(), ZDOID.None);
+    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => Put(("connection" + (int)type).GetStableHashCode(), target);
     public bool RemoveString(int hash) => values.Remove((hash, typeof(string)));
     public bool RemoveByteArray(int hash) => values.Remove((hash, typeof(byte[])));
     public bool RemoveByteArray(string name) => RemoveByteArray(name.GetStableHashCode());
