@@ -1,4 +1,4 @@
-// Stand-in for the game: Fermenter, turns a mead base into mead over time.
+// Stand-in for the game: Fermenter, turns a mead base into mead over time (its content kept as the base's name hash).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -21,13 +21,13 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         if (m_outputPoint == null) m_outputPoint = transform;
         if (m_roofCheckPoint == null) m_roofCheckPoint = transform;
     }
-    string Content() => m_nview.GetZDO().GetString(ZDOVars.s_content, "");
+    int Content() => m_nview.GetZDO().GetInt(ZDOVars.s_content, 0);
     double StartTime() => m_nview.GetZDO().GetLong(ZDOVars.s_startTime, 0L) / (double)TimeSpan.TicksPerSecond;
-    bool Ready() => Content() != "" && ZNet.instance.GetTimeSeconds() - StartTime() >= m_fermentationDuration;
-    ItemConversion GetConversion(string from) { foreach (var c in m_conversion) if (c.m_from != null && c.m_from.gameObject.name == from) return c; return null; }
+    bool Ready() => Content() != 0 && ZNet.instance.GetTimeSeconds() - StartTime() >= m_fermentationDuration;
+    ItemConversion GetConversion(int from) { foreach (var c in m_conversion) if (c.m_from != null && c.m_from.gameObject.name.GetStableHashCode() == from) return c; return null; }
 
     public string GetHoverName() => "Fermenter";
-    public string GetHoverText() => Content() == "" ? "Fermenter (empty)" : Ready() ? "Fermenter (ready)" : "Fermenter (fermenting)";
+    public string GetHoverText() => Content() == 0 ? "Fermenter (empty)" : Ready() ? "Fermenter (ready)" : "Fermenter (fermenting)";
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !Ready()) return false;
@@ -36,9 +36,9 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
-        if (Content() != "" || item.m_dropPrefab == null || GetConversion(item.m_dropPrefab.name) == null) return false;
+        if (Content() != 0 || item.m_dropPrefab == null || GetConversion(item.m_dropPrefab.name.GetStableHashCode()) == null) return false;
         if (!user.GetInventory().RemoveItem(item, 1)) return false;
-        m_nview.GetZDO().Set(ZDOVars.s_content, item.m_dropPrefab.name);
+        m_nview.GetZDO().Set(ZDOVars.s_content, item.m_dropPrefab.name.GetStableHashCode());
         m_nview.GetZDO().Set(ZDOVars.s_startTime, (long)(ZNet.instance.GetTimeSeconds() * TimeSpan.TicksPerSecond));
         return true;
     }
@@ -47,7 +47,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     void DelayedTap()
     {
         var conversion = GetConversion(Content());
-        m_nview.GetZDO().Set(ZDOVars.s_content, "");
+        m_nview.GetZDO().Set(ZDOVars.s_content, 0);
         if (conversion == null || conversion.m_to == null) return;
         for (int i = 0; i < conversion.m_producedItems; i++) Instantiate(conversion.m_to.gameObject, m_outputPoint.position, m_outputPoint.rotation);
     }
