@@ -43,7 +43,7 @@ namespace Altarex.Valheim.LivingCompanion
         /// <summary>
         /// Returning false skips the damage RPC. Companions ignore all hits while the park rules
         /// forbid damage. Hits from companions land only if the policy allows them for the
-        /// attacker's enemy status. Other attackers are left alone.
+        /// attacker's enemy status, or for an ordered butchering strike. Other attackers are left alone.
         /// </summary>
         private static bool PreventAllyDamage(Character __instance, HitData hit)
         {
@@ -53,7 +53,7 @@ namespace Altarex.Valheim.LivingCompanion
                 return false;
             }
             Character attacker = hit.GetAttacker();
-            if (!(attacker is CompanionHumanoid))
+            if (!(attacker is CompanionHumanoid) || ReferenceEquals(__instance, CompanionHusbandry.Butchering))
             {
                 return true;
             }

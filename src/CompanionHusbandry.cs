@@ -60,6 +60,7 @@ public sealed class CompanionHusbandry : MonoBehaviour
 
     private readonly Dictionary<long, Character> characters = new();
     private string tameSpecies = "";
+    internal static Character Butchering;
     private readonly StandingFeedPacer standingPacer = new();
 
     private string lureFood = "";
@@ -727,7 +728,7 @@ public sealed class CompanionHusbandry : MonoBehaviour
         feedStanding = false;
     }
 
-    internal void StartButcher(IReadOnlyList<long> victims, Dictionary<long, Character> map)
+    internal void StartButcher(IReadOnlyList<long> victims, Dictionary<long, Character> map, HusbandrySpecies species)
     {
         characters.Clear();
         foreach (KeyValuePair<long, Character> pair in map)
@@ -735,7 +736,7 @@ public sealed class CompanionHusbandry : MonoBehaviour
             characters[pair.Key] = pair.Value;
         }
 
-        job = HusbandryJob.Butcher(victims, Time.timeAsDouble);
+        job = HusbandryJob.Butcher(victims, Time.timeAsDouble, species);
         tameRemaining = 0;
         fetchPending = false;
         concluded = false;
@@ -1315,7 +1316,9 @@ public sealed class CompanionHusbandry : MonoBehaviour
         hit.m_dir    = (animal.transform.position - base.transform.position).normalized;
         hit.m_skill  = Skills.SkillType.Knives;
         hit.SetAttacker(body);
-        animal.Damage(hit);
+        // The ordered strike is let through the guard that keeps a companion off tame animals.
+        Butchering = animal;
+        try { animal.Damage(hit); } finally { Butchering = null; }
     }
 
     private void Finish(HusbandryEnd end)

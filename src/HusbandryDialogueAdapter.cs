@@ -264,7 +264,7 @@ namespace Altarex.Valheim.LivingCompanion
                 case ButcherRefusal.NoSurplus: return No("husb.butcher.nosurplus");
                 case ButcherRefusal.KeepPair: return No("husb.butcher.keeppair", many, plan.Eligible);
                 case ButcherRefusal.None:
-                    keeper.StartButcher(plan.Victims, map);
+                    keeper.StartButcher(plan.Victims, map, word);
                     // Victims are looked up in the same animals list the plan was built from.
                     string what = string.Join(", ", plan.Victims.Select(id => animals.First(a => a.Id == id)).GroupBy(a => a.Prefab)
                         .Select(g => (HusbandryCatalog.ByPrefab(g.Key)?.Many(English) ?? g.Key) + " " + g.Count()));

@@ -22,7 +22,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public const float StrikeReach = 2;
         public const float LeashMeters = 60;
 
-        /// <summary>The species being tamed. <c>null</c> for the mixed jobs.</summary>
+        /// <summary>The species being tamed or butchered. <c>null</c> for the mixed jobs.</summary>
         public HusbandrySpecies Species { get; private set; }
 
         /// <summary>The food item to drop, for a job that has one.</summary>
@@ -112,9 +112,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>Strike each of the named animals until it dies, a few swings at most.</summary>
-        public static HusbandryJob Butcher(IReadOnlyList<long> victims, double now)
+        public static HusbandryJob Butcher(IReadOnlyList<long> victims, double now, HusbandrySpecies species = null)
         {
-            var job = new HusbandryJob { Kind = HusbandryJobKind.Butcher, StartedAt = now };
+            var job = new HusbandryJob { Kind = HusbandryJobKind.Butcher, StartedAt = now, Species = species };
             if (victims != null)
             {
                 foreach (var id in victims)
