@@ -140,6 +140,11 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var player = Body<Player>(prefab, name, name, Character.Faction.Players, 25f);
             var go = player.gameObject;
             go.AddComponent<VisEquipment>(); go.AddComponent<FootStep>(); go.AddComponent<PlayerController>();
+            // The player's controller: the dodge roll, a root-motion clip whose DodgeMortal event ends the safe part.
+            var roll = new AnimationClip { name = "dodge", length = 0.9f, hasRootCurves = true, averageSpeed = new Vector3(0f, 0f, 4f), events = new[] { new AnimationEvent { functionName = "DodgeMortal", time = 0.55f } } };
+            var controller = new RuntimeAnimatorController { animationClips = new[] { roll } }; controller.StateTags["dodge"] = "dodge";
+            controller.Parameters.Add(new AnimatorControllerParameter { name = "dodge", type = AnimatorControllerParameterType.Trigger });
+            go.GetComponentInChildren<Animator>(true).runtimeAnimatorController = controller;
             var skills = go.AddComponent<Skills>();
             foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
                 if (type != Skills.SkillType.None && type != Skills.SkillType.All) skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_increseStep = 1f });

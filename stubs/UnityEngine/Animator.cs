@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine: UnityEngine.Animator; stores parameters and the state last played (Play), whose clip and tag come from the controller; nothing is animated.
+// Stand-in for the Unity engine: UnityEngine.Animator; stores parameters (its own and the controller's) and the state last played (Play, or a trigger naming a state), whose clip and tag come from the controller and which ends with its clip unless it loops; nothing is animated.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -11,7 +12,7 @@ namespace UnityEngine
         double stateStart;
         public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public AnimatorControllerParameter[] parameters => declared.ToArray();
+        public AnimatorControllerParameter[] parameters => runtimeAnimatorController == null ? declared.ToArray() : declared.Concat(runtimeAnimatorController.Parameters).ToArray();
         public static int StringToHash(string name) { unchecked { int h = 17; foreach (char c in name ?? "") h = h * 31 + c; return h; } }
 
         void Set(string name, int id, object v, AnimatorControllerParameterType type)
@@ -31,7 +32,7 @@ namespace UnityEngine
         public void SetInteger(int id, int v) => Set(null, id, v, AnimatorControllerParameterType.Int);
         public int GetInteger(string name) => GetInteger(StringToHash(name));
         public int GetInteger(int id) => values.TryGetValue(id, out var v) && v is int i ? i : 0;
-        public void SetTrigger(string name) => Set(name, StringToHash(name), true, AnimatorControllerParameterType.Trigger);
+        public void SetTrigger(string name) { Set(name, StringToHash(name), true, AnimatorControllerParameterType.Trigger); if (runtimeAnimatorController != null && runtimeAnimatorController.animationClips.Any(c => c != null && c.name == name)) Play(name); }
         public void SetTrigger(int id) => Set(null, id, true, AnimatorControllerParameterType.Trigger);
         public void ResetTrigger(string name) => values.Remove(StringToHash(name));
         public void ResetTrigger(int id) => values.Remove(id);
@@ -45,7 +46,8 @@ namespace UnityEngine
         AnimationClip Clip()
         {
             if (runtimeAnimatorController == null) return null;
-            foreach (var c in runtimeAnimatorController.animationClips) if (c != null && c.name == stateName) return c;
+            foreach (var c in runtimeAnimatorController.animationClips)
+                if (c != null && c.name == stateName) { if (!c.isLooping && (Time.timeAsDouble - stateStart) * speed >= c.length) { stateName = ""; return null; } return c; }
             return null;
         }
         public bool IsInTransition(int layerIndex) => false;
