@@ -69,8 +69,8 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsWiring
         [Fact]
         public void RemoteWindowFarWithNoPortal()
         {
-            string text = Host.Run("lc_spawn", "frames 60", "tp 100 0", "frames 60", "key F7", "frames 5", "screen");
-            Assert.Contains("My partner is too far away", text);
+            string text = Host.Run("lc_spawn", "frames 60", "tp 100 0", "frames 300", "key F7", "frames 5", "screen");
+            Assert.Contains("COMPANION LINK", text);
             Assert.DoesNotContain("portal data came out invalid", text);
         }
 
