@@ -49,6 +49,7 @@ public class WearNTear : MonoBehaviour
         m_support = Mathf.Min(best, max);
     }
     bool HaveSupport() { Material(out _, out float min, out _, out _); return m_support >= min; }
+    float GetSupport() => m_support;
     float Health() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
     public float GetHealthPercentage() => m_health <= 0f ? 1f : Mathf.Clamp01(Health() / m_health);
     public bool Repair()
