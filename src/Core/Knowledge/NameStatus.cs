@@ -2,8 +2,8 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
 {
     public enum NameStatus
     {
-        None,
         Unresolved,
+        None = Unresolved,
         Ambiguous,
         Unique
     }

@@ -3,9 +3,9 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge;
 /// <summary>How far an acquisition graph node was resolved.</summary>
 public enum NodeState
 {
-    Resolved,
-    Obtainable,
     Routed,
+    Resolved = Routed,
+    Obtainable = Routed,
     Partial,
     Incomplete,
     NoRoute,
