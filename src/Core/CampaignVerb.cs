@@ -2,13 +2,13 @@ namespace Altarex.Valheim.LivingCompanion.Core
 {
     public enum CampaignVerb : byte
     {
-        Sweep,
         Get,
+        Make,
+        Build,
         Defeat,
         Explore,
-        Build,
-        Upgrade,
         Stock,
-        Make
+        Upgrade,
+        Sweep
     }
 }

@@ -5,7 +5,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         None,
         Unique,
         Ambiguous,
-        Unknown,
-        NoMatch
+        Unknown = None,
+        NoMatch = None
     }
 }
