@@ -281,7 +281,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
 
             // Recipes at the workbench.
             Recipe("AxeStone", 1, ("Wood", 5), ("Stone", 4));
-            Recipe("Hammer", 1, ("Wood", 3), ("Stone", 2));
+            Recipe("Hammer", 1, ("Wood", 3), ("Stone", 2)).m_craftingStation = null; // the hammer is made in the hand, as in the game
             Recipe("Club", 1, ("Wood", 6));
             Recipe("ArrowWood", 20, ("Wood", 8));
             Recipe("Torch", 1, ("Wood", 1), ("Resin", 1));

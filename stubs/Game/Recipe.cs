@@ -14,6 +14,6 @@ public class Recipe : UnityEngine.ScriptableObject
     public bool m_noCraftOnlyUpgrade;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation != null ? m_craftingStation : m_repairStation;
+    public CraftingStation GetRequiredStation(int quality) => m_craftingStation != null ? m_craftingStation : quality > 1 ? m_repairStation : null;
     public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + quality - 1;
 }
