@@ -217,6 +217,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var bench = Piece("piece_workbench", "$piece_workbench", "Workbench", new Vector3(2f, 1f, 1f), ("Wood", 10));
             workbench = bench.AddComponent<CraftingStation>(); workbench.m_name = "$piece_workbench"; workbench.m_craftRequireRoof = false; workbench.m_craftRequireFire = false;
             bench.GetComponent<Piece>().m_craftingStation = null;
+            workbench.m_hasCraftTab = true;
             var chest = Piece("piece_chest_wood", "$piece_chestwood", "Chest", new Vector3(1f, 0.75f, 1f), ("Wood", 10)).AddComponent<Container>();
             chest.m_name = "$piece_chestwood"; chest.m_width = 5; chest.m_height = 2;
             var bedPiece = Piece("bed", "$piece_bed", "Bed", new Vector3(2f, 1f, 1f), ("Wood", 8));
