@@ -1,0 +1,96 @@
+using Altarex.Valheim.LivingCompanion.Tests.Start;
+using Xunit;
+
+namespace Altarex.Valheim.LivingCompanion.Tests.JobsKnowledge
+{
+    // The embedded knowledge base of the example's world answers through the conversation window.
+    [Collection("Start")]
+    public class KnowledgeJobsTests
+    {
+        static string Ask(params string[] phrases)
+        {
+            string lines = Host.Open;
+            foreach (string phrase in phrases) lines += Host.Say(phrase);
+            string text = Host.Run(lines);
+            Assert.DoesNotContain("Exception", text);
+            return text;
+        }
+
+        [Fact]
+        public void KnowledgeBaseLoadedAtStart()
+        {
+            string text = Host.Run("frames 2");
+            Assert.Contains("knowledge base loaded: game 1.0.20, ", text);
+            Assert.Contains("fingerprint WeakMatch", text);
+            Assert.DoesNotContain("knowledge disabled", text);
+        }
+
+        [Fact]
+        public void KnowledgeStatus()
+        {
+            string text = Ask("knowledge status");
+            Assert.Contains("Game knowledge base: loaded, game version 1.0.20", text);
+            Assert.Contains("5 of 5 agree", text);
+        }
+
+        [Fact]
+        public void HowToGet()
+        {
+            string text = Ask("how do i get wood", "how do i get iron");
+            Assert.Contains("How to get \"Wood\" (from the game knowledge base)", text);
+            Assert.Contains("harvest from \"Beech1\" with the tool Stone axe", text);
+            Assert.Contains("I found no \"iron\"", text);
+        }
+
+        [Fact]
+        public void WhereCrafted()
+        {
+            Assert.Contains("\"Stone axe\" is made at \"Workbench\" level 1", Ask("where do i craft stone axe"));
+        }
+
+        [Fact]
+        public void HowDangerous()
+        {
+            Assert.Contains("\"Greydwarf\": danger is low (health 40, strongest attack 12)", Ask("how dangerous is the greydwarf"));
+        }
+
+        [Fact]
+        public void CraftableNearTheWorkbench()
+        {
+            string text = Host.Run("tp 14 0", Host.Open + Host.Say("what can i craft") + "give Wood 10\n" + Host.Say("take my wood") + Host.Say("what can i craft"));
+            Assert.Contains("No recipes are available right now.", text);
+            Assert.Contains("Now: Wood arrow, Club.", text);
+        }
+
+        [Fact]
+        public void UnknownName()
+        {
+            Assert.Contains("I found no \"blorptium\" among the items, creatures or places", Ask("how do i get blorptium"));
+        }
+
+        [Fact]
+        public void NextBoss()
+        {
+            string text = Ask("kill the next boss", "allow campaigns", "kill the next boss", "yes");
+            Assert.Contains("To kill \"Eikthyr\"", text);
+            Assert.Contains("Going down the boss chain up to \"Eikthyr\"", text);
+            Assert.DoesNotContain("not ready", text);
+        }
+
+        [Fact]
+        public void Hunt()
+        {
+            string text = Ask("hunt 3 deer", "allow campaigns", "hunt 3 deer");
+            Assert.Contains("But the autonomous campaign is off", text);
+            Assert.Contains("Task accepted: \"Deer ×3\"", text);
+        }
+
+        [Fact]
+        public void Suggestions()
+        {
+            string text = Host.Run(Host.Open + "type wood\nframes 2\nscreen\nkey Tab\nframes 2\nscreen");
+            Assert.Contains("[Wood arrow]", text);
+            Assert.Contains("[Wood _]", text);
+        }
+    }
+}
