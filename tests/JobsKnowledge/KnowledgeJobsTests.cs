@@ -80,9 +80,9 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsKnowledge
         [Fact]
         public void Hunt()
         {
-            string text = Ask("hunt 3 deer", "allow campaigns", "hunt 3 deer");
-            Assert.Contains("But the autonomous campaign is off", text);
+            string text = Ask("allow campaigns", "hunt 3 deer", "hunt 3 deer");
             Assert.Contains("Task accepted: \"Deer ×3\"", text);
+            Assert.Contains("I am already on the task \"Deer ×3\"", text);
         }
 
         [Fact]
