@@ -92,5 +92,26 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsKnowledge
             Assert.Contains("[Wood arrow]", text);
             Assert.Contains("[Wood _]", text);
         }
+
+        [Fact]
+        public void CraftPlan()
+        {
+            Assert.Contains("Goal: craft 1× Stone axe.", Ask("craft axestone"));
+        }
+
+        [Fact]
+        public void Craft()
+        {
+            string text = Host.Run("tp 14 0", Host.Open + "give Stone 4\n" + Host.Say("take my wood") + Host.Say("take my stone") + Host.Say("craft axestone")
+                + Host.Say("confirm crafting") + "key Escape\nframes 900\nlook\nkey E\nframes 2\n" + Host.Say("status"));
+            Assert.Contains("Station: Workbench lvl 1 — found.", text);
+            Assert.Contains("Done: my inventory holds 1× AxeStone", text);
+        }
+
+        [Fact]
+        public void CraftCancel()
+        {
+            Assert.Contains("The crafting chain is cancelled.", Ask("craft axestone", "confirm crafting", "cancel crafting"));
+        }
     }
 }
