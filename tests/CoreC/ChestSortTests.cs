@@ -110,8 +110,8 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreC
         [Theory]
         [InlineData("Оружие", false, ChestSortCategory.Weapon)]
         [InlineData("ore & metal", false, ChestSortCategory.OreMetal)]
-        [InlineData("keep out", true, ChestSortCategory.Other)]
-        [InlineData("", false, ChestSortCategory.Other)]
+        [InlineData("keep out", true, ChestSortCategory.None)]
+        [InlineData("", false, ChestSortCategory.None)]
         public void SignTextGivesKeepAndCategory(string sign, bool keep, ChestSortCategory category)
         {
             Assert.Equal(keep, ChestSortWords.Keep(sign));

@@ -13,7 +13,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsWindow
         [Fact]
         public void OpensOnlyNearby()
         {
-            string text = Host.Run("lc_spawn", "frames 60", "key E", "frames 2", "screen", "look", "key E", "frames 2", "screen");
+            string text = Host.Run("lc_spawn", "frames 2", "key E", "frames 2", "screen", "look", "key E", "frames 2", "screen");
             int near = text.IndexOf("> look");
             Assert.DoesNotContain("[Say →]", text.Substring(0, near));
             Assert.Contains("[Say →]", text.Substring(near));
