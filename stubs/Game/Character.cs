@@ -217,6 +217,16 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_body == null) { transform.position += vel * dt; return; }
         m_body.AddForce(vel - m_body.linearVelocity, ForceMode.VelocityChange);
         transform.position += m_body.linearVelocity * dt;
+        UpdateGround(dt);
+    }
+    // Gravity brings a body on land down onto the ground, never below it; a pinned (no gravity) or flying body stays.
+    void UpdateGround(float dt)
+    {
+        if (m_flying || !m_body.useGravity || m_body.isKinematic || ZoneSystem.instance == null || InWater()) return;
+        var p = transform.position;
+        float ground = ZoneSystem.instance.GetGroundHeight(p);
+        p.y = p.y > ground ? Mathf.Max(ground, p.y + Physics.gravity.y * dt) : ground;
+        transform.position = p;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ApplyRootMotion(ref Vector3 vel) { }
