@@ -36,9 +36,15 @@ public class DropTable
         return list;
     }
 
-    // The drop list spawned as items in the world around point.
+    // The drop list spawned as items in the world around point, each where it comes to rest on the ground.
     public void DropAround(Vector3 point, float spread)
     {
-        foreach (var item in GetDropList()) if (item != null) UnityEngine.Object.Instantiate(item, point + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * spread, Quaternion.identity);
+        foreach (var item in GetDropList())
+        {
+            if (item == null) continue;
+            Vector3 at = point + UnityEngine.Random.insideUnitSphere * spread;
+            if (ZoneSystem.instance != null) at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.2f;
+            UnityEngine.Object.Instantiate(item, at, Quaternion.identity);
+        }
     }
 }
