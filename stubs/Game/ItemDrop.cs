@@ -16,6 +16,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject));
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.GetZDO() != null) OnCreateNew(this, false);
+        // A new drop's ZDO gets the world time it appeared.
+        if (m_nview != null && m_nview.GetZDO() != null && ZNet.instance != null && m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime, 0L) == 0L) m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
