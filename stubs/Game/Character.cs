@@ -231,7 +231,14 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ApplyRootMotion(ref Vector3 vel) { }
 
-    public virtual void OnDeath() { m_onDeath?.Invoke(); }
+    // A dead creature leaves its drops and its body goes from the world (ZDO too); a player's body stays.
+    public virtual void OnDeath()
+    {
+        m_onDeath?.Invoke();
+        if (IsPlayer()) return;
+        GetComponent<CharacterDrop>()?.OnDeath();
+        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject);
+    }
     protected virtual void OnDamaged(HitData hit) { }
     protected virtual bool BlockAttack(HitData hit, Character attacker) => false;
     protected virtual void DamageArmorDurability(HitData hit) { }
