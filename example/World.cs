@@ -216,7 +216,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
 
             // The workbench first: pieces and recipes name it as their station.
             var bench = Piece("piece_workbench", "$piece_workbench", "Workbench", new Vector3(2f, 1f, 1f), ("Wood", 10));
-            workbench = bench.AddComponent<CraftingStation>(); workbench.m_name = "$piece_workbench"; workbench.m_craftRequireRoof = false; workbench.m_craftRequireFire = false;
+            workbench = bench.AddComponent<CraftingStation>(); workbench.m_name = "$piece_workbench"; workbench.m_craftRequireRoof = false; workbench.m_craftRequireFire = false; workbench.m_rangeBuild = 20f;
             bench.GetComponent<Piece>().m_craftingStation = null;
             var chest = Piece("piece_chest_wood", "$piece_chestwood", "Chest", new Vector3(1f, 0.75f, 1f), ("Wood", 10)).AddComponent<Container>();
             chest.m_name = "$piece_chestwood"; chest.m_width = 5; chest.m_height = 2;
@@ -386,18 +386,21 @@ namespace Altarex.Valheim.LivingCompanion.Example
             float y = WorldGenerator.instance.m_groundHeight;
             var local = UnityEngine.Object.Instantiate(playerPrefab, new Vector3(0f, y, 0f), Quaternion.identity).GetComponent<Player>();
             local.SetPlayerID(ZDOMan.GetSessionID(), "Host");
+            // What the player has learnt: the hammer's pieces and the workbench's recipes.
+            foreach (var piece in ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces) local.m_knownRecipes.Add(piece.GetComponent<Piece>().m_name);
+            foreach (var recipe in ObjectDB.instance.m_recipes) local.m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
             local.GetInventory().AddItem("Wood", 10, 1, 0, 0L, "");
             local.GetInventory().AddItem("Raspberry", 5, 1, 0, 0L, "");
             local.GetInventory().AddItem("AxeStone", 1, 1, 0, 0L, "");
 
-            // The base, built by the player a few metres to the right.
-            var chest = Built("piece_chest_wood", new Vector3(5f, y, 3f), local).GetComponent<Container>().GetInventory();
+            // The base, built by the player a few metres to the right (trees spawned ahead stand over 10 m from it).
+            var chest = Built("piece_chest_wood", new Vector3(12f, y, 2f), local).GetComponent<Container>().GetInventory();
             chest.AddItem("Wood", 30, 1, 0, 0L, ""); chest.AddItem("Stone", 20, 1, 0, 0L, ""); chest.AddItem("CookedMeat", 5, 1, 0, 0L, "");
             chest.AddItem("AxeStone", 1, 1, 0, 0L, ""); chest.AddItem("AxeStone", 1, 1, 0, 0L, "");
-            Built("piece_workbench", new Vector3(8f, y, 3f), local);
-            var pit = Built("fire_pit", new Vector3(6.5f, y, 6.5f), local).GetComponent<Fireplace>();
+            Built("piece_workbench", new Vector3(15f, y, 2f), local);
+            var pit = Built("fire_pit", new Vector3(13.5f, y, 5.5f), local).GetComponent<Fireplace>();
             pit.SetFuel(pit.m_maxFuel);
-            Built("bed", new Vector3(9f, y, 7f), local);
+            Built("bed", new Vector3(16f, y, 6f), local);
 
             // The boss's altar, far off, where the game's locations list has it.
             var altar = Place("offeraltar_deer", new Vector3(300f, y, 300f));
