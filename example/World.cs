@@ -141,6 +141,10 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var player = Body<Player>(prefab, name, name, Character.Faction.Players, 25f);
             var go = player.gameObject;
             go.AddComponent<VisEquipment>(); go.AddComponent<FootStep>(); go.AddComponent<PlayerController>();
+            // The human animator's parameters the plug-in looks for (lying in a bed, sitting).
+            var animator = go.GetComponentInChildren<Animator>(true);
+            animator.SetBool("attach_bed", false); animator.SetBool("attach_chair", false); animator.SetBool("emote_sit", false);
+            animator.SetTrigger("emote_stop"); animator.ResetTrigger("emote_stop");
             var skills = go.AddComponent<Skills>();
             foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
                 if (type != Skills.SkillType.None && type != Skills.SkillType.All) skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_increseStep = 1f });
@@ -222,6 +226,8 @@ namespace Altarex.Valheim.LivingCompanion.Example
             chest.m_name = "$piece_chestwood"; chest.m_width = 5; chest.m_height = 2;
             var bedPiece = Piece("bed", "$piece_bed", "Bed", new Vector3(2f, 1f, 1f), ("Wood", 8));
             bedPiece.AddComponent<Bed>(); bedPiece.GetComponent<Piece>().m_comfortGroup = global::Piece.ComfortGroup.Bed;
+            var mattress = new GameObject("spawnpoint"); mattress.transform.SetParent(bedPiece.transform, false); mattress.transform.localPosition = Vector3.up;
+            bedPiece.GetComponent<Bed>().m_spawnPoint = mattress.transform; // on the mattress, where a sleeper lies
             var pit = Piece("fire_pit", "$piece_firepit", "Campfire", new Vector3(1f, 0.75f, 1f), ("Stone", 5), ("Wood", 2));
             pit.GetComponent<Piece>().m_craftingStation = null; pit.GetComponent<Piece>().m_comfort = 1; pit.GetComponent<Piece>().m_comfortGroup = global::Piece.ComfortGroup.Fire;
             var fire = pit.AddComponent<Fireplace>(); fire.m_fuelItem = Drop("Wood"); fire.m_maxFuel = 10f; fire.m_secPerFuel = 5000f;

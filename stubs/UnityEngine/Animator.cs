@@ -6,7 +6,8 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         readonly Dictionary<int, object> values = new Dictionary<int, object>();
-        readonly List<AnimatorControllerParameter> declared = new List<AnimatorControllerParameter>();
+        // The controller's parameters: a clone (Instantiate) has the same ones, at their defaults (values are not copied).
+        List<AnimatorControllerParameter> declared = new List<AnimatorControllerParameter>();
         string stateName = "";
         double stateStart;
         public float speed { get; set; } = 1f;
