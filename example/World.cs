@@ -66,6 +66,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             s.m_damages = damage; s.m_toolTier = tier; s.m_skillType = skill; s.m_animationState = state;
             s.m_maxDurability = durability; s.m_durabilityPerLevel = durability / 2f; s.m_useDurability = true; s.m_canBeReparied = true;
             s.m_attack.m_attackAnimation = animation; s.m_attack.m_attackStamina = stamina;
+            s.m_durabilityDrain = type == Type.Torch ? 1f : 0f; // only a burning torch wears while held; tools and weapons wear by use
             s.m_attack.m_attackType = Attack.AttackType.Horizontal; s.m_attack.m_attackRange = 2f;
             return s;
         }
@@ -145,6 +146,10 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var controller = new RuntimeAnimatorController { animationClips = new[] { roll } }; controller.StateTags["dodge"] = "dodge";
             controller.Parameters.Add(new AnimatorControllerParameter { name = "dodge", type = AnimatorControllerParameterType.Trigger });
             go.GetComponentInChildren<Animator>(true).runtimeAnimatorController = controller;
+            // The human animator's parameters the plug-in looks for (lying in a bed, sitting).
+            var animator = go.GetComponentInChildren<Animator>(true);
+            animator.SetBool("attach_bed", false); animator.SetBool("attach_chair", false); animator.SetBool("emote_sit", false);
+            animator.SetTrigger("emote_stop"); animator.ResetTrigger("emote_stop");
             var skills = go.AddComponent<Skills>();
             foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
                 if (type != Skills.SkillType.None && type != Skills.SkillType.All) skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_increseStep = 1f });
@@ -227,6 +232,8 @@ namespace Altarex.Valheim.LivingCompanion.Example
             chest.m_name = "$piece_chestwood"; chest.m_width = 5; chest.m_height = 2;
             var bedPiece = Piece("bed", "$piece_bed", "Bed", new Vector3(2f, 1f, 1f), ("Wood", 8));
             bedPiece.AddComponent<Bed>(); bedPiece.GetComponent<Piece>().m_comfortGroup = global::Piece.ComfortGroup.Bed;
+            var mattress = new GameObject("spawnpoint"); mattress.transform.SetParent(bedPiece.transform, false); mattress.transform.localPosition = Vector3.up;
+            bedPiece.GetComponent<Bed>().m_spawnPoint = mattress.transform; // on the mattress, where a sleeper lies
             var pit = Piece("fire_pit", "$piece_firepit", "Campfire", new Vector3(1f, 0.75f, 1f), ("Stone", 5), ("Wood", 2));
             pit.GetComponent<Piece>().m_craftingStation = null; pit.GetComponent<Piece>().m_comfort = 1; pit.GetComponent<Piece>().m_comfortGroup = global::Piece.ComfortGroup.Fire;
             var fire = pit.AddComponent<Fireplace>(); fire.m_fuelItem = Drop("Wood"); fire.m_maxFuel = 10f; fire.m_secPerFuel = 5000f;
@@ -302,7 +309,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             Box(beech, new Vector3(0.8f, 8f, 0.8f));
             var tree = beech.AddComponent<TreeBase>(); tree.m_health = 30f; tree.m_logPrefab = log; tree.m_dropWhenDestroyed = Drops(1, 1, ("Resin", 1, 2));
             var rock = Prefab("rock4_copper", "static_solid");
-            var mine = rock.AddComponent<MineRock5>(); mine.m_health = 30f; mine.m_minToolTier = 2; mine.m_dropItems = Drops(1, 2, ("CopperOre", 1, 2), ("Stone", 1, 2));
+            var mine = rock.AddComponent<MineRock5>(); mine.m_health = 30f; mine.m_minToolTier = 2; mine.m_dropItems = Drops(2, 2, ("CopperOre", 1, 2), ("Stone", 1, 2)); mine.m_dropItems.m_oneOfEach = true;
             for (int i = 0; i < 4; i++)
             {
                 var part = new GameObject("area" + i) { layer = Layer("static_solid") }; part.transform.SetParent(rock.transform, false);
