@@ -520,7 +520,8 @@ namespace Altarex.Valheim.LivingCompanion.Dialogue
                 CompanionDiagnostics.Record(body, "report-error", "answer " + e.GetType().Name);
                 return null;
             }
-            if (!answer.Handled) return null;
+            // With no report question open, the text goes on (to the language module's pending confirmation, or the parser).
+            if (!answer.Handled || answer.Kind == ReportAnswerKind.NoQuestion) return null;
             RunDeclineHook(answer);
             CompanionDiagnostics.Record(body, "report-answer", "kind=" + answer.Kind + "; v=" +
                 answer.Version + (answer.Dispatches ? "; intent=" + answer.Intent.Kind : ""));
