@@ -229,7 +229,7 @@ namespace Altarex.Valheim.LivingCompanion
             // Any pump exception is caught so the panel checks below still run. The warning is
             // throttled to once per 30 s, and the game language is refreshed at most once per
             // second.
-            try { TickRemoteAccess(); TickPointCommand(); TickRemoteTalk(); TickPingFollow(); ActiveWorldKeepAlive.Pump(); SoulRespawnService.Pump(); LanguageModuleHost.Pump(); if (Time.unscaledTime >= nextLanguageRefresh) { nextLanguageRefresh = Time.unscaledTime + 1f; CompanionLocalization.RefreshGameLanguage(); } }
+            try { TickRemoteAccess(); TickPointCommand(); TickRemoteTalk(); TickPingFollow(); ActiveWorldKeepAlive.Pump(); SoulRespawnService.Pump(); LanguageModuleHost.Pump(); RemoteTalkRuntime.Pump(); RemoteAlertHub.Pump(); if (Time.unscaledTime >= nextLanguageRefresh) { nextLanguageRefresh = Time.unscaledTime + 1f; CompanionLocalization.RefreshGameLanguage(); } }
             catch (Exception e) { if (Time.unscaledTime >= nextUpdateFaultLog) { nextUpdateFaultLog = Time.unscaledTime + 30f; Logger.LogWarning("Per-frame pump failed, panel checks continue: " + e.GetType().Name + " " + e.Message); } }
             // Console commands need the terminal to be initialised first. The private flag is read
             // by reflection, and commandReady makes registration happen only once.
@@ -244,7 +244,7 @@ namespace Altarex.Valheim.LivingCompanion
                 new Terminal.ConsoleCommand("lc_bed", "lc_bed [status|release|sleep|wake] - the companion's claimed bed; release gives the bed(s) within 8 m of you back so you can claim them; sleep/wake order it to bed or up", args => { BedConsole.Run(args); });
                 new Terminal.ConsoleCommand("lc_sit", "lc_sit [status] - what the sitting behaviour (rest by a fire, waiting beside a seat, polite stand-up) of the companions near you is doing; read only", args => { SitConsole.Run(args); });
                 CompanionCommanders.RegisterConsole();
-                ActiveWorldConsole.Register(); RemoteTalkConsole.Register(); FishingConsole.Register(); SoulConsole.Register(); AutoWorkConsole.Register();
+                ActiveWorldConsole.Register(); RemoteTalkConsole.Register(); FishingConsole.Register(); SoulConsole.Register(); AutoWorkConsole.Register(); HusbandryConsole.EnsureRegistered();
                 commandReady = true;
             }
             // ReferenceEquals sees a Panel whose Unity object has been destroyed, which the

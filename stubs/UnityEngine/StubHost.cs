@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) and reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks).
+// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses, holds and releases keys (Press, Hold, Release), reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks), and ends a session's world (Reset).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -68,9 +68,22 @@ namespace UnityEngine
             return list;
         }
 
+        // The session ends: every object is destroyed (OnDestroy runs) and forgotten; frames, timers, input, IMGUI and time start over.
+        public static void Reset()
+        {
+            foreach (var o in Object.Live.ToArray()) if (o is GameObject g && !g.destroyed && g.transform.parent == null) g.DestroyNow();
+            Object.Live.Clear(); Behaviours.Clear(); timers.Clear(); methods.Clear(); fixedAccumulated = 0;
+            Input.pressed.Clear(); Input.held.Clear(); Input.released.Clear(); Input.typedBuffer = "";
+            GUI.pendingClicks.Clear(); GUI.typed = null; GUI.lastFrame = new List<string>(); GUI.unanswered = new List<string>();
+            Time.frameCount = 0; Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.fixedTimeAsDouble = 0; Time.timeScale = 1f;
+        }
+
         public static void Click(string label) => GUI.pendingClicks.Add(label);
         public static void Type(string text) { GUI.typed = text; Input.typedBuffer += text; }
         public static void Press(KeyCode key) => Input.pressed.Add(key);
+        // A held key is down on its first frame and stays held until Release, which makes it up for one frame.
+        public static void Hold(KeyCode key) { Input.pressed.Add(key); Input.held.Add(key); }
+        public static void Release(KeyCode key) { if (Input.held.Remove(key)) Input.released.Add(key); }
         public static IReadOnlyList<string> Screen => GUI.lastFrame;
         public static IReadOnlyList<string> UnansweredClicks => GUI.unanswered;
         public static string PrintScreen() => string.Join(Environment.NewLine, GUI.lastFrame);
