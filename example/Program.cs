@@ -1,7 +1,7 @@
 // The start: does the host's part (the game's world, the loader) and no more, then loads the plug-in
 // and reads lines from standard input:
 //   frames N | key NAME | hold KEY N | type TEXT | click LABEL | screen | look | spawn NAME [N] [tame] [TEXT]
-//   | give NAME [N] | tp X Z | hit NAME N | a console command line (lc_spawn ...)
+//   | give NAME [N] | tp X Z | hit NAME N | as NAME | a console command line (lc_spawn ...)
 using System;
 using System.IO;
 using System.Linq;
@@ -89,6 +89,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
                     case "give" when words.Length > 1: Give(local, words[1], Number(2, 1)); break;
                     case "tp" when words.Length > 2: Teleport(local, words[1], words[2]); break;
                     case "hit" when words.Length > 2: Hit(local, words[1], Number(2, 0)); break;
+                    case "as" when words.Length > 1: local = As(local, rest); break;
                     default: Console.instance.TryRunCommand(line); break;
                 }
             }
@@ -155,6 +156,16 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var hit = new HitData(damage) { m_point = target.GetCenterPoint(), m_dir = (target.transform.position - local.transform.position).normalized, m_hitType = HitData.HitType.EnemyHit };
             target.Damage(hit);
             System.Console.WriteLine(Localization.instance.Localize(target.m_name) + " takes " + damage + " damage (health " + Mathf.Max(0f, target.GetHealth()).ToString("0") + ").");
+        }
+        // "as NAME": another player in the world (a second player, Bjorn) becomes the local one, who looks,
+        // moves and speaks from then on, as when that player sits at the keyboard.
+        static Player As(Player local, string name)
+        {
+            var other = Player.GetAllPlayers().FirstOrDefault(p => string.Equals(p.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase));
+            if (other == null) { System.Console.WriteLine("No player named " + name + "."); return local; }
+            Player.m_localPlayer = other;
+            System.Console.WriteLine("You play as " + other.GetPlayerName() + ".");
+            return other;
         }
         static bool Named(Character c, string name) =>
             string.Equals(Utils.GetPrefabName(c.gameObject), name, StringComparison.OrdinalIgnoreCase)
