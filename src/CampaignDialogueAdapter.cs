@@ -51,7 +51,7 @@ namespace Altarex.Valheim.LivingCompanion
                 case DialogueIntentKind.CampaignCancel:
                     {
                         CompanionCampaign host = Host(body);
-                        return host == null ? DialogueExecutionResult.Rejected(T("campaign.cancel.none")) : host.Cancel(Player.m_localPlayer);
+                        return host == null ? DialogueExecutionResult.Rejected(T("campaign.cancel.none")) : host.Cancel(Player.m_localPlayer) ?? DialogueExecutionResult.Rejected(T("campaign.cancel.none"));
                     }
 
                 case DialogueIntentKind.CampaignPermission:
