@@ -217,11 +217,28 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_body == null) { transform.position += vel * dt; return; }
         m_body.AddForce(vel - m_body.linearVelocity, ForceMode.VelocityChange);
         transform.position += m_body.linearVelocity * dt;
+        UpdateGround(dt);
+    }
+    // Gravity brings a body on land down onto the ground, never below it; a pinned (no gravity) or flying body stays.
+    void UpdateGround(float dt)
+    {
+        if (m_flying || !m_body.useGravity || m_body.isKinematic || ZoneSystem.instance == null || InWater()) return;
+        var p = transform.position;
+        float ground = ZoneSystem.instance.GetGroundHeight(p);
+        p.y = p.y > ground ? Mathf.Max(ground, p.y + Physics.gravity.y * dt) : ground;
+        transform.position = p;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ApplyRootMotion(ref Vector3 vel) { }
 
-    public virtual void OnDeath() { m_onDeath?.Invoke(); }
+    // A dead creature leaves its drops and its body goes from the world (ZDO too); a player's body stays.
+    public virtual void OnDeath()
+    {
+        m_onDeath?.Invoke();
+        if (IsPlayer()) return;
+        GetComponent<CharacterDrop>()?.OnDeath();
+        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject);
+    }
     protected virtual void OnDamaged(HitData hit) { }
     protected virtual bool BlockAttack(HitData hit, Character attacker) => false;
     protected virtual void DamageArmorDurability(HitData hit) { }
