@@ -69,7 +69,9 @@ namespace Altarex.Valheim.LivingCompanion.Example
                 switch (word)
                 {
                     case "frames": StubHost.RunFrames(int.TryParse(rest, out int n) ? n : 1); break;
-                    case "key": StubHost.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); break;
+                    case "key": foreach (var k in rest.Split(' ', StringSplitOptions.RemoveEmptyEntries)) StubHost.Press((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
+                    case "hold": { var a = rest.Split(' '); int f = a.Length > 1 && int.TryParse(a[1], out int m) ? m : 1; StubHost.Hold((KeyCode)Enum.Parse(typeof(KeyCode), a[0], true), f); StubHost.RunFrames(f); break; }
+                    case "drag": { var a = rest.Split(' ').Select(float.Parse).ToArray(); StubHost.Drag(new Vector2(a[0], a[1]), new Vector2(a[2], a[3])); StubHost.RunFrames(3); break; }
                     case "type": StubHost.Type(rest); break;
                     case "click": StubHost.Click(rest); break;
                     case "screen": System.Console.WriteLine(StubHost.PrintScreen()); break;

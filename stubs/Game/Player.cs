@@ -43,8 +43,9 @@ public class Player : Humanoid
     }
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
 
-    // The local player hovers the nearest interactable it faces within reach; the "Use" key interacts with it.
+    // The local player hovers the nearest interactable it faces within reach; the "Use" key interacts with it, held it interacts as a hold.
     GameObject m_hovering;
+    float m_lastHoverInteractTime;
     public GameObject GetHoverObject() => m_hovering;
     void Update()
     {
@@ -57,7 +58,10 @@ public class Player : Humanoid
             Vector3 to = b.transform.position - transform.position;
             if (to.magnitude < best && Vector3.Dot(transform.forward, to.normalized) > 0.7f) { best = to.magnitude; m_hovering = b.gameObject; }
         }
-        if (m_hovering != null && TakeInput() && ZInput.GetButtonDown("Use")) m_hovering.GetComponent<Interactable>().Interact(this, false, false);
+        if (m_hovering == null || !TakeInput()) return;
+        // A press interacts once; a use key kept down interacts as a hold every 0.2 s after it.
+        if (ZInput.GetButtonDown("Use")) { m_lastHoverInteractTime = Time.time; m_hovering.GetComponent<Interactable>().Interact(this, false, false); }
+        else if (ZInput.GetButton("Use") && Time.time - m_lastHoverInteractTime > 0.2f) { m_lastHoverInteractTime = Time.time; m_hovering.GetComponent<Interactable>().Interact(this, true, false); }
     }
 
     public static List<Player> GetAllPlayers() => s_players;

@@ -10,7 +10,8 @@ namespace UnityEngine
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public int button { get; set; }
-        public Vector2 mousePosition { get; set; } = new Vector2(-1f, -1f);
+        Vector2 screenPoint = new Vector2(-1f, -1f);
+        public Vector2 mousePosition { get => GUI.ToLogical(screenPoint); set => screenPoint = value; }
         public bool shift { get; set; }
         public bool control { get; set; }
         public bool alt { get; set; }

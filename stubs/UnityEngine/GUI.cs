@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UnityEngine.GUI (IMGUI). Each frame runs OnGUI passes (Layout, KeyDown per pressed key, MouseUp when the host clicked, Repaint); the Repaint pass is recorded as lines of text, a button whose label the host clicked returns true once, the host's typed text lands in the focused (else the first) text field.
+// Stand-in for the Unity engine: UnityEngine.GUI (IMGUI). Each frame runs OnGUI passes (Layout, KeyDown/KeyUp per key with the held modifiers, the host's next mouse event of a drag, MouseUp when the host clicked, Repaint); the Repaint pass is recorded as lines of text, a button whose label the host clicked returns true once, the host's typed text lands in the focused (else the first) text field.
 using System;
 using System.Collections.Generic;
 
@@ -29,10 +29,14 @@ namespace UnityEngine
         static GUISkin currentSkin;
         public static GUISkin skin { get => currentSkin ?? (currentSkin = defaultSkin ?? (defaultSkin = new GUISkin())); set => currentSkin = value; }
 
-        internal static void RunFrame(List<MonoBehaviour> behaviours, IEnumerable<KeyCode> keys)
+        internal static readonly List<(EventType type, Vector2 at)> mouse = new List<(EventType, Vector2)>();
+        internal static void RunFrame(List<MonoBehaviour> behaviours, IEnumerable<KeyCode> keys, IEnumerable<KeyCode> released)
         {
             var passes = new List<Event> { new Event { type = EventType.Layout } };
-            foreach (var k in keys) passes.Add(new Event { type = EventType.KeyDown, keyCode = k });
+            bool control = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl), shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift), alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
+            foreach (var k in keys) passes.Add(new Event { type = EventType.KeyDown, keyCode = k, control = control, shift = shift, alt = alt });
+            foreach (var k in released) passes.Add(new Event { type = EventType.KeyUp, keyCode = k, control = control, shift = shift, alt = alt });
+            if (mouse.Count > 0) { passes.Add(new Event { type = mouse[0].type, button = 0, mousePosition = mouse[0].at }); Input.mousePosition = new Vector3(mouse[0].at.x, Screen.height - mouse[0].at.y, 0f); mouse.RemoveAt(0); }
             clicks.Clear(); clicks.AddRange(pendingClicks); pendingClicks.Clear();
             if (clicks.Count > 0) passes.Add(new Event { type = EventType.MouseUp });
             passes.Add(new Event { type = EventType.Repaint });
@@ -56,6 +60,15 @@ namespace UnityEngine
             clicks.Clear();
             typedTarget = -1;
             Event.current = new Event { type = EventType.Layout };
+        }
+
+        // A screen point in the space of the current GUI.matrix (its 2D affine part inverted), as Event.mousePosition reads it.
+        internal static Vector2 ToLogical(Vector2 p)
+        {
+            float a = matrix[0, 0], b = matrix[0, 1], c = matrix[1, 0], d = matrix[1, 1], det = a * d - b * c;
+            if (Mathf.Abs(det) < 1e-9f) return p;
+            float x = p.x - matrix[0, 3], y = p.y - matrix[1, 3];
+            return new Vector2((d * x - b * y) / det, (a * y - c * x) / det);
         }
 
         static bool Recording => Event.current != null && Event.current.type == EventType.Repaint;

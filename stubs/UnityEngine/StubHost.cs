@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) and reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks).
+// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) or holds them over frames (Hold), drags the mouse (Drag) and reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -57,7 +57,7 @@ namespace UnityEngine
             Time.deltaTime = frameDelta;
             foreach (var b in Live()) Send(b, "Update");
             foreach (var b in Live()) Send(b, "LateUpdate");
-            GUI.RunFrame(Live(), Input.KeysDown);
+            GUI.RunFrame(Live(), Input.KeysDown, Input.KeysUp);
             Input.EndFrame();
         }
 
@@ -70,7 +70,11 @@ namespace UnityEngine
 
         public static void Click(string label) => GUI.pendingClicks.Add(label);
         public static void Type(string text) { GUI.typed = text; Input.typedBuffer += text; }
-        public static void Press(KeyCode key) => Input.pressed.Add(key);
+        public static void Press(KeyCode key) => Input.Hold(key, 1);
+        // The key is down from the next frame for `frames` frames, then released.
+        public static void Hold(KeyCode key, int frames) => Input.Hold(key, frames);
+        // The left mouse button goes down at one screen point (GUI space, y down), moves to the other, and is released: one frame each.
+        public static void Drag(Vector2 from, Vector2 to) => GUI.mouse.AddRange(new[] { (EventType.MouseDown, from), (EventType.MouseDrag, to), (EventType.MouseUp, to) });
         public static IReadOnlyList<string> Screen => GUI.lastFrame;
         public static IReadOnlyList<string> UnansweredClicks => GUI.unanswered;
         public static string PrintScreen() => string.Join(Environment.NewLine, GUI.lastFrame);

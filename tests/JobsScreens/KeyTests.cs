@@ -1,0 +1,26 @@
+using Altarex.Valheim.LivingCompanion.Tests.Start;
+using Xunit;
+
+namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
+{
+    // Keys held over frames, with modifiers, and the command wheel they open (JOBS "Screens and keys").
+    [Collection("Start")]
+    public class KeyTests
+    {
+        const string Near = "lc_spawn\nframes 60\nlook\n";
+
+        // Y held opens the wheel; an arrow steps to Stay and the release gives it; a second wheel
+        // stepped to Guard and left with Escape gives nothing.
+        [Fact]
+        public void YWheel()
+        {
+            string text = Host.Run(Near + "hold Y 20\nscreen\nkey RightArrow\nframes 2\n"
+                + "hold Y 20\nkey RightArrow\nhold Y 1\nkey RightArrow\nhold Y 1\nkey Escape\nframes 2\nlc_sit status");
+            Assert.Contains("Release the key to choose", text);
+            Assert.Contains("Stay: I am standing", text);
+            Assert.DoesNotContain("Guard:", text);
+            Assert.Contains("mode Stay)", text);
+            Assert.DoesNotContain("Exception", text);
+        }
+    }
+}
