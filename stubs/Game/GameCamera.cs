@@ -1,4 +1,4 @@
-// Stand-in for the game: GameCamera, the camera that follows the local player and captures the mouse.
+// Stand-in for the game: GameCamera, the camera that follows the local player's look and captures the mouse.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -25,6 +25,9 @@ public class GameCamera : MonoBehaviour
     {
         var player = Player.m_localPlayer;
         if (player == null) return;
-        transform.position = player.transform.position - player.GetLookDir() * m_distance + Vector3.up * 2f;
+        // Behind the player's eye along its look, turned and pitched with it.
+        var look = player.GetLookDir();
+        transform.position = (player.m_eye != null ? player.m_eye.position : player.transform.position + Vector3.up * 1.6f) - look * m_distance;
+        transform.rotation = Quaternion.LookRotation(look);
     }
 }

@@ -22,5 +22,17 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
             Assert.Contains("mode Stay)", text);
             Assert.DoesNotContain("Exception", text);
         }
+
+        // Ctrl+3 opens Tasks, Ctrl+7 Notes, Ctrl+9 (no such tab) keeps Notes, Ctrl+Tab steps on to Talk.
+        [Fact]
+        public void TabKeys()
+        {
+            string[] screens = Host.Run(Host.Open + "key LeftControl Alpha3\nframes 2\nscreen\nkey LeftControl Alpha7\nframes 2\nscreen\n"
+                + "key LeftControl Alpha9\nframes 2\nscreen\nkey LeftControl Tab\nframes 2\nscreen").Split("> screen");
+            Assert.Contains("Order in words", screens[1]);
+            Assert.Contains("What is wrong", screens[2]);
+            Assert.Contains("What is wrong", screens[3]);
+            Assert.Contains("ASK ABOUT", screens[4]);
+        }
     }
 }
