@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) or holds them over frames (Hold), drags the mouse (Drag) and reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks).
+// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) or holds them over frames (Hold, Release), drags the mouse (Drag) and reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -71,8 +71,9 @@ namespace UnityEngine
         public static void Click(string label) => GUI.pendingClicks.Add(label);
         public static void Type(string text) { GUI.typed = text; Input.typedBuffer += text; }
         public static void Press(KeyCode key) => Input.Hold(key, 1);
-        // The key is down from the next frame for `frames` frames, then released.
-        public static void Hold(KeyCode key, int frames) => Input.Hold(key, frames);
+        // The key is down from the next frame until Release (or for `frames` frames), then up for one frame.
+        public static void Hold(KeyCode key, int frames = int.MaxValue) => Input.Hold(key, frames);
+        public static void Release(KeyCode key) => Input.holds.Remove(key);
         // The left mouse button goes down at one screen point (GUI space, y down), moves to the other, and is released: one frame each.
         public static void Drag(Vector2 from, Vector2 to) => GUI.mouse.AddRange(new[] { (EventType.MouseDown, from), (EventType.MouseDrag, to), (EventType.MouseUp, to) });
         public static IReadOnlyList<string> Screen => GUI.lastFrame;
