@@ -1,6 +1,6 @@
 // The start: does the host's part (the game's world, the loader) and no more, then loads the plug-in
 // and reads lines from standard input:
-//   frames N | key NAME | hold KEY N | type TEXT | click LABEL | screen | look | spawn NAME [N] [tame] [TEXT]
+//   frames N | key NAME | hold KEY N | type TEXT | click LABEL | screen | look [NAME] | spawn NAME [N] [tame] [TEXT]
 //   | give NAME [N] | tp X Z | hit NAME N | a console command line (lc_spawn ...)
 //   | drag X1 Y1 X2 Y2 (the mouse, screen pixels from the top left); "key A B" presses keys together (a modifier with a key)
 using System;
@@ -55,7 +55,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
                     case "type": StubHost.Type(rest); break;
                     case "click": StubHost.Click(rest); break;
                     case "screen": System.Console.WriteLine(StubHost.PrintScreen()); break;
-                    case "look": Look(local); break;
+                    case "look": Look(local, rest); break;
                     case "spawn" when words.Length > 1: Spawn(local, words[1], Number(2, 1), words.Skip(words.Length > 2 && int.TryParse(words[2], out _) ? 3 : 2).ToArray()); break;
                     case "give" when words.Length > 1: Give(local, words[1], Number(2, 1)); break;
                     case "tp" when words.Length > 2: Teleport(local, words[1], words[2]); break;
@@ -132,17 +132,22 @@ namespace Altarex.Valheim.LivingCompanion.Example
             || string.Equals(Localization.instance.Localize(c.m_name), name, StringComparison.OrdinalIgnoreCase)
             || (c is Player p && string.Equals(p.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase));
 
-        // Turns the local player to the nearest other character and walks up to it, as a player would.
-        static void Look(Player local)
+        // Turns the local player to the nearest other character and walks up to it, as a player would;
+        // "look NAME" to the nearest object of that prefab. The look pitches to the target too.
+        static void Look(Player local, string name)
         {
-            var target = UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c != local)
+            var target = name.Length == 0 ? UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c != local).Select(c => c.gameObject)
+                .OrderBy(c => Vector3.Distance(c.transform.position, local.transform.position)).FirstOrDefault()
+                : UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Select(v => v.gameObject).Where(g => g != local.gameObject && string.Equals(Utils.GetPrefabName(g), name, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(c => Vector3.Distance(c.transform.position, local.transform.position)).FirstOrDefault();
             if (target == null) { System.Console.WriteLine("Nobody to look at."); return; }
             Vector3 to = target.transform.position - local.transform.position; to.y = 0f;
             local.transform.rotation = Quaternion.LookRotation(to.normalized);
             // The player comes close first, as the companion asks ("come close and press E").
             if (to.magnitude > 2f) local.transform.position += to.normalized * (to.magnitude - 2f);
-            System.Console.WriteLine("You come close and look at " + Localization.instance.Localize(target.m_name) + ".");
+            var box = target.GetComponentInChildren<Collider>();
+            local.SetLookDir((box != null ? box.bounds.center : target.transform.position + Vector3.up) - local.m_eye.position);
+            System.Console.WriteLine("You come close and look at " + Localization.instance.Localize(target.GetComponent<Character>()?.m_name ?? target.GetComponent<Piece>()?.m_name ?? target.name) + ".");
         }
     }
 }

@@ -123,7 +123,9 @@ namespace Altarex.Valheim.LivingCompanion
 
         internal static ChestSortCategory SignCategory(Container container)
         {
-            return ChestSortWords.FirstCategory(SignTextNear(container));
+            // No sign (or a blank one) names no category.
+            string text = SignTextNear(container);
+            return text.Length == 0 ? ChestSortCategory.None : ChestSortWords.FirstCategory(text);
         }
 
         internal static bool IsCandidate(Container container)

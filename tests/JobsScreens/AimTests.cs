@@ -1,0 +1,44 @@
+using System.IO;
+using Altarex.Valheim.LivingCompanion.Tests.Start;
+using BepInEx;
+using Xunit;
+
+namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
+{
+    // What the player looks at: the point command, the chest label key and the HUD overlay (JOBS "Screens and keys").
+    [Collection("Start")]
+    public class AimTests
+    {
+        // Y tapped far from the companion is refused; tapped near, facing a chest, it answers about the chest.
+        [Fact]
+        public void YTap()
+        {
+            string[] parts = Host.Run("lc_spawn\nframes 60\nkey Y\nframes 5\nlook\nspawn piece_chest_wood\nlook piece_chest_wood\nframes 2\nkey Y\nframes 5")
+                .Split("> look piece_chest_wood");
+            Assert.Contains("is far", parts[0]);
+            Assert.Contains("[message] No right: this chest", parts[1]);
+        }
+
+        // L at the base chest steps its label on, Shift+L steps it back.
+        [Fact]
+        public void LKey()
+        {
+            string[] presses = Host.Run("lc_spawn\nframes 60\nlook piece_chest_wood\nframes 2\nkey L\nframes 3\nkey L\nframes 3\nkey LeftShift L\nframes 3")
+                .Split("> key ");
+            Assert.Contains("this chest is for \"weapons\"", presses[1]);
+            Assert.Contains("this chest is for \"armor\"", presses[2]);
+            Assert.Contains("this chest is for \"weapons\"", presses[3]);
+        }
+
+        // With [UI] HudOverlay on, the overlay over the companion shows its name and state.
+        [Fact]
+        public void HudOverlay()
+        {
+            string cfg = Path.Combine(Paths.ConfigPath, "altarex.valheim.livingcompanion.cfg");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(cfg, "[UI]\nHudOverlay = true\nHudOverlayDefaultApplied = true\n");
+            try { Assert.Contains("Companion\nFollowing beside", Host.Run("lc_spawn\nframes 60\nscreen").ReplaceLineEndings("\n")); }
+            finally { File.Delete(cfg); }
+        }
+    }
+}
