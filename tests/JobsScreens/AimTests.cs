@@ -40,5 +40,16 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
             try { Assert.Contains("Companion\nFollowing beside", Host.Run("lc_spawn\nframes 60\nscreen").ReplaceLineEndings("\n")); }
             finally { File.Delete(cfg); }
         }
+
+        // Dragging the window by its header moves it; its new place is saved when it closes.
+        [Fact]
+        public void WindowDrag()
+        {
+            string state = Path.Combine(Paths.ConfigPath, "altarex.valheim.livingcompanion.window.txt");
+            File.Delete(state);
+            Host.Run(Host.Open + "frames 30\ndrag 700 170 500 170\nkey Escape\nframes 5");
+            Assert.StartsWith("lcui1|0.2312|0.5|", File.ReadAllText(state));
+            File.Delete(state);
+        }
     }
 }
