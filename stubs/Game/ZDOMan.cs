@@ -50,9 +50,22 @@ public class ZDOMan
         }
     }
 
+    // Every 2 s the session takes the persistent objects in its active area that have no owner.
+    float releaseTimer;
+    public void Update(float dt)
+    {
+        releaseTimer += dt;
+        if (releaseTimer <= 2f || ZNet.instance == null) return;
+        releaseTimer = 0f;
+        ReleaseNearbyZDOS(ZNet.instance.GetReferencePosition(), sessionID);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
     {
-        foreach (var zdo in objects.Values) if (!zdo.HasOwner()) zdo.SetOwner(uid);
+        var zone = ZoneSystem.GetZone(refPosition);
+        var near = new List<ZDO>();
+        FindSectorObjects(zone, ZNet.instance != null ? ZNet.instance.GetSyncedSimulationDistance() : new SimulationDistance(2, 0, false), near, null);
+        foreach (var zdo in near) if (zdo.Persistent && !zdo.HasOwner() && ZNetScene.InActiveArea(zdo.GetSector(), zone)) zdo.SetOwner(uid);
     }
 }

@@ -11,7 +11,7 @@ public class ZNet : MonoBehaviour
     public SimulationDistance m_simulationDistance = new SimulationDistance(2, 4, true);
 
     void Awake() { instance = this; if (ZDOMan.instance == null) new ZDOMan(); }
-    void Update() => m_netTime += Time.deltaTime;
+    void Update() { m_netTime += Time.deltaTime; ZDOMan.instance?.Update(Time.deltaTime); }
     void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() => true;

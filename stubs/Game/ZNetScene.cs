@@ -1,4 +1,4 @@
-// Stand-in for the game: ZNetScene, the prefab table (by name and hash) and the live networked instances.
+// Stand-in for the game: ZNetScene, the prefab table (by name and hash) and the live networked instances: objects near the player are made from their ZDOs in loaded zones, those out of its area destroyed (their ZDOs kept).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -21,6 +21,24 @@ public class ZNetScene : MonoBehaviour
     }
 
     void OnDestroy() { if (instance == this) instance = null; }
+
+    readonly List<ZDO> near = new List<ZDO>(), distant = new List<ZDO>();
+    float createDestroyTimer;
+    void Update()
+    {
+        createDestroyTimer += Time.deltaTime;
+        if (createDestroyTimer < 1f / 30f || ZNet.instance == null || ZDOMan.instance == null) return;
+        createDestroyTimer = 0f;
+        near.Clear(); distant.Clear();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(ZNet.instance.GetReferencePosition()), ZNet.instance.GetSyncedSimulationDistance(), near, distant);
+        CreateObjects(near, distant);
+        RemoveObjects(near, distant);
+    }
+    public bool HaveInstanceInSector(Vector2s sector)
+    {
+        foreach (var pair in instances) if (pair.Value != null && !pair.Value.m_distant && pair.Key.GetSector() == sector) return true;
+        return false;
+    }
 
     public GameObject GetPrefab(string name) => name == null ? null : GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash)
@@ -54,7 +72,8 @@ public class ZNetScene : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
-        foreach (var zdo in currentNearObjects) CreateObject(zdo);
+        foreach (var zdo in currentNearObjects) if (ZoneSystem.instance == null || ZoneSystem.instance.IsZoneLoaded(zdo.GetSector())) CreateObject(zdo);
+        if (currentDistantObjects != null) foreach (var zdo in currentDistantObjects) CreateObject(zdo);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -63,7 +82,11 @@ public class ZNetScene : MonoBehaviour
         var keep = new HashSet<ZDO>(currentNearObjects);
         if (currentDistantObjects != null) keep.UnionWith(currentDistantObjects);
         foreach (var pair in new List<KeyValuePair<ZDO, ZNetView>>(instances))
-            if (!keep.Contains(pair.Key) && pair.Value != null) { RemoveInstance(pair.Key); Object.Destroy(pair.Value.gameObject); }
+            if (!keep.Contains(pair.Key) && pair.Value != null)
+            {
+                RemoveInstance(pair.Key); pair.Value.ResetZDO(); Object.Destroy(pair.Value.gameObject);
+                if (!pair.Key.Persistent && pair.Key.IsOwner()) ZDOMan.instance?.DestroyZDO(pair.Key);
+            }
     }
 
     GameObject CreateObject(ZDO zdo)

@@ -1,4 +1,4 @@
-// Stand-in for the game: ZoneSystem, 64 m zones, the ground height, global keys and placed locations; every zone counts as loaded.
+// Stand-in for the game: ZoneSystem, 64 m zones loaded around the player (one a tick, kept while poked, unloaded after their TTL with no object left in them), the ground height, global keys and placed locations.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -22,18 +22,55 @@ public class ZoneSystem : MonoBehaviour
     public List<LocationInstance> m_locationInstances = new List<LocationInstance>();
     readonly HashSet<string> globalKeys = new HashSet<string>();
 
+    public float m_zoneTTL = 4f;
+    readonly Dictionary<Vector2s, float> zones = new Dictionary<Vector2s, float>();
+    float updateTimer;
+
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
+    // The world around the start point is loaded before play begins, as behind the game's loading screen.
+    void Start() { if (ZNet.instance != null) while (CreateLocalZones(ZNet.instance.GetReferencePosition())) { } }
+    void Update()
+    {
+        updateTimer += Time.deltaTime;
+        if (updateTimer <= 0.1f || ZNet.instance == null) return;
+        updateTimer = 0f;
+        CreateLocalZones(ZNet.instance.GetReferencePosition());
+        UpdateTTL(0.1f);
+    }
+    void UpdateTTL(float dt)
+    {
+        foreach (var zone in new List<Vector2s>(zones.Keys)) zones[zone] += dt;
+        foreach (var pair in zones)
+            if (pair.Value > m_zoneTTL && (ZNetScene.instance == null || !ZNetScene.instance.HaveInstanceInSector(pair.Key))) { zones.Remove(pair.Key); break; }
+    }
 
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
 
-    public bool IsZoneLoaded(Vector3 point) => true;
-    public bool IsZoneLoaded(Vector2s zoneID) => true;
+    public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
+    public bool IsZoneLoaded(Vector2s zoneID) => zones.ContainsKey(zoneID);
 
+    // Pokes the player's zone, then the rings around it out to the active area; true when one was made (at most one a call).
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CreateLocalZones(Vector3 refPoint) => false;
+    public bool CreateLocalZones(Vector3 refPoint)
+    {
+        var zone = GetZone(refPoint);
+        if (PokeLocalZone(zone)) return true;
+        int area = ZNet.instance != null ? ZNet.instance.GetSyncedSimulationDistance().m_area : 2;
+        for (int i = 1; i <= area; i++)
+            for (int x = -i; x <= i; x++)
+                for (int y = -i; y <= i; y++)
+                    if ((x == -i || x == i || y == -i || y == i) && PokeLocalZone(new Vector2s(zone.x + x, zone.y + y))) return true;
+        return false;
+    }
+    // A loaded zone is kept (its TTL restarts); one not loaded is made: true.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool PokeLocalZone(Vector2s zoneID) => false;
+    public bool PokeLocalZone(Vector2s zoneID)
+    {
+        bool made = !zones.ContainsKey(zoneID);
+        zones[zoneID] = 0f;
+        return made;
+    }
     public bool ZonesWithinRadius(Vector2s a, Vector2s b, int radius, bool checkDistant) => Mathf.Abs(a.x - b.x) <= radius && Mathf.Abs(a.y - b.y) <= radius;
 
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
