@@ -34,22 +34,23 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
         [Fact]
         public void HudOverlay()
         {
-            string cfg = Path.Combine(Paths.ConfigPath, "altarex.valheim.livingcompanion.cfg");
             Directory.CreateDirectory(Paths.ConfigPath);
-            File.WriteAllText(cfg, "[UI]\nHudOverlay = true\nHudOverlayDefaultApplied = true\n");
-            try { Assert.Contains("Companion\nFollowing beside", Host.Run("lc_spawn\nframes 60\nscreen").ReplaceLineEndings("\n")); }
-            finally { File.Delete(cfg); }
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "altarex.valheim.livingcompanion.cfg"), "[UI]\nHudOverlay = true\nHudOverlayDefaultApplied = true\n");
+            Assert.Contains("Companion\nFollowing beside", Host.Run("lc_spawn\nframes 60\nscreen").ReplaceLineEndings("\n"));
         }
 
         // Dragging the window by its header moves it; its new place is saved when it closes.
         [Fact]
         public void WindowDrag()
         {
-            string state = Path.Combine(Paths.ConfigPath, "altarex.valheim.livingcompanion.window.txt");
-            File.Delete(state);
-            Host.Run(Host.Open + "frames 30\ndrag 700 170 500 170\nkey Escape\nframes 5");
-            Assert.StartsWith("lcui1|0.2312|0.5|", File.ReadAllText(state));
-            File.Delete(state);
+            TextReader oldIn = System.Console.In; TextWriter oldOut = System.Console.Out;
+            System.Console.SetIn(new StringReader(Host.Open + "frames 30\ndrag 700 170 500 170\nkey Escape\nframes 5\n"));
+            System.Console.SetOut(TextWriter.Null);
+            try { Example.Program.Main(new[] { "--keep-config" }); }
+            finally { System.Console.SetIn(oldIn); System.Console.SetOut(oldOut); }
+            string state = File.ReadAllText(Path.Combine(Paths.ConfigPath, "altarex.valheim.livingcompanion.window.txt"));
+            Directory.Delete(Paths.ConfigPath, true);
+            Assert.StartsWith("lcui1|0.2312|0.5|", state);
         }
     }
 }
