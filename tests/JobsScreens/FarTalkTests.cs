@@ -49,5 +49,15 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
             Assert.Contains("cannot hear you (outside the loaded area). The order \"wait here\" is stored", parts[0]);
             Assert.Contains("Companion (3 m, mode", parts[1]);
         }
+
+        // A scout granted far trips takes a keep-alive lease: its zones stay loaded by the real-time lease.
+        [Fact]
+        public void ActiveWorld()
+        {
+            string text = Host.Run(Host.Open + Host.Say("take my raspberries") + Host.Say("allow autonomous trips") + Host.Say("scout the island")
+                + "key Escape\nframes 3000\nlc_activeworld status");
+            Assert.Contains("Going to scout", text);
+            Assert.Contains("keep-alive ACTIVE", text);
+        }
     }
 }
