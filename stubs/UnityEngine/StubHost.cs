@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses, holds and releases keys (Press, Hold, Release), reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks), and ends a session's world (Reset).
+// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) or holds them over frames (Hold, Release), drags the mouse (Drag), reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks), and ends a session's world (Reset).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -57,7 +57,7 @@ namespace UnityEngine
             Time.deltaTime = frameDelta;
             foreach (var b in Live()) Send(b, "Update");
             foreach (var b in Live()) Send(b, "LateUpdate");
-            GUI.RunFrame(Live(), Input.KeysDown);
+            GUI.RunFrame(Live(), Input.KeysDown, Input.KeysUp);
             Input.EndFrame();
         }
 
@@ -73,17 +73,19 @@ namespace UnityEngine
         {
             foreach (var o in Object.Live.ToArray()) if (o is GameObject g && !g.destroyed && g.transform.parent == null) g.DestroyNow();
             Object.Live.Clear(); Behaviours.Clear(); timers.Clear(); methods.Clear(); fixedAccumulated = 0;
-            Input.pressed.Clear(); Input.held.Clear(); Input.released.Clear(); Input.typedBuffer = "";
-            GUI.pendingClicks.Clear(); GUI.typed = null; GUI.lastFrame = new List<string>(); GUI.unanswered = new List<string>();
+            Input.Clear();
+            GUI.pendingClicks.Clear(); GUI.mouse.Clear(); GUI.typed = null; GUI.lastFrame = new List<string>(); GUI.unanswered = new List<string>();
             Time.frameCount = 0; Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.fixedTimeAsDouble = 0; Time.timeScale = 1f;
         }
 
         public static void Click(string label) => GUI.pendingClicks.Add(label);
         public static void Type(string text) { GUI.typed = text; Input.typedBuffer += text; }
-        public static void Press(KeyCode key) => Input.pressed.Add(key);
-        // A held key is down on its first frame and stays held until Release, which makes it up for one frame.
-        public static void Hold(KeyCode key) { Input.pressed.Add(key); Input.held.Add(key); }
-        public static void Release(KeyCode key) { if (Input.held.Remove(key)) Input.released.Add(key); }
+        public static void Press(KeyCode key) => Input.Hold(key, 1);
+        // The key is down from the next frame until Release (or for `frames` frames), then up for one frame.
+        public static void Hold(KeyCode key, int frames = int.MaxValue) => Input.Hold(key, frames);
+        public static void Release(KeyCode key) => Input.holds.Remove(key);
+        // The left mouse button goes down at one screen point (GUI space, y down), moves to the other, and is released: one frame each.
+        public static void Drag(Vector2 from, Vector2 to) => GUI.mouse.AddRange(new[] { (EventType.MouseDown, from), (EventType.MouseDrag, to), (EventType.MouseUp, to) });
         public static IReadOnlyList<string> Screen => GUI.lastFrame;
         public static IReadOnlyList<string> UnansweredClicks => GUI.unanswered;
         public static string PrintScreen() => string.Join(Environment.NewLine, GUI.lastFrame);

@@ -1,0 +1,38 @@
+using Altarex.Valheim.LivingCompanion.Tests.Start;
+using Xunit;
+
+namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
+{
+    // Keys held over frames, with modifiers, and the command wheel they open (JOBS "Screens and keys").
+    [Collection("Start")]
+    public class KeyTests
+    {
+        const string Near = "lc_spawn\nframes 60\nlook\n";
+
+        // Y held opens the wheel; an arrow steps to Stay and the release gives it; a second wheel
+        // stepped to Guard and left with Escape gives nothing.
+        [Fact]
+        public void YWheel()
+        {
+            string text = Host.Run(Near + "hold Y 20\nscreen\nkey RightArrow\nframes 2\n"
+                + "hold Y 20\nkey RightArrow\nhold Y 1\nkey RightArrow\nhold Y 1\nkey Escape\nframes 2\nlc_sit status");
+            Assert.Contains("Release the key to choose", text);
+            Assert.Contains("Stay: I am standing", text);
+            Assert.DoesNotContain("Guard:", text);
+            Assert.Contains("mode Stay)", text);
+            Assert.DoesNotContain("Exception", text);
+        }
+
+        // Ctrl+3 opens Tasks, Ctrl+7 Notes, Ctrl+9 (no such tab) keeps Notes, Ctrl+Tab steps on to Talk.
+        [Fact]
+        public void TabKeys()
+        {
+            string[] screens = Host.Run(Host.Open + "key LeftControl Alpha3\nframes 2\nscreen\nkey LeftControl Alpha7\nframes 2\nscreen\n"
+                + "key LeftControl Alpha9\nframes 2\nscreen\nkey LeftControl Tab\nframes 2\nscreen").Split("> screen");
+            Assert.Contains("Order in words", screens[1]);
+            Assert.Contains("What is wrong", screens[2]);
+            Assert.Contains("What is wrong", screens[3]);
+            Assert.Contains("ASK ABOUT", screens[4]);
+        }
+    }
+}
