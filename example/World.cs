@@ -48,6 +48,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             s.m_skillType = Skills.SkillType.None; s.m_animationState = ItemDrop.ItemData.AnimationState.Unarmed;
             s.m_useDurability = false; s.m_canBeReparied = false;
             drop.m_itemData.m_dropPrefab = go;
+            s.m_icons = new[] { Sprite.Create(new Texture2D(1, 1) { name = text }, new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
             Word(token, text);
             ObjectDB.instance.m_items.Add(go);
             return s;

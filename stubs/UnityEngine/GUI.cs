@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UnityEngine.GUI (IMGUI). Each frame runs OnGUI passes (Layout, KeyDown/KeyUp per key with the held modifiers, the host's next mouse event of a drag, MouseUp when the host clicked, Repaint); the Repaint pass is recorded as lines of text, a button whose label the host clicked returns true once, the host's typed text lands in the focused (else the first) text field.
+// Stand-in for the Unity engine: UnityEngine.GUI (IMGUI). Each frame runs OnGUI passes (Layout, KeyDown/KeyUp per key with the held modifiers, the host's next mouse event of a drag, MouseUp when the host clicked, Repaint); the Repaint pass is recorded as lines of text, a button whose label the host clicked returns true once (a label-less one over a named icon answers to the icon's name), the host's typed text lands in the focused (else the first) text field.
 using System;
 using System.Collections.Generic;
 
@@ -44,7 +44,7 @@ namespace UnityEngine
             {
                 Event.current = e;
                 if (e.type == EventType.Repaint) frame = new List<string>();
-                fieldIndex = 0; tooltip = "";
+                fieldIndex = 0; tooltip = ""; icons.Clear();
                 foreach (var b in behaviours)
                 {
                     if (!b) continue;
@@ -128,6 +128,8 @@ namespace UnityEngine
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             var text = Text(content);
+            // A button with no label over an icon answers to the icon's name (the item drawn there).
+            if (text == "") text = icons.FindLast(i => position.Contains(i.at.center)).name ?? "";
             Draw("[" + text + "]");
             return Clicked(text);
         }
@@ -142,7 +144,8 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
+        static readonly List<(Rect at, string name)> icons = new List<(Rect, string)>();
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { if (image != null && image.name != "") icons.Add((position, image.name)); }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
         public static void BeginGroup(Rect position) { }
         public static void BeginGroup(Rect position, GUIStyle style) { }
