@@ -1,8 +1,10 @@
-// Stand-in for the Unity engine: UnityEngine.GUILayoutUtility, a rect reserved in the current layout; the stand-in lays nothing out, so the rect has the asked size (or the Width/Height option given) at the origin.
+// Stand-in for the Unity engine: UnityEngine.GUILayoutUtility, a rect reserved in the current layout; the stand-in lays nothing else out, so the rect has the asked size (or the Width/Height option given) at the left edge, below the rect reserved before it in the same event.
 namespace UnityEngine
 {
     public static class GUILayoutUtility
     {
+        static Event pass;
+        static float next;
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options)
         {
             if (options != null)
@@ -12,7 +14,9 @@ namespace UnityEngine
                     if (option.Kind == "Width") width = value;
                     else if (option.Kind == "Height") height = value;
                 }
-            return new Rect(0f, 0f, width, height);
+            if (pass != Event.current) { pass = Event.current; next = 0f; }
+            next += height;
+            return new Rect(0f, next - height, width, height);
         }
     }
 }
