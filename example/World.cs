@@ -182,6 +182,26 @@ namespace Altarex.Valheim.LivingCompanion.Example
             Item("TrophyDeer", "$item_trophy_deer", "Deer trophy", Type.Trophy, 20, 2f);
             Item("MeadBaseHealthMinor", "$item_meadbasehealthminor", "Mead base: Minor healing", Type.Material, 1, 1f);
             Item("FishingBait", "$item_fishingbait", "Fishing bait", Type.AmmoNonEquipable, 100, 0.1f).m_ammoType = "$item_fishingbait";
+            // More of the game's items no job here uses (the game holds hundreds): prefab=display name.
+            foreach (string pair in ("Amber=Amber;AmberPearl=Amber pearl;Ruby=Ruby;SilverNecklace=Silver necklace;Chitin=Chitin;Guck=Guck;Bloodbag=Bloodbag;" +
+                "Entrails=Entrails;BoneFragments=Bone fragments;Needle=Needle;WolfFang=Fang;WolfPelt=Wolf pelt;TrollHide=Troll hide;LoxPelt=Lox pelt;" +
+                "FreezeGland=Freeze gland;DragonTear=Dragon tear;Tar=Tar;Obsidian=Obsidian;Barley=Barley;Flax=Flax;LinenThread=Linen thread;" +
+                "BarleyFlour=Barley flour;ElderBark=Ancient bark;YggdrasilWood=Yggdrasil wood;AncientSeed=Ancient seed;WitheredBone=Withered bone;" +
+                "HardAntler=Hard antler;QueenBee=Queen bee;SerpentScale=Serpent scale;Carapace=Carapace;Eitr=Refined eitr;BlackCore=Black core;" +
+                "SoftTissue=Soft tissue;ScaleHide=Scale hide;GoblinTotem=Fuling totem;BlackMarble=Black marble;YmirRemains=Ymir flesh;Sap=Sap;" +
+                "TrophyBoar=Boar trophy;TrophyNeck=Neck trophy;TrophyGreydwarf=Greydwarf trophy;TrophyGreydwarfBrute=Greydwarf brute trophy;" +
+                "TrophyGreydwarfShaman=Greydwarf shaman trophy;TrophySkeleton=Skeleton trophy;TrophySkeletonPoison=Rancid remains trophy;" +
+                "TrophyTroll=Troll trophy;TrophyDraugr=Draugr trophy;TrophyDraugrElite=Draugr elite trophy;TrophyBlob=Blob trophy;TrophyLeech=Leech trophy;" +
+                "TrophySurtling=Surtling trophy;TrophyWraith=Wraith trophy;TrophyWolf=Wolf trophy;TrophyHatchling=Drake trophy;TrophyFenring=Fenring trophy;" +
+                "TrophyUlv=Ulv trophy;TrophyCultist=Cultist trophy;TrophyLox=Lox trophy;TrophyDeathsquito=Deathsquito trophy;TrophyGrowth=Growth trophy;" +
+                "TrophyGoblin=Fuling trophy;TrophyGoblinShaman=Fuling shaman trophy;TrophyGoblinBrute=Fuling berserker trophy;TrophySerpent=Serpent trophy;" +
+                "TrophyAbomination=Abomination trophy;TrophyStoneGolem=Stone golem trophy;TrophyTick=Tick trophy;TrophySeeker=Seeker trophy;" +
+                "TrophyGjall=Gjall trophy;TrophyHare=Misthare trophy").Split(';'))
+            {
+                string prefab = pair.Split('=')[0];
+                bool trophy = prefab.StartsWith("Trophy");
+                Item(prefab, "$item_" + prefab.ToLowerInvariant(), pair.Split('=')[1], trophy ? Type.Trophy : Type.Material, trophy ? 20 : 50, 1f);
+            }
 
             // Food.
             Food("Raspberry", "$item_raspberries", "Raspberries", 7f, 20f, 600f, 1f);
