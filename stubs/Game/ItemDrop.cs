@@ -19,7 +19,13 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void OnCreateNew(ItemDrop item, bool skipLoad) { item.m_itemData.m_pickedUp = false; }
+    public static void OnCreateNew(ItemDrop item, bool skipLoad)
+    {
+        item.m_itemData.m_pickedUp = false;
+        // A new drop notes when it came into the world.
+        var zdo = item.m_nview.GetZDO();
+        if (zdo.GetLong(ZDOVars.s_spawnTime, 0L) == 0L && ZNet.instance != null) zdo.Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+    }
 
     public bool CanPickup(bool autoPickupDelay = true) => m_nview == null || m_nview.IsValid();
     public bool IsPiece() => GetComponent<Piece>() != null;

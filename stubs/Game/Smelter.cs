@@ -74,18 +74,17 @@ public class Smelter : MonoBehaviour
         for (int i = 1; i < queued; i++) zdo.Set("item" + (i - 1), zdo.GetString("item" + i, ""));
         zdo.Set(ZDOVars.s_queued, queued - 1);
         zdo.Set(ZDOVars.s_fuel, GetFuel() - m_fuelPerProduct);
-        var conversion = GetConversion(ore);
-        if (conversion == null) return;
-        if (m_spawnStack) { zdo.Set("processedItem", conversion.m_to.gameObject.name); zdo.Set("processed", zdo.GetInt("processed", 0) + 1); }
-        else Spawn(conversion.m_to.gameObject.name, 1);
+        if (GetConversion(ore) == null) return;
+        if (m_spawnStack) { zdo.Set("processedItem", ore); zdo.Set("processed", zdo.GetInt("processed", 0) + 1); }
+        else Spawn(ore, 1);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Spawn(string ore, int stack)
     {
-        var prefab = ObjectDB.instance?.GetItemPrefab(ore);
-        if (prefab == null) return;
-        var drop = Instantiate(prefab, m_outputPoint.position, m_outputPoint.rotation).GetComponent<ItemDrop>();
+        var conversion = GetConversion(ore);
+        if (conversion == null || conversion.m_to == null) return;
+        var drop = Instantiate(conversion.m_to.gameObject, m_outputPoint.position, m_outputPoint.rotation).GetComponent<ItemDrop>();
         if (drop != null) drop.SetStack(stack);
     }
 }
