@@ -140,6 +140,11 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var player = Body<Player>(prefab, name, name, Character.Faction.Players, 25f);
             var go = player.gameObject;
             go.AddComponent<VisEquipment>(); go.AddComponent<FootStep>(); go.AddComponent<PlayerController>();
+            // The player's controller: the dodge roll, a root-motion clip whose DodgeMortal event ends the safe part.
+            var roll = new AnimationClip { name = "dodge", length = 0.9f, hasRootCurves = true, averageSpeed = new Vector3(0f, 0f, 4f), events = new[] { new AnimationEvent { functionName = "DodgeMortal", time = 0.55f } } };
+            var controller = new RuntimeAnimatorController { animationClips = new[] { roll } }; controller.StateTags["dodge"] = "dodge";
+            controller.Parameters.Add(new AnimatorControllerParameter { name = "dodge", type = AnimatorControllerParameterType.Trigger });
+            go.GetComponentInChildren<Animator>(true).runtimeAnimatorController = controller;
             var skills = go.AddComponent<Skills>();
             foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
                 if (type != Skills.SkillType.None && type != Skills.SkillType.All) skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_increseStep = 1f });
@@ -215,7 +220,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
 
             // The workbench first: pieces and recipes name it as their station.
             var bench = Piece("piece_workbench", "$piece_workbench", "Workbench", new Vector3(2f, 1f, 1f), ("Wood", 10));
-            workbench = bench.AddComponent<CraftingStation>(); workbench.m_name = "$piece_workbench"; workbench.m_craftRequireRoof = false; workbench.m_craftRequireFire = false;
+            workbench = bench.AddComponent<CraftingStation>(); workbench.m_name = "$piece_workbench"; workbench.m_craftRequireRoof = false; workbench.m_craftRequireFire = false; workbench.m_rangeBuild = 20f;
             bench.GetComponent<Piece>().m_craftingStation = null;
             var chest = Piece("piece_chest_wood", "$piece_chestwood", "Chest", new Vector3(1f, 0.75f, 1f), ("Wood", 10)).AddComponent<Container>();
             chest.m_name = "$piece_chestwood"; chest.m_width = 5; chest.m_height = 2;
@@ -224,6 +229,8 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var pit = Piece("fire_pit", "$piece_firepit", "Campfire", new Vector3(1f, 0.75f, 1f), ("Stone", 5), ("Wood", 2));
             pit.GetComponent<Piece>().m_craftingStation = null; pit.GetComponent<Piece>().m_comfort = 1; pit.GetComponent<Piece>().m_comfortGroup = global::Piece.ComfortGroup.Fire;
             var fire = pit.AddComponent<Fireplace>(); fire.m_fuelItem = Drop("Wood"); fire.m_maxFuel = 10f; fire.m_secPerFuel = 5000f;
+            var heat = new GameObject("Heat") { layer = Layer("character_trigger") }; heat.transform.SetParent(pit.transform, false);
+            heat.AddComponent<SphereCollider>().radius = 3f; heat.GetComponent<SphereCollider>().isTrigger = true; heat.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
             var torchPiece = Piece("piece_groundtorch_wood", "$piece_groundtorchwood", "Standing wood torch", new Vector3(0.75f, 2f, 0.75f), ("Wood", 2), ("Resin", 2));
             var torchFire = torchPiece.AddComponent<Fireplace>(); torchFire.m_fuelItem = Drop("Resin"); torchFire.m_maxFuel = 4f; torchFire.m_secPerFuel = 20000f;
             var wood = new List<GameObject> {
@@ -385,18 +392,21 @@ namespace Altarex.Valheim.LivingCompanion.Example
             float y = WorldGenerator.instance.m_groundHeight;
             var local = UnityEngine.Object.Instantiate(playerPrefab, new Vector3(0f, y, 0f), Quaternion.identity).GetComponent<Player>();
             local.SetPlayerID(ZDOMan.GetSessionID(), "Host");
+            // What the player has learnt: the hammer's pieces and the workbench's recipes.
+            foreach (var piece in ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces) local.m_knownRecipes.Add(piece.GetComponent<Piece>().m_name);
+            foreach (var recipe in ObjectDB.instance.m_recipes) local.m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
             local.GetInventory().AddItem("Wood", 10, 1, 0, 0L, "");
             local.GetInventory().AddItem("Raspberry", 5, 1, 0, 0L, "");
             local.GetInventory().AddItem("AxeStone", 1, 1, 0, 0L, "");
 
-            // The base, built by the player a few metres to the right.
-            var chest = Built("piece_chest_wood", new Vector3(5f, y, 3f), local).GetComponent<Container>().GetInventory();
+            // The base, built by the player a few metres to the right (trees spawned ahead stand over 10 m from it).
+            var chest = Built("piece_chest_wood", new Vector3(12f, y, 2f), local).GetComponent<Container>().GetInventory();
             chest.AddItem("Wood", 30, 1, 0, 0L, ""); chest.AddItem("Stone", 20, 1, 0, 0L, ""); chest.AddItem("CookedMeat", 5, 1, 0, 0L, "");
             chest.AddItem("AxeStone", 1, 1, 0, 0L, ""); chest.AddItem("AxeStone", 1, 1, 0, 0L, "");
-            Built("piece_workbench", new Vector3(8f, y, 3f), local);
-            var pit = Built("fire_pit", new Vector3(6.5f, y, 6.5f), local).GetComponent<Fireplace>();
+            Built("piece_workbench", new Vector3(15f, y, 2f), local);
+            var pit = Built("fire_pit", new Vector3(13.5f, y, 5.5f), local).GetComponent<Fireplace>();
             pit.SetFuel(pit.m_maxFuel);
-            Built("bed", new Vector3(9f, y, 7f), local);
+            Built("bed", new Vector3(16f, y, 6f), local);
 
             // The boss's altar, far off, where the game's locations list has it.
             var altar = Place("offeraltar_deer", new Vector3(300f, y, 300f));
