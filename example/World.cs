@@ -229,6 +229,8 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var pit = Piece("fire_pit", "$piece_firepit", "Campfire", new Vector3(1f, 0.75f, 1f), ("Stone", 5), ("Wood", 2));
             pit.GetComponent<Piece>().m_craftingStation = null; pit.GetComponent<Piece>().m_comfort = 1; pit.GetComponent<Piece>().m_comfortGroup = global::Piece.ComfortGroup.Fire;
             var fire = pit.AddComponent<Fireplace>(); fire.m_fuelItem = Drop("Wood"); fire.m_maxFuel = 10f; fire.m_secPerFuel = 5000f;
+            var flames = new GameObject("_enabled_high"); flames.transform.SetParent(pit.transform, false); fire.m_enabledObject = flames;
+            var burning = flames.AddComponent<EffectArea>(); burning.m_type = EffectArea.Type.Burning | EffectArea.Type.Heat | EffectArea.Type.Fire; burning.m_radius = 1f;
             var heat = new GameObject("Heat") { layer = Layer("character_trigger") }; heat.transform.SetParent(pit.transform, false);
             heat.AddComponent<SphereCollider>().radius = 3f; heat.GetComponent<SphereCollider>().isTrigger = true; heat.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
             var torchPiece = Piece("piece_groundtorch_wood", "$piece_groundtorchwood", "Standing wood torch", new Vector3(0.75f, 2f, 0.75f), ("Wood", 2), ("Resin", 2));

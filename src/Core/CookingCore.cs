@@ -82,7 +82,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     if (Slot != -1 || Outstanding != 1) return false;
                 }
                 // While one item is in flight, exactly one of the slot or the drop must locate it.
-                if (Outstanding == 1 && Slot >= 0 != Drop.Length > 0) return false;
+                if (Outstanding == 1 && Slot >= 0 == Drop.Length > 0) return false;
                 // A slot with nothing outstanding is allowed only for a burnt item that is still
                 // waiting to be removed.
                 if (Outstanding == 0 && Slot >= 0 && (Lost <= 0 || State != CookingState.Failed || Reason != CookingReason.Burnt)) return false;

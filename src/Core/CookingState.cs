@@ -2,10 +2,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
 {
     public enum CookingState : byte
     {
-        Active,
-        Running,
-        Established,
-        Interrupted,
+        Running = 1,
+        Active = Running,
+        Established = Running,
+        Interrupted = 3,
         Failed,
         Done
     }

@@ -17,6 +17,7 @@ public class Fireplace : MonoBehaviour
     public float m_igniteCapsuleRadius;
     public Vector3 m_igniteCapsuleStart;
     public Vector3 m_igniteCapsuleEnd;
+    public GameObject m_enabledObject;
     ZNetView m_nview;
 
     void Awake()
@@ -26,6 +27,8 @@ public class Fireplace : MonoBehaviour
     }
     void Update()
     {
+        // The flames (and their burning area) show while the fire burns.
+        if (m_enabledObject != null && m_enabledObject.activeSelf != IsBurning()) m_enabledObject.SetActive(IsBurning());
         if (m_infiniteFuel || m_nview == null || !m_nview.IsOwner()) return;
         float fuel = m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
         if (fuel > 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel - Time.deltaTime / m_secPerFuel));
