@@ -1174,9 +1174,8 @@ public sealed class CompanionCooking : MonoBehaviour
         int before = Count(job.Record.Output), inputBefore = Count(job.Record.Input);
         Inventory after = EconomyInventory.Copy(body.GetInventory());
         ItemDrop.ItemData product = drop.m_itemData.Clone();
-        // The clone is added to a copy to get the expected inventory bytes, marked picked up as the
-        // game marks an item it picks up. Only stacks of one are accepted.
-        product.m_pickedUp = true;
+        // The clone is added to a copy to get the expected inventory bytes. Only stacks of one are
+        // accepted.
         if (product.m_stack != 1 || !after.AddItem(product)) return false;
         byte[] expected = EconomyInventory.Capture(after);
         CookingOperation operation = Prepare(CookingOperationKind.Pickup, before, expected, 0D, 0D);

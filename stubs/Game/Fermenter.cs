@@ -10,10 +10,13 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public int m_producedItems = 4; }
 
     public float m_fermentationDuration = 2400f;
+    public float m_tapDelay = 1.5f;
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     ZNetView m_nview;
+    int m_delayedTapItem;
+    float m_tapTimer = -1f;
 
     void Awake()
     {
@@ -31,7 +34,11 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !Ready()) return false;
-        DelayedTap();
+        // As the game: the barrel empties at once and pours its drinks a moment later.
+        m_delayedTapItem = Content();
+        m_nview.GetZDO().Set(ZDOVars.s_content, 0);
+        m_nview.GetZDO().Set(ZDOVars.s_startTime, 0L);
+        m_tapTimer = m_tapDelay;
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
@@ -43,11 +50,17 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
+    void Update()
+    {
+        if (m_tapTimer < 0f || (m_tapTimer -= Time.deltaTime) > 0f) return;
+        m_tapTimer = -1f;
+        DelayedTap();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     void DelayedTap()
     {
-        var conversion = GetConversion(Content());
-        m_nview.GetZDO().Set(ZDOVars.s_content, 0);
+        var conversion = GetConversion(m_delayedTapItem);
         if (conversion == null || conversion.m_to == null) return;
         for (int i = 0; i < conversion.m_producedItems; i++) Instantiate(conversion.m_to.gameObject, m_outputPoint.position, m_outputPoint.rotation);
     }

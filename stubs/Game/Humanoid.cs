@@ -104,7 +104,7 @@ public class Humanoid : Character
         var drop = go != null ? go.GetComponent<ItemDrop>() : null;
         if (drop == null || !drop.CanPickup(autoPickupDelay) || !m_inventory.CanAddItem(drop.m_itemData)) return false;
         var item = drop.m_itemData;
-        item.m_pickedUp = true;
+        if (IsPlayer()) item.m_pickedUp = true; // the game marks what a player picks up (its pickup count)
         if (!m_inventory.AddItem(item)) return false;
         ZNetScene.instance?.Destroy(go);
         if (autoequip && item.IsEquipable() && GetCurrentWeapon() == m_unarmedWeapon && item.IsWeapon()) EquipItem(item);
