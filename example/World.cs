@@ -222,6 +222,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var bench = Piece("piece_workbench", "$piece_workbench", "Workbench", new Vector3(2f, 1f, 1f), ("Wood", 10));
             workbench = bench.AddComponent<CraftingStation>(); workbench.m_name = "$piece_workbench"; workbench.m_craftRequireRoof = false; workbench.m_craftRequireFire = false; workbench.m_rangeBuild = 20f;
             bench.GetComponent<Piece>().m_craftingStation = null;
+            workbench.m_hasCraftTab = true;
             var chest = Piece("piece_chest_wood", "$piece_chestwood", "Chest", new Vector3(1f, 0.75f, 1f), ("Wood", 10)).AddComponent<Container>();
             chest.m_name = "$piece_chestwood"; chest.m_width = 5; chest.m_height = 2;
             var bedPiece = Piece("bed", "$piece_bed", "Bed", new Vector3(2f, 1f, 1f), ("Wood", 8));
@@ -290,7 +291,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
 
             // Recipes at the workbench.
             Recipe("AxeStone", 1, ("Wood", 5), ("Stone", 4));
-            Recipe("Hammer", 1, ("Wood", 3), ("Stone", 2));
+            Recipe("Hammer", 1, ("Wood", 3), ("Stone", 2)).m_craftingStation = null; // the hammer is made in the hand, as in the game
             Recipe("Club", 1, ("Wood", 6));
             Recipe("ArrowWood", 20, ("Wood", 8));
             Recipe("Torch", 1, ("Wood", 1), ("Resin", 1));
