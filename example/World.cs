@@ -391,6 +391,8 @@ namespace Altarex.Valheim.LivingCompanion.Example
 
             var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
             cameraObject.AddComponent<Camera>(); cameraObject.AddComponent<GameCamera>();
+            // The store screen, closed; it names the coin a trader takes.
+            new GameObject("Store").AddComponent<StoreGui>().m_coinPrefab = Drop("Coins");
 
             float y = WorldGenerator.instance.m_groundHeight;
             var local = UnityEngine.Object.Instantiate(playerPrefab, new Vector3(0f, y, 0f), Quaternion.identity).GetComponent<Player>();
