@@ -22,7 +22,25 @@ public class Fish : MonoBehaviour, IMonoUpdater
     void Awake() { Instances.Add(this); m_nview = GetComponent<ZNetView>(); }
     void OnDestroy() => Instances.Remove(this);
 
-    public static float GetPointDepth(Vector3 p) => (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) - WorldGenerator.instance.GetHeight(p.x, p.z);
+    float GetWaterLevel(Vector3 p) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+    float GetPointDepth(Vector3 p) => GetWaterLevel(p) - WorldGenerator.instance.GetHeight(p.x, p.z);
+
+    // A free fish swims to a float within 10 m whose bait it takes and nibbles at it; a hooked one is pulled along by the float.
+    void Update()
+    {
+        if (m_nview == null || !m_nview.IsOwner()) return;
+        if (IsHooked()) { Vector3 to = m_hooked.transform.position; to.y = Mathf.Min(to.y, GetWaterLevel(to) - m_height); transform.position = to; return; }
+        foreach (var ff in FindObjectsByType<FishingFloat>(FindObjectsSortMode.None))
+        {
+            var bait = ff.GetBait();
+            if (ff.GetCatch() != null || bait == null || bait.m_dropPrefab == null || !m_baits.Exists(b => b.m_bait != null && b.m_bait.name == bait.m_dropPrefab.name)) continue;
+            Vector3 d = ff.transform.position - transform.position; d.y = 0f;
+            if (d.magnitude > 10f) continue;
+            if (d.magnitude > 0.5f) transform.position += Vector3.ClampMagnitude(d, 2f * Time.deltaTime);
+            else ff.Nibble(this);
+            return;
+        }
+    }
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public bool IsHooked() => m_hooked != null;
     public bool IsEscaping() => m_escaping && IsHooked();
