@@ -13,7 +13,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
         [Fact]
         public void YTap()
         {
-            string[] parts = Host.Run("lc_spawn\nframes 60\nkey Y\nframes 5\nlook\nspawn piece_chest_wood\nlook piece_chest_wood\nframes 2\nkey Y\nframes 5")
+            string[] parts = Host.Run("lc_spawn\nframes 60\ntp 0 -8\nkey Y\nframes 5\nlook\nspawn piece_chest_wood\nlook piece_chest_wood\nframes 2\nkey Y\nframes 5")
                 .Split("> look piece_chest_wood");
             Assert.Contains("is far", parts[0]);
             Assert.Contains("[message] No right: this chest", parts[1]);
@@ -34,8 +34,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
         [Fact]
         public void HudOverlay()
         {
-            Directory.CreateDirectory(Paths.ConfigPath);
-            File.WriteAllText(Path.Combine(Paths.ConfigPath, "altarex.valheim.livingcompanion.cfg"), "[UI]\nHudOverlay = true\nHudOverlayDefaultApplied = true\n");
+            Host.Config("[UI]\nHudOverlay = true\nHudOverlayDefaultApplied = true\n");
             Assert.Contains("Companion\nFollowing beside", Host.Run("lc_spawn\nframes 60\nscreen").ReplaceLineEndings("\n"));
         }
 
