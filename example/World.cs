@@ -244,6 +244,8 @@ namespace Altarex.Valheim.LivingCompanion.Example
                 Piece("wood_roof", "$piece_woodroof", "Wood roof 26", new Vector3(2f, 1.25f, 2f), ("Wood", 2)),
                 Piece("wood_roof_top", "$piece_woodrooftop", "Wood roof top 26", new Vector3(2f, 0.75f, 2f), ("Wood", 2)),
                 Piece("wood_roof_45", "$piece_woodroof45", "Wood roof 45", new Vector3(2f, 2.25f, 2f), ("Wood", 2)),
+                Piece("wood_wall_roof_a", "$piece_woodwallroof", "Wood wall roof 26", new Vector3(2f, 1f, 0.5f), ("Wood", 2)),
+                Piece("wood_wall_roof_top", "$piece_woodwallrooftop", "Wood wall roof top 26", new Vector3(2f, 1f, 0.5f), ("Wood", 2)),
                 Piece("wood_stair", "$piece_woodstair", "Wood stair", new Vector3(2f, 1f, 2f), ("Wood", 2)),
                 Piece("wood_fence", "$piece_woodfence", "Wood fence", new Vector3(2f, 2.25f, 0.5f), ("Wood", 1)),
             };
