@@ -66,6 +66,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             s.m_damages = damage; s.m_toolTier = tier; s.m_skillType = skill; s.m_animationState = state;
             s.m_maxDurability = durability; s.m_durabilityPerLevel = durability / 2f; s.m_useDurability = true; s.m_canBeReparied = true;
             s.m_attack.m_attackAnimation = animation; s.m_attack.m_attackStamina = stamina;
+            s.m_durabilityDrain = type == Type.Torch ? 1f : 0f; // only a burning torch wears while held; tools and weapons wear by use
             s.m_attack.m_attackType = Attack.AttackType.Horizontal; s.m_attack.m_attackRange = 2f;
             return s;
         }
