@@ -64,7 +64,7 @@ internal static class EconomyInventory
     private static byte[] Signature(ItemDrop.ItemData item)
     {
         var clone = item.Clone();
-        clone.m_stack = 1; clone.m_gridPos = new Vector2i(0, 0); clone.m_equipped = false;
+        clone.m_stack = 1; clone.m_gridPos = new Vector2i(0, 0); clone.m_equipped = false; clone.m_pickedUp = false;
         var p = new ZPackage(); clone.Save(p); return p.GetArray();
     }
     /// <summary>
