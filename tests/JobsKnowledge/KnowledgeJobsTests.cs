@@ -57,7 +57,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsKnowledge
         [Fact]
         public void CraftableNearTheWorkbench()
         {
-            string text = Host.Run("tp 14 0", Host.Open + Host.Say("what can i craft") + "give Wood 10\n" + Host.Say("take my wood") + Host.Say("what can i craft"));
+            string text = Host.Run("tp 16.5 0", Host.Open + Host.Say("what can i craft") + "give Wood 10\n" + Host.Say("take my wood") + Host.Say("what can i craft"));
             Assert.Contains("No recipes are available right now.", text);
             Assert.Contains("Now: Wood arrow, Club.", text);
         }
@@ -102,7 +102,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsKnowledge
         [Fact]
         public void Craft()
         {
-            string text = Host.Run("tp 14 0", Host.Open + "give Stone 4\n" + Host.Say("take my wood") + Host.Say("take my stone") + Host.Say("craft axestone")
+            string text = Host.Run("tp 16.5 0", Host.Open + "give Stone 4\n" + Host.Say("take my wood") + Host.Say("take my stone") + Host.Say("craft axestone")
                 + Host.Say("confirm crafting") + "key Escape\nframes 900\nlook\nkey E\nframes 2\n" + Host.Say("status"));
             Assert.Contains("Station: Workbench lvl 1 — found.", text);
             Assert.Contains("Done: my inventory holds 1× AxeStone", text);
