@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using Xunit;
 
+// The host's world and the stand-ins' instances are process-wide, so no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Altarex.Valheim.LivingCompanion.Tests.Start
 {
     [CollectionDefinition("Start", DisableParallelization = true)]
