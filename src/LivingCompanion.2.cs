@@ -181,6 +181,8 @@ namespace Altarex.Valheim.LivingCompanion
                 // journalLoadError; the exploration map still counts as loaded.
                 journal = Core.Places.ObservedPlaceJournal.Load(placeStore, world, out journalLoadError);
                 loaded = true;
+                // Loaded as the owner: Update must not take this for newly gained ownership and drop it.
+                wasOwner = true;
                 return true;
             }
             catch (Exception e)

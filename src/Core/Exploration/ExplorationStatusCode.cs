@@ -7,7 +7,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Exploration
     {
         Waiting,
         Walking,
-        Exploring,
+        Exploring = Walking,
         Relocating,
         Returning,
         Paused,
