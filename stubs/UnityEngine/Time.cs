@@ -1,11 +1,8 @@
-// Stand-in for the Unity engine: UnityEngine.Time, advanced by the host's frame loop (StubHost.RunFrames).
-using System.Diagnostics;
-
+// Stand-in for the Unity engine: UnityEngine.Time, advanced by the host's frame loop (StubHost.RunFrames); frames pass at once, so the real-time clock is the unscaled one.
 namespace UnityEngine
 {
     public static class Time
     {
-        static readonly Stopwatch clock = Stopwatch.StartNew();
         public static float timeScale { get; set; } = 1f;
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float unscaledDeltaTime { get; internal set; } = 0.02f;
@@ -17,7 +14,7 @@ namespace UnityEngine
         public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static float fixedTime => (float)fixedTimeAsDouble;
         public static int frameCount { get; internal set; }
-        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+        public static double realtimeSinceStartupAsDouble => unscaledTimeAsDouble;
+        public static float realtimeSinceStartup => (float)unscaledTimeAsDouble;
     }
 }
