@@ -484,7 +484,8 @@ internal static class ActiveWorldKeepAlive
         facts.PerfLevel = PerfProbe.Enabled ? PerfProbe.Model.Level : 0;
         facts.PatchAverageMs = Cost.AverageMs;
         facts.InjectedObjects = lease.InjectedLast;
-        facts.LoadedExtraZones = lease.LoadedZones;
+        // The companion's own zone is not an extra one: ring 1 keeps 8 zones beyond it.
+        facts.LoadedExtraZones = Math.Max(0, lease.LoadedZones - 1);
         return facts;
     }
 
