@@ -89,6 +89,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
                     case "give" when words.Length > 1: Give(local, words[1], Number(2, 1)); break;
                     case "tp" when words.Length > 2: Teleport(local, words[1], words[2]); break;
                     case "hit" when words.Length > 2: Hit(local, words[1], Number(2, 0)); break;
+                    case "ping" when words.Length > 2: Ping(words[1], words[2]); break;
                     default: Console.instance.TryRunCommand(line); break;
                 }
             }
@@ -144,6 +145,16 @@ namespace Altarex.Valheim.LivingCompanion.Example
             { System.Console.WriteLine("tp X Z: two numbers"); return; }
             local.transform.position = new Vector3(px, WorldGenerator.instance.GetHeight(px, pz), pz);
             System.Console.WriteLine("You are at " + px + " " + pz + (local.InWater() ? " in the water." : "."));
+        }
+
+        // The player pings the map at X Z (a middle click on the map), as the game sends it to the chat.
+        static void Ping(string x, string z)
+        {
+            if (!float.TryParse(x, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float px)
+                || !float.TryParse(z, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float pz))
+            { System.Console.WriteLine("ping X Z: two numbers"); return; }
+            Chat.instance.SendPing(new Vector3(px, WorldGenerator.instance.GetHeight(px, pz), pz));
+            System.Console.WriteLine("You ping the map at " + px + " " + pz + ".");
         }
 
         // The nearest character of that name takes a blow of N damage, as an enemy's hit.

@@ -13,11 +13,13 @@ public class Chat : Terminal
         foreach (var t in m_worldTexts.ToArray()) { t.m_timer += Time.deltaTime; if (t.m_timer > m_pingDuration) m_worldTexts.Remove(t); }
     }
 
-    public WorldTextInstance AddPing(Vector3 position, string text)
+    // The map's ping (the player's middle click on the map): one ping text a player, moved to the new spot and shown afresh.
+    public void SendPing(Vector3 position)
     {
-        var ping = new WorldTextInstance { m_position = position, m_text = text };
-        m_worldTexts.Add(ping);
-        return ping;
+        string name = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "";
+        var ping = m_worldTexts.Find(t => t.m_text == name);
+        if (ping == null) m_worldTexts.Add(ping = new WorldTextInstance { m_text = name });
+        ping.m_position = position; ping.m_timer = 0f;
     }
     public void GetPingWorldTexts(System.Collections.Generic.List<WorldTextInstance> output) => output.AddRange(m_worldTexts);
 
