@@ -46,6 +46,12 @@ public class Humanoid : Character
         m_visEquipment = GetComponent<VisEquipment>();
     }
 
+    // A creature (not a player) takes its default items into its inventory and wears or holds them.
+    protected override void Start()
+    {
+        if (IsPlayer()) return;
+        foreach (var prefab in m_defaultItems) { var item = prefab != null ? m_inventory.AddItem(prefab, 1) : null; if (item != null && item.IsEquipable()) EquipItem(item, false); }
+    }
     public override Inventory GetInventory() => m_inventory;
     public bool IsTeleportable(bool allowAllItems = false) => allowAllItems || m_inventory.IsTeleportable();
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;

@@ -1,6 +1,7 @@
 // Stand-in for the game: MonsterAI, a creature mind that hunts enemies and eats items it likes.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class MonsterAI : BaseAI
@@ -21,7 +22,23 @@ public class MonsterAI : BaseAI
     {
         if (!base.UpdateAI(dt)) return false;
         UpdateConsumeItem(dt);
+        UpdateHunt(dt);
         return true;
+    }
+    // The nearest enemy it sees becomes its target; it walks up to it and strikes with its weapon once in reach.
+    void UpdateHunt(float dt)
+    {
+        if (!(m_character is Humanoid humanoid) || humanoid.IsDead()) return;
+        if (m_targetCreature == null || m_targetCreature.IsDead() || !CanSeeTarget(m_targetCreature))
+            m_targetCreature = Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && IsEnemy(c) && CanSeeTarget(c) && Vector3.Distance(c.transform.position, transform.position) <= m_alertRange)
+                .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+        if (m_targetCreature == null) return;
+        m_alerted = true;
+        var weapon = humanoid.GetCurrentWeapon();
+        float reach = weapon != null ? weapon.m_shared.m_attack.m_attackRange : 1.5f;
+        if (!MoveTo(dt, m_targetCreature.transform.position, reach * 0.8f, true)) return;
+        LookTowards(m_targetCreature.transform.position - transform.position);
+        if (!humanoid.InAttack() && humanoid.GetTimeSinceLastAttack() >= Mathf.Max(1f, m_minAttackInterval)) humanoid.StartAttack(m_targetCreature, false);
     }
     // A hungry creature looks about for an item it eats, walks to it and eats one.
     void UpdateConsumeItem(float dt)
