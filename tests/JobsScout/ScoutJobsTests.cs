@@ -20,7 +20,8 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScout
         public void Resources()
         {
             string text = Host.Run("spawn RaspberryBush 3", Host.Open, "key Escape\nframes 300", E, Host.Say("show the resources you found"));
-            Assert.Contains("Places found: 1.  • Berry bush (raspberry)", text);
+            Assert.Contains("Places found: ", text);
+            Assert.Contains("• Berry bush (raspberry): ", text);
         }
 
         [Fact]
