@@ -1,7 +1,7 @@
 // The start: does the host's part (the game's world, the loader) and no more, then loads the plug-in
 // and reads lines from standard input:
 //   frames N | key NAME | hold KEY N | type TEXT | click LABEL | screen | look [NAME] | spawn NAME [N] [tame] [TEXT]
-//   | give NAME [N] | tp X Z | hit NAME N | as NAME | a console command line (lc_spawn ...)
+//   | give NAME [N] | tp X Z | hit NAME N | as NAME | ping X Z | a console command line (lc_spawn ...)
 //   | drag X1 Y1 X2 Y2 (the mouse, screen pixels from the top left); "key A B" presses keys together (a modifier with a key)
 using System;
 using System.IO;
@@ -92,6 +92,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
                     case "tp" when words.Length > 2: Teleport(local, words[1], words[2]); break;
                     case "hit" when words.Length > 2: Hit(local, words[1], Number(2, 0)); break;
                     case "as" when words.Length > 1: local = As(local, rest); break;
+                    case "ping" when words.Length > 2: Ping(words[1], words[2]); break;
                     default: Console.instance.TryRunCommand(line); break;
                 }
             }
@@ -147,6 +148,16 @@ namespace Altarex.Valheim.LivingCompanion.Example
             { System.Console.WriteLine("tp X Z: two numbers"); return; }
             local.transform.position = new Vector3(px, WorldGenerator.instance.GetHeight(px, pz), pz);
             System.Console.WriteLine("You are at " + px + " " + pz + (local.InWater() ? " in the water." : "."));
+        }
+
+        // The player pings the map at X Z (a middle click on the map), as the game sends it to the chat.
+        static void Ping(string x, string z)
+        {
+            if (!float.TryParse(x, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float px)
+                || !float.TryParse(z, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float pz))
+            { System.Console.WriteLine("ping X Z: two numbers"); return; }
+            Chat.instance.SendPing(new Vector3(px, WorldGenerator.instance.GetHeight(px, pz), pz));
+            System.Console.WriteLine("You ping the map at " + px + " " + pz + ".");
         }
 
         // The nearest character of that name takes a blow of N damage, as an enemy's hit.
