@@ -52,7 +52,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             world.AddComponent<ZNet>(); world.AddComponent<ObjectDB>(); world.AddComponent<ZoneSystem>(); world.AddComponent<EnvMan>();
             world.AddComponent<Game>(); world.AddComponent<Pathfinding>(); world.AddComponent<MessageHud>(); world.AddComponent<Chat>();
             world.AddComponent<Minimap>(); world.AddComponent<Menu>(); world.AddComponent<InventoryGui>(); world.AddComponent<TextInput>();
-            world.AddComponent<Hud>(); world.AddComponent<Console>();
+            world.AddComponent<Hud>(); world.AddComponent<Console>(); world.AddComponent<MonoUpdaters>();
             var playerPrefab = World.Register();
 
             // The loader: finds the plug-in class by its BepInPlugin mark and adds it to a GameObject (Awake runs).
@@ -168,7 +168,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             if (target == null) { System.Console.WriteLine("Nobody named " + name + " is here."); return; }
             var hit = new HitData(damage) { m_point = target.GetCenterPoint(), m_dir = (target.transform.position - local.transform.position).normalized, m_hitType = HitData.HitType.EnemyHit };
             target.Damage(hit);
-            System.Console.WriteLine(Localization.instance.Localize(target.m_name) + " takes " + damage + " damage (health " + Mathf.Max(0f, target.GetHealth()).ToString("0") + ").");
+            System.Console.WriteLine(Localization.instance.Localize(target.m_name) + " takes " + damage + " damage (health " + Mathf.Max(0f, target.IsDead() ? 0f : target.GetHealth()).ToString("0") + ").");
         }
         // "as NAME": another player in the world (a second player, Bjorn) becomes the local one, who looks,
         // moves and speaks from then on, as when that player sits at the keyboard.

@@ -41,8 +41,9 @@ namespace UnityEngine
         public void Play(string stateName, int layer = 0, float normalizedTime = 0f)
         {
             this.stateName = stateName ?? "";
+            stateStart = Time.timeAsDouble;
             var clip = Clip();
-            stateStart = Time.timeAsDouble - normalizedTime * (clip != null ? clip.length : 1f);
+            stateStart -= normalizedTime * (clip != null ? clip.length : 1f);
         }
         AnimationClip Clip()
         {
