@@ -128,7 +128,7 @@ public class Humanoid : Character
         if (!attack.Start(this, m_body, null, null, null, weapon, m_previousAttack, 0f, 0f)) return false;
         m_currentAttack = attack;
         m_currentAttackIsSecondary = secondaryAttack;
-        m_lastAttackTime = Time.time;
+        m_lastAttackTime = weapon.m_lastAttackTime = Time.time;
         return true;
     }
     public override bool InAttack() => m_currentAttack != null;

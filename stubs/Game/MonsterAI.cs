@@ -25,7 +25,7 @@ public class MonsterAI : BaseAI
         UpdateHunt(dt);
         return true;
     }
-    // The nearest enemy it sees becomes its target; it walks up to it and strikes with its weapon once in reach.
+    // The nearest enemy it sees becomes its target; it walks up to it and strikes with its weapon once in reach, as often as the weapon's AI attack interval lets it.
     void UpdateHunt(float dt)
     {
         if (!(m_character is Humanoid humanoid) || humanoid.IsDead()) return;
@@ -38,7 +38,7 @@ public class MonsterAI : BaseAI
         float reach = weapon != null ? weapon.m_shared.m_attack.m_attackRange : 1.5f;
         if (!MoveTo(dt, m_targetCreature.transform.position, reach * 0.8f, true)) return;
         LookTowards(m_targetCreature.transform.position - transform.position);
-        if (!humanoid.InAttack() && humanoid.GetTimeSinceLastAttack() >= Mathf.Max(1f, m_minAttackInterval)) humanoid.StartAttack(m_targetCreature, false);
+        if (!humanoid.InAttack() && humanoid.GetTimeSinceLastAttack() >= Mathf.Max(1f, m_minAttackInterval) && (weapon == null || Time.time - weapon.m_lastAttackTime >= weapon.m_shared.m_aiAttackInterval)) humanoid.StartAttack(m_targetCreature, false);
     }
     // A hungry creature looks about for an item it eats, walks to it and eats one.
     void UpdateConsumeItem(float dt)
