@@ -154,7 +154,8 @@ private bool UpdateExecutor(float dt)
     ObserveCommanderThreats(near);
     ObserveRaid(near);
     // The count is taken after this tick's observers, so threats they add are included even on
-    // ticks without a full perception pass.
+    // ticks without a full perception pass; an enemy that died since the last pass no longer counts.
+    visibleEnemies.RemoveAll(c => c == null || c.IsDead());
     observedEnemies = visibleEnemies.Count;
     UpdateRealThreats();
     FishingTick(dt);
