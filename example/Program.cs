@@ -33,6 +33,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var harmony = new Harmony("example.host");
             foreach (var method in Harmony.GetAllPatchedMethods().ToList()) harmony.Unpatch(method, HarmonyPatchType.All, "*");
             new ZDOMan(); Localization.instance = new Localization(); WorldGenerator.instance = new WorldGenerator();
+            UnityEngine.Random.InitState(1); // each session rolls the same dice, so a job runs the same every time
             Terminal.commands.Clear(); ZNetView.m_initZDO = null; Chainloader.PluginInfos.Clear();
         }
 
