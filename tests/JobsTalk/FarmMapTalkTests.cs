@@ -84,6 +84,14 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsTalk
         public void MarkerStatus() => Assert.Contains("Nothing is marked", Ask("what did you mark on the map"));
 
         [Fact]
+        public void ScoutInRussian()
+        {
+            string text = Host.Run(Host.Open, Host.Say("сходи на разведку"), "key Escape\nframes 300\nlc_why");
+            Assert.Contains("A dry route", text);
+            Assert.Contains("State: Scouting the nearest dry area: point", text);
+        }
+
+        [Fact]
         public void Survey()
         {
             string text = Host.Run(Host.Open, Host.Say("survey the area within 40 m"), "key Escape\nframes 1500\nlook\nkey E\nframes 2", Host.Say("what did you find"));
