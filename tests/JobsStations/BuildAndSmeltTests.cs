@@ -23,7 +23,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
         [Fact]
         public void SmeltCopperOre()
         {
-            string text = Run("spawn smelter", Open, "give CopperOre 5", "give Coal 5", Say("take my copper ore"), Say("take my coal"),
+            string text = Run(Open, "spawn smelter", "give CopperOre 5", "give Coal 5", Say("take my copper ore"), Say("take my coal"),
                 Say("smelt 5 copper ore"), Wait, Say("smelting status"));
             Assert.Contains("finished: 5x Copper ore loaded", text);
             Assert.Contains("5x Copper picked up", text);
@@ -33,7 +33,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
         [Fact]
         public void MakeCharcoal()
         {
-            string text = Run("spawn charcoal_kiln", Open, Say("charcoal status"), Say("take my wood"), Say("make 5 charcoal"), Wait, Say("charcoal status"));
+            string text = Run(Open, "spawn charcoal_kiln", Say("charcoal status"), Say("take my wood"), Say("make 5 charcoal"), Wait, Say("charcoal status"));
             Assert.Contains("No coal order", text);
             Assert.Contains("collected from the kiln 5", text);
             Assert.DoesNotContain("Exception", text);
