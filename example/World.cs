@@ -228,8 +228,10 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var cultivator = Gear("Cultivator", "$item_cultivator", "Cultivator", Type.Tool, 2f, default, 0, Skills.SkillType.Farming, A, "swing_hoe", 100f);
             var bow = Gear("Bow", "$item_bow", "Crude bow", Type.Bow, 1f, Dmg(pierce: 22f), 0, Skills.SkillType.Bows, ItemDrop.ItemData.AnimationState.Bow, "bow_fire", 100f, 0f);
             var arrow = Item("ArrowWood", "$item_arrow_wood", "Wood arrow", Type.Ammo, 100, 0.1f);
-            var rod = Gear("FishingRod", "$item_fishingrod", "Fishing rod", Type.OneHandedWeapon, 1f, default, 0, Skills.SkillType.Fishing, ItemDrop.ItemData.AnimationState.FishingRod, "fishing", 100f, 8f);
+            var rod = Gear("FishingRod", "$item_fishingrod", "Fishing rod", Type.OneHandedWeapon, 1f, default, 0, Skills.SkillType.Fishing, ItemDrop.ItemData.AnimationState.FishingRod, "fishing", 100f, 0f);
             foreach (var h in new[] { hammer, hoe, cultivator }) h.m_useDurabilityDrain = 1f;
+            // The rod's model in the hand, with the line's end at its tip.
+            var rodModel = new GameObject("attach"); rodModel.transform.SetParent(Drop("FishingRod").transform, false); new GameObject("_RodTop").transform.SetParent(rodModel.transform, false); rodModel.transform.GetChild(0).localPosition = new Vector3(0.3f, 1.8f, 1.2f);
 
             // Flying things: the arrow and the fishing float's throw.
             var arrowProjectile = Prefab("bow_projectile", "Default").AddComponent<Projectile>();

@@ -536,7 +536,7 @@ namespace Altarex.Valheim.LivingCompanion
             out FishingCatalog facts, out FishingRequest req, out FishingObservation observation)
         {
             facts=null; req=null; observation=null;
-            if(rod==null || fish==null || drop==null || drop.m_itemData==null || !FishingNative.TryWater(fish,fish.transform.position,out float _,out float _) || !FishingNative.Compatible(fish,baitItem) || !FishingNative.Finite(floatFacts.m_maxDistance) || floatFacts.m_maxDistance<=0)
+            if(rod==null || fish==null || drop==null || drop.m_itemData==null || (!fish.IsHooked() && !FishingNative.TryWater(fish,fish.transform.position,out float _,out float _)) || !FishingNative.Compatible(fish,baitItem) || !FishingNative.Finite(floatFacts.m_maxDistance) || floatFacts.m_maxDistance<=0)
                 return false;
             var fishView=fish.GetComponent<ZNetView>();
             if(fishView==null || !fishView.IsValid() || !fishView.IsOwner()) return false;

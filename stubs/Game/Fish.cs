@@ -25,11 +25,11 @@ public class Fish : MonoBehaviour, IMonoUpdater
     float GetWaterLevel(Vector3 p) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
     float GetPointDepth(Vector3 p) => GetWaterLevel(p) - WorldGenerator.instance.GetHeight(p.x, p.z);
 
-    // A free fish swims to a float within 10 m whose bait it takes and nibbles at it; a hooked one is pulled along by the float.
+    // A free fish swims to a float within 10 m whose bait it takes and nibbles at it; a hooked one is pulled along by the float, out of the water as the line is reeled in.
     void Update()
     {
         if (m_nview == null || !m_nview.IsOwner()) return;
-        if (IsHooked()) { Vector3 to = m_hooked.transform.position; to.y = Mathf.Min(to.y, GetWaterLevel(to) - m_height); transform.position = to; return; }
+        if (IsHooked()) { transform.position = m_hooked.transform.position; return; }
         foreach (var ff in FindObjectsByType<FishingFloat>(FindObjectsSortMode.None))
         {
             var bait = ff.GetBait();

@@ -102,7 +102,7 @@ public class Humanoid : Character
         foreach (var item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_ammoItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem }) UnequipItem(item, false);
     }
     protected void SetupEquipment() { if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false); }
-    protected virtual void SetupVisEquipment(VisEquipment visEq, bool isRagdoll) { }
+    protected virtual void SetupVisEquipment(VisEquipment visEq, bool isRagdoll) => visEq.SetRightItem(m_rightItem?.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name : "");
 
     // Nothing is shown here, so playEffects changes nothing; a stack that does not fit whole is never taken.
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true, bool playEffects = true, bool failIfFull = false)

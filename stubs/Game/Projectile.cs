@@ -49,6 +49,30 @@ public class Projectile : MonoBehaviour
         return !dodged;
     }
 
+    // It flies under gravity until it meets water or a solid (not its owner), where it spawns what it spawns and goes; its time runs out otherwise.
+    bool m_didHit;
+    void FixedUpdate()
+    {
+        if (m_didHit) return;
+        float dt = Time.fixedDeltaTime;
+        Vector3 from = transform.position;
+        m_vel += Vector3.down * (m_gravity * dt);
+        transform.position += m_vel * dt;
+        if (ZoneSystem.instance != null && transform.position.y < ZoneSystem.instance.m_waterLevel) { OnHit(null, transform.position, Vector3.up); return; }
+        foreach (var hit in Physics.RaycastAll(from, transform.position - from, Vector3.Distance(from, transform.position)))
+            if (!hit.collider.isTrigger && (m_owner == null || hit.collider.GetComponentInParent<Character>() != m_owner)) { OnHit(hit.collider, hit.point, hit.normal); return; }
+        if ((m_ttl -= dt) > 0f) return;
+        if (m_spawnOnTtl) SpawnOnHit(null, null, -transform.forward);
+        ZNetScene.instance.Destroy(gameObject);
+    }
+    void OnHit(Collider collider, Vector3 point, Vector3 normal)
+    {
+        m_didHit = true;
+        transform.position = point;
+        if (Random.value <= m_spawnOnHitChance) SpawnOnHit(collider != null ? FindHitObject(collider) : null, collider, normal);
+        ZNetScene.instance.Destroy(gameObject);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     void SpawnOnHit(GameObject go, Collider collider, Vector3 normal)
     {
