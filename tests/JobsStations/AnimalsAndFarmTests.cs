@@ -3,7 +3,7 @@ using static Altarex.Valheim.LivingCompanion.Tests.Start.Host;
 
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
 {
-    // Animals fed from the pack, and the cultivator's ground work and crops.
+    // Animals fed and tamed, the cultivator's and hoe's ground work, crops, and fishing by the sea.
     [Collection("Start")]
     public class AnimalsAndFarmTests
     {
@@ -27,6 +27,64 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
             Assert.Contains("Last job: tilled the plot", text);
             Assert.Contains("planted 3 of 3", text);
             Assert.Contains("Carrot seeds: 0 growing, 3 ripe", text);
+            Assert.DoesNotContain("Exception", text);
+        }
+
+        const string Wait = "key Escape\nframes 2500\nlook\nkey E\nframes 2";
+
+        [Fact]
+        public void TameABoarInAPen()
+        {
+            // A fence on every side of the boar: rows ahead of the player, turned by looking at a pole.
+            const string Pen = "tp 0 -9\nspawn wood_fence 8\ntp 0 -19\nspawn wood_fence 8\ntp -7 -14\nspawn wood_pole\ntp 7 -14\nspawn wood_pole\n"
+                + "tp -20 -10\nlook wood_pole\nspawn wood_fence 8\ntp 20 -10\nlook wood_pole\nspawn wood_fence 8\ntp 3 -10\nspawn Boar\ntp 0 0";
+            string text = Run(Pen, Open, Say("take my raspberries"), Say("tame 1 boar"));
+            Assert.Contains("Taming: boar, food: Raspberries", text);
+            Assert.DoesNotContain("Exception", text);
+        }
+
+        [Fact]
+        public void HarvestTheCrops()
+        {
+            string text = Run("spawn Pickable_Carrot 3", Open, Say("tend the garden here"), Say("you may pick my crops in the garden"), Say("harvest the crops"), Wait, Say("garden status"));
+            Assert.Contains("Last order: picked 3 crops, 3 units really landed in my pack", text);
+            Assert.DoesNotContain("Exception", text);
+        }
+
+        [Fact]
+        public void LevelTheGround()
+        {
+            string text = Run(Open, "give Hoe 1", Say("take my hoe"), Say("level the ground"), Wait, Say("terraform status"));
+            Assert.Contains("Last job: levelled nothing: nothing to do: the ground is already fine", text);
+            Assert.DoesNotContain("Exception", text);
+        }
+
+        [Fact]
+        public void LayAPath()
+        {
+            string text = Run(Open, "give Hoe 1", Say("take my hoe"), Say("lay a path to me"), Wait, Say("terraform status"));
+            Assert.Contains("Last job: laid the path", text);
+            Assert.DoesNotContain("Exception", text);
+        }
+
+        [Fact]
+        public void CatchThreeFish()
+        {
+            Config("[Fishing]\nEnabled = true\n");
+            string text = Run("tp -28 0", Open, "give FishingRod 1", Say("take my fishing rod"), "give FishingBait 10", Say("take my fishing bait"),
+                Say("catch 3 fish"), "key Escape\nframes 3000\nlook\nkey E\nframes 2", Say("fishing status"));
+            Assert.Contains("Going fishing: up to 3 fish", text);
+            Assert.Contains("caught 3 of 3", text);
+            Assert.Contains("[Perch]", text);
+            Assert.DoesNotContain("Exception", text);
+        }
+
+        [Fact]
+        public void StopFishing()
+        {
+            Config("[Fishing]\nEnabled = true\n");
+            string text = Run(Open, "give FishingRod 1", "give FishingBait 10", Say("take my fishing rod"), Say("take my fishing bait"), Say("go fishing"), Say("stop fishing"));
+            Assert.Contains("Giving up fishing: caught 0.", text);
             Assert.DoesNotContain("Exception", text);
         }
     }
