@@ -50,12 +50,13 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
             Assert.Contains("Companion (3 m, mode", parts[1]);
         }
 
-        // A scout granted far trips takes a keep-alive lease: its zones stay loaded by the real-time lease.
+        // A scout granted far trips takes a keep-alive lease while its cells lie beyond 55 m (its zones stay
+        // loaded by the real-time lease); back within 55 m of the player the lease is let go.
         [Fact]
         public void ActiveWorld()
         {
             string text = Host.Run(Host.Open + Host.Say("take my raspberries") + Host.Say("allow autonomous trips") + Host.Say("scout the island")
-                + "key Escape\nframes 3000\nlc_activeworld status");
+                + "key Escape\nframes 2500\nlc_activeworld status");
             Assert.Contains("Going to scout", text);
             Assert.Contains("keep-alive ACTIVE", text);
         }

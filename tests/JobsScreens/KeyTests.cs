@@ -9,13 +9,14 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
     {
         const string Near = "lc_spawn\nframes 60\nlook\n";
 
-        // Y held opens the wheel; an arrow steps to Stay and the release gives it; a second wheel
-        // stepped to Guard and left with Escape gives nothing.
+        // Y held opens the wheel on Guard (the aim passes the companion and meets the ground behind it);
+        // an arrow steps back to Stay and the release gives it; a second wheel left on Guard with Escape gives nothing.
         [Fact]
         public void YWheel()
         {
-            string text = Host.Run(Near + "hold Y 20\nscreen\nkey RightArrow\nframes 2\n"
-                + "hold Y 20\nkey RightArrow\nhold Y 1\nkey RightArrow\nhold Y 1\nkey Escape\nframes 2\nlc_sit status");
+            string text = Host.Run(Near + "hold Y 20\nscreen\nkey LeftArrow\nframes 2\n"
+                + "hold Y 20\nkey Escape\nframes 2\nlc_sit status");
+            Assert.Contains("Going there to wait", text);
             Assert.Contains("Release the key to choose", text);
             Assert.Contains("Stay: I am standing", text);
             Assert.DoesNotContain("Guard:", text);
