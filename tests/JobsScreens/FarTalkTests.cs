@@ -40,14 +40,15 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
             Assert.DoesNotContain("Exception", text);
         }
 
-        // 2000 m away the companion is unloaded: an H order is stored; back home it is made again from its ZDO.
-        // (Its delivery then rests on the plug-in's remote talk pump, issue 23.)
+        // 2000 m away the companion is unloaded: an H order is stored; back home it is made again from its ZDO
+        // and the remote talk pump delivers the order.
         [Fact]
         public void HQueue()
         {
             string[] parts = Host.Run("lc_spawn\nframes 60\ntp 0 -2000\nframes 60\nkey H\nframes 2\n" + Host.Say("wait here") + "tp 0 0\nframes 300\nlc_sit status").Split("> tp 0 0");
             Assert.Contains("cannot hear you (outside the loaded area). The order \"wait here\" is stored", parts[0]);
-            Assert.Contains("Companion (3 m, mode", parts[1]);
+            Assert.Contains("received the stored order: \"wait here\"", parts[1]);
+            Assert.Contains("Companion (3 m, mode Stay)", parts[1]);
         }
 
         // A scout granted far trips takes a keep-alive lease while its cells lie beyond 55 m (its zones stay
