@@ -13,6 +13,8 @@ public sealed partial class CompanionHumanoid : Humanoid, Interactable
         // Forage kinds need no tool check. Any other resource must be a supported filter with a
         // harvest kind, or it is rejected.
         bool forageKind = ForageHarvestPlan.TryKind(resource, out ForageHarvestKind kind);
+        // A legacy name with no harvest kind (stone, flint, berries) is a plain gather, as the typed order makes it.
+        if (!forageKind && TargetGatherFilter.IsLegacy(resource)) return SetGatherTarget(player, resource, amount, radius);
         if (!forageKind
             && (!TargetGatherFilter.Supported(resource)
                 || !ForageHarvestPlan.TryKindFor(resource, out kind)))

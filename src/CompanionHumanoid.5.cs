@@ -645,7 +645,7 @@ namespace Altarex.Valheim.LivingCompanion
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
             // A hold by the local player only records the time and consumes the input. A tap opens
-            // the panel; anyone else gets false.
+            // the panel when the key is released (a hold opens the wheel instead); anyone else gets false.
             if (hold && user is Player holder && holder == Player.m_localPlayer
                 && CanViewLocally())
             {
@@ -654,7 +654,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
             if (hold || !(user is Player player) || player != Player.m_localPlayer
                 || !CanViewLocally()) return false;
-            Plugin.Instance.OpenPanel(this); return true;
+            Plugin.PanelOnRelease = this; return true;
         }
         public bool UseItem(Humanoid user, ItemDrop.ItemData item)
         {

@@ -184,6 +184,8 @@ namespace Altarex.Valheim.LivingCompanion
         /// ago.
         /// </summary>
         internal static float PointInteractHoldAt = -10f;
+        /// <summary>The companion a use tap asked to talk to; its panel opens on release, unless the hold opened the wheel.</summary>
+        internal static CompanionHumanoid PanelOnRelease;
         private readonly List<WorldTextInstance> pingBuffer = new List<WorldTextInstance>();
         private readonly List<WorldTextInstance> pingHandled =
             new List<WorldTextInstance>();

@@ -35,6 +35,7 @@ namespace Altarex.Valheim.LivingCompanion
 
         private void TickPointCommand()
         {
+            if (PanelOnRelease != null && !UseHeld()) { OpenPanel(PanelOnRelease); PanelOnRelease = null; }
             PointCommandRuntime.PumpPending();
             // Aborting is idempotent, so repeating it every frame while disabled is harmless.
             if (!PointCommandSettings.Enabled || RemoteTalkBoxOpen) { AbortPointWheel(WheelExit.Disabled); return; }
@@ -188,6 +189,7 @@ namespace Altarex.Valheim.LivingCompanion
         private void OpenPointWheel(CompanionHumanoid body, Player player)
         {
             wheelOpenedAt = Time.unscaledTime;
+            PanelOnRelease = null;   // the use key held became the wheel, not a talk
             wheelCentre = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
             // The mouse position is captured on open so the first hover needs real movement; until
             // then the initial selection from the aimed context stands.

@@ -24,6 +24,26 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
             Assert.DoesNotContain("Exception", text);
         }
 
+        // E held on the companion opens the wheel (the tap would open the window on release); Escape leaves it.
+        [Fact]
+        public void EWheel()
+        {
+            string text = Host.Run(Near + "hold E 30\nscreen\nkey Escape\nframes 2\nscreen");
+            Assert.Contains("Release the key to choose", text);
+            Assert.DoesNotContain("BY YOUR SIDE", text);
+        }
+
+        // On the Y wheel, Tab steps to the work ring (Ore), an arrow back to Stone: the release gives it.
+        [Fact]
+        public void WheelStone() =>
+            Assert.Contains("Stone: Gathering only Stone", Host.Run(Near + "hold Y 20\nkey Tab\nhold Y 2\nkey LeftArrow\nframes 2"));
+
+        // Four arrows on from Ore reach the Map pins chip: its release switches the companion's pins off.
+        [Fact]
+        public void WheelMapPins() =>
+            Assert.Contains("Map pins: All right: I will mark nothing more", Host.Run(Near + "hold Y 20\nkey Tab\nhold Y 2\nkey LeftArrow\nhold Y 2"
+                + "\nkey LeftArrow\nhold Y 2\nkey LeftArrow\nhold Y 2\nkey LeftArrow\nframes 2"));
+
         // Ctrl+3 opens Tasks, Ctrl+7 Notes, Ctrl+9 (no such tab) keeps Notes, Ctrl+Tab steps on to Talk.
         [Fact]
         public void TabKeys()
