@@ -32,6 +32,8 @@ namespace Altarex.Valheim.LivingCompanion.Example
             StubHost.Reset();
             var harmony = new Harmony("example.host");
             foreach (var method in Harmony.GetAllPatchedMethods().ToList()) harmony.Unpatch(method, HarmonyPatchType.All, "*");
+            // What an undone patch leaves is finalized now, before this session patches again, not in its midst.
+            GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
             new ZDOMan(); Localization.instance = new Localization(); WorldGenerator.instance = new WorldGenerator();
             UnityEngine.Random.InitState(1); // each session rolls the same dice, so a job runs the same every time
             Terminal.commands.Clear(); ZNetView.m_initZDO = null; Chainloader.PluginInfos.Clear();
