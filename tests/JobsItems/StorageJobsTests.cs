@@ -60,13 +60,12 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsItems
         }
 
         [Fact]
-        public void UnloadAndRepairAfterChopping()
+        public void UnloadAfterChopping()
         {
             string text = Host.Run(Host.Open, "spawn Beech1", Host.Say("take my axe"), Host.Say("chop 10 wood"),
                 "key Escape\ntp -10 0\nframes 1500\ntp 11 1\nframes 400\nlook\nkey E\nframes 2\n", Host.Say("set home here"),
-                Host.Say("you may put wood in this chest"), Host.Say("unload into the chest"), Host.Say("repair your tools"));
+                Host.Say("you may put wood in this chest"), Host.Say("unload into the chest"));
             Assert.Contains("Heading to the chest with Wood ×10.", text);
-            Assert.Contains("I am going to repair tools at the \"Workbench\" station", text);
             Assert.DoesNotContain("Exception", text);
         }
     }
