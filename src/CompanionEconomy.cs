@@ -2152,7 +2152,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // Chests holding more than 128 items are skipped.
                 if (items.Count > 128) continue;
                 var at = container.transform.position;
-                var storageGrant = new StorageGrant(grant.Key, container.name, grant.Rights, grant.Reserve,
+                var storageGrant = new StorageGrant(grant.Key, Localization.instance.Localize(container.m_name), grant.Rights, grant.Reserve,
                     new HaulPoint(at.x, at.y, at.z), grant.Items);
                 var contents = new List<StorageItem>(items.Count);
                 foreach (var item in items)

@@ -384,6 +384,9 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
             {
                 return Localization.instance.Localize(item.m_itemData.m_shared.m_name);
             }
+            // A station (the charcoal kiln) is no item: its own name.
+            var machine = ZNetScene.instance?.GetPrefab(prefab)?.GetComponent<Smelter>();
+            if (machine != null) return MachineName(machine);
         }
         catch (Exception)
         {

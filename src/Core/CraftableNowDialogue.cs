@@ -98,7 +98,7 @@ public static class CraftableNowDialogue
         };
         return Bound(English(output) + ": " + materials + ". "
             + (russian ? "Состояние: " : "Status: ") + statusText(entry.Status)
-            + (entry.Station.Length > 0 ? "; " + entry.Station + " "
+            + (entry.Station.Length > 0 ? "; " + English(entry.Station) + " "
                 + entry.StationLevel.ToString(CultureInfo.InvariantCulture) : ""));
     }
 

@@ -123,6 +123,7 @@ public static class PermissionsViewTexts
         new("perm.block.nothingtoclose", "участка нет, закрывать нечего", "there is no plot, nothing to close"),
         new("perm.block.phraseonly", "меняется только фразой владельца", "changed only by the owner's phrase"),
         new("perm.block.configonly", "включается только в настройках мода", "switched only in the mod settings"),
+        new("perm.block.trustedentry", "меняется только фразой владельца «доверяю Имя»", "changed only by the owner's phrase \"trust Name\""),
 
         // A right's state words.
         new("perm.state.allowed", "разрешено", "allowed"),

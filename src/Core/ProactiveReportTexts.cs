@@ -59,7 +59,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
             new Entry("report.rt.chain_done", "Цепочка закончена: {0}.", "Chain finished: {0}."),
             new Entry("report.rt.chain_paused", "Цепочка на паузе: {0}.", "Chain paused: {0}."),
             new Entry("report.rt.milestone", "Собираю дальше.", "Still gathering."),
-            new Entry("report.reason.none", "", ""),
             new Entry("report.reason.finished", "готово", "finished"),
             new Entry("report.reason.milestone", "этап пройден", "milestone"),
             new Entry("report.reason.nothingfound", "ничего не нашёл", "nothing found"),

@@ -62,7 +62,7 @@ namespace Altarex.Valheim.LivingCompanion.Knowledge
                 // Russian is used when Localization is missing or the selected language is
                 // "Russian".
                 var russian = Localization.instance == null || Localization.instance.GetSelectedLanguage() == "Russian";
-                answer = CraftableNowDialogue.Answer(kb, facts, names, kind, id => Display(NameKind.Item, id), russian);
+                answer = CraftableNowDialogue.Answer(kb, facts, names, kind, id => Display(kb.TryGetStation(id, out _) ? NameKind.Piece : NameKind.Item, id), russian);
                 return true;
             }
             catch (Exception ex)
