@@ -27,7 +27,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsItems
             string text = Host.Run(Home, Host.Say("take from this chest"), Host.Say("what is in the chests"),
                 Host.Say("where is the wood stored"), Host.Say("how much stone do we have"));
             Assert.Contains("Wood 30/500 in stock, Stone 20/500 in stock", text);
-            Assert.Contains("Last observed: wood — 30 units.", text);
+            Assert.Contains("Last observed: wood — 30 units. Chest: 30", text);
             Assert.Contains("stone: I carry 0, the permitted chests near home hold 20", text);
         }
 

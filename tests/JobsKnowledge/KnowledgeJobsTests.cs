@@ -57,9 +57,10 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsKnowledge
         [Fact]
         public void CraftableNearTheWorkbench()
         {
-            string text = Host.Run("tp 16.5 0", Host.Open + Host.Say("what can i craft") + "give Wood 10\n" + Host.Say("take my wood") + Host.Say("what can i craft"));
+            string text = Host.Run("tp 16.5 0", Host.Open + Host.Say("what can i craft") + "give Wood 10\n" + Host.Say("take my wood") + Host.Say("what can i craft") + Host.Say("what do i need to craft torch"));
             Assert.Contains("No recipes are available right now.", text);
             Assert.Contains("Now: Wood arrow, Club.", text);
+            Assert.Contains("Status: missing materials; Workbench 1", text);
         }
 
         [Fact]

@@ -35,6 +35,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
         {
             string text = Run(Open, "spawn charcoal_kiln", Say("charcoal status"), Say("take my wood"), Say("make 5 charcoal"), Wait, Say("charcoal status"));
             Assert.Contains("No coal order", text);
+            Assert.Contains("coal in the \"Charcoal kiln\"", text);
             Assert.Contains("collected from the kiln 5", text);
             Assert.DoesNotContain("Exception", text);
         }

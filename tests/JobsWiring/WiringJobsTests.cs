@@ -64,6 +64,9 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsWiring
             string text = Host.Run(Host.Open, "click Rights", "frames 2", "screen");
             Assert.Contains("Trusted players · nobody but you", text);
             Assert.DoesNotContain("the list is damaged", text);
+            Assert.Contains("changed only by the owner's phrase \"trust Name\"", text);
+            Host.Config("[Language]\nLanguage = ru\n");
+            Assert.Contains("меняется только фразой владельца «доверяю Имя»", Host.Run(Host.Open, "click Права", "frames 2", "screen"));
         }
 
         [Fact]

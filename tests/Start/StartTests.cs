@@ -32,6 +32,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.Start
             Assert.Contains("[Say →]", text);
             Assert.Contains("The command is accepted", text);
             Assert.DoesNotContain("Exception", text);
+            Assert.DoesNotContain("[Warning", text);
         }
     }
 }
