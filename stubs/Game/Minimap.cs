@@ -42,6 +42,18 @@ public class Minimap : MonoBehaviour
         m_exploredOthers = new BitArray(m_textureSize * m_textureSize);
         m_fogTexture = new Texture2D(m_textureSize, m_textureSize);
     }
+    // The game explores the map around the local player as it moves, within its explore radius.
+    void Update()
+    {
+        if (Player.m_localPlayer == null) return;
+        Vector3 p = Player.m_localPlayer.transform.position;
+        int r = (int)Mathf.Ceil(m_exploreRadius / m_pixelSize), half = m_textureSize / 2;
+        int cx = Mathf.RoundToInt(p.x / m_pixelSize + half), cy = Mathf.RoundToInt(p.z / m_pixelSize + half);
+        for (int y = cy - r; y <= cy + r; y++)
+            for (int x = cx - r; x <= cx + r; x++)
+                if (x >= 0 && y >= 0 && x < m_textureSize && y < m_textureSize && (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r)
+                    m_explored[y * m_textureSize + x] = true;
+    }
     bool ExploreOthers(int x, int y)
     {
         int i = y * m_textureSize + x;
