@@ -71,11 +71,18 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsKnowledge
         [Fact]
         public void NextBoss()
         {
-            string text = Ask("kill the next boss", "allow campaigns", "kill the next boss", "yes");
-            Assert.Contains("To kill \"Eikthyr\"", text);
+            string text = Host.Run(Host.Open + "give SwordBronze 1\n" + Host.Say("take my bronze sword") + Host.Say("equip available gear") + Host.Say("allow campaigns")
+                + Host.Say("kill the next boss") + Host.Say("yes") + "key Escape\nframes 900\nlook\nkey E\nframes 2\n" + Host.Say("campaign status"));
             Assert.Contains("Going down the boss chain up to \"Eikthyr\"", text);
-            Assert.DoesNotContain("not ready", text);
+            Assert.Contains("Preparing for \"Eikthyr\": still needed", text);
+            Assert.DoesNotContain("has not closed yet", text);
         }
+
+        [Fact]
+        public void CampaignStatus() => Assert.Contains("There is no campaign", Ask("campaign status"));
+
+        [Fact]
+        public void CampaignPlan() => Assert.Contains("There is no campaign", Ask("what is your plan"));
 
         [Fact]
         public void Hunt()

@@ -35,7 +35,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens2
         {
             string text = Clicks("Map", "Show your travels", "Share your map with me", "Exchange maps", "Show dangerous places", "Show resource sites", "Talk");
             Assert.Contains("Personally explored:", text);
-            Assert.Contains("new areas. The real exploration data was updated", text);
+            Assert.Contains("The NPC received", text);
             Assert.Contains("No new discoveries", text);
             Assert.Contains("No dangerous places are recorded yet", text);
             Assert.Contains("No resource places are recorded yet", text);

@@ -45,29 +45,41 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsTalk
         [Fact]
         public void Travels() => Assert.Contains("Personally explored", Ask("where have you been"));
 
+        // The player walks alone (the game explores its map around it), then stands by the companion.
+        const string PlayerWalks = "tp 400 0\nframes 10\ntp 400 300\nframes 10\ntp 0 0\n";
+
+        // The companion scouts where the player has not been, is called back and talked to.
+        static string Scouted(params string[] phrases)
+        {
+            string lines = PlayerWalks + Host.Open + Host.Say("take my raspberries") + Host.Say("allow autonomous trips") + Host.Say("scout the island")
+                + "key Escape\nframes 3000\nkey H\nframes 2\n" + Host.Say("come back") + "frames 1500\nlook\nkey E\nframes 2\n";
+            foreach (string phrase in phrases) lines += Host.Say(phrase);
+            return Host.Run(lines);
+        }
+
         [Fact]
         public void GiveMap()
         {
-            string text = Ask("give me your map", "give me your map");
+            string text = Scouted("give me your map", "give me your map");
             Assert.Contains("Added", text);
             Assert.Contains("No new discoveries", text);
         }
 
         [Fact]
-        public void TakeMap() => Assert.Contains("received", Ask("take my map"));
+        public void TakeMap() => Assert.Matches("received [1-9][0-9]* new areas", Host.Run(PlayerWalks + Host.Open + Host.Say("take my map")));
 
         [Fact]
         public void ExchangeMaps()
         {
-            string text = Ask("exchange maps");
-            Assert.Contains("received", text);
-            Assert.Contains("Added", text);
+            string text = Scouted("exchange maps");
+            Assert.Matches("Added [1-9][0-9]* new areas", text);
+            Assert.Matches("received [1-9][0-9]* new areas", text);
         }
 
         [Fact]
         public void NewAreasOnly()
         {
-            string text = Ask("give me only the new discoveries", "give me only the new discoveries");
+            string text = Scouted("give me only the new discoveries", "give me only the new discoveries");
             Assert.Contains("Added", text);
             Assert.Contains("No new discoveries", text);
         }
