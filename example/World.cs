@@ -28,12 +28,13 @@ namespace Altarex.Valheim.LivingCompanion.Example
             scene.Add(go);
             return go;
         }
-        static BoxCollider Box(GameObject go, Vector3 size, string layer = null)
+        // A box of this size whose pivot (the object's origin) stands that far above its bottom.
+        static BoxCollider Box(GameObject go, Vector3 size, string layer = null, float pivot = 0f)
         {
             var host = go;
             if (layer != null) { host = new GameObject("collider") { layer = Layer(layer) }; host.transform.SetParent(go.transform, false); }
             var box = host.AddComponent<BoxCollider>();
-            box.size = size; box.center = new Vector3(0f, size.y / 2f, 0f);
+            box.size = size; box.center = new Vector3(0f, size.y / 2f - pivot, 0f);
             return box;
         }
 
@@ -82,11 +83,13 @@ namespace Altarex.Valheim.LivingCompanion.Example
         static Piece.Requirement[] Cost((string item, int amount)[] cost) =>
             Array.ConvertAll(cost, c => new Piece.Requirement { m_resItem = Drop(c.item), m_amount = c.amount, m_amountPerLevel = c.amount });
 
-        // A building piece: its cost, its health and material, a collider of its size on the piece layer.
-        static GameObject Piece(string prefab, string token, string text, Vector3 size, params (string item, int amount)[] cost)
+        // A building piece: its cost, its health and material, a collider of its size on the piece layer,
+        // its pivot that far above its bottom (the plug-in's catalogue of the game's pieces gives both).
+        static GameObject Piece(string prefab, string token, string text, Vector3 size, params (string item, int amount)[] cost) => Piece(prefab, token, text, size, 0f, cost);
+        static GameObject Piece(string prefab, string token, string text, Vector3 size, float pivot, params (string item, int amount)[] cost)
         {
             var go = Prefab(prefab, "piece");
-            Box(go, size);
+            Box(go, size, null, pivot);
             var piece = go.AddComponent<Piece>();
             piece.m_name = token; piece.m_resources = Cost(cost); piece.m_craftingStation = workbench;
             var wear = go.AddComponent<WearNTear>();
@@ -268,20 +271,20 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var torchFire = torchPiece.AddComponent<Fireplace>(); torchFire.m_fuelItem = Drop("Resin"); torchFire.m_maxFuel = 4f; torchFire.m_secPerFuel = 20000f;
             var wood = new List<GameObject> {
                 Piece("wood_floor", "$piece_woodfloor", "Wood floor 2x2", new Vector3(2f, 0.25f, 2f), ("Wood", 2)),
-                Piece("wood_pole", "$piece_woodpole", "Wood pole", new Vector3(0.5f, 1f, 0.5f), ("Wood", 1)),
-                Piece("wood_pole2", "$piece_woodpole2", "Wood pole 2m", new Vector3(0.5f, 2f, 0.5f), ("Wood", 2)),
-                Piece("wood_beam", "$piece_woodbeam", "Wood beam 2m", new Vector3(2f, 0.5f, 0.5f), ("Wood", 2)),
-                Piece("woodwall", "$piece_woodwall", "Wood wall", new Vector3(2f, 2f, 0.5f), ("Wood", 2)),
-                Piece("wood_wall_half", "$piece_woodwallhalf", "Wood wall half", new Vector3(2f, 1f, 0.5f), ("Wood", 1)),
+                Piece("wood_pole", "$piece_woodpole", "Wood pole", new Vector3(0.5f, 1f, 0.5f), 0.5f, ("Wood", 1)),
+                Piece("wood_pole2", "$piece_woodpole2", "Wood pole 2m", new Vector3(0.5f, 2f, 0.5f), 1f, ("Wood", 2)),
+                Piece("wood_beam", "$piece_woodbeam", "Wood beam 2m", new Vector3(2f, 0.5f, 0.5f), 0.25f, ("Wood", 2)),
+                Piece("woodwall", "$piece_woodwall", "Wood wall", new Vector3(2f, 2f, 0.5f), 1f, ("Wood", 2)),
+                Piece("wood_wall_half", "$piece_woodwallhalf", "Wood wall half", new Vector3(2f, 1f, 0.5f), 0.5f, ("Wood", 1)),
                 Piece("wood_roof", "$piece_woodroof", "Wood roof 26", new Vector3(2f, 1.25f, 2f), ("Wood", 2)),
                 Piece("wood_roof_top", "$piece_woodrooftop", "Wood roof top 26", new Vector3(2f, 0.75f, 2f), ("Wood", 2)),
-                Piece("wood_roof_45", "$piece_woodroof45", "Wood roof 45", new Vector3(2f, 2.25f, 2f), ("Wood", 2)),
+                Piece("wood_roof_45", "$piece_woodroof45", "Wood roof 45", new Vector3(2f, 2.25f, 2f), 1f, ("Wood", 2)),
                 Piece("wood_wall_roof_a", "$piece_woodwallroof", "Wood wall roof 26", new Vector3(2f, 1f, 0.5f), ("Wood", 2)),
                 Piece("wood_wall_roof_top", "$piece_woodwallrooftop", "Wood wall roof top 26", new Vector3(2f, 1f, 0.5f), ("Wood", 2)),
                 Piece("wood_stair", "$piece_woodstair", "Wood stair", new Vector3(2f, 1f, 2f), ("Wood", 2)),
-                Piece("wood_fence", "$piece_woodfence", "Wood fence", new Vector3(2f, 2.25f, 0.5f), ("Wood", 1)),
+                Piece("wood_fence", "$piece_woodfence", "Wood fence", new Vector3(2f, 2.25f, 0.5f), 0.25f, ("Wood", 1)),
             };
-            var door = Piece("wood_door", "$piece_wooddoor", "Wood door", new Vector3(2f, 2f, 0.5f), ("Wood", 4)); door.AddComponent<Door>(); wood.Add(door);
+            var door = Piece("wood_door", "$piece_wooddoor", "Wood door", new Vector3(2f, 2f, 0.5f), 1f, ("Wood", 4)); door.AddComponent<Door>(); wood.Add(door);
 
             // Stations.
             var smelterPiece = Piece("smelter", "$piece_smelter", "Smelter", new Vector3(2f, 2f, 2f), ("Stone", 20));

@@ -30,13 +30,14 @@ public class WearNTear : MonoBehaviour
             default: max = 100f; min = 10f; vertical = 0.1f; horizontal = 0.15f; break;
         }
     }
-    // On the ground a piece has full support; above it, the best support of a piece it rests on or
-    // leans against, less the loss for the step up or sideways.
+    // With its bottom on the ground a piece has full support; above it, the best support of a piece it
+    // rests on or leans against, less the loss for the step up or sideways.
     void UpdateSupport()
     {
         Material(out float max, out float min, out float vertical, out float horizontal);
         Vector3 p = transform.position;
-        if (p.y - ZoneSystem.instance.GetGroundHeight(p) < 0.5f) { m_support = max; return; }
+        var box = GetComponentInChildren<Collider>();
+        if ((box != null ? box.bounds.min.y : p.y) - ZoneSystem.instance.GetGroundHeight(p) < 0.5f) { m_support = max; return; }
         float best = 0f;
         foreach (var other in s_all)
         {
