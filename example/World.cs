@@ -99,6 +99,22 @@ namespace Altarex.Valheim.LivingCompanion.Example
             Word(token, text);
             return go;
         }
+        // A roof piece as the game shapes it: a thin plank sloping (rise per metre) down from its far
+        // (-z) edge, or two down from its middle for the ridge cap, spanning the piece's size.
+        static GameObject Roof(GameObject go, float slope, bool cap)
+        {
+            var box = go.GetComponent<BoxCollider>(); Vector3 size = box.size, centre = box.center; UnityEngine.Object.DestroyImmediate(box);
+            float run = cap ? size.z / 2f : size.z, angle = Mathf.Atan(slope);
+            for (int side = cap ? -1 : 1; side <= 1; side += 2)
+            {
+                var plank = new GameObject("collider") { layer = Layer("piece") };
+                plank.transform.SetParent(go.transform, false);
+                plank.transform.localPosition = centre + new Vector3(0f, 0f, cap ? side * run / 2f : 0f);
+                plank.transform.localRotation = Quaternion.Euler(side * angle * Mathf.Rad2Deg, 0f, 0f);
+                plank.AddComponent<BoxCollider>().size = new Vector3(size.x, (size.y - run * slope) / Mathf.Cos(angle), run / Mathf.Cos(angle));
+            }
+            return go;
+        }
         // A ground change a tool places (no collider, no cost).
         static GameObject TerrainPiece(string prefab, string token, string text, Action<TerrainOp.Settings> set)
         {
@@ -276,9 +292,9 @@ namespace Altarex.Valheim.LivingCompanion.Example
                 Piece("wood_beam", "$piece_woodbeam", "Wood beam 2m", new Vector3(2f, 0.5f, 0.5f), 0.25f, ("Wood", 2)),
                 Piece("woodwall", "$piece_woodwall", "Wood wall", new Vector3(2f, 2f, 0.5f), 1f, ("Wood", 2)),
                 Piece("wood_wall_half", "$piece_woodwallhalf", "Wood wall half", new Vector3(2f, 1f, 0.5f), 0.5f, ("Wood", 1)),
-                Piece("wood_roof", "$piece_woodroof", "Wood roof 26", new Vector3(2f, 1.25f, 2f), ("Wood", 2)),
-                Piece("wood_roof_top", "$piece_woodrooftop", "Wood roof top 26", new Vector3(2f, 0.75f, 2f), ("Wood", 2)),
-                Piece("wood_roof_45", "$piece_woodroof45", "Wood roof 45", new Vector3(2f, 2.25f, 2f), 1f, ("Wood", 2)),
+                Roof(Piece("wood_roof", "$piece_woodroof", "Wood roof 26", new Vector3(2f, 1.25f, 2f), ("Wood", 2)), 0.5f, false),
+                Roof(Piece("wood_roof_top", "$piece_woodrooftop", "Wood roof top 26", new Vector3(2f, 0.75f, 2f), ("Wood", 2)), 0.5f, true),
+                Roof(Piece("wood_roof_45", "$piece_woodroof45", "Wood roof 45", new Vector3(2f, 2.25f, 2f), 1f, ("Wood", 2)), 1f, false),
                 Piece("wood_wall_roof_a", "$piece_woodwallroof", "Wood wall roof 26", new Vector3(2f, 1f, 0.5f), ("Wood", 2)),
                 Piece("wood_wall_roof_top", "$piece_woodwallrooftop", "Wood wall roof top 26", new Vector3(2f, 1f, 0.5f), ("Wood", 2)),
                 Piece("wood_stair", "$piece_woodstair", "Wood stair", new Vector3(2f, 1f, 2f), ("Wood", 2)),

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UnityEngine.Physics; queries test the axis-aligned bounds of the colliders placed in the scene, nothing is simulated.
+// Stand-in for the Unity engine: UnityEngine.Physics; rays test each collider's box as it lies, other queries the axis-aligned bounds of the colliders placed in the scene; nothing is simulated.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,9 +56,13 @@ namespace UnityEngine
         {
             var d = dir.normalized; var hits = new List<RaycastHit>();
             if (d == Vector3.zero) return hits;
+            // A ray meets a collider's box as it lies, turned with its object (a sloped roof plank).
             foreach (var c in Colliders(mask, q))
-                if (RayBox(c.bounds, o, d, radius, out var t, out var n) && t <= max)
-                    hits.Add(new RaycastHit { collider = c, distance = t, point = o + d * t, normal = n });
+            {
+                var lo = c.transform.InverseTransformPoint(o);
+                if (RayBox(c.LocalBox, lo, c.transform.InverseTransformPoint(o + d) - lo, radius, out var t, out var n) && t <= max)
+                    hits.Add(new RaycastHit { collider = c, distance = t, point = o + d * t, normal = c.transform.TransformDirection(n) });
+            }
             return hits.OrderBy(h => h.distance);
         }
 
