@@ -23,10 +23,12 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsItems
         {
             string text = Host.Run("give Hammer 1\ngive Wood 130\ngive Stone 5\n" + Host.Open, Host.Say("make camp"),
                 Host.Say("take my hammer"), Host.Say("take all my wood"), Host.Say("take my stone"), Host.Say("allow campaigns"),
-                Host.Say("make camp"), "key Escape\nframes 1500\ntp 0 -3\nframes 100\nlook\nkey E\nframes 2\n", Host.Say("pack up camp"));
+                Host.Say("make camp"), "key Escape\nframes 9500\nlook\nkey E\nframes 2\n", Host.Say("camp status"), Host.Say("pack up camp"));
             Assert.Contains("Let me build (the \"Build\" right", text);
             Assert.Contains("Making camp at (0, 3): workbench, roof, fire pit, chest, bed. Materials: 5 Stone, 132 Wood.", text);
-            Assert.Contains("The camp at (0, 3) is packed up: workbench stay standing", text);
+            Assert.Contains("m away: workbench, roof, fire pit, chest, bed.", text);
+            Assert.DoesNotContain("Missing", text);
+            Assert.Contains("The camp at (0, 3) is packed up: workbench, roof, fire pit, chest, bed stay standing", text);
         }
 
         [Fact]

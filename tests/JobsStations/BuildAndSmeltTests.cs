@@ -10,12 +10,12 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
         const string Wait = "key Escape\nframes 2500\nlook\nkey E\nframes 2\n";
 
         [Fact]
-        public void ConfirmBuildingPlacesTheFenceAndSpendsWood()
+        public void ConfirmBuildingBuildsAShelter()
         {
-            string text = Run(Open, "give Hammer 1", Say("take my hammer"), Say("take my wood"), Say("confirm building"),
-                Say("show the fence plan"), Say("confirm building"), "key Escape\nframes 900");
+            string text = Run(Open, "give Hammer 1", "give Wood 110", Say("take my hammer"), Say("take all my wood"), Say("confirm building"),
+                Say("build a shelter"), Say("confirm building"), "key Escape\nframes 8500");
             Assert.Contains("There is no agreed building plan", text);
-            Assert.Contains("Short fence 2×1", text);
+            Assert.Contains("The shelter is finished: all 48 pieces are in place", text);
             Assert.Contains("Task (building): finished", text);
             Assert.DoesNotContain("Exception", text);
         }
