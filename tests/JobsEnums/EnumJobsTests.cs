@@ -28,10 +28,12 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsEnums
             string text = Host.Run(Base, Host.Say("set home here"), Host.Say("take from this chest"),
                 Host.Say("bring me 10 wood from the chest"), Wait);
             Assert.Contains("Here you go: Wood ×10", text);
-            text = Host.Run(Base, Host.Say("set home here"), Host.Say("you may put wood in this chest"),
-                Host.Say("collect 20 wood and bring it to the chest"), Host.Say("goal status"));
+            text = Host.Run("spawn Beech1 2\n" + Base, Host.Say("set home here"), Host.Say("you may put wood in this chest"),
+                Host.Say("take my axe"), Host.Say("collect 20 wood and bring it to the chest"), Host.Say("goal status"), Wait,
+                Host.Say("where is the wood stored"));
             Assert.Contains("Goal accepted: Wood x20", text);
             Assert.Contains("Goal: Wood x20 (new units); delivered 0, carrying 0, remaining 20", text);
+            Assert.Contains("Last observed: wood — 50 units.", text);
         }
 
         [Fact]

@@ -45,9 +45,11 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsItems
         public void ReturnTool()
         {
             string text = Host.Run(Home, Host.Say("put the tool back"), Host.Say("you may take anything from this chest"),
-                Host.Say("take an axe"), Wait, Host.Say("put the tool back"));
+                Host.Say("you may put anything in this chest"), Host.Say("take an axe"), Wait, Host.Say("put the tool back"),
+                Wait, Host.Say("where is the stone axe stored"));
             Assert.Contains("Nothing to return: I hold no tool borrowed from a chest.", text);
             Assert.Contains("Taking Stone axe back to the chest.", text);
+            Assert.Contains("Last observed: stone axe — 2 units.", text);
         }
 
         [Fact]

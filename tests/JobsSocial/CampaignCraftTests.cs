@@ -8,7 +8,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsSocial
     public class CampaignCraftTests
     {
         // By the base's workbench, with the wood and stone a stone axe takes in the companion's pack.
-        const string Materials = "tp 11 1\n" + Host.Open + "give Stone 4\n";
+        const string Materials = "tp 13 1\n" + Host.Open + "give Stone 4\n";
 
         [Fact]
         public void CampaignCancel()
@@ -43,9 +43,10 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsSocial
         {
             string text = Host.Run(Materials, Host.Say("take my wood"), Host.Say("take my stone"), Host.Say("создай каменный топор"),
                 "click Rules\nframes 2\nclick Chest access and crafting ▾\nframes 2\nclick Hammer ▾\nframes 2\nclick Stone axe\nframes 2\nclick Allow item\nframes 5\nclick Talk\nframes 2",
-                Host.Say("создай каменный топор"));
+                Host.Say("создай каменный топор"), "key Escape\nframes 150\nlook\nkey E\nframes 2\nclick Inventory\nframes 2\nscreen");
             Assert.Contains("Goal: craft 1× Stone axe.", text);
             Assert.Contains("The crafting task is accepted.", text);
+            Assert.Matches(@"Companion inventory[^\n]*\[Stone axe\][^\n]*Your pack", text);
         }
     }
 }

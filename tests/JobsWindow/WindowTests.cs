@@ -84,7 +84,13 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsWindow
         [Fact]
         public void TasksCard()
         {
-            string text = Host.Run(Host.Open, "click Tasks", "frames 2", "click Pick up nearby", "frames 2", "click Resume…", "frames 2", "click Cancel the current task", "frames 2", "click Guard this place", "frames 2", "lc_sit status");
+            const string Pack = "key Escape\nframes 300\nlook\nkey E\nframes 2\nclick Inventory\nframes 2\nscreen\nclick Tasks\nframes 2";
+            string text = Host.Run(Host.Open, "spawn Raspberry 3\nclick Tasks\nframes 2", "click Pick up nearby\nframes 2\nclick Cancel the current task\nframes 2", Pack,
+                "click Pick up nearby\nframes 2\nclick Wait here\nframes 2\nclick Resume the interrupted task\nframes 2", Pack, "click Guard this place\nframes 2\nlc_sit status");
+            // Cancelled before it picks anything up; stopped by "Wait here", then resumed, it picks up all three.
+            var packs = System.Text.RegularExpressions.Regex.Matches(text, "Companion inventory.*Your pack");
+            Assert.DoesNotContain("Raspberries", packs[0].Value);
+            Assert.Contains("3  [Raspberries]", packs[1].Value);
             Assert.Contains("mode Guard)", text);
         }
 
