@@ -18,6 +18,18 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsItems
             Assert.DoesNotContain("piece table has no", text);
         }
 
+        // The axe worn by chopping is whole again, repaired at the base's workbench.
+        [Fact]
+        public void RepairAfterChopping()
+        {
+            string text = Host.Run("spawn Beech1\n" + Host.Open, Host.Say("take my axe"), Host.Say("chop 10 wood"),
+                "key Escape\nframes 1000\ntp 11 1\nframes 300\nlook\nkey E\nframes 2", Host.Say("repair status"), Host.Say("repair your tools"),
+                "key Escape\nframes 500\nlook\nkey E\nframes 2", Host.Say("repair status"));
+            Assert.Contains("Wear of my items: Stone axe", text);
+            Assert.Contains("I am going to repair tools at the \"Workbench\" station", text);
+            Assert.Contains("All my items with wear are intact. I repair by myself only the tool of the current harvest; the rest on command. Last repair: Repaired at the \"Workbench\" station: Stone axe.", text);
+        }
+
         [Fact]
         public void MakeAndPackUpCamp()
         {

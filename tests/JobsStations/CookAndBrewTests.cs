@@ -19,6 +19,16 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
         }
 
         [Fact]
+        public void CookCancel()
+        {
+            Config("[Cooking]\nEnabled = true\n");
+            string text = Run("tp 13.5 1.5", "spawn piece_cookingstation", Open, "give RawMeat 2", Say("take my boar meat"), Say("allow campaigns"),
+                Say("cook 2 meat"), Say("cancel cooking"), "key Escape\nframes 300\nlook\nkey E\nframes 2\nclick Inventory\nframes 2\nscreen");
+            Assert.Contains("Cooking cancelled", text);
+            Assert.Matches(@"Companion inventory[^\n]*2  \[Boar meat\]", text);
+        }
+
+        [Fact]
         public void BrewMeadAtTheFermenter()
         {
             Config("[Brewing]\nEnabled = true\n");
