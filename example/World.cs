@@ -354,11 +354,11 @@ namespace Altarex.Valheim.LivingCompanion.Example
             // Creatures.
             var boar = Body<Character>("Boar", "$enemy_boar", "Boar", Character.Faction.AnimalsVeg, 10f);
             var boarAI = boar.gameObject.AddComponent<MonsterAI>(); boarAI.m_consumeItems.Add(Drop("Raspberry")); boarAI.m_consumeItems.Add(Drop("Carrot"));
-            boar.gameObject.AddComponent<Tameable>(); boar.gameObject.AddComponent<Procreation>();
+            boar.gameObject.AddComponent<Tameable>().m_fedDuration = 600f; boar.gameObject.AddComponent<Procreation>();
             Loot(boar, ("RawMeat", 1, 2, 1f), ("LeatherScraps", 1, 2, 1f));
             var hen = Body<Character>("Hen", "$enemy_hen", "Hen", Character.Faction.AnimalsVeg, 5f);
             var henAI = hen.gameObject.AddComponent<MonsterAI>(); henAI.m_consumeItems.Add(Drop("CarrotSeeds"));
-            hen.gameObject.AddComponent<Tameable>(); hen.gameObject.AddComponent<Procreation>();
+            hen.gameObject.AddComponent<Tameable>().m_fedDuration = 600f; hen.gameObject.AddComponent<Procreation>();
             Loot(hen, ("RawMeat", 1, 1, 1f), ("Feathers", 1, 2, 1f));
             var deer = Body<Character>("Deer", "$enemy_deer", "Deer", Character.Faction.AnimalsVeg, 10f);
             deer.gameObject.AddComponent<AnimalAI>(); deer.m_speed = 6f; deer.m_runSpeed = 9f;

@@ -152,7 +152,8 @@ public class Humanoid : Character
     {
         if (amount <= 0 || item == null || !inventory.ContainsItem(item)) return false;
         if (IsItemEquiped(item)) UnequipItem(item, false);
-        var drop = ItemDrop.DropItem(item, amount, transform.position + transform.forward * 0.7f + Vector3.up * 0.5f, transform.rotation);
+        // The game throws the dropped item forward; it lands about 3 m ahead.
+        var drop = ItemDrop.DropItem(item, amount, transform.position + transform.forward * 3f + Vector3.up * 0.5f, transform.rotation);
         if (drop == null) return false;
         inventory.RemoveItem(item, amount);
         return true;
