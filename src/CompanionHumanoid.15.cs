@@ -36,8 +36,8 @@ public sealed partial class CompanionHumanoid : Humanoid, Interactable
         r.Set(SoulEntry.TextOf("lc_id", npcId));
         SoulText(r, "lc_npc_name", zdo.GetString("lc_npc_name", ""));
         // The defaults are values a stored key would not hold, so an absent key reads differently
-        // from a stored 0 or false.
-        SoulInt(r, "lc_mode", zdo.GetInt("lc_mode", int.MinValue));
+        // from a stored 0 or false. The mode is kept as the body reads it: never set is Follow.
+        SoulInt(r, "lc_mode", (int)Mode);
         SoulInt(r, "lc_resume_mode", zdo.GetInt("lc_resume_mode", int.MinValue));
         SoulInt(r, RoleSchemaKey, zdo.GetInt(RoleSchemaKey, int.MinValue));
         SoulInt(r, RoleModeKey, zdo.GetInt(RoleModeKey, int.MinValue));
