@@ -6,6 +6,12 @@ public class TombStone : MonoBehaviour
     ZNetView m_nview;
 
     void Awake() => m_nview = GetComponent<ZNetView>();
+    // The grave goes once it is empty and nobody has it open.
+    void Update()
+    {
+        var container = GetComponent<Container>();
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && container != null && !container.IsInUse() && container.GetInventory().NrOfItems() <= 0) m_nview.Destroy();
+    }
 
     public void Setup(string ownerName, long ownerUID)
     {
