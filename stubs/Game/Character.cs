@@ -170,7 +170,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool IsRunning() => m_run && m_moveDir.magnitude > 0.01f;
     public bool IsTeleporting() => false;
     public virtual bool IsAttached() => false;
-    public virtual bool IsSitting() => false;
+    // The animator's sitting state, which the emote_sit flag enters (nothing is animated, so at once).
+    public virtual bool IsSitting() => m_animator != null && m_animator.GetBool("emote_sit");
     public bool IsKnockedBack() => false;
     public float GetTimeSinceLastAttack() => Time.time - m_lastAttackTime;
     public float GetStealthFactor() => 1f;
