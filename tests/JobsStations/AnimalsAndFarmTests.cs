@@ -38,8 +38,18 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
             // A fence on every side of the boar: rows ahead of the player, turned by looking at a pole.
             const string Pen = "tp 0 -9\nspawn wood_fence 8\ntp 0 -19\nspawn wood_fence 8\ntp -7 -14\nspawn wood_pole\ntp 7 -14\nspawn wood_pole\n"
                 + "tp -20 -10\nlook wood_pole\nspawn wood_fence 8\ntp 20 -10\nlook wood_pole\nspawn wood_fence 8\ntp 3 -10\nspawn Boar\ntp 0 0";
-            string text = Run(Pen, Open, Say("take my raspberries"), Say("tame 1 boar"));
+            // The player steps away; taming takes the game's 30 minutes (90000 frames), then the player asks.
+            string text = Run(Pen, Open, Say("take my raspberries"), Say("tame 1 boar"), "key Escape\ntp 0 20\nframes 95000\nlook\nkey E\nframes 2", Say("how many boars do we have"));
             Assert.Contains("Taming: boar, food: Raspberries", text);
+            Assert.Contains("boars: tame 1", text);
+            Assert.DoesNotContain("Exception", text);
+        }
+
+        [Fact]
+        public void CountAnimals()
+        {
+            string text = Run("spawn Boar", Open, Say("how many boars do we have"));
+            Assert.Contains("boars: tame 0", text);
             Assert.DoesNotContain("Exception", text);
         }
 

@@ -41,8 +41,9 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsWiring
         [Fact]
         public void TakeARestByTheFireAndFarFromIt()
         {
-            string near = Host.Run(Host.Open, Host.Say("take a rest"), "frames 100");
+            string near = Host.Run(Host.Open, Host.Say("take a rest"), "key Escape\nframes 600\nlc_sit status");
             Assert.Contains("Going to rest", near);
+            Assert.Contains("IsSitting True; rest intent True, resting True (seated True", near);
             Assert.DoesNotContain("Nowhere to rest", near);
             string far = Host.Run("lc_spawn", "frames 60", "tp 150 0", "frames 1500", Host.Open.Substring(9), Host.Say("take a rest"), "frames 100");
             Assert.Contains("Nowhere to rest now: There is no burning fire", far);
