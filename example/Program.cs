@@ -7,44 +7,20 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Loader;
 using BepInEx;
-using BepInEx.Bootstrap;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Altarex.Valheim.LivingCompanion.Example
 {
     public static class Program
     {
-        // Each session starts from a fresh world, also when several run in one process: what an earlier
-        // session left (objects, the plug-in's patches, the stand-ins' state) goes first, and the session's
-        // own world goes when its input ends. The config folder stays, as the game's does.
+        // A session is a run of the program: the world is made, the input's lines are carried out, and when the
+        // input ends the application quits (every object is destroyed, as the engine does at quit).
         public static void Main(string[] args)
         {
-            Fresh();
-            try { Run(); }
-            finally { Fresh(); }
-        }
-
-        static void Fresh()
-        {
-            StubHost.Reset();
-            var harmony = new Harmony("example.host");
-            foreach (var method in Harmony.GetAllPatchedMethods().ToList()) harmony.Unpatch(method, HarmonyPatchType.All, "*");
-            // What an undone patch leaves is finalized now, before this session patches again, not in its midst.
-            GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
-            new ZDOMan(); Localization.instance = new Localization(); WorldGenerator.instance = new WorldGenerator();
             UnityEngine.Random.InitState(1); // each session rolls the same dice, so a job runs the same every time
-            Terminal.commands.Clear(); ZNetView.m_initZDO = null; Chainloader.PluginInfos.Clear();
-        }
-
-        // The plug-in comes in its own load context each session, so none of its static state carries over
-        // (the engine, the game and Harmony stay the host's, shared).
-        static Assembly LoadPlugin()
-        {
-            string path = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "LivingCompanion.dll");
-            return File.Exists(path) ? new AssemblyLoadContext("LivingCompanion session").LoadFromAssemblyPath(path) : Assembly.Load("LivingCompanion");
+            Run();
+            StubHost.Quit();
         }
 
         static void Run()
@@ -59,7 +35,7 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var playerPrefab = World.Register();
 
             // The loader: finds the plug-in class by its BepInPlugin mark and adds it to a GameObject (Awake runs).
-            var pluginType = LoadPlugin().GetTypes().FirstOrDefault(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
+            var pluginType = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "LivingCompanion.dll")).GetTypes().FirstOrDefault(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
             if (pluginType == null) System.Console.WriteLine("[Loader] no plug-in found in LivingCompanion.dll");
             else new GameObject("BepInEx_Manager").AddComponent(pluginType);
 

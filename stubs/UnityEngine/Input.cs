@@ -23,7 +23,6 @@ namespace UnityEngine
             held.Clear(); held.UnionWith(now);
             frameString = typedBuffer; typedBuffer = "";
         }
-        internal static void Clear() { holds.Clear(); held.Clear(); down.Clear(); up.Clear(); typedBuffer = ""; }
         internal static void EndFrame() { down.Clear(); up.Clear(); frameString = ""; }
 
         internal static KeyCode[] KeysDown => new List<KeyCode>(down).ToArray();

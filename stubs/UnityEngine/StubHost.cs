@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) or holds them over frames (Hold, Release), drags the mouse (Drag), reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks), and ends a session's world (Reset).
+// Stand-in for the Unity engine's player loop: the host drives frames (RunFrames), clicks IMGUI buttons by label (Click), types text (Type), presses keys (Press) or holds them over frames (Hold, Release), drags the mouse (Drag), reads what the last frame drew (Screen) and the clicks no button took (UnansweredClicks), and quits (Quit).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -68,14 +68,10 @@ namespace UnityEngine
             return list;
         }
 
-        // The session ends: every object is destroyed (OnDestroy runs) and forgotten; frames, timers, input, IMGUI and time start over.
-        public static void Reset()
+        // The application quits: every object is destroyed (OnDestroy runs).
+        public static void Quit()
         {
             foreach (var o in Object.Live.ToArray()) if (o is GameObject g && !g.destroyed && g.transform.parent == null) g.DestroyNow();
-            Object.Live.Clear(); Behaviours.Clear(); timers.Clear(); methods.Clear(); fixedAccumulated = 0;
-            Input.Clear();
-            GUI.pendingClicks.Clear(); GUI.mouse.Clear(); GUI.typed = null; GUI.lastFrame = new List<string>(); GUI.unanswered = new List<string>();
-            Time.frameCount = 0; Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.fixedTimeAsDouble = 0; Time.timeScale = 1f;
         }
 
         public static void Click(string label) => GUI.pendingClicks.Add(label);

@@ -5,7 +5,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsBodies
 {
     // Jobs that rest on the companion's body: walking, striking trees and rocks, picking, sleeping, dying.
-    [Collection("Start")]
     public class BodiesJobsTests
     {
         const string Away = "key Escape\n", Why = "key Escape\nframes 120\nlc_why\n";

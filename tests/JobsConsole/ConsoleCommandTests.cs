@@ -5,7 +5,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsConsole
 {
     // The console commands (lc_*), each run through the host's start as a player types them.
-    [Collection("Start")]
     public class ConsoleCommandTests
     {
         [Fact]
@@ -20,9 +19,8 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsConsole
         public void ReloadLanguageReadsTheOwnersTranslation()
         {
             string folder = Path.Combine(Host.ConfigFolder, "LivingCompanion");
-            if (Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
+            Host.Config("");
             Directory.CreateDirectory(folder);
-            Host.Keep();
             File.WriteAllText(Path.Combine(folder, "translation.en.json"),
                 "{\"schema\":1,\"language\":\"en\",\"entries\":[{\"key\":\"soul.console.none\",\"value\":\"Nobody waits to come back.\"}]}");
             string text = Host.Run("lc_spawn", "lc_reload_language", "lc_respawn now");

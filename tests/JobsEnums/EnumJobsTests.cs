@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsEnums
 {
     // Jobs an enum member decided, run through the host's lines.
-    [Collection("Start")]
     public class EnumJobsTests
     {
         const string Base = "tp 11 1\n" + Host.Open;

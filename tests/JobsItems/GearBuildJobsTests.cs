@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsItems
 {
     // Building plans, the camp, eating and gear.
-    [Collection("Start")]
     public class GearBuildJobsTests
     {
         [Fact]

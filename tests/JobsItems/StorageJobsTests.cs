@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsItems
 {
     // Items and storage: handing over, the chests by the base, trips for supplies, unloading.
-    [Collection("Start")]
     public class StorageJobsTests
     {
         const string Home = "tp 11 1\n" + Host.Open + "type set home here\nkey Return\nframes 10\n";

@@ -2,17 +2,13 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using Altarex.Valheim.LivingCompanion.Tests.Start;
 using Xunit;
 
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsLanguage
 {
-    [Collection("Start")]
     public class LanguageModuleTests
     {
-        [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-
         // The optional language module against the stand-in language service (stubs/LanguageService): phrases the
         // local parser does not understand go to it; a confident reply acts, a weaker one waits for "yes", a weak one
         // is refused (LowConfidence); with the service stopped the module could not answer.
@@ -24,9 +20,8 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsLanguage
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             string pem = Path.GetFullPath("language-service.pem");
-            // The TLS stack reads SSL_CERT_FILE from the C library's environment when it first loads the trusted
-            // roots (the service's start does); Environment.SetEnvironmentVariable does not reach it on Linux.
-            setenv("SSL_CERT_FILE", pem, 1);
+            // The host's sessions inherit the environment, so they trust the service's certificate.
+            Environment.SetEnvironmentVariable("SSL_CERT_FILE", pem);
             var service = LanguageService.Service.Start(port, pem);
             Action stop = () => service.StopAsync().GetAwaiter().GetResult();
             Host.Config("[LanguageModule]\nEnabled = true\nEndpoint = https://127.0.0.1:" + port + "/lc\nFormat = contract\nMinIntervalSeconds = 1\n");

@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsScout
 {
     // The map's dangers and finds, the island scout, the walk to a map ping, the player's target and a fight.
-    [Collection("Start")]
     public class ScoutJobsTests
     {
         const string E = "look\nkey E\nframes 2";
@@ -51,12 +50,8 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScout
         [Fact]
         public void Fight()
         {
-            // Seen rarely in long runs of many sessions in one process: the companion's roll never ends
-            // and it loses; the job is counted broken when two fresh sessions both fail.
-            string text = "";
-            for (int attempt = 0; attempt < 2 && !text.Contains("Nobody named Greydwarf is here."); attempt++)
-                text = Host.Run(Host.Open, "give SwordBronze 1", Host.Say("take my bronze sword"), Host.Say("equip available gear"),
-                    "key Escape\nspawn Greydwarf\nframes 1500\nhit Greydwarf 0");
+            string text = Host.Run(Host.Open, "give SwordBronze 1", Host.Say("take my bronze sword"), Host.Say("equip available gear"),
+                "key Escape\nspawn Greydwarf\nframes 1500\nhit Greydwarf 0");
             Assert.Contains("Nobody named Greydwarf is here.", text);
             Assert.DoesNotContain("Exception", text);
         }

@@ -1,12 +1,10 @@
 using System.IO;
 using Altarex.Valheim.LivingCompanion.Tests.Start;
-using BepInEx;
 using Xunit;
 
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
 {
     // What the player looks at: the point command, the chest label key and the HUD overlay (JOBS "Screens and keys").
-    [Collection("Start")]
     public class AimTests
     {
         // Y tapped far from the companion is refused; tapped near, facing a chest, it answers about the chest.
@@ -42,13 +40,8 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
         [Fact]
         public void WindowDrag()
         {
-            TextReader oldIn = System.Console.In; TextWriter oldOut = System.Console.Out;
-            System.Console.SetIn(new StringReader(Host.Open + "frames 30\ndrag 700 170 500 170\nkey Escape\nframes 5\n"));
-            System.Console.SetOut(TextWriter.Null);
-            try { Example.Program.Main(new[] { "--keep-config" }); }
-            finally { System.Console.SetIn(oldIn); System.Console.SetOut(oldOut); }
-            string state = File.ReadAllText(Path.Combine(Paths.ConfigPath, "altarex.valheim.livingcompanion.window.txt"));
-            Directory.Delete(Paths.ConfigPath, true);
+            Host.Run(Host.Open + "frames 30\ndrag 700 170 500 170\nkey Escape\nframes 5\n");
+            string state = File.ReadAllText(Path.Combine(Host.ConfigFolder, "altarex.valheim.livingcompanion.window.txt"));
             Assert.StartsWith("lcui1|0.2312|0.5|", state);
         }
     }

@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
 {
     // Keys held over frames, with modifiers, and the command wheel they open (JOBS "Screens and keys").
-    [Collection("Start")]
     public class KeyTests
     {
         const string Near = "lc_spawn\nframes 60\nlook\n";

@@ -6,10 +6,9 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens2
 {
     // chest-categories.txt: written on the first start, read again while the game runs when it changes.
-    [Collection("Start")]
     public class ChestCategoryTests
     {
-        static readonly string File_ = Path.Combine(Host.ConfigFolder, "LivingCompanion", "chest-categories.txt");
+        static string File_ => Path.Combine(Host.ConfigFolder, "LivingCompanion", "chest-categories.txt");
 
         [Fact]
         public void WrittenThenEdited()

@@ -5,7 +5,6 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens2
 {
     // The Inventory tab: a grid cell is clicked by its item's name (the pack preview above takes the
     // first click of a name the companion holds, so its grid's cell is clicked twice).
-    [Collection("Start")]
     public class InventoryTests
     {
         const string Tab = Host.Open + "click Inventory\nframes 2\n";

@@ -5,7 +5,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens2
 {
     // The window's Tasks, Map, Rules, Rights and Notes tabs: their buttons and switches (JOBS "Screens and keys").
-    [Collection("Start")]
     public class TabTests
     {
         // Opens the window, clicks each label (10 frames after each) and prints the screen; the

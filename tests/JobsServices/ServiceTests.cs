@@ -6,10 +6,9 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsServices
 {
     // The plug-in's files under BepInEx/config, edited while the game runs.
-    [Collection("Start")]
     public class ServiceTests
     {
-        static readonly string Folder = Path.Combine(Host.ConfigFolder, "LivingCompanion");
+        static string Folder => Path.Combine(Host.ConfigFolder, "LivingCompanion");
 
         static Action Write(string name, string text) => () => { Directory.CreateDirectory(Folder); File.WriteAllText(Path.Combine(Folder, name), text); };
 

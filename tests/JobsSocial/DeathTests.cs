@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsSocial
 {
     // Death, the new body and the things left in the tombstone, through the host's lines.
-    [Collection("Start")]
     public class DeathTests
     {
         // The companion carries the player's wood and dies; the player steps aside (so E finds the new

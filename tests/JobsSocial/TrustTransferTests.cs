@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsSocial
 {
     // Trust and the hand-over to a second player (Bjorn), through the host's lines.
-    [Collection("Start")]
     public class TrustTransferTests
     {
         const string Bjorn = Host.Open + "spawn Bjorn\n";

@@ -4,7 +4,6 @@ using static Altarex.Valheim.LivingCompanion.Tests.Start.Host;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
 {
     // Animals fed and tamed, the cultivator's and hoe's ground work, crops, and fishing by the sea.
-    [Collection("Start")]
     public class AnimalsAndFarmTests
     {
         [Fact]

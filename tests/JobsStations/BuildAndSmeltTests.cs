@@ -4,7 +4,6 @@ using static Altarex.Valheim.LivingCompanion.Tests.Start.Host;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
 {
     // Building, smelting and charcoal through the host's lines, with the stations and pieces the world places.
-    [Collection("Start")]
     public class BuildAndSmeltTests
     {
         const string Wait = "key Escape\nframes 2500\nlook\nkey E\nframes 2\n";

@@ -4,7 +4,6 @@ using static Altarex.Valheim.LivingCompanion.Tests.Start.Host;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
 {
     // Cooking on a rack over the base's fire pit, and brewing at a fermenter.
-    [Collection("Start")]
     public class CookAndBrewTests
     {
         [Fact]

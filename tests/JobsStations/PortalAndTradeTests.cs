@@ -4,7 +4,6 @@ using static Altarex.Valheim.LivingCompanion.Tests.Start.Host;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
 {
     // Two portals of one tag pair up and carry the companion across; the trader sells for coins.
-    [Collection("Start")]
     public class PortalAndTradeTests
     {
         [Fact]

@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsTalk
 {
     // The garden, the pens and the map: orders and questions that read the companion's own records.
-    [Collection("Start")]
     public class FarmMapTalkTests
     {
         static string Ask(params string[] phrases)

@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsTalk
 {
     // Orders that set the companion's role or task, said in the window; lc_why shows what it does.
-    [Collection("Start")]
     public class MovementTalkTests
     {
         const string Why = "key Escape\nframes 120\nlc_why";

@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsTalk
 {
     // Rights, rules, stances and reports set by voice and read back.
-    [Collection("Start")]
     public class RulesTalkTests
     {
         static string Ask(params string[] phrases)

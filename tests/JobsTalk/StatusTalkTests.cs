@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsTalk
 {
     // Questions about the companion itself and its work, answered from its own state.
-    [Collection("Start")]
     public class StatusTalkTests
     {
         static string Ask(params string[] phrases)

@@ -5,10 +5,9 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsWindow
 {
     // The conversation window: opening and closing it, its header, tabs, rows and buttons.
-    [Collection("Start")]
     public class WindowTests
     {
-        static readonly string StateFile = Path.Combine("BepInEx", "config", "altarex.valheim.livingcompanion.window.txt");
+        static string StateFile => Path.Combine(Host.ConfigFolder, "altarex.valheim.livingcompanion.window.txt");
 
         [Fact]
         public void OpensOnlyNearby()

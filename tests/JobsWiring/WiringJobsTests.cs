@@ -4,7 +4,6 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsWiring
 {
     // Issue 23: parts that were never reached (keep-stock, follow-and-gather, the remote pumps) and five wrong results.
-    [Collection("Start")]
     public class WiringJobsTests
     {
         [Fact]
