@@ -1,5 +1,9 @@
 using Xunit;
 
+// Test classes run side by side, each session a host process of its own; four at a time leave the
+// sessions' real-time budgets (a plan's 40 ms) room on a machine of eight cores.
+[assembly: CollectionBehavior(MaxParallelThreads = 4)]
+
 namespace Altarex.Valheim.LivingCompanion.Tests.Start
 {
     public class StartTests
