@@ -166,7 +166,6 @@ namespace Altarex.Valheim.LivingCompanion.Example
         // Builds the prefabs and registers them; call before the plug-in loads. Returns the player prefab.
         public static GameObject Register()
         {
-            scene.Clear();
             prefabs = new GameObject("Prefabs").transform; prefabs.gameObject.SetActive(false);
             var A = ItemDrop.ItemData.AnimationState.OneHanded;
 
