@@ -4,6 +4,7 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsKnowledge
 {
     // The embedded knowledge base of the example's world answers through the conversation window.
+    [Collection("Planning")]
     public class KnowledgeJobsTests
     {
         static string Ask(params string[] phrases)

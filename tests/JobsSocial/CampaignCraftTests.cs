@@ -4,6 +4,7 @@ using Xunit;
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsSocial
 {
     // Campaigns and the crafting chain, through the host's lines.
+    [Collection("Planning")]
     public class CampaignCraftTests
     {
         // By the base's workbench, with the wood and stone a stone axe takes in the companion's pack.

@@ -6,6 +6,11 @@ using Xunit;
 
 namespace Altarex.Valheim.LivingCompanion.Tests.Start
 {
+    // A crafting plan has 40 ms of real time; a session's first plan also compiles the planner, so the
+    // sessions that plan run alone, after the others.
+    [CollectionDefinition("Planning", DisableParallelization = true)]
+    public class PlanningSessions { }
+
     public class StartTests
     {
         // The host's start as the README runs it: the loader starts the plug-in, the companion is
