@@ -40,9 +40,18 @@ public class BaseAI : MonoBehaviour
         if (a.IsTamed()) return fb != Character.Faction.Players && fb != Character.Faction.AnimalsVeg;
         if (b.IsTamed()) return fa != Character.Faction.Players && fa != Character.Faction.AnimalsVeg;
         if (fa == fb) return false;
-        if (fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg) return false;
-        if (fa == Character.Faction.Players || fb == Character.Faction.Players) return true;
-        return fa == Character.Faction.Boss || fb == Character.Faction.Boss;
+        // The game's table, as seen from a: animals are everyone's prey; the bosses and their allies spare each other.
+        switch (fa)
+        {
+            case Character.Faction.AnimalsVeg: case Character.Faction.PlayerSpawned: return true;
+            case Character.Faction.Players: return fb != Character.Faction.Dverger;
+            case Character.Faction.Dverger: return fb != Character.Faction.Players;
+            case Character.Faction.Boss: return fb == Character.Faction.Players;
+            case Character.Faction.ForestMonsters: case Character.Faction.MistlandsMonsters: return fb != Character.Faction.AnimalsVeg && fb != Character.Faction.Boss;
+            case Character.Faction.Undead: return fb != Character.Faction.Demon && fb != Character.Faction.Boss;
+            case Character.Faction.Demon: return fb != Character.Faction.Undead && fb != Character.Faction.Boss;
+            default: return fb != Character.Faction.Boss;
+        }
     }
     public bool IsEnemy(Character other) => IsEnemy(m_character, other);
 

@@ -49,7 +49,8 @@ public class Projectile : MonoBehaviour
         return !dodged;
     }
 
-    // It flies under gravity until it meets water or a solid (not its owner), where it spawns what it spawns and goes; its time runs out otherwise.
+    // It flies under gravity until it meets water or a solid (a character only when it is a valid target), damages what it hit with its hit data,
+    // spawns what it spawns and goes; its time runs out otherwise.
     bool m_didHit;
     void FixedUpdate()
     {
@@ -60,7 +61,7 @@ public class Projectile : MonoBehaviour
         transform.position += m_vel * dt;
         if (ZoneSystem.instance != null && transform.position.y < ZoneSystem.instance.m_waterLevel) { OnHit(null, transform.position, Vector3.up); return; }
         foreach (var hit in Physics.RaycastAll(from, transform.position - from, Vector3.Distance(from, transform.position)))
-            if (!hit.collider.isTrigger && (m_owner == null || hit.collider.GetComponentInParent<Character>() != m_owner)) { OnHit(hit.collider, hit.point, hit.normal); return; }
+            if (!hit.collider.isTrigger && (FindHitObject(hit.collider).GetComponent<IDestructible>() is not IDestructible d || IsValidTarget(d))) { OnHit(hit.collider, hit.point, hit.normal); return; }
         if ((m_ttl -= dt) > 0f) return;
         if (m_spawnOnTtl) SpawnOnHit(null, null, -transform.forward);
         ZNetScene.instance.Destroy(gameObject);
@@ -69,6 +70,12 @@ public class Projectile : MonoBehaviour
     {
         m_didHit = true;
         transform.position = point;
+        if (collider != null && m_originalHitData != null && FindHitObject(collider).GetComponent<IDestructible>() is IDestructible destr)
+        {
+            var hit = new HitData { m_damage = m_originalHitData.m_damage, m_skill = m_originalHitData.m_skill, m_dodgeable = m_originalHitData.m_dodgeable, m_toolTier = m_originalHitData.m_toolTier, m_attacker = m_originalHitData.m_attacker };
+            hit.m_point = point; hit.m_dir = m_vel.normalized; hit.m_hitCollider = collider;
+            destr.Damage(hit);
+        }
         if (Random.value <= m_spawnOnHitChance) SpawnOnHit(collider != null ? FindHitObject(collider) : null, collider, normal);
         ZNetScene.instance.Destroy(gameObject);
     }

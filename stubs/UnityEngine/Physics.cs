@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine: UnityEngine.Physics; queries test the axis-aligned bounds of the colliders placed in the scene, nothing is simulated.
+// A ray does not meet a collider that holds its origin, as in Unity.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -57,7 +58,7 @@ namespace UnityEngine
             var d = dir.normalized; var hits = new List<RaycastHit>();
             if (d == Vector3.zero) return hits;
             foreach (var c in Colliders(mask, q))
-                if (RayBox(c.bounds, o, d, radius, out var t, out var n) && t <= max)
+                if ((radius > 0f || !c.bounds.Contains(o)) && RayBox(c.bounds, o, d, radius, out var t, out var n) && t <= max)
                     hits.Add(new RaycastHit { collider = c, distance = t, point = o + d * t, normal = n });
             return hits.OrderBy(h => h.distance);
         }
