@@ -367,6 +367,12 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var claw = clawPrefab.AddComponent<ItemDrop>().m_itemData.m_shared;
             claw.m_name = "Greydwarf_attack"; claw.m_itemType = Type.OneHandedWeapon; claw.m_damages = Dmg(slash: 12f); claw.m_attack.m_attackAnimation = "attack"; claw.m_attack.m_attackRange = 2f;
             scene.Remove(clawPrefab);
+            // A player's bare fists, the weapon a human fights with when the hands are empty.
+            var fistPrefab = Prefab("PlayerUnarmed", "item");
+            var fists = fistPrefab.AddComponent<ItemDrop>().m_itemData;
+            fists.m_shared.m_name = "Unarmed"; fists.m_shared.m_itemType = Type.OneHandedWeapon; fists.m_shared.m_skillType = Skills.SkillType.Unarmed;
+            fists.m_shared.m_damages = Dmg(blunt: 10f); fists.m_shared.m_attack.m_attackAnimation = "punch"; fists.m_shared.m_attack.m_attackStamina = 6f;
+            scene.Remove(fistPrefab);
             var greydwarf = Body<Humanoid>("Greydwarf", "$enemy_greydwarf", "Greydwarf", Character.Faction.ForestMonsters, 40f);
             greydwarf.gameObject.AddComponent<MonsterAI>(); greydwarf.m_defaultItems = new[] { clawPrefab };
             Loot(greydwarf, ("Resin", 1, 2, 1f), ("Stone", 1, 1, 0.5f));
@@ -397,8 +403,8 @@ namespace Altarex.Valheim.LivingCompanion.Example
             grave.AddComponent<Container>().m_name = "$piece_tombstone"; grave.AddComponent<TombStone>();
             Word("$piece_tombstone", "Tombstone");
             var player = Human("Player", "Human");
-            player.m_tombstone = grave;
-            Human("Bjorn", "Bjorn").m_tombstone = grave;
+            player.m_tombstone = grave; player.m_unarmedWeapon = fists;
+            var bjorn = Human("Bjorn", "Bjorn"); bjorn.m_tombstone = grave; bjorn.m_unarmedWeapon = fists;
             return player.gameObject;
         }
 

@@ -79,13 +79,14 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public static bool Changes(CombatStance current, CombatStance wanted) { return current != wanted; }
     }
 
-    /// <summary>The player-chosen combat stance; the value is stored as its number.</summary>
+    /// <summary>The player-chosen combat stance; the value is stored as its number (the gear advisor reads 2 as
+    /// Ranged and 3 as Melee).</summary>
     public enum CombatStance : byte
     {
         Balanced,
+        Passive,
         Ranged,
         Melee,
-        Passive,
         GuardCommander,
         HoldFire
     }
