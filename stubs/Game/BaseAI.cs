@@ -83,7 +83,7 @@ public class BaseAI : MonoBehaviour
         if (Physics.Linecast(eyePoint, point, out RaycastHit hit) && hit.collider != null && hit.collider.GetComponentInParent<Character>() != target) return false;
         return true;
     }
-    public bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_viewRange;
+    public bool CanSeeTarget(Character target) => m_character != null && CanSeeTarget(transform, m_character.m_eye.position, m_viewRange, m_viewAngle, m_alerted, m_mistVision, target);
     public bool HavePath(Vector3 target) => Pathfinding.instance == null || Pathfinding.instance.HavePath(transform.position, target, m_pathAgentType);
     public bool IsLookingAt(Vector3 point, float minAngle) { var d = point - transform.position; d.y = 0f; var look = m_character != null ? m_character.GetLookDir() : transform.forward; look.y = 0f; return Vector3.Angle(d, look) < minAngle; }
     public void LookTowards(Vector3 dir) { if (m_character != null) m_character.SetLookDir(dir); }

@@ -80,9 +80,14 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsKnowledge
         [Fact]
         public void Hunt()
         {
-            string text = Ask("allow campaigns", "hunt 3 deer", "hunt 3 deer");
+            // Three deer 25 m off; the companion shoots them with its bow and skins them.
+            string text = Host.Run("spawn Deer 3\ntp 0 -21\n" + Host.Open + "give Bow 1\n" + Host.Say("take my bow") + "give ArrowWood 40\n"
+                + Host.Say("take my arrows") + Host.Say("allow campaigns") + Host.Say("hunt 3 deer") + Host.Say("hunt 3 deer")
+                + "key Escape\nframes 3000\nhit Deer 0\nlook\nkey E\nframes 2\n" + Host.Say("what is in your pack"));
             Assert.Contains("Task accepted: \"Deer ×3\"", text);
             Assert.Contains("I am already on the task \"Deer ×3\"", text);
+            Assert.Contains("Nobody named Deer is here.", text);
+            Assert.Contains("Deer hide ×3", text);
         }
 
         [Fact]
