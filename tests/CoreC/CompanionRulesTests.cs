@@ -115,7 +115,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreC
         }
 
         [Theory]
-        [InlineData(1, CombatStance.Ranged)]
+        [InlineData(2, CombatStance.Ranged)]
         [InlineData(5, CombatStance.HoldFire)]
         [InlineData(6, CombatStance.Balanced)]
         [InlineData(-1, CombatStance.Balanced)]
