@@ -40,9 +40,18 @@ public class BaseAI : MonoBehaviour
         if (a.IsTamed()) return fb != Character.Faction.Players && fb != Character.Faction.AnimalsVeg;
         if (b.IsTamed()) return fa != Character.Faction.Players && fa != Character.Faction.AnimalsVeg;
         if (fa == fb) return false;
-        if (fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg) return false;
-        if (fa == Character.Faction.Players || fb == Character.Faction.Players) return true;
-        return fa == Character.Faction.Boss || fb == Character.Faction.Boss;
+        // The game's table, as seen from a: animals are everyone's prey; the bosses and their allies spare each other.
+        switch (fa)
+        {
+            case Character.Faction.AnimalsVeg: case Character.Faction.PlayerSpawned: return true;
+            case Character.Faction.Players: return fb != Character.Faction.Dverger;
+            case Character.Faction.Dverger: return fb != Character.Faction.Players;
+            case Character.Faction.Boss: return fb == Character.Faction.Players;
+            case Character.Faction.ForestMonsters: case Character.Faction.MistlandsMonsters: return fb != Character.Faction.AnimalsVeg && fb != Character.Faction.Boss;
+            case Character.Faction.Undead: return fb != Character.Faction.Demon && fb != Character.Faction.Boss;
+            case Character.Faction.Demon: return fb != Character.Faction.Undead && fb != Character.Faction.Boss;
+            default: return fb != Character.Faction.Boss;
+        }
     }
     public bool IsEnemy(Character other) => IsEnemy(m_character, other);
 
@@ -74,7 +83,7 @@ public class BaseAI : MonoBehaviour
         if (Physics.Linecast(eyePoint, point, out RaycastHit hit) && hit.collider != null && hit.collider.GetComponentInParent<Character>() != target) return false;
         return true;
     }
-    public bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_viewRange;
+    public bool CanSeeTarget(Character target) => m_character != null && CanSeeTarget(transform, m_character.m_eye.position, m_viewRange, m_viewAngle, m_alerted, m_mistVision, target);
     public bool HavePath(Vector3 target) => Pathfinding.instance == null || Pathfinding.instance.HavePath(transform.position, target, m_pathAgentType);
     public bool IsLookingAt(Vector3 point, float minAngle) { var d = point - transform.position; d.y = 0f; var look = m_character != null ? m_character.GetLookDir() : transform.forward; look.y = 0f; return Vector3.Angle(d, look) < minAngle; }
     public void LookTowards(Vector3 dir) { if (m_character != null) m_character.SetLookDir(dir); }

@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine: UnityEngine.Physics; rays test each collider's box as it lies, other queries the axis-aligned bounds of the colliders placed in the scene; nothing is simulated.
+// A ray does not meet a collider that holds its origin, as in Unity.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -60,7 +61,7 @@ namespace UnityEngine
             foreach (var c in Colliders(mask, q))
             {
                 var lo = c.transform.InverseTransformPoint(o);
-                if (RayBox(c.LocalBox, lo, c.transform.InverseTransformPoint(o + d) - lo, radius, out var t, out var n) && t <= max)
+                if ((radius > 0f || !c.LocalBox.Contains(lo)) && RayBox(c.LocalBox, lo, c.transform.InverseTransformPoint(o + d) - lo, radius, out var t, out var n) && t <= max)
                     hits.Add(new RaycastHit { collider = c, distance = t, point = o + d * t, normal = c.transform.TransformDirection(n) });
             }
             return hits.OrderBy(h => h.distance);
