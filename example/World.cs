@@ -468,6 +468,12 @@ namespace Altarex.Valheim.LivingCompanion.Example
             var pit = Built("fire_pit", new Vector3(13.5f, y, 5.5f), local).GetComponent<Fireplace>();
             pit.SetFuel(pit.m_maxFuel);
             Built("bed", new Vector3(16f, y, 6f), local);
+            // A roofed shed behind the start (walls, a ceiling of floor planks, an open doorway on its south
+            // side), where a fermenter has the roof and cover the game asks of it.
+            foreach (var (x, z, turn) in new[] { (-11.5f, -8f, 0f), (-9.5f, -8f, 0f), (-11.5f, -12f, 0f), (-12.5f, -11f, 90f), (-12.5f, -9f, 90f), (-8.5f, -11f, 90f), (-8.5f, -9f, 90f) })
+                Built("woodwall", new Vector3(x, y + 1f, z), local, Quaternion.Euler(0f, turn, 0f));
+            foreach (var (x, z) in new[] { (-11.5f, -11f), (-9.5f, -11f), (-11.5f, -9f), (-9.5f, -9f) })
+                Built("wood_floor", new Vector3(x, y + 2f, z), local);
 
             // The boss's altar, far off, where the game's locations list has it.
             var altar = Place("offeraltar_deer", new Vector3(300f, y, 300f));

@@ -31,7 +31,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
         public void BrewMeadAtTheFermenter()
         {
             Config("[Brewing]\nEnabled = true\n");
-            string text = Run("spawn fermenter", Open, Say("brew mead"), "give MeadBaseHealthMinor 1", Say("take my mead base"), Say("allow brewing"),
+            string text = Run("tp -10 -14.5", "spawn fermenter", Open, Say("brew mead"), "give MeadBaseHealthMinor 1", Say("take my mead base"), Say("allow brewing"),
                 Say("brew mead"), "key Escape\nframes 5000\nlook\nkey E\nframes 2", Say("brewing status"));
             Assert.Contains("Brewing has no permission", text);
             Assert.Contains("Accepted brewing 6 MeadHealthMinor", text);
