@@ -1,4 +1,4 @@
-// Stand-in for the game: Attack, how a weapon strikes: kind, reach, stamina cost and projectiles.
+// Stand-in for the game: Attack, how a weapon strikes: kind, reach, stamina cost, ammunition and projectiles.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -90,6 +90,11 @@ public class Attack
     {
         m_character = character;
         m_weapon = weapon;
+        // A weapon that names an ammo type needs that ammo: the equipped one if it is of that type and in the pack, else the pack's first of that type.
+        string ammoType = weapon.m_shared.m_ammoType;
+        var ammo = character.GetAmmoItem();
+        m_ammoItem = string.IsNullOrEmpty(ammoType) ? null : ammo != null && ammo.m_shared.m_ammoType == ammoType && character.GetInventory().ContainsItem(ammo) ? ammo : character.GetInventory().GetAmmoItem(ammoType);
+        if (!string.IsNullOrEmpty(ammoType) && m_ammoItem == null) return false;
         float stamina = GetAttackStamina();
         if (stamina > 0f && !character.HaveStamina(stamina + 0.1f)) return false;
         character.UseStamina(stamina);
@@ -130,6 +135,7 @@ public class Attack
     HitData MakeHit()
     {
         var hit = new HitData { m_damage = m_weapon.GetDamage(), m_toolTier = m_weapon.m_shared.m_toolTier, m_skill = m_weapon.m_shared.m_skillType, m_dodgeable = m_weapon.m_shared.m_dodgeable };
+        if (m_ammoItem != null) hit.m_damage.Add(m_ammoItem.GetDamage());
         hit.m_damage.Modify(m_damageMultiplier);
         hit.SetAttacker(m_character);
         return hit;
@@ -145,9 +151,12 @@ public class Attack
     void ProjectileAttackTriggered()
     {
         bool wear = m_weapon.m_shared.m_useDurability && m_character.IsPlayer() && DrainWeapon();
-        if (m_attackProjectile == null) return;
-        var projectile = UnityEngine.Object.Instantiate(m_attackProjectile, Origin(), m_character.transform.rotation).GetComponent<Projectile>();
-        if (projectile != null) projectile.Setup(m_character, m_character.GetAimDir(Origin()) * m_projectileVel, 0f, MakeHit(), m_weapon, null);
+        // Each shot takes one of its ammo from the pack and flies as the ammo's projectile, if it has one.
+        if (m_ammoItem != null && !m_character.GetInventory().RemoveItem(m_ammoItem, 1)) return;
+        GameObject flying = m_ammoItem != null && m_ammoItem.m_shared.m_attack.m_attackProjectile != null ? m_ammoItem.m_shared.m_attack.m_attackProjectile : m_attackProjectile;
+        if (flying == null) return;
+        var projectile = UnityEngine.Object.Instantiate(flying, Origin(), m_character.transform.rotation).GetComponent<Projectile>();
+        if (projectile != null) projectile.Setup(m_character, m_character.GetAimDir(Origin()) * m_projectileVel, 0f, MakeHit(), m_weapon, m_ammoItem);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -59,12 +59,11 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScout
         [Fact]
         public void RangedFight()
         {
-            // A greydwarf 22 m off, facing the companion; an arrow takes 22 of its 40 (the sword 35, fists 10), then it dies.
+            // A greydwarf 22 m off, facing the companion; one arrow (the bow's 22 and the arrow's 22) kills it from its full 40 (the sword leaves 5, fists 30).
             string text = Host.Run(Host.Open, "give SwordBronze 1", Host.Say("take my bronze sword"), Host.Say("equip available gear"), "give Bow 1",
                 Host.Say("take my bow"), "give ArrowWood 20", Host.Say("take my arrows"), Host.Say("use your bow"), "key Escape\ntp 0 20\nspawn Greydwarf\ntp 0 0",
                 string.Concat(System.Linq.Enumerable.Repeat("frames 20\nhit Greydwarf 0\n", 60)));
-            Assert.Contains("Greydwarf takes 0 damage (health 18).", text);
-            Assert.Contains("Nobody named Greydwarf is here.", text);
+            Assert.Contains("Greydwarf takes 0 damage (health 40).\n> frames 20\n> hit Greydwarf 0\nNobody named Greydwarf is here.", text);
         }
     }
 }
