@@ -1290,6 +1290,17 @@ namespace Altarex.Valheim.LivingCompanion {
                     total = found.Items.Sum(i => i.Stack);
                     return true;
                 }, out _, out _);
+                // Every unit came back: the grave is emptied (its tombstone goes once it is empty).
+                if (success && remaining == 0) {
+                    AfterlifeKeeper.Update(ProfileBlobStore.Afterlife(m.WorldUid, m.Commander), m.WorldUid, m.Commander, book => {
+                        GraveEntry entry = book.FindGrave(incidentId);
+                        if (entry == null) {
+                            return false;
+                        }
+                        entry.State = GraveState.Emptied;
+                        return true;
+                    }, out _);
+                }
             }
             Vector3 home = new Vector3(m.StartX, m.StartY, m.StartZ);
             ClearMission();

@@ -31,11 +31,12 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsSocial
         [Fact]
         public void AutoRecovery()
         {
-            string text = Run("", "frames 2000\nlc_sit status\nlook Player_tombstone\n");
+            string text = Run("", "frames 2000\nlc_sit status\nlook Player_tombstone\nlc_respawn status\n");
             Assert.Contains("In the grave: Wood ×10.", text);
             Assert.Contains("My things are back with me: 10/10 units.", text);
             Assert.Contains("mode Follow)", text.Substring(text.LastIndexOf("> lc_sit status")));
             Assert.Contains("Nobody to look at.", text.Substring(text.LastIndexOf("> look Player_tombstone")));
+            Assert.Contains("10 units in 1 stacks, state Emptied.", text);
         }
 
         [Fact]
