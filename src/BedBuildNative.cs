@@ -160,7 +160,7 @@ namespace Altarex.Valheim.LivingCompanion
                                 0f, (side2 & 2) == 0 ? -halfExtents.z : halfExtents.z);
                             // Each corner ray runs from 0.6 m above to 0.6 m below the centre
                             // floor. The corner must lie within 0.12 m of the centre floor height.
-                            flat = Physics.Raycast(ground + turn * (middle + corner) + Vector3.up * 0.6f,
+                            flat = Physics.Raycast(ground + turn * (new Vector3(middle.x, 0f, middle.z) + corner) + Vector3.up * 0.6f,
                                 Vector3.down, out RaycastHit corderFloor, 1.2f,
                                 PlaceMask, QueryTriggerInteraction.Ignore)
                                 && Mathf.Abs(corderFloor.point.y - ground.y) <= FlatnessMetres;
