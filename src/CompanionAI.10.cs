@@ -21,7 +21,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
             // Never guard at 25% health or below, whatever the retreat fraction.
             if (needs.UnsafeEnvironment || body.GetHealthPercentage()
-                <= Math.Max(0.25f, Math.Min(PlaybookJudgementSeconds, personality.RetreatHealthFraction)))
+                <= Math.Max(0.25f, personality.RetreatHealthFraction))
             {
                 EndPackGuard();
                 return false;

@@ -188,9 +188,9 @@ namespace Altarex.Valheim.LivingCompanion
             if (CombatSupplyTick(attacker))
                 return true;
             // This threshold never drops below 0.25. For example, a retreat fraction of 0.4 gives
-            // 0.4 when the other term is larger, and a retreat fraction of 0.1 is lifted to 0.25.
+            // 0.4, and a retreat fraction of 0.1 is lifted to 0.25.
             bool hurt = disengaging
-                || health <= Math.Max(0.25f, Math.Min(PlaybookJudgementSeconds, personality.RetreatHealthFraction));
+                || health <= Math.Max(0.25f, personality.RetreatHealthFraction);
             // The direction is flattened so the retreat stays on the ground plane.
             Vector3 away2 = transform.position - attacker.transform.position;
             away2.y = 0f;
