@@ -753,7 +753,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 if (!pickedUp && remaining > 0 && remaining < planned
                     && item != null && view.IsValid() && view.IsOwner()
-                    && item.m_itemData.m_stack == planned - remaining)
+                    && item.m_itemData.m_stack == planned)
                     item.SetStack(planned - remaining);
                 // State is saved even after an incomplete pickup.
                 body.SaveState();
