@@ -121,6 +121,7 @@ namespace Altarex.Valheim.LivingCompanion
                     body.CampaignEndMission(autoSession.Stamp, "a player's order is waiting");
                 // Each running executor is stopped quietly here, so the waiting order does not
                 // find it still busy.
+                if (kind == AutoWorkKind.Deposit) GetComponent<CompanionLogistics>()?.Cancel("a player's order is waiting");
                 if (kind == AutoWorkKind.Fish) GetComponent<CompanionFishing>()?.EndLull();
                 if (kind == AutoWorkKind.CookStock) GetComponent<CompanionCooking>()?.InterruptAutonomous();
                 if (kind == AutoWorkKind.Refuel || kind == AutoWorkKind.TendSmelter) AutoWorkStopUpkeep(kind, "a player's order is waiting", true);
