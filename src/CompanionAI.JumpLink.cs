@@ -203,7 +203,7 @@ namespace Altarex.Valheim.LivingCompanion {
       feet = point;
       slope = 0f;
       if (ZoneSystem.instance == null || !ZoneSystem.instance.IsZoneLoaded(point)) return false;
-      if (!Physics.Raycast(point + Vector3.up * PlaybookJudgementSeconds, Vector3.down,
+      if (!Physics.Raycast(point + Vector3.up * 0.6f, Vector3.down,
           out RaycastHit hit, 2f,
           LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain"),
           QueryTriggerInteraction.Ignore)) return false;
