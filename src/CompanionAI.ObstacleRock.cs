@@ -104,7 +104,7 @@ namespace Altarex.Valheim.LivingCompanion {
       ObstacleToolFacts(NativeToolSkill.Pickaxes, out _, out float maxDurability, out _);
       ItemDrop.ItemData live = body.GetCurrentWeapon();
       if (live != null && live.m_shared.m_useDurability
-          && (int)live.m_shared.m_skillType == ShipApproachSamples)
+          && live.m_shared.m_skillType == Skills.SkillType.Pickaxes)
         maxDurability = live.m_durability;
       ItemDrop.ItemData tool = live;
       // The tool is re-equipped only while the break can go on and no swing runs. A refused equip
