@@ -395,7 +395,7 @@ public sealed partial class CompanionAI
         int open = 0;
         for (int d = 0; d < 8; d++)
         {
-            float yaw = d * GroupSceneMeters * Mathf.Deg2Rad;
+            float yaw = d * 45f * Mathf.Deg2Rad;
             Vector3 dir = new Vector3(Mathf.Sin(yaw), 0f, Mathf.Cos(yaw));
             // A direction stays open when only one ray is blocked, for example by a low rock or an
             // overhang. The result ranges from 0 to 8.
@@ -438,7 +438,7 @@ public sealed partial class CompanionAI
         // There is at most one spot per direction, so anchorSpots needs 8 slots.
         for (int d = 0; d < 8; d++)
         {
-            float yaw = d * GroupSceneMeters * Mathf.Deg2Rad;
+            float yaw = d * 45f * Mathf.Deg2Rad;
             Vector3 dir = new Vector3(Mathf.Sin(yaw), 0f, Mathf.Cos(yaw));
             if (!Physics.Raycast(
                     from + Vector3.up, dir, out RaycastHit wall,
