@@ -165,7 +165,7 @@ namespace Altarex.Valheim.LivingCompanion
         {
             if (!BrewingRuntimePolicy.Enabled) { Cancel("Brewing.Enabled is OFF; pending native batch retained"); return; }
             // Spoken orders are advanced only by ServiceSpoken, never here.
-            if (order?.Spoken != true) TickCore(dt);
+            if (order?.Spoken != true && (order == null || (ResolveStation() && RestoreSources()))) TickCore(dt);
         }
         void TickCore(float dt)
         { if (!Active) { walk = false; return; } if (Time.time < nextStep) return; walk = false; nextStep = Time.time + 0.2f;
