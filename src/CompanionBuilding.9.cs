@@ -298,7 +298,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 // Outside structures, stand behind the part along the plan's yaw: 2.4 m for a
                 // foundation, 2 m otherwise.
-                Vector3 v = Position(part) + Quaternion.Euler(0f, plan.Yaw, 0f) * Vector3.back * (plan.Template == BuildingTemplate.Foundation ? 2.4f : 2f);
+                Vector3 v = Position(part) + Quaternion.Euler(0f, plan?.Yaw ?? 0f, 0f) * Vector3.back * (plan?.Template == BuildingTemplate.Foundation ? 2.4f : 2f);
                 float y; if (Ground(v, out y)) v.y = y;
                 return v;
             }
