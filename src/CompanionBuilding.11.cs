@@ -283,6 +283,7 @@ namespace Altarex.Valheim.LivingCompanion
                 string approveReason;
                 if (!BuildSessionRules.Approve(session, DateTime.UtcNow.Ticks, out approveReason))
                 {
+                    session = null;
                     status = approveReason;
                     return FieldShelterStep.Refused;
                 }

@@ -916,6 +916,7 @@ namespace Altarex.Valheim.LivingCompanion
                         DateTime.UtcNow.Ticks,
                         out approval))
                     {
+                        session = null;
                         status = approval;
                         return FieldShelterStep.Refused;
                     }

@@ -277,6 +277,7 @@ namespace Altarex.Valheim.LivingCompanion
                 string refusal;
                 if (!BuildSessionRules.Approve(session, DateTime.UtcNow.Ticks, out refusal))
                 {
+                    session = null;
                     text = refusal;
                     return RecoveryBuildState.Refused;
                 }

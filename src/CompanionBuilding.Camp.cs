@@ -691,7 +691,10 @@ public sealed partial class CompanionBuilding
 
             if (!Core.BuildSessionRules.Approve(session,
                 System.DateTime.UtcNow.Ticks, out error))
+            {
+                session = null;
                 return false;
+            }
             Dirty();
             FlushSession();
             return true;

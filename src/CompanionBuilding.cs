@@ -352,6 +352,7 @@ namespace Altarex.Valheim.LivingCompanion
                     }
                     if (!BuildSessionRules.Approve(session, DateTime.UtcNow.Ticks, out string arrange))
                     {
+                        session = null;
                         status = arrange;
                         return FieldShelterStep.Refused;
                     }
