@@ -165,7 +165,7 @@ namespace Altarex.Valheim.LivingCompanion
 				body.Status = ExplorationLiveText.Get("sct.route.memory_pending");
 				return false;
 			}
-			if ((route != null && route.Status != ExplorationStatus.Completed && route.Status != ExplorationStatus.Cancelled) || SurveyActive)
+			if ((route != null && route.Status != ExplorationStatus.Completed && route.Status != ExplorationStatus.Cancelled) || SurveyActive || ExplorationActive)
 			{
 				body.Status = ExplorationLiveText.Get("sct.route.already");
 				return false;

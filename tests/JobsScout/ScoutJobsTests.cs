@@ -34,6 +34,15 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScout
         }
 
         [Fact]
+        public void NoRouteWhileTheIslandIsScouted()
+        {
+            string text = Host.Run(Host.Open, Host.Say("take my raspberries"), Host.Say("allow autonomous trips"), Host.Say("scout the island"),
+                Host.Say("сходи на разведку"));
+            Assert.Contains("Going to scout the island", text);
+            Assert.DoesNotContain("A dry route in the nearest area with a return is accepted", text);
+        }
+
+        [Fact]
         public void PingWalk()
         {
             string text = Host.Run(Host.Open, "click Rules\nframes 2\nclick Walk to my map ping\nframes 5\nkey Escape\nping 0 30\nframes 10");
