@@ -180,7 +180,7 @@ namespace Altarex.Valheim.LivingCompanion
             bool idle = !routineSleep && session.Phase == BedSleepPhase.Inactive && !animLying;
             // With nothing wanted and nothing held, the baseline is cleared so the next session
             // records a fresh one, and any lease is released.
-            if (idle) { baselineSet = false; ReleaseLease(); return; }
+            if (idle) { baselineSet = false; RestoreCollisions(); ReleaseLease(); return; }
             long command = view != null && view.IsValid() ? view.GetZDO().GetLong("lc_last_command", 0L) : 0L;
             // The baseline is taken while inactive, so CommandChanged reports only orders issued
             // after the session began.
