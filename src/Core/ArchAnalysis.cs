@@ -52,19 +52,23 @@ public static class ArchAnalysis
 
         // Support: depth is the hop count from the nearest grounded piece, by
         // relaxation -- a loft is grounded, so a roof on it is depth two.
-        var depth = new int[pieces.Count];
-        // Single pass in piece order: a grounded piece is depth zero, and otherwise the depth is
-        // one more than its shallowest supporter. A piece whose supporters all read int.MaxValue,
-        // or that has no supporters, keeps int.MaxValue and counts as floating.
-        for (int i = 0; i < pieces.Count; i++)
+        var depth = Enumerable.Repeat(int.MaxValue, pieces.Count).ToArray();
+        // Passes repeat until no depth changes: a grounded piece is depth zero, and otherwise the
+        // depth is one more than its shallowest supporter. A piece whose supporters all read
+        // int.MaxValue, or that has no supporters, keeps int.MaxValue and counts as floating.
+        bool changed = true;
+        while (changed)
         {
-            if (pieces[i].Grounded) { depth[i] = 0; continue; }
-            int best = int.MaxValue;
-            foreach (var s in pieces[i].SupportedBy)
-                if (depth[s] != int.MaxValue) best = Math.Min(best, depth[s] + 1);
-            depth[i] = best;
-            if (best == int.MaxValue) f.Floating++;
+            changed = false;
+            for (int i = 0; i < pieces.Count; i++)
+            {
+                int best = pieces[i].Grounded ? 0 : int.MaxValue;
+                foreach (var s in pieces[i].SupportedBy)
+                    if (depth[s] != int.MaxValue) best = Math.Min(best, depth[s] + 1);
+                if (best < depth[i]) { depth[i] = best; changed = true; }
+            }
         }
+        f.Floating = depth.Count(d => d == int.MaxValue);
         // Floating pieces are left out of the deepest path, and a blueprint with no such depths
         // reports 0.
         f.MaxLoadPathDepth = depth.Where(d => d != int.MaxValue).DefaultIfEmpty(0).Max();
