@@ -1444,7 +1444,7 @@ namespace Altarex.Valheim.LivingCompanion.Core {
                 if (spec.StationPrelude) {
                     station = PlaceBayBench(bench);
                     preludeDone = true;
-                    if (station == null && !Failed) PlaceStationPrelude();
+                    if (station == null && !Failed) { PlaceStationPrelude(); if (!Failed) station = pieces.LastOrDefault(p => p.Role == ArchRole.Workbench && p.Group == "station"); }
                 }
                 if (station == null && !Failed)
                     station = PlaceItem(ArchRole.Workbench, bench, true, StationClearanceQ,
