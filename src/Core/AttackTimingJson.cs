@@ -97,7 +97,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     float end = Mean(stats, "hit_to_end");
                     float dur = Mean(stats, "duration");
                     // Attacks with a non-positive windup are dropped before pooling.
-                    if (hit <= 0f) continue;
+                    if (!Finite(hit) || hit <= 0f) continue;
 
                     // Same joining scheme as AttackTimingBook.Key.
                     string key = prefabValue.Text + '\x1F' + itemValue.Text + '\x1F' + (slot == "secondary" ? 's' : 'p');
