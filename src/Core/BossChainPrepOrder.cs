@@ -184,6 +184,11 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     // refused.
                     decision.Kind = order.Kind == BossChainOrderKind.Chain ? BossPrepOrderKind.Proceed : BossPrepOrderKind.Refuse;
                     break;
+
+                case BossPrepStatus.Ready:
+                    // A ready boss needs no preparation jobs.
+                    decision.Kind = BossPrepOrderKind.Proceed;
+                    break;
             }
 
             return decision;
