@@ -1472,6 +1472,7 @@ public sealed class BossFightDirector
             {
                 restBlockedUntil = now + (restBuilding
                     ? policy.RestBuildRetrySeconds : policy.RestRetrySeconds);
+                restWalkSince = double.NaN;
                 restFeasible = false;
                 restBuilding = false;
                 return false;

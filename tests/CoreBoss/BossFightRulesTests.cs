@@ -28,6 +28,26 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreBoss
             Assert.False(order.AllowAttack);
         }
 
+        [Fact]
+        public void WalkToTheFireStartsAgainAfterATimedOutWalkHasWaitedItsBlock()
+        {
+            var director = new BossFightDirector(new BossFightPolicy());
+            director.Reset();
+            BossFightOrder order = default;
+            foreach (double now in new[] { 0d, 60d, 81d })
+            {
+                var f = new BossFightFacts
+                {
+                    Now = now, Hp = 0.3f, Sp = 1f, MaxHealth = 200f, FoodUnits = 3, CanEat = true, RestFire = true,
+                    BossSeen = true, BossVisible = true, BossHp = 1f, BossDistance = 60f,
+                    CommanderDistance = float.PositiveInfinity, CommanderBossDistance = float.PositiveInfinity,
+                    SummonNearest = float.PositiveInfinity, CloudDistance = float.PositiveInfinity, CloudBossDistance = float.PositiveInfinity,
+                };
+                order = director.Update(in f);
+            }
+            Assert.Equal(BossMove.ToRestFire, order.Move);
+        }
+
         [Theory]
         [InlineData(0.25f, true, false, true, BossMeadKind.Health, true)]
         [InlineData(0.40f, false, false, true, BossMeadKind.Health, false)]
