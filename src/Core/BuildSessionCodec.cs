@@ -16,6 +16,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // The table of distinct prefab names, with pieces referring to it by a one-byte index.
             // TryDecode accepts 1 to 64 entries.
             var prefabs = s.Pieces.Select(p => p.Prefab).Distinct(StringComparer.Ordinal).ToList();
+            if (prefabs.Count > 64) throw new InvalidDataException("Invalid prefab table");
             // The writer leaves the stream open so the hash can be appended after it is disposed.
             // Disposing flushes everything before the length check.
             using (var w = new BinaryWriter(o, System.Text.Encoding.UTF8, true))
