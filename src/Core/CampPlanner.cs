@@ -251,10 +251,11 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 {
                     // The forge goes on the side away from the bed, 7 m out and then 8 m. If
                     // neither roof passes, this whole side is dropped.
+                    float chestX = chosenCompanions.FirstOrDefault(c => c.Id == "chest")?.OffsetX ?? -side * 3f;
                     foreach (float distance in new[] { 7f, 8f })
                     {
                         tried++;
-                        forgeRoof = PlanForgeRoof(request, site, side, -side * distance, benchTemplate, bench, forge, chest, catalog, out string roofWhy);
+                        forgeRoof = PlanForgeRoof(request, site, side, -side * distance, benchTemplate, bench, forge, chest, chestX, catalog, out string roofWhy);
                         if (forgeRoof != null)
                         {
                             forgeX = -side * distance;
@@ -506,7 +507,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             return attempt.Detail;
         }
 
-        static FieldShelterPlan PlanForgeRoof(CampRequest request, CampSite site, int side, float forgeX, StructurePieceTemplate benchTemplate, ArchPieceSpec benchSpec, ArchPieceSpec forgeSpec, ArchPieceSpec chestSpec, IArchPieceCatalog catalog, out string why)
+        static FieldShelterPlan PlanForgeRoof(CampRequest request, CampSite site, int side, float forgeX, StructurePieceTemplate benchTemplate, ArchPieceSpec benchSpec, ArchPieceSpec forgeSpec, ArchPieceSpec chestSpec, float chestX, IArchPieceCatalog catalog, out string why)
         {
             why = "";
             double yaw = site.YawDegrees * Math.PI / 180.0;
@@ -558,14 +559,13 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 return null;
             }
             // Companions are given relative to the forge. The bench sits back at -forgeX. The
-            // chest lands where the bench frame puts it at -side·3: with d = 7 and side +1, it is
-            // 4 m from the forge toward the bench.
+            // chest lands where the chosen layout puts it, at chestX in the bench frame.
             var companions = new List<FieldShelterCompanion>
             {
                 new FieldShelterCompanion { Id = "bench", Template = benchTemplate, OffsetX = -forgeX, OffsetZ = 0f, Covered = false },
             };
             if (chestSpec != null)
-                companions.Add(new FieldShelterCompanion { Id = "chest", Template = TemplateOf(catalog, chestSpec), OffsetX = -forgeX - side * 3f, OffsetZ = 0f, Covered = false });
+                companions.Add(new FieldShelterCompanion { Id = "chest", Template = TemplateOf(catalog, chestSpec), OffsetX = chestX - forgeX, OffsetZ = 0f, Covered = false });
             var forgeSite = new CampSite { X = x, Y = y, Z = z, YawDegrees = site.YawDegrees };
             FieldShelterPlan roof = FieldShelterPlanner.Plan(ShelterRequest(request, forgeSite, TemplateOf(catalog, forgeSpec), benchSpec, catalog, companions));
             if (roof.Outcome != FieldShelterOutcome.Ready)
