@@ -19,7 +19,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// trailing self and level groups get first claim on the end of the phrase. No pattern here
         /// ignores case, so only lowercase text can match.
         /// </summary>
-        private const string Name = @"(?<name>[a-zа-я][a-zа-я' \-]{1,62}?)";
+        private const string Name = @"(?<name>[a-zа-яё][a-zа-яё' \-]{1,62}?)";
         private const string Amount = @"(?:(?<amount>[0-9]{1,3}) )?";
         /// <summary>
         /// Three spellings of a level share the group name "level". The digit is always 1 to 9.

@@ -8,6 +8,7 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreC
         [Theory]
         [InlineData("иди построй верстак до 2 уровня", 0, "2|0|2|верстак")]
         [InlineData("пожалуйста, иди сделай себе 3 стрелы", 3, "1|1|0|стрелы")]
+        [InlineData("иди добудь 5 мёд", 5, "0|0|0|мёд")]
         public void TypedCampaignOrderIsParsed(string text, int amount, string payload)
         {
             Assert.True(CampaignPhraseParser.TryParse(text, false, out var result));
