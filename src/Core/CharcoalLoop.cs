@@ -464,8 +464,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
             o.Stored += stored;
             o.NoProgress = 0;
             Dirty = true;
-            o.Phase = o.ToProduce == 0 && o.Outstanding == 0 && o.Unstored == 0
-                ? CharcoalPhase.Done : CharcoalPhase.Planning;
+            if (!o.Terminal)
+                o.Phase = o.ToProduce == 0 && o.Outstanding == 0 && o.Unstored == 0
+                    ? CharcoalPhase.Done : CharcoalPhase.Planning;
             return stored;
         }
 
