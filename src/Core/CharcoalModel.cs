@@ -115,7 +115,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// </summary>
         public int ToProduce => Math.Max(0, Wanted - Made - Outstanding);
 
-        public int Unstored => Math.Max(0, Made - Stored - Lost);
+        public int Unstored => Math.Max(0, Made - Stored);
 
         /// <summary>Everything fed is made, still in the kiln, or lost.</summary>
         public bool Conserved =>

@@ -44,5 +44,13 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreSZ
             Assert.Equal(65.0, SapTapRules.EffectiveSecondsPerUnit(60f));
             Assert.Equal(260.0, SapTapRules.SecondsUntil(3, 7, 10, 60f));
         }
+
+        [Fact]
+        public void CoalLostInTheKilnDoesNotHoldBackMadeCoalFromStorage()
+        {
+            var order = CharcoalLoop.NewOrder("o", "npc", 1, 1, 5);
+            order.Fed = 5; order.Made = 3; order.Lost = 2; order.Phase = CharcoalPhase.Storing;
+            Assert.Equal(3, new CharcoalLoop(order).Stored(3));
+        }
     }
 }
