@@ -103,6 +103,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             var j = new PlaybookJudgement
             {
                 GuardAvailable = threat.GuardAvailable,
+                Roll = attack.Roll,
                 BlockSafe = threat.BlockSafe,
                 ParryWorks = threat.ParryAvailable && threat.Parried.Guard == AtlasGuard.Parry && threat.Parried.Final <= 0.2f * Math.Max(1f, defense.MaxHealth),
                 ParryWorth = threat.ParryWorth,
@@ -113,8 +114,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 Parried = threat.Parried.Final
             };
 
-            // Only Parry, Block and Roll set Defence and Why here. Any other playbook defence
-            // leaves j with its defaults, not the values carried in none.
+            // Parry, Block and Roll are weighed against the simulation here. Any other playbook
+            // defence keeps the playbook's own Defence and Why.
             switch (attack.Defence)
             {
                 case PlaybookDefence.Parry:
@@ -137,6 +138,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     // next to nothing. The simulation decides.
                     if (j.BlockSafe && !j.RollNeeded && !j.Lethal && j.Blocked <= 0.05f * Math.Max(1f, defense.MaxHealth)) { j.Defence = PlaybookDefence.Block; j.Why = "roll-unneeded:block"; }
                     else { j.Defence = PlaybookDefence.Roll; j.Why = "roll"; }
+                    break;
+                default:
+                    j.Defence = attack.Defence; j.Why = attack.WhyDefence;
                     break;
             }
 
