@@ -51,7 +51,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                                   System.Globalization.CultureInfo.InvariantCulture, out count)) count = 0;
                 rest = string.Join(" ", words, 0, words.Length - 1);
             }
-            command = new CookingCommand(CookingCommandKind.Start, rest, count, true);
+            command = new CookingCommand(CookingCommandKind.Start, rest, count,
+                rest.Length > 0 && count >= 1 && count <= 64);
             return true;
         }
 
