@@ -301,9 +301,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
         public void Interrupt(CookingReason reason)
         {
-            // Done is final for interrupts. Fail below overrides Done only while a step is still
-            // pending.
-            if (Record.State == CookingState.Done) return;
+            // Done, and a failure as burnt or taken, are final for interrupts. Fail below
+            // overrides Done only while a step is still pending.
+            if (Record.State == CookingState.Done || Record.State == CookingState.Failed &&
+                (Record.Reason == CookingReason.Burnt || Record.Reason == CookingReason.Taken)) return;
             Record.State = CookingState.Interrupted;
             Record.Reason = reason;
         }
