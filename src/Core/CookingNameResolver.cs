@@ -69,8 +69,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // yields its cooked outputs.
             foreach (CookingNameRow row in rows)
             {
-                if (Same(requested, row.Input) || Same(requested, row.InputDisplay)
-                    || Same(requested, row.Output) || Same(requested, row.OutputDisplay))
+                if (row.Input.Length > 0 && row.Output.Length > 0
+                    && (Same(requested, row.Input) || Same(requested, row.InputDisplay)
+                    || Same(requested, row.Output) || Same(requested, row.OutputDisplay)))
                 {
                     direct.Add(row.Output);
                 }
