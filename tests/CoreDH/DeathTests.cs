@@ -124,5 +124,25 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreDH
             DeathRecoveryPlan clear = DeathRecoveryPlanner.Plan(Facts(incident, Earlier(200, 200)));
             Assert.False(clear.AvoidedHotspot || clear.ThroughHotspot);
         }
+
+        sealed class MemoryStore : IDeathLedgerStore
+        {
+            byte[] bytes;
+            public bool Available => true;
+            public byte[] Read() => bytes;
+            public void Write(byte[] packet) => bytes = packet;
+            public void WriteBackup(byte[] damaged) { }
+        }
+
+        [Fact]
+        public void ARenamedGoalIsSavedAgain()
+        {
+            var store = new MemoryStore();
+            var soul = new SoulRecord { WorldUid = 11, Commander = 22, NpcId = DeathIncident.NewId(), Name = "Ada", GoalMode = 1, GoalLabel = "copper" };
+            Assert.Equal(SoulSaveStatus.Saved, SoulKeeper.Save(store, soul, out string reason));
+            soul.GoalLabel = "tin";
+            Assert.Equal(SoulSaveStatus.Saved, SoulKeeper.Save(store, soul, out reason));
+            Assert.Equal("tin", SoulKeeper.Load(store, 11, 22).Record.GoalLabel);
+        }
     }
 }

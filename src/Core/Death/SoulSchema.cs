@@ -341,6 +341,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
                 writer.Write(Outfit.Count);
                 foreach (var outfit in Outfit) writer.Write(outfit);
                 writer.Write(GoalMode);
+                writer.Write(GoalLabel);
                 writer.Write(CampaignOpen);
                 writer.Write(SkippedBlobs);
                 var ordered = new List<SoulEntry>(Entries);
