@@ -349,7 +349,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Exploration
         private static void Text(BinaryWriter w, string text, int cap)
         {
             if (text == null) text = "";
-            if (text.Length > cap) text = text.Substring(0, cap);
+            if (text.Length > cap) text = text.Substring(0, char.IsHighSurrogate(text[cap - 1]) ? cap - 1 : cap);
             byte[] bytes = Utf8.GetBytes(text);
             w.Write(bytes.Length); w.Write(bytes);
         }
