@@ -395,7 +395,7 @@ public sealed class FarRouteSearch
         }
         // No legs means the start cell already met the accept test, so the route is one leg to the
         // goal with the straight distance.
-        if (wc == 0) { WaypointX[0] = goalX; WaypointY[0] = goalY; WaypointZ[0] = goalZ; wc = 1; total = FarRouteRules.DistanceXZ(startX, startZ, goalX, goalZ); }
+        if (wc == 0) { WaypointX[0] = goalX; WaypointY[0] = FarRouteRules.Finite(goalY) ? goalY : ground[found]; WaypointZ[0] = goalZ; wc = 1; total = FarRouteRules.DistanceXZ(startX, startZ, goalX, goalZ); }
         WaypointCount = wc;
         RouteLength = total;
         return true;
