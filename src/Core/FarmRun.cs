@@ -110,7 +110,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // after 455 s if it never returns.
             return stage == Stage.Done ? false
                 : stage == Stage.Returning ? now > returnDeadline + 5
-                : now > deadline + 90 + 5;
+                : now > deadline + (stage == Stage.Soil ? Math.Max(0, now - soilStarted) : 0) + 90 + 5;
         }
 
         private void Note(FarmRefusal r)
@@ -215,7 +215,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 if (n.Danger || n.Locked) return FarmCommand.Hold();
                 return FarmCommand.Move(Order.Origin, 2f);
             }
-            if (tick.Now > deadline)
+            if (tick.Now > deadline + (stage == Stage.Soil ? Math.Max(0, tick.Now - soilStarted) : 0))
             {
                 world.AbandonPick();
                 world.AbandonSoil();
