@@ -52,7 +52,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             if (policy == null || !policy.Valid) return p;
             int packTotal = System.Linq.Enumerable.Sum(pack, h => System.Math.Max(0, h.Units));
             var wantedSeeds = new System.Collections.Generic.HashSet<string>(
-                System.Linq.Enumerable.Select(wanted, w => w.Seed), System.StringComparer.Ordinal);
+                System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(wanted, w => w != null), w => w.Seed), System.StringComparer.Ordinal);
             // Only unwanted seeds are returned, largest piles first and ties by name. Wanted seeds
             // never leave, so the pack can stay over Carry. Example: Carry 36 and pack 50 returns
             // 14.
