@@ -368,6 +368,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 return false;
             }
 
+            FarmManagementRecord previous = record.Copy();
             record.SupplyIntent = true;
             record.Command = command;
             record.Chest = chest;
@@ -380,18 +381,21 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // take may be underway. Task is still empty at this point.
             if (!port.Save(record))
             {
+                record.RestoreSupply(previous);
                 return false;
             }
 
             // Authority is read again between the save and the queueing.
             if (!port.Ready || !port.HasTripRight || !port.Authority(command))
             {
+                ClearSaved(record, port);
                 return false;
             }
 
             string id;
             if (!port.QueueTake(chest, seed, amount, out id) || !Guid.TryParseExact(id, "N", out _))
             {
+                ClearSaved(record, port);
                 return false;
             }
 
