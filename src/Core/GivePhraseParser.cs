@@ -466,8 +466,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
             "this", "that", "these", "those"
         };
 
-        /// <summary>Quantities that name no number; with an item and no number
-        /// or "all" they are refused as vague.</summary>
+        /// <summary>Quantities that name no number; with an item they are
+        /// refused as vague, even beside a number or "all" ("every bit" and
+        /// "all the lot" still mean all).</summary>
         internal static readonly HashSet<string> EnVague = new HashSet<string>(StringComparer.Ordinal)
         {
             "few", "several", "many", "lots", "lot", "plenty", "bunch", "handful", "little",
@@ -512,6 +513,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
             bool article = false;
             bool pointing = false;
             bool vagueSeen = false;
+            // "every bit of" and "all the lot": a vague word that with "all" still means all.
+            bool wholeSeen = false;
             // Set right after a measure word, where "of" is part of the idiom.
             bool measureBefore = false;
             bool toMe = verb == "gimme";
@@ -610,6 +613,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 else if (EnVague.Contains(token))
                 {
                     vagueSeen = true;
+                    wholeSeen |= token == "bit" || token == "lot";
                     measureBefore = true;
                 }
                 else
@@ -676,7 +680,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 result = DialogueParseResult.Rejected(FractionHint);
                 return true;
             }
-            if (vagueSeen && !explicitNumber && !all)
+            if (vagueSeen && !(all && wholeSeen))
             {
                 result = DialogueParseResult.Rejected(CoreText.Text(GiveTexts.Vague));
                 return true;

@@ -21,6 +21,14 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsItems
         }
 
         [Fact]
+        public void HalfOfAllIsRefusedAsVague()
+        {
+            string text = Host.Run(Host.Open, Host.Say("take my wood"), Host.Say("give me half of all the wood"));
+            Assert.Contains("I cannot guess how much that is", text);
+            Assert.DoesNotContain("Here you go", text);
+        }
+
+        [Fact]
         public void StockWhereAndCount()
         {
             string text = Host.Run(Home, Host.Say("take from this chest"), Host.Say("what is in the chests"),
