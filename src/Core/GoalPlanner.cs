@@ -404,7 +404,7 @@ public static class GoalSequencer
                         // Runs are shared out by the fraction taken, rounded up, with at least 1.
                         // For example, 10 runs over 100 units with 30 taken gives 3 runs to this
                         // piece and leaves 7.
-                        part.Runs = Math.Max(1, (int)Math.Ceiling(s.Runs * (double)take / s.Amount));
+                        part.Runs = Math.Max(1, (int)Math.Ceiling(s.Runs * (double)take / left));
                         part.Kilograms = take * each;
                         part.Index = -1;
                         part.Trip = trip;
