@@ -475,6 +475,8 @@ public static class GuardianRules
                 if (i.DepositRefused)
                 {
                     s.Mode = GuardianMode.Stopped;
+                    s.ModeReason = GuardianReason.DepositRefused;
+                    s.ModeSince = i.Now;
                     return Make(GuardianAction.AskPlayer, GuardianReason.DepositRefused, 2, CampaignBlock.NeedHelp,
                         false, "the home chest refused the loot", "ready.ask.chest");
                 }
