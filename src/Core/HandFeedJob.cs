@@ -234,8 +234,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
             cur = near;
             Phase = HandFeedPhase.Approach;
-            // All per-target timers restart here. approachSince is set only here, so the 40 limit
-            // covers every re-approach of one target.
+            // All per-target timers restart here. approachSince is otherwise set only after a fetch
+            // wait, so the 40 limit covers every re-approach of one target.
             phaseSince = approachSince = progressAt = view.Now;
             bestDistance = float.MaxValue;
             arrivedAt = -1;
@@ -380,6 +380,11 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
 
             // Food is at hand, so a later shortage may ask for a new fetch.
+            if (fetchAsked)
+            {
+                approachSince = progressAt = view.Now;
+            }
+
             fetchAsked = false;
             if (!view.Stands.TryGetValue(id, out var stand))
             {
