@@ -2058,6 +2058,10 @@ public sealed class HuntExecutor : ICampaignPhaseExecutor, ICampaignSearchProgre
         {
             if (roam)
             {
+                if (looter.Center.Known)
+                {
+                    owedLoot.Insert(0, new OwedLootEntry { Where = looter.Center, Items = looter.ItemIds() });
+                }
                 looter.Reset();
                 return BeginHaul(now, looter.Detail.Length > 0 ? looter.Detail : "no room for the drops");
             }
