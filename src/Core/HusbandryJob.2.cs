@@ -494,14 +494,14 @@ namespace Altarex.Valheim.LivingCompanion.Core
         // Every animal a feed job names: walk into range, let go of one food and move on.
         private HusbandryAction StepFeed(HusbandryView view)
         {
-            // Each skipped animal moves the job back to Approach, so the next one starts with a
-            // fresh walk.
+            // Each skipped animal moves the job back to Approach, unless it is still fetching, so the
+            // next one starts with a fresh walk.
             while (index < targets.Count
                    && (!view.Animals.TryGetValue(targets[index].Id, out var current) || current.Dead || !current.Hungry))
             {
                 // Animals that are gone, dead or no longer hungry are skipped.
                 index++;
-                if (Phase != HusbandryPhase.Approach)
+                if (Phase != HusbandryPhase.Approach && Phase != HusbandryPhase.Fetch)
                 {
                     Enter(HusbandryPhase.Approach, view.Now);
                 }

@@ -45,6 +45,22 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreDH
             Assert.Equal(expected != BreedVerdict.OwnerCap, BreedingRules.FeedAllowed(v));
         }
 
+        [Fact]
+        public void FeedJobFetchesFoodWhenItsFirstAnimalIsNoLongerHungry()
+        {
+            var line = new FeedLine(HusbandryCatalog.ByPrefab("Boar"), "Raspberry");
+            line.Animals.AddRange(new long[] { 1, 2 });
+            var plan = new FeedPlan();
+            plan.Lines.Add(line);
+            HusbandryJob job = HusbandryJob.Feed(plan, 0);
+            var boars = new Dictionary<long, AnimalReading>
+            {
+                [1] = new AnimalReading(1, "Boar(Clone)", 0, 0, tamed: true, hungry: false),
+                [2] = new AnimalReading(2, "Boar(Clone)", 0, 0, tamed: true, hungry: true),
+            };
+            Assert.Equal(HusbandryActionKind.FetchFood, job.Step(new HusbandryView { Now = 1, Animals = boars }).Kind);
+        }
+
         static FishingLullFacts Lull() => new FishingLullFacts
         {
             Enabled = true, Granted = true, IdleSeconds = 90, CommanderNear = true, RodReady = true,
