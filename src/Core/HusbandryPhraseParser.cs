@@ -113,7 +113,7 @@ public static class HusbandryPhraseParser
     private static readonly Regex CapEn = R("(?:keep )?(?:at most|no more than|max|maximum|up to) (?<amount>[0-9]{1,3}) " + Rest + @"(?: in (?:the|a) pen)?");
     private static readonly Regex StatusCountRu = R(@"сколько (?:у (?:нас|меня|тебя) )?(?:всего )?" + Rest + @"(?: (?:у нас|у меня|есть|приручено|приручили|в загоне|в загонах|всего))?");
     private static readonly Regex StatusHowRu = R("(?:как|что)(?: там)? (?:с )?" + Rest + @"(?: (?:поживают|дела|там))?");
-    private static readonly Regex StatusTamingRu = R(@"(?:как|что)(?: там)? (?:с приручением|приручение|идет приручение|продвигается приручение|дела с приручением)|сколько приручено|(?:прогресс|статус) приручения");
+    private static readonly Regex StatusTamingRu = R(@"(?:(?:как|что)(?: там)? (?:с приручением|приручение|идет приручение|продвигается приручение|дела с приручением)|сколько приручено|(?:прогресс|статус) приручения)(?: " + Rest + ")?");
     private static readonly Regex StatusEn = R(@"(?:how many " + Rest + @"(?: do we have| are there| are tamed)?|how are (?:the |our |my )?" + Rest + @"|taming (?:status|progress)|how is the taming(?: going)?)");
 
     /// <summary>
@@ -195,13 +195,14 @@ public static class HusbandryPhraseParser
 
         try
         {
-            if (StatusTamingRu.IsMatch(text))
+            Match? m = StatusTamingRu.Match(text);
+            if (m.Success)
             {
-                intent = new DialogueIntent(DialogueIntentKind.AnimalStatus, 0, "*");
+                intent = new DialogueIntent(DialogueIntentKind.AnimalStatus, 0, SpeciesOf(m.Groups["rest"].Value) ?? "*");
                 return true;
             }
 
-            Match? m = StatusCountRu.Match(text);
+            m = StatusCountRu.Match(text);
             if (!m.Success) m = StatusHowRu.Match(text);
             // A status question with no known kind falls through to the order patterns instead of
             // being refused.

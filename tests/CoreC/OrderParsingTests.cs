@@ -32,6 +32,14 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreC
         }
 
         [Theory]
+        [InlineData("сколько приручено кабанов", "Boar")]
+        public void TypedAnimalStatusKeepsItsKind(string text, string kind)
+        {
+            Assert.True(HusbandryPhraseParser.TryParse(text, out var result));
+            Assert.Equal((DialogueIntentKind.AnimalStatus, kind), (result.Intent.Kind, result.Intent.Resource));
+        }
+
+        [Theory]
         [InlineData("складывай в этот сундук", ChestRightAction.Deposit, ChestRightResource.Any)]
         [InlineData("этот сундук для руды", ChestRightAction.Deposit, ChestRightResource.Ore)]
         [InlineData("не трогай этот сундук", ChestRightAction.Forbid, ChestRightResource.Any)]
