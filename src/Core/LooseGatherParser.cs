@@ -267,9 +267,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 return true;
             }
             // Stone and flint go through ExactGatherParser, and only a Local-scope result is
-            // accepted. The radius is appended only for English input.
+            // accepted. The radius is appended when one was given.
             string item = family == "Stone" ? "камня" : "кремня";
-            string canonicalTargeted = "собери " + amount.ToString(CultureInfo.InvariantCulture) + " " + item + (english && radiusText.Length > 0 ? " в радиусе " + radiusText + " м" : "");
+            string canonicalTargeted = "собери " + amount.ToString(CultureInfo.InvariantCulture) + " " + item + (radiusText.Length > 0 ? " в радиусе " + radiusText + " м" : "");
             TargetGatherParseResult targeted = ExactGatherParser.Parse(canonicalTargeted);
             if (targeted.Matched && targeted.Success && targeted.Request.Scope == TargetGatherScope.Nearby)
             {
