@@ -147,7 +147,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // "Stuck" means far from the commander and not getting closer. Inside the keep-away
             // band it is the intended plateau, and water counts as excluded because wading through
             // it is legitimately slow.
-            if (commanderDistance > StuckMinDistance && speed < StuckSpeed && !s.Swimming)
+            if (commanderDistance > StuckMinDistance && speed < StuckSpeed && !s.Swimming
+                && !(commanderDistance <= 4.8f && commanderSpeed < 0.3f))
             {
                 stuckRun += dt;
                 r.StuckSeconds += dt;
