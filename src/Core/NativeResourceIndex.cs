@@ -328,6 +328,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 bool singletonZeroChance = tableConfirmed &&
                                            table.ConfirmedSingletonZero &&
                                            table.Entries.Count == 1 &&
+                                           table.Entries[0] != null &&
                                            ResourceOreDropRules.AllowsSingletonZero(
                                                1,
                                                table.Entries[0].Weight,
@@ -344,11 +345,16 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 {
                     foreach (var e in table.Entries)
                     {
-                        if (e.Weight > 0f && e.StackMax > 0)
+                        if (e != null && e.Weight > 0f && e.StackMax > 0)
                         {
                             sum += e.Weight;
                         }
                     }
+                }
+
+                if (table.Entries == null)
+                {
+                    continue;
                 }
 
                 // A valid table never has more than MaximumDropEntries entries, so this cap only
