@@ -100,8 +100,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 return false;
             }
             if (pair.Place.Length > MaximumPlaceCharacters ||
-                (pair.HasField && !ValidId(pair.FieldId)) ||
-                (pair.HasHome && !ValidId(pair.HomeId)))
+                (pair.HasField && (!ValidId(pair.FieldId) || IndexOfId(pair.FieldId, out _) >= 0)) ||
+                (pair.HasHome && (!ValidId(pair.HomeId) || IndexOfId(pair.HomeId, out _) >= 0)) ||
+                (pair.Complete && pair.FieldId == pair.HomeId))
             {
                 return false;
             }
