@@ -274,14 +274,19 @@ namespace Altarex.Valheim.LivingCompanion.Core
             var done = new List<PreparationChoice>();
             foreach (ReadinessItemInfo item in candidates)
             {
-                ProgressionGoal goal = goalFor(item);
-                // A goal that fails its own validity check drops the candidate without planning.
-                if (!goal.Valid) continue;
+                ProgressionGoal goal;
                 ProgressionPlan plan;
-                // Only the planner call is guarded. goalFor and Analyze run outside the try.
-                try { plan = ProgressionPlanner.Plan(goal, snapshot, recipes, budget.ToPlannerBudget()); }
+                PlanAnalysis analysis;
+                // goalFor, the planner call and Analyze all run inside the try.
+                try
+                {
+                    goal = goalFor(item);
+                    // A goal that fails its own validity check drops the candidate without planning.
+                    if (!goal.Valid) continue;
+                    plan = ProgressionPlanner.Plan(goal, snapshot, recipes, budget.ToPlannerBudget());
+                    analysis = PlanAnalyzer.Analyze(plan, recipes, budget);
+                }
                 catch (Exception) { continue; }
-                PlanAnalysis analysis = PlanAnalyzer.Analyze(plan, recipes, budget);
                 // Blocked and over-budget plans are never chosen, whatever their value.
                 if (analysis.Class == PreparationClass.Blocked || analysis.Class == PreparationClass.OverBudget) continue;
                 done.Add(new PreparationChoice { Item = item, Analysis = analysis, Goal = goal });
