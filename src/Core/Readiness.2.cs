@@ -57,7 +57,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     return new CampaignNeed(CampaignNeedKind.Weapon, Item, qty);
                 case ReadinessNeed.Shield:
                 case ReadinessNeed.Bow:
-                    return new CampaignNeed(CampaignNeedKind.Potion, Item,
+                    return new CampaignNeed(CampaignNeedKind.Weapon, Item,
                                             Math.Max(1, qty));
                 case ReadinessNeed.Ammo:
                     return new CampaignNeed(CampaignNeedKind.Ammo, Item, qty);
