@@ -31,8 +31,11 @@ namespace Altarex.Valheim.LivingCompanion.Core
             {
                 active = true; start = lastGain = now; bestHealth = health; bestStamina = stamina; noShelterSince = double.NaN;
             }
-            // Gain is measured against the best seen, which only ratchets up. With a best of 0.50,
-            // a reading of 0.505 is no gain but raises the best to 0.505.
+            // Gain is measured against the best seen, which ratchets up and follows a drop of more
+            // than MinimumGain down. With a best of 0.50, a reading of 0.505 is no gain but raises
+            // the best to 0.505.
+            if (health < bestHealth - MinimumGain) bestHealth = health;
+            if (stamina < bestStamina - MinimumGain) bestStamina = stamina;
             if (health >= bestHealth + MinimumGain || stamina >= bestStamina + MinimumGain)
             { bestHealth = Math.Max(bestHealth, health); bestStamina = Math.Max(bestStamina, stamina); lastGain = now; }
             else { bestHealth = Math.Max(bestHealth, health); bestStamina = Math.Max(bestStamina, stamina); }

@@ -36,6 +36,16 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreIR
             Assert.Equal(RecoveryWaitDecision.CriticalStuck, dog.Update(100d, true, 0.2f, 0.5f, false, true));
         }
 
+        [Fact]
+        public void HealingAfterAHitMidRestStillCountsAsRecovery()
+        {
+            var dog = new RecoveryWatchdog();
+            dog.Update(0d, true, 0.8f, 0.8f, false, true);
+            dog.Update(10d, true, 0.4f, 0.8f, false, true);
+            dog.Update(40d, true, 0.45f, 0.8f, false, true);
+            Assert.Equal(RecoveryWaitDecision.Waiting, dog.Update(70d, true, 0.5f, 0.8f, false, true));
+        }
+
         [Theory]
         [InlineData(HarvestBlockReason.NoPath, SourceFailure.Unreachable)]
         [InlineData(HarvestBlockReason.ApproachStalled, SourceFailure.Unreachable)]
