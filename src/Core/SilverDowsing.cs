@@ -149,8 +149,8 @@ public static class SilverDowsingRules
         double late = Math.Max(0, Math.Min(s.Range, ((period - frame - s.CloseSeconds) / span) * s.Range));
         distance = (early + late) / 2;
         error = (early - late) / 2 + 0.05;
-        // False only when both bounds are clamped to Range. distance and error are still written.
-        return early < s.Range - 0.000001 || late < s.Range - 0.000001;
+        // False when the no-delay bound is clamped to Range. distance and error are still written.
+        return early < s.Range - 0.000001;
     }
 
     /// Horizontal reach of a Range sphere with a six meter height term. At or
