@@ -216,9 +216,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
             if (chain.JobRef.Length > 0 && chain.JobMachine.Length > 0 && chain.JobOre.Length > 0)
             {
                 SmeltJobView view = port.Poll(chain.JobRef);
-                // Restarts only a job the port still knows, that has stopped and that expected
-                // output. The same machine, input and expected count are used again.
-                if (view.Status != SmeltJobStatus.Running && view.Status != SmeltJobStatus.None && view.Expected > 0)
+                // Restarts only a job the port still knows, that has stopped without completing
+                // and that expected output. The same machine, input and expected count are used
+                // again.
+                if (view.Status != SmeltJobStatus.Running && view.Status != SmeltJobStatus.None && view.Status != SmeltJobStatus.Completed && view.Expected > 0)
                 {
                     SmeltJobStart restart = port.StartJob(chain.JobMachine, chain.JobOre, chain.JobIsFuel ? chain.Fuel : chain.Output, view.Expected);
                     if (!restart.Accepted) { return Refused(restart); }
