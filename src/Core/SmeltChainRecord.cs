@@ -214,7 +214,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 left -= batch;
                 // Leftover charge after this batch, floored at zero. Example: charge 2, burn 8 and
                 // 10 ore at 1 fuel each leaves 0.
-                charge = hasFuel ? Math.Max(0f, charge + burn - batch * smelter.FuelPerProduct) : 0f;
+                charge = hasFuel ? Math.Max(0f, charge + burn - (queued + batch) * smelter.FuelPerProduct) : 0f;
                 // Later batches start on an empty machine.
                 queued = 0;
             }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Altarex.Valheim.LivingCompanion.Core;
 using Xunit;
 
@@ -68,6 +69,13 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreSZ
             var fuelShort = Plan(fuelHeld: 6);
             Assert.Equal(3, fuelShort.Ore);
             Assert.True(fuelShort.FuelLimited);
+        }
+
+        [Fact]
+        public void ChainPlansFullFuelForTheBatchAfterQueuedOre()
+        {
+            var s = SmeltChainPlanner.Plan(Smelter(), new SmelterObservation(4, 0f, 0), 10, 20, 40, null, 0);
+            Assert.Equal(new[] { 20, 8 }, s.Batches.Select(b => b.Fuel));
         }
     }
 }
