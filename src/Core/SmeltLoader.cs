@@ -92,6 +92,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // The loaded count is the smaller of what was sent and how far the queue grew.
             // Example: queue 3 before, 5 sent and 7 after gives 4 loaded and 1 ore refunded.
             SmelterObservation observed = port.Observe();
+            if (!observed.Valid && (oreSent > 0 || fuelSent > 0))
+                return Hold(record, 0, 0);
             int loadedOre = observed.Valid
                 ? System.Math.Max(0, System.Math.Min(oreSent, observed.Queued - before.Queued)) : 0;
             int loadedFuel = (observed.Valid && spec.UsesFuel)
