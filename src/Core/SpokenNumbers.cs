@@ -437,7 +437,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     part = 3;
                 else if (Teens.TryGetValue(token, out unit))
                     part = 2;
-                else if (Units.TryGetValue(token, out unit) || (includeOne && OneWords.TryGetValue(token, out unit)))
+                else if (Units.TryGetValue(token, out unit) || ((includeOne || rank > 2) && OneWords.TryGetValue(token, out unit)))
                     part = 1;
                 else if (Alone.TryGetValue(token, out unit))
                     part = 6;
@@ -495,7 +495,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
         /// <summary>
         /// There is no word for one here. Those words live in OneWords and count only with
-        /// includeOne.
+        /// includeOne or after a tens, hundreds or thousands word.
         /// </summary>
         private static readonly Dictionary<string, int> Units = new Dictionary<string, int>(System.StringComparer.Ordinal)
         {
