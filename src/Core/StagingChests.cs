@@ -76,7 +76,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 || Entry.State == StagingState.Planned) return;
             // Absence counts as Gone only when the area is loaded.
             if (present) Entry.ObservedTicks = nowTicks;
-            else if (areaLoaded) Entry.State = StagingState.Gone;
+            else if (areaLoaded && Entry.State == StagingState.Ready) Entry.State = StagingState.Gone;
             // Unloaded is unknown. Never mark gone without area authority.
         }
         /// <summary>
