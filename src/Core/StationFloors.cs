@@ -206,9 +206,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
                         // the world round trip.
                         if (d < MinimumGap || d > limit + 0.001)
                             continue;
-                        // With a 0.5 m margin the test corners sit on the sub-cell's edges, so the
-                        // whole 1 m sub-cell, not just its centre, must lie over recorded slabs.
-                        if (!OnFloor(session, standing, x, z, 0.5f, out float _))
+                        // With a margin 0.001 m short of 0.5 m the test corners sit just inside the
+                        // sub-cell's edges, so the whole 1 m sub-cell, not just its centre, must lie
+                        // over recorded slabs.
+                        if (!OnFloor(session, standing, x, z, 0.5f - 0.001f, out float _))
                             continue;
                         if (request.HasApproach && StationSiteRules.BlocksApproach(request.AnchorX, request.AnchorZ,
                                 request.ApproachX, request.ApproachZ, x, z))
