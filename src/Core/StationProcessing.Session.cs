@@ -498,6 +498,8 @@ public sealed class StationProcessingSession
                     {
                         record.Phase = StationProcessingPhase.Supply;
                         record.WaitSeconds = 0;
+                        approachTime = 0f;
+                        approachBest = float.PositiveInfinity;
                         smelt.Phase = SmeltPhase.Going;
                         return port.SaveState(record) ? new StationProcessingStep(StationProcessingAction.Wait, SmeltReason.Ok, -1) : Stop(port, SmeltReason.NotSaved);
                     }
