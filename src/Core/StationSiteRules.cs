@@ -197,7 +197,9 @@ public static class StationSiteRules
         }
         if (piece.EmitsFire && f.NearestFlammable < FireClearance)
             return StationSiteVerdict.Refuse(StationSiteRefusal.FireHazard);
-        if (!(f.DistanceToAnchor <= request.MaxDistanceFromAnchor + 0.001f))
+        if (!(f.DistanceToAnchor <= (request.MaxDistanceFromAnchor > 0 && !float.IsNaN(request.MaxDistanceFromAnchor)
+                ? request.MaxDistanceFromAnchor
+                : DefaultBaseRadius) + 0.001f))
             return StationSiteVerdict.Refuse(StationSiteRefusal.TooFarFromBase);
         if (!f.Reachable) return StationSiteVerdict.Refuse(StationSiteRefusal.Unreachable);
 
