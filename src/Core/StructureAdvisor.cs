@@ -153,13 +153,13 @@ namespace Altarex.Valheim.LivingCompanion.Core
                         double low; double top2;
                         VerticalExtent(roof, out low, out top2);
                         // The position lifts the roof so that its lowest collider face sits
-                        // Overlap above the column's highest collider. Example: top 2.40 and low
-                        // -0.10 give Y 2.55.
+                        // Overlap below the column's highest collider. Example: top 2.40 and low
+                        // -0.10 give Y 2.45.
                         s.Prefab = roof.Prefab;
                         // The roof's placement height aligns its lower face with the column top, so it is not
                         // simply floor + height when the column has been grown.
                         s.Position = new StructureVec3(high.Piece.Position.X,
-                            (float)(TopOf(high) + Overlap - low), high.Piece.Position.Z);
+                            (float)(TopOf(high) - Overlap - low), high.Piece.Position.Z);
                         foreach (StructureCostLine c in roof.Cost)
                             s.Cost.Add(new StructureCostLine(c.Item, c.Amount));
                     }
