@@ -74,7 +74,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
 
             // "long" is handled before any stripping. "long house" becomes "hall", and any other
-            // "long ..." noun becomes "house".
+            // "long ..." noun loses its size word like the rest.
             foreach (string size in new[] { "small ", "little ", "tiny ", "large ", "big ", "long " })
             {
                 if (!s.StartsWith(size, StringComparison.Ordinal))
@@ -82,9 +82,9 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     continue;
                 }
 
-                if (size == "long ")
+                if (size == "long " && s == "long house")
                 {
-                    return s == "long house" ? "hall" : "house";
+                    return "hall";
                 }
 
                 s = s.Substring(size.Length);

@@ -14,6 +14,13 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreC
             Assert.Equal((kind, amount), (result.Intent.Kind, result.Intent.Amount));
         }
 
+        [Fact]
+        public void TypedLongWallIsParsedAsFence()
+        {
+            Assert.True(StructurePhraseParser.TryParse("build a long wall", out var result));
+            Assert.StartsWith("fence:", result.Intent.Resource);
+        }
+
         [Theory]
         [InlineData("статус готовки", DialogueIntentKind.CookingStatus)]
         [InlineData("stop cooking", DialogueIntentKind.CookingCancel)]
