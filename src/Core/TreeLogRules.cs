@@ -243,10 +243,10 @@ public static class TreeLogRules
         {
             if (steep)
             {
-                var cls = ground[a].CompareTo(ground[b]);
-                // Heights within 0.15 metres count as one level and fall through to distance, then
-                // id.
-                if (System.Math.Abs(ground[a] - ground[b]) > 0.15f && cls != 0) return cls;
+                var cls = System.Math.Floor(ground[a] / 0.15f).CompareTo(System.Math.Floor(ground[b] / 0.15f));
+                // Heights in the same 0.15 metre band count as one level and fall through to
+                // distance, then id.
+                if (cls != 0) return cls;
             }
             var c = distance[a].CompareTo(distance[b]);
             return c != 0 ? c : id[a].CompareTo(id[b]);
