@@ -144,9 +144,12 @@ namespace Altarex.Valheim.LivingCompanion.Core
             var lines = Wrap(text, maxWidth, fontSize, measure);
             if (lines.Count <= maxLines) return string.Join("\n", lines);
             var kept = lines.GetRange(0, maxLines);
-            // The next row is joined on before ellipsizing, so the "…" marks text that really
-            // continues.
-            kept[maxLines - 1] = Ellipsize(kept[maxLines - 1] + " " + lines[maxLines], maxWidth, fontSize, measure);
+            // The "…" is appended when it fits beside the last row; otherwise the next row is
+            // joined on before ellipsizing, so the "…" marks text that really continues.
+            var last = kept[maxLines - 1].TrimEnd();
+            kept[maxLines - 1] = Fits(last + Ellipsis, maxWidth, fontSize, measure)
+                ? last + Ellipsis
+                : Ellipsize(kept[maxLines - 1] + " " + lines[maxLines], maxWidth, fontSize, measure);
             return string.Join("\n", kept);
         }
 
