@@ -260,7 +260,7 @@ namespace Altarex.Valheim.LivingCompanion
         void HandleUiKeys()
         {
             Event current = Event.current;
-            if (current.type == EventType.Layout)
+            if (current.type == EventType.MouseDown)
                 uiNav.Hide();
             // Only key presses go on to the rules. Control and Command count as the same modifier.
             if (current.type != EventType.KeyDown) return;
