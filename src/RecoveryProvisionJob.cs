@@ -102,7 +102,7 @@ namespace Altarex.Valheim.LivingCompanion
                 switch (this.stage)
                 {
                     case Stage.Gather: return TickGather(dtSeconds);
-                    case Stage.MakeTool: return TickCraft(dtSeconds, ToolItem, Stage.Gather);
+                    case Stage.MakeTool: return TickCraft(dtSeconds, this.plan.ToolItem, Stage.Gather);
                     case Stage.MakeHammer: return TickCraft(dtSeconds, this.plan.CraftItem, Stage.Done);
                 }
                 return ProvisionStep.Done;
