@@ -223,8 +223,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
 
             // Fire radiated by the piece itself.
-            info.EmitsFire = smelter
-                || (station && station.m_craftRequireFire)
+            info.EmitsFire = (smelter && smelter.m_fuelItem)
                 || go.GetComponentInChildren<Fireplace>(true) != null
                 || HasFireArea(go);
 
