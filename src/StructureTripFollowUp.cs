@@ -132,6 +132,10 @@ namespace Altarex.Valheim.LivingCompanion
         private void Forget()
         {
             stage = Stage.Rest;
+            if (campaignId.Length > 0)
+            {
+                GetComponent<CompanionCampaign>()?.ReleaseMaterials(campaignId);
+            }
             campaignId = "";
             sessionId = "";
             trips = 0;
