@@ -8,7 +8,7 @@ namespace Altarex.Valheim.LivingCompanion
 {
     public sealed partial class CompanionBuilding : MonoBehaviour
     {
-        internal static string bcp(string key) { FarmTexts.Entry x; FarmManagementTexts.TryGet(key, out x); return CompanionLocalization.Text(key, x.Ru, x.En); }
+        internal static string FarmManagementText(string key) { FarmTexts.Entry x; FarmManagementTexts.TryGet(key, out x); return CompanionLocalization.Text(key, x.Ru, x.En); }
         private sealed class FortTerrain : IBaseFortTerrain
         {
             public bool TryGround(float x, float z, out float y) { return Ground(new Vector3(x, 0f, z), out y); }

@@ -392,17 +392,17 @@ namespace Altarex.Valheim.LivingCompanion
         {
             // Fence and marker proposals each have their own setting.
             if (!(fence ? FarmSettings.PlotFence : FarmSettings.PlotMarkers))
-                return DialogueExecutionResult.Rejected(bcp("farm.management.disabled"));
+                return DialogueExecutionResult.Rejected(FarmManagementText("farm.management.disabled"));
             // The farm must belong to this world, this companion's id and this commander, with
             // nothing pending.
             if (!Gate(commander) || farm == null || !farm.Granted || farm.World != ZNet.instance.GetWorldUID()
                 || farm.Npc != view.GetZDO().GetString("lc_id", "") || farm.Commander != body.Commander || farm.Pending != null)
-                return DialogueExecutionResult.Rejected(bcp("farm.management.not_ready"));
+                return DialogueExecutionResult.Rejected(FarmManagementText("farm.management.not_ready"));
             // TryDeliverMemory runs only after the other busy checks pass.
             if (search != null || (session != null && !session.IsTerminal) || (plan != null && !plan.CanReplace) || !TryDeliverMemory())
-                return DialogueExecutionResult.Rejected(bcp("farm.management.busy"));
+                return DialogueExecutionResult.Rejected(FarmManagementText("farm.management.busy"));
             NativeArchCatalog catalog = NativeArchCatalog.Current();
-            if (catalog == null) return DialogueExecutionResult.Rejected(bcp("farm.management.no_builder"));
+            if (catalog == null) return DialogueExecutionResult.Rejected(FarmManagementText("farm.management.no_builder"));
             ArchSiteFrame frame = new ArchSiteFrame(farm.CX, farm.CY, farm.CZ, 0f);
             NativeArchWorld world = new NativeArchWorld(body, catalog, false, null);
             string refusal = world.SiteRefusal(frame);
@@ -416,21 +416,21 @@ namespace Altarex.Valheim.LivingCompanion
             ArchGenResult generated = fence
                 ? FarmSiteBlueprint.Fence(farm.Center, farm.Radius, new FarmPoint(body.transform.position.x, body.transform.position.y, body.transform.position.z), catalog, terrain)
                 : FarmSiteBlueprint.Markers(farm.Center, farm.Radius, spacing, catalog, terrain);
-            if (!generated.Ok) return DialogueExecutionResult.Rejected(bcp("farm.management.site_refused") + " " + generated.Detail);
+            if (!generated.Ok) return DialogueExecutionResult.Rejected(FarmManagementText("farm.management.site_refused") + " " + generated.Detail);
             ArchBlueprint blueprint = generated.Blueprint;
             // Every piece must have a spec and a prefab known to the budget, or nothing is
             // proposed.
             if (blueprint.Pieces.Any(p => p.Spec == null || !world.Budget.KnownPieces.Contains(p.Prefab)))
-                return DialogueExecutionResult.Rejected(bcp("farm.management.unknown_piece"));
+                return DialogueExecutionResult.Rejected(FarmManagementText("farm.management.unknown_piece"));
             BuildSession proposed = BuildSessionRules.Create(blueprint, frame, farm.World, farm.Commander, farm.Npc, DateTime.UtcNow.Ticks, false,
                 fence ? "farm:fence" : "farm:markers");
             // Ownership, commander and world are checked again after generation, before the
             // session is replaced.
-            if (!Owned || farm.Commander != body.Commander || farm.World != ZNet.instance.GetWorldUID()) return DialogueExecutionResult.Rejected(bcp("farm.management.not_ready"));
+            if (!Owned || farm.Commander != body.Commander || farm.World != ZNet.instance.GetWorldUID()) return DialogueExecutionResult.Rejected(FarmManagementText("farm.management.not_ready"));
             // The new session starts with no block, no completion notice and no outcome text.
             session = proposed; structureBlock = BuildStructureBlock.None; completionTold = false; outcomeText = ""; Dirty();
             if (!FlushSession()) return DialogueExecutionResult.Rejected(Summary);
-            string shown = bcp(fence ? "farm.management.fence_proposed" : "farm.management.markers_proposed");
+            string shown = FarmManagementText(fence ? "farm.management.fence_proposed" : "farm.management.markers_proposed");
             body.Status = shown;
             return DialogueExecutionResult.Accepted(shown + " " + StructureLine);
         }
