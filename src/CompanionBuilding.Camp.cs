@@ -18,7 +18,7 @@ public sealed partial class CompanionBuilding
             var near = Core.CampMemory.Near(CampBook(), transform.position.x,
                 transform.position.z, 600f);
             var head = campActive
-                ? CT("camp.status.building",
+                ? CampText("camp.status.building",
                     campAnchor.x.ToString("0", System.Globalization.CultureInfo.InvariantCulture)
                         + ", " + campAnchor.z.ToString("0", System.Globalization.CultureInfo.InvariantCulture),
                     campText.Length > 0 ? campText : "...")
@@ -26,18 +26,18 @@ public sealed partial class CompanionBuilding
             var camp = campState;
             // The resume prompt takes the place of the building line only while no job runs.
             if (!campActive && camp != null && camp.Resumable)
-                head = CT("camp.resume.prompt",
+                head = CampText("camp.resume.prompt",
                     Site(camp.AnchorX, camp.AnchorZ), CampPartsText(camp.Wanted));
             // With every nearby camp gone, only the job line (or "none") is shown.
             if (near.Count == 0 || near.All(c => c.Condition
                 == Core.Places.ObservedPlaceCondition.Gone))
-                return head.Length > 0 ? head : CT("camp.status.none");
-            return CT("camp.status.line",
+                return head.Length > 0 ? head : CampText("camp.status.none");
+            return CampText("camp.status.line",
                 Core.CampTexts.StatusArgs(near, transform.position.x,
                     transform.position.z, (campOptions
                         ?? new Core.CampOptions()).Wanted, head, CampEnglish));
         }
-        catch (System.Exception) { return CT("camp.status.none"); }
+        catch (System.Exception) { return CampText("camp.status.none"); }
     }
 
     /// <summary>Drops sub-jobs and any banking the companion still holds;
@@ -103,18 +103,18 @@ public sealed partial class CompanionBuilding
     private Core.DialogueExecutionResult CampRefusal(Core.CampOptions options)
     {
         if (!CampSettings.Enabled)
-            return Core.DialogueExecutionResult.Rejected(CT("camp.disabled"));
+            return Core.DialogueExecutionResult.Rejected(CampText("camp.disabled"));
         // Resume passes null here; ResumeCamp checks the metal rule against the stored options
         // instead.
         if (options != null && (options.Forge || options.Smelter)
             && !CampSettings.MetalStations)
-            return Core.DialogueExecutionResult.Rejected(CT("camp.metal_off"));
+            return Core.DialogueExecutionResult.Rejected(CampText("camp.metal_off"));
         if (!Owned || !EnsureLoaded() || PersistenceError
             || SessionPersistenceError)
             return Core.DialogueExecutionResult.Rejected(Summary);
         // An unreadable camp record refuses the order instead of being overwritten by fresh work.
         if (!EnsureCampLoaded() || campPersistError)
-            return Core.DialogueExecutionResult.Rejected(CT("camp.persist"));
+            return Core.DialogueExecutionResult.Rejected(CampText("camp.persist"));
         return Core.DialogueExecutionResult.Accepted("");
     }
 
@@ -131,7 +131,7 @@ public sealed partial class CompanionBuilding
         if (!refusal.Success)
             return refusal;
         if (campActive)
-            return Core.DialogueExecutionResult.Rejected(CT("camp.busy"));
+            return Core.DialogueExecutionResult.Rejected(CampText("camp.busy"));
         // The campActive check above runs first, so this block only sees a session left over from
         // a paused or ended job.
         var ownSession = OwnCampSession();
@@ -143,13 +143,13 @@ public sealed partial class CompanionBuilding
             if (campState != null && campState.Resumable)
                 CancelStructure("a new camp order replaces the unfinished one");
             else
-                return Core.DialogueExecutionResult.Rejected(CT("camp.busy"));
+                return Core.DialogueExecutionResult.Rejected(CampText("camp.busy"));
         }
         // Other build work also blocks a camp: an open search, a non-terminal session, or a plan
         // that cannot be replaced.
         if (search != null || (session != null && !session.IsTerminal)
             || (plan != null && !plan.CanReplace))
-            return Core.DialogueExecutionResult.Rejected(CT("camp.busy"));
+            return Core.DialogueExecutionResult.Rejected(CampText("camp.busy"));
         // PlanCamp reads campNoGather during BeginCampJob, so it has to be set first. It is
         // cleared again when no job started (refused, or done at once), so a later order does not
         // inherit it.
@@ -168,13 +168,13 @@ public sealed partial class CompanionBuilding
         if (!refusal.Success)
             return refusal;
         if (campActive)
-            return Core.DialogueExecutionResult.Rejected(CT("camp.busy"));
+            return Core.DialogueExecutionResult.Rejected(CampText("camp.busy"));
         var camp = campState;
         if (!camp.Resumable)
-            return Core.DialogueExecutionResult.Rejected(CT("camp.resume.none"));
+            return Core.DialogueExecutionResult.Rejected(CampText("camp.resume.none"));
         var options = camp.Options();
         if ((options.Forge || options.Smelter) && !CampSettings.MetalStations)
-            return Core.DialogueExecutionResult.Rejected(CT("camp.metal_off"));
+            return Core.DialogueExecutionResult.Rejected(CampText("camp.metal_off"));
         var anchor = new UnityEngine.Vector3(camp.AnchorX, camp.AnchorY, camp.AnchorZ);
         var ownSession = OwnCampSession();
         // A paused or blocked session resumes where it stopped; when it cannot,
@@ -191,7 +191,7 @@ public sealed partial class CompanionBuilding
             }
 
         campPromptPending = false;
-        SayCamp(CT("camp.resume.go", Site(anchor.x, anchor.z)));
+        SayCamp(CampText("camp.resume.go", Site(anchor.x, anchor.z)));
         // OwnCampSession is checked again after ResumeStructure, and sessionRunning is true only
         // when the session really came back active.
         return BeginCampJob(options, anchor, camp.Maintenance, camp,
@@ -259,8 +259,8 @@ public sealed partial class CompanionBuilding
             camp.Stage = Core.CampStage.Building;
             campActive = true;
             WriteCampState(true);
-            string begun = CT("camp.working", CampSite(),
-                CT(Core.CampTexts.PhaseKey(PhaseOf(OwnCampSession().CampaignId))),
+            string begun = CampText("camp.working", CampSite(),
+                CampText(Core.CampTexts.PhaseKey(PhaseOf(OwnCampSession().CampaignId))),
                 campDone + 1, campDone + 1);
             SayCamp(begun);
             return Core.DialogueExecutionResult.Accepted(begun);
@@ -319,7 +319,7 @@ public sealed partial class CompanionBuilding
         if (near.Count == 0 && !running)
         {
             campText = "";
-            return Core.DialogueExecutionResult.Accepted(CT("camp.packup.none"));
+            return Core.DialogueExecutionResult.Accepted(CampText("camp.packup.none"));
         }
 
         // The camp a running job works at, else the first standing one nearby.
@@ -354,9 +354,9 @@ public sealed partial class CompanionBuilding
         LogCamp("pack " + camSite);
         // With no remembered camp nearby, only the job's anchor is named.
         return camL != null
-            ? Core.DialogueExecutionResult.Accepted(CT("camp.packup", camSite,
+            ? Core.DialogueExecutionResult.Accepted(CampText("camp.packup", camSite,
                 CampPartsText(camL.Parts)))
-            : Core.DialogueExecutionResult.Accepted(CT("camp.packup.empty",
+            : Core.DialogueExecutionResult.Accepted(CampText("camp.packup.empty",
                 camSite));
     }
 
@@ -369,7 +369,7 @@ public sealed partial class CompanionBuilding
         var archCatalog = NativeArchCatalog.Current();
         if (archCatalog == null || archCatalog.All.Count == 0)
         {
-            text = CT("camp.no_pieces", "?");
+            text = CampText("camp.no_pieces", "?");
             return CampStep.Refused;
         }
 
@@ -385,7 +385,7 @@ public sealed partial class CompanionBuilding
             campState?.Avoid, out string refusal);
         if (campRequest == null)
         {
-            text = CT("camp.unsupported", refusal);
+            text = CampText("camp.unsupported", refusal);
             return CampStep.Refused;
         }
 
@@ -414,7 +414,7 @@ public sealed partial class CompanionBuilding
             // Diagnostics only.
         }
 
-        string nm(string id) => ItemName(id);
+        string itemName(string id) => ItemName(id);
         RememberCamp(camp, campRequest);
         // A dry run stops after the camp is remembered: no walking, gathering or building.
         if (campLookOnly)
@@ -455,15 +455,15 @@ public sealed partial class CompanionBuilding
                 campBench = returnOf;
                 campWalkSeconds = 0;
                 SetCampStage(Core.CampStage.WalkToCamp, Core.CampPause.None);
-                text = CT("camp.walk", Site(returnOf.x, returnOf.z));
+                text = CampText("camp.walk", Site(returnOf.x, returnOf.z));
                 return CampStep.Working;
             }
 
             // Reuse names the reused camp. Otherwise "done" when this job built phases, or
             // "complete" when the camp already stood.
-            text = CT(camp.Outcome == Core.CampOutcome.Reuse ? "camp.reuse"
+            text = CampText(camp.Outcome == Core.CampOutcome.Reuse ? "camp.reuse"
                 : campDone > 0 ? "camp.done" : "camp.complete",
-                Core.CampTexts.ArgsOf(camp, nm, 35f, CampEnglish));
+                Core.CampTexts.ArgsOf(camp, itemName, 35f, CampEnglish));
             return CampStep.Done;
         }
 
@@ -473,13 +473,13 @@ public sealed partial class CompanionBuilding
             || camp.Outcome == Core.CampOutcome.NeedMaterials;
         if (watchPack && SafeEncumbered(out var packKg, out var limitKg))
         {
-            text = CT("camp.overloaded", Kg(packKg), Kg(limitKg));
+            text = CampText("camp.overloaded", Kg(packKg), Kg(limitKg));
             return CampStep.Refused;
         }
 
         if (camp.Outcome == Core.CampOutcome.NeedMaterials && camp.PackFull)
         {
-            text = CT("camp.pack_full",
+            text = CampText("camp.pack_full",
                 camp.Site != null ? camp.Site.Describe() : "?",
                 Kg(camp.PackKg), Kg(camp.LimitKg), Kg(camp.FirstStageKg));
             return CampStep.Refused;
@@ -492,7 +492,7 @@ public sealed partial class CompanionBuilding
             var decision = Core.CampGather.Decide(shopping);
             if (decision == Core.CampGatherDecision.Ask)
             {
-                text = CT("camp.gather.ask", ListOf(shopping.Unobtainable));
+                text = CampText("camp.gather.ask", ListOf(shopping.Unobtainable));
                 return CampStep.Refused;
             }
 
@@ -506,37 +506,37 @@ public sealed partial class CompanionBuilding
             if (decision == Core.CampGatherDecision.Gather
                 && !CampSettings.GatherMaterials)
             {
-                text = CT("camp.gather.off", ListOf(camp.Missing));
+                text = CampText("camp.gather.off", ListOf(camp.Missing));
                 return CampStep.Refused;
             }
 
             if (decision == Core.CampGatherDecision.Gather && campNoGather)
             {
-                text = CT(Core.CampTexts.KeyOf(camp.Outcome),
-                    Core.CampTexts.ArgsOf(camp, nm, 35f, CampEnglish));
+                text = CampText(Core.CampTexts.KeyOf(camp.Outcome),
+                    Core.CampTexts.ArgsOf(camp, itemName, 35f, CampEnglish));
                 return CampStep.Refused;
             }
 
             if (decision != Core.CampGatherDecision.Gather || !tamed)
             {
-                text = CT(Core.CampTexts.KeyOf(camp.Outcome),
-                    Core.CampTexts.ArgsOf(camp, nm, 35f, CampEnglish));
+                text = CampText(Core.CampTexts.KeyOf(camp.Outcome),
+                    Core.CampTexts.ArgsOf(camp, itemName, 35f, CampEnglish));
                 return CampStep.Refused;
             }
 
             BeginCampGather(shopping, camp);
-            text = CT("camp.gather.start", camp.Site.Describe(),
+            text = CampText("camp.gather.start", camp.Site.Describe(),
                 ListOf(camp.Missing));
             // The staging note is shown only before the first phase.
             if (campDone == 0 && camp.Staged)
-                text += " " + CT("camp.staged", Kg(camp.BillKg), Kg(camp.LimitKg));
+                text += " " + CampText("camp.staged", Kg(camp.BillKg), Kg(camp.LimitKg));
             return CampStep.Working;
         }
 
         if (camp.Outcome != Core.CampOutcome.Ready)
         {
-            text = CT(Core.CampTexts.KeyOf(camp.Outcome),
-                Core.CampTexts.ArgsOf(camp, nm, 35f, CampEnglish));
+            text = CampText(Core.CampTexts.KeyOf(camp.Outcome),
+                Core.CampTexts.ArgsOf(camp, itemName, 35f, CampEnglish));
             return CampStep.Refused;
         }
 
@@ -549,7 +549,7 @@ public sealed partial class CompanionBuilding
             {
                 // A handoff already ran in this job. Hand the camp back instead
                 // of looping the same handoff.
-                text = CT("camp.done", camp.Site.Describe(), CampPartsText(camp.Planned));
+                text = CampText("camp.done", camp.Site.Describe(), CampPartsText(camp.Planned));
                 return CampStep.Done;
             }
             campHandoffCount++;
@@ -557,7 +557,7 @@ public sealed partial class CompanionBuilding
         }
         if (!StartCampSession(phase, camp, out string error))
         {
-            text = CT("camp.blocked", camp.Site.Describe(), error);
+            text = CampText("camp.blocked", camp.Site.Describe(), error);
             return CampStep.Refused;
         }
 
@@ -585,19 +585,19 @@ public sealed partial class CompanionBuilding
 
         if (campDone == 0)
             text = campState != null && campState.Maintenance
-                ? CT("camp.keep.repair", camp.Site.Describe(),
+                ? CampText("camp.keep.repair", camp.Site.Describe(),
                     CampPartsText((camp.Planned & ~camp.Standing) == 0
                         ? camp.Planned : camp.Planned & ~camp.Standing))
-                : CT("camp.start", Core.CampTexts.ArgsOf(camp, nm,
+                : CampText("camp.start", Core.CampTexts.ArgsOf(camp, itemName,
                     35f, CampEnglish));
         else
-            text = CT("camp.working", camp.Site.Describe(),
-                CT(Core.CampTexts.PhaseKey(phase.Kind)), campDone + 1,
+            text = CampText("camp.working", camp.Site.Describe(),
+                CampText(Core.CampTexts.PhaseKey(phase.Kind)), campDone + 1,
                 camp.Phases.Count(p => p.Needed) + campDone);
         if (campDone == 0 && camp.FireRoofWhy.Length > 0)
-            text += " " + CT("camp.fire_open", camp.FireRoofWhy);
+            text += " " + CampText("camp.fire_open", camp.FireRoofWhy);
         if (campDone == 0 && camp.Staged)
-            text += " " + CT("camp.staged", Kg(camp.BillKg), Kg(camp.LimitKg));
+            text += " " + CampText("camp.staged", Kg(camp.BillKg), Kg(camp.LimitKg));
         return CampStep.Working;
     }
 
@@ -717,11 +717,11 @@ public sealed partial class CompanionBuilding
         var companion = GetComponent<CompanionCampaign>();
         // An open campaign on the companion refuses the handoff.
         if (companion != null && companion.Open)
-            { text = CT("camp.smelter.busy"); return CampStep.Refused; }
+            { text = CampText("camp.smelter.busy"); return CampStep.Refused; }
         var handoff = CampStationHandoff.Create(body);
         if (handoff == null)
         {
-                text = CT("camp.smelter.blocked", "?");
+                text = CampText("camp.smelter.blocked", "?");
                 return CampStep.Refused;
             }
 
@@ -736,12 +736,12 @@ public sealed partial class CompanionBuilding
             campDone++;
             if (campState != null) campState.PhasesDone = campDone;
             MarkCampProgress();
-            text = CT("camp.smelter.working", handoff.Text);
+            text = CampText("camp.smelter.working", handoff.Text);
             return CampStep.Working;
         }
 
         if (handoff.Finished)
-            { text = CT("camp.smelter.blocked", handoff.Text.Length > 0
+            { text = CampText("camp.smelter.blocked", handoff.Text.Length > 0
                 ? handoff.Text : started.Detail); return CampStep.Refused; }
 
         // Otherwise the handoff keeps running and is polled on later beats.
@@ -753,7 +753,7 @@ public sealed partial class CompanionBuilding
             SetCampStage(Core.CampStage.Building, Core.CampPause.None);
         }
 
-        text = CT("camp.smelter.start", camp.Site.Describe());
+        text = CampText("camp.smelter.start", camp.Site.Describe());
         return CampStep.Working;
     }
 }

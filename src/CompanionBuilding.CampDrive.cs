@@ -139,7 +139,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 campIdleWhy = why;
                 campIdleToldAt = now;
-                SayCamp(CT("camp.stalled", CampSite(), why.Length > 0 ? why : "—"));
+                SayCamp(CampText("camp.stalled", CampSite(), why.Length > 0 ? why : "—"));
             }
             catch (Exception ex)
             {
@@ -304,7 +304,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 if (verdict.Verdict == CampVerdict.Wait)
                 {
-                    status = CT(verdict.Pause == CampPause.Threat
+                    status = CampText(verdict.Pause == CampPause.Threat
                         ? "camp.paused.threat" : "camp.paused.away", CampSite());
                     campText = status;
                     body.Status = status;
@@ -340,7 +340,7 @@ namespace Altarex.Valheim.LivingCompanion
                 CompanionDiagnostics.Record(body, "camp-error", ex.GetType().Name + ": " + ex.Message);
                 try { Debug.LogWarning("LC_CAMP exception " + ex); }
                 catch (Exception) { }
-                status = CT("camp.blocked", "?", ex.GetType().Name + ": " + ex.Message);
+                status = CampText("camp.blocked", "?", ex.GetType().Name + ": " + ex.Message);
                 EndCampJob(CampStage.Paused, CampPause.Blocked);
                 return CampStep.Refused;
             }
@@ -360,7 +360,7 @@ namespace Altarex.Valheim.LivingCompanion
             destination = campBench;
             stopDistance = 3.0f;
             move = false;
-            status = CT("camp.walk", Site(campBench.x, campBench.z));
+            status = CampText("camp.walk", Site(campBench.x, campBench.z));
             // Arrival is measured in flat metres, while movement stops at three metres, so the
             // wider radius absorbs pathing that cannot reach the bench exactly.
             if (Flat(base.transform.position, campBench) <= 8f)
@@ -400,7 +400,7 @@ namespace Altarex.Valheim.LivingCompanion
             campSettling = true;
             campSettleSeconds = 0;
             MarkCampProgress();
-            SayCamp(CT("camp.settle", Site(campRest.x, campRest.z)));
+            SayCamp(CampText("camp.settle", Site(campRest.x, campRest.z)));
             LogCamp("settle start " + Site(campRest.x, campRest.z));
             return true;
         }
@@ -426,7 +426,7 @@ namespace Altarex.Valheim.LivingCompanion
                     try { view.GetZDO().Set("lc_anchor", campRest); }
                     catch (Exception) { }
                 }
-                status = arrived ? CT("camp.settled", Site(campRest.x, campRest.z)) : campText;
+                status = arrived ? CampText("camp.settled", Site(campRest.x, campRest.z)) : campText;
                 if (arrived){  SayCamp(status);}
                 LogCamp("settle " + (arrived ? "arrived" : "timeout") + " "
                     + Site(campRest.x, campRest.z) + " away=" + away.ToString("0.0", CultureInfo.InvariantCulture));
@@ -434,7 +434,7 @@ namespace Altarex.Valheim.LivingCompanion
                 return CampStep.Done;
             }
             move = true;
-            status = CT("camp.settle", Site(campRest.x, campRest.z));
+            status = CampText("camp.settle", Site(campRest.x, campRest.z));
             campText = status;
             body.Status = status;
             return CampStep.Working;
@@ -533,17 +533,17 @@ namespace Altarex.Valheim.LivingCompanion
                 + (float.IsInfinity(nearest) ? "-" : nearest.ToString("0", CultureInfo.InvariantCulture)));
             if (decision.Action == CampNightAction.Offer)
             {
-                SayCamp(CT("camp.night.offer", homeText));
+                SayCamp(CampText("camp.night.offer", homeText));
                 return;
             }
             CampStep answer = RequestNightCamp(base.transform.position, out string why);
             if (answer == CampStep.Refused)
             {
                 // Refused: the offer is repeated with the reason.
-                SayCamp(CT("camp.night.offer", homeText) + (why.Length > 0 ? " " + why : ""));
+                SayCamp(CampText("camp.night.offer", homeText) + (why.Length > 0 ? " " + why : ""));
                 return;
             }
-            SayCamp(CT("camp.night.go", homeText) + (why.Length > 0 ? " " + why : ""));
+            SayCamp(CampText("camp.night.go", homeText) + (why.Length > 0 ? " " + why : ""));
         }
 
         /// <summary>
@@ -637,7 +637,7 @@ namespace Altarex.Valheim.LivingCompanion
                     campShopping = null;
                     SetCampStage(CampStage.Planning, CampPause.None);
                     campPlanAt = 0f;
-                    status = CT("camp.gather.done");
+                    status = CampText("camp.gather.done");
                     SayCamp(status);
                     return CampStep.Working;
                 case CampGatherState.Blocked:
@@ -650,20 +650,20 @@ namespace Altarex.Valheim.LivingCompanion
                         switch (blocked)
                         {
                             case CampPause.NoTool:
-                                status = CT("camp.gather.no_tool", wantedName);
+                                status = CampText("camp.gather.no_tool", wantedName);
                                 break;
                             case CampPause.NothingFound:
-                                status = CT("camp.gather.nothing", wantedName,
+                                status = CampText("camp.gather.nothing", wantedName,
                                     campGather.Held, campGather.Target);
                                 break;
                             case CampPause.NoRoom:
-                                status = CT("camp.gather.no_room", wantedName);
+                                status = CampText("camp.gather.no_room", wantedName);
                                 break;
                             case CampPause.Busy:
-                                status = CT("camp.gather.busy");
+                                status = CampText("camp.gather.busy");
                                 break;
                             default:
-                                status = CT("camp.blocked", CampSite(), detail);
+                                status = CampText("camp.blocked", CampSite(), detail);
                                 break;
                         }
                         EndCampJob(CampStage.Paused, blocked);
@@ -674,14 +674,14 @@ namespace Altarex.Valheim.LivingCompanion
                     move = true;
                     destination = campGather.Destination;
                     stopDistance = campGather.StopDistance;
-                    status = CT("camp.gather.item", wantedName,
+                    status = CampText("camp.gather.item", wantedName,
                         campGather.Held, campGather.Target);
                     campText = status;
                     body.Status = status;
                     return CampStep.Working;
                 default:
                     // Working: the runner does the work until the next tick.
-                    status = CT("camp.gather.item", wantedName,
+                    status = CampText("camp.gather.item", wantedName,
                         campGather.Held, campGather.Target);
                     campText = status;
                     // Unlike the walking case, this leaves body.Status untouched and reports
@@ -709,7 +709,7 @@ namespace Altarex.Valheim.LivingCompanion
                     campHandoffFinished = false;
                     if (!ok)
                     {
-                        status = CT("camp.smelter.blocked", text);
+                        status = CampText("camp.smelter.blocked", text);
                         EndCampJob(CampStage.Paused, CampPause.Blocked);
                         SayCamp(status);
                         return CampStep.Refused;
@@ -722,7 +722,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 else
                 {
-                    status = CT("camp.smelter.working", campHandoff.Text);
+                    status = CampText("camp.smelter.working", campHandoff.Text);
                     campText = status;
                     return CampStep.Waiting;
                 }
@@ -745,11 +745,11 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 if (!own.IsTerminal)
                 {
-                    string phase = CT(CampTexts.PhaseKey(PhaseOf(own.CampaignId)));
+                    string phase = CampText(CampTexts.PhaseKey(PhaseOf(own.CampaignId)));
                     // The count shows the current phase against the larger of that phase and the
                     // phases done plus those still needed. Example: with 2 done and 3 needed it
                     // reads "3 of 5"; without a plan it reads "3 of 3".
-                    status = CT("camp.working", CampSite(), phase,
+                    status = CampText("camp.working", CampSite(), phase,
                         campDone + 1, Math.Max(campDone + 1,
                             campLast == null ? 1
                                 : campLast.Phases.Count(p => p.Needed) + campDone))
@@ -780,7 +780,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 // A live session that another command cancelled out from under the job: stop
                 // here honestly instead of planning a new batch on top of it.
-                status = CT("camp.blocked", CampSite(), own.Reason);
+                status = CampText("camp.blocked", CampSite(), own.Reason);
                 EndCampJob(CampStage.Paused, CampPause.Blocked);
                 return CampStep.Refused;
             }
@@ -827,7 +827,7 @@ namespace Altarex.Valheim.LivingCompanion
             CampState ztate = campState;
             BuildStructureBlock block = structureBlock;
             string reason = own.Reason.Length > 0 ? own.Reason : progress;
-            status = CT("camp.blocked", CampSite(), reason);
+            status = CampText("camp.blocked", CampSite(), reason);
             SayCamp(status);
             if (CampKeeping.ClosesBlockedBatch(
                 plan != null && plan.Template == BuildingTemplate.Structure,
@@ -891,7 +891,7 @@ namespace Altarex.Valheim.LivingCompanion
                 CampMemory.PackUp(book, ztate.PlaceId, CampTicks());
             }
             EndCampJob(CampStage.Abandoned, CampPause.None);
-            status = CT("camp.abandon", site, CT(CampTexts.ReasonKey(reason)));
+            status = CampText("camp.abandon", site, CampText(CampTexts.ReasonKey(reason)));
             SayCamp(status);
             LogCamp("abandon " + reason);
             return CampStep.Refused;

@@ -34,7 +34,7 @@ public sealed partial class CompanionBuilding : MonoBehaviour
         }
         catch (Exception) { }
         EndCampJob(CampStage.Paused, pause);
-        status = CT("camp.suspended", name, CT(CampTexts.PauseKey(pause)));
+        status = CampText("camp.suspended", name, CampText(CampTexts.PauseKey(pause)));
         SayCamp(status);
         return CampStep.Refused;
     }
@@ -56,7 +56,7 @@ public sealed partial class CompanionBuilding : MonoBehaviour
             if (campPromptPending && campState.Resumable && inLeash)
             {
                 campPromptPending = false;
-                SayCamp(CT("camp.resume.prompt", Site(campState.AnchorX, campState.AnchorZ),
+                SayCamp(CampText("camp.resume.prompt", Site(campState.AnchorX, campState.AnchorZ),
                     CampPartsText(campState.Wanted)));
             }
             if (CampSettings.AutoRepair) KeepKnownCamp(inLeash);
@@ -118,9 +118,9 @@ public sealed partial class CompanionBuilding : MonoBehaviour
         // campKeepTold holds the last message key, so "gone" is said once per place and returns
         // before give-up or repair.
         if (CampNative.StaleCamp > 0 && campKeepTold != "gone:" + nearby.PlaceId)
-        { campKeepTold = "gone:" + nearby.PlaceId; SayCamp(CT("camp.keep.gone", place)); return; }
+        { campKeepTold = "gone:" + nearby.PlaceId; SayCamp(CampText("camp.keep.gone", place)); return; }
         if (next.GiveUp)
-        { SayCamp(CT("camp.keep.giveup", place)); return; }
+        { SayCamp(CampText("camp.keep.giveup", place)); return; }
         if (next.Repair)
         {
             var outcome = OrderCamp(options, anchor, maintenance: true, noGather: false);
@@ -130,7 +130,7 @@ public sealed partial class CompanionBuilding : MonoBehaviour
         // A shortage is repeated only when the place or the missing-parts text changes.
         if (next.Say && planned.Outcome == CampOutcome.NeedMaterials
             && campKeepTold != "short:" + nearby.PlaceId + ":" + short_)
-        { campKeepTold = "short:" + nearby.PlaceId + ":" + short_; SayCamp(CT("camp.keep.short", place, short_, ListOf(planned.Missing))); }
+        { campKeepTold = "short:" + nearby.PlaceId + ":" + short_; SayCamp(CampText("camp.keep.short", place, short_, ListOf(planned.Missing))); }
     }
 
     /// <summary>

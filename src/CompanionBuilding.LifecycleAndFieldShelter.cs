@@ -559,7 +559,7 @@ namespace Altarex.Valheim.LivingCompanion
         /// Formatted with invariant culture so numbers in the text do not depend on the machine
         /// locale.
         /// </summary>
-        private static string FS(string key, params object[] args)
+        private static string FieldShelterText(string key, params object[] args)
         {
             return string.Format(
                 CultureInfo.InvariantCulture,
@@ -662,7 +662,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 if (!station)
                 {
-                    status = FS("fieldshelter.unsupported", "?");
+                    status = FieldShelterText("fieldshelter.unsupported", "?");
                     return FieldShelterStep.Refused;
                 }
                 var stationName = FieldShelterNative.StationName(station);
@@ -695,14 +695,14 @@ namespace Altarex.Valheim.LivingCompanion
                     }
                     if (current.Phase == BuildSessionPhase.Blocked)
                     {
-                        status = FS(
+                        status = FieldShelterText(
                             "fieldshelter.blocked",
                             current.Reason.Length > 0 ? current.Reason : evaluated
                         );
                         SayFieldShelter(status);
                         return FieldShelterStep.Refused;
                     }
-                    status = FS(
+                    status = FieldShelterText(
                         "fieldshelter.working",
                         stationName,
                         current.Done,
@@ -717,7 +717,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // needed.
                 if (!roofMissing)
                 {
-                    status = built ? FS("fieldshelter.done", stationName) : "";
+                    status = built ? FieldShelterText("fieldshelter.done", stationName) : "";
                     return built
                         ? FieldShelterStep.Done
                         : FieldShelterStep.NotNeeded;
@@ -736,7 +736,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // the roof missing after that is reported as built but failed.
                 if (built && attempts >= 2)
                 {
-                    status = FS("fieldshelter.built_failed", stationName);
+                    status = FieldShelterText("fieldshelter.built_failed", stationName);
                     SayFieldShelter(status);
                     return FieldShelterStep.Refused;
                 }
@@ -744,7 +744,7 @@ namespace Altarex.Valheim.LivingCompanion
                     && (current.Phase == BuildSessionPhase.Blocked
                         || current.Phase == BuildSessionPhase.Paused))
                 {
-                    status = FS(
+                    status = FieldShelterText(
                         "fieldshelter.blocked",
                         current.Reason.Length > 0 ? current.Reason : Summary
                     );
@@ -753,7 +753,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 if (attempts >= 2)
                 {
-                    status = FS("fieldshelter.built_failed", stationName);
+                    status = FieldShelterText("fieldshelter.built_failed", stationName);
                     SayFieldShelter(status);
                     return FieldShelterStep.Refused;
                 }
@@ -763,14 +763,14 @@ namespace Altarex.Valheim.LivingCompanion
                     || session != null && !session.IsTerminal
                     || plan != null && !plan.CanReplace)
                 {
-                    status = FS("fieldshelter.busy", stationName);
+                    status = FieldShelterText("fieldshelter.busy", stationName);
                     body.Status = status;
                     return FieldShelterStep.Refused;
                 }
                 var catalog = NativeArchCatalog.Current();
                 if (catalog == null || catalog.All.Count == 0)
                 {
-                    status = FS("fieldshelter.no_pieces");
+                    status = FieldShelterText("fieldshelter.no_pieces");
                     SayFieldShelter(status);
                     return FieldShelterStep.Refused;
                 }
@@ -800,7 +800,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 if (request == null)
                 {
-                    status = FS("fieldshelter.unsupported", stationName)
+                    status = FieldShelterText("fieldshelter.unsupported", stationName)
                         + " (" + refusal + ")";
                     CompanionDiagnostics.Record(
                         body,
@@ -858,7 +858,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // refusal.
                 if (result.Outcome != FieldShelterOutcome.Ready)
                 {
-                    status = FS(
+                    status = FieldShelterText(
                         FieldShelterTexts.KeyOf(result.Outcome),
                         FieldShelterTexts.ArgsOf(result, stationName, ItemName)
                     );
@@ -875,7 +875,7 @@ namespace Altarex.Valheim.LivingCompanion
                             || result.Outcome == FieldShelterOutcome.NoSite
                             || result.Outcome == FieldShelterOutcome.AccessBlocked))
                     {
-                        status = FS("fieldshelter.built_failed", stationName)
+                        status = FieldShelterText("fieldshelter.built_failed", stationName)
                             + " (" + result.Detail + ")";
                     }
                     SayFieldShelter(status);
@@ -884,7 +884,7 @@ namespace Altarex.Valheim.LivingCompanion
                 var siteRefusal = FieldShelterNative.SiteRefusal(result.Frame);
                 if (siteRefusal.Length > 0)
                 {
-                    status = FS("fieldshelter.blocked", siteRefusal);
+                    status = FieldShelterText("fieldshelter.blocked", siteRefusal);
                     SayFieldShelter(status);
                     return FieldShelterStep.Refused;
                 }
@@ -926,12 +926,12 @@ namespace Altarex.Valheim.LivingCompanion
                 catch (ArgumentException exception)
                 {
                     session = null;
-                    status = FS("fieldshelter.blocked", exception.Message);
+                    status = FieldShelterText("fieldshelter.blocked", exception.Message);
                     SayFieldShelter(status);
                     return FieldShelterStep.Refused;
                 }
                 fieldShelterAttempts[stationId] = attempts + 1;
-                status = FS(
+                status = FieldShelterText(
                     "fieldshelter.start",
                     FieldShelterTexts.ArgsOf(result, stationName, ItemName)
                 );
@@ -952,7 +952,7 @@ namespace Altarex.Valheim.LivingCompanion
                 catch (Exception)
                 {
                 }
-                status = FS(
+                status = FieldShelterText(
                     "fieldshelter.blocked",
                     exception.GetType().Name + ": " + exception.Message
                 );

@@ -131,7 +131,7 @@ namespace Altarex.Valheim.LivingCompanion
         private StructureTripFollowUp tripWatcher;
 
         /// One bed-build line.
-        private static string BB(string key)
+        private static string BedBuildText(string key)
         {
             return CompanionLocalization.Text(key,
                 Altarex.Valheim.LivingCompanion.Core.BedSleep.BedSleepTexts.Text(key, true),
@@ -227,7 +227,7 @@ namespace Altarex.Valheim.LivingCompanion
                         return FieldShelterStep.NotNeeded;
                     }
                     bedBuildBuiltTold = true;
-                    status = BB("bed.build.done");
+                    status = BedBuildText("bed.build.done");
                     SayBedBuild(status);
                     return FieldShelterStep.Done;
                 }
@@ -306,7 +306,7 @@ namespace Altarex.Valheim.LivingCompanion
                         + result.Site.Z.ToString("0.0", CultureInfo.InvariantCulture) : ""));
                 if (result.Outcome != BedBuildOutcome.Ready)
                 {
-                    string said = BB(result.Outcome == BedBuildOutcome.NeedRight ? "bed.build.need_right"
+                    string said = BedBuildText(result.Outcome == BedBuildOutcome.NeedRight ? "bed.build.need_right"
                             : result.Outcome == BedBuildOutcome.NeedHammer ? "bed.build.need_hammer"
                             : result.Outcome == BedBuildOutcome.NeedMaterials ? "bed.build.need_materials"
                             : result.Outcome == BedBuildOutcome.NeedWorkbench ? "bed.build.need_workbench"
@@ -330,7 +330,7 @@ namespace Altarex.Valheim.LivingCompanion
                 string frameReason = FieldShelterNative.SiteRefusal(frame);
                 if (frameReason.Length > 0)
                 {
-                    status = BB("bed.build.no_site") + " (" + frameReason + ")";
+                    status = BedBuildText("bed.build.no_site") + " (" + frameReason + ")";
                     SayBedBuild(status);
                     return FieldShelterStep.Refused;
                 }
@@ -362,11 +362,11 @@ namespace Altarex.Valheim.LivingCompanion
                 catch (ArgumentException bad)
                 {
                     session = null;
-                    status = BB("bed.build.no_site") + " (" + bad.Message + ")";
+                    status = BedBuildText("bed.build.no_site") + " (" + bad.Message + ")";
                     SayBedBuild(status);
                     return FieldShelterStep.Refused;
                 }
-                status = BB("bed.build.start");
+                status = BedBuildText("bed.build.start");
                 SayBedBuild(status);
                 return FieldShelterStep.Working;
             }
@@ -374,7 +374,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 // A session that was never opened must read as a refusal, not as something still to do.
                 CompanionDiagnostics.Record(body, "bed-build-error", bad.GetType().Name + ": " + bad.Message);
-                status = BB("bed.build.no_site") + " (" + bad.GetType().Name + ")";
+                status = BedBuildText("bed.build.no_site") + " (" + bad.GetType().Name + ")";
                 return FieldShelterStep.Refused;
             }
         }
@@ -641,7 +641,7 @@ namespace Altarex.Valheim.LivingCompanion
         }
 
         /// One camp line, formatted.
-        private static string CT(string key, params object[] args)
+        private static string CampText(string key, params object[] args)
         {
             // The localized template is formatted with the invariant culture, so numbers in the
             // arguments read the same in every locale.
