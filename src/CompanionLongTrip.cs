@@ -320,7 +320,7 @@ namespace Altarex.Valheim.LivingCompanion
             // The budget comes from the distance; HomeRepair compares the walk's elapsed time
             // against it.
             axeWalkBudget = HaulHomeAxe.WalkBudgetSeconds(metres);
-            body.TellCommander(Cap(HF(station ? "haulhome.axe.walk.station" : "haulhome.axe.walk.home", Meters(metres))));
+            body.TellCommander(Cap(HomeHaulFormat(station ? "haulhome.axe.walk.station" : "haulhome.axe.walk.home", Meters(metres))));
             Diag("axe leg: walking to " + (station ? "the nearest workbench" : "the home base")
                 + ", " + Meters(metres) + " m, budget " + Meters(axeWalkBudget) + " s (walk " + axeWalks + " of " + 2 + ")");
             return true;
@@ -362,7 +362,7 @@ namespace Altarex.Valheim.LivingCompanion
             destination = axeTarget;
             stopDistance = 3f;
             moves = true;
-            status = HF("haulhome.axe.status", Meters(metres));
+            status = HomeHaulFormat("haulhome.axe.status", Meters(metres));
             return true;
         }
 
@@ -498,7 +498,7 @@ namespace Altarex.Valheim.LivingCompanion
             string moved = HaulByProducts.Line(result.Moved, Name);
             if (moved.Length > 0)
             {
-                body.TellCommander(Cap(HF("haulhome.byproduct.done", moved)));
+                body.TellCommander(Cap(HomeHaulFormat("haulhome.byproduct.done", moved)));
             }
             Diag("by-product trip over: " + result.Outcome + "; moved " + (moved.Length > 0 ? moved : "nothing")
                 + (result.Left.Count > 0 ? "; left " + string.Join(", ", result.Left) : "")
@@ -528,7 +528,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 list.Append(Name(prefabs[i]));
             }
-            body.TellCommander(Cap(HF("haulhome.byproduct.keep", list.ToString())));
+            body.TellCommander(Cap(HomeHaulFormat("haulhome.byproduct.keep", list.ToString())));
         }
 
         private static List<string> PrefabsOf(IReadOnlyList<HaulCargo> cargo)
@@ -1157,15 +1157,15 @@ namespace Altarex.Valheim.LivingCompanion
         // ----- The order, second leg: a home base -----------------------------
 
         // The home-haul seams (ADR-062).
-        private static string H(string key)
+        private static string HomeHaulText(string key)
         {
             return HaulHomeTexts.TryGet(key, out HaulHomeTexts.Entry entry)
                 ? CompanionLocalization.Text(key, entry.Ru, entry.En) : key;
         }
 
-        private static string HF(string key, params object[] args)
+        private static string HomeHaulFormat(string key, params object[] args)
         {
-            string pattern = H(key);
+            string pattern = HomeHaulText(key);
             try
             {
                 return string.Format(CultureInfo.InvariantCulture, pattern, args);
@@ -1290,8 +1290,8 @@ namespace Altarex.Valheim.LivingCompanion
                     Diag("home order refused: " + verdict + "; total " + total + "; home known " + rooted
                         + " chest " + savedChest + " (" + Meters(savedDistance) + " m); here chest " + hereChest);
                     return DialogueExecutionResult.Rejected(Cap(verdict == HomeRefusal.Quantity
-                        ? HF(HaulHomeTexts.RefuseKey(verdict), 1000)
-                        : H(HaulHomeTexts.RefuseKey(verdict))));
+                        ? HomeHaulFormat(HaulHomeTexts.RefuseKey(verdict), 1000)
+                        : HomeHaulText(HaulHomeTexts.RefuseKey(verdict))));
                 }
                 UnityEngine.Vector3 placePoint = basePlace == HomeBase.SavedHome ? saved : here;
                 string placeChestKey = basePlace == HomeBase.SavedHome ? savedChestKey : hereChestKey;
@@ -1310,7 +1310,7 @@ namespace Altarex.Valheim.LivingCompanion
                     out FarSite site, out SiteFailure failure, out string report))
                 {
                     Diag("home site search found nothing within " + Meters(reach) + " m: " + failure + "; " + report);
-                    return DialogueExecutionResult.Rejected(Cap(HF("haulhome.refuse.nosite", Meters(reach))));
+                    return DialogueExecutionResult.Rejected(Cap(HomeHaulFormat("haulhome.refuse.nosite", Meters(reach))));
                 }
                 Diag("home site found: " + Meters(site.Distance) + " m from home, " + site.Trees + " sources; base " + basePlace + "; " + report);
                 DialogueExecutionResult goal = goalLoop.Accept(player, request, site.Point, placePoint);
@@ -1324,10 +1324,10 @@ namespace Altarex.Valheim.LivingCompanion
                     goalLoop.Cancel(player);
                     return DialogueExecutionResult.Rejected(Cap(T("trip.refuse.notready")));
                 }
-                string placeText = H(basePlace == HomeBase.SavedHome ? "haulhome.base.saved" : "haulhome.base.here");
-                return DialogueExecutionResult.Accepted(Cap(HF("haulhome.accepted",
+                string placeText = HomeHaulText(basePlace == HomeBase.SavedHome ? "haulhome.base.saved" : "haulhome.base.here");
+                return DialogueExecutionResult.Accepted(Cap(HomeHaulFormat("haulhome.accepted",
                     Name(request.Resource), total, placeText, Meters(reach), HomeSegmentCap)
-                    + " " + HF("haulhome.site.first", site.Trees, Meters(site.Distance))));
+                    + " " + HomeHaulFormat("haulhome.site.first", site.Trees, Meters(site.Distance))));
             }
             catch (Exception error)
             {
@@ -1433,8 +1433,8 @@ namespace Altarex.Valheim.LivingCompanion
             int total = HaulHomeRules.TotalDelivered(record.HomeBefore, g.Delivered);
             more = HaulHomeRules.NextSegment(record.HomeTotal, total, HomeSegmentCap, out int next);
             text = more
-                ? HF("haulhome.part.next", total, record.HomeTotal, next)
-                : HF("haulhome.done", Name(g.Resource), record.HomeTotal, total);
+                ? HomeHaulFormat("haulhome.part.next", total, record.HomeTotal, next)
+                : HomeHaulFormat("haulhome.done", Name(g.Resource), record.HomeTotal, total);
             return true;
         }
 
@@ -1442,7 +1442,7 @@ namespace Altarex.Valheim.LivingCompanion
         private string HomeStatus(GoalLoopGoal g)
         {
             return record != null && record.IsHome
-                ? HF("haulhome.status", HaulHomeRules.TotalDelivered(record.HomeBefore, g.Delivered), record.HomeTotal, record.HomeParts)
+                ? HomeHaulFormat("haulhome.status", HaulHomeRules.TotalDelivered(record.HomeBefore, g.Delivered), record.HomeTotal, record.HomeParts)
                 : "";
         }
 
@@ -1484,7 +1484,7 @@ namespace Altarex.Valheim.LivingCompanion
                     return true;
                 }
                 partWaitSince = -1;
-                body.TellCommander(Cap(HF("haulhome.part.fail", refusal, total, rec.HomeTotal)));
+                body.TellCommander(Cap(HomeHaulFormat("haulhome.part.fail", refusal, total, rec.HomeTotal)));
                 Diag("the next part did not start in " + Meters(120) + " s: " + refusal);
                 return false;
             }
@@ -1552,7 +1552,7 @@ namespace Altarex.Valheim.LivingCompanion
                 {
                     rec.Stop = g.Block == GoalBlock.NoPath ? FarStop.PathBlocked : FarStop.NoSite;
                     Save(true);
-                    body.TellCommander(Cap(HF("haulhome.site.none", Meters(HomeReach()), total, rec.HomeTotal)));
+                    body.TellCommander(Cap(HomeHaulFormat("haulhome.site.none", Meters(HomeReach()), total, rec.HomeTotal)));
                     Diag("home haul: nothing more within reach after " + rec.SiteAttempts + " moves (" + g.Block + ")");
                 }
                 return false;
@@ -1589,7 +1589,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 return false;
             }
-            body.TellCommander(Cap(HF("haulhome.site.moved", found.Trees, Meters(found.Distance), rec.SiteAttempts, 12)));
+            body.TellCommander(Cap(HomeHaulFormat("haulhome.site.moved", found.Trees, Meters(found.Distance), rec.SiteAttempts, 12)));
             Diag("home site moved (" + rec.SiteAttempts + "): " + Meters(found.Distance) + " m from home, " + found.Trees + " sources; " + report);
             return true;
         }
@@ -1670,8 +1670,8 @@ namespace Altarex.Valheim.LivingCompanion
                         }
                         axeWalking = false;
                         body.TellCommander(Cap(late
-                            ? HF("haulhome.axe.late", delivered, rec.HomeTotal)
-                            : HF("haulhome.repair.none", delivered, rec.HomeTotal)));
+                            ? HomeHaulFormat("haulhome.axe.late", delivered, rec.HomeTotal)
+                            : HomeHaulFormat("haulhome.repair.none", delivered, rec.HomeTotal)));
                         Diag("home haul: the axe is broken and could not be repaired (" + homeRepairTries + " asks, " + axeWalks + " walks"
                             + (late ? ", the walk ran out of time" : "") + ")");
                     }
@@ -1699,7 +1699,7 @@ namespace Altarex.Valheim.LivingCompanion
                     homeRepairTries = 0;
                     axeWalks = 0;
                 }
-                body.TellCommander(Cap(HF("haulhome.axe.back", delivered, rec.HomeTotal)));
+                body.TellCommander(Cap(HomeHaulFormat("haulhome.axe.back", delivered, rec.HomeTotal)));
             }
             return true;
         }
