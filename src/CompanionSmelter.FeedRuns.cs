@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Altarex.Valheim.LivingCompanion {
     public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort {
-        static string U(string key, params object[] args) {
+        static string UpkeepText(string key, params object[] args) {
             return BaseUpkeepTexts.Format(key, (k, ru, en) => CompanionLocalization.Text(k, ru, en), args);
         }
 
@@ -59,7 +59,7 @@ namespace Altarex.Valheim.LivingCompanion {
             if (!PrivateArea.CheckAccess(smelter.transform.position, 0f, false, false)) { reason = ReasonText(SmeltReason.SmelterForbidden); return false; }
             // Tub ownership is tested after area access, so a forbidden area reports forbidden
             // first.
-            if (hot && !BuiltByCommander(smelter)) { reason = U("upkeep.tub.notmine"); return false; }
+            if (hot && !BuiltByCommander(smelter)) { reason = UpkeepText("upkeep.tub.notmine"); return false; }
             string fuel = spec.FuelItem;
             // Protected units are never spent. For example, 10 held and 4 protected leave 6, and a
             // negative result becomes 0.
@@ -68,7 +68,7 @@ namespace Altarex.Valheim.LivingCompanion {
             // example, units 0 with free 6 asks for 1.
             int wanted = BaseUpkeepRules.FeedUnits(spec, ObserveOnly(smelter), Math.Min(Math.Max(1, units), free));
             // An empty pack reports missing fuel. Otherwise the machine itself wanted nothing.
-            if (wanted < 1) { reason = free < 1 ? F("smelt.no_ore", Name(fuel)) : (hot ? U("upkeep.tub.skip") : ReasonText(SmeltReason.NoFuel)); return false; }
+            if (wanted < 1) { reason = free < 1 ? F("smelt.no_ore", Name(fuel)) : (hot ? UpkeepText("upkeep.tub.skip") : ReasonText(SmeltReason.NoFuel)); return false; }
             // Round counters are reset only after every check passed, so a refusal leaves the
             // previous round's figures intact.
             roundJob = ""; roundReceived = 0; roundOutput = "";
@@ -90,7 +90,7 @@ namespace Altarex.Valheim.LivingCompanion {
             // Same clamp as the fuel feed: at least 1, at most the spare grains, then limited by
             // the mill's own rule.
             int wanted = BaseUpkeepRules.MillFeedUnits(spec, all, Math.Min(Math.Max(1, units), free));
-            if (wanted < 1) { reason = U("upkeep.mill.skip"); return false; }
+            if (wanted < 1) { reason = UpkeepText("upkeep.mill.skip"); return false; }
             roundJob = ""; roundReceived = 0; roundOutput = "";
             feed = new FuelFeed { Key = KeyOf(smelter), Wanted = wanted, Item = ore, Kind = FeedKind.MillOre };
             CompanionDiagnostics.Record(body, "smelt-round", "windmill feed started: machine=" + spec.Prefab + "; ore=" + ore + "; wanted=" + wanted + "; queued=" + all.Queued + "; power now=" + WindPower(smelter));
@@ -111,7 +111,7 @@ namespace Altarex.Valheim.LivingCompanion {
             int lying = CountLying(smelter, output);
             // Collecting waits until the mill has nothing queued and nothing processed, and needs
             // at least one product lying there.
-            if (before.Queued > 0 || before.Processed > 0 || lying < 1) { reason = U("upkeep.mill.nothing", MachineName(smelter)); return false; }
+            if (before.Queued > 0 || before.Processed > 0 || lying < 1) { reason = UpkeepText("upkeep.mill.nothing", MachineName(smelter)); return false; }
             roundJob = ""; roundReceived = 0; roundOutput = output;
             // Wanted records the count seen at the start. The run stops when none lie there, not
             // when Wanted is reached.
@@ -150,9 +150,9 @@ namespace Altarex.Valheim.LivingCompanion {
 
         string FeedGoText(FuelFeed f, Smelter smelter) {
             switch (f.Kind) {
-                case FeedKind.HotTub: return U("upkeep.tub.go", MachineName(smelter));
-                case FeedKind.MillOre: return U("upkeep.mill.go", MachineName(smelter));
-                case FeedKind.MillCollect: return U("upkeep.mill.collect.go", MachineName(smelter));
+                case FeedKind.HotTub: return UpkeepText("upkeep.tub.go", MachineName(smelter));
+                case FeedKind.MillOre: return UpkeepText("upkeep.mill.go", MachineName(smelter));
+                case FeedKind.MillCollect: return UpkeepText("upkeep.mill.collect.go", MachineName(smelter));
                 default: return F("smelt.feed.go", MachineName(smelter));
             }
         }
@@ -282,7 +282,7 @@ namespace Altarex.Valheim.LivingCompanion {
                 if (!credited) CompanionDiagnostics.Record(body, "smelt-round", "fuel-only feed: the refund of " + refund + " " + fuel + " was not acknowledged (the pack as it stands is the truth)");
             }
             f.Loaded += loaded;
-            status = loaded > 0 ? (hot ? U("upkeep.tub.fed", MachineName(smelter), loaded, Name(fuel)) : F("smelt.feed.loaded", MachineName(smelter), loaded, Name(fuel))) : ReasonText(SmeltReason.LoadFailed);
+            status = loaded > 0 ? (hot ? UpkeepText("upkeep.tub.fed", MachineName(smelter), loaded, Name(fuel)) : F("smelt.feed.loaded", MachineName(smelter), loaded, Name(fuel))) : ReasonText(SmeltReason.LoadFailed);
             EndFuelFeed(loaded > 0 ? "done" : "the machine took no fuel");
         }
 
@@ -327,7 +327,7 @@ namespace Altarex.Valheim.LivingCompanion {
                 if (!credited) CompanionDiagnostics.Record(body, "smelt-round", "windmill feed: the refund of " + refund + " " + ore + " was not acknowledged (the pack as it stands is the truth)");
             }
             f.Loaded += loaded;
-            status = loaded > 0 ? U("upkeep.mill.fed", MachineName(smelter), loaded, Name(ore)) : ReasonText(SmeltReason.LoadFailed);
+            status = loaded > 0 ? UpkeepText("upkeep.mill.fed", MachineName(smelter), loaded, Name(ore)) : ReasonText(SmeltReason.LoadFailed);
             CompanionDiagnostics.Record(body, "smelt-round", "windmill feed: loaded=" + loaded + " of " + apply + "; queue " + before.Queued + " -> " + after.Queued + "; power now=" + WindPower(smelter));
             EndFuelFeed(loaded > 0 ? "done" : "the machine took no ore");
         }
@@ -386,7 +386,7 @@ namespace Altarex.Valheim.LivingCompanion {
             if (f.Picks >= 24) { EndFuelFeed("pickup limit"); return false; }
             ScanLying(smelter, f.Item);
             if (drops.Count == 0) {
-                text = status = f.Loaded > 0 ? U("upkeep.mill.collected", MachineName(smelter), f.Loaded, Name(f.Item)) : U("upkeep.mill.nothing", MachineName(smelter));
+                text = status = f.Loaded > 0 ? UpkeepText("upkeep.mill.collected", MachineName(smelter), f.Loaded, Name(f.Item)) : UpkeepText("upkeep.mill.nothing", MachineName(smelter));
                 EndFuelFeed(f.Loaded > 0 ? "done" : "nothing lies there any more");
                 return false;
             }
@@ -410,7 +410,7 @@ namespace Altarex.Valheim.LivingCompanion {
                 }
                 f.RouteWait = 0f;
                 destination = sm.Stand; stopDistance = 0.45f; move = true;
-                text = status = U("upkeep.mill.collect.go", MachineName(smelter));
+                text = status = UpkeepText("upkeep.mill.collect.go", MachineName(smelter));
                 return true;
             }
             ZNetView zn = drop.GetComponent<ZNetView>();
@@ -441,7 +441,7 @@ namespace Altarex.Valheim.LivingCompanion {
                 f.Loaded += got.Units; f.Picks++;
                 if (!got.Saved) { status = text = ReasonText(SmeltReason.NotSaved); EndFuelFeed("the pack was not saved"); return false; }
             } else if (++f.Refusals >= 3) { EndFuelFeed("the pickup was refused three times"); return false; }
-            status = text = U("upkeep.mill.collected", MachineName(smelter), f.Loaded, Name(f.Item));
+            status = text = UpkeepText("upkeep.mill.collected", MachineName(smelter), f.Loaded, Name(f.Item));
             return true;
         }
 
