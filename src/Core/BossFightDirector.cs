@@ -491,7 +491,7 @@ public sealed class BossFightDirector
         switch (Mode)
         {
             case BossMode.Prepare:
-                if (Eff(f) >= GoHealth(f) && f.Sp >= policy.ResumeStamina)
+                if (EffectiveHealth(f) >= GoHealth(f) && f.Sp >= policy.ResumeStamina)
                 {
                     Set(BossMode.Approach, now);
                     var prepared = Order(Mode, false, HazardHold ? BossMove.None : BossMove.TowardBoss, false, false, BossAbortCause.None, "prepared");
@@ -507,7 +507,7 @@ public sealed class BossFightDirector
                     // lines, never above the resume values.
                     float goHealth = meleeIn ? Math.Min(policy.ResumeHealth, retreatAt + 0.1f) : policy.ResumeHealth;
                     float goStamina = meleeIn ? Math.Min(policy.ResumeStamina, policy.RetreatStamina + 0.1f) : policy.ResumeStamina;
-                    float approachHp = Eff(f);
+                    float approachHp = EffectiveHealth(f);
                     if (approachHp < retreatAt || f.Sp < policy.RetreatStamina)
                     {
                         Set(BossMode.Heal, now);
@@ -722,7 +722,7 @@ public sealed class BossFightDirector
             ? Math.Min(policy.ResumeHealth, Math.Max(policy.ThroughResumeHealth, retreatAt + 0.1f))
             : policy.ResumeHealth;
 
-    private float Eff(in BossFightFacts f)
+    private float EffectiveHealth(in BossFightFacts f)
         => policy.DotAware ? BossDot.Effective(f.Hp, f.DotLeft) : f.Hp;
 
     private float EatMin(in BossFightFacts f)
@@ -935,7 +935,7 @@ public sealed class BossFightDirector
         // DeathHorizon: 60 health at 15 per second with a horizon of 4 qualifies. Any guard reason
         // suppresses both this and the low-health retreat.
         bool emergency = guard == null && dps > 0 && hp <= dps * policy.DeathHorizon;
-        bool low = guard == null && Eff(f) <= retreatAt;
+        bool low = guard == null && EffectiveHealth(f) <= retreatAt;
         // Fighting through, the NPC stays and lifts in place instead of retreating, as long as a
         // mead or usable food is at hand.
         bool lifting = throughNow && (emergency || low) && CanLiftInPlace(f, now);
@@ -1193,7 +1193,7 @@ public sealed class BossFightDirector
         => Math.Min(policy.SurvivalCeiling, Math.Max(policy.SurvivalFloor, knownWorstHit * 1.2f));
     private bool SurvivalBreach(in BossFightFacts f, bool canEatNow)
     {
-        if (!f.BossSeen || f.BossDistance >= SafeFor(f) || Eff(f) > SurvivalAt()) return false;
+        if (!f.BossSeen || f.BossDistance >= SafeFor(f) || EffectiveHealth(f) > SurvivalAt()) return false;
         if (f.HealMeads > 0) return false;
         // A breach also needs no meads, and no chance to eat at EatMin from the boss.
         return !(canEatNow && f.BossDistance >= EatMin(in f));
@@ -1527,7 +1527,7 @@ public sealed class BossFightDirector
             healProgressAt = now;
             return restOrder;
         }
-        if (Eff(f) >= GoHealth(f) && f.Sp >= policy.ResumeStamina && dwell >= policy.MinDwell)
+        if (EffectiveHealth(f) >= GoHealth(f) && f.Sp >= policy.ResumeStamina && dwell >= policy.MinDwell)
         {
             Set(BossMode.Approach, now);
             var healed = Order(Mode, false, HazardHold ? BossMove.None : BossMove.TowardBoss,
