@@ -174,10 +174,10 @@ public sealed class CompanionTrade : MonoBehaviour, ITradeExecutionPort
         // Pricing and the transfer are tried on a copy, so a refusal leaves the live inventory
         // untouched.
         var before = body.GetInventory(); var after = EconomyInventory.Copy(before);
-        if (!TradeInventory.TryPrice(before, observed, currency, request, out var coins, out var units, out _) || !TradeInventory.Apply(after, observed, currency, request, coins, units)) return false;
+        if (!TradeInventory.TryPrice(before, observed, currency, request, out var units, out var coins, out _) || !TradeInventory.Apply(after, observed, currency, request, units, coins)) return false;
         // A deal that would push carried weight over the companion's limit is refused.
         var weight = after.GetTotalWeight(); if (!EconomyRules.Finite(weight) || weight > body.MaxCarryWeight()) return false;
-        prepared = new(operation, request.Id, currency.gameObject.name, coins, units, TradeInventory.Count(before, request.Item), TradeInventory.Count(after, request.Item), TradeInventory.Count(before, currency.gameObject.name), TradeInventory.Count(after, currency.gameObject.name), EconomyInventory.Capture(before), EconomyInventory.Capture(after)); return TradeExecutionRules.PlanValid(request, prepared);
+        prepared = new(operation, request.Id, currency.gameObject.name, units, coins, TradeInventory.Count(before, request.Item), TradeInventory.Count(after, request.Item), TradeInventory.Count(before, currency.gameObject.name), TradeInventory.Count(after, currency.gameObject.name), EconomyInventory.Capture(before), EconomyInventory.Capture(after)); return TradeExecutionRules.PlanValid(request, prepared);
     }
     bool ITradeExecutionPort.InventoryMatches(byte[] expected) => EconomyInventory.MatchesSnapshot(body.GetInventory(), expected);
     int ITradeExecutionPort.Count(string prefab) => TradeInventory.Count(body.GetInventory(), prefab);
