@@ -392,8 +392,8 @@ namespace Altarex.Valheim.LivingCompanion
             // Any Destructible that is not plant lands in tree here, including a sack.
             var tree = source is TreeBase || source is TreeLog || (source is Destructible && !plant);
             var rock = source is MineRock || source is MineRock5 || plant;
-            var legacy = !TargetGatherFilter.IsLegacy(output);
-            var producerType = legacy
+            var nonLegacyOutput = !TargetGatherFilter.IsLegacy(output);
+            var producerType = nonLegacyOutput
                 ? tree || rock
                 : OreSourceRules.IsOutputProducerType(output, tree, rock);
             if (plant && !DepositMayYield((Destructible)source, output))
@@ -426,16 +426,16 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 var liveTree = (TreeBase)source; var templateTree = sourcePrefab.GetComponent<TreeBase>();
                 tier = liveTree.m_minToolTier; kind = NativeHarvestSourceKind.Tree;
-                // Wood only, or any output when legacy is set. Both live and template must yield
+                // Wood, or any non-legacy output such as FineWood. Both live and template must yield
                 // it, each either from its own table or through its log chain.
-                yields = (output == "Wood" || legacy) && templateTree && templateTree.m_minToolTier == tier &&
+                yields = (output == "Wood" || nonLegacyOutput) && templateTree && templateTree.m_minToolTier == tier &&
                     (Table(liveTree.m_dropWhenDestroyed, output) || LogYield(liveTree.m_logPrefab, output, 0)) &&
                     (Table(templateTree.m_dropWhenDestroyed, output) || LogYield(templateTree.m_logPrefab, output, 0));
             } else if (source is TreeLog)
             {
                 var liveLog = (TreeLog)source; var templateLog = sourcePrefab.GetComponent<TreeLog>();
                 tier = liveLog.m_minToolTier; kind = NativeHarvestSourceKind.Log;
-                yields = (output == "Wood" || legacy) && templateLog && templateLog.m_minToolTier == tier &&
+                yields = (output == "Wood" || nonLegacyOutput) && templateLog && templateLog.m_minToolTier == tier &&
                     (Table(liveLog.m_dropWhenDestroyed, output) || LogYield(liveLog.m_subLogPrefab, output, 0)) &&
                     (Table(templateLog.m_dropWhenDestroyed, output) || LogYield(templateLog.m_subLogPrefab, output, 0));
             } else if (mineRock)
@@ -469,7 +469,7 @@ namespace Altarex.Valheim.LivingCompanion
                 var liveDrop = source.GetComponent<DropOnDestroyed>();
                 var templateDrop = sourcePrefab.GetComponent<DropOnDestroyed>();
                 tier = liveRock.m_minToolTier; kind = NativeHarvestSourceKind.TreeDestructible;
-                yields = (output == "Wood" || legacy) &&
+                yields = (output == "Wood" || nonLegacyOutput) &&
                     template &&
                     template.m_destructibleType == DestructibleType.Tree &&
                     template.m_minToolTier == tier && liveDrop && templateDrop &&
@@ -544,16 +544,16 @@ namespace Altarex.Valheim.LivingCompanion
         {
             // A looser check than ReadCore: only the live tables are read, with no template
             // comparison and no world or ownership checks.
-            var legacy = !TargetGatherFilter.IsLegacy(output);
+            var nonLegacyOutput = !TargetGatherFilter.IsLegacy(output);
             if (source is TreeBase)
             {
                 var tree = (TreeBase)source;
-                return (output == "Wood" || legacy) && (Table(tree.m_dropWhenDestroyed, output) || LogYield(tree.m_logPrefab, output, 0));
+                return (output == "Wood" || nonLegacyOutput) && (Table(tree.m_dropWhenDestroyed, output) || LogYield(tree.m_logPrefab, output, 0));
             }
             if (source is TreeLog)
             {
                 var tree = (TreeLog)source;
-                return (output == "Wood" || legacy) && (Table(tree.m_dropWhenDestroyed, output) || LogYield(tree.m_subLogPrefab, output, 0));
+                return (output == "Wood" || nonLegacyOutput) && (Table(tree.m_dropWhenDestroyed, output) || LogYield(tree.m_subLogPrefab, output, 0));
             }
             if (source is MineRock)
             {
@@ -573,7 +573,7 @@ namespace Altarex.Valheim.LivingCompanion
             // A non-tree Destructible is either a mineral deposit or a hanging sack.
             if (destructible.m_destructibleType != DestructibleType.Tree) return DepositMayYield(destructible, output) || SackMayYield(destructible, output);
             var drop = source.GetComponent<DropOnDestroyed>();
-            return (output == "Wood" || legacy) && drop && Table(drop.m_dropWhenDestroyed, output);
+            return (output == "Wood" || nonLegacyOutput) && drop && Table(drop.m_dropWhenDestroyed, output);
         }
 
         internal static bool SackMayYield(Destructible sack, string output)
