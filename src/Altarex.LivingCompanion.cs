@@ -30,9 +30,9 @@ namespace Altarex.Valheim.LivingCompanion
                         + (bossPlanNow.CoversAll ? " all" : bossPlanNow.CoversImpact ? " first" : " none") + (bossPlanNow.CoversNext ? "+next" : "")
                 : bossPlanNow.Action == BossDefenseAction.Leave ? (bossPlanNow.Sustained ? "; keeps moving across the line" : "; leave=" + F2(bossPlanNow.LeaveSeconds) + "s")
                 : "";
-            // Roll latency falls back to CloseScanCalmSeconds when the native reading is not
+            // Roll latency falls back to 0.1 s when the native reading is not
             // finite.
-            Journal("boss-plan", target.m_name + " " + attack.m_attackAnimation + "/" + input.Shape + "; mode=" + impactMode + "; " + input.Source + (bossClipNow.Length > 0 ? ":" + bossClipNow : "") + " trig=" + F2(input.TriggerIn) + "; " + im + "; zone=" + bossZoneNow.Shape + " r=" + F1(bossZoneNow.Radius) + "; act=" + bossPlanNow.Action + extras + "; lat=" + F2(SurvivalRules.Finite(native.RollLatency) ? native.RollLatency : CloseScanCalmSeconds) + " inv=" + F2(native.Invulnerable) + "; dodgeable=" + (i.Dodgeable ? "1" : "0") + (i.Stream ? "; stream=" + i.Hits : "") + "; " + bossPlanNow.Why);
+            Journal("boss-plan", target.m_name + " " + attack.m_attackAnimation + "/" + input.Shape + "; mode=" + impactMode + "; " + input.Source + (bossClipNow.Length > 0 ? ":" + bossClipNow : "") + " trig=" + F2(input.TriggerIn) + "; " + im + "; zone=" + bossZoneNow.Shape + " r=" + F1(bossZoneNow.Radius) + "; act=" + bossPlanNow.Action + extras + "; lat=" + F2(SurvivalRules.Finite(native.RollLatency) ? native.RollLatency : 0.1f) + " inv=" + F2(native.Invulnerable) + "; dodgeable=" + (i.Dodgeable ? "1" : "0") + (i.Stream ? "; stream=" + i.Hits : "") + "; " + bossPlanNow.Why);
         }
 
         private string BossWaitStatus()
@@ -95,7 +95,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 Vector3 along = evasionTarget - spot;
                 along.y = 0f;
-                bool arrived = along.magnitude <= JlEndAtGoalMeters;
+                bool arrived = along.magnitude <= 0.8f;
                 // A sustained leave that reached its last point chains another step, at most 8 per
                 // attack. Any other repeat for the same attack, such as an unfinished step or a
                 // non-sustained leave asked twice, is refused.
@@ -311,10 +311,10 @@ namespace Altarex.Valheim.LivingCompanion
         // True while the latched block plan is active and its window (end of impact plus safety margin and uncertainty) has not yet passed.
         private bool BossBlockWindowOpen()
         {
-            // The plan outlives the impact by 0.2 s, the reading's uncertainty and
-            // CloseScanCalmSeconds. Example: EndAt 10.0, uncertainty 0.15 and a calm time of 0.3
-            // keep it open until 10.65.
-            return bossBlock.Active && Time.time <= bossBlock.EndAt + 0.2f + bossBlock.Uncertainty + CloseScanCalmSeconds;
+            // The plan outlives the impact by 0.2 s, the reading's uncertainty and a
+            // further 0.1 s. Example: EndAt 10.0 and uncertainty 0.15
+            // keep it open until 10.45.
+            return bossBlock.Active && Time.time <= bossBlock.EndAt + 0.2f + bossBlock.Uncertainty + 0.1f;
         }
 
         private bool BossBlockOwnsShield()

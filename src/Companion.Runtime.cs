@@ -504,7 +504,7 @@ namespace Altarex.Valheim.LivingCompanion
                 SetAlerted(true);
                 lastSeenAt = Time.time;
             }
-            else if (Time.time - lastSeenAt > JlRefusedSeconds && Time.time - recentAttackTime > JlRefusedSeconds)
+            else if (Time.time - lastSeenAt > 10f && Time.time - recentAttackTime > 10f)
             {
                 // Stands down only after the threat has stayed away, not merely out of sight for an
                 // instant.
@@ -526,7 +526,7 @@ namespace Altarex.Valheim.LivingCompanion
             away.y = 0f;
             // When the threat is nearly on top of the companion the offset gives no usable
             // direction, so it backs off along its own facing instead.
-            if (away.sqrMagnitude < CloseScanCalmSeconds)
+            if (away.sqrMagnitude < 0.1f)
             {
                 away = -transform.forward;
             }
@@ -544,7 +544,7 @@ namespace Altarex.Valheim.LivingCompanion
             // near its target, with the target still on the far side from the threat and allowed
             // by the boss check.
             if (evading && evasionSource == threat && Time.time < evasionUntil
-                && Vector3.Distance(transform.position, evasionTarget) > NearKneeHeight
+                && Vector3.Distance(transform.position, evasionTarget) > 0.4f
                 && Vector3.Dot(evasionTarget - transform.position, away) >= 0f && BossRetreatTargetAllowed(evasionTarget))
             {
                 body.StopCombat();
@@ -632,7 +632,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 // Every 1.2 s, too little progress since the last check abandons the path, counts
                 // a skip and clears the pick cooldown so a new goal can be chosen at once.
-                if (Vector3.Distance(transform.position, pathRetreatCheckPosition) < PlaybookJudgementSeconds)
+                if (Vector3.Distance(transform.position, pathRetreatCheckPosition) < 0.6f)
                 {
                     pathRetreatActive = false;
                     pathRetreatSkip++;
@@ -668,7 +668,7 @@ namespace Altarex.Valheim.LivingCompanion
                     + " m away after corridor refusal: " + corridorReason);
             }
             bool runIt = RetreatRun(Vector3.Distance(transform.position, pathRetreatGoal));
-            MoveTo(dt, pathRetreatGoal, JlEndAtGoalMeters, runIt);
+            MoveTo(dt, pathRetreatGoal, 0.8f, runIt);
             body.Status += PluginText.F("ai.the_direct_way_is_closed_going_around", corridorReason);
             return true;
         }

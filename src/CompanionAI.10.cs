@@ -253,7 +253,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // companion.
                 if (other == null || HusbandryWorld.Id(other) != threats[0] || !IsEnemy(other)) continue;
                 combatFocus = other;
-                combatFocusUntil = Time.time + GroupSceneMeters;
+                combatFocusUntil = Time.time + 45f;
                 combatFocusMode = body.Mode;
                 Journal("husbandry", "protecting the animal being tamed from " + other.m_name);
                 break;
@@ -467,7 +467,7 @@ namespace Altarex.Valheim.LivingCompanion
             foreach (Ladder ladder in UnityEngine.Object.FindObjectsByType<Ladder>(FindObjectsSortMode.None))
             {
                 if (ladder == null || !ladder.isActiveAndEnabled || ladder.m_targetPos == null) continue;
-                if (ladSources.Count >= GroupFoeCapacity) break;
+                if (ladSources.Count >= 24) break;
                 Vector3 p = ladder.transform.position;
                 Vector3 t = ladder.m_targetPos.position;
                 // The search area is a 24 m square around the companion on x and z; height is
@@ -608,7 +608,7 @@ namespace Altarex.Valheim.LivingCompanion
         {
             int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
             // Cast down from 1 m above the ladder's far end.
-            if (!Physics.Raycast(target + Vector3.up * 1f, Vector3.down, out RaycastHit hit, AreaHeldNoteSeconds,
+            if (!Physics.Raycast(target + Vector3.up * 1f, Vector3.down, out RaycastHit hit, 2.5f,
                     mask, QueryTriggerInteraction.Ignore)) return false;
             // Ground found more than 1.2 m from the target height does not count as the landing.
             if (Mathf.Abs(hit.point.y - target.y) > 1.2f) return false;

@@ -402,9 +402,9 @@ namespace Altarex.Valheim.LivingCompanion
             if (walkSeconds > 0.01f) return;
             int swings = window.Valid ? window.Swings : -1;
             float since = Time.time - punishLoggedAt;
-            // Entries are at least NearKneeHeight seconds apart. An unchanged swing count (an
+            // Entries are at least 0.4 s apart. An unchanged swing count (an
             // invalid window counts as -1) is repeated at most every 2 s.
-            if (since < NearKneeHeight || (swings == punishLoggedSwings && since < 2f)) return;
+            if (since < 0.4f || (swings == punishLoggedSwings && since < 2f)) return;
             punishLoggedSwings = swings;
             punishLoggedAt = Time.time;
             this.Journal("punish", threat.m_name + "; " + PunishWindowRules.Describe(in input, in window)
@@ -435,7 +435,7 @@ namespace Altarex.Valheim.LivingCompanion
 
         private bool RaidInBase(Vector3 at)
         {
-            return raidHasBase && RaidDefenseRules.InRadius(Horizontal(at, raidBase), JlMaxTakeoffMeters);
+            return raidHasBase && RaidDefenseRules.InRadius(Horizontal(at, raidBase), 40f);
         }
 
         private static bool InPlayerBase(Vector3 at)
@@ -456,9 +456,9 @@ namespace Altarex.Valheim.LivingCompanion
             raidFarDeclined = false;
             raidCommander = commander;
             // The scan centres on the base when the companion is within 90 m of it horizontally,
-            // covering JlMaxTakeoffMeters. Otherwise it covers 14 m around the companion.
+            // covering 40 m. Otherwise it covers 14 m around the companion.
             Vector3 center = raidHasBase && Horizontal(transform.position, raidBase) <= 90f ? raidBase : transform.position;
-            float radius = center == raidBase && raidHasBase ? JlMaxTakeoffMeters : 14f;
+            float radius = center == raidBase && raidHasBase ? 40f : 14f;
             // One creature can return several colliders, so this set limits each character to a
             // single pass.
             raidDuplicates.Clear();
@@ -568,8 +568,8 @@ namespace Altarex.Valheim.LivingCompanion
             string text = string.IsNullOrEmpty(current.m_startMessage) ? current.m_name
                 : Localization.instance != null ? Localization.instance.Localize(current.m_startMessage) : current.m_startMessage;
             raidEventText = text ?? "";
-            // Long start messages are cut to SightMemoryCap characters.
-            if (raidEventText.Length > SightMemoryCap) raidEventText = raidEventText.Substring(0, SightMemoryCap);
+            // Long start messages are cut to 48 characters.
+            if (raidEventText.Length > 48) raidEventText = raidEventText.Substring(0, 48);
         }
 
         // How urgently a creature threatens the player-built piece it targets.

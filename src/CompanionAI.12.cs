@@ -74,18 +74,18 @@ namespace Altarex.Valheim.LivingCompanion
             int enemiesOnMe;
             bool enemyOnCommander;
             enemiesOnMe = RaidThreateningMe(candidate, out enemyOnCommander);
-            // Both hit intervals are floored at PlaybookJudgementSeconds. When no timing is known,
+            // Both hit intervals are floored at 0.6 s. When no timing is known,
             // 1.2 s is assumed for this companion and 2 s for the enemy. Provoked is always false
             // here.
             return RaidDefenseRules.Unwinnable(new DangerFacts
             {
                 OwnHealth = body.GetHealth(), OwnMaxHealth = body.GetMaxHealth(),
                 OwnDamagePerHit = own,
-                OwnHitInterval = System.Math.Max(PlaybookJudgementSeconds,
+                OwnHitInterval = System.Math.Max(0.6f,
                     ownSwing.Seconds > 0f ? ownSwing.Seconds : 1.2f),
                 EnemyHealth = candidate.GetHealth(),
                 EnemyHitLikely = est.Likely,
-                EnemyHitInterval = System.Math.Max(PlaybookJudgementSeconds,
+                EnemyHitInterval = System.Math.Max(0.6f,
                     AttackInterval(candidate) > 0f ? AttackInterval(candidate) : 2f),
                 EnemySpeed = candidate.m_runSpeed, OwnSpeed = body.m_runSpeed,
                 Opponents = RaidDefenseRules.RaidOpponents(enemiesOnMe, enemyOnCommander),
@@ -202,10 +202,10 @@ namespace Altarex.Valheim.LivingCompanion
         // One journal line per refused approach: which fight, how far, and why the verdict went that way.
         private void RaidJournalDecline(Character far, float distance, string why) {
             // At most one decline line every 5 s. Ids are recorded only while a raid is reported,
-            // capped at RaidDamagedMemory.
+            // capped at 512.
             if (Time.time - raidDeclineJournalAt < 5f) { return; }
             raidDeclineJournalAt = Time.time;
-            if (raidReported && raidDeclinedIds.Count < RaidDamagedMemory) { raidDeclinedIds.Add(far.GetInstanceID()); }
+            if (raidReported && raidDeclinedIds.Count < 512) { raidDeclinedIds.Add(far.GetInstanceID()); }
             this.Journal("raid", "not going for " + far.m_name + " at the walls (" + F1(distance) + " m): " + why + "; " + OwnState());
             NoteWhy(CombatWhyKind.StructureAttackerUnwinnable, far,
                 raidProfile.NeedsRanged && !raidRangedReady

@@ -574,11 +574,11 @@ public sealed partial class CompanionAI : BaseAI
             OwnMaxHealth = body.GetMaxHealth(),
             OwnDamagePerHit = ownDamage,
             // A swing timer that never armed is read as a steady 1.2 s.
-            OwnHitInterval = Math.Max(PlaybookJudgementSeconds, ownSwing.Seconds > 0f ? ownSwing.Seconds : 1.2f),
+            OwnHitInterval = Math.Max(0.6f, ownSwing.Seconds > 0f ? ownSwing.Seconds : 1.2f),
             EnemyHealth = candidate.GetHealth(),
             EnemyHitLikely = estimate.Likely,
             // An interval that could not be read is taken as 2 s.
-            EnemyHitInterval = Math.Max(PlaybookJudgementSeconds, AttackInterval(candidate) > 0f ? AttackInterval(candidate) : 2f),
+            EnemyHitInterval = Math.Max(0.6f, AttackInterval(candidate) > 0f ? AttackInterval(candidate) : 2f),
             EnemySpeed = candidate.m_runSpeed,
             OwnSpeed = body.m_runSpeed,
             // The outnumbered test counts the rivals that will realistically

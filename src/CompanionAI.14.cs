@@ -133,7 +133,7 @@ namespace Altarex.Valheim.LivingCompanion
             lastRetreatKind = "";
             Journal("disengage", "starts: " + tactic.Cause + "; health " + F2(health) + "; its worst hit "
                 + F2(worst) + " of the max; away until health " + F2(0.65f)
-                + ", " + F1(30f) + " m or " + F1(JlMaxTakeoffMeters) + " s");
+                + ", " + F1(30f) + " m or " + F1(40f) + " s");
             return true;
         }
 
@@ -196,7 +196,7 @@ namespace Altarex.Valheim.LivingCompanion
             away2.y = 0f;
             // When the attacker is almost on the same spot, the flat direction is degenerate, so
             // the companion backs straight off instead.
-            if (away2.sqrMagnitude < CloseScanCalmSeconds)
+            if (away2.sqrMagnitude < 0.1f)
                 away2 = -transform.forward;
             if (hurt)
             {
@@ -496,9 +496,9 @@ namespace Altarex.Valheim.LivingCompanion
         {
             if (body == null)
                 return;
-            // At most ShipApproachSamples characters are checked, and the scan stops at the first
+            // At most 12 characters are checked, and the scan stops at the first
             // one noticed.
-            for (int i = 0; i < nearbyCharacters.Count && i < ShipApproachSamples; i++)
+            for (int i = 0; i < nearbyCharacters.Count && i < 12; i++)
                 if (NoticeAttacker(nearbyCharacters[i]))
                     return;
         }
@@ -527,7 +527,7 @@ namespace Altarex.Valheim.LivingCompanion
             switch (step.Action)
             {
                 case DoorPassAction.Approach:
-                    MoveTo(dt, doorFront, JlArriveMeters, false);
+                    MoveTo(dt, doorFront, 0.9f, false);
                     body.Status = DoorTranslationDefaults.Text("door.status.approaching");
                     return true;
 
@@ -614,7 +614,7 @@ namespace Altarex.Valheim.LivingCompanion
                 return true;
             // When an episode window has passed since the last reset, the door and wait counts
             // start again.
-            if (now - doorEpisodeAt > JlFailedSeconds)
+            if (now - doorEpisodeAt > 60f)
             {
                 doorEpisodeAt = now;
                 doorsThisEpisode = 0;

@@ -615,7 +615,7 @@ namespace Altarex.Valheim.LivingCompanion
                     continue;
                 }
 
-                if (Flat(((Component)val2).transform.position - doorCenter).magnitude < SideStepSeconds)
+                if (Flat(((Component)val2).transform.position - doorCenter).magnitude < 1.6f)
                 {
                     frame.OccupantNearDoor = true;
                     break;
@@ -680,7 +680,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
 
             // Evaluation runs at most every 0.2 s. After a no-room result the next try is pushed
-            // out by JlRefusedSeconds.
+            // out by 10 s.
             if (now < yieldEvalAt)
             {
                 return false;
@@ -777,7 +777,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (num4 < 0)
             {
                 yieldStatus = DoorTranslationDefaults.Yield(Altarex.Valheim.LivingCompanion.Core.YieldBlock.NoRoom);
-                yieldEvalAt = now + JlRefusedSeconds;
+                yieldEvalAt = now + 10f;
                 allyYield.NoteNoRoom(now);
                 body.Status = yieldStatus;
                 CompanionDiagnostics.Record(body, "yield-noroom", "no safe footing among " + num3.ToString() + " candidates");
@@ -921,9 +921,9 @@ namespace Altarex.Valheim.LivingCompanion
                 vector2.y = ((Component)componentInParent).transform.position.y;
                 Vector3 vector3;
                 vector3 = Flat(me - vector2);
-                // Inside when within JlEndAtGoalMeters sideways of the pivot and within 1.2 m
+                // Inside when within 0.8 m sideways of the pivot and within 1.2 m
                 // along the door's axis.
-                if (Mathf.Abs(Vector3.Dot(vector3, Vector3.Cross(Vector3.up, vector))) <= JlEndAtGoalMeters && Mathf.Abs(Vector3.Dot(vector3, vector)) <= 1.2f)
+                if (Mathf.Abs(Vector3.Dot(vector3, Vector3.Cross(Vector3.up, vector))) <= 0.8f && Mathf.Abs(Vector3.Dot(vector3, vector)) <= 1.2f)
                 {
                     yieldInDoorway = true;
                     yieldDoorCenter = vector2;
@@ -952,23 +952,23 @@ namespace Altarex.Valheim.LivingCompanion
             float num2;
             num2 = from.y;
             // Four ground samples at 25, 50, 75 and 100 percent of the way. Each casts 2.2 m down
-            // from JlEndAtGoalMeters above the line.
+            // from 0.8 m above the line.
             for (int i = 1; i <= 4; i++)
             {
-                if (!Physics.Raycast(Vector3.Lerp(from, point, (float)i / 4f) + Vector3.up * JlEndAtGoalMeters, Vector3.down, out var hitInfo, 2.2f, num, QueryTriggerInteraction.Ignore))
+                if (!Physics.Raycast(Vector3.Lerp(from, point, (float)i / 4f) + Vector3.up * 0.8f, Vector3.down, out var hitInfo, 2.2f, num, QueryTriggerInteraction.Ignore))
                 {
                     return false;
                 }
 
                 // Rejects a normal with y below 0.75 (about 41 degrees), a step over
-                // NearKneeHeight between neighbouring samples, or more than 0.5 m of total rise or
+                // 0.4 m between neighbouring samples, or more than 0.5 m of total rise or
                 // drop.
-                if (hitInfo.normal.y < 0.75f || Mathf.Abs(hitInfo.point.y - num2) > NearKneeHeight || Mathf.Abs(hitInfo.point.y - from.y) > 0.5f)
+                if (hitInfo.normal.y < 0.75f || Mathf.Abs(hitInfo.point.y - num2) > 0.4f || Mathf.Abs(hitInfo.point.y - from.y) > 0.5f)
                 {
                     return false;
                 }
 
-                if (Floating.GetLiquidLevel(hitInfo.point, 0f, LiquidType.All) > hitInfo.point.y - CloseScanCalmSeconds)
+                if (Floating.GetLiquidLevel(hitInfo.point, 0f, LiquidType.All) > hitInfo.point.y - 0.1f)
                 {
                     return false;
                 }
@@ -991,9 +991,9 @@ namespace Altarex.Valheim.LivingCompanion
             // Terrain is excluded here, so the ground under the point does not block the capsule
             // or the sight line.
             int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece");
-            // Body room from 0.55 m to 1.45 m above the ground, with a radius of NearKneeHeight.
+            // Body room from 0.55 m to 1.45 m above the ground, with a radius of 0.4 m.
             if (Physics.CheckCapsule(point + Vector3.up * 0.55f,
-                                     point + Vector3.up * 1.45f, NearKneeHeight, mask, QueryTriggerInteraction.Ignore))
+                                     point + Vector3.up * 1.45f, 0.4f, mask, QueryTriggerInteraction.Ignore))
             {
                 return false;
             }

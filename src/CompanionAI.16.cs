@@ -69,8 +69,8 @@ public sealed partial class CompanionAI : BaseAI
         {
             AdvisorScanDrop();
             // Any fault drops the scan, so the next due scan starts over; the diagnostic is
-            // throttled to one per IdleWaitSeatCooldownSeconds.
-            if (now - advFaultAt > IdleWaitSeatCooldownSeconds)
+            // throttled to one per 60 s.
+            if (now - advFaultAt > 60d)
             {
                 advFaultAt = now;
                 CompanionDiagnostics.Record(body, "why-error", ex.GetType().Name);
@@ -298,7 +298,7 @@ public sealed partial class CompanionAI : BaseAI
         advPieces.Clear();
         try
         {
-            Piece.GetAllPiecesInRadius(center, JlMaxTakeoffMeters, advPieces);
+            Piece.GetAllPiecesInRadius(center, 40f, advPieces);
             // Pieces past AdvisorPieceBudget are never read in this scan.
             scan.Count = Math.Min(advPieces.Count, AdvisorPieceBudget);
             scan.PiecesRead = true;
@@ -608,7 +608,7 @@ public sealed partial class CompanionAI : BaseAI
             // The abort itself may throw; clearing the session then still ends the round.
             try { ForestryAbort(ForestryInterrupt.Gap, now); } catch (Exception) { forestrySession.Clear(); }
             // Backs off longer than the normal one-second check after a fault.
-            forestryNextCheck = now + IdleChooserJobFreshSeconds;
+            forestryNextCheck = now + 30d;
             return false;
         }
     }
@@ -672,7 +672,7 @@ public sealed partial class CompanionAI : BaseAI
             Held = IdleOtherHolds(IdleActivity.None),
             RoleChanged = body.Mode != forestryMode,
             Night = EnvMan.IsNight(),
-            CommanderFar = !live || UnityEngine.Vector3.Distance(transform.position, commander.transform.position) > GroupSceneMeters,
+            CommanderFar = !live || UnityEngine.Vector3.Distance(transform.position, commander.transform.position) > 45f,
             CommanderMoved = live
                 && ForestryRules.FollowCommanderMoved(forestryMode == CompanionMode.Follow,
                     commander.GetVelocity().magnitude, IdlePlanar(commander.transform.position, forestryCommanderAt)),

@@ -110,12 +110,12 @@ public sealed partial class CompanionAI
             forestryWalk.Reset();
         }
 
-        if (now - forestryStepStart > IdleChooserJobFreshSeconds)
+        if (now - forestryStepStart > 30d)
         {
             CompanionDiagnostics.Record(body, "forestry",
                 "gave up on " + CollectWorld.NameOf(nearest) + " at " + F1(nearest.transform.position.x)
                 + "," + F1(nearest.transform.position.z)
-                + ": not reached in " + IdleChooserJobFreshSeconds.ToString("0", CultureInfo.InvariantCulture) + " s");
+                + ": not reached in 30 s");
             forestryDrops.Remove(nearest);
             forestryTargetId = 0;
             ForestryPathFailed();
@@ -157,7 +157,7 @@ public sealed partial class CompanionAI
             return true;
         }
 
-        if (forestryWalk.Update(best, JlArriveMeters, now) == WorkApproachVerdict.GiveUp)
+        if (forestryWalk.Update(best, 0.9f, now) == WorkApproachVerdict.GiveUp)
         {
             forestryDrops.Remove(nearest); // unreachable from this stretch: another seed may be nearer
             forestryTargetId = 0;
@@ -165,7 +165,7 @@ public sealed partial class CompanionAI
         }
 
         // Up to three path failures are tolerated before this drop is given up.
-        if (Go(dt, nearest.transform.position, JlArriveMeters, true, null, false, GaitGoal.Task, false) || pathFailures < 3) return true;
+        if (Go(dt, nearest.transform.position, 0.9f, true, null, false, GaitGoal.Task, false) || pathFailures < 3) return true;
         ForestryPathFailed();
         forestryDrops.Remove(nearest);
         forestryTargetId = 0;
@@ -284,7 +284,7 @@ public sealed partial class CompanionAI
 
         // forestryStepStart is reset when a spot is chosen, so the time limit runs per spot.
         if (forestryWalk.Update(distance, 1.3f, now) == WorkApproachVerdict.GiveUp
-            || now - forestryStepStart > IdleChooserJobFreshSeconds)
+            || now - forestryStepStart > 30d)
         {
             ForestrySpotLost(slot, "not reached");
             return true;

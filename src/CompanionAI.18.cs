@@ -74,8 +74,8 @@ namespace Altarex.Valheim.LivingCompanion
                 {
                     idleSession.Clear();
                 }
-                // After an error, no start is tried for IdleChooserJobFreshSeconds.
-                idleNextCheck = now + IdleChooserJobFreshSeconds;
+                // After an error, no start is tried for 30 s.
+                idleNextCheck = now + 30d;
                 return false;
             }
         }
@@ -257,14 +257,14 @@ namespace Altarex.Valheim.LivingCompanion
 
             // The quiet timer only accumulates while every other claim on the body is absent and
             // no outside command has come for 90 s. A FollowHold role also needs the commander to
-            // have stood still for JlRefusedSeconds.
+            // have stood still for 10 s.
             bool others_start_first = facts.Ready
                 && role != IdleRole.None && !facts.Danger && !facts.Conversation
                 && !facts.Held && !facts.OrderOpen
                 // No outside command for 90 s.
                 && !facts.ChooserWorks && now - idleCommandAt >= 90.0
                 && (role != IdleRole.FollowHold
-                    || facts.CommanderStillSeconds >= JlRefusedSeconds);
+                    || facts.CommanderStillSeconds >= 10f);
             facts.QuietSeconds = idleQuietSeconds = idleQuiet.Update(now, others_start_first);
 
             // The gate runs before the surroundings scan, so the scan only happens once a start is
@@ -587,20 +587,20 @@ namespace Altarex.Valheim.LivingCompanion
                 bool seat_walk = kind == IdleActivity.Sit && place == IdleSitPlace.Seat;
                 // A seat walk that gives up close to the seat is not a failed
                 // wander; the body is close enough to sit from where it rests.
-                if (seat_walk && approach == WorkApproachVerdict.GiveUp && distance <= SideStepSeconds)
+                if (seat_walk && approach == WorkApproachVerdict.GiveUp && distance <= 1.6f)
                     idleSeatStalled = true;
-                // A seat walk counts as arrived when the body is within PlaybookJudgementSeconds,
-                // has stalled within SideStepSeconds, or the sit has already engaged. Other walks
+                // A seat walk counts as arrived when the body is within 0.6 m,
+                // has stalled within 1.6 m, or the sit has already engaged. Other walks
                 // take the approach verdict as it is.
                 facts.Arrived = seat_walk
-                    ? (distance <= PlaybookJudgementSeconds
-                        || (idleSeatStalled && distance <= SideStepSeconds)
+                    ? (distance <= 0.6f
+                        || (idleSeatStalled && distance <= 1.6f)
                         || (sit != null && sit.WaitEngaged))
                     : approach == WorkApproachVerdict.Arrived;
-                // A give-up only stalls a seat walk beyond SideStepSeconds. Losing the seat while
+                // A give-up only stalls a seat walk beyond 1.6 m. Losing the seat while
                 // walking stalls it unless it has already arrived.
                 facts.Stalled = (approach == WorkApproachVerdict.GiveUp && !facts.Arrived
-                        && (!seat_walk || distance > SideStepSeconds))
+                        && (!seat_walk || distance > 1.6f))
                     || (seat_repath && !facts.Arrived);
             }
 
@@ -661,7 +661,7 @@ namespace Altarex.Valheim.LivingCompanion
             navigationFailureReported = false;
             StopMoving();
             if (kind == IdleActivity.Sit && place == IdleSitPlace.Seat
-                && remaining <= SideStepSeconds)
+                && remaining <= 1.6f)
             {
                 // Close enough to the seat: sit from here rather than failing
                 // the wander.

@@ -38,9 +38,9 @@ namespace Altarex.Valheim.LivingCompanion
             if (idleHaveTarget && idleSpots != null && kind == IdleActivity.Look)
             {
                 // Only Look trips mark a spot visited. A completed look keeps it for
-                // AdvisorFullFactsFreshSeconds, any other end for 600 s.
+                // 300 s, any other end for 600 s.
                 idleSpots.NoteVisited(in idleTarget, now,
-                    end == IdleEnd.Done ? AdvisorFullFactsFreshSeconds : 600d);
+                    end == IdleEnd.Done ? 300d : 600d);
             }
             idleState.NoteEnded(kind, end, why, now, IdleSettings.PauseSeconds);
             CompanionDiagnostics.Record(body, "idle", "end " + kind + " " + end
@@ -252,13 +252,13 @@ namespace Altarex.Valheim.LivingCompanion
                     CookRight = cookRight,
                     Spendable = item =>
                     {
-                        // Sums, over verified Take chests within JlMaxTakeoffMeters, what each
+                        // Sums, over verified Take chests within 40 m, what each
                         // holds above its reserve. Example: 30 held with reserve 10 gives 20; 5
                         // held with reserve 10 gives 0; a negative reserve counts as 0.
                         long s = 0;
                         foreach (var c in take)
                         {
-                            if (c.Verified && c.Distance <= JlMaxTakeoffMeters
+                            if (c.Verified && c.Distance <= 40f
                                 && c.Items.TryGetValue(item, out int have))
                             {
                                 s += Math.Max(0, have - Math.Max(0, c.Reserve));
@@ -586,9 +586,9 @@ namespace Altarex.Valheim.LivingCompanion
             if (!MvCatchUpPoint(commander, out Vector3 safePoint))
             {
                 MvCatchUpLog(now, CatchUpReason.NoSafePoint);
-                // Backdates the last catch-up so the next evaluation sees JlFailedSeconds −
-                // JlRefusedSeconds seconds already elapsed rather than zero.
-                mvCatchAt = now - JlFailedSeconds + JlRefusedSeconds;
+                // Backdates the last catch-up so the next evaluation sees 60 − 10 = 50
+                // seconds already elapsed rather than zero.
+                mvCatchAt = now - 60f + 10f;
                 return false;
             }
             Vector3 facing = commander.transform.position - safePoint;

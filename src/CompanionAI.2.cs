@@ -270,9 +270,9 @@ namespace Altarex.Valheim.LivingCompanion
                 float fromMe = Vector3.Distance(
                     commander.transform.position, home);
                 float wayHome = Vector3.Distance(transform.position, home);
-                // Both the commander and the companion must be within JlMaxTakeoffMeters of home.
-                if (fromMe > JlMaxTakeoffMeters
-                    || wayHome > JlMaxTakeoffMeters)
+                // Both the commander and the companion must be within 40 m of home.
+                if (fromMe > 40f
+                    || wayHome > 40f)
                 {
                     return false;
                 }
@@ -631,9 +631,9 @@ namespace Altarex.Valheim.LivingCompanion
                 }
 
                 target = new Vector3(answer.X, floor, answer.Z);
-                // The stop distance is never raised, only capped at PlaybookJudgementSeconds.
+                // The stop distance is never raised, only capped at 0.6 m.
                 stopDistance = Math.Min(stopDistance,
-                    PlaybookJudgementSeconds);
+                    0.6f);
                 // A shortened walk is not held. The caller walks on to the changed target.
                 return false;
             }
@@ -769,8 +769,8 @@ namespace Altarex.Valheim.LivingCompanion
 
         internal bool DungeonWalkRecent
         {
-            // Recent means within JlEndAtGoalMeters seconds of the last dungeon walk or step call.
-            get { return Time.time - dungeonWalkAt < JlEndAtGoalMeters; }
+            // Recent means within 0.8 s of the last dungeon walk or step call.
+            get { return Time.time - dungeonWalkAt < 0.8f; }
         }
 
         internal bool DungeonWalk(float dt, Vector3 target, float stop,
@@ -850,13 +850,13 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 ThreatEstimate estimate = EstimateThreat(threat);
                 // Each hit counts as at least 1; an invalid estimate gives 99. The result is
-                // clamped between CloseScanCalmSeconds and 99: with 120 health and a high of 30 it
+                // clamped between 0.1 and 99: with 120 health and a high of 30 it
                 // is 4.
                 float perHit = estimate.Valid
                     ? Math.Max(1f, estimate.High) : 0f;
                 return perHit <= 0f
                     ? 99f
-                    : Math.Max(CloseScanCalmSeconds,
+                    : Math.Max(0.1f,
                         Math.Min(99f, body.GetHealth() / perHit));
             }
             catch (Exception)
@@ -943,9 +943,9 @@ namespace Altarex.Valheim.LivingCompanion
             // same second do not inflate the count that PathCost receives.
             if (!dungeonNoRoute.TryGetValue(key, out NoRouteLook look))
             {
-                // The no-route record is emptied wholesale once it grows past ShipMaxCells
+                // The no-route record is emptied wholesale once it grows past 256
                 // entries, which also forgets every cell's failure history.
-                if (dungeonNoRoute.Count > ShipMaxCells)
+                if (dungeonNoRoute.Count > 256)
                 {
                     dungeonNoRoute.Clear();
                 }

@@ -92,8 +92,8 @@ namespace Altarex.Valheim.LivingCompanion
             polishSlopeAt = now;
             RaycastHit hit;
             polishSlope = Physics.Raycast(
-                transform.position + Vector3.up * PlaybookJudgementSeconds, Vector3.down,
-                out hit, AreaHeldNoteSeconds,
+                transform.position + Vector3.up * 0.6f, Vector3.down,
+                out hit, 2.5f,
                 LayerMask.GetMask(
                     "Default", "static_solid", "Default_small", "piece", "terrain"),
                 QueryTriggerInteraction.Ignore)
@@ -353,7 +353,7 @@ namespace Altarex.Valheim.LivingCompanion
                             polishCorners[i].x, polishCorners[i].z);
                     }
                     bool talk = polishHaveCourse && old.Valid
-                                && facts.OffPath <= SideStepSeconds
+                                && facts.OffPath <= 1.6f
                                 && stuckLadder.Level != StuckStep.Repath;
                     if (MovementReplanRules.AcceptNew(
                             remaining, sameGoal, talk, newLength, true, 0f))
@@ -398,7 +398,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (steer.Done)
             {
                 if (MovementPathRules.Distance2(pos.x, pos.z, routeGoal.x, routeGoal.z)
-                    <= arrival + JlEndAtGoalMeters)
+                    <= arrival + 0.8f)
                 {
                     base.StopMoving();
                     return true;
@@ -410,7 +410,7 @@ namespace Altarex.Valheim.LivingCompanion
                 ZoneSystem zs = ZoneSystem.instance;
                 float tailY;
                 if (zs != null && zs.GetSolidHeight(routeGoal, out tailY, 1000)
-                    && tailY > zs.m_waterLevel + CloseScanCalmSeconds && tail.sqrMagnitude > 0.0004f
+                    && tailY > zs.m_waterLevel + 0.1f && tail.sqrMagnitude > 0.0004f
                     && !Physics.Raycast(body.GetCenterPoint(), tail.normalized,
                         Math.Min(tail.magnitude, 2f), MvStraightBlockMask,
                         QueryTriggerInteraction.Ignore)
@@ -542,13 +542,13 @@ namespace Altarex.Valheim.LivingCompanion
                     float sideX, sideZ;
                     StuckLadder.SideStepPoint(
                         pos.x, pos.z, steer.DirX, steer.DirZ, stuckLadder.SideSign,
-                        JlArriveMeters, out sideX, out sideZ);
+                        0.9f, out sideX, out sideZ);
                     Vector3 sidePoint;
                     if (YieldPointSafe(pos, sideX, sideZ, out sidePoint))
                     {
                         polishSidePoint = sidePoint;
                         polishSideActive = true;
-                        polishSideUntil = Time.time + JlArriveMeters;
+                        polishSideUntil = Time.time + 0.9f;
                     }
                     break;
                 case StuckStep.Repath:
@@ -570,7 +570,7 @@ namespace Altarex.Valheim.LivingCompanion
                     {
                         polishAltGoal = altPoint;
                         polishAltActive = true;
-                        polishSideUntil = Time.time + SideStepSeconds;
+                        polishSideUntil = Time.time + 1.6f;
                         polishCourse.Clear();
                         polishHaveCourse = false;
                         polishReplanAt = -1000f;
@@ -771,7 +771,7 @@ namespace Altarex.Valheim.LivingCompanion
         {
             float g = Game.m_moveStaminaRate > 0f ? Game.m_moveStaminaRate : 1f;
             return (float.IsNaN(NativeStaminaPricing.EncumberedDrain)
-                        ? JlRefusedSeconds : NativeStaminaPricing.EncumberedDrain) * g;
+                        ? 10f : NativeStaminaPricing.EncumberedDrain) * g;
         }
 
         /// <summary>The reason suffix for swim wording when carrying too much.</summary>
@@ -829,7 +829,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 Vector3 d = Quaternion.Euler(0f, i * 360f / 16f, 0f)
                             * Vector3.forward;
-                for (float t = 0f; t <= JlMaxTakeoffMeters && (float.IsNaN(nearest) || t < nearest); t += 2f)
+                for (float t = 0f; t <= 40f && (float.IsNaN(nearest) || t < nearest); t += 2f)
                 {
                     float liquid;
                     if (!MvDepthAt(p.x + d.x * t, p.z + d.z * t, out _, out _, out liquid, false))

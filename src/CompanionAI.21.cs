@@ -260,7 +260,7 @@ namespace Altarex.Valheim.LivingCompanion {
     float MvPathWidth(Vector3 pos, Vector3 heading, int mask) {
       // This is the heading turned 90 degrees clockwise seen from above, so +side is the right.
       Vector3 side = new Vector3(heading.z, 0f, -heading.x);
-      Vector3 aim = pos + heading * PlaybookJudgementSeconds;
+      Vector3 aim = pos + heading * 0.6f;
       float left = 0f, right = 0f;
       // The probes sit at 0.45, 0.9 and 1.35 m, with 1.36 as the bound to absorb float drift. The
       // first missing ground ends that side.
@@ -392,8 +392,8 @@ namespace Altarex.Valheim.LivingCompanion {
         if (n >= mvIds.Length) { break; }
         if (c == null || c == body || c.IsDead()) { continue; }
         if (!(c is CompanionHumanoid mate) || mate.Mode != CompanionMode.Follow || mate.Commander != body.Commander) { continue; }
-        // Mates beyond takeoff range are left out of the formation.
-        if (Flat(c.transform.position - transform.position).magnitude > JlMaxTakeoffMeters) { continue; }
+        // Mates beyond 40 m are left out of the formation.
+        if (Flat(c.transform.position - transform.position).magnitude > 40f) { continue; }
         CompanionAI ai = c.GetComponent<CompanionAI>();
         if (ai != null) { mvMates.Add(ai); }
         mvIds[n++] = MvIdOf(c);

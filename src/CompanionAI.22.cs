@@ -261,14 +261,14 @@ public sealed partial class CompanionAI
 		}
 		if (!MvAnalyze(position2))
 		{
-			mvProbeAt = time + AreaHeldNoteSeconds;
+			mvProbeAt = time + 2.5f;
 			return false;
 		}
 		// Even a long dry path is kept while it stays within twice the swim route plus 20 m. For
 		// example, a 30 m swim route loses to any dry path up to 80 m.
 		if (flag && MvLength(mvDryCorners) <= MvLength(mvCorners) * 2f + 20f)
 		{
-			mvProbeAt = time + AreaHeldNoteSeconds;
+			mvProbeAt = time + 2.5f;
 			return false;
 		}
 		Altarex.Valheim.LivingCompanion.Core.WaterCrossInput input = new Altarex.Valheim.LivingCompanion.Core.WaterCrossInput
@@ -282,12 +282,12 @@ public sealed partial class CompanionAI
 		mvDecision = MovementWaterRules.Decide(in input);
 		if (mvDecision.Verdict == WaterCrossVerdict.NotFinite || mvDecision.Verdict == WaterCrossVerdict.TooFar || mvRoute.RunEndsRoute)
 		{
-			mvProbeAt = time + AreaHeldNoteSeconds;
+			mvProbeAt = time + 2.5f;
 			return false;
 		}
 		if (MvSwimSerpentNear(position, position2))
 		{
-			mvProbeAt = time + AreaHeldNoteSeconds;
+			mvProbeAt = time + 2.5f;
 			CompanionDiagnostics.Record(body, "water-plan", "refused: a sea serpent within " + F1(70f) + " m");
 			return false;
 		}
@@ -416,7 +416,7 @@ public sealed partial class CompanionAI
 		Vector3 vector = Flat(commander.transform.position - position);
 		float magnitude = vector.magnitude;
 		// The plan also ends if the companion went into the water and is now out of it again.
-		if (now - mvPlanAt > JlFailedSeconds || magnitude < 4f || (mvEnteredWater && !body.IsSwimming()))
+		if (now - mvPlanAt > 60f || magnitude < 4f || (mvEnteredWater && !body.IsSwimming()))
 		{
 			MvPlanEnd("done");
 			return false;
@@ -484,17 +484,17 @@ public sealed partial class CompanionAI
 				{
 					mvWaitSince = now;
 				}
-				if (now - mvWaitSince > BiomeTellSeconds)
+				if (now - mvWaitSince > 120f)
 				{
 					MvPlanEnd("wait cap");
 					return false;
 				}
 				// Refreshing the plan stamp while waiting keeps the wait from counting toward
-				// JlFailedSeconds. The wait has its own cap above.
+				// the 60 s plan limit. The wait has its own cap above.
 				mvPlanAt = now;
-				// The companion walks to the entry only while farther than AreaHeldNoteSeconds;
+				// The companion walks to the entry only while farther than 2.5 m;
 				// otherwise it stands and recovers.
-				if (magnitude2 > AreaHeldNoteSeconds)
+				if (magnitude2 > 2.5f)
 				{
 					Go(dt, mvEntry, 1.2f, false, null, false, GaitGoal.Follow, false);
 				}
@@ -508,7 +508,7 @@ public sealed partial class CompanionAI
 		if (!mvAtEntry && magnitude2 > 1f)
 		{
 			body.Status = MvText("move.water.swim", "Переплываю к тебе: выносливости хватает", "Swimming across to you: the stamina is enough");
-			Go(dt, mvEntry, JlEndAtGoalMeters, false, null, false, GaitGoal.Follow, false);
+			Go(dt, mvEntry, 0.8f, false, null, false, GaitGoal.Follow, false);
 			return true;
 		}
 		mvAtEntry = true;
@@ -640,7 +640,7 @@ public sealed partial class CompanionAI
 		mvBankCount = n;
 		// If the best bank would not leave a stamina reserve, the choice is rerun with a zero
 		// argument. The first pick stands when that finds nothing.
-		int num3 = MovementWaterRules.ChooseBank(mvBanks, n, PlaybookJudgementSeconds);
+		int num3 = MovementWaterRules.ChooseBank(mvBanks, n, MovementWaterRules.GoalWeight);
 		if (num3 >= 0 && !MovementWaterRules.BankKeepsReserve(mvBanks[num3].SwimDistance, body.m_swimSpeed, body.Stamina, body.GetMaxStamina(), MvPlanDrain()))
 		{
 			int num4 = MovementWaterRules.ChooseBank(mvBanks, n, 0f);
@@ -733,12 +733,12 @@ public sealed partial class CompanionAI
 	{
 		float result = 0f;
 		// Walks back from the takeoff in 0.5 m steps up to 4 m. It returns the last step that was
-		// loaded, shallow enough and within NearKneeHeight of the takeoff height. If 0.5 and 1.0
+		// loaded, shallow enough and within 0.4 m of the takeoff height. If 0.5 and 1.0
 		// pass and 1.5 is too deep, it returns 1.0. It returns 0 if the first step fails.
 		for (float num = 0.5f; num <= 4f; num += 0.5f)
 		{
 			Vector3 vector = takeoff - dir * num;
-			if (!MvDepthAt(vector.x, vector.z, out var ground, out var _, out var depth) || depth > threshold || Mathf.Abs(ground - takeoff.y) > NearKneeHeight)
+			if (!MvDepthAt(vector.x, vector.z, out var ground, out var _, out var depth) || depth > threshold || Mathf.Abs(ground - takeoff.y) > 0.4f)
 			{
 				break;
 			}

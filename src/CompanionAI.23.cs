@@ -31,7 +31,7 @@ namespace Altarex.Valheim.LivingCompanion
                     // The run-up starts 2.4 m behind the takeoff point. Running is set only on
                     // arrival, so the companion does not walk back again.
                     Vector3 vector2 = this.mvJumpTakeoff - this.mvJumpDir * 2.4f;
-                    if (CompanionAI.Flat(vector2 - position).magnitude > JlEndAtGoalMeters)
+                    if (CompanionAI.Flat(vector2 - position).magnitude > 0.8f)
                     {
                         this.Go(dt, vector2, 0.5f, false, null, false, GaitGoal.Follow, false);
                         return true;
@@ -62,10 +62,10 @@ namespace Altarex.Valheim.LivingCompanion
             if ((this.body.IsOnGround() && now - this.mvJumpAirAt > 0.25f) || now - this.mvJumpAirAt > 2.2f || (this.mvJumpEntry && this.body.IsSwimming() && now - this.mvJumpAirAt > 0.3f))
             {
                 // Success is measured along the jump direction from the takeoff point. A ledge hop
-                // needs JlEndAtGoalMeters, a water entry needs 1.5 m, and a gap needs its width
+                // needs 0.8 m, a water entry needs 1.5 m, and a gap needs its width
                 // plus 0.2 m. For example, a 2 m gap counts only if the companion lands at least
                 // 2.2 m along.
-                bool ok = this.mvJumpLedge ? num >= JlEndAtGoalMeters : this.mvJumpEntry ? num >= 1.5f : num >= this.mvJumpGap + 0.2f;
+                bool ok = this.mvJumpLedge ? num >= 0.8f : this.mvJumpEntry ? num >= 1.5f : num >= this.mvJumpGap + 0.2f;
                 // A water entry succeeds only if it ends swimming; every other jump fails if it
                 // ends swimming, however far it went.
                 this.MvJumpEnd((this.mvJumpEntry ? this.body.IsSwimming() : !this.body.IsSwimming()) && ok, "along=" + CompanionAI.F1(num));
@@ -277,7 +277,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 probe.TopDepth = num;
                 float feetY = feet.y;
-                probe.Land1 = MvHeightAt(vector + dir * JlEndAtGoalMeters, probe.Height, feetY, mask);
+                probe.Land1 = MvHeightAt(vector + dir * 0.8f, probe.Height, feetY, mask);
                 probe.Land2 = MvHeightAt(vector + dir * 1.5f, probe.Height, feetY, mask);
                 probe.Land3 = MvHeightAt(vector + dir * 2.2f, probe.Height, feetY, mask);
                 // FarAhead is infinite when something stands within 3.2 m ahead at 0.6 m above the
@@ -285,7 +285,7 @@ namespace Altarex.Valheim.LivingCompanion
                 probe.FarAhead = (Physics.Raycast(raycastHit2.point + Vector3.up * 0.6f, dir, 3.2f, mask, QueryTriggerInteraction.Ignore) ? float.PositiveInfinity : MvHeightAt(vector + dir * 3f, probe.Height, feetY, mask));
                 // A hazard is water or other liquid within 0.1 m of the top, lava, or a fire area.
                 probe.Hazard = (Floating.GetLiquidLevel(raycastHit2.point, 0f, LiquidType.All) > raycastHit2.point.y - 0.1f || (ZoneSystem.instance != null && ZoneSystem.instance.IsLava(raycastHit2.point, false)) || EffectArea.IsPointInsideArea(raycastHit2.point, EffectArea.Type.Fire, 0f) != null);
-                probe.HeadroomClear = !Physics.CheckCapsule(raycastHit2.point + Vector3.up * 0.55f, raycastHit2.point + Vector3.up * 1.45f, NearKneeHeight, mask, QueryTriggerInteraction.Ignore);
+                probe.HeadroomClear = !Physics.CheckCapsule(raycastHit2.point + Vector3.up * 0.55f, raycastHit2.point + Vector3.up * 1.45f, 0.4f, mask, QueryTriggerInteraction.Ignore);
             }
             else
             {
@@ -342,7 +342,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (now < obsGoNextAt || obsPhase != ObsPhase.None) return;
             // The throttle advances before the door check, so calls a door already handles still
             // use up the interval.
-            obsGoNextAt = now + JlRefusedSeconds;
+            obsGoNextAt = now + 10f;
             if (ObstacleDoorOwnsRoute(now)) return;
             Vector3 delta = target - base.transform.position;
             delta.y = 0f;
@@ -493,7 +493,7 @@ namespace Altarex.Valheim.LivingCompanion
                 Gravity = Mathf.Abs(Physics.gravity.y),
                 JumpSkill01 = body.GetSkillFactor(Skills.SkillType.Jump),
                 HorizontalSpeed = body.m_speed * (1f + body.GetEquipmentMovementModifier()),
-                BodyRadius = NearKneeHeight,
+                BodyRadius = 0.4f,
                 Stamina = body.Stamina,
                 MaxStamina = body.GetMaxStamina(),
                 StaminaCost = float.IsNaN(cost) ? float.NaN : cost,
@@ -559,7 +559,7 @@ namespace Altarex.Valheim.LivingCompanion
                     obsBreakWhy = situation.ExecutorAccepts ? "" : (ObsEnglish ? "a tree is felled only while I follow you (fall-zone safety)"
                         : "дерево рублю только когда иду за тобой (безопасность падения)");
                 }
-                situation.StaminaForWork = body.Stamina >= body.GetMaxStamina() * NearKneeHeight;
+                situation.StaminaForWork = body.Stamina >= body.GetMaxStamina() * 0.4f;
                 float zone = 18.5f;
                 // Only trees need a fall zone: no built piece may be within 18.5 m of the near
                 // point.

@@ -197,8 +197,8 @@ public sealed partial class CompanionAI : BaseAI
                 break;
             }
             case ObsPhase.Charge: {
-                bool atTakeoff = -along <= obsPlan.TakeoffDistance + CloseScanCalmSeconds
-                    && (horizontalSpeed >= body.m_speed * PlaybookJudgementSeconds || now - obsPhaseStart > JlArriveMeters || !obsProbe.RunUpClear);
+                bool atTakeoff = -along <= obsPlan.TakeoffDistance + 0.1f
+                    && (horizontalSpeed >= body.m_speed * 0.6f || now - obsPhaseStart > 0.9f || !obsProbe.RunUpClear);
                 // Two seconds in the charge without reaching takeoff aborts the jump.
                 if (atTakeoff || now - obsPhaseStart > 2f) {
                     if (!atTakeoff) { ObstacleAbortJump("no takeoff in time"); return false; }
@@ -249,7 +249,7 @@ public sealed partial class CompanionAI : BaseAI
         float fell = obsStart.y - transform.position.y;
         // Both a minimum fall and ground contact are needed, so a pause at the edge does not count
         // as down.
-        bool down = fell >= Mathf.Max(NearKneeHeight, obsDropDepth * PlaybookJudgementSeconds) && body.IsOnGround();
+        bool down = fell >= Mathf.Max(0.4f, obsDropDepth * 0.6f) && body.IsOnGround();
         // Four seconds without getting down ends the descent.
         if (down || now - obsPhaseStart > 4f) {
             CompanionDiagnostics.Record(body, "obstacle-drop-end",

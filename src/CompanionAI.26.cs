@@ -56,7 +56,7 @@ namespace Altarex.Valheim.LivingCompanion
                 open[i] = HarvestStandRules.StandHeightOk(standY, anchor.y)
                     && !Physics.CheckCapsule(
                         probe + Vector3.up * 0.55f, probe + Vector3.up * 1.45f,
-                        NearKneeHeight, RockSolidMask, QueryTriggerInteraction.Ignore)
+                        0.4f, RockSolidMask, QueryTriggerInteraction.Ignore)
                     && Floating.GetLiquidLevel(probe, 0f, LiquidType.All)
                         < standY - 0.05f
                     && HavePath(probe);
@@ -331,7 +331,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (step == FieldShelterStep.Working)
             {
                 if (needMove)
-                    Go(dt, point, SideStepSeconds, true,
+                    Go(dt, point, 1.6f, true,
                         CompanionMode.Build, false, GaitGoal.Task, false);
                 else
                     StopMoving();

@@ -101,10 +101,10 @@ public sealed partial class CompanionAI : BaseAI {
     }
 
     public bool OnRigidBody(float x, float z, float height) {
-      // The ray starts JlMaxTakeoffMeters above the given height and runs down for BiomeZoneRange.
+      // The ray starts 40 m above the given height and runs down for 80 m.
       // True only when the first collider hit belongs to a rigidbody.
-      return Physics.Raycast(new Vector3(x, height + JlMaxTakeoffMeters, z),
-          Vector3.down, out RaycastHit hit, BiomeZoneRange,
+      return Physics.Raycast(new Vector3(x, height + 40f, z),
+          Vector3.down, out RaycastHit hit, 80f,
           CompanionAI.ShipGroundMask, QueryTriggerInteraction.Ignore)
           && hit.collider.attachedRigidbody != null;
     }

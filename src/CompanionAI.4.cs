@@ -49,7 +49,7 @@ namespace Altarex.Valheim.LivingCompanion {
 
         /// <summary>
         /// True when at least one chest near home may receive this prefab. The chest needs deposit
-        /// rights, must be usable, must allow the item, and must lie within JlMaxTakeoffMeters
+        /// rights, must be usable, must allow the item, and must lie within 40 m
         /// horizontally of home.
         /// </summary>
         private static bool AutoWorkChest(CompanionEconomy economy, List<HaulChest> chests, string prefab,
@@ -60,7 +60,7 @@ namespace Altarex.Valheim.LivingCompanion {
                 if (!point.Finite) continue;
                 float dx = point.X - home.x;
                 float dz = point.Z - home.z;
-                if (Mathf.Sqrt(dx * dx + dz * dz) <= JlMaxTakeoffMeters) return true;
+                if (Mathf.Sqrt(dx * dx + dz * dz) <= 40f) return true;
             }
             return false;
         }
@@ -218,9 +218,9 @@ namespace Altarex.Valheim.LivingCompanion {
             CompanionSmelter smelter = GetComponent<CompanionSmelter>();
             IReadOnlyList<ProgressionContainer> chests = economy.ChainContainers(out bool stock, home);
             Inventory inventory = body.GetInventory();
-            // The work radius never exceeds JlMaxTakeoffMeters, the same limit the chest checks
+            // The work radius never exceeds 40 m, the same limit the chest checks
             // use.
-            float radius = Math.Min(AutoWorkSettings.WorkRadius, JlMaxTakeoffMeters);
+            float radius = Math.Min(AutoWorkSettings.WorkRadius, 40f);
             var fires = new List<FireReading>();
             var fireAdrift = new List<string>();
             CompanionBaseKeeper.ReadFires(home, radius, fires, autoFires, body, fireAdrift);
@@ -341,7 +341,7 @@ namespace Altarex.Valheim.LivingCompanion {
         }
 
         /// <summary>
-        /// A chest counts only if it is verified, lies within JlMaxTakeoffMeters, and holds more
+        /// A chest counts only if it is verified, lies within 40 m, and holds more
         /// than its reserve, with a negative reserve read as zero. Example: reserve 1 and one
         /// hammer gives false.
         /// </summary>
@@ -349,7 +349,7 @@ namespace Altarex.Valheim.LivingCompanion {
             CompanionEconomy economy = GetComponent<CompanionEconomy>();
             if (economy == null) return false;
             foreach (ProgressionContainer c in economy.ChainContainers(out _, home))
-                if (c.Verified && c.Distance <= JlMaxTakeoffMeters &&
+                if (c.Verified && c.Distance <= 40f &&
                     c.Items.TryGetValue(item, out int n) && n > Math.Max(0, c.Reserve)) return true;
             return false;
         }

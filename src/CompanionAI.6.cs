@@ -143,7 +143,7 @@ private bool UpdateExecutor(float dt)
     }
     if (think <= 0f)
     {
-        think = NearKneeHeight;
+        think = 0.4f;
         personality = dialogue?.PlanningPolicy ?? Core.PersonalityPlanningPolicy.Default;
         long observeMark = PerfProbe.Begin(Core.PerfCategory.Perception);
         ObserveNearby();
@@ -921,9 +921,9 @@ private bool UpdateExecutor(float dt)
         if (needs.RequiresShelter && m_nview.GetZDO().GetBool("lc_has_home", false))
         {
             Vector3 home = m_nview.GetZDO().GetVec3("lc_home", transform.position);
-            // The home is only walked to when it is more than 2 m away and within JlFailedSeconds.
+            // The home is only walked to when it is more than 2 m away and within 60 m.
             if (Vector3.Distance(transform.position, home) > 2f &&
-                Vector3.Distance(transform.position, home) <= JlFailedSeconds)
+                Vector3.Distance(transform.position, home) <= 60f)
             {
                 body.Survival.SetResting(false);
                 body.Status += PluginText.T("ai.returning_to_the_known_home_point");
@@ -1136,7 +1136,7 @@ private bool UpdateExecutor(float dt)
         // The scan is re-run only when no item is held and the timer has elapsed.
         if (loose == null && collectThink <= 0f)
         {
-            collectThink = NearKneeHeight;
+            collectThink = 0.4f;
             loose = ObserveLooseItems(null);
         }
         if (loose == null && collectLimited)
@@ -1201,7 +1201,7 @@ private bool UpdateExecutor(float dt)
         holdingFollowPosition = nearGate.Settled;
         if (!holdingFollowPosition) mvFollowHoldPrev = false;
     }
-    if (!holdingFollowPosition && Vector3.Distance(transform.position, followGoal) > JlEndAtGoalMeters)
+    if (!holdingFollowPosition && Vector3.Distance(transform.position, followGoal) > 0.8f)
     {
         bool sprint = polished ? polishedSprint : Core.RuntimePolicyRules.CanSprint(
             body.Stamina, body.GetMaxStamina(),
@@ -1211,7 +1211,7 @@ private bool UpdateExecutor(float dt)
             : PluginText.T("ai.following_beside_and_behind_you_along_an");
         if (followActivityStatus.Length != 0)
             body.Status += "; " + followActivityStatus;
-        Go(dt, followGoal, JlEndAtGoalMeters, false, null, sprint, Core.GaitGoal.Follow);
+        Go(dt, followGoal, 0.8f, false, null, sprint, Core.GaitGoal.Follow);
     }
     else
     {

@@ -202,11 +202,11 @@ namespace Altarex.Valheim.LivingCompanion
             if (loose != null
                 && (!FollowingTargetAllowed(commander, loose.transform.position) || !CanCollectWholeStack(loose)))
                 loose = null;
-            // Scans are throttled: after each scan the next waits NearKneeHeight seconds, but only
+            // Scans are throttled: after each scan the next waits 0.4 s, but only
             // while no item is held.
             if (loose == null && collectThink <= 0f)
             {
-                collectThink = NearKneeHeight;
+                collectThink = 0.4f;
                 loose = ObserveLooseItems(commander);
             }
             if (loose == null)
@@ -242,7 +242,7 @@ namespace Altarex.Valheim.LivingCompanion
         /// ZDO with a ready, error-free, unlocked state. TargetInSavedArea is checked against the
         /// saved area only in Forage mode with requireTargetInArea set; Collect mode, modes without
         /// a fixed area, and callers that waive the area all pass. ThinkFresh needs a finite think
-        /// value in (0, NearKneeHeight].
+        /// value in (0, 0.4].
         /// </summary>
         private ForageWeatherInput BuildForageWeatherInput(Vector3 target, bool requireTargetInArea)
         {
@@ -277,7 +277,7 @@ namespace Altarex.Valheim.LivingCompanion
                 Blocking = body.IsBlocking(),
                 ThreatVisible = observedEnemies != 0 || enemy != null || defenseThreat != null,
                 PerceptionLimited = perceptionLimited,
-                ThinkFresh = SurvivalRules.Finite(think) && think > 0f && think <= NearKneeHeight,
+                ThinkFresh = SurvivalRules.Finite(think) && think > 0f && think <= 0.4f,
                 SecondsSinceHit = Time.time - recentAttackTime,
                 RecentActualDamage = recentActualDamage,
                 Health = body.GetHealth(),
@@ -367,7 +367,7 @@ namespace Altarex.Valheim.LivingCompanion
         private bool KnownHitThreatensRemainingHealth(Character threat)
         {
             float hit = threatDamage.Known(threat.GetInstanceID(), Time.time);
-            if (Time.time - recentAttackTime < JlRefusedSeconds)
+            if (Time.time - recentAttackTime < 10f)
                 hit = Math.Max(hit, recentActualDamage);
             return RuntimePolicyRules.ObservedHitThreatensRemainingHealth(body.GetHealth(), hit);
         }
@@ -599,12 +599,12 @@ namespace Altarex.Valheim.LivingCompanion
 
         /// <summary>
         /// Recent actual damage counts only when it came from this same threat within
-        /// JlRefusedSeconds.
+        /// 10 s.
         /// </summary>
         private float KnownHit(Character threat)
         {
             float hit = threatDamage.Known(threat.GetInstanceID(), Time.time);
-            if (Time.time - recentAttackTime < JlRefusedSeconds && recentAttacker == threat)
+            if (Time.time - recentAttackTime < 10f && recentAttacker == threat)
                 hit = Math.Max(hit, recentActualDamage);
             return hit;
         }

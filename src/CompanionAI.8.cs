@@ -84,7 +84,7 @@ namespace Altarex.Valheim.LivingCompanion
             // active native attack to interrupt it.
             if (evading && evasionSource == target
                 && Time.time < evasionUntil
-                && Vector3.Distance(transform.position, evasionTarget) > NearKneeHeight
+                && Vector3.Distance(transform.position, evasionTarget) > 0.4f
                 && Vector3.Dot(evasionTarget - transform.position,
                     awayFromThreat) >= 0f)
             {
@@ -188,7 +188,7 @@ namespace Altarex.Valheim.LivingCompanion
                 direction.y = 0f;
                 // A target standing on the companion gives no usable horizontal direction, so
                 // backwards stands in.
-                if (direction.sqrMagnitude < CloseScanCalmSeconds) direction = -transform.forward;
+                if (direction.sqrMagnitude < 0.1f) direction = -transform.forward;
                 // Boss threats use the boss escape direction. findStart is always false for them,
                 // so planned roll headings are skipped.
                 if (bossThreat) direction = bossNearest;
@@ -336,13 +336,13 @@ namespace Altarex.Valheim.LivingCompanion
             // block management.
             if (bossThreat && BossBlockStep(target, true)) return true;
             // Before the parry moment the block stays lowered. Its raise is armed for the window
-            // from parryRaiseAt to parryRaiseAt plus PlaybookJudgementSeconds.
+            // from parryRaiseAt to parryRaiseAt plus 0.6 s.
             if (parryPending && parryTarget == target
                 && Time.time < parryRaiseAt)
             {
                 body.SetDefending(false, 0f);
                 body.ArmBlockRaise(parryRaiseAt,
-                    parryRaiseAt + PlaybookJudgementSeconds);
+                    parryRaiseAt + 0.6f);
                 body.Status = PluginText.F("ai.waiting_for_the_exact_moment_to_parry_raising",
                     F2(parryRaiseAt - Time.time));
                 return true;
@@ -399,7 +399,7 @@ namespace Altarex.Valheim.LivingCompanion
         /// <summary>
         /// coversImpact grants the block unconditionally. Otherwise it needs an attack in progress
         /// within the episode age allowed by CanHoldObservedBlock. A committed parry expires once
-        /// PlaybookJudgementSeconds have passed after its raise time.
+        /// 0.6 s have passed after its raise time.
         /// </summary>
         private bool HoldObservedBlock(Character target, bool coversImpact = false,
             float longHold = 0f)
@@ -408,7 +408,7 @@ namespace Altarex.Valheim.LivingCompanion
             bool grant = coversImpact || (target.InAttack()
                 && CombatReactionRules.CanHoldObservedBlock(true, Time.time - incomingAttackSince));
             if (grant && !coversImpact && parryPending && parryTarget == target
-                && Time.time - parryRaiseAt > PlaybookJudgementSeconds) grant = false;
+                && Time.time - parryRaiseAt > 0.6f) grant = false;
             bool isHolding = body.SetDefending(grant, longHold);
             // Journals only on a raise or release, not every tick.
             if (isHolding != journalBlock)
@@ -438,7 +438,7 @@ namespace Altarex.Valheim.LivingCompanion
             // so the committed window, not a same-tick attack read, is what
             // authorises discarding the strike.
             var committedWindow = body.LastAttackTriggerAt
-                >= Time.time - swingElapsed - CloseScanCalmSeconds;
+                >= Time.time - swingElapsed - 0.1f;
             if (!CommittedSwingRules.ShouldStepBack(true, body.InAttack(), committedWindow,
                     endangering, enemyTiming.Known && enemyTiming.Passed,
                     hitEta, ownSwing.Seconds, swingElapsed)) return false;
@@ -450,7 +450,7 @@ namespace Altarex.Valheim.LivingCompanion
                 if (committedStepRefusedEpisode == incomingAttackSince) return false;
                 var away = transform.position - target.transform.position;
                 away.y = 0f;
-                if (away.sqrMagnitude < CloseScanCalmSeconds) away = -transform.forward;
+                if (away.sqrMagnitude < 0.1f) away = -transform.forward;
                 string squeeze = "";
                 bool found = false;
                 // Widest first, without forcing structure reads.
@@ -495,10 +495,10 @@ namespace Altarex.Valheim.LivingCompanion
             remaining.y = 0f;
             var away = physicalBody.position - threat.transform.position;
             away.y = 0f;
-            // Ends the step inside NearKneeHeight of the goal, or once the remaining vector points
+            // Ends the step inside 0.4 m of the goal, or once the remaining vector points
             // to the threat's side (negative dot). A step never carries the companion back toward
             // the attacker.
-            if (remaining.magnitude <= NearKneeHeight
+            if (remaining.magnitude <= 0.4f
                 || Vector3.Dot(remaining, away) < 0f)
             {
                 evading = false;
@@ -572,9 +572,9 @@ namespace Altarex.Valheim.LivingCompanion
         {
             // One item can own several colliders. The set keeps it from being counted twice.
             collectDuplicates.Clear();
-            // Scan radius is 9 m while following the commander, JlRefusedSeconds otherwise.
+            // Scan radius is 9 m while following the commander, 10 m otherwise.
             int found = Physics.OverlapSphereNonAlloc(transform.position,
-                followingCommander == null ? JlRefusedSeconds : 9f,
+                followingCommander == null ? 10f : 9f,
                 collectBuffer, LayerMask.GetMask("item"));
             // A full buffer may hide the closer item.
             collectBudget.Reset(found == collectBuffer.Length);
@@ -748,7 +748,7 @@ namespace Altarex.Valheim.LivingCompanion
             bool pickedUp = body.Pickup(item.gameObject, false, true);
             int after = CountCollectStack(snapshot);
             loose = null;
-            collectThink = NearKneeHeight;
+            collectThink = 0.4f;
             if (!CollectRules.CompletePickup(pickedUp, planned, before, after, out int remaining))
             {
                 if (!pickedUp && remaining > 0 && remaining < planned

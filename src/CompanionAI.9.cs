@@ -100,9 +100,9 @@ namespace Altarex.Valheim.LivingCompanion
                 {
                     var home = m_nview.GetZDO().GetVec3("lc_home", transform.position);
                     // Home is used only when it is more than 2 m away and no farther than
-                    // JlFailedSeconds.
+                    // 60 m.
                     if (Vector3.Distance(transform.position, home) > 2f &&
-                        Vector3.Distance(transform.position, home) <= JlFailedSeconds)
+                        Vector3.Distance(transform.position, home) <= 60f)
                     {
                         Go(dt, home, 1.5f, false, null, false, GaitGoal.Task);
                         return;
@@ -132,7 +132,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 var home = m_nview.GetZDO().GetVec3("lc_home", transform.position);
                 if (Vector3.Distance(transform.position, home) > 2f &&
-                    Vector3.Distance(transform.position, home) <= JlFailedSeconds)
+                    Vector3.Distance(transform.position, home) <= 60f)
                 {
                     body.Status += PluginText.F("ai.returning_to_the_known_home",
                         needs.Reason);
@@ -359,7 +359,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
             body.Status = sideStepStatus.Length != 0 ? sideStepStatus
                 : PluginText.T("ai.an_ally_is_in_the_line_of_the_strike_stepping");
-            Go(dt, sideStepPoint, NearKneeHeight, false);
+            Go(dt, sideStepPoint, 0.4f, false);
             return true;
         }
 
@@ -537,7 +537,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // cast.
                 if (!IsEnemy(c) || HuntPermits.IsPassiveGame(body, c) ||
                     ReferenceEquals(c, permitted) || visibleEnemies.Contains(c)) continue;
-                if (casts++ >= ShipApproachSamples)
+                if (casts++ >= 12)
                 {
                     perceptionLimited = true;
                     return;
@@ -684,7 +684,7 @@ namespace Altarex.Valheim.LivingCompanion
                 sightPruneAt = t + 5f;
                 var stale = new System.Collections.Generic.List<int>();
                 foreach (var entry in sightSeenAt)
-                    if (t - entry.Value > JlRefusedSeconds)
+                    if (t - entry.Value > 10f)
                         stale.Add(entry.Key);
                 for (int i = 0; i < stale.Count; i++) sightSeenAt.Remove(stale[i]);
                 if (sightSeenAt.Count >= SightMemoryCap) sightSeenAt.Clear();

@@ -81,7 +81,7 @@ namespace Altarex.Valheim.LivingCompanion
                 return false;
             if (!Physics.Raycast(transform.position + Vector3.up * 0.5f,
                     Vector3.down, out RaycastHit hit,
-                    NearChestHeight, ShipGroundMask, QueryTriggerInteraction.Ignore))
+                    1.1f, ShipGroundMask, QueryTriggerInteraction.Ignore))
                 return false;
             return ShipPassengerRules.DeckFooting(
                 hit.collider != null && hit.collider.attachedRigidbody == shipBody, hit.normal.y);
@@ -167,7 +167,7 @@ namespace Altarex.Valheim.LivingCompanion
             BoxCollider hull = ship.m_floatCollider;
             Transform root = ship.transform;
             Transform source = hull.transform;
-            if (Vector3.Dot(root.up, Vector3.up) < JlArriveMeters)
+            if (Vector3.Dot(root.up, Vector3.up) < 0.9f)
                 return false;
 
             Vector3 center = hull.center;
@@ -299,13 +299,13 @@ namespace Altarex.Valheim.LivingCompanion
                         ShipExcludeBounds(piece.bounds, root, deckReference, 0.3f);
                 }
             }
-            ShipExcludeObject(mast, root, deckReference, PlaybookJudgementSeconds);
-            ShipExcludeObject(sail, root, deckReference, PlaybookJudgementSeconds);
+            ShipExcludeObject(mast, root, deckReference, 0.6f);
+            ShipExcludeObject(sail, root, deckReference, 0.6f);
             ShipControlls controls = ship.m_shipControlls;
             if (controls != null && controls.m_attachPoint != null)
             {
                 Vector3 steering = root.InverseTransformPoint(controls.m_attachPoint.position);
-                shipDeck.Exclude(steering.x, steering.z, NearChestHeight);
+                shipDeck.Exclude(steering.x, steering.z, 1.1f);
             }
             return shipDeck.UsableCount() > 0;
         }
@@ -617,7 +617,7 @@ namespace Altarex.Valheim.LivingCompanion
             activity.Freezing = environment.Freezing;
             activity.Hazard = environment.Hazard;
             activity.WaterWithoutFooting = needs.PrimaryNeed == SurvivalNeed.EscapeWater;
-            activity.RecentDamage = Time.time - recentAttackTime < JlRefusedSeconds;
+            activity.RecentDamage = Time.time - recentAttackTime < 10f;
             // During a locked hunt, the hunted target and recent hits do not count as a threat.
             // Only a defense threat the hunt does not permit does.
             if (threatLocked)
@@ -642,7 +642,7 @@ namespace Altarex.Valheim.LivingCompanion
             bool persistedHome = needs.RequiresShelter
                 && m_nview.GetZDO().GetBool("lc_has_home", false)
                 && Vector3.Distance(transform.position, m_nview.GetZDO()
-                    .GetVec3("lc_home", transform.position)) <= JlFailedSeconds;
+                    .GetVec3("lc_home", transform.position)) <= 60f;
             activity.ShelterKnown = recoveryAnchorKnown || persistedHome;
             activity.ShelterPathBlocked = !recoveryAnchorKnown
                 && survival.RecoveryShelterUnreachable;

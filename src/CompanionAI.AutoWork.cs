@@ -409,7 +409,7 @@ namespace Altarex.Valheim.LivingCompanion
                 "; husbandry: " + (GetComponent<CompanionHusbandry>() is { } husbandry
                     ? (husbandry.Active ? "busy (" + husbandry.Describe() + ")" : "idle") +
                       (husbandry.Settings.Feed ? ", standing animal feed on (every " +
-                          BiomeTellSeconds.ToString("0") + " s while it follows, stands or guards)" : ", standing animal feed off (say \"feed the animals yourself\")")
+                          CompanionHusbandry.StandingFeedIntervalSeconds.ToString("0") + " s while it follows, stands or guards)" : ", standing animal feed off (say \"feed the animals yourself\")")
                     : "no module"));
             var repairRight = AutonomousWorkChooser.RightFor(AutoWorkKind.RepairBase);
             lines.Add("base repair round (last read): " + (!AutoWorkSettings.BaseRepair

@@ -189,8 +189,8 @@ namespace Altarex.Valheim.LivingCompanion
                 if (SurvivalRules.Finite(ahead)) { exitMeters = ahead; }
             }
             float rollSeconds = CompanionEvasion.NativeDodgeStaminaUsage;
-            // A non-positive or non-finite value falls back to JlRefusedSeconds.
-            if (!SurvivalRules.Finite(rollSeconds) || rollSeconds <= 0f) { rollSeconds = JlRefusedSeconds; }
+            // A non-positive or non-finite value falls back to 10.
+            if (!SurvivalRules.Finite(rollSeconds) || rollSeconds <= 0f) { rollSeconds = 10f; }
             BossDefenseTiming timing = new BossDefenseTiming
             {
                 RollLatency = body.Evasion != null ? body.Evasion.MeasuredRollLatency : float.NaN,
@@ -261,9 +261,9 @@ namespace Altarex.Valheim.LivingCompanion
                     bossTriggerSeenAt[i] = now;
                     return i;
                 }
-                // An empty slot, or one unseen for longer than JlRefusedSeconds, is reused before
+                // An empty slot, or one unseen for longer than 10 s, is reused before
                 // any round robin.
-                if (spare < 0 && (bossTriggerAttacks[i] == null || now - bossTriggerSeenAt[i] > JlRefusedSeconds))
+                if (spare < 0 && (bossTriggerAttacks[i] == null || now - bossTriggerSeenAt[i] > 10f))
                 {
                     spare = i;
                 }

@@ -77,8 +77,8 @@ public sealed partial class CompanionAI : BaseAI
     private DefenseChoice BossDefenseOverride(Character target,DefenseChoice choice,bool threatened)
     {
         float roll=CompanionEvasion.NativeDodgeStaminaUsage;
-        // A roll cost that is not finite or not positive falls back to JlRefusedSeconds.
-        if(!SurvivalRules.Finite(roll)||roll<=0f)roll=JlRefusedSeconds;
+        // A roll cost that is not finite or not positive falls back to 10.
+        if(!SurvivalRules.Finite(roll)||roll<=0f)roll=10f;
         bool ordinaryImpact=impactOrdinary&&impactMode==ImpactDefence.Full;
         // Ordinary fights in full defence use the danger rules with the blocked residual and hit
         // count (1 when no valid impact plan); every other case uses the boss rules.
@@ -294,7 +294,7 @@ public sealed partial class CompanionAI : BaseAI
             if(recoveryTime<=0f||Vector3.Distance(transform.position,recoveryTarget)<=0.5f){
                 recoveryActive = false;moving = false; retryDelay = 1f; StopMoving();
             } else {
-                MoveTo(dt,recoveryTarget,NearKneeHeight,false);
+                MoveTo(dt,recoveryTarget,0.4f,false);
                 body.Status = PluginText.F("ai.trying_a_short_detour_around_the_obstacle",pathFailures);
             }
             return false;
@@ -334,7 +334,7 @@ public sealed partial class CompanionAI : BaseAI
         Vector3 away=transform.position-target;away.y=0f;
         // Standing almost on the target gives no usable direction, so the way behind the companion
         // is used.
-        if(away.sqrMagnitude<CloseScanCalmSeconds)away=-transform.forward;
+        if(away.sqrMagnitude<0.1f)away=-transform.forward;
         away.Normalize();
         Vector3 side=Vector3.Cross(Vector3.up,away);
         // Two candidates: 1.5 m straight away, then 2 m to the side plus 0.5 m away. The side

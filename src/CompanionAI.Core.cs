@@ -131,7 +131,7 @@ namespace Altarex.Valheim.LivingCompanion
                     continue;
                 }
                 RaycastHit hit;
-                if (!Physics.Raycast(probe + Vector3.up * AreaHeldNoteSeconds, Vector3.down, out hit, 6f,
+                if (!Physics.Raycast(probe + Vector3.up * 2.5f, Vector3.down, out hit, 6f,
                         mask, QueryTriggerInteraction.Ignore))
                 {
                     continue;
@@ -167,7 +167,7 @@ namespace Altarex.Valheim.LivingCompanion
                 bool room = !Physics.CheckCapsule(
                     ground + Vector3.up * 0.55f,
                     ground + Vector3.up * 1.45f,
-                    NearKneeHeight,
+                    0.4f,
                     mask & ~LayerMask.GetMask("terrain"),
                     QueryTriggerInteraction.Ignore);
                 if (room)
@@ -576,9 +576,9 @@ namespace Altarex.Valheim.LivingCompanion
                     // door at its own height; closer in it stands still.
                     if (best > 3.5f)
                     {
-                        Vector3 waitPoint = centre + normalAt * side * AreaHeldNoteSeconds;
+                        Vector3 waitPoint = centre + normalAt * side * 2.5f;
                         waitPoint.y = origin.y;
-                        Go(Time.deltaTime, waitPoint, JlEndAtGoalMeters, false, null, false, GaitGoal.Follow, false);
+                        Go(Time.deltaTime, waitPoint, 0.8f, false, null, false, GaitGoal.Follow, false);
                     }
                     else
                     {
@@ -715,7 +715,7 @@ namespace Altarex.Valheim.LivingCompanion
             // plan log.
             long startedAt = plans ? System.Diagnostics.Stopwatch.GetTimestamp() : 0L;
             FarRouteStep step = mvFarRoute.Tick(now, pos.x, pos.z, target.x, target.y, target.z,
-                stopDistance, preferBypass, mvFarTerrain, waterLevel, MvBankMax,
+                stopDistance, preferBypass, mvFarTerrain, waterLevel, FarRouteRules.SamplesPerTick,
                 192);
             if (plans)
             {
@@ -819,7 +819,7 @@ namespace Altarex.Valheim.LivingCompanion
         private string MvFarSuffix(in FarRouteStep step)
         {
             // Always a multiple of ten, so the status text changes only in steps, not every frame.
-            int meters = step.Redirect ? (int)(step.Remaining / JlRefusedSeconds) * 10 : -1;
+            int meters = step.Redirect ? (int)(step.Remaining / 10f) * 10 : -1;
             // Reuses the last text while phase, leg and rounded metres are unchanged. A walking
             // step without a redirect is never served from the cache, so its text always drops
             // back to empty.

@@ -171,7 +171,7 @@ namespace Altarex.Valheim.LivingCompanion {
         Gravity = Mathf.Abs(Physics.gravity.y),
         JumpSkill01 = body.GetSkillFactor(Skills.SkillType.Jump),
         HorizontalSpeed = body.m_speed * (1f + body.GetEquipmentMovementModifier()),
-        BodyRadius = NearKneeHeight,
+        BodyRadius = 0.4f,
         Stamina = body.Stamina,
         MaxStamina = body.GetMaxStamina(),
         StaminaCost = cost,
@@ -246,7 +246,7 @@ namespace Altarex.Valheim.LivingCompanion {
         // A tired body waits instead of failing. Each tick pushes jlUntil at least 2 s ahead, and
         // the window counts from the first tired tick.
         if (plan.Verdict == ObstacleJumpVerdict.TooTired) {
-          if ((jlTiredSince < 0f || now - jlTiredSince < GroupSceneMeters)) {
+          if ((jlTiredSince < 0f || now - jlTiredSince < 45f)) {
             if (jlTiredSince < 0f) jlTiredSince = now;
             jlUntil = Mathf.Max(jlUntil, now + 2f);
             body.Status = ObsT("obstacle.wait.tired", "Перевожу дух перед прыжком: {0}", "Catching my breath before the jump: {0}")

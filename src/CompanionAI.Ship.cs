@@ -205,8 +205,8 @@ namespace Altarex.Valheim.LivingCompanion
             foreach (Character c in Character.GetAllCharacters())
             {
                 if (c == null || c == body || c.IsDead() || !IsEnemy(c)) continue;
-                // The search radius reuses the assist's maximum takeoff distance.
-                if (Vector3.Distance(c.transform.position, me) > JlMaxTakeoffMeters) continue;
+                // The search radius is 40 m.
+                if (Vector3.Distance(c.transform.position, me) > 40f) continue;
                 if (c.IsSwimming() || c.InWater()) return true;
             }
             return false;
@@ -410,9 +410,9 @@ namespace Altarex.Valheim.LivingCompanion
             // bounds' centre height first. For example, 3 m sideways and 4 m below the centre
             // reads as 3.
             float hullDistance = Mathf.Sqrt(hullBounds.SqrDistance(new Vector3(msHull.x, hullBounds.center.y, msHull.z)));
-            float probeY = msHull.y + JlArriveMeters;
+            float probeY = msHull.y + 0.9f;
             bool touchingHull = false;
-            // The probe is a 1 m sphere at arrive height. Only colliders on the active ship's own
+            // The probe is a 1 m sphere 0.9 m up. Only colliders on the active ship's own
             // rigidbody count as touching the hull.
             int waterHull = Physics.OverlapSphereNonAlloc(new Vector3(msHull.x, probeY, msHull.z), 1f, overHullHits,
                 ShipGroundMask, QueryTriggerInteraction.Ignore);

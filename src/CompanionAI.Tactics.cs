@@ -399,8 +399,8 @@ public sealed partial class CompanionAI
             Vector3 dir = new Vector3(Mathf.Sin(yaw), 0f, Mathf.Cos(yaw));
             // A direction stays open when only one ray is blocked, for example by a low rock or an
             // overhang. The result ranges from 0 to 8.
-            if (Physics.Raycast(point + Vector3.up, dir, SideStepSeconds, SolidsMask)
-                && Physics.Raycast(point + Vector3.up * 1.8f, dir, SideStepSeconds, SolidsMask))
+            if (Physics.Raycast(point + Vector3.up, dir, 1.6f, SolidsMask)
+                && Physics.Raycast(point + Vector3.up * 1.8f, dir, 1.6f, SolidsMask))
             {
                 continue;
             }
@@ -450,7 +450,7 @@ public sealed partial class CompanionAI
 
             // A step off the wall, its access judged at the spot itself:
             // walkable, and no wall between it and the keeper.
-            Vector3 spot = from + dir * (wall.distance - JlEndAtGoalMeters);
+            Vector3 spot = from + dir * (wall.distance - 0.8f);
             bool access = StandHeight(spot, out float anchorHeight)
                           && anchorHeight > 30.1f
                           && Math.Abs(anchorHeight - from.y) <= 1.5f;
@@ -613,7 +613,7 @@ public sealed partial class CompanionAI
         bool swim = false;
         // The walk goes straight only while more than 2 m from the point.
         bool straight = Horizontal(transform.position, anchorPoint) > 2f;
-        Go(dt, anchorPoint, NearKneeHeight, swim, null, straight, GaitGoal.Flee, false);
+        Go(dt, anchorPoint, 0.4f, swim, null, straight, GaitGoal.Flee, false);
         return true;
     }
 

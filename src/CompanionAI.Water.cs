@@ -137,8 +137,8 @@ namespace Altarex.Valheim.LivingCompanion
             swActive = true;
             body.Status = MvSwimWaitText(swVerdict) + MvSwimHeavy();
             // In the water the companion closes to 1.2 m of the waiting spot. On land the
-            // tolerance is the AreaHeldNoteSeconds value.
-            if (Flat(swEntry - pos).magnitude > (body.InWater() ? 1.2f : AreaHeldNoteSeconds))
+            // tolerance is 2.5 m.
+            if (Flat(swEntry - pos).magnitude > (body.InWater() ? 1.2f : 2.5f))
             {
                 // The walk to the waiting spot uses the no-swim agent, so it does not lead into
                 // the water it is waiting to cross.
@@ -172,14 +172,14 @@ namespace Altarex.Valheim.LivingCompanion
         }
 
         /// <summary>
-        /// Logged at most once per JlRefusedSeconds for the same kind. Kind 1 means the route could
+        /// Logged at most once per 10 s for the same kind. Kind 1 means the route could
         /// not be analysed, kind 2 that it showed no swim-deep water. A change of kind logs at
         /// once.
         /// </summary>
         private void MvSwimSkipped(bool analysed, float now, float to, Vector3 goal)
         {
             int kind = analysed ? 2 : 1;
-            if (kind == swSkipKind && now - swSkipAt < JlRefusedSeconds)
+            if (kind == swSkipKind && now - swSkipAt < 10f)
             {
                 return;
             }
@@ -558,7 +558,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 target = swWetBank;
                 // The stop distance is only ever lowered here, never raised.
-                stopDistance = Mathf.Min(stopDistance, JlEndAtGoalMeters);
+                stopDistance = Mathf.Min(stopDistance, 0.8f);
             }
         }
 
@@ -579,7 +579,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (tsBack)
             {
                 target = tsBackBank;
-                stopDistance = Mathf.Min(stopDistance, JlEndAtGoalMeters);
+                stopDistance = Mathf.Min(stopDistance, 0.8f);
                 body.Status = MvSwimText("move.swim.back", "Поворачиваю к ближайшему берегу, на который могу выбраться", "Turning to the nearest bank I can climb out on");
                 return false;
             }
@@ -743,9 +743,9 @@ namespace Altarex.Valheim.LivingCompanion
                     tsAt = now; // waiting is not a stuck state: keep the 90 s cap off the clock
                     body.Status = MvSwimText("move.swim.wait", "Жду на берегу: на заплыв за тобой пока не хватает выносливости (плавание тратит силы и с WorkWithoutStamina)", "Waiting on the bank: not enough stamina to swim after you yet (swimming costs stamina even with WorkWithoutStamina)") +
                         " (" + F1(body.Stamina) + "/" + F1(tsRelease) + ")" + MvSwimHeavy();
-                    // The companion walks to the entry point until within AreaHeldNoteSeconds of
+                    // The companion walks to the entry point until within 2.5 m of
                     // it. After that it returns true and holds position.
-                    if (Flat(tsEntry - pos).magnitude > AreaHeldNoteSeconds)
+                    if (Flat(tsEntry - pos).magnitude > 2.5f)
                     {
                         target = tsEntry;
                         stopDistance = 1.2f;
@@ -808,8 +808,8 @@ namespace Altarex.Valheim.LivingCompanion
         /// </summary>
         internal void MvPhaseSwimLease(float seconds)
         {
-            // The lease length is clamped between CloseScanCalmSeconds and JlRefusedSeconds.
-            swPhaseSwimUntil = Time.time + Mathf.Clamp(seconds, CloseScanCalmSeconds, JlRefusedSeconds);
+            // The lease length is clamped between 0.1 s and 10 s.
+            swPhaseSwimUntil = Time.time + Mathf.Clamp(seconds, 0.1f, 10f);
         }
 
         /// <summary>Another plot owns the body for its moment: no ordinary direct swim on its account.</summary>

@@ -160,7 +160,7 @@ namespace Altarex.Valheim.LivingCompanion
             catch (Exception)
             {
             }
-            autoNextEvaluate = now + IdleChooserJobFreshSeconds;
+            autoNextEvaluate = now + 30d;
         }
     }
 }

@@ -100,7 +100,7 @@ namespace Altarex.Valheim.LivingCompanion
                     {
                         // A short trip only: name it once rather than letting the refusal
                         // arrive only when the roaming stops.
-                        BsTellOnce("short:" + bsTarget, BiomeReadinessTexts.Explain(r, BsT), ObsFailedBreakMemorySeconds);
+                        BsTellOnce("short:" + bsTarget, BiomeReadinessTexts.Explain(r, BsT), 600f);
                     }
                     // Clearing the flag lets the next refusal be reported to the mode again.
                     bsReported = false;
@@ -244,7 +244,7 @@ namespace Altarex.Valheim.LivingCompanion
                     {
                         bool cold = act == BiomePrepAction.DrinkFrostMead;
                         body.Status = BiomeReadinessTexts.Say(cold ? "biome.prep.drink.frost" : "biome.prep.drink.fire", BsT, new object[] { name });
-                        BsTellOnce("drink:" + biome, body.Status, JlFailedSeconds);
+                        BsTellOnce("drink:" + biome, body.Status, 60f);
                         BiomeSafetyRead(true);
                     }
                     break;

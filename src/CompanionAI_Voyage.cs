@@ -292,14 +292,14 @@ namespace Altarex.Valheim.LivingCompanion
                 shipDryExit = ShipDrySegment(me, new Vector3(cmd.x, Mathf.Min(cmd.y, me.y), cmd.z), true, false);
                 // No exit plan is needed when a dry line to the commander exists, or when the
                 // commander is not on dry land, is on another ship, or is beyond
-                // JlMaxTakeoffMeters. Planning is also held back while a search is pending and
-                // until AreaHeldNoteSeconds have passed since the last plan.
-                if (shipDryExit || !commanderDry || commanderOnOther || Flat(cmd - me).magnitude > JlMaxTakeoffMeters)
+                // 40 m. Planning is also held back while a search is pending and
+                // until 2.5 s have passed since the last plan.
+                if (shipDryExit || !commanderDry || commanderOnOther || Flat(cmd - me).magnitude > 40f)
                 {
                     shipExitPlan = ShipExitKind.None;
                     ShipExitSearchCancel();
                 }
-                else if (!exitPending && now - shipExitPlanAt >= AreaHeldNoteSeconds)
+                else if (!exitPending && now - shipExitPlanAt >= 2.5f)
                 {
                     shipExitPlanAt = now;
                     ShipPlanExit(now, me, cmd);
@@ -309,7 +309,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 shipExitPlan = ShipExitKind.None;
                 // Setting the plan time far in the past lets the next left-behind moment plan at
-                // once, without waiting out AreaHeldNoteSeconds.
+                // once, without waiting out the 2.5 s.
                 shipExitPlanAt = -1000f;
                 ShipExitSearchCancel();
             }
@@ -367,7 +367,7 @@ namespace Altarex.Valheim.LivingCompanion
                     if (helm.Length > 0)
                     {
                         shipNote = helm;
-                        shipNoteUntil = now + JlRefusedSeconds;
+                        shipNoteUntil = now + 10f;
                     }
                 }
             }

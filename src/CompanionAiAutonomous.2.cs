@@ -599,7 +599,7 @@ namespace Altarex.Valheim.LivingCompanion
             autoLedger.NoteJobStarted(RoutineDayIndex());
             autoAwayFromPost = false;
             autoSession.Begin(kind, AutoWorkKind.None, now, stamp, d.Units,
-                AdvisorFullFactsFreshSeconds, 0);
+                300d, 0);
             // Gathering progress is counted against this stamp, starting again from zero units.
             autoSeenCommand = stamp;
             autoSeenUnits = 0;
