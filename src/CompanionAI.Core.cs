@@ -716,7 +716,7 @@ namespace Altarex.Valheim.LivingCompanion
             long startedAt = plans ? System.Diagnostics.Stopwatch.GetTimestamp() : 0L;
             FarRouteStep step = mvFarRoute.Tick(now, pos.x, pos.z, target.x, target.y, target.z,
                 stopDistance, preferBypass, mvFarTerrain, waterLevel, FarRouteRules.SamplesPerTick,
-                192);
+                FarRouteRules.ExpansionsPerTick);
             if (plans)
             {
                 long ticks = System.Diagnostics.Stopwatch.GetTimestamp() - startedAt;
