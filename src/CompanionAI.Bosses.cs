@@ -188,9 +188,9 @@ namespace Altarex.Valheim.LivingCompanion
                 // A non-finite exit distance leaves the caller's value in place.
                 if (SurvivalRules.Finite(ahead)) { exitMeters = ahead; }
             }
-            float rollSeconds = CompanionEvasion.NativeDodgeStaminaUsage;
+            float rollCost = CompanionEvasion.NativeDodgeStaminaUsage;
             // A non-positive or non-finite value falls back to 10.
-            if (!SurvivalRules.Finite(rollSeconds) || rollSeconds <= 0f) { rollSeconds = 10f; }
+            if (!SurvivalRules.Finite(rollCost) || rollCost <= 0f) { rollCost = 10f; }
             BossDefenseTiming timing = new BossDefenseTiming
             {
                 RollLatency = body.Evasion != null ? body.Evasion.MeasuredRollLatency : float.NaN,
@@ -207,7 +207,7 @@ namespace Altarex.Valheim.LivingCompanion
             // Once a leave has started for this attack, a better roll no longer cancels it.
             if (leaveAllowed
                 && attack != bossLeaveStartedAttack
-                && DangerousEnemyRules.RollBeatsLeave(impactOrdinary, impactMode, impact.Kind, NativeDodgeActorEligible(), body.Stamina, rollSeconds))
+                && DangerousEnemyRules.RollBeatsLeave(impactOrdinary, impactMode, impact.Kind, NativeDodgeActorEligible(), body.Stamina, rollCost))
             {
                 leaveAllowed = false;
             }
@@ -218,7 +218,7 @@ namespace Altarex.Valheim.LivingCompanion
                     impact,
                     NativeDodgeActorEligible() || timing.BodyReadyIn > 0f,
                     body.Stamina,
-                    rollSeconds))
+                    rollCost))
             {
                 leaveAllowed = false;
             }
@@ -235,7 +235,7 @@ namespace Altarex.Valheim.LivingCompanion
                 leaveAllowed,
                 NativeDodgeActorEligible(),
                 body.Stamina,
-                rollSeconds,
+                rollCost,
                 waited,
                 sidestepping);
             if (impactMode == ImpactDefence.StepOnly)
