@@ -138,12 +138,12 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
     }
 
-    /// <summary>While a blink is deferred by a world portal, do not dig the companion out ahead
-    /// of the commander.
+    /// <summary>Holds catch-up for a companion the world refused at a portal, so it is not
+    /// carried to the commander past a portal it may not use.
     ///
     /// Hold when the world refused the companion's own click, when the cargo rule either does
     /// not apply or still blocks, when the companion is near the departure, and when the
-    /// commander is not already closer to the exit than to the departure.</summary>
+    /// commander is already closer to the exit than to the departure.</summary>
     public static class CatchUpPortalHold
     {
         /// <summary>On the near side of the portal the companion would waste the world's doorway.</summary>
