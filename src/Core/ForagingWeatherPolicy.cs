@@ -9,7 +9,7 @@ namespace Altarex.Valheim.LivingCompanion.Core;
 public readonly struct ForageWeatherDecision
 {
     /// <summary>
-    /// Only None and AllowedOrdinaryWeather set this; every other verdict value reads as not
+    /// Only Allowed and AllowedOrdinaryWeather set this; every other verdict value reads as not
     /// allowed.
     /// </summary>
     public bool Allowed { get; }
