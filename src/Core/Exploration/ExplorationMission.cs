@@ -176,7 +176,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Exploration
             foreach (ExplorationCell cell in old.VisitedCells)
             {
                 // A cell's centre is (index + 0.5) × cell size. With 32 m cells, cell (2, -1) lies
-                // at (80, -16), measured from the old base.
+                // at world (80, -16); only cells within the radius of the old base carry over.
                 double x = (cell.X + 0.5) * options.CellMeters, z = (cell.Z + 0.5) * options.CellMeters;
                 double dx = x - old.BaseX, dz = z - old.BaseZ;
                 if (Math.Sqrt(dx * dx + dz * dz) <= options.MaxRadius) s.Visited.Add(cell);
