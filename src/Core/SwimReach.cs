@@ -4,7 +4,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
     /// Whether a source counts as reachable, and what the trip there
-    /// and back is worth (DESIGN 11.103). Pure: every distance in
+    /// and back is worth. Pure: every distance in
     /// meters, every stamina in Valheim units.
     ///
     /// The rule the whole thing holds to: a source is reachable when
@@ -13,8 +13,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
     /// </summary>
     public static class SwimReachRules
     {
-        /// <summary>What a swim meter costs against a walk meter (DESIGN
-        /// 11.103). Swimming is slower and hungrier than walking; this
+        /// <summary>What a swim meter costs against a walk meter.
+        /// Swimming is slower and hungrier than walking; this
         /// weight is only what compares the two routes against each
         /// other.</summary>
         public const float SwimCostWeight = 3f;
@@ -24,17 +24,17 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// paid only when the water is bad enough for it.</summary>
         public const float WaitPenaltyMeters = 20f;
 
-        /// <summary>How long a refused way stays refused (DESIGN 11.103),
+        /// <summary>How long a refused way stays refused,
         /// so the same refusal is not worked again every few
         /// seconds.</summary>
         public const float RefusedSkipSeconds = 30f;
 
         /// <summary>How many ways a refused stand-swim is worked further
-        /// into (DESIGN 11.103): a budget, not a guard.</summary>
+        /// into: a budget, not a guard.</summary>
         public const int StandPathBudget = 6;
 
-        /// <summary>The same count for the dry alternatives (DESIGN
-        /// 11.103).</summary>
+        /// <summary>The same count for the dry alternatives.
+        /// </summary>
         public const int DryAlternativeBudget = 4;
 
         private static bool Finite(float v)
@@ -61,8 +61,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>What a crossing adds over walking: twice the swum
-        /// distance, plus the wait penalty when she waits on the bank
-        /// (DESIGN 11.103).</summary>
+        /// distance, plus the wait penalty when she waits on the bank.
+        /// </summary>
         public static float ExtraCost(float swimMeters, bool waitsOnBank)
         {
             // Twice the swum meters is what SwimCostWeight 3 adds over a walked meter. Example: 10
@@ -72,7 +72,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     + (waitsOnBank ? WaitPenaltyMeters : 0f) : float.NaN;
         }
 
-        /// <summary>Coming back with the harvest (DESIGN 11.103): true when
+        /// <summary>Coming back with the harvest: true when
         /// the pack plus the remaining units would weigh more than may be
         /// carried. Unreadable input counts as encumbered.</summary>
         public static bool ReturnEncumbered(
@@ -89,7 +89,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
         /// <summary>One source, the trip there and the trip back with the
         /// harvest. The return is read at full stamina, with the load
-        /// it brings back and without the danger fear (DESIGN 11.103).
+        /// it brings back and without the danger fear.
         /// The cost is the route with each swum meter weighted by
         /// SwimCostWeight, plus the wait penalty when she waits on the
         /// bank.</summary>
@@ -222,8 +222,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
     /// <summary>
     /// The sentences a refused swim is explained with
-    /// (SwimReachRules.DescribeRu), in Russian and English
-    /// (DESIGN 11.103, 12.4).
+    /// (SwimReachRules.DescribeRu), in Russian and English.
     /// </summary>
     public static class SwimReachTexts
     {

@@ -3,30 +3,30 @@ using System;
 namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
-    /// Whether the companion may swim, and how far (DESIGN 11.5). Pure: every
+    /// Whether the companion may swim, and how far. Pure: every
     /// distance in meters, every stamina in Valheim's units, times
     /// in seconds. The binding fills SwimFacts from the game.
     /// </summary>
     public static class SwimRules
     {
         /// <summary>Beyond this to the commander, the companion does not start
-        /// swimming out to her (DESIGN 11.103).</summary>
+        /// swimming out to her.</summary>
         public const float FollowStartMeters = 4.5f;
 
         /// <summary>The follow-swim hold: near stops the swim where the
         /// commander meets her, far starts it again; between the two
-        /// the current swim holds (DESIGN 11.103).</summary>
+        /// the current swim holds.</summary>
         public const float HoldNear = 2f;
 
         /// <summary>The follow-swim hold, far side: see HoldNear.</summary>
         public const float HoldFar = 3.5f;
 
         /// <summary>A follow-swim never opens onto a seafloor deeper than
-        /// this (DESIGN 11.103): meters down, never a Y.</summary>
+        /// this: meters down, never a Y.</summary>
         public const float DeepSeaFloor = 8f;
 
         /// <summary>Where dry ground still counts as her own way into the
-        /// shallow (DESIGN 11.103): a deeper floor is not open sea while
+        /// shallow: a deeper floor is not open sea while
         /// the nearest ground ashore is within this many meters.</summary>
         public const float MaxShoreMeters = 25f;
 
@@ -34,7 +34,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// never goes within this of a live one.</summary>
         public const float SerpentRadius = 70f;
 
-        /// <summary>The ceiling of a follow-swim (DESIGN 11.103).</summary>
+        /// <summary>The ceiling of a follow-swim.</summary>
         public const float MaxFollowSwimSeconds = 120f;
 
         /// <summary>Turned back at this fraction of a full stamina bar; the
@@ -59,7 +59,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         private static bool Finite(float v)
             => !float.IsNaN(v) && !float.IsInfinity(v);
 
-        /// <summary>The stamina the companion swims away each second (DESIGN 11.102):
+        /// <summary>The stamina the companion swims away each second:
         /// the swim drain plus the encumbered drain while she is
         /// encumbered. A non-finite or negative swim drain gives
         /// NaN.</summary>
@@ -74,8 +74,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 : float.NaN;
         }
 
-        /// <summary>The seafloor the binding measured is too deep to swim
-        /// (DESIGN 11.103): in an ocean, deeper than DeepSeaFloor or
+        /// <summary>The seafloor the binding measured is too deep to swim:
+        /// in an ocean, deeper than DeepSeaFloor or
         /// unmeasured, unless the nearest dry way is within
         /// MaxShoreMeters. Inland water is never open sea.</summary>
         public static bool DeepSea(bool ocean, float floorDepth,
@@ -87,8 +87,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 && !(Finite(shoreMeters) && shoreMeters <= MaxShoreMeters);
         }
 
-        /// <summary>How far a follow-swim meets the commander (DESIGN
-        /// 11.103): the gap plus the commander's distance ashore, up to
+        /// <summary>How far a follow-swim meets the commander:
+        /// the gap plus the commander's distance ashore, up to
         /// MaxShoreMeters; an unknown shore counts the full
         /// MaxShoreMeters.</summary>
         public static float FollowSwimMeters(float toCommander,
@@ -141,7 +141,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 return d;
             }
             // The bank test and the travel cost come from the one
-            // water-crossing rule the walk path shares (DESIGN 11.103).
+            // water-crossing rule the walk path shares.
             WaterCrossDecision cross;
             var cin = new WaterCrossInput
             {
@@ -177,7 +177,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                    || v == SwimVerdict.DeepSea || v == SwimVerdict.Serpent;
         }
 
-        /// <summary>The dry sample the way in runs off (DESIGN 11.103): the
+        /// <summary>The dry sample the way in runs off: the
         /// last dry sample before the first water sample. -1 when there
         /// is none or the input does not hold.</summary>
         public static int BankWaitIndex(float[] depths, int count,
@@ -207,7 +207,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>A swim start with no entry sample is held back with the
-        /// verdict of its turn-back reason (DESIGN 11.103).</summary>
+        /// verdict of its turn-back reason.</summary>
         public static SwimVerdict NoEntryHold(SwimVerdict decided, bool noEntry,
                                               SwimRules.TurnBackReason reason)
         {
@@ -230,7 +230,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>Whether she climbs out of the water toward a dry
-        /// commander within reach (DESIGN 11.103).</summary>
+        /// commander within reach.</summary>
         public static bool ClimbOn(bool inWindow, bool inWater,
                                    bool swimming, bool onGround,
                                    bool commanderDry,
@@ -244,8 +244,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     && toCommander <= FollowStartMeters);
         }
 
-        /// <summary>Whether the follow-swim holds, per the hysteresis above
-        /// (DESIGN 11.103). A non-finite distance stops it.</summary>
+        /// <summary>Whether the follow-swim holds, per the hysteresis above.
+        /// A non-finite distance stops it.</summary>
         public static bool SwimOn(bool swimming, float distance)
         {
             // Example: while swimming, 2.5 m keeps the swim going. While not swimming, 3 m does
@@ -255,7 +255,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                                 : distance > HoldFar);
         }
 
-        /// <summary>The distance the stamina test runs on (DESIGN 11.103): a
+        /// <summary>The distance the stamina test runs on: a
         /// banked crossing's own distance when one was measured,
         /// else the one the caller knew, else NaN.</summary>
         public static float StaminaTestMeters(float bankMeters, float knownMeters)
@@ -265,7 +265,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                  : float.NaN;
         }
 
-        /// <summary>Whether stamina mandates a turn-back (DESIGN 11.103):
+        /// <summary>Whether stamina mandates a turn-back:
         /// unreadable input, stamina below the escape fraction, or too
         /// little for the swim plus a reserve.</summary>
         public static bool MustTurnBack(float bankMeters, float swimSpeed, float stamina,
@@ -315,8 +315,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 ? TurnBackReason.Time : TurnBackReason.None;
         }
 
-        /// <summary>Whether the caller measured a swim that moved too little
-        /// (DESIGN 11.103).</summary>
+        /// <summary>Whether the caller measured a swim that moved too little.
+        /// </summary>
         public static bool Stalled(float movedMeters, float seconds, bool meantToSwim)
         {
             // Needs at least 3 s measured. Example: 0.3 m moved in 3 s is stalled.
