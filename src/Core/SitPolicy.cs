@@ -1,7 +1,7 @@
 namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
-    /// How the companion rests (DESIGN 9.2). By default as the master
+    /// How the companion rests. By default as the master
     /// rests: a human sits down by a fire to get the Comfort bonus, so
     /// as Authentic (the default) she sits exactly when the master is
     /// sitting by a fire, never close by and none of her own; with

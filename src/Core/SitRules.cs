@@ -5,7 +5,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     /// <summary>
     /// The rules the companion obeys when she sits down. Pure: no Valheim
     /// type, no clock; times are passed in. One sitting per body, left
-    /// through standing, never through dying or teleporting (DESIGN 9.2).
+    /// through standing, never through dying or teleporting.
     ///
     /// Resting lives on the same body and in the same live group as the
     /// rest of the heal group (RestRules). The companion never claims a
@@ -29,7 +29,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// How long a lost condition must hold before SitSession's Debounce counts it.
         /// </summary>
         public const float GraceSeconds = 2f;
-        /// <summary>The watchdog (DESIGN 9.2): does it rest, does it stay
+        /// <summary>The watchdog: does it rest, does it stay
         /// near the fire, and does the seated body end instead of
         /// standing idle forever.</summary>
         public const float NoRestGraceSeconds = 8f;
@@ -53,7 +53,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         // readies the heal, so the spot is derived from the heat the
         // warmth actually reaches: never farther from the fire than
         // that minus the same safety margin the range test keeps, but
-        // never nearer than a few steps either (DESIGN v2.2.0).
+        // never nearer than a few steps either.
         public const float DefaultSitDistance = 1.6f;
         /// <summary>
         /// Example: a heat radius of 1.8 gives 1.8 - 0.4 = 1.4 m. A radius of 3 is capped at 1.6,
@@ -137,7 +137,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 case SitStandReason.AnchorLost:
                     return FaceToleranceDegrees;
                 // A stuck body waits a little before it is made to try
-                // again (thirty seconds, DESIGN 9.5).
+                // again (thirty seconds).
                 case SitStandReason.Watchdog:
                     return 30f;
                 default:
@@ -145,8 +145,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
             }
         }
 
-        /// <summary>Reasons the companion did not choose for herself
-        /// (DESIGN 9.7): the rest did not go on. Getting up and sitting
+        /// <summary>Reasons the companion did not choose for herself:
+        /// the rest did not go on. Getting up and sitting
         /// right back down is the loop; these reasons are counted.</summary>
         public static bool Involuntary(SitStandReason reason)
         {

@@ -6,8 +6,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     /// One companion's sitting: a small state machine driven by the
     /// binding from the truth the game allows (is the body still at
     /// the fire, is the animation sitting, did it stand up). It knows
-    /// no Valheim type: it answers with what the binding should do
-    /// (DESIGN 9.2).
+    /// no Valheim type: it answers with what the binding should do.
     /// </summary>
     public sealed class SitSession
     {
@@ -62,7 +61,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>True while another part of the mind must not move
-        /// the body (DESIGN 9.4): guard, combat, response, and
+        /// the body: guard, combat, response, and
         /// everything that moves, the lair row included, withhold
         /// before they try.</summary>
         public bool HoldsBody
@@ -98,8 +97,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
             return !double.IsNaN(value) && !double.IsInfinity(value);
         }
 
-        /// <summary>What forbids being down at all, in priority order
-        /// (DESIGN 9.2): threat, fresh damage, hazard, water or an
+        /// <summary>What forbids being down at all, in priority order:
+        /// threat, fresh damage, hazard, water or an
         /// in-air or swimming body, an attack or a dodge, a changed
         /// command, a move demand, other needs, the polite stand,
         /// done resting or no intent, then wetness and cold for a
@@ -126,8 +125,8 @@ namespace Altarex.Valheim.LivingCompanion.Core
             if (i.PoliteStand) return SitStandReason.Polite;
             if (!i.Intent) return i.RestComplete
                 ? SitStandReason.Rested : SitStandReason.NoIntent;
-            // Heat and covered body bind only a sit with a rest result
-            // (DESIGN 9.2): the lair row purpose has no warmth
+            // Heat and covered body bind only a sit with a rest result:
+            // the lair row purpose has no warmth
             // condition at all and may wait beside a wet fire.
             if (i.Purpose == SitPurpose.Rest)
             {
@@ -198,7 +197,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 }
                 involuntary[involuntaryCount++] = now;
                 // Several involuntary leaves inside the loop window: the
-                // next sit-down waits a long cooldown (DESIGN 9.2).
+                // next sit-down waits a long cooldown.
                 if (involuntaryCount == involuntary.Length
                     && now - involuntary[0] <= SitRules.LoopWindowSeconds)
                 {
@@ -215,10 +214,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>Advance one step from the current truth; returns the
-        /// action the binding must take (DESIGN 9.2). The state machine
+        /// action the binding must take. The state machine
         /// is pure C#: no Valheim type, no animation, no Unity call,
         /// every clock a number passed in, and the binding owns the body's
-        /// animator entirely (DESIGN 9.2).</summary>
+        /// animator entirely.</summary>
         public SitDecision Update(in SitInput i)
         {
             double now = i.Now;
@@ -313,7 +312,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     // A rest condition already gone while the comfort
                     // animation starts: the animation is real, and
                     // the binding must get up rather than leave a
-                    // body that would not rest (DESIGN 9.2).
+                    // body that would not rest.
                     SitStandReason pre = Blocker(i);
                     // For a Rest sit, CanSit lost before the animation confirms also makes her
                     // rise. Its reason comes from WeatherOrHeat.
@@ -357,7 +356,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                         return BeginRise(now, block);
                     }
                     // Heat lost: only for the sit that needs it. A wait
-                    // row sit (DESIGN 9.2) carries its own place, and a
+                    // row sit carries its own place, and a
                     // torch the master carries away is no reason to
                     // get back up.
                     if (i.Purpose == SitPurpose.Rest && Debounce(!i.NearFire,
@@ -367,13 +366,12 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     }
                     // Place lost: the companion cannot be on the fire
                     // any more (the master moved her, the anchor failed).
-                    // Stand up, never leave her sitting in the wind
-                    // (DESIGN 9.2).
+                    // Stand up, never leave her sitting in the wind.
                     if (Debounce(!i.Arrived, ref placeLostSince, now))
                     {
                         return BeginRise(now, SitStandReason.AnchorLost);
                     }
-                    // The watchdog (DESIGN 9.2): a rest sit that does not
+                    // The watchdog: a rest sit that does not
                     // rest is a fault, so she stands rather than replay
                     // the comfort animation as rest.
                     if (i.Purpose == SitPurpose.Rest &&

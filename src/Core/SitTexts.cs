@@ -2,7 +2,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
     /// Words of how the companion is doing, and of why she stood
-    /// up, for the status column and the logs (DESIGN 9.3/9.7). No
+    /// up, for the status column and the logs. No
     /// game font here: the same Cyrillic rule as the other texts.
     /// </summary>
     public static class SitTexts
