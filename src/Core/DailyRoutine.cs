@@ -13,7 +13,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     {
         // The night window of the day cycle: it opens at about 17:17 (daynight 0.72) and closes at 06:43
         // (0.28). Resting is allowed at night only; morning and evening are transition hours, when no
-        // new goal may start (§5.3.1 Rest, §5.3.3).
+        // new goal may start.
         public const float NightStart = 0.72f;
         /// <summary>
         /// NightStart is larger than NightEnd, so the night wraps past midnight. Every night test
@@ -57,7 +57,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
         // How long an interrupted routine goal is not retried, a released goal's cooldown, the pause
         // after a failed approach, the pause after a refused work round, and the longest tick gap for
-        // which the held signals are still treated as observed (§5.3.3, §6.2).
+        // which the held signals are still treated as observed.
         public const double InterruptCooldownSeconds = 45d;
         public const double ReleaseCooldownSeconds = 60d;
         public const double GaveUpSuppressSeconds = 600d;
@@ -74,10 +74,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public const double PostReturnSeconds = 150d;
 
         // The listener's walk budget for routine targets: three seconds per meter, never more than
-        // this (§5.3.3 "ограниченное время подхода").
+        // this.
         public const double MaximumWalkSeconds = 180d;
 
-        // The plan limit of work cycles per game day (§5.3.2 "лимит заданий в день").
+        // The limit of work cycles per game day.
         public const int WorkCyclesPerDay = 2;
 
         // The routine's own stock target is never larger than this.
@@ -85,7 +85,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
         /// <summary>
         /// A fraction that decisions may trust: a real number inside the day cycle. NaN and infinite
-        /// values are rejected here so a broken provider never drives a decision (§4.6, §5.6.5).
+        /// values are rejected here so a broken provider never drives a decision.
         /// </summary>
         public static bool ValidFraction(float value)
         {
@@ -95,7 +95,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
         /// <summary>
         /// Whether the rest window may continue: from ContinueMargin before the night opens until the
-        /// night ends (§5.3.1).
+        /// night ends.
         /// </summary>
         public static bool InRestContinue(float f)
         {
@@ -179,7 +179,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// <summary>
         /// The walk budget for a routine target at the given distance: the interrupt cool-down plus
         /// three seconds per meter, never more than MaximumWalkSeconds; an invalid distance gets the
-        /// cool-down alone (§5.3.3).
+        /// cool-down alone.
         /// </summary>
         public static double WalkBudgetSeconds(float distance)
         {
@@ -218,7 +218,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// <summary>
         /// The routine's food behaviour in the current inputs: the existing auto-eat rules run only
         /// when the permission is granted and edible food is known; it never invents its own eating
-        /// behaviour (§5.3.4).
+        /// behaviour.
         /// </summary>
         public static RoutineEatState Eat(in DailyRoutineInput i)
         {
@@ -578,7 +578,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         private static readonly System.Collections.Generic.Dictionary<string, Entry> ByKey = Build();
 
         /// <summary>
-        /// The routine.why.* key of a reason (one key per reason, §11.2).
+        /// The routine.why.* key of a reason (one key per reason).
         /// </summary>
         public static string ReasonKey(RoutineReason reason)
         {
