@@ -7,7 +7,7 @@ using System.Text;
 namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
 {
     /// <summary>
-    /// The interpretation layer (TDD §12): numbers in, one short spoken sentence out.
+    /// The interpretation layer: numbers in, one short spoken sentence out.
     /// It knows nothing about Valheim and nothing about the C# store — display names and
     /// localisations arrive as injected delegates, so the wording, the length limits and the
     /// forbidden claims are all testable without a single game reference.
@@ -41,8 +41,8 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
         }
 
         /// <summary>
-        /// Without a game binding a display name degrades to the internal id (TDD §8.2,
-        /// degradation tier 2), and with no data at all to "unknown" rather than to a crash.
+        /// Without a game binding a display name degrades to the internal id,
+        /// and with no data at all to "unknown" rather than to a crash.
         /// This is what the tests bind and what keeps the explainer usable headless.
         /// </summary>
         private string DefaultDisplay(NameKind kind, string id)
@@ -121,7 +121,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
         /// <summary>
         /// "What do you know?" — reports freshness, never claims more than is true. The
         /// fingerprint is only quoted as confirmed here when the caller has actually
-        /// recomputed it over the game's own tables (TDD §7.5); a known-row build without it
+        /// recomputed it over the game's own tables; a known-row build without it
         /// is stated as "data complete, content unconfirmed".
         /// </summary>
         public string Status(bool strongFingerprint)
@@ -142,7 +142,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
         }
 
         /// <summary>
-        /// The consistency check (TDD §16.3) as one spoken line. Only disagreement is
+        /// The consistency check as one spoken line. Only disagreement is
         /// reported; agreement is confidence.
         /// </summary>
         public string ConsistencyLine(RecipeConsistencyReport report)
@@ -503,7 +503,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
 
         /// <summary>Display name for a placement hint's source. Locations are schema-only, but
         /// a spawn hint points at a KbSpawn row and must be worded as its creature — "an
-        /// edge biome" with no name was this player's exact confusion (TDD §9.2/§15.8).</summary>
+        /// edge biome" with no name was this player's exact confusion.</summary>
         private string HintLabel(PlaceHint hint, string subject)
         {
             var b = knowledge.Base;
