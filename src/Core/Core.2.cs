@@ -577,7 +577,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
     public enum RoutineReason : byte
     {
         None = 0,
-        // permission and informational refusals (Scheduler.md §20.6)
+        // permission and informational refusals
         InvalidInput,
         NoPermission,
         NotReady,
@@ -615,7 +615,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         StockEnough,
         ArmRefused,
         Stale,
-        // phase labels (Scheduler.md §20.7)
+        // phase labels
         WalkingHomeToRest,
         RestingAtHome,
         ReturningToPost,
@@ -1475,7 +1475,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public const int MaximumLog = 48;
         public const int MaximumCostAmount = 1000;
 
-        // BuildingDirectory.md "Station search": one fixed radius shared with
+        // Station search: one fixed radius shared with
         // the row-2 finder, a standing only as well as a building.
         public const float StandingSearchRadius = 60f;
 
