@@ -2,9 +2,9 @@ namespace Altarex.Valheim.LivingCompanion.Core;
 
 /// <summary>
 /// The single, reason-coded gate for "may the companion be asked to work far away right now".
-/// Phase 1 only computes the verdict (report-only); later phases consult it before every far
+/// It computes the verdict, and the machine consults it before every far
 /// enqueue, turn or re-admission. Admission is decoupled from keep-loaded so one gate governs
-/// expedition, return and Phase 2 goal-loop alike (and the machine keeps the commander's choice
+/// expedition, return and the far-work goal loop alike (and the machine keeps the commander's choice
 /// around even when the task is temporarily not allowed). The gate never mutates anything; it
 /// returns a reason, and every non-admitted verdict is one of the machine's Release reasons, so a
 /// release and an admission are the same yes/no/reason family.

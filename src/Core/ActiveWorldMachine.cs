@@ -12,7 +12,7 @@ namespace Altarex.Valheim.LivingCompanion.Core;
 /// Invariants: at most one holder exists at a time (the caller owns only this one machine, so a
 /// second NPC holder is impossible by construction; admission also counts a taken slot).
 /// Keep-loaded intent is derived from the phase, never latched, so a hard gate release cannot
-/// leave ownership behind. The machine only talks about ring zones; the Phase 2 far-work layer
+/// leave ownership behind. The machine only talks about ring zones; the far-work layer
 /// (ActiveWorldFarWork) turns RingSize into actual granted/loaded zones, and any Returning step
 /// requests no new far operation, so ownership always converges toward release.
 /// </summary>
