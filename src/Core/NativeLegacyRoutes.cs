@@ -2,7 +2,7 @@ namespace Altarex.Valheim.LivingCompanion.Core;
 
 // The names work orders used before the source knowledge base (v0.3.4/0.3.5),
 // topsoil say included. Kept only to read old orders; every new
-// goal names a source (DESIGN-v0.5.md §10.1).
+// goal names a source.
 public static class NativeLegacyRoutes
 {
     /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Altarex.Valheim.LivingCompanion.Core;
 
 // The tool table a native source statement writes down, on the game's
-// own terms (DESIGN-v0.5.md §4, §6.1).
+// own terms.
 public readonly struct NativeToolFact
 {
     public readonly string Prefab;
@@ -40,7 +40,7 @@ public readonly struct NativeToolGateResult
 public static class NativeToolGate
 {
     // Both game tables carry minimum tools of at most 16 and hit power
-    // 0..16 (DESIGN-v0.5.md §4.2.1, §10.4).
+    // 0..16.
     public const int MaximumTier = 16;
     /// <summary>
     /// This value is used only for the "no stock pickaxe" hint in HeldNote.

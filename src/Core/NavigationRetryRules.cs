@@ -32,8 +32,7 @@ public static class NavigationRetryRules
 }
 
 // The largest damage actually taken from each attacker within the
-// last two minutes, for at most four attackers at a time
-// (DESIGN-v0.5.md §9.5, step 7).
+// last two minutes, for at most four attackers at a time.
 public sealed class ObservedThreatDamage
 {
     public const int Capacity = 4;
