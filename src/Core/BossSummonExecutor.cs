@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Altarex.Valheim.LivingCompanion.Core
 {
     /// <summary>
-    /// Opaque boss summon from knowledge (spec 16): travel to the remembered altar, observe it, offer only the known
+    /// Opaque boss summon from knowledge: travel to the remembered altar, observe it, offer only the known
     /// item. Position first: summoning from anywhere but at the altar is not a rule. Consumption proven by the offering
     /// AND amount dropping; the boss itself arrives later and is awaited near the altar. The executor never starts
     /// during night.
@@ -40,7 +40,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         private double offeredAt;
         private double nextAltarRead;
 
-        /// <summary>World reads dying mid-step are transient for a few ticks; beyond this the body state is unverifiable (spec 10.5).</summary>
+        /// <summary>World reads dying mid-step are transient for a few ticks; beyond this the body state is unverifiable.</summary>
         private double invalidSince;
 
         private int holdBefore;
@@ -59,7 +59,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         private float unitWeight = float.NaN;
         private bool keepPlaced;
 
-        /// <summary>A walk must show this much progress in the window below or the phase says why it gave up (spec 24.2); clock in seconds on the executor's own time base.</summary>
+        /// <summary>A walk must show this much progress in the window below or the phase says why it gave up; clock in seconds on the executor's own time base.</summary>
         public const double TravelStallSeconds = 60;
         public const double ApproachStallSeconds = 25;
         public const float StallProgressMeters = 3f;
@@ -402,7 +402,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             walkBestAt = now;
         }
 
-        /// <summary>Obstacle reason the pilot reads while the way around a house henge, named ("around a house, at the bowl") — empty while walking straight (spec 24.2).</summary>
+        /// <summary>Obstacle reason the pilot reads while the way around a house henge, named ("around a house, at the bowl") — empty while walking straight.</summary>
         private string HeldNote()
         {
             var note = "";
@@ -412,7 +412,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>
-        /// Watchdog of a walk over tiers (spec 15.03.2026): NoProgress when the distance has not come down by
+        /// Watchdog of a walk over tiers: NoProgress when the distance has not come down by
         /// StallProgressMeters for a whole window, naming what the body was doing — a hole with what can be said of it
         /// (intermittent path debris, lessons 20.07.2026 run 2 and HANDOVER C22, remembered here so no cycle repeats
         /// it: eleven stalls, "walking toward 235 m", which is not a thing a reader can do anything with).
@@ -491,7 +491,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 return Running("approaching the altar (" + HuntText.F1(fact.Distance) + " m)" + HeldNote());
             }
             world.StopMoving();
-            // self-control is checked again at the offering decision itself, not only at Begin (spec 21.07.2026)
+            // self-control is checked again at the offering decision itself, not only at Begin
             var fit = FitToOffer(in self, fact);
             if (fit.HasValue) return Terminate(fit.Value);
             // Stand altars fill their stands first, and the bowl is used only in StandsFull. Other
@@ -862,7 +862,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>
-        /// Self-control gate before the offering step (spec 21.07.2026): in combat or with a pending pickup result,
+        /// Self-control gate before the offering step: in combat or with a pending pickup result,
         /// walking to the altar is fine, but the offering waits until the body is calm and the backpack settled.
         /// Stamina needed for arriving at the altar does not block the job — only the Approach/Offering handoff does.
         /// </summary>
