@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Altarex.Valheim.LivingCompanion
 {
-    // The second turn of the loop (ADR-060): the NPC fells trees at a place
+    // The second turn of the loop: the NPC fells trees at a place
     // far enough away that the horizon rule forbids its simulation, and keeps
     // bringing wood home.  This part is the wiring: the record, the site
     // search, the lease each move takes out, the commander's messages and the
@@ -74,7 +74,7 @@ namespace Altarex.Valheim.LivingCompanion
         private double axeWalkSince = -1;                      // when the current walk started
         private double axeWalkBudget;
         private double axeBrokenSince = -1;                    // when no usable axe was seen
-        // By-product trip budget (ADR-063).  The baseline counts every
+        // By-product trip budget.  The baseline counts every
         // non-resource item by prefab before the first unit is hauled, so what
         // was in the pack beforehand is never carried to the chest.  One trip
         // after each confirmed full cycle while the NPC stays home.
@@ -136,7 +136,7 @@ namespace Altarex.Valheim.LivingCompanion
             return best;
         }
 
-        // The watchdog for the loss during a felling (ADR-062): a running
+        // The watchdog for the loss during a felling: a running
         // portion without a usable axe is closed once the rules say so, and the
         // errand decides what happens next.
         private void WatchAxe(CompanionGoalLoop goalLoop, GoalLoopGoal g)
@@ -1033,8 +1033,7 @@ namespace Altarex.Valheim.LivingCompanion
         }
 
         // A new portion never starts away from the base: the next deposit
-        // decides what comes home, which is what keeps inventory convergent
-        // (ADR-060 section 11).
+        // decides what comes home, which is what keeps inventory convergent.
         internal bool MayStartTrip(GoalLoopGoal g)
         {
             return !IsFar(g) || AtBase();
@@ -1156,7 +1155,7 @@ namespace Altarex.Valheim.LivingCompanion
 
         // ----- The order, second leg: a home base -----------------------------
 
-        // The home-haul seams (ADR-062).
+        // The home-haul seams.
         private static string H(string key)
         {
             return HaulHomeTexts.TryGet(key, out HaulHomeTexts.Entry entry)
@@ -1261,7 +1260,7 @@ namespace Altarex.Valheim.LivingCompanion
                 float reach = HomeReach();
                 UnityEngine.Vector3 here = transform.position;
                 // Which base opens the order: the saved one when this NPC has
-                // rooted at his chest, his place otherwise (ADR-061).  Which is
+                // rooted at his chest, his place otherwise.  Which is
                 // actually walked is decided a few lines below.
                 bool rooted = CampaignBaseAccess.TryGet(view.GetZDO(), out UnityEngine.Vector3 saved, out _)
                     && GoalLoopRules.FinitePoint(saved.x, saved.y, saved.z);
@@ -1380,7 +1379,7 @@ namespace Altarex.Valheim.LivingCompanion
             return true;
         }
 
-        // The unloaded-state reporter's classification (ADR-062): an absent
+        // The unloaded-state reporter's classification: an absent
         // target and a target the goal no longer validates are not one state.
         internal HomeOrderState HomeOrder(GoalLoopGoal g)
         {
@@ -1515,7 +1514,7 @@ namespace Altarex.Valheim.LivingCompanion
             return true;
         }
 
-        // The robustness of a home haul (ADR-062): a load that cannot be
+        // The robustness of a home haul: a load that cannot be
         // carried home is only logged, a site problem moves the site within
         // reach, and a missing axe goes to the repair errand.
         private bool HandleHomeBlocked(CompanionGoalLoop goalLoop, GoalLoopGoal g, LongTripRecord rec)
@@ -1704,7 +1703,7 @@ namespace Altarex.Valheim.LivingCompanion
             return true;
         }
 
-        // ----- The portal leg (ADR-066): home through a ready pair ----------
+        // ----- The portal leg: home through a ready pair ----------
 
         private static PortalPoint PortalPt(UnityEngine.Vector3 v)
         {
@@ -1860,7 +1859,7 @@ namespace Altarex.Valheim.LivingCompanion
             body.TellCommander(CompanionPortalBuilder.Say("portal.build.trip.cargo", names));
         }
 
-        // ----- The recall teleport (ADR-060 section 10) ----------------------
+        // ----- The recall teleport ----------------------
 
         private readonly RecallSession recall = new RecallSession();
         private bool recallActive;
@@ -2102,7 +2101,7 @@ namespace Altarex.Valheim.LivingCompanion
             return false;
         }
 
-        // ----- The campaign seams (ADR-069) --------------------------------
+        // ----- The campaign seams --------------------------------
 
         private CampaignTripGate gate;
 
@@ -2492,7 +2491,7 @@ namespace Altarex.Valheim.LivingCompanion
                     }
                     else if (rec.Stop != FarStop.None)
                     {
-                        // Hysteresis (ADR-061 section 3): a hold is only left
+                        // Hysteresis: a hold is only left
                         // after five seconds without it — one fps tick or one
                         // short enemy contact does not start a walk home.
                         if (holdClearSince < 0)
@@ -2607,7 +2606,7 @@ namespace Altarex.Valheim.LivingCompanion
             return false;
         }
 
-        // A site whose portion can no longer be started (ADR-056): a second
+        // A site whose portion can no longer be started: a second
         // search honouring every site refused so far.  The new site belongs
         // into the record before the goal moves there, so an absorb sees a
         // consistent pair.
