@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
 {
-    // What the player looks at: the point command, the chest label key and the HUD overlay (JOBS "Screens and keys").
+    // What the player looks at: the point command, the chest label key and the HUD overlay.
     public class AimTests
     {
         // Y tapped far from the companion is refused; tapped near, facing a chest, it answers about the chest.

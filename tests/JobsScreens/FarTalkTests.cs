@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
 {
-    // Talking from afar: the corner button, F7 and the H talk box (JOBS "Screens and keys").
+    // Talking from afar: the corner button, F7 and the H talk box.
     public class FarTalkTests
     {
         // The corner button answers a click only while Alt frees the pointer.

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
 {
-    // Keys held over frames, with modifiers, and the command wheel they open (JOBS "Screens and keys").
+    // Keys held over frames, with modifiers, and the command wheel they open.
     public class KeyTests
     {
         const string Near = "lc_spawn\nframes 60\nlook\n";

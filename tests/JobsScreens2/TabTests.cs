@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens2
 {
-    // The window's Tasks, Map, Rules, Rights and Notes tabs: their buttons and switches (JOBS "Screens and keys").
+    // The window's Tasks, Map, Rules, Rights and Notes tabs: their buttons and switches.
     public class TabTests
     {
         // Opens the window, clicks each label (10 frames after each) and prints the screen; the

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Altarex.Valheim.LivingCompanion.Tests.JobsWiring
 {
-    // Issue 23: parts that were never reached (keep-stock, follow-and-gather, the remote pumps) and five wrong results.
+    // Parts that were once never reached (keep-stock, follow-and-gather, the remote pumps) and five results that were once wrong.
     public class WiringJobsTests
     {
         [Fact]
