@@ -477,15 +477,15 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 float now = Time.time;
                 // Runs at most once every 1.5 s.
-                if (now < ofwNextAt)
+                if (now < followWatchNextAt)
                 {
                     return;
                 }
-                ofwNextAt = now + 1.5f;
+                followWatchNextAt = now + 1.5f;
                 if (!ObstacleSettings.Enabled || body == null || commander == null || Pathfinding.instance == null
                     || m_nview == null || !m_nview.IsValid())
                 {
-                    ofw.Reset();
+                    followWatch.Reset();
                     return;
                 }
                 Vector3 pos = transform.position;
@@ -520,7 +520,7 @@ namespace Altarex.Valheim.LivingCompanion
                 bool sealedNear = distance < 6f && nearGate.State == Core.NearReach.Sealed;
                 if (watching && distance >= 6f)
                 {
-                    fullPath = Pathfinding.instance.GetPath(pos, cmd, ofwPath, m_pathAgentType, true, false, false);
+                    fullPath = Pathfinding.instance.GetPath(pos, cmd, followWatchPath, m_pathAgentType, true, false, false);
                 }
                 else if (watching && sealedNear)
                 {
@@ -528,15 +528,15 @@ namespace Altarex.Valheim.LivingCompanion
                 }
                 // Only when the watcher's Observe returns true does the step go on to probe for an
                 // obstacle.
-                if (!ofw.Observe(now, watching, distance, cmd.y - pos.y, fullPath, sealedNear))
+                if (!followWatch.Observe(now, watching, distance, cmd.y - pos.y, fullPath, sealedNear))
                 {
                     return;
                 }
                 Vector3 aim = cmd;
-                ofwPath.Clear();
-                if (Pathfinding.instance.GetPath(pos, cmd, ofwPath, m_pathAgentType, false, false, false) && ofwPath.Count > 0)
+                followWatchPath.Clear();
+                if (Pathfinding.instance.GetPath(pos, cmd, followWatchPath, m_pathAgentType, false, false, false) && followWatchPath.Count > 0)
                 {
-                    Vector3 end = ofwPath[ofwPath.Count - 1];
+                    Vector3 end = followWatchPath[followWatchPath.Count - 1];
                     Vector3 toEnd = end - pos;
                     toEnd.y = 0f;
                     // The partial path end becomes the aim only when it is more than 0.5 m away
@@ -562,9 +562,9 @@ namespace Altarex.Valheim.LivingCompanion
                 bool found = false;
                 // The first fan direction with a hit is kept as a fallback, but a naturally
                 // breakable obstacle wins and ends the search.
-                for (int i = 0; i < OfwFan.Length; i++)
+                for (int i = 0; i < FollowWatchFan.Length; i++)
                 {
-                    Vector3 dir = Quaternion.Euler(0f, OfwFan[i], 0f) * heading.normalized;
+                    Vector3 dir = Quaternion.Euler(0f, FollowWatchFan[i], 0f) * heading.normalized;
                     ObstacleProbeResult hit = ObstacleProbe.Measure(body, dir, ObstacleSettings.ProtectRadius);
                     if (!hit.Hit || hit.Collider == null)
                     {
@@ -588,7 +588,7 @@ namespace Altarex.Valheim.LivingCompanion
                 CompanionDiagnostics.Record(body, "obstacle-follow-watch",
                     "commander " + distance.ToString("0.0") + " m away"
                     + (sealedNear ? " (inside the hold band, wall between us)" : "")
-                    + ", no full navmesh path for " + ofw.UnreachableFor(now).ToString("0")
+                    + ", no full navmesh path for " + followWatch.UnreachableFor(now).ToString("0")
                     + " s, body stalled: asking the obstacle ladder");
                 ObstacleStuckExhausted(pos, cmd, probeDir.x, probeDir.z);
             }

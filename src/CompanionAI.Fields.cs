@@ -532,8 +532,8 @@ namespace Altarex.Valheim.LivingCompanion
 		private string obsBreakItem = "";
 		private readonly List<Vector3> obsPath = new List<Vector3>(48);
 		private readonly Dictionary<long, float> obsFailedBreaks = new Dictionary<long, float>();
-		private readonly ObstacleFollowWatch ofw = new ObstacleFollowWatch();
-		private readonly List<Vector3> ofwPath = new List<Vector3>(48);
+		private readonly ObstacleFollowWatch followWatch = new ObstacleFollowWatch();
+		private readonly List<Vector3> followWatchPath = new List<Vector3>(48);
 		private readonly NearReachGate nearGate = new NearReachGate();
 		private readonly List<Vector3> nearPath = new List<Vector3>(48);
 		private float nearTickAt = -1000f;

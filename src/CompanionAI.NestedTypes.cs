@@ -68,7 +68,7 @@ public sealed partial class CompanionAI : BaseAI {
     internal SwimReach Reach;
   }
 
-  private static readonly float[] OfwFan = new float[] { 0f, 20f, -20f, 40f, -40f };
+  private static readonly float[] FollowWatchFan = new float[] { 0f, 20f, -20f, 40f, -40f };
 
   private static int nearLineMask = -1;
 

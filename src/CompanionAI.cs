@@ -774,8 +774,8 @@ namespace Altarex.Valheim.LivingCompanion
         /// </summary>
         private const float ObsFillSeconds = 330f;
         private const float ObsFillWidth = 2f;
-        private float ofwNextAt;
-        private const float OfwSampleSeconds = 1.5f;
+        private float followWatchNextAt;
+        private const float FollowWatchSampleSeconds = 1.5f;
         private float nearLength;
         private bool nearLineClear;
         private bool nearPathFull;
