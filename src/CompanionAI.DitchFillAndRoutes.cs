@@ -181,7 +181,7 @@ namespace Altarex.Valheim.LivingCompanion
                     // announced as up to 16.
                     ObstacleSay(
                         Core.ObstacleText.Format(
-                            ObsT("obstacle.status.fill",
+                            ObsText("obstacle.status.fill",
                                 "Засыпаю {0}: до {1} ударов мотыгой, камня до {2}",
                                 "Filling {0}: up to {1} hoe strokes, up to {2} stone"),
                             new string[]
@@ -201,7 +201,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
             ObstacleSay(
                 Core.ObstacleText.Format(
-                    ObsT("obstacle.blocked", "Не могу пройти: {0}: {1}", "I cannot get through: {0}: {1}"),
+                    ObsText("obstacle.blocked", "Не могу пройти: {0}: {1}", "I cannot get through: {0}: {1}"),
                     new string[] { Core.ObstacleClassifier.What(s.Blocker.Kind, ObsEnglish), refusal }),
                 "fill-refused", blockerId, true);
         }
@@ -273,14 +273,14 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 ObstacleSay(
                     Core.ObstacleText.Format(
-                        ObsT("obstacle.fill.done", "Ров засыпан: путь открыт ({0})", "The ditch is filled: the way is open ({0})"),
+                        ObsText("obstacle.fill.done", "Ров засыпан: путь открыт ({0})", "The ditch is filled: the way is open ({0})"),
                         new string[] { summary }),
                     "fill-done", obsId, false);
                 return;
             }
             ObstacleSay(
                 Core.ObstacleText.Format(
-                    ObsT("obstacle.fill.failed", "Ров засыпать не вышло: {0}", "I could not fill the ditch: {0}"),
+                    ObsText("obstacle.fill.failed", "Ров засыпать не вышло: {0}", "I could not fill the ditch: {0}"),
                     new string[] { summary }),
                 "fill-failed", obsId, true);
         }

@@ -249,7 +249,7 @@ namespace Altarex.Valheim.LivingCompanion {
           if ((jlTiredSince < 0f || now - jlTiredSince < 45f)) {
             if (jlTiredSince < 0f) jlTiredSince = now;
             jlUntil = Mathf.Max(jlUntil, now + 2f);
-            body.Status = ObsT("obstacle.wait.tired", "Перевожу дух перед прыжком: {0}", "Catching my breath before the jump: {0}")
+            body.Status = ObsText("obstacle.wait.tired", "Перевожу дух перед прыжком: {0}", "Catching my breath before the jump: {0}")
               .Replace("{0}", jlWhat);
             return true;
           }
@@ -289,7 +289,7 @@ namespace Altarex.Valheim.LivingCompanion {
       jlSession = true;
       // The try is booked at launch, so the count logged below already includes this jump.
       linkBook.NoteJump(jlId, now);
-      string say = ObsT("obstacle.status.jump", "Перепрыгиваю: {0}", "Jumping over: {0}").Replace("{0}", jlWhat);
+      string say = ObsText("obstacle.status.jump", "Перепрыгиваю: {0}", "Jumping over: {0}").Replace("{0}", jlWhat);
       body.Status = say;
       CompanionStatusReporter.Note(this, ActivityHintKind.NoPath, say);
       CompanionDiagnostics.Record(body, "jump-link-start", "h=" + JlF(probe.Facts.Height)

@@ -65,7 +65,7 @@ public sealed partial class CompanionAI : BaseAI
                 // the jump.
                 obsFired = false; obsPeakSpeed = 0f; obsJumpCommand = navigationCommand;
                 obsBook.NoteJump(s.Blocker.Id, now);
-                ObstacleSay((d.Rung == ObstacleRung.Jump ? ObsT("obstacle.status.jump", "Перепрыгиваю: {0}", "Jumping over: {0}") : ObsT("obstacle.status.step", "Перепрыгиваю: {0}", "Jumping over: {0}"))
+                ObstacleSay((d.Rung == ObstacleRung.Jump ? ObsText("obstacle.status.jump", "Перепрыгиваю: {0}", "Jumping over: {0}") : ObsText("obstacle.status.step", "Перепрыгиваю: {0}", "Jumping over: {0}"))
                     .Replace("{0}", ObstacleClassifier.What(kind, ObsEnglish)), "jump", s.Blocker.Id, true);
                 return;
             case ObstacleRung.Break:
@@ -93,17 +93,17 @@ public sealed partial class CompanionAI : BaseAI
                 // The report and one question: a ditch with what the filling would contain,
                 // a ledge or terrain with the planned steps and cost, else the tool needed.
                 if (kind == ObstacleKind.Ditch)
-                    ObstacleSay(ObstacleText.AskFillText(kind, ObsEnglish, ObstacleFillDetail(probe), ObsT), "ask", s.Blocker.Id, true);
+                    ObstacleSay(ObstacleText.AskFillText(kind, ObsEnglish, ObstacleFillDetail(probe), ObsText), "ask", s.Blocker.Id, true);
                 else if (kind == ObstacleKind.Ledge || kind == ObstacleKind.Terrain)
                     ObstacleSay(ObstacleText.AskWayText(kind, ObsEnglish, obsWayPlan != null && obsWayPlan.HasDesign
-                        ? obsWayPlan.Steps + (ObsEnglish ? " steps, " : " ступ., ") + ObstacleCostText(obsWayPlan) : "?", ObsT), "ask", s.Blocker.Id, true);
+                        ? obsWayPlan.Steps + (ObsEnglish ? " steps, " : " ступ., ") + ObstacleCostText(obsWayPlan) : "?", ObsText), "ask", s.Blocker.Id, true);
                 else
-                    ObstacleSay(ObstacleText.AskText(kind, ObsEnglish, ObstacleToolWord(s.Blocker.ToolSkill), ObsT), "ask", s.Blocker.Id, true);
+                    ObstacleSay(ObstacleText.AskText(kind, ObsEnglish, ObstacleToolWord(s.Blocker.ToolSkill), ObsText), "ask", s.Blocker.Id, true);
                 obsRoutes.Note(s.Blocker, d, transform.position.x, transform.position.z, now);
                 return;
             case ObstacleRung.Blocked:
                 ObstacleSay(ObstacleText.BlockedText(kind, d, ObsEnglish, d.Reason == ObstacleReason.ToolTierLow
-                    ? s.Blocker.MinToolTier.ToString() : ObstacleToolWord(s.Blocker.ToolSkill), ObsT)
+                    ? s.Blocker.MinToolTier.ToString() : ObstacleToolWord(s.Blocker.ToolSkill), ObsText)
                     + (d.Reason == ObstacleReason.BreakUnsupported && obsBreakWhy.Length > 0 ? " (" + obsBreakWhy + ")" : ""),
                     "blocked", s.Blocker.Id, true);
                 // Only refusals or protected blockers go into the book as refused; other blocked
@@ -128,11 +128,11 @@ public sealed partial class CompanionAI : BaseAI
     private string ObstacleWaitText(ObstacleDecision d, ObstacleKind kind) {
         var what = ObstacleClassifier.What(kind, ObsEnglish);
         switch (d.Reason) {
-            case ObstacleReason.FollowDelay: return ObsT("obstacle.wait.follow", "Жду твоего маршрута: путь перегораживает {0}", "Waiting for your route: {0} blocks the way").Replace("{0}", what);
-            case ObstacleReason.JumpTired: return ObsT("obstacle.wait.tired", "Перевожу дух перед прыжком: {0}", "Catching my breath before the jump: {0}").Replace("{0}", what);
-            case ObstacleReason.StaminaWork: return ObsT("obstacle.wait.stamina", "Жду, пока восстановятся силы для работы: {0}", "Waiting for my strength to recover for the work: {0}").Replace("{0}", what);
-            case ObstacleReason.FallZone: return ObsT("obstacle.wait.fall", "Жду безопасного места: дерево может упасть на меня или на постройку ({0})", "Waiting for a safe spot: the tree could fall on me or on a building ({0})").Replace("{0}", what);
-            default: return ObsT("obstacle.wait.combat", "Сейчас не до препятствий: рядом опасность ({0})", "No time for obstacles now: danger is near ({0})").Replace("{0}", what);
+            case ObstacleReason.FollowDelay: return ObsText("obstacle.wait.follow", "Жду твоего маршрута: путь перегораживает {0}", "Waiting for your route: {0} blocks the way").Replace("{0}", what);
+            case ObstacleReason.JumpTired: return ObsText("obstacle.wait.tired", "Перевожу дух перед прыжком: {0}", "Catching my breath before the jump: {0}").Replace("{0}", what);
+            case ObstacleReason.StaminaWork: return ObsText("obstacle.wait.stamina", "Жду, пока восстановятся силы для работы: {0}", "Waiting for my strength to recover for the work: {0}").Replace("{0}", what);
+            case ObstacleReason.FallZone: return ObsText("obstacle.wait.fall", "Жду безопасного места: дерево может упасть на меня или на постройку ({0})", "Waiting for a safe spot: the tree could fall on me or on a building ({0})").Replace("{0}", what);
+            default: return ObsText("obstacle.wait.combat", "Сейчас не до препятствий: рядом опасность ({0})", "No time for obstacles now: danger is near ({0})").Replace("{0}", what);
         }
     }
     // Obstacle speech of ONE companion: dedup by blocker, action codes always speak,
@@ -190,7 +190,7 @@ public sealed partial class CompanionAI : BaseAI
                 if (!obsProbe.RunUpClear || walked >= 1.4f || now - obsPhaseStart > 1.2f) {
                     obsPhase = ObsPhase.Charge; obsPhaseStart = now;
                 } else {
-                    body.Status = ObsT("obstacle.status.jump", "Перепрыгиваю: {0}", "Jumping over: {0}").Replace("{0}", ObstacleClassifier.What(obsProbe.Facts.Kind, ObsEnglish));
+                    body.Status = ObsText("obstacle.status.jump", "Перепрыгиваю: {0}", "Jumping over: {0}").Replace("{0}", ObstacleClassifier.What(obsProbe.Facts.Kind, ObsEnglish));
                     MoveTowards(-obsDir, false);
                     return true;
                 }
@@ -314,7 +314,7 @@ public sealed partial class CompanionAI : BaseAI
             if (s.RightToBreak && body.CanViewRemotely()) remote = true;
             else {
                 obsComeCloseUntil = now + 6f;
-                ObstacleSay(ObstacleText.Format(ObsT("obstacle.status.comeclose", "Чтобы срубить {0} ({1}), подойди ко мне на 3 м, чтобы между нами ничего не было", "To cut {0} ({1}) I need you within 3 m of me with nothing between us"),
+                ObstacleSay(ObstacleText.Format(ObsText("obstacle.status.comeclose", "Чтобы срубить {0} ({1}), подойди ко мне на 3 м, чтобы между нами ничего не было", "To cut {0} ({1}) I need you within 3 m of me with nothing between us"),
                     new[] { ObstacleClassifier.What(kind, ObsEnglish), ObstacleToolWord(s.Blocker.ToolSkill) }), "come-close", id, true);
                 return;
             }
@@ -343,7 +343,7 @@ public sealed partial class CompanionAI : BaseAI
                 obsBreakRoot = probe.Root;
                 obsPhaseStart = now;
                 obsBook.NoteBreakStarted(id, now);
-                ObstacleSay(ObstacleText.Format(ObsT("obstacle.status.break", "Ломаю {0} ({1}): другого пути нет", "Breaking {0} ({1}): there is no other way"),
+                ObstacleSay(ObstacleText.Format(ObsText("obstacle.status.break", "Ломаю {0} ({1}): другого пути нет", "Breaking {0} ({1}): there is no other way"),
                     new[] { ObstacleClassifier.What(kind, ObsEnglish), ObstacleToolWord(s.Blocker.ToolSkill) }), "break", id, true);
                 return;
             }
@@ -355,7 +355,7 @@ public sealed partial class CompanionAI : BaseAI
             Rung = ObstacleRung.Blocked, Reason = ObstacleReason.BreakFailedBefore,
             JumpWhy = ObstacleJumpRules.ReasonOf(s.Jump.Verdict)
         };
-        ObstacleSay(ObstacleText.BlockedText(kind, refused, ObsEnglish, ObstacleToolWord(s.Blocker.ToolSkill), ObsT) + " (" + why + ")", "break-refused", id, true);
+        ObstacleSay(ObstacleText.BlockedText(kind, refused, ObsEnglish, ObstacleToolWord(s.Blocker.ToolSkill), ObsText) + " (" + why + ")", "break-refused", id, true);
     }
     private static bool ObstacleSameSource(Component found, GameObject root) {
         if (found == null || root == null) return false;
@@ -433,7 +433,7 @@ public sealed partial class CompanionAI : BaseAI
         // Follow is restored only when the break began from Follow and the body is still foraging.
         if (body.Mode == CompanionMode.Forage && obsPrevMode == CompanionMode.Follow) ObstacleBeginRestoreFollow(obsBreakCommand);
         if (success)
-            ObstacleSay(ObstacleText.Format(ObsT("obstacle.done", "Путь свободен: {0} убран", "The way is clear: {0} is gone"),
+            ObstacleSay(ObstacleText.Format(ObsText("obstacle.done", "Путь свободен: {0} убран", "The way is clear: {0} is gone"),
                 new[] { ObstacleClassifier.What(obsProbe.Facts.Kind, ObsEnglish) }), "done", id, false);
         obsBreakRoot = null;
     }

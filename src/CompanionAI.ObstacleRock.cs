@@ -69,7 +69,7 @@ namespace Altarex.Valheim.LivingCompanion {
         obsPhaseStart = now;
         obsBook.NoteBreakStarted(id, now);
         ObstacleSay(ObstacleText.Format(
-          ObsT("obstacle.status.break", "Ломаю {0} ({1}): другого пути нет", "Breaking {0} ({1}): there is no other way"),
+          ObsText("obstacle.status.break", "Ломаю {0} ({1}): другого пути нет", "Breaking {0} ({1}): there is no other way"),
           new string[] { ObstacleClassifier.What(kind, ObsEnglish),
             ObstacleToolWord(NativeToolSkill.Pickaxes) }), "break", id, true);
         return;
@@ -79,7 +79,7 @@ namespace Altarex.Valheim.LivingCompanion {
         Rung = ObstacleRung.Blocked, Reason = ObstacleReason.BreakFailedBefore,
         JumpWhy = ObstacleJumpRules.ReasonOf(s.Jump.Verdict) };
       ObstacleSay(ObstacleText.BlockedText(kind, refused, ObsEnglish,
-        ObstacleToolWord(NativeToolSkill.Pickaxes), ObsT)
+        ObstacleToolWord(NativeToolSkill.Pickaxes), ObsText)
         + (why.Length > 0 ? " (" + why + ")" : ""), "break-refused", id, true);
     }
 
@@ -133,7 +133,7 @@ namespace Altarex.Valheim.LivingCompanion {
         case RockStep.Fail: ObstacleFinishRock(false, d.Fail, ""); return false;
         case RockStep.Wait:
           StopMoving();
-          body.Status = ObsT("obstacle.status.break", "Ломаю {0} ({1}): другого пути нет", "Breaking {0} ({1}): there is no other way")
+          body.Status = ObsText("obstacle.status.break", "Ломаю {0} ({1}): другого пути нет", "Breaking {0} ({1}): there is no other way")
             .Replace("{0}", ObstacleClassifier.What(obsProbe.Facts.Kind, ObsEnglish))
             .Replace("{1}", ObstacleToolWord(NativeToolSkill.Pickaxes));
           return true;
@@ -178,7 +178,7 @@ namespace Altarex.Valheim.LivingCompanion {
             if (now - rockFaceSince < 3f) {
               body.SitLookToward(aimFlat);
               StopMoving();
-              body.Status = ObsT("obstacle.status.break", "Ломаю {0} ({1}): другого пути нет", "Breaking {0} ({1}): there is no other way")
+              body.Status = ObsText("obstacle.status.break", "Ломаю {0} ({1}): другого пути нет", "Breaking {0} ({1}): there is no other way")
                 .Replace("{0}", ObstacleClassifier.What(obsProbe.Facts.Kind, ObsEnglish))
                 .Replace("{1}", ObstacleToolWord(NativeToolSkill.Pickaxes));
               return true;

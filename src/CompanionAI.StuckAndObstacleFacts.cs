@@ -315,7 +315,7 @@ namespace Altarex.Valheim.LivingCompanion
             get { return CompanionLocalization.CurrentLanguage == "en"; }
         }
 
-        private static string ObsT(string key, string ru, string en)
+        private static string ObsText(string key, string ru, string en)
         {
             return CompanionLocalization.Text(key, ru, en);
         }

@@ -131,7 +131,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (success)
             {
                 ObstacleSay(ObstacleText.Format(
-                    ObsT("obstacle.done", "Путь свободен: {0} убран",
+                    ObsText("obstacle.done", "Путь свободен: {0} убран",
                         "The way is clear: {0} is gone"),
                     ObstacleClassifier.What(obsProbe.Facts.Kind, ObsEnglish)),
                     "done", obstacleId, false);
@@ -167,7 +167,7 @@ namespace Altarex.Valheim.LivingCompanion
                         : ObstacleReason.BreakFailedBefore
                 };
                 ObstacleSay(ObstacleText.BlockedText(obsProbe.Facts.Kind,
-                    blocked, ObsEnglish, tool, ObsT)
+                    blocked, ObsEnglish, tool, ObsText)
                     + (why.Length > 0 ? " (" + why + ")" : ""),
                     "rock-failed", obstacleId, true);
             }
@@ -274,7 +274,7 @@ namespace Altarex.Valheim.LivingCompanion
                     // obstacle as a failed break.
                     obsBook.NoteBreakStarted(id, now);
                     ObstacleSay(ObstacleText.Format(
-                        ObsT("obstacle.status.way",
+                        ObsText("obstacle.status.way",
                             "Строю лестницу через {0}: {1} ступ. ({2})",
                             "Building stairs over {0}: {1} steps ({2})"),
                         ObstacleClassifier.What(s.Blocker.Kind, ObsEnglish),
@@ -292,7 +292,7 @@ namespace Altarex.Valheim.LivingCompanion
                 JumpWhy = ObstacleJumpRules.ReasonOf(s.Jump.Verdict)
             };
             ObstacleSay(ObstacleText.BlockedText(s.Blocker.Kind, blocked,
-                ObsEnglish, "", ObsT)
+                ObsEnglish, "", ObsText)
                 + (refusal.Length > 0
                     ? " (" + refusal + ")" : ""), "way-refused", id, true);
         }
@@ -358,13 +358,13 @@ namespace Altarex.Valheim.LivingCompanion
             CompanionDiagnostics.Record(body, "obstacle-way-end",
                 (success ? "ok" : "not finished") + "; " + why);
             if (success)
-                ObstacleSay(ObsT("obstacle.way.done",
+                ObstacleSay(ObsText("obstacle.way.done",
                     "Лестница готова: путь открыт",
                     "The stairs are ready: the way is open"),
                     "way-done", obsId, false);
             else
                 ObstacleSay(ObstacleText.Format(
-                    ObsT("obstacle.blocked", "Не могу пройти: {0}: {1}",
+                    ObsText("obstacle.blocked", "Не могу пройти: {0}: {1}",
                         "I cannot get through: {0}: {1}"),
                     ObstacleClassifier.What(obsProbe.Facts.Kind, ObsEnglish),
                     why), "way-failed", obsId, true);
