@@ -598,20 +598,20 @@ namespace Altarex.Valheim.LivingCompanion
             }
         }
 
-        static float JlFlat(Vector3 v)
+        static float FlatLength(Vector3 v)
         {
             v.y = 0f;
             return v.magnitude;
         }
 
-        static string JlV(Vector3 v)
+        static string JumpLinkPointText(Vector3 v)
         {
             return "(" + v.x.ToString("0.0", CultureInfo.InvariantCulture)
                 + "," + v.y.ToString("0.0", CultureInfo.InvariantCulture)
                 + "," + v.z.ToString("0.0", CultureInfo.InvariantCulture) + ")";
         }
 
-        static string JlF(float v)
+        static string JumpLinkNumberText(float v)
         {
             return v.ToString("0.00", CultureInfo.InvariantCulture);
         }
@@ -627,7 +627,7 @@ namespace Altarex.Valheim.LivingCompanion
         {
             // A note is returned only for a goal within 3 m of the noted one, and for up to 30 s
             // after the note's time runs out.
-            if (jlNote.Length <= 0 || !(Time.time < jlNoteUntil + 30f) || !(JlFlat(goal - jlNoteGoal) <= 3f))
+            if (jlNote.Length <= 0 || !(Time.time < jlNoteUntil + 30f) || !(FlatLength(goal - jlNoteGoal) <= 3f))
             {
                 return "";
             }
@@ -678,7 +678,7 @@ namespace Altarex.Valheim.LivingCompanion
                     return false;
                 }
                 // Moving the walk target more than 3 m away drops the current link.
-                if (jlActive && JlFlat(target - jlGoal) > 3f)
+                if (jlActive && FlatLength(target - jlGoal) > 3f)
                 {
                     JumpLinkDrop("another walk target");
                 }
@@ -689,7 +689,7 @@ namespace Altarex.Valheim.LivingCompanion
                         return false;
                     }
                     // While a refusal covers this goal, the link is not planned again.
-                    if (now < jlNoteUntil && JlFlat(target - jlNoteGoal) <= 3f)
+                    if (now < jlNoteUntil && FlatLength(target - jlNoteGoal) <= 3f)
                     {
                         return false;
                     }
@@ -709,7 +709,7 @@ namespace Altarex.Valheim.LivingCompanion
                 Vector3 toTakeoff = jlTakeoff - transform.position;
                 // Arrival needs the takeoff within JlArriveMeters horizontally and within 1.2 m of
                 // height.
-                if (JlFlat(toTakeoff) <= JlArriveMeters && Mathf.Abs(toTakeoff.y) < 1.2f)
+                if (FlatLength(toTakeoff) <= JlArriveMeters && Mathf.Abs(toTakeoff.y) < 1.2f)
                 {
                     return JumpLinkStart(now);
                 }
@@ -763,7 +763,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 // The partial end is no takeoff when it already lies within JlEndAtGoalMeters of
                 // the goal or more than JlMaxTakeoffMeters from the companion.
-                if (JlFlat(end - goal) < JlEndAtGoalMeters || JlFlat(end - pos) > JlMaxTakeoffMeters)
+                if (FlatLength(end - goal) < JlEndAtGoalMeters || FlatLength(end - pos) > JlMaxTakeoffMeters)
                 {
                     input.PartialPathEnd = false;
                 }

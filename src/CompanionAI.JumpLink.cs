@@ -18,14 +18,14 @@ namespace Altarex.Valheim.LivingCompanion {
       // for the log.
       if (!JumpLinkGround(takeoff, out feet, out slope)) {
         d = ObstacleJumpLinkRules.Decide(in i);
-        facts = "no ground under the takeoff " + JlV(takeoff);
+        facts = "no ground under the takeoff " + JumpLinkPointText(takeoff);
         return false;
       }
       ObstacleProbeResult landing = ObstacleProbe.MeasureFrom(body, feet, dir, ObstacleSettings.ProtectRadius, false);
       i.BlockerSolid = landing.Hit && landing.Collider != null;
       if (!i.BlockerSolid) {
         d = ObstacleJumpLinkRules.Decide(in i);
-        facts = "nothing solid ahead of " + JlV(feet);
+        facts = "nothing solid ahead of " + JumpLinkPointText(feet);
         return false;
       }
       // The try count is keyed by the root's instance id, so all colliders of one root share the
@@ -64,21 +64,21 @@ namespace Altarex.Valheim.LivingCompanion {
       }
       // back stays the landing point unless JumpLinkWayBack found a jump-out spot. jumpOutHeight
       // stays NaN when no wall was measured there, which logs "not measured".
-      facts = "in=" + i.JumpIn.Verdict + " h=" + JlF(f.Height) + " t=" + JlF(f.Thickness)
-        + " reach=" + JlF(i.JumpIn.Reach) + "/" + JlF(i.JumpIn.Needed)
-        + " usable=" + JlF(i.JumpIn.UsableHeight) + " apex=" + JlF(i.JumpIn.Apex)
+      facts = "in=" + i.JumpIn.Verdict + " h=" + JumpLinkNumberText(f.Height) + " t=" + JumpLinkNumberText(f.Thickness)
+        + " reach=" + JumpLinkNumberText(i.JumpIn.Reach) + "/" + JumpLinkNumberText(i.JumpIn.Needed)
+        + " usable=" + JumpLinkNumberText(i.JumpIn.UsableHeight) + " apex=" + JumpLinkNumberText(i.JumpIn.Apex)
         + "; out: path=" + i.WayOutPathFull + " home=" + i.LandingReachesHome
         + " jump=" + (i.JumpOutLandsBack || !float.IsNaN(jumpOutHeight)
-          ? i.JumpOut.Verdict + " h=" + JlF(jumpOutHeight) + " usable=" + JlF(i.JumpOut.UsableHeight)
+          ? i.JumpOut.Verdict + " h=" + JumpLinkNumberText(jumpOutHeight) + " usable=" + JumpLinkNumberText(i.JumpOut.UsableHeight)
             + " wet=" + jumpIn.Wet + " landsBack=" + i.JumpOutLandsBack
           : "not measured")
-        + "; jumpForce=" + JlF(jumpIn.JumpForce) + " g=" + JlF(jumpIn.Gravity)
-        + " skill=" + JlF(jumpIn.JumpSkill01) + " fwd=" + JlF(jumpIn.JumpForceForward)
-        + " v=" + JlF(jumpIn.HorizontalSpeed) + " cap=" + JlF(1.3f)
+        + "; jumpForce=" + JumpLinkNumberText(jumpIn.JumpForce) + " g=" + JumpLinkNumberText(jumpIn.Gravity)
+        + " skill=" + JumpLinkNumberText(jumpIn.JumpSkill01) + " fwd=" + JumpLinkNumberText(jumpIn.JumpForceForward)
+        + " v=" + JumpLinkNumberText(jumpIn.HorizontalSpeed) + " cap=" + JumpLinkNumberText(1.3f)
         + "; targetFromLanding=" + i.TargetPathFromLanding + "; kind=" + f.Kind + "; prefab=" + f.Prefab
-        + "; takeoff=" + JlV(feet)
-        + "; landDy=" + JlF(landing.LandingHeightDelta) + "; load=" + JlF(i.CarryWeight) + "/"
-        + JlF(i.CarryLimit) + "; tries=" + i.JumpTries + "/" + i.JumpTriesMax;
+        + "; takeoff=" + JumpLinkPointText(feet)
+        + "; landDy=" + JumpLinkNumberText(landing.LandingHeightDelta) + "; load=" + JumpLinkNumberText(i.CarryWeight) + "/"
+        + JumpLinkNumberText(i.CarryLimit) + "; tries=" + i.JumpTries + "/" + i.JumpTriesMax;
       if (!d.Link) return false;
       jlActive = true;
       // The session opens only when JumpLinkStart launches, and JumpLinkFlightEnded ignores
@@ -222,7 +222,7 @@ namespace Altarex.Valheim.LivingCompanion {
       Vector3 start = jlPath[0];
       // A path whose first point lies more than 0.75 m away horizontally or 1 m vertically from
       // the start does not count. An example is a path that begins on another level.
-      return JlFlat(start - from) <= 0.75f
+      return FlatLength(start - from) <= 0.75f
         && Mathf.Abs(start.y - from.y) <= 1f;
     }
 
@@ -266,7 +266,7 @@ namespace Altarex.Valheim.LivingCompanion {
           return true;
         }
         JumpLinkFail(ObstacleText.Raw(ObstacleText.WhyKey(ObstacleJumpRules.ReasonOf(plan.Verdict),
-          ObstacleProtection.None), ObsEnglish) + " (h=" + JlF(probe.Facts.Height)
+          ObstacleProtection.None), ObsEnglish) + " (h=" + JumpLinkNumberText(probe.Facts.Height)
           + (ji.Wet ? ", wet" : "") + ")", now);
         return false;
       }
@@ -292,9 +292,9 @@ namespace Altarex.Valheim.LivingCompanion {
       string say = ObsText("obstacle.status.jump", "Перепрыгиваю: {0}", "Jumping over: {0}").Replace("{0}", jlWhat);
       body.Status = say;
       CompanionStatusReporter.Note(this, ActivityHintKind.NoPath, say);
-      CompanionDiagnostics.Record(body, "jump-link-start", "h=" + JlF(probe.Facts.Height)
-        + "; t=" + JlF(probe.Facts.Thickness) + "; usable=" + JlF(plan.UsableHeight)
-        + "; takeoff=" + JlF(plan.TakeoffDistance) + "; try " + linkBook.JumpTries(jlId) + "/"
+      CompanionDiagnostics.Record(body, "jump-link-start", "h=" + JumpLinkNumberText(probe.Facts.Height)
+        + "; t=" + JumpLinkNumberText(probe.Facts.Thickness) + "; usable=" + JumpLinkNumberText(plan.UsableHeight)
+        + "; takeoff=" + JumpLinkNumberText(plan.TakeoffDistance) + "; try " + linkBook.JumpTries(jlId) + "/"
         + 2 + jlPieceNote);
       return true;
     }
@@ -308,22 +308,22 @@ namespace Altarex.Valheim.LivingCompanion {
       jlPieceNote = "";
       bool hit = probe.Hit && probe.Collider != null;
       bool root0 = hit && root == jlRoot;
-      float near = hit ? JlFlat(probe.NearPoint - jlNear) : float.NaN;
-      float lad = hit ? JlFlat(probe.LandingPoint - jlLanding) : float.NaN;
+      float near = hit ? FlatLength(probe.NearPoint - jlNear) : float.NaN;
+      float lad = hit ? FlatLength(probe.LandingPoint - jlLanding) : float.NaN;
       float h = hit ? probe.Facts.Height : float.NaN;
       bool roofBack = hit && !root0 && near <= 1f && lad <= 1f
         && JumpLinkFullPath(probe.LandingPoint, jlGoal);
       if (!ObstacleJumpLinkRules.SameCrossing(hit, root0, near, lad, jlHeight, h, roofBack)) {
         CompanionDiagnostics.RecordPriority(body, "jump-link-mismatch",
           (hit ? (root0 ? "same root" : "other root") : "no solid hit") + "; body "
-          + JlF(JlFlat(transform.position - jlTakeoff)) + " m from the takeoff; near +" + JlF(near)
-          + " m, landing +" + JlF(lad) + " m, h " + JlF(h) + " vs " + JlF(jlHeight)
+          + JumpLinkNumberText(FlatLength(transform.position - jlTakeoff)) + " m from the takeoff; near +" + JumpLinkNumberText(near)
+          + " m, landing +" + JumpLinkNumberText(lad) + " m, h " + JumpLinkNumberText(h) + " vs " + JumpLinkNumberText(jlHeight)
           + "; path from the live landing " + roofBack);
         return false;
       }
       if (!root0) {
-        jlPieceNote = "; other piece of the same wall (near +" + JlF(near) + " m, landing +"
-          + JlF(lad) + " m, h " + JlF(h) + " vs " + JlF(jlHeight) + ")";
+        jlPieceNote = "; other piece of the same wall (near +" + JumpLinkNumberText(near) + " m, landing +"
+          + JumpLinkNumberText(lad) + " m, h " + JumpLinkNumberText(h) + " vs " + JumpLinkNumberText(jlHeight) + ")";
       }
       return true;
     }
@@ -352,7 +352,7 @@ namespace Altarex.Valheim.LivingCompanion {
         } else if (jlByHome) jlHome = false;
         jlActive = false;
         CompanionDiagnostics.Record(body, "jump-link-end", "passed (" + why + "); way back "
-          + (jlByJump ? "by the reverse jump " + JlV(jlBack) : jlByHome ? "home reached" : "by a path")
+          + (jlByJump ? "by the reverse jump " + JumpLinkPointText(jlBack) : jlByHome ? "home reached" : "by a path")
           + "; home=" + jlHome);
         return;
       }
@@ -375,7 +375,7 @@ namespace Altarex.Valheim.LivingCompanion {
     void JumpLinkFail(string why, float now) {
       string note = (ObsEnglish ? "Jumping over " : "Прыжок через ") + jlWhat
         + (ObsEnglish ? " failed: " : " не удался: ") + why;
-      CompanionDiagnostics.Record(body, "jump-link-failed", why + "; goal " + JlV(jlGoal));
+      CompanionDiagnostics.Record(body, "jump-link-failed", why + "; goal " + JumpLinkPointText(jlGoal));
       JumpLinkNote(jlGoal, note, now + JlFailedSeconds);
       body.Status = note;
       CompanionStatusReporter.Note(this, ActivityHintKind.NoPath, note);
