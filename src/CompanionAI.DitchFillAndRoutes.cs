@@ -620,18 +620,18 @@ namespace Altarex.Valheim.LivingCompanion
         {
             // The jump link holds the route until its takeoff deadline, or while a jump session
             // has an obstacle phase running.
-            return (jlActive && Time.time <= jlUntil) || (jlSession && obsPhase != ObsPhase.None);
+            return (jumpLinkActive && Time.time <= jumpLinkUntil) || (jumpLinkSession && obsPhase != ObsPhase.None);
         }
 
         internal string JumpLinkNoteFor(Vector3 goal)
         {
             // A note is returned only for a goal within 3 m of the noted one, and for up to 30 s
             // after the note's time runs out.
-            if (jlNote.Length <= 0 || !(Time.time < jlNoteUntil + 30f) || !(FlatLength(goal - jlNoteGoal) <= 3f))
+            if (jumpLinkNote.Length <= 0 || !(Time.time < jumpLinkNoteUntil + 30f) || !(FlatLength(goal - jumpLinkNoteGoal) <= 3f))
             {
                 return "";
             }
-            return jlNote;
+            return jumpLinkNote;
         }
 
         bool JumpLinkEligible(bool combatWalk, float now)
@@ -660,7 +660,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 // A session whose obstacle phase has ended is closed as a failure before any new
                 // planning.
-                if (jlSession)
+                if (jumpLinkSession)
                 {
                     if (obsPhase != ObsPhase.None)
                     {
@@ -671,60 +671,60 @@ namespace Altarex.Valheim.LivingCompanion
                 float now = Time.time;
                 if (!JumpLinkEligible(combatWalk, now))
                 {
-                    if (jlActive)
+                    if (jumpLinkActive)
                     {
                         JumpLinkDrop("not eligible now (threat, water, ship, door, combat walk or [Obstacles] Enabled = false)");
                     }
                     return false;
                 }
                 // Moving the walk target more than 3 m away drops the current link.
-                if (jlActive && FlatLength(target - jlGoal) > 3f)
+                if (jumpLinkActive && FlatLength(target - jumpLinkGoal) > 3f)
                 {
                     JumpLinkDrop("another walk target");
                 }
-                if (!jlActive)
+                if (!jumpLinkActive)
                 {
-                    if (now < jlNextPlanAt)
+                    if (now < jumpLinkNextPlanAt)
                     {
                         return false;
                     }
                     // While a refusal covers this goal, the link is not planned again.
-                    if (now < jlNoteUntil && FlatLength(target - jlNoteGoal) <= 3f)
+                    if (now < jumpLinkNoteUntil && FlatLength(target - jumpLinkNoteGoal) <= 3f)
                     {
                         return false;
                     }
                     // The next plan time is set before planning, so failed plans are also limited
                     // to one every 2 s.
-                    jlNextPlanAt = now + 2f;
+                    jumpLinkNextPlanAt = now + 2f;
                     if (!JumpLinkPlan(target, now))
                     {
                         return false;
                     }
                 }
-                if (now > jlUntil)
+                if (now > jumpLinkUntil)
                 {
                     JumpLinkFail(ObsEnglish ? "I did not reach the takeoff in time" : "не дошёл до места прыжка вовремя", now);
                     return false;
                 }
-                Vector3 toTakeoff = jlTakeoff - transform.position;
-                // Arrival needs the takeoff within JlArriveMeters horizontally and within 1.2 m of
+                Vector3 toTakeoff = jumpLinkTakeoff - transform.position;
+                // Arrival needs the takeoff within JumpLinkArriveMeters horizontally and within 1.2 m of
                 // height.
-                if (FlatLength(toTakeoff) <= JlArriveMeters && Mathf.Abs(toTakeoff.y) < 1.2f)
+                if (FlatLength(toTakeoff) <= JumpLinkArriveMeters && Mathf.Abs(toTakeoff.y) < 1.2f)
                 {
                     return JumpLinkStart(now);
                 }
                 // Steers the normal walk to the takeoff point; false lets the ordinary mover carry
                 // it there.
-                target = jlTakeoff;
+                target = jumpLinkTakeoff;
                 stopDistance = 0.3f;
-                body.Status = (ObsEnglish ? "Going to the wall to jump over it: " : "Иду к стене, чтобы перепрыгнуть: ") + jlWhat;
+                body.Status = (ObsEnglish ? "Going to the wall to jump over it: " : "Иду к стене, чтобы перепрыгнуть: ") + jumpLinkWhat;
                 return false;
             }
             catch (Exception ex)
             {
                 // Both flags are cleared so a fault never leaves the jump link holding the route.
-                jlActive = false;
-                jlSession = false;
+                jumpLinkActive = false;
+                jumpLinkSession = false;
                 CompanionDiagnostics.Record(body, "obstacle-fault", "jump-link: " + ex.GetType().Name + ": " + ex.Message);
                 return false;
             }
@@ -734,36 +734,36 @@ namespace Altarex.Valheim.LivingCompanion
         {
             Vector3 pos = transform.position;
             Core.JumpLinkInput input = new Core.JumpLinkInput { Enabled = true };
-            jlPath.Clear();
+            jumpLinkPath.Clear();
             // With a full path no jump is needed; this is also where the way-back memory is
             // cleared once it expires or its takeoff is reachable on foot.
-            input.FullPath = Pathfinding.instance.GetPath(pos, goal, jlPath, m_pathAgentType, true, false, false);
+            input.FullPath = Pathfinding.instance.GetPath(pos, goal, jumpLinkPath, m_pathAgentType, true, false, false);
             if (input.FullPath)
             {
-                if (jlHome)
+                if (jumpLinkHome)
                 {
-                    if (now > jlHomeUntil || JumpLinkFullPath(pos, jlHomeTakeoff))
+                    if (now > jumpLinkHomeUntil || JumpLinkFullPath(pos, jumpLinkHomeTakeoff))
                     {
-                        jlHome = false;
+                        jumpLinkHome = false;
                         CompanionDiagnostics.Record(body, "jump-link-home",
                             "back on the side I came from (a full path to it): the way-back memory is cleared");
                     }
                 }
                 return false;
             }
-            jlPath.Clear();
+            jumpLinkPath.Clear();
             Vector3 end = pos;
-            input.PartialPathEnd = Pathfinding.instance.GetPath(pos, goal, jlPath, m_pathAgentType, false, false, false)
-                && jlPath.Count > 0;
+            input.PartialPathEnd = Pathfinding.instance.GetPath(pos, goal, jumpLinkPath, m_pathAgentType, false, false, false)
+                && jumpLinkPath.Count > 0;
             if (input.PartialPathEnd)
             {
-                end = jlPath[jlPath.Count - 1];
+                end = jumpLinkPath[jumpLinkPath.Count - 1];
             }
             if (input.PartialPathEnd)
             {
-                // The partial end is no takeoff when it already lies within JlEndAtGoalMeters of
-                // the goal or more than JlMaxTakeoffMeters from the companion.
-                if (FlatLength(end - goal) < JlEndAtGoalMeters || FlatLength(end - pos) > JlMaxTakeoffMeters)
+                // The partial end is no takeoff when it already lies within JumpLinkEndAtGoalMeters of
+                // the goal or more than JumpLinkMaxTakeoffMeters from the companion.
+                if (FlatLength(end - goal) < JumpLinkEndAtGoalMeters || FlatLength(end - pos) > JumpLinkMaxTakeoffMeters)
                 {
                     input.PartialPathEnd = false;
                 }
@@ -779,13 +779,13 @@ namespace Altarex.Valheim.LivingCompanion
             string why = "";
             // The way back over the link it came by, facing the reverse direction, is tried before
             // a new link from the path end.
-            if (jlHome && now <= jlHomeUntil
-                && JumpLinkCandidate(jlHomeBack, -jlHomeDir, goal, input, now, out decision, out why))
+            if (jumpLinkHome && now <= jumpLinkHomeUntil
+                && JumpLinkCandidate(jumpLinkHomeBack, -jumpLinkHomeDir, goal, input, now, out decision, out why))
             {
                 return true;
             }
             // The failed way-back decision is kept only for the diagnostic line.
-            string homeNote = jlHome && now <= jlHomeUntil
+            string homeNote = jumpLinkHome && now <= jumpLinkHomeUntil
                 ? "way back of the link I came by: " + decision.ToString() + " (" + why + "); "
                 : "";
             Vector3 toGoal = goal - end;
@@ -799,20 +799,20 @@ namespace Altarex.Valheim.LivingCompanion
                 return true;
             }
             CompanionDiagnostics.Record(body, "jump-link", "no link: " + decision.ToString() + "; " + homeNote + why);
-            // A NothingSolid verdict still blocks replanning for this goal until JlRefusedSeconds
+            // A NothingSolid verdict still blocks replanning for this goal until JumpLinkRefusedSeconds
             // pass, but with empty text, so JumpLinkNoteFor gives nothing to report.
             if (decision.Verdict != Core.JumpLinkVerdict.NothingSolid)
             {
                 JumpLinkNote(goal,
                     (ObsEnglish ? "no jump over the wall: " : "через стену не прыгаю: ")
                     + Core.ObstacleJumpLinkRules.Why(in decision, ObsEnglish),
-                    now + JlRefusedSeconds);
+                    now + JumpLinkRefusedSeconds);
             }
             else
             {
-                jlNoteGoal = goal;
-                jlNoteUntil = now + JlRefusedSeconds;
-                jlNote = "";
+                jumpLinkNoteGoal = goal;
+                jumpLinkNoteUntil = now + JumpLinkRefusedSeconds;
+                jumpLinkNote = "";
             }
             return false;
         }

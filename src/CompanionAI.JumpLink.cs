@@ -6,7 +6,7 @@ namespace Altarex.Valheim.LivingCompanion {
   public sealed partial class CompanionAI : BaseAI {
     /// <summary>
     /// Measures the wall ahead of a takeoff and decides whether to link across it by jumping. Every
-    /// exit sets d and facts. Only a true return arms the jl* link state and clears the path
+    /// exit sets d and facts. Only a true return arms the jumpLink* link state and clears the path
     /// failure counters.
     /// </summary>
     bool JumpLinkCandidate(Vector3 takeoff, Vector3 dir, Vector3 goal, JumpLinkInput i,
@@ -54,9 +54,9 @@ namespace Altarex.Valheim.LivingCompanion {
         if (i.TargetPathFromLanding) {
           i.WayOutPathFull = JumpLinkFullPath(land, feet);
           // True only when there is no walking way back, a home is remembered and its window up to
-          // jlHomeUntil has not passed.
-          i.LandingReachesHome = !i.WayOutPathFull && jlHome && now <= jlHomeUntil
-            && JumpLinkFullPath(land, jlHomeTakeoff);
+          // jumpLinkHomeUntil has not passed.
+          i.LandingReachesHome = !i.WayOutPathFull && jumpLinkHome && now <= jumpLinkHomeUntil
+            && JumpLinkFullPath(land, jumpLinkHomeTakeoff);
           if (!i.WayOutPathFull && !i.LandingReachesHome)
             JumpLinkWayBack(land, dir, feet, ref i, out back, out jumpOutHeight);
         }
@@ -80,29 +80,29 @@ namespace Altarex.Valheim.LivingCompanion {
         + "; landDy=" + JumpLinkNumberText(landing.LandingHeightDelta) + "; load=" + JumpLinkNumberText(i.CarryWeight) + "/"
         + JumpLinkNumberText(i.CarryLimit) + "; tries=" + i.JumpTries + "/" + i.JumpTriesMax;
       if (!d.Link) return false;
-      jlActive = true;
+      jumpLinkActive = true;
       // The session opens only when JumpLinkStart launches, and JumpLinkFlightEnded ignores
       // flights outside it.
-      jlSession = false;
-      jlGoal = goal;
-      jlTakeoff = feet;
-      jlDir = dir;
-      jlBack = back;
-      jlId = id;
+      jumpLinkSession = false;
+      jumpLinkGoal = goal;
+      jumpLinkTakeoff = feet;
+      jumpLinkDir = dir;
+      jumpLinkBack = back;
+      jumpLinkId = id;
       // 0 stands for no root, and JumpLinkSameWall compares live roots against this value.
-      jlRoot = landing.Root != null ? landing.Root.GetInstanceID() : 0;
-      jlNear = landing.NearPoint;
-      jlLanding = landing.LandingPoint;
-      jlHeight = f.Height;
-      jlPieceNote = "";
-      jlByJump = d.WayOutByJump;
-      jlByHome = d.WayOutByHome;
-      // The link expires 25 s from now unless a tired or wet wait pushes jlUntil later.
-      jlUntil = now + 25f;
+      jumpLinkRoot = landing.Root != null ? landing.Root.GetInstanceID() : 0;
+      jumpLinkNear = landing.NearPoint;
+      jumpLinkLanding = landing.LandingPoint;
+      jumpLinkHeight = f.Height;
+      jumpLinkPieceNote = "";
+      jumpLinkByJump = d.WayOutByJump;
+      jumpLinkByHome = d.WayOutByHome;
+      // The link expires 25 s from now unless a tired or wet wait pushes jumpLinkUntil later.
+      jumpLinkUntil = now + 25f;
       // -1 means not waiting. The first tired or wet tick stamps the time.
-      jlTiredSince = -1f;
-      jlWetSince = -1f;
-      jlWhat = ObstacleClassifier.What(f.Kind, ObsEnglish);
+      jumpLinkTiredSince = -1f;
+      jumpLinkWetSince = -1f;
+      jumpLinkWhat = ObstacleClassifier.What(f.Kind, ObsEnglish);
       pathFailures = 0;
       retryDelay = 0f;
       moving = recoveryActive = navigationFailureReported = false;
@@ -111,7 +111,7 @@ namespace Altarex.Valheim.LivingCompanion {
     }
 
     /// <summary>
-    /// Searches sideways along the landing side, in JlBackOffsets order, for a spot to jump back
+    /// Searches sideways along the landing side, in JumpLinkBackOffsets order, for a spot to jump back
     /// over the same wall. back and height keep the first wall assessed, and a later wall replaces
     /// them only when its plan is Ok. The search stops at the first Ok plan with no hazard and a
     /// walking path to the takeoff.
@@ -124,7 +124,7 @@ namespace Altarex.Valheim.LivingCompanion {
       bool assessed = false;
       // Horizontal perpendicular to dir. For dir (1,0,0) this is (0,0,-1).
       Vector3 toward = new Vector3(dir.z, 0f, -dir.x);
-      foreach (float off in JlBackOffsets) {
+      foreach (float off in JumpLinkBackOffsets) {
         Vector3 feet;
         float slope;
         if (!JumpLinkGround(landing + toward * off, out feet, out slope)) continue;
@@ -215,11 +215,11 @@ namespace Altarex.Valheim.LivingCompanion {
     /// <summary>A full path from one place to another whose first point stands
     /// close to the place the walk begins.</summary>
     bool JumpLinkFullPath(Vector3 from, Vector3 to) {
-      // jlPath is shared and overwritten by every call.
-      jlPath.Clear();
-      if (!Pathfinding.instance.GetPath(from, to, jlPath, m_pathAgentType, true, false, false)
-          || jlPath.Count == 0) return false;
-      Vector3 start = jlPath[0];
+      // jumpLinkPath is shared and overwritten by every call.
+      jumpLinkPath.Clear();
+      if (!Pathfinding.instance.GetPath(from, to, jumpLinkPath, m_pathAgentType, true, false, false)
+          || jumpLinkPath.Count == 0) return false;
+      Vector3 start = jumpLinkPath[0];
       // A path whose first point lies more than 0.75 m away horizontally or 1 m vertically from
       // the start does not count. An example is a path that begins on another level.
       return FlatLength(start - from) <= 0.75f
@@ -229,7 +229,7 @@ namespace Altarex.Valheim.LivingCompanion {
     #region the crossing
     /// <summary>The takeoff stands and the wall is again the one that was measured.</summary>
     bool JumpLinkStart(float now) {
-      ObstacleProbeResult probe = ObstacleProbe.Measure(body, jlDir, ObstacleSettings.ProtectRadius);
+      ObstacleProbeResult probe = ObstacleProbe.Measure(body, jumpLinkDir, ObstacleSettings.ProtectRadius);
       int root = probe.Root != null ? probe.Root.GetInstanceID() : 0;
       if (!JumpLinkSameWall(in probe, root)) {
         JumpLinkFail(ObsEnglish ? "the wall is not where I measured it" : "стена не там, где я её измерил", now);
@@ -243,26 +243,26 @@ namespace Altarex.Valheim.LivingCompanion {
       ObstacleJumpInput ji = JumpLinkInputOf(in probe, ObstacleSlopeUnderFeet());
       ObstacleJumpPlan plan = ObstacleJumpRules.Evaluate(in ji);
       if (!plan.Ok) {
-        // A tired body waits instead of failing. Each tick pushes jlUntil at least 2 s ahead, and
+        // A tired body waits instead of failing. Each tick pushes jumpLinkUntil at least 2 s ahead, and
         // the window counts from the first tired tick.
         if (plan.Verdict == ObstacleJumpVerdict.TooTired) {
-          if ((jlTiredSince < 0f || now - jlTiredSince < 45f)) {
-            if (jlTiredSince < 0f) jlTiredSince = now;
-            jlUntil = Mathf.Max(jlUntil, now + 2f);
+          if ((jumpLinkTiredSince < 0f || now - jumpLinkTiredSince < 45f)) {
+            if (jumpLinkTiredSince < 0f) jumpLinkTiredSince = now;
+            jumpLinkUntil = Mathf.Max(jumpLinkUntil, now + 2f);
             body.Status = ObsText("obstacle.wait.tired", "Перевожу дух перед прыжком: {0}", "Catching my breath before the jump: {0}")
-              .Replace("{0}", jlWhat);
+              .Replace("{0}", jumpLinkWhat);
             return true;
           }
         }
         // Wetness waits up to 30 s from the first wet tick, and only when wetness alone blocks the
         // plan. After that, the plan's reason fails the link.
         if (ObstacleJumpLinkRules.WetBlocksOnly(in ji, in plan)
-            && (jlWetSince < 0f || now - jlWetSince < 30f)) {
-          if (jlWetSince < 0f) jlWetSince = now;
-          jlUntil = Mathf.Max(jlUntil, now + 2f);
+            && (jumpLinkWetSince < 0f || now - jumpLinkWetSince < 30f)) {
+          if (jumpLinkWetSince < 0f) jumpLinkWetSince = now;
+          jumpLinkUntil = Mathf.Max(jumpLinkUntil, now + 2f);
           body.Status = (ObsEnglish
             ? "Waiting for the wall to dry before the jump: "
-            : "Жду, пока подсохнет, чтобы перепрыгнуть: ") + jlWhat;
+            : "Жду, пока подсохнет, чтобы перепрыгнуть: ") + jumpLinkWhat;
           return true;
         }
         JumpLinkFail(ObstacleText.Raw(ObstacleText.WhyKey(ObstacleJumpRules.ReasonOf(plan.Verdict),
@@ -271,31 +271,31 @@ namespace Altarex.Valheim.LivingCompanion {
         return false;
       }
       // Cleared so that a later wait opens a new window.
-      jlTiredSince = -1f;
-      jlWetSince = -1f;
+      jumpLinkTiredSince = -1f;
+      jumpLinkWetSince = -1f;
       obsProbe = probe;
-      obsId = jlId;
+      obsId = jumpLinkId;
       obsPlan = plan;
-      obsDir = jlDir;
+      obsDir = jumpLinkDir;
       obsStart = transform.position;
       obsPhase = ObsPhase.RunUp;
       obsPhaseStart = now;
       obsNoJump = false;
       obsFired = false;
       obsPeakSpeed = 0f;
-      // From here the general obstacle phases run the flight. jlSession routes its end to
+      // From here the general obstacle phases run the flight. jumpLinkSession routes its end to
       // JumpLinkFlightEnded.
       obsJumpCommand = navigationCommand;
-      jlSession = true;
+      jumpLinkSession = true;
       // The try is booked at launch, so the count logged below already includes this jump.
-      linkBook.NoteJump(jlId, now);
-      string say = ObsText("obstacle.status.jump", "Перепрыгиваю: {0}", "Jumping over: {0}").Replace("{0}", jlWhat);
+      linkBook.NoteJump(jumpLinkId, now);
+      string say = ObsText("obstacle.status.jump", "Перепрыгиваю: {0}", "Jumping over: {0}").Replace("{0}", jumpLinkWhat);
       body.Status = say;
       CompanionStatusReporter.Note(this, ActivityHintKind.NoPath, say);
       CompanionDiagnostics.Record(body, "jump-link-start", "h=" + JumpLinkNumberText(probe.Facts.Height)
         + "; t=" + JumpLinkNumberText(probe.Facts.Thickness) + "; usable=" + JumpLinkNumberText(plan.UsableHeight)
-        + "; takeoff=" + JumpLinkNumberText(plan.TakeoffDistance) + "; try " + linkBook.JumpTries(jlId) + "/"
-        + 2 + jlPieceNote);
+        + "; takeoff=" + JumpLinkNumberText(plan.TakeoffDistance) + "; try " + linkBook.JumpTries(jumpLinkId) + "/"
+        + 2 + jumpLinkPieceNote);
       return true;
     }
 
@@ -305,25 +305,25 @@ namespace Altarex.Valheim.LivingCompanion {
     /// Without a solid hit, the distances and height are NaN.
     /// </summary>
     bool JumpLinkSameWall(in ObstacleProbeResult probe, int root) {
-      jlPieceNote = "";
+      jumpLinkPieceNote = "";
       bool hit = probe.Hit && probe.Collider != null;
-      bool root0 = hit && root == jlRoot;
-      float near = hit ? FlatLength(probe.NearPoint - jlNear) : float.NaN;
-      float lad = hit ? FlatLength(probe.LandingPoint - jlLanding) : float.NaN;
+      bool root0 = hit && root == jumpLinkRoot;
+      float near = hit ? FlatLength(probe.NearPoint - jumpLinkNear) : float.NaN;
+      float lad = hit ? FlatLength(probe.LandingPoint - jumpLinkLanding) : float.NaN;
       float h = hit ? probe.Facts.Height : float.NaN;
       bool roofBack = hit && !root0 && near <= 1f && lad <= 1f
-        && JumpLinkFullPath(probe.LandingPoint, jlGoal);
-      if (!ObstacleJumpLinkRules.SameCrossing(hit, root0, near, lad, jlHeight, h, roofBack)) {
+        && JumpLinkFullPath(probe.LandingPoint, jumpLinkGoal);
+      if (!ObstacleJumpLinkRules.SameCrossing(hit, root0, near, lad, jumpLinkHeight, h, roofBack)) {
         CompanionDiagnostics.RecordPriority(body, "jump-link-mismatch",
           (hit ? (root0 ? "same root" : "other root") : "no solid hit") + "; body "
-          + JumpLinkNumberText(FlatLength(transform.position - jlTakeoff)) + " m from the takeoff; near +" + JumpLinkNumberText(near)
-          + " m, landing +" + JumpLinkNumberText(lad) + " m, h " + JumpLinkNumberText(h) + " vs " + JumpLinkNumberText(jlHeight)
+          + JumpLinkNumberText(FlatLength(transform.position - jumpLinkTakeoff)) + " m from the takeoff; near +" + JumpLinkNumberText(near)
+          + " m, landing +" + JumpLinkNumberText(lad) + " m, h " + JumpLinkNumberText(h) + " vs " + JumpLinkNumberText(jumpLinkHeight)
           + "; path from the live landing " + roofBack);
         return false;
       }
       if (!root0) {
-        jlPieceNote = "; other piece of the same wall (near +" + JumpLinkNumberText(near) + " m, landing +"
-          + JumpLinkNumberText(lad) + " m, h " + JumpLinkNumberText(h) + " vs " + JumpLinkNumberText(jlHeight) + ")";
+        jumpLinkPieceNote = "; other piece of the same wall (near +" + JumpLinkNumberText(near) + " m, landing +"
+          + JumpLinkNumberText(lad) + " m, h " + JumpLinkNumberText(h) + " vs " + JumpLinkNumberText(jumpLinkHeight) + ")";
       }
       return true;
     }
@@ -334,67 +334,67 @@ namespace Altarex.Valheim.LivingCompanion {
     /// Returns at once outside a launched session, so a repeated call for one flight does nothing.
     /// </summary>
     void JumpLinkFlightEnded(bool passed, string why) {
-      if (!jlSession) return;
-      jlSession = false;
+      if (!jumpLinkSession) return;
+      jumpLinkSession = false;
       float now = Time.time;
       pathFailures = 0;
       retryDelay = 0f;
       moving = recoveryActive = navigationFailureReported = false;
       if (passed) {
-        if (jlByJump) {
+        if (jumpLinkByJump) {
           // The way out was the activated jump, so the way back is the same
           // manoeuvre in reverse.
-          jlHome = true;
-          jlHomeTakeoff = jlTakeoff;
-          jlHomeBack = jlBack;
-          jlHomeDir = jlDir;
-          jlHomeUntil = now + JlHomeSeconds;
-        } else if (jlByHome) jlHome = false;
-        jlActive = false;
+          jumpLinkHome = true;
+          jumpLinkHomeTakeoff = jumpLinkTakeoff;
+          jumpLinkHomeBack = jumpLinkBack;
+          jumpLinkHomeDir = jumpLinkDir;
+          jumpLinkHomeUntil = now + JumpLinkHomeSeconds;
+        } else if (jumpLinkByHome) jumpLinkHome = false;
+        jumpLinkActive = false;
         CompanionDiagnostics.Record(body, "jump-link-end", "passed (" + why + "); way back "
-          + (jlByJump ? "by the reverse jump " + JumpLinkPointText(jlBack) : jlByHome ? "home reached" : "by a path")
-          + "; home=" + jlHome);
+          + (jumpLinkByJump ? "by the reverse jump " + JumpLinkPointText(jumpLinkBack) : jumpLinkByHome ? "home reached" : "by a path")
+          + "; home=" + jumpLinkHome);
         return;
       }
       // Tries were booked at launch. At 2 the link fails, and below that it stays active with a
       // fresh 25 s window.
-      int tries = linkBook.JumpTries(jlId);
+      int tries = linkBook.JumpTries(jumpLinkId);
       CompanionDiagnostics.Record(body, "jump-link-end", "not passed (" + why + "); try " + tries
         + "/" + 2);
       if (tries >= 2) {
         JumpLinkFail(ObsEnglish ? "my jumps did not carry me over" : "прыжки не перенесли меня через преграду", now);
         return;
       }
-      jlUntil = now + 25f;
+      jumpLinkUntil = now + 25f;
     }
 
     /// <summary>
-    /// Leaves a note against the goal until now + JlFailedSeconds and closes both the link and the
+    /// Leaves a note against the goal until now + JumpLinkFailedSeconds and closes both the link and the
     /// session.
     /// </summary>
     void JumpLinkFail(string why, float now) {
-      string note = (ObsEnglish ? "Jumping over " : "Прыжок через ") + jlWhat
+      string note = (ObsEnglish ? "Jumping over " : "Прыжок через ") + jumpLinkWhat
         + (ObsEnglish ? " failed: " : " не удался: ") + why;
-      CompanionDiagnostics.Record(body, "jump-link-failed", why + "; goal " + JumpLinkPointText(jlGoal));
-      JumpLinkNote(jlGoal, note, now + JlFailedSeconds);
+      CompanionDiagnostics.Record(body, "jump-link-failed", why + "; goal " + JumpLinkPointText(jumpLinkGoal));
+      JumpLinkNote(jumpLinkGoal, note, now + JumpLinkFailedSeconds);
       body.Status = note;
       CompanionStatusReporter.Note(this, ActivityHintKind.NoPath, note);
-      jlActive = false;
-      jlSession = false;
+      jumpLinkActive = false;
+      jumpLinkSession = false;
     }
 
     /// <summary>
     /// Ends the link without leaving a note against the goal.
     /// </summary>
     void JumpLinkDrop(string why) {
-      jlActive = false;
+      jumpLinkActive = false;
       CompanionDiagnostics.Record(body, "jump-link-drop", why);
     }
 
     void JumpLinkNote(Vector3 goal, string text, float until) {
-      jlNoteGoal = goal;
-      jlNote = text;
-      jlNoteUntil = until;
+      jumpLinkNoteGoal = goal;
+      jumpLinkNote = text;
+      jumpLinkNoteUntil = until;
     }
     #endregion
   }

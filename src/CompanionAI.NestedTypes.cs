@@ -72,7 +72,7 @@ public sealed partial class CompanionAI : BaseAI {
 
   private static int nearLineMask = -1;
 
-  private static readonly float[] JlBackOffsets = new float[] { 0f, 1f, -1f };
+  private static readonly float[] JumpLinkBackOffsets = new float[] { 0f, 1f, -1f };
 
   private sealed class NoRouteLook {
     internal float First, Last;
