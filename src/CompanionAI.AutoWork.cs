@@ -476,7 +476,7 @@ namespace Altarex.Valheim.LivingCompanion
             return true;
         }
 
-        private static string BsT(string key, string ru, string en) => CompanionLocalization.Text(key, ru, en);
+        private static string BiomeText(string key, string ru, string en) => CompanionLocalization.Text(key, ru, en);
 
         /// <summary>The biome at a point; None when the world generator is not ready or the read fails.</summary>
         internal static SurvivalBiome BiomeAt(Vector3 point)

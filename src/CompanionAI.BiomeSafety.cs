@@ -13,13 +13,13 @@ namespace Altarex.Valheim.LivingCompanion
         {
             // A forced read skips the one-second throttle, so a prep step that just equipped or
             // drank is seen by the next gate rather than up to a second later.
-            if (!force && UnityEngine.Time.time - bsReadAt < 1f) { return; }
-            bsReadAt = UnityEngine.Time.time;
-            bsFacts = body.ReadBiomeGear(0d);
-            bsHere = BiomeAt(transform.position);
+            if (!force && UnityEngine.Time.time - biomeReadAt < 1f) { return; }
+            biomeReadAt = UnityEngine.Time.time;
+            biomeFacts = body.ReadBiomeGear(0d);
+            biomeHere = BiomeAt(transform.position);
             // The avoid mask comes from the gear facts alone, so it changes only when the kit
             // does.
-            bsAvoid = (int)BiomeReadinessRules.AvoidMask(bsFacts);
+            biomeAvoid = (int)BiomeReadinessRules.AvoidMask(biomeFacts);
         }
 
         // The biome mask to avoid on task movement. 0 when the policy is off, on following, or
@@ -30,20 +30,20 @@ namespace Altarex.Valheim.LivingCompanion
             BiomeSafetyRead();
             // If the biome underfoot is in the mask, 0 is returned: avoiding the ground we already
             // stand on would leave no allowed step nearby.
-            return (bsAvoid & (int)bsHere) == 0 ? bsAvoid : 0;
+            return (biomeAvoid & (int)biomeHere) == 0 ? biomeAvoid : 0;
         }
 
         // Said once per theme, at most once per two minutes; spam would punish keeping us around.
-        private bool BsTellOnce(string key, string text, float seconds = 120f)
+        private bool BiomeTellOnce(string key, string text, float seconds = 120f)
         {
             if (string.IsNullOrEmpty(text)) { return false; }
             // Within the window the text is dropped and false returned, so callers can tell
             // whether anything was said.
-            if (bsTold.TryGetValue(key, out float at) && Time.time - at < seconds) { return false; }
+            if (biomeTold.TryGetValue(key, out float at) && Time.time - at < seconds) { return false; }
             // Past 32 themes the whole memory is dropped, so an older theme may be said again
             // before its window ends.
-            if (bsTold.Count > 32) { bsTold.Clear(); }
-            bsTold[key] = Time.time;
+            if (biomeTold.Count > 32) { biomeTold.Clear(); }
+            biomeTold[key] = Time.time;
             body.TellCommander(text);
             CompanionDiagnostics.Record(body, "biome-safety", key + ": " + text);
             return true;
@@ -68,42 +68,42 @@ namespace Altarex.Valheim.LivingCompanion
             }
             // The target's biome is sampled again only when the target moves 6 m or more on either
             // axis; a target drifting 5 m in x and 5 m in z keeps the cached biome.
-            if (Math.Abs(target.x - bsTargetAt.x) >= 6f || Math.Abs(target.z - bsTargetAt.z) >= 6f)
+            if (Math.Abs(target.x - biomeTargetAt.x) >= 6f || Math.Abs(target.z - biomeTargetAt.z) >= 6f)
             {
-                bsTargetAt = target;
-                bsTarget = BiomeAt(target);
+                biomeTargetAt = target;
+                biomeTarget = BiomeAt(target);
             }
             float tx = target.x - me.x, tz = target.z - me.z;
             // Horizontal distance only; height differences never make a trip long.
             float move = (float)Math.Sqrt(tx * tx + tz * tz);
             // Judge the destination biome only on a real trip (short following is not a border
             // crossing); take a fresh read when heading, inside a judged biome or after five seconds.
-            bool heading = BiomeReadinessRules.IsJudged(bsTarget) && move > 24f;
-            bool fresh = heading || BiomeReadinessRules.IsJudged(bsHere) ||
-                         UnityEngine.Time.time - bsReadAt >= 5f;
+            bool heading = BiomeReadinessRules.IsJudged(biomeTarget) && move > 24f;
+            bool fresh = heading || BiomeReadinessRules.IsJudged(biomeHere) ||
+                         UnityEngine.Time.time - biomeReadAt >= 5f;
             if (!fresh) { return false; }
             BiomeSafetyRead();
-            bool inside = BiomeReadinessRules.IsJudged(bsHere);
+            bool inside = BiomeReadinessRules.IsJudged(biomeHere);
             if (!heading && !inside) { return false; }
             // Prepare for the destination when heading into a different biome, otherwise for the
             // one underfoot.
-            BiomeSafetyPrep(heading && bsTarget != bsHere ? bsTarget : bsHere, heading, inside);
+            BiomeSafetyPrep(heading && biomeTarget != biomeHere ? biomeTarget : biomeHere, heading, inside);
 
-            string name = BiomeReadinessTexts.Name(bsTarget, BsT);
+            string name = BiomeReadinessTexts.Name(biomeTarget, BiomeText);
             // About to step from a known biome into a named one of a different threat.
-            if (BiomeReadinessRules.Enters(bsHere, bsTarget, move))
+            if (BiomeReadinessRules.Enters(biomeHere, biomeTarget, move))
             {
-                BiomeReadiness r = BiomeReadinessRules.Evaluate(bsTarget, bsFacts);
+                BiomeReadiness r = BiomeReadinessRules.Evaluate(biomeTarget, biomeFacts);
                 if (r.MayEnter)
                 {
                     if (r.ShortTrip && taskMovement)
                     {
                         // A short trip only: name it once rather than letting the refusal
                         // arrive only when the roaming stops.
-                        BsTellOnce("short:" + bsTarget, BiomeReadinessTexts.Explain(r, BsT), 600f);
+                        BiomeTellOnce("short:" + biomeTarget, BiomeReadinessTexts.Explain(r, BiomeText), 600f);
                     }
                     // Clearing the flag lets the next refusal be reported to the mode again.
-                    bsReported = false;
+                    biomeReported = false;
                     return false;
                 }
                 if (!taskMovement)
@@ -111,34 +111,34 @@ namespace Altarex.Valheim.LivingCompanion
                     // A following step does not stop and wait: say its cost once and walk.
                     if (r.Verdict == BiomeVerdict.Refuse)
                     {
-                        BsTellOnce(
-                            "follow:" + bsTarget,
-                            BiomeReadinessTexts.Say("biome.warn.follow", BsT, new object[] { name, BiomeReadinessTexts.LackText(r.Lack, BsT) }),
+                        BiomeTellOnce(
+                            "follow:" + biomeTarget,
+                            BiomeReadinessTexts.Say("biome.warn.follow", BiomeText, new object[] { name, BiomeReadinessTexts.LackText(r.Lack, BiomeText) }),
                             300f);
                     }
                     return false;
                 }
                 // The key carries the verdict, so a change of verdict for the same biome is told
                 // anew.
-                BiomeHold(target, BiomeReadinessTexts.Explain(r, BsT), r, taskOwner, "enter:" + bsTarget + ":" + r.Verdict);
+                BiomeHold(target, BiomeReadinessTexts.Explain(r, BiomeText), r, taskOwner, "enter:" + biomeTarget + ":" + r.Verdict);
                 return true;
             }
             // First read of a heading while already inside a refusal.
-            if (taskMovement && inside && bsTarget == bsHere && move > 24f)
+            if (taskMovement && inside && biomeTarget == biomeHere && move > 24f)
             {
-                BiomeReadiness inHere = BiomeReadinessRules.Evaluate(bsHere, bsFacts);
+                BiomeReadiness inHere = BiomeReadinessRules.Evaluate(biomeHere, biomeFacts);
                 if (inHere.Verdict == BiomeVerdict.Refuse)
                 {
                     BiomeHold(
                         target,
-                        BiomeReadinessTexts.Say("biome.inside", BsT, new object[] { BiomeReadinessTexts.Name(bsHere, BsT) }),
+                        BiomeReadinessTexts.Say("biome.inside", BiomeText, new object[] { BiomeReadinessTexts.Name(biomeHere, BiomeText) }),
                         inHere,
                         taskOwner,
-                        "inside:" + bsHere);
+                        "inside:" + biomeHere);
                     return true;
                 }
             }
-            bsReported = false;
+            biomeReported = false;
             return false;
             // A failed read never takes the body out of its step: it counts as no evidence.
             }
@@ -160,16 +160,16 @@ namespace Altarex.Valheim.LivingCompanion
             moving = false;
             body.Status = text;
             // The refusal is told with its preparation spelled out.
-            if (!bsTold.TryGetValue(key, out float at) || Time.time - at >= BiomeTellSeconds)
+            if (!biomeTold.TryGetValue(key, out float at) || Time.time - at >= BiomeTellSeconds)
             {
-                BsTellOnce(key, text + BiomePrepNote(r), BiomeTellSeconds);
+                BiomeTellOnce(key, text + BiomePrepNote(r), BiomeTellSeconds);
             }
 
             // Report a refusal to the mode driving it once per hold spot.
-            bool fresh = !bsReported || (bsHoldTarget - target).sqrMagnitude >= 64f;
+            bool fresh = !biomeReported || (biomeHoldTarget - target).sqrMagnitude >= 64f;
             if (!fresh || r.Verdict != BiomeVerdict.Refuse) { return; }
-            bsReported = true;
-            bsHoldTarget = target;
+            biomeReported = true;
+            biomeHoldTarget = target;
             // An explicit task owner wins over the body's current mode; other modes get no
             // callback.
             switch (taskOwner ?? body.Mode)
@@ -200,7 +200,7 @@ namespace Altarex.Valheim.LivingCompanion
                 GoalResolver resolver = GoalResolverRuntime.Resolver;
                 CompanionCampaign campaign = body.GetComponent<CompanionCampaign>();
                 if (resolver == null || campaign == null) { return ""; }
-                List<GoalRequest> plan = BiomeReadinessPrepGoals.ToRequests(in r, in bsFacts);
+                List<GoalRequest> plan = BiomeReadinessPrepGoals.ToRequests(in r, in biomeFacts);
                 if (plan.Count == 0) { return ""; }
                 string blurb = GoalTexts.Summary(
                     resolver.Resolve(
@@ -220,12 +220,12 @@ namespace Altarex.Valheim.LivingCompanion
         {
             // The one-second clock is stamped only when an action was chosen, so a None result
             // does not delay the next check.
-            if (UnityEngine.Time.time - bsActAt < 1f) { return; }
+            if (UnityEngine.Time.time - biomeActAt < 1f) { return; }
             // "Inside" counts only when the biome prepared for is the one underfoot.
-            BiomePrepAction act = BiomeReadinessRules.NextAction(biome, bsFacts, heading, inside && biome == bsHere);
+            BiomePrepAction act = BiomeReadinessRules.NextAction(biome, biomeFacts, heading, inside && biome == biomeHere);
             if (act == BiomePrepAction.None) { return; }
-            bsActAt = UnityEngine.Time.time;
-            string name = BiomeReadinessTexts.Name(biome, BsT);
+            biomeActAt = UnityEngine.Time.time;
+            string name = BiomeReadinessTexts.Name(biome, BiomeText);
             switch (act)
             {
                 case BiomePrepAction.EquipFrostGear:
@@ -233,7 +233,7 @@ namespace Altarex.Valheim.LivingCompanion
                 case BiomePrepAction.EquipFireGear:
                     if (body.TryEquipForBiome(act, out string gearName))
                     {
-                        BsTellOnce("equip:" + biome + ":" + act, BiomeReadinessTexts.Say("biome.prep.equip", BsT, new object[] { gearName, name }), 300f);
+                        BiomeTellOnce("equip:" + biome + ":" + act, BiomeReadinessTexts.Say("biome.prep.equip", BiomeText, new object[] { gearName, name }), 300f);
                         BiomeSafetyRead(true);
                     }
                     break;
@@ -243,8 +243,8 @@ namespace Altarex.Valheim.LivingCompanion
                     if (body.TryDrinkPotion(kind, false, out _))
                     {
                         bool cold = act == BiomePrepAction.DrinkFrostMead;
-                        body.Status = BiomeReadinessTexts.Say(cold ? "biome.prep.drink.frost" : "biome.prep.drink.fire", BsT, new object[] { name });
-                        BsTellOnce("drink:" + biome, body.Status, 60f);
+                        body.Status = BiomeReadinessTexts.Say(cold ? "biome.prep.drink.frost" : "biome.prep.drink.fire", BiomeText, new object[] { name });
+                        BiomeTellOnce("drink:" + biome, body.Status, 60f);
                         BiomeSafetyRead(true);
                     }
                     break;
@@ -272,16 +272,16 @@ namespace Altarex.Valheim.LivingCompanion
                 SurvivalBiome targetBiome = BiomeAt(target);
                 if (BiomeReadinessRules.IsJudged(targetBiome))
                 {
-                    BiomeReadiness r = BiomeReadinessRules.Evaluate(targetBiome, bsFacts);
+                    BiomeReadiness r = BiomeReadinessRules.Evaluate(targetBiome, biomeFacts);
                     if (!r.MayEnter)
                     {
-                        refusal = BiomeReadinessTexts.Explain(r, BsT);
+                        refusal = BiomeReadinessTexts.Explain(r, BiomeText);
                     }
                 }
                 // The out values are refreshed on every call; the threat zones only once a second,
                 // and between refreshes the previous zones stay.
-                if (UnityEngine.Time.time - bsZonesAt < 1f) { return; }
-                bsZonesAt = UnityEngine.Time.time;
+                if (UnityEngine.Time.time - biomeZonesAt < 1f) { return; }
+                biomeZonesAt = UnityEngine.Time.time;
                 session.Avoid.Clear();
                 Vector3 from = transform.position;
                 // Living, untamed non-players within 80 m that the threat rules name for our gear.
@@ -291,7 +291,7 @@ namespace Altarex.Valheim.LivingCompanion
                     Vector3 spot = c.transform.position;
                     // 6400 is 80 m squared.
                     if ((spot - from).sqrMagnitude > 6400f) { continue; }
-                    if (!BiomeThreatRules.Avoid(Utils.GetPrefabName(c.gameObject), bsFacts, out float radius))
+                    if (!BiomeThreatRules.Avoid(Utils.GetPrefabName(c.gameObject), biomeFacts, out float radius))
                     {
                         continue;
                     }
@@ -319,10 +319,10 @@ namespace Altarex.Valheim.LivingCompanion
                 BiomeSafetyRead();
                 SurvivalBiome biome = BiomeAt(point);
                 // The biome underfoot is never refused here: the companion is already in it.
-                if (!BiomeReadinessRules.IsJudged(biome) || biome == bsHere) { return ""; }
-                BiomeReadiness r = BiomeReadinessRules.Evaluate(biome, bsFacts);
+                if (!BiomeReadinessRules.IsJudged(biome) || biome == biomeHere) { return ""; }
+                BiomeReadiness r = BiomeReadinessRules.Evaluate(biome, biomeFacts);
                 // Only a Refuse verdict yields text; every other verdict reads as met.
-                return r.Verdict == BiomeVerdict.Refuse ? BiomeReadinessTexts.Explain(r, BsT) : "";
+                return r.Verdict == BiomeVerdict.Refuse ? BiomeReadinessTexts.Explain(r, BiomeText) : "";
             }
             catch (Exception) { return ""; }
         }

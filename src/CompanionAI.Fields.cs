@@ -53,16 +53,16 @@ namespace Altarex.Valheim.LivingCompanion
 		private string autoFishCooked = "";
 		private readonly Dictionary<string, int> autoTendKept = new Dictionary<string, int>(StringComparer.Ordinal);
 		private string autoReadLogged = "";
-		private float bsReadAt = -1000f;
-		private float bsActAt = -1000f;
-		private float bsZonesAt = -1000f;
+		private float biomeReadAt = -1000f;
+		private float biomeActAt = -1000f;
+		private float biomeZonesAt = -1000f;
 		/// <summary>
 		/// NaN in x and z marks "no target yet". Every comparison with NaN is false, so a test for
 		/// it must use float.IsNaN rather than == or &lt;.
 		/// </summary>
-		private Vector3 bsTargetAt = new Vector3(float.NaN, 0f, float.NaN);
-		private Vector3 bsHoldTarget = new Vector3(float.NaN, 0f, float.NaN);
-		private readonly Dictionary<string, float> bsTold = new Dictionary<string, float>(StringComparer.Ordinal);
+		private Vector3 biomeTargetAt = new Vector3(float.NaN, 0f, float.NaN);
+		private Vector3 biomeHoldTarget = new Vector3(float.NaN, 0f, float.NaN);
+		private readonly Dictionary<string, float> biomeTold = new Dictionary<string, float>(StringComparer.Ordinal);
 		private string bossClipNow = "";
 		/// <summary>
 		/// Parallel pair: slot i of impacts belongs to slot i of owners. Both hold 8 entries, and a

@@ -212,14 +212,14 @@ namespace Altarex.Valheim.LivingCompanion
         private const float BiomeZoneSeconds = 1f;
         private const float BiomeZoneRange = 80f;
         private const float BiomeTellSeconds = 120f;
-        private BiomeGearFacts bsFacts;
-        private SurvivalBiome bsHere;
+        private BiomeGearFacts biomeFacts;
+        private SurvivalBiome biomeHere;
         /// <summary>
-        /// Held as an int of SurvivalBiome, starting at Unknown like bsTarget.
+        /// Held as an int of SurvivalBiome, starting at Unknown like biomeTarget.
         /// </summary>
-        private int bsAvoid = (int)SurvivalBiome.None;
-        private SurvivalBiome bsTarget = SurvivalBiome.None;
-        private bool bsReported;
+        private int biomeAvoid = (int)SurvivalBiome.None;
+        private SurvivalBiome biomeTarget = SurvivalBiome.None;
+        private bool biomeReported;
         private BossImpact bossImpactNow;
         private BossImpact bossNextImpact;
         private BossImpact bossScanImpact;
