@@ -474,8 +474,8 @@ namespace Altarex.Valheim.LivingCompanion
 		private float swNearestMeters = float.NaN;
 		private float swSteerAt = -1000f;
 		private string swBackStatus = "";
-		private float tsProbeAt = -1000f;
-		private float tsRefusedUntil = -1000f;
+		private float taskSwimProbeAt = -1000f;
+		private float taskSwimRefusedUntil = -1000f;
 		private float swSkipAt = -1000f;
 		private float swClimbUntil = -1000f;
 		private float swWetProbeAt = -1000f;

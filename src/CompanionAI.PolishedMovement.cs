@@ -745,9 +745,9 @@ namespace Altarex.Valheim.LivingCompanion
             swClimbUntil = -1000f;
             swClimbSaid = false;
             swNearestValid = swSerpent = swOpenSea = false;
-            tsActive = false;
-            tsVerdict = SwimVerdict.None;
-            tsProbeAt = -1000f;
+            taskSwimActive = false;
+            taskSwimVerdict = SwimVerdict.None;
+            taskSwimProbeAt = -1000f;
         }
 
         // ------------------------------------------------------- swim wording

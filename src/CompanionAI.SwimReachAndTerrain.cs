@@ -112,7 +112,7 @@ namespace Altarex.Valheim.LivingCompanion {
     }
     internal bool TaskSwimHolds {
       // The swim task keeps control while waiting on the bank or while in any water.
-      get { return tsActive && (tsVerdict == SwimVerdict.WaitOnBank || (body != null && (body.IsSwimming() || body.InWater()))); }
+      get { return taskSwimActive && (taskSwimVerdict == SwimVerdict.WaitOnBank || (body != null && (body.IsSwimming() || body.InWater()))); }
     }
     bool SrAnalyze(Vector3 from, Vector3 goal, out RouteWater route, out int count, out float meters) {
       route = default(RouteWater); count = 0; meters = 0f;

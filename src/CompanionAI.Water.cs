@@ -490,7 +490,7 @@ namespace Altarex.Valheim.LivingCompanion
 #pragma warning disable CS0618
                     m_pathAgentType = Pathfinding.AgentType.Humanoid;
 #pragma warning restore CS0618
-                    if (tsActive)
+                    if (taskSwimActive)
                     {
                         return MvTaskSwimInWater(ref target, ref stopDistance);
                     }
@@ -501,7 +501,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // that own the body end any running leg.
                 if (!taskMovement || combatWalk || body.Mode == CompanionMode.Economy || !MovementExtraSettings.Water || MvPhaseForbidsSwim())
                 {
-                    if (tsActive)
+                    if (taskSwimActive)
                     {
                         MvTaskSwimEnd("not an order walk");
                     }
@@ -567,27 +567,27 @@ namespace Altarex.Valheim.LivingCompanion
         {
             float now = Time.time;
             Vector3 pos = transform.position;
-            // The 90 s cap counts from tsAt. tsAt is pushed forward while waiting on the bank, so
+            // The 90 s cap counts from taskSwimAt. taskSwimAt is pushed forward while waiting on the bank, so
             // only the approach and the swim are timed.
-            if (!tsBack && (MvSwimDanger || now - tsAt > 90f))
+            if (!taskSwimBack && (MvSwimDanger || now - taskSwimAt > 90f))
             {
-                tsBack = true;
+                taskSwimBack = true;
                 // The bank nearer by flat distance is chosen; on a tie the entry side wins.
-                tsBackBank = Flat(tsEntry - pos).sqrMagnitude <= Flat(tsExit - pos).sqrMagnitude ? tsEntry : tsExit;
+                taskSwimBackBank = Flat(taskSwimEntry - pos).sqrMagnitude <= Flat(taskSwimExit - pos).sqrMagnitude ? taskSwimEntry : taskSwimExit;
                 CompanionDiagnostics.Record(body, "swim-task", "turn back to the nearer bank: " + (MvSwimDanger ? "danger" : "time cap") + "; stamina=" + F1(body.Stamina));
             }
-            if (tsBack)
+            if (taskSwimBack)
             {
-                target = tsBackBank;
+                target = taskSwimBackBank;
                 stopDistance = Mathf.Min(stopDistance, 0.8f);
                 body.Status = MvSwimText("move.swim.back", "Поворачиваю к ближайшему берегу, на который могу выбраться", "Turning to the nearest bank I can climb out on");
                 return false;
             }
             // In the water a moving site only shifts the goal and the swim goes on. On land (the
             // check before MvTaskSwimActive in MvTaskSwimDrive) the same 4 m shift ends the leg.
-            if (Flat(target - tsGoal).magnitude > 4f)
+            if (Flat(target - taskSwimGoal).magnitude > 4f)
             {
-                tsGoal = target; // the site moved: keep pushing for its far bank
+                taskSwimGoal = target; // the site moved: keep pushing for its far bank
             }
             body.Status = MvSwimText("move.swim.task", "Переплываю к месту поручения", "Swimming across to the order's site") + " (" + F1(body.Stamina) + "/" + F1(body.GetMaxStamina()) + ")" + MvSwimHeavy();
             return false;
@@ -600,12 +600,12 @@ namespace Altarex.Valheim.LivingCompanion
 
             // Only reached out of the water after a turn-back. The same target is then declined
             // for 30 s.
-            if (tsActive && tsBack)
+            if (taskSwimActive && taskSwimBack)
             {
                 // Back on dry ground after turning back: decline this leg for a while.
                 MvTaskSwimEnd("back on a bank");
-                tsRefusedUntil = now + 30f;
-                tsRefusedGoal = target;
+                taskSwimRefusedUntil = now + 30f;
+                taskSwimRefusedGoal = target;
                 return false;
             }
             // Only the owning instance judges. Ships, interiors (at either end, by height), danger
@@ -614,46 +614,46 @@ namespace Altarex.Valheim.LivingCompanion
                 || PortalFollowRules.InInterior(pos.y) || PortalFollowRules.InInterior(target.y)
                 || MvSwimDanger || Pathfinding.instance == null)
             {
-                if (tsActive)
+                if (taskSwimActive)
                 {
                     MvTaskSwimEnd("ship, interior or danger");
                 }
                 return false;
             }
 
-            // Kept as two checks because MvTaskSwimEnd clears tsActive: a target that moved more
+            // Kept as two checks because MvTaskSwimEnd clears taskSwimActive: a target that moved more
             // than 4 m ends the old leg, and the same call goes on to judge a new leg for the new
             // target.
-            if (tsActive)
+            if (taskSwimActive)
             {
-                Vector3 shift = Flat(target - tsGoal);
+                Vector3 shift = Flat(target - taskSwimGoal);
                 if (shift.magnitude > 4f)
                 {
                     MvTaskSwimEnd("the target moved");
                 }
             }
-            if (tsActive)
+            if (taskSwimActive)
             {
                 return MvTaskSwimActive(now, pos, ref target, ref stopDistance);
             }
 
             // Judge a new leg: only out of the water, and where the usual nav path does not
             // already have a dry way (two seconds between asks).
-            if (body.IsSwimming() || now < tsProbeAt)
+            if (body.IsSwimming() || now < taskSwimProbeAt)
             {
                 return false;
             }
             // The refusal applies only while the target stays within 4 m of the refused one. A
             // clearly different target is judged at once.
-            if (now < tsRefusedUntil)
+            if (now < taskSwimRefusedUntil)
             {
-                Vector3 shift = Flat(target - tsRefusedGoal);
+                Vector3 shift = Flat(target - taskSwimRefusedGoal);
                 if (shift.magnitude < 4f)
                 {
                     return false;
                 }
             }
-            tsProbeAt = now + 2f;
+            taskSwimProbeAt = now + 2f;
 
             Vector3 flat = Flat(target - pos);
             if (flat.magnitude <= stopDistance + 1f || Pathfinding.instance.HavePath(pos, target, Pathfinding.AgentType.HumanoidNoSwim))
@@ -696,21 +696,21 @@ namespace Altarex.Valheim.LivingCompanion
             // Only Swim and WaitOnBank open a leg. Every other verdict is a refusal.
             if (decision.Verdict == SwimVerdict.Swim || decision.Verdict == SwimVerdict.WaitOnBank)
             {
-                tsActive = true;
-                tsBack = false;
-                tsVerdict = decision.Verdict;
-                tsGoal = target;
-                tsAt = now;
-                tsRelease = decision.ReleaseStamina;
+                taskSwimActive = true;
+                taskSwimBack = false;
+                taskSwimVerdict = decision.Verdict;
+                taskSwimGoal = target;
+                taskSwimAt = now;
+                taskSwimRelease = decision.ReleaseStamina;
                 // Entry is the sample just before the first wet one, clamped at 0. Exit is the
                 // first sample past the water, clamped to the last sample.
-                tsEntry = mvPoints[Mathf.Max(0, mvRoute.FirstEntry - 1)];
-                tsExit = mvPoints[Mathf.Min(MvSampleCount - 1, mvRoute.FirstExit)];
+                taskSwimEntry = mvPoints[Mathf.Max(0, mvRoute.FirstEntry - 1)];
+                taskSwimExit = mvPoints[Mathf.Min(MvSampleCount - 1, mvRoute.FirstExit)];
                 return MvTaskSwimActive(now, pos, ref target, ref stopDistance);
             }
             // Refused: back off 20 s.
-            tsRefusedUntil = now + 20f;
-            tsRefusedGoal = target;
+            taskSwimRefusedUntil = now + 20f;
+            taskSwimRefusedGoal = target;
             if (SwimRules.WaitsOnBank(decision.Verdict))
             {
                 body.Status = MvSwimWaitText(decision.Verdict);
@@ -721,33 +721,33 @@ namespace Altarex.Valheim.LivingCompanion
         private bool MvTaskSwimActive(float now, Vector3 pos, ref Vector3 target, ref float stopDistance)
         {
             // The cap ends the leg and declines the same target for 30 s.
-            if (now - tsAt > 90f)
+            if (now - taskSwimAt > 90f)
             {
                 MvTaskSwimEnd("time cap");
-                tsRefusedUntil = now + 30f;
-                tsRefusedGoal = target;
+                taskSwimRefusedUntil = now + 30f;
+                taskSwimRefusedGoal = target;
                 return false;
             }
 #pragma warning disable CS0618
             m_pathAgentType = Pathfinding.AgentType.Humanoid;
 #pragma warning restore CS0618
-            if (tsVerdict == SwimVerdict.WaitOnBank)
+            if (taskSwimVerdict == SwimVerdict.WaitOnBank)
             {
-                if (MovementWaterRules.WaitComplete(body.Stamina, tsRelease))
+                if (MovementWaterRules.WaitComplete(body.Stamina, taskSwimRelease))
                 {
-                    tsVerdict = SwimVerdict.Swim;
+                    taskSwimVerdict = SwimVerdict.Swim;
                     CompanionDiagnostics.Record(body, "swim-task", "wait done; stamina=" + F1(body.Stamina));
                 }
                 else
                 {
-                    tsAt = now; // waiting is not a stuck state: keep the 90 s cap off the clock
+                    taskSwimAt = now; // waiting is not a stuck state: keep the 90 s cap off the clock
                     body.Status = MvSwimText("move.swim.wait", "Жду на берегу: на заплыв за тобой пока не хватает выносливости (плавание тратит силы и с WorkWithoutStamina)", "Waiting on the bank: not enough stamina to swim after you yet (swimming costs stamina even with WorkWithoutStamina)") +
-                        " (" + F1(body.Stamina) + "/" + F1(tsRelease) + ")" + MvSwimHeavy();
+                        " (" + F1(body.Stamina) + "/" + F1(taskSwimRelease) + ")" + MvSwimHeavy();
                     // The companion walks to the entry point until within 2.5 m of
                     // it. After that it returns true and holds position.
-                    if (Flat(tsEntry - pos).magnitude > 2.5f)
+                    if (Flat(taskSwimEntry - pos).magnitude > 2.5f)
                     {
-                        target = tsEntry;
+                        target = taskSwimEntry;
                         stopDistance = 1.2f;
                         return false;
                     }
@@ -758,9 +758,9 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 body.Status = MvSwimText("move.swim.task", "Переплываю к месту поручения", "Swimming across to the order's site") + " (" + F1(body.Stamina) + "/" + F1(body.GetMaxStamina()) + ")" + MvSwimHeavy();
             }
-            else if (now - tsAt > 4f && now >= tsProbeAt)
+            else if (now - taskSwimAt > 4f && now >= taskSwimProbeAt)
             {
-                tsProbeAt = now + 1f;
+                taskSwimProbeAt = now + 1f;
                 if (Pathfinding.instance.HavePath(pos, target, Pathfinding.AgentType.HumanoidNoSwim))
                 {
                     MvTaskSwimEnd("across: a dry way again");
@@ -773,8 +773,8 @@ namespace Altarex.Valheim.LivingCompanion
         private void MvTaskSwimEnd(string why)
         {
             CompanionDiagnostics.Record(body, "swim-task-end", why + "; stamina=" + F1(body.Stamina));
-            tsActive = tsBack = false;
-            tsVerdict = SwimVerdict.None;
+            taskSwimActive = taskSwimBack = false;
+            taskSwimVerdict = SwimVerdict.None;
             // The no-swim agent is restored only out of the water, so a leg ending mid-swim still
             // leaves the companion able to swim ashore.
             if (!body.IsSwimming() && !body.InWater())
@@ -790,7 +790,7 @@ namespace Altarex.Valheim.LivingCompanion
         {
             // The order swim skips shelter only when shelter is the sole need: no recovery, no
             // unsafe surroundings, no explicit recovery.
-            return tsActive && needs.PrimaryNeed == SurvivalNeed.SeekShelter && !needs.RequiresRecovery &&
+            return taskSwimActive && needs.PrimaryNeed == SurvivalNeed.SeekShelter && !needs.RequiresRecovery &&
                    !needs.UnsafeEnvironment && body != null && body.Survival != null && !body.Survival.RecoveryExplicit;
         }
 

@@ -149,7 +149,7 @@ public sealed partial class CompanionAI
 		if (!MovementExtraSettings.Water)
 		{
 			// With water off, a ledge jump already underway may still finish.
-			if (mvPlanActive || swActive || tsActive || swSwimSince >= 0f || (mvJumpActive && !mvJumpLedge))
+			if (mvPlanActive || swActive || taskSwimActive || swSwimSince >= 0f || (mvJumpActive && !mvJumpLedge))
 			{
 				MvWaterReset();
 			}

@@ -659,21 +659,21 @@ namespace Altarex.Valheim.LivingCompanion
         private Vector3 swLastDry;
         private Vector3 swNearest;
         private Vector3 swStallPos;
-        private bool tsActive;
-        private SwimVerdict tsVerdict;
-        private float tsAt;
-        private float tsRelease;
-        private Vector3 tsGoal;
-        private Vector3 tsEntry;
-        private Vector3 tsRefusedGoal;
+        private bool taskSwimActive;
+        private SwimVerdict taskSwimVerdict;
+        private float taskSwimAt;
+        private float taskSwimRelease;
+        private Vector3 taskSwimGoal;
+        private Vector3 taskSwimEntry;
+        private Vector3 taskSwimRefusedGoal;
         private int swSkipKind;
         private bool swClimbSaid;
         private bool swWetBankValid;
         private Vector3 swWetBank;
         private Vector3 swWetFor;
-        private bool tsBack;
-        private Vector3 tsExit;
-        private Vector3 tsBackBank;
+        private bool taskSwimBack;
+        private Vector3 taskSwimExit;
+        private Vector3 taskSwimBackBank;
         /// <summary>
         /// Up to 8 entries are kept, each reused for 4 s within 1.5 m.
         /// </summary>
