@@ -480,13 +480,13 @@ namespace Altarex.Valheim.LivingCompanion
 		private float swClimbUntil = -1000f;
 		private float swWetProbeAt = -1000f;
 		private float swPhaseSwimUntil = -1000f;
-		private readonly SwimReachEntry[] srCache = new SwimReachEntry[8];
+		private readonly SwimReachEntry[] swimReachCache = new SwimReachEntry[8];
 		/// <summary>
-		/// srDepths and srPoints pair each depth with its point, 80 each.
+		/// swimReachDepths and swimReachPoints pair each depth with its point, 80 each.
 		/// </summary>
-		private readonly float[] srDepths = new float[80];
-		private readonly Vector3[] srPoints = new Vector3[80];
-		private readonly List<Vector3> srCorners = new List<Vector3>(64);
+		private readonly float[] swimReachDepths = new float[80];
+		private readonly Vector3[] swimReachPoints = new Vector3[80];
+		private readonly List<Vector3> swimReachCorners = new List<Vector3>(64);
 		private readonly float[] mvStairHeights = new float[9];
 		private readonly MovementSupervisor mvSupervisor = new MovementSupervisor();
 		private readonly BreadcrumbTrail mvTrail = new BreadcrumbTrail();

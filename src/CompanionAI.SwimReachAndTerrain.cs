@@ -40,7 +40,7 @@ namespace Altarex.Valheim.LivingCompanion {
         return MvSwimSteer(dt, to, 0.5f, now);
       } catch (Exception e) { MvFault("swim-threat", e); return false; }
     }
-    static SwimReach SrUnknown {
+    static SwimReach UnknownSwimReach {
       // A NaN cost marks the reach as not judged.
       get { return new SwimReach { Kind = SwimReachKind.Unknown, Cost = float.NaN }; }
     }
@@ -48,12 +48,12 @@ namespace Altarex.Valheim.LivingCompanion {
       // Follow mode never takes swim decisions here, and non-finite points are rejected before any
       // path query.
       if (body == null || Pathfinding.instance == null || !MovementExtraSettings.Water || body.Mode == CompanionMode.Follow
-          || !MovementTargetFinite(target) || !MovementTargetFinite(site)) { return SrUnknown; }
+          || !MovementTargetFinite(target) || !MovementTargetFinite(site)) { return UnknownSwimReach; }
       try {
         float now = Time.time;
         bool swimming = body.IsSwimming() && !body.IsOnGround();
         for (int i = 0; i < 8; i++) {
-          SwimReachEntry cached = srCache[i];
+          SwimReachEntry cached = swimReachCache[i];
           // Eight ring slots, and a slot with At 0 is unused. A target within 1.5 m reuses the
           // verdict. On land it expires after 4 s, but while swimming any age holds, because no
           // fresh verdict can be made in water.
@@ -61,17 +61,17 @@ namespace Altarex.Valheim.LivingCompanion {
         }
         // Mid-swim, or in a phase that forbids swimming, the answer is Unknown rather than a new
         // judgement.
-        if (swimming || MvPhaseForbidsSwim()) { return SrUnknown; }
+        if (swimming || MvPhaseForbidsSwim()) { return UnknownSwimReach; }
         Vector3 me = transform.position;
         SwimReachFacts facts = new SwimReachFacts { DryPath = Pathfinding.instance.HavePath(me, target, Pathfinding.AgentType.HumanoidNoSwim), RouteMeters = float.NaN };
-        if (!facts.DryPath && SrAnalyze(me, target, out RouteWater route, out int count, out float meters)) {
+        if (!facts.DryPath && SwimReachAnalyze(me, target, out RouteWater route, out int count, out float meters)) {
           // With no exit found the route ends in water, so its last sample is used. Exit is
           // clamped to count - 1 before averaging.
           int exit = route.FirstExit < 0 ? count - 1 : route.FirstExit;
           // The midpoint of the wet stretch picks the biome. For example, entry 10 and exit 30
           // give sample 20. With no entry, the route middle is used.
           int middle = route.FirstEntry < 0 ? count / 2 : (route.FirstEntry + Mathf.Min(count - 1, exit)) / 2;
-          Vector3 mid = srPoints[Mathf.Clamp(middle, 0, count - 1)];
+          Vector3 mid = swimReachPoints[Mathf.Clamp(middle, 0, count - 1)];
           Inventory inventory = body.GetInventory();
           facts.SwimPath = true;
           facts.SiteInWater = InSwimDepth(site, false);
@@ -84,8 +84,8 @@ namespace Altarex.Valheim.LivingCompanion {
           facts.ReturnEncumbered = SwimReachRules.ReturnEncumbered(inventory != null ? inventory.GetTotalWeight() : float.NaN, body.MaxCarryWeight(), unitWeight, remainingUnits);
         }
         SwimReach reach = SwimReachRules.Judge(facts);
-        srCache[srCacheNext] = new SwimReachEntry { Target = target, At = now, Reach = reach };
-        srCacheNext = (srCacheNext + 1) % 8;
+        swimReachCache[swimReachCacheNext] = new SwimReachEntry { Target = target, At = now, Reach = reach };
+        swimReachCacheNext = (swimReachCacheNext + 1) % 8;
         // Only swim and refusal verdicts are logged, which keeps dry or unknown lookups quiet.
         if (reach.Kind == SwimReachKind.Swim || reach.Kind == SwimReachKind.Refused) {
           CompanionDiagnostics.Record(body, "swim-reach", reach.Kind + " " + reach.Refusal + "; there=" + reach.There + "; back=" + reach.Back +
@@ -96,7 +96,7 @@ namespace Altarex.Valheim.LivingCompanion {
       } catch (Exception e) {
         MovementSettings.Fault();
         CompanionDiagnostics.Record(body, "movement-fault", "swim-reach: " + e.GetType().Name + ": " + e.Message);
-        return SrUnknown;
+        return UnknownSwimReach;
       }
     }
     internal bool SwimStandOk(Vector3 point) {
@@ -114,15 +114,15 @@ namespace Altarex.Valheim.LivingCompanion {
       // The swim task keeps control while waiting on the bank or while in any water.
       get { return taskSwimActive && (taskSwimVerdict == SwimVerdict.WaitOnBank || (body != null && (body.IsSwimming() || body.InWater()))); }
     }
-    bool SrAnalyze(Vector3 from, Vector3 goal, out RouteWater route, out int count, out float meters) {
+    bool SwimReachAnalyze(Vector3 from, Vector3 goal, out RouteWater route, out int count, out float meters) {
       route = default(RouteWater); count = 0; meters = 0f;
-      srCorners.Clear();
-      if (!Pathfinding.instance.GetPath(from, goal, srCorners, Pathfinding.AgentType.Humanoid, false, true, false) || srCorners.Count < 2) { return false; }
+      swimReachCorners.Clear();
+      if (!Pathfinding.instance.GetPath(from, goal, swimReachCorners, Pathfinding.AgentType.Humanoid, false, true, false) || swimReachCorners.Count < 2) { return false; }
       float carry = 0f;
-      Vector3 last = srCorners[0];
-      if (!SrSample(last, ref count)) { return false; }
-      for (int i = 1; i < srCorners.Count; i++) {
-        Vector3 next = srCorners[i];
+      Vector3 last = swimReachCorners[0];
+      if (!SwimReachSample(last, ref count)) { return false; }
+      for (int i = 1; i < swimReachCorners.Count; i++) {
+        Vector3 next = swimReachCorners[i];
         Vector3 leg = next - last; leg.y = 0f;
         float length = leg.magnitude;
         meters += length;
@@ -137,7 +137,7 @@ namespace Altarex.Valheim.LivingCompanion {
         for (; at <= length; at += 0.75f) {
           // A full buffer or one unreadable depth fails the whole analysis, so a partial route is
           // never judged.
-          if (count >= MvSamples || !SrSample(last + leg / length * at, ref count)) { return false; }
+          if (count >= MvSamples || !SwimReachSample(last + leg / length * at, ref count)) { return false; }
         }
         // After the loop "at" is one step past the last sample, so at - 0.75 is the last sample's
         // position on this leg.
@@ -145,13 +145,13 @@ namespace Altarex.Valheim.LivingCompanion {
         last = next;
       }
       if (count < 2) { return false; }
-      route = RouteWaterRules.Analyze(srDepths, count, 0.75f, body.m_swimDepth);
+      route = RouteWaterRules.Analyze(swimReachDepths, count, 0.75f, body.m_swimDepth);
       return true;
     }
-    bool SrSample(Vector3 p, ref int n) {
+    bool SwimReachSample(Vector3 p, ref int n) {
       if (!MvDepthAt(p.x, p.z, out float floor, out _, out float depth, true)) { return false; }
-      srDepths[n] = depth;
-      srPoints[n] = new Vector3(p.x, floor, p.z);
+      swimReachDepths[n] = depth;
+      swimReachPoints[n] = new Vector3(p.x, floor, p.z);
       n++;
       return true;
     }

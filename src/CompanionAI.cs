@@ -677,10 +677,10 @@ namespace Altarex.Valheim.LivingCompanion
         /// <summary>
         /// Up to 8 entries are kept, each reused for 4 s within 1.5 m.
         /// </summary>
-        private const int SrCacheSize = 8;
-        private const float SrCacheSeconds = 4f;
-        private const float SrCacheMeters = 1.5f;
-        private int srCacheNext;
+        private const int SwimReachCacheSize = 8;
+        private const float SwimReachCacheSeconds = 4f;
+        private const float SwimReachCacheMeters = 1.5f;
+        private int swimReachCacheNext;
         private TerrainFacts mvTerrain;
         private bool mvSneakOwned;
         private SurfaceKind mvSurface;
