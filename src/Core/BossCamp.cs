@@ -23,33 +23,33 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 // Every number must be finite and inside its range. MaxDistance must be at least 5
                 // beyond MinDistance, and MaxSites may not exceed the number of bearings, which is
                 // 7. The defaults pass.
-                return F(MinDistance, 10f, 80f)
-                    && F(MaxDistance, MinDistance + 5f, 120f)
-                    && F(AnchorShare, 0f, 1f)
-                    && F(ArenaMargin, 0f, 40f)
-                    && F(SiteReach, 3f, 40f)
-                    && F(ReuseSlack, 0f, 40f)
+                return FiniteIn(MinDistance, 10f, 80f)
+                    && FiniteIn(MaxDistance, MinDistance + 5f, 120f)
+                    && FiniteIn(AnchorShare, 0f, 1f)
+                    && FiniteIn(ArenaMargin, 0f, 40f)
+                    && FiniteIn(SiteReach, 3f, 40f)
+                    && FiniteIn(ReuseSlack, 0f, 40f)
                     && MaxSites >= 1 && MaxSites <= BossCampSite.AngleCount
-                    && D(WalkSeconds, 30d, 3600d)
-                    && D(RetryWalkSeconds, 10d, 900d)
-                    && D(BuildSeconds, 30d, 3600d)
-                    && D(EatSeconds, 3d, 300d)
-                    && D(RestSeconds, 30d, 3600d)
-                    && D(RestedWaitSeconds, 0d, 600d)
+                    && FiniteIn(WalkSeconds, 30d, 3600d)
+                    && FiniteIn(RetryWalkSeconds, 10d, 900d)
+                    && FiniteIn(BuildSeconds, 30d, 3600d)
+                    && FiniteIn(EatSeconds, 3d, 300d)
+                    && FiniteIn(RestSeconds, 30d, 3600d)
+                    && FiniteIn(RestedWaitSeconds, 0d, 600d)
                     && ActiveFoods >= 0 && ActiveFoods <= StockFoodBuffs
                     && MaxEatTries >= 0 && MaxEatTries <= 20
-                    && D(EatGapSeconds, 0.5, 60d)
-                    && F(FallbackHealth, 0.3f, 1f)
-                    && F(FallbackStamina, 0.2f, 1f);
+                    && FiniteIn(EatGapSeconds, 0.5, 60d)
+                    && FiniteIn(FallbackHealth, 0.3f, 1f)
+                    && FiniteIn(FallbackStamina, 0.2f, 1f);
             }
         }
 
-        private static bool F(float v, float lo, float hi)
+        private static bool FiniteIn(float v, float lo, float hi)
         {
             return !float.IsNaN(v) && !float.IsInfinity(v) && v >= lo && v <= hi;
         }
 
-        private static bool D(double v, double lo, double hi)
+        private static bool FiniteIn(double v, double lo, double hi)
         {
             return !double.IsNaN(v) && !double.IsInfinity(v) && v >= lo && v <= hi;
         }

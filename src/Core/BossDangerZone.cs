@@ -28,7 +28,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // A non-finite or non-positive input gives Shape None, which contains nothing.
             return new BossDangerZone
             {
-                Shape = F(x) && F(z) && F(radius) && radius > 0f ? BossZoneShape.Circle : BossZoneShape.None,
+                Shape = Finite(x) && Finite(z) && Finite(radius) && radius > 0f ? BossZoneShape.Circle : BossZoneShape.None,
                 X = x,
                 Z = z,
                 Radius = radius,
@@ -40,7 +40,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             float len = (float)Math.Sqrt(dirX * dirX + dirZ * dirZ);
             // A direction too short to normalise, or a bad width, gives the default zone, whose
             // shape is None.
-            if (!(len > 0.001f) || !F(originX) || !F(originZ) || !F(halfWidth) || halfWidth <= 0f)
+            if (!(len > 0.001f) || !Finite(originX) || !Finite(originZ) || !Finite(halfWidth) || halfWidth <= 0f)
             {
                 return default;
             }
@@ -127,6 +127,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
             return 0f;
         }
 
-        private static bool F(float v) => !float.IsNaN(v) && !float.IsInfinity(v);
+        private static bool Finite(float v) => !float.IsNaN(v) && !float.IsInfinity(v);
     }
 }

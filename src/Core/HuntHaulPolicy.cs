@@ -25,12 +25,12 @@ namespace Altarex.Valheim.LivingCompanion.Core
             {
                 // MaxWalkSeconds may not be below MinWalkSeconds, so the clamp in
                 // HuntHaulRules.WalkSeconds never gets an inverted range.
-                return F(HomeArriveMeters, 3f, 60f) && F(BackArriveMeters, 3f, 60f) &&
-                    F(RunDistanceMeters, 0f, 500f) && F(WalkSpeed, 0.5f, 10f) &&
-                    F(ToHomeGraceSeconds, 0f, 3600f) && F(BackGraceSeconds, 0f, 3600f) &&
-                    F(MinWalkSeconds, 1f, 3600f) && F(MaxWalkSeconds, MinWalkSeconds, 7200f) &&
-                    F(StuckSeconds, 2f, 600f) && F(StuckProgressMeters, 0.5f, 50f) &&
-                    F(DepositSeconds, 30f, 1800f) && MaxKinds >= 1 && MaxKinds <= 16;
+                return FiniteIn(HomeArriveMeters, 3f, 60f) && FiniteIn(BackArriveMeters, 3f, 60f) &&
+                    FiniteIn(RunDistanceMeters, 0f, 500f) && FiniteIn(WalkSpeed, 0.5f, 10f) &&
+                    FiniteIn(ToHomeGraceSeconds, 0f, 3600f) && FiniteIn(BackGraceSeconds, 0f, 3600f) &&
+                    FiniteIn(MinWalkSeconds, 1f, 3600f) && FiniteIn(MaxWalkSeconds, MinWalkSeconds, 7200f) &&
+                    FiniteIn(StuckSeconds, 2f, 600f) && FiniteIn(StuckProgressMeters, 0.5f, 50f) &&
+                    FiniteIn(DepositSeconds, 30f, 1800f) && MaxKinds >= 1 && MaxKinds <= 16;
             }
         }
 
@@ -38,7 +38,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// NaN and infinity fail every range, so one unreadable setting invalidates the whole
         /// policy.
         /// </summary>
-        private static bool F(float v, float lo, float hi)
+        private static bool FiniteIn(float v, float lo, float hi)
         {
             return !float.IsNaN(v) && !float.IsInfinity(v) && v >= lo && v <= hi;
         }

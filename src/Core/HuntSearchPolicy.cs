@@ -11,23 +11,23 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
         /// <summary>Every value finite and inside its range.</summary>
         public bool Valid =>
-            F(CellMeters, 16f, 128f) && F(SpotRadius, 10f, 120f) && F(SpotIntervalSeconds, 0.2f, 30f) &&
-            F(SpottedMemorySeconds, 5f, 600f) && F(MaxRadius, MinRadius, 5000f) && F(EdgeMargin, 0f, 300f) &&
-            F(MinRadius, 10f, 500f) && F(LegMeters, 10f, 300f) && F(ArriveMeters, 1f, 30f) &&
-            F(DwellSeconds, 0f, 60f) && F(CoverMeters, 0f, 120f) && F(DwellCoverMeters, CoverMeters, 160f) &&
-            F(ProbeStepMeters, 2f, 32f) && F(MaxWadeDepth, 0f, 5f) && F(MaxForeignLegFraction, 0f, 1f) &&
+            FiniteIn(CellMeters, 16f, 128f) && FiniteIn(SpotRadius, 10f, 120f) && FiniteIn(SpotIntervalSeconds, 0.2f, 30f) &&
+            FiniteIn(SpottedMemorySeconds, 5f, 600f) && FiniteIn(MaxRadius, MinRadius, 5000f) && FiniteIn(EdgeMargin, 0f, 300f) &&
+            FiniteIn(MinRadius, 10f, 500f) && FiniteIn(LegMeters, 10f, 300f) && FiniteIn(ArriveMeters, 1f, 30f) &&
+            FiniteIn(DwellSeconds, 0f, 60f) && FiniteIn(CoverMeters, 0f, 120f) && FiniteIn(DwellCoverMeters, CoverMeters, 160f) &&
+            FiniteIn(ProbeStepMeters, 2f, 32f) && FiniteIn(MaxWadeDepth, 0f, 5f) && FiniteIn(MaxForeignLegFraction, 0f, 1f) &&
             CrossTierAllowance >= 0 && CrossTierAllowance <= 10 &&
-            F(StuckSeconds, 2f, 300f) && F(StuckProgressMeters, 0.5f, 50f) && F(UnreachableRestSeconds, 0f, 7200f) &&
+            FiniteIn(StuckSeconds, 2f, 300f) && FiniteIn(StuckProgressMeters, 0.5f, 50f) && FiniteIn(UnreachableRestSeconds, 0f, 7200f) &&
             MaxUnreachable >= 1 && MaxUnreachable <= 20 &&
-            F(RevisitFactor, 1f, 50f) && F(MinRespawnSeconds, 0f, 86400f) &&
-            F(DefaultRespawnSeconds, MinRespawnSeconds, 86400f) && F(PatrolGapSeconds, 0f, 7200f) &&
+            FiniteIn(RevisitFactor, 1f, 50f) && FiniteIn(MinRespawnSeconds, 0f, 86400f) &&
+            FiniteIn(DefaultRespawnSeconds, MinRespawnSeconds, 86400f) && FiniteIn(PatrolGapSeconds, 0f, 7200f) &&
             MaxCells >= 64 && MaxCells <= 65536 &&
             MaxProbesPerPlan >= 16 && MaxProbesPerPlan <= 20000 &&
             MaxLegChecks >= 1 && MaxLegChecks <= 256 &&
             MaxRelocationsWithoutKill >= 0 && MaxRelocationsWithoutKill <= 100 &&
-            F(LeaveRestSeconds, 0f, 1800f) && F(EdgeWaitSeconds, 5f, 3600f) && F(EdgeArriveMeters, 1f, 30f) &&
-            F(EdgeReplanSeconds, 0.5f, 120f) && F(EmptySenseSeconds, 10f, 7200f) &&
-            F(RestWaitSeconds, 10f, 3600f) && F(RestHoldMeters, 10f, 300f);
+            FiniteIn(LeaveRestSeconds, 0f, 1800f) && FiniteIn(EdgeWaitSeconds, 5f, 3600f) && FiniteIn(EdgeArriveMeters, 1f, 30f) &&
+            FiniteIn(EdgeReplanSeconds, 0.5f, 120f) && FiniteIn(EmptySenseSeconds, 10f, 7200f) &&
+            FiniteIn(RestWaitSeconds, 10f, 3600f) && FiniteIn(RestHoldMeters, 10f, 300f);
 
         /// <summary>
         /// Bounds are inclusive, and NaN or infinity always fails. Some bounds are other fields:
@@ -35,7 +35,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// DefaultRespawnSeconds at least MinRespawnSeconds. Changing one default can therefore
         /// invalidate another.
         /// </summary>
-        static bool F(float v, float lo, float hi) {
+        static bool FiniteIn(float v, float lo, float hi) {
             return !float.IsNaN(v) && !float.IsInfinity(v) && v >= lo && v <= hi;
         }
 

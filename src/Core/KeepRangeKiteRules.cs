@@ -16,7 +16,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
         public static KiteDecision Decide(KiteDecision basic, bool keepRange, bool mayKite, bool canShoot, bool drawing, float distance, float reach, float keepMeters, float staminaFraction, float runSeconds)
         {
-            if (!keepRange || !mayKite || !F(distance) || distance < 0f || !F(keepMeters))
+            if (!keepRange || !mayKite || !Finite(distance) || distance < 0f || !Finite(keepMeters))
             {
                 return basic;
             }
@@ -25,7 +25,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 // past the kite line: hold and shoot
                 return canShoot ? KiteDecision.Shoot : KiteDecision.None;
             }
-            float r = F(reach) && reach > 0f ? reach : 0f;
+            float r = Finite(reach) && reach > 0f ? reach : 0f;
             // For example, reach 2 treats anything within 3 m as in reach. A non-positive reach
             // leaves only the 1 m margin.
             bool inMouth = distance <= r + ImminentMargin;
@@ -54,7 +54,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public static bool RollHeading(float kiteX, float kiteZ, float fromEnemyX, float fromEnemyZ, float clearance, float travel, float secondsSinceKiteStep, out float x, out float z)
         {
             x = z = 0f;
-            if (!F(kiteX) || !F(kiteZ) || !F(fromEnemyX) || !F(fromEnemyZ) || !F(clearance) || !F(travel) || !F(secondsSinceKiteStep))
+            if (!Finite(kiteX) || !Finite(kiteZ) || !Finite(fromEnemyX) || !Finite(fromEnemyZ) || !Finite(clearance) || !Finite(travel) || !Finite(secondsSinceKiteStep))
             {
                 return false;
             }
@@ -82,7 +82,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             return true;
         }
 
-        private static bool F(float v)
+        private static bool Finite(float v)
         {
             return !float.IsNaN(v) && !float.IsInfinity(v);
         }

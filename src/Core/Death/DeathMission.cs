@@ -50,12 +50,12 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
             if (Attempt < 1 || Attempt > 255 || SideDegrees < -360 || SideDegrees > 360 || PickedUnits < 0 || PickedUnits > 65535 || EmptyScans < 0 || EmptyScans > 255) { reason = "counts"; return false; }
             // Finiteness is checked first because NaN fails every comparison on the next line and
             // would otherwise pass the range test.
-            if (!F(StartX) || !F(StartY) || !F(StartZ) || !F(WaypointX) || !F(WaypointZ) || !F(MinHealthFraction) || !F(MinStaminaFraction) || !F(StartedWorldSeconds)) { reason = "numbers"; return false; }
+            if (!Finite(StartX) || !Finite(StartY) || !Finite(StartZ) || !Finite(WaypointX) || !Finite(WaypointZ) || !Finite(MinHealthFraction) || !Finite(MinStaminaFraction) || !Finite(StartedWorldSeconds)) { reason = "numbers"; return false; }
             if (MinHealthFraction < 0f || MinHealthFraction > 1f || MinStaminaFraction < 0f || MinStaminaFraction > 1f || StartedWorldSeconds < 0d) { reason = "range"; return false; }
             return true;
         }
-        static bool F(float v) { return !float.IsNaN(v) && !float.IsInfinity(v); }
-        static bool F(double v) { return !double.IsNaN(v) && !double.IsInfinity(v); }
+        static bool Finite(float v) { return !float.IsNaN(v) && !float.IsInfinity(v); }
+        static bool Finite(double v) { return !double.IsNaN(v) && !double.IsInfinity(v); }
     }
 
     public static class DeathMissionCodec
