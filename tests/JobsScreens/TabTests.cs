@@ -2,7 +2,7 @@ using System.Linq;
 using Altarex.Valheim.LivingCompanion.Tests.Start;
 using Xunit;
 
-namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens2
+namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
 {
     // The window's Tasks, Map, Rules, Rights and Notes tabs: their buttons and switches (JOBS "Screens and keys").
     public class TabTests

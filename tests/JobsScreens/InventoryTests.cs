@@ -1,7 +1,7 @@
 using Altarex.Valheim.LivingCompanion.Tests.Start;
 using Xunit;
 
-namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens2
+namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
 {
     // The Inventory tab: a grid cell is clicked by its item's name (the pack preview above takes the
     // first click of a name the companion holds, so its grid's cell is clicked twice).

@@ -3,7 +3,7 @@ using System.IO;
 using Altarex.Valheim.LivingCompanion.Tests.Start;
 using Xunit;
 
-namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens2
+namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
 {
     // chest-categories.txt: written on the first start, read again while the game runs when it changes.
     public class ChestCategoryTests
