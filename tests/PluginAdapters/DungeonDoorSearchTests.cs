@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Altarex.Valheim.LivingCompanion.Core;
 using Xunit;
 
-namespace Program.Tests.PluginAdapters
+namespace Altarex.Valheim.LivingCompanion.Tests.PluginAdapters
 {
     public class DungeonDoorSearchTests
     {

@@ -1,7 +1,7 @@
 using Altarex.Valheim.LivingCompanion.Core;
 using Xunit;
 
-namespace Program.Tests.PluginAdapters
+namespace Altarex.Valheim.LivingCompanion.Tests.PluginAdapters
 {
     public class GearUpgradeTests
     {

@@ -3,7 +3,7 @@ using Altarex.Valheim.LivingCompanion.Core;
 using UnityEngine;
 using Xunit;
 
-namespace Program.Tests.PluginAdapters
+namespace Altarex.Valheim.LivingCompanion.Tests.PluginAdapters
 {
     public class GiveToCompanionTests
     {
