@@ -170,7 +170,7 @@ internal sealed class BossWorld : HuntBossBody, IBossCampWorld, IBossRestWorld, 
         {
             Valid = true,
             Health = Mathf.Clamp01(body.GetHealth() / max),
-            Stamina = Mathf.Clamp01((float)body.Stamina / maxStamina),
+            Stamina = Mathf.Clamp01(body.Stamina / maxStamina),
             Rested = sem != null && sem.GetStatusEffect(SEMan.s_statusEffectRested) != null,
             ActiveFoods = body.Survival != null ? body.Survival.ReadinessActiveFoodCount : -1
         };
@@ -256,7 +256,7 @@ internal sealed class BossWorld : HuntBossBody, IBossCampWorld, IBossRestWorld, 
         return new BossSelf
         {
             X = p.x, Y = p.y, Z = p.z, HealthRatio = max > 0f ? Mathf.Clamp01(body.GetHealth() / max) : 0f,
-            StaminaRatio = Mathf.Clamp01((float)body.Stamina / Mathf.Max(1f, body.GetMaxStamina())), MaxHealth = max,
+            StaminaRatio = Mathf.Clamp01(body.Stamina / Mathf.Max(1f, body.GetMaxStamina())), MaxHealth = max,
             Armor = Mathf.Max(0f, body.GetBodyArmor()), WorstDurability = worst, Dead = body.IsDead(),
             InWater = body.InWater(), Defending = ai.HuntBossDefending, Encumbered = body.IsEncumbered(),
             HasMelee = melee, HasBow = bow, HasShield = body.HuntBossHasShield(),

@@ -179,7 +179,7 @@ namespace Altarex.Valheim.LivingCompanion
       try
       {
         request.CarryLimitKg = body.MaxCarryWeight();
-        request.PackWeightKg = (float)body.GetInventory().GetTotalWeight();
+        request.PackWeightKg = body.GetInventory().GetTotalWeight();
         request.UnitWeightKg = UnitWeightOf;
       }
       catch (System.Exception)

@@ -722,8 +722,8 @@ public sealed class CompanionHaul : MonoBehaviour, IHaulObserver
                 case HaulCommandKind.GoReturn:
                     status = T("haul.phase.returning");
                     if (!aiDriven) return true;
-                    destination = new Vector3((float)cmd.Point!.X, (float)cmd.Point.Y,
-                        (float)cmd.Point.Z);
+                    destination = new Vector3(cmd.Point!.X, cmd.Point.Y,
+                        cmd.Point.Z);
                     stopDistance = 2.0f;
                     moves = true;
                     owner = null; // Collect/Stay already own their stop distance

@@ -77,7 +77,7 @@ namespace Altarex.Valheim.LivingCompanion
             // whenever its stored string is non-empty.
             reading = new AnimalReading(Id(c), prefab, p.x, p.z,
                 c.IsTamed(), tame != null && tame.IsHungry(), ai != null && ai.IsAlerted(), c.IsDead(),
-                tameLeft, tamingTime, lastFeeding, (int)c.GetLevel(),
+                tameLeft, tamingTime, lastFeeding, c.GetLevel(),
                 zdo != null && zdo.GetBool(ZDOVars.s_haveSaddleHash), tame != null && tame.HaveRider(),
                 zdo != null && zdo.GetString(ZDOVars.s_follow, "").Length > 0,
                 zdo != null && zdo.GetLong(ZDOVars.s_pregnant, 0L) != 0L);

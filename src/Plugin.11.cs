@@ -289,7 +289,7 @@ namespace Altarex.Valheim.LivingCompanion
         private string suggestionsFor = "";
         private List<UiSuggestion> suggestions = new List<UiSuggestion>();
         private readonly UiNavigator uiNav = new UiNavigator(
-            4, (int)UiTabModel.Count);
+            4, UiTabModel.Count);
         private string uiTabLanguage = "";
         /// <summary>
         /// Holds the same array as ChestRightGoods.Basic, not a copy.

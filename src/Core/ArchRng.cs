@@ -27,6 +27,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
         /// <summary>
         /// Range is [0, int.MaxValue).
         /// </summary>
-        public int Next() => (int)(Next(int.MaxValue));
+        public int Next() => Next(int.MaxValue);
     }
 }

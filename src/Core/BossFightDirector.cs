@@ -299,7 +299,7 @@ public sealed class BossFightDirector
 
     public int NoSwingReapproaches { get; private set; }
 
-    public float DamagePerSecond(double now) => RecentDamage(now) / (float)policy.DamageWindow;
+    public float DamagePerSecond(double now) => RecentDamage(now) / policy.DamageWindow;
 
     private void Set(BossMode next, double now)
     {

@@ -2139,7 +2139,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                             (director.ProgressNearKillJudged ? ", near the kill" : "") + ")" +
                             (director.ProgressHurt
                                 ? ", own health under " + HuntText.F0(fightPolicy.ProgressHealthy * 100f) +
-                                  " % for " + HuntText.F0((float)fightPolicy.ProgressHurtSeconds) + " s"
+                                  " % for " + HuntText.F0(fightPolicy.ProgressHurtSeconds) + " s"
                                 : "")),
                         false, Fraction(), DoneNow());
                 default:

@@ -6,7 +6,7 @@ namespace Altarex.Valheim.LivingCompanion.Core;
 /// Null input yields an empty state for this world and companion. Any other bytes must decode or
 /// throw.
 /// </summary>
-public static class EconomyCodec{private const int Magic=unchecked((int)0x4c434543);public const int MaximumBytes=1_048_576;public static EconomyState Load(byte[]bytes,long world,string companion)=>bytes==null?new EconomyState{World=world,Companion=companion}:Decode(bytes,world,companion);
+public static class EconomyCodec{private const int Magic=0x4c434543;public const int MaximumBytes=1_048_576;public static EconomyState Load(byte[]bytes,long world,string companion)=>bytes==null?new EconomyState{World=world,Companion=companion}:Decode(bytes,world,companion);
 /// <summary>
 /// Undecodable data answers true, as does data holding a pending journal.
 /// </summary>

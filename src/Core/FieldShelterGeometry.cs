@@ -59,7 +59,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             StationLocal = new StructureVec3((float)x, request.StationY - originY, (float)z);
 
             // The station keeps its own heading.
-            StationYawLocal = (float)(((request.StationYawDegrees - frame.YawDegrees) % 360f + 540f) % 360f - 180f);
+            StationYawLocal = ((request.StationYawDegrees - frame.YawDegrees) % 360f + 540f) % 360f - 180f;
             // The yaw above is wrapped to [-180, 180). Station 350 in a frame at 10 gives 340,
             // then (340 + 540) % 360 - 180 = -20. The +540 keeps the dividend positive, because C#
             // % keeps the sign of its left operand. Extents returns bounds relative to the

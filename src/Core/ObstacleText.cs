@@ -115,12 +115,12 @@ public static class ObstacleText
     {
         if (d.Protection == ObstacleProtection.None && d.Reason == ObstacleReason.WayRefused)
         {
-            string key = "obstacle.why.way." + ((WayOutcome)(byte)d.Detail).ToString().ToLowerInvariant();
+            string key = "obstacle.why.way." + ((WayOutcome)d.Detail).ToString().ToLowerInvariant();
             return Raw(key, false).Length > 0 ? key : "obstacle.why.way.other";
         }
         if (d.Protection == ObstacleProtection.None && d.Reason == ObstacleReason.TerrainRefused)
         {
-            string key = "obstacle.why.terrain." + ((TerrainOutcome)(byte)d.Detail).ToString().ToLowerInvariant();
+            string key = "obstacle.why.terrain." + ((TerrainOutcome)d.Detail).ToString().ToLowerInvariant();
             return Raw(key, false).Length > 0 ? key : "obstacle.why.terrain.other";
         }
         return WhyKey(d.Reason, d.Protection);
