@@ -651,7 +651,7 @@ namespace Altarex.Valheim.LivingCompanion
             activity.RestingSheltered = survival.RestingSheltered;
             activity.WaitingSeated = body.Sit?.WaitSeated == true;
             activity.HasHealingFood = survival.HasHealingFood;
-            activity.InventoryOverweight = needs.RequiresUnloading || ((Character)body).IsEncumbered();
+            activity.InventoryOverweight = needs.RequiresUnloading || body.IsEncumbered();
             // && binds tighter than ||, so three path failures block in any intent, while the
             // NoPath hint counts only for tasks.
             activity.PathBlocked = pathFailures >= 3 || task && reporter.Hint(ActivityHintKind.NoPath);

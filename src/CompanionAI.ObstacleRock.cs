@@ -109,7 +109,7 @@ namespace Altarex.Valheim.LivingCompanion {
       ItemDrop.ItemData tool = live;
       // The tool is re-equipped only while the break can go on and no swing runs. A refused equip
       // ends the break with RockFail.Tool.
-      if (target != null && !sourceGone && !newOrder && !((Humanoid)body).IsDead() && !((Humanoid)body).InAttack()) {
+      if (target != null && !sourceGone && !newOrder && !body.IsDead() && !body.InAttack()) {
         if (!body.TryEquipHarvestTool(target, out ItemDrop.ItemData held, out string refused)) {
           rockTarget = null;
           ObstacleFinishRock(false, RockFail.Tool, refused);
@@ -120,8 +120,8 @@ namespace Altarex.Valheim.LivingCompanion {
       RockTick tick = new RockTick {
         Now = now, Dt = dt,
         Threat = observedEnemies > 0 || realThreats > 0 || needs.UnsafeEnvironment
-          || ((Humanoid)body).IsDead() || ((Humanoid)body).IsSwimming(),
-        NewOrder = newOrder, SourceGone = sourceGone, InAttack = ((Humanoid)body).InAttack(),
+          || body.IsDead() || body.IsSwimming(),
+        NewOrder = newOrder, SourceGone = sourceGone, InAttack = body.InAttack(),
         StandKnown = rockStandKnown, DistanceToStand = rockStandKnown ? Vector3.Distance(pos, rockStand) : 0f,
         MovedMeters = rockMoved, SwingDenied = rockDenied, SwingBlockedByCharacter = rockCharacter,
         StaminaRest = rockStamina, TriggersAccepted = body.HarvestTriggersAccepted,
@@ -168,7 +168,7 @@ namespace Altarex.Valheim.LivingCompanion {
             pos + Vector3.up * tool.m_shared.m_attack.m_attackHeight);
           if (float.IsNaN(aim.x)) { rockDenied = true; return true; }
           target.HitPoint = aim;
-          body.SetLookDir(aim - ((Humanoid)body).m_eye.position);
+          body.SetLookDir(aim - body.m_eye.position);
           Vector3 aimFlat = aim - pos;
           aimFlat.y = 0f;
           float aimError = body.SitFacingError(aimFlat);

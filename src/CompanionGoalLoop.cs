@@ -660,7 +660,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (DetectInterrupt() != GoalInterrupt.None || (ai != null && ai.PortalDangerNow)) { calmSince = -1; return; }
             if (goal != null && (GetComponent<CompanionLongTrip>()?.IsFar(goal) ?? false)) { calmSince = -1; return; }
             if (calmSince < 0) { calmSince = now; }
-            float health = ((Character)body).GetHealthPercentage();
+            float health = body.GetHealthPercentage();
             if (LongTripRules.CanAutoResume(now - calmSince, 0, health, calmResumes, false) && FarResume())
             {
                 // calmResumes counts automatic resumes since the goal was accepted or loaded.

@@ -444,7 +444,7 @@ public sealed class CompanionHaul : MonoBehaviour, IHaulObserver
         needs.RequiresRecovery &&
         !ForagingWeatherPolicy.CriticalStuckWorkReleased(
             body.Survival.RecoveryWait == RecoveryWaitDecision.CriticalStuck,
-            ((Character)body).GetHealth(), ((Character)body).GetMaxHealth());
+            body.GetHealth(), body.GetMaxHealth());
 
     private HaulFacts BuildFacts(bool explicitOrder, SurvivalNeeds needs, bool overloaded)
     {
@@ -461,7 +461,7 @@ public sealed class CompanionHaul : MonoBehaviour, IHaulObserver
                 || GoalLoopOwnsTrips(),
             InventoryLocked = body.InventoryMutationLocked,
             Danger = needs.UnsafeEnvironment || RecoveryHoldsWork(needs) ||
-                ((Character)body).InAttack() || ((Character)body).IsSwimming(),
+                body.InAttack() || body.IsSwimming(),
             ModeOk = ModeAllowsOrder(mode),
             AutoModeOk = mode == CompanionMode.Forage &&
                 zdo.GetInt("lc_forage_scope", 0) == 0,
@@ -613,7 +613,7 @@ public sealed class CompanionHaul : MonoBehaviour, IHaulObserver
         why = "";
         // Checked in order: death, goal or by-product abort, ownership, a new command, a mode that
         // no longer allows hauling.
-        if (((Character)body).IsDead()) { why = "dead"; return true; }
+        if (body.IsDead()) { why = "dead"; return true; }
         if (goalAbortRequested) { why = T("haul.reason.command"); return true; }
         if (!view.IsValid() || !view.IsOwner()) { why = "owner"; return true; }
         if (view.GetZDO().GetLong("lc_last_command", 0L) != runNonce)
@@ -861,7 +861,7 @@ public sealed class CompanionHaul : MonoBehaviour, IHaulObserver
             }
             return;
         }
-        if (!EnsureState() || economy == null || ((Character)body).IsDead()) return;
+        if (!EnsureState() || economy == null || body.IsDead()) return;
         if (run != null)
         {
             // A 0.25 s grace past the phase deadline. Returning uses ReturnDeadline, every other

@@ -398,10 +398,10 @@ namespace Altarex.Valheim.LivingCompanion
                         body.SitLookToward(waitFace);
                     }
                     else if (body.Survival.TryRestFireDirection(out Vector3 fireDirection)) body.SitLookToward(fireDirection);
-                    ((Character)body).SetMoveDir(Vector3.zero);
+                    body.SetMoveDir(Vector3.zero);
                     break;
                 case SitAction.SitDown:
-                    ((Character)body).SetMoveDir(Vector3.zero);
+                    body.SetMoveDir(Vector3.zero);
                     // Player waiting prefers an established seat when the commander chose one: mount
                     // means CharacterAnimEvent's emote_sit flag up plus the seat's own attach_animation
                     // entering in the same instant, body held ON the point. A seat refused keeps a ground

@@ -120,7 +120,7 @@ internal static class DungeonSafetyRuntime
                     items.RemoveAll(x=>x==key);
             }
         List<string> protection=new List<string>();
-        var modifiers=((Character)body).GetDamageModifiers();
+        var modifiers=body.GetDamageModifiers();
         // Only Resistant, VeryResistant or Immune count as protection.
         if(Resists(modifiers.GetModifier(HitData.DamageType.Poison))) protection.Add("poison");
         if(Resists(modifiers.GetModifier(HitData.DamageType.Fire))) protection.Add("fire");

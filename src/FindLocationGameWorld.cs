@@ -58,7 +58,7 @@ namespace Altarex.Valheim.LivingCompanion
         /// Ready only while this peer owns the ZDO, no persistence or survival error is set, the
         /// map has places, the companion is alive and there are no peer connections.
         /// </summary>
-        public bool Ready => body != null && view != null && view.IsValid() && view.IsOwner() && body.StateReady && !body.PersistenceError && !body.Survival.Failed && map != null && !map.PersistenceError && map.Places != null && ZNet.instance != null && ZNet.instance.GetPeerConnections() == 0 && !((Character)body).IsDead();
+        public bool Ready => body != null && view != null && view.IsValid() && view.IsOwner() && body.StateReady && !body.PersistenceError && !body.Survival.Failed && map != null && !map.PersistenceError && map.Places != null && ZNet.instance != null && ZNet.instance.GetPeerConnections() == 0 && !body.IsDead();
 
         /// <summary>
         /// Game time in 100 ns ticks, for example 12.5 s gives 125,000,000. Returns -1 when there

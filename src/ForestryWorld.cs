@@ -134,7 +134,7 @@ namespace Altarex.Valheim.LivingCompanion
             ZNetView view = drop ? drop.GetComponent<ZNetView>() : null;
             ItemDropData data = drop ? drop.m_itemData : null;
             if (!drop || !view || !view.IsValid() || data == null) return 0;
-            if (body.InventoryMutationLocked || ((Character)body).InAttack()) { wait = true; return 0; }
+            if (body.InventoryMutationLocked || body.InAttack()) { wait = true; return 0; }
             Inventory inv = body.GetInventory();
             if (!NativePickupCapacity.CanAccept(inv, data, data.m_stack)
                 || inv.GetTotalWeight() + data.GetWeight(data.m_stack) > body.MaxCarryWeight())

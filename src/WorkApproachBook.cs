@@ -340,7 +340,7 @@ namespace Altarex.Valheim.LivingCompanion
         {
             footprint = 0f;
             hazard = 0f;
-            if (!(UnityEngine.Object)t.Root) return;
+            if (!t.Root) return;
             if (t.Kind == WorkTargetKind.Chest || t.Kind == WorkTargetKind.Fire)
             {
                 ColliderBuffer.Clear();
@@ -349,7 +349,7 @@ namespace Altarex.Valheim.LivingCompanion
                 for (int i = 0; i < ColliderBuffer.Count; i++)
                 {
                     UnityEngine.Collider collider = ColliderBuffer[i];
-                    if (!(UnityEngine.Object)collider || collider.isTrigger) continue;
+                    if (!collider || collider.isTrigger) continue;
                     // At most 32 solid colliders are measured, so large builds stay bounded.
                     if (++colliderCount > 32) break;
                     Bounds b = collider.bounds;
@@ -370,9 +370,9 @@ namespace Altarex.Valheim.LivingCompanion
             for (int i = 0; i < AreaBuffer.Count; i++)
             {
                 EffectArea area = AreaBuffer[i];
-                if (!(UnityEngine.Object)area || (area.m_type & (EffectArea.Type.Fire | EffectArea.Type.Burning)) == 0) continue;
+                if (!area || (area.m_type & (EffectArea.Type.Fire | EffectArea.Type.Burning)) == 0) continue;
                 UnityEngine.Collider c = area.GetComponent<UnityEngine.Collider>();
-                if (!(UnityEngine.Object)c) continue;
+                if (!c) continue;
                 Vector3 s = c.transform.lossyScale;
                 float radius;
                 Vector3 at = c.transform.position;
