@@ -204,7 +204,7 @@ namespace Altarex.Valheim.LivingCompanion
             point.y = height;
             // Sight is tested to a metre above the point, so the ground at the point does not
             // block the line.
-            if (Physics.Linecast(((Character)body).GetCenterPoint(), point + Vector3.up, SolidsMask) || !HavePath(point)) return plain;
+            if (Physics.Linecast(body.GetCenterPoint(), point + Vector3.up, SolidsMask) || !HavePath(point)) return plain;
             return point;
         }
 
@@ -291,7 +291,7 @@ namespace Altarex.Valheim.LivingCompanion
             // false for this frame.
             punishReadOk = false;
             if (!PunishApplies(threat)) return false;
-            float gap = Vector3.Distance(threat.transform.position, transform.position) - ((Character)body).GetRadius();
+            float gap = Vector3.Distance(threat.transform.position, transform.position) - body.GetRadius();
             PunishWindowInput input = new PunishWindowInput { Windup = strikes.ShortestWindupAt(id, gap), OwnSwing = ownSwing.Seconds };
             // The negated test also treats a NaN windup as unread. A zero from the playbook (boss,
             // tactics off) leaves the windup at zero.
@@ -338,7 +338,7 @@ namespace Altarex.Valheim.LivingCompanion
             input.CooldownGap = cooldownGap;
             input.MinAttackInterval = minInterval;
             input.SinceAttackEnd = sinceEnd;
-            float ownLeft = ((Character)body).InAttack() ? Math.Max(0f, ownSwing.Seconds - ownSwing.Elapsed(Time.time)) : 0f;
+            float ownLeft = body.InAttack() ? Math.Max(0f, ownSwing.Seconds - ownSwing.Elapsed(Time.time)) : 0f;
             // The companion is ready only when both its own swing and any dodge wait are over. For
             // example, a 1.2 s swing 0.5 s in leaves 0.7 s; with a dodge wait ending 0.9 s from
             // now, OwnReadyIn is 0.9 s.

@@ -76,7 +76,7 @@ namespace Altarex.Valheim.LivingCompanion {
           facts.SwimPath = true;
           facts.SiteInWater = InSwimDepth(site, false);
           facts.RouteMeters = meters;
-          facts.There = new SwimFacts { SwimMeters = route.SwimMeters, SwimSpeed = body.m_swimSpeed, Stamina = body.Stamina, MaxStamina = ((Character)body).GetMaxStamina(),
+          facts.There = new SwimFacts { SwimMeters = route.SwimMeters, SwimSpeed = body.m_swimSpeed, Stamina = body.Stamina, MaxStamina = body.GetMaxStamina(),
             SwimDrainPerSecond = MvSwimDrain(), Encumbered = body.IsEncumbered(), EncumberedDrainPerSecond = MvEncumberedDrain(), CanSwim = body.m_canSwim,
             Danger = MvSwimDanger, SerpentNear = MvSwimSerpentNear(me, target), OceanBiome = MvSwimOcean(mid), FloorDepth = route.MaxDepth, ShoreMeters = route.FirstRunMeters * 0.5f };
           // Without an inventory the carried weight is NaN, so the rules receive no weight rather
@@ -89,7 +89,7 @@ namespace Altarex.Valheim.LivingCompanion {
         // Only swim and refusal verdicts are logged, which keeps dry or unknown lookups quiet.
         if (reach.Kind == SwimReachKind.Swim || reach.Kind == SwimReachKind.Refused) {
           CompanionDiagnostics.Record(body, "swim-reach", reach.Kind + " " + reach.Refusal + "; there=" + reach.There + "; back=" + reach.Back +
-            "; swim=" + F1(reach.SwimMeters) + " m; cost=" + F1(reach.Cost) + "; stamina=" + F1(body.Stamina) + "/" + F1(((Character)body).GetMaxStamina()) +
+            "; swim=" + F1(reach.SwimMeters) + " m; cost=" + F1(reach.Cost) + "; stamina=" + F1(body.Stamina) + "/" + F1(body.GetMaxStamina()) +
             "; returnLoaded=" + facts.ReturnEncumbered + "; mode=" + body.Mode);
         }
         return reach;
@@ -190,8 +190,8 @@ namespace Altarex.Valheim.LivingCompanion {
         if (followCommander != null && !urgent) {
           // This is the commander's top speed after equipment. For example, speed 7 with modifier
           // -0.1 gives 6.3.
-          float cap = ((Character)followCommander).m_speed * (1f + ((Character)followCommander).GetEquipmentMovementModifier());
-          MovementGait observed = GaitMatchRules.CommanderGait(followMotion.Speed, ((Character)followCommander).IsCrouching(), cap);
+          float cap = followCommander.m_speed * (1f + followCommander.GetEquipmentMovementModifier());
+          MovementGait observed = GaitMatchRules.CommanderGait(followMotion.Speed, followCommander.IsCrouching(), cap);
           float own = Mathf.Min(body.m_walkSpeed, OwnJogSpeed());
           MovementGait shaped = GaitMatchRules.FollowCap(done.Gait, observed, followMotion.Speed, own,
             followMotion.Moving, Flat(followCommander.transform.position - transform.position).magnitude, ref mvWalkCapped);
@@ -244,15 +244,15 @@ namespace Altarex.Valheim.LivingCompanion {
       // The ship is considered only when the local player commands this companion, and only while
       // the companion is not aboard.
       Ship ship = Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == body.Commander ? Player.m_localPlayer.GetStandingOnShip() : null;
-      if (ship != null && ship.m_floatCollider != null && ((Character)body).GetStandingOnShip() == null) {
+      if (ship != null && ship.m_floatCollider != null && body.GetStandingOnShip() == null) {
         Rigidbody hull = ship.GetComponent<Rigidbody>();
         platformSpeed = hull != null ? new Vector2(hull.linearVelocity.x, hull.linearVelocity.z).magnitude : 0f;
         platformDistance = Vector3.Distance(ship.m_floatCollider.ClosestPoint(pos), pos);
       }
-      bool commanderSneaking = Player.m_localPlayer != null && ((Character)Player.m_localPlayer).IsCrouching() && Player.m_localPlayer.GetPlayerID() == body.Commander;
+      bool commanderSneaking = Player.m_localPlayer != null && Player.m_localPlayer.IsCrouching() && Player.m_localPlayer.GetPlayerID() == body.Commander;
       mvSurface = surface; mvSurfaceDescending = descending;
       mvTerrain = new TerrainFacts { Surface = surface, Descending = descending, SlopeDegrees = slope, WadeDepth = wade, PathWidth = width, Slippery = slippery,
-        Stamina = body.Stamina, MaxStamina = ((Character)body).GetMaxStamina(),
+        Stamina = body.Stamina, MaxStamina = body.GetMaxStamina(),
         SneakWanted = (SneakRules.ShouldSneak(mvSneakTold, commanderSneaking, sleeper) || SneakOrderRules.Always(sneakOrder)) && Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == body.Commander,
         PlatformDistance = platformDistance, PlatformSpeed = platformSpeed };
       return mvTerrain;

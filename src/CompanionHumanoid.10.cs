@@ -17,7 +17,7 @@ namespace Altarex.Valheim.LivingCompanion
             detail = "";
             if (!m_nview.IsValid() || !m_nview.IsOwner() || !StateReady || InventoryMutationLocked || PersistenceError || Survival.Failed || IsDead())
             { detail = "state not ready"; return false; }
-            if (InAttack() || (this as Character).InDodge() || Evasion.Busy || IsBlocking() || ((IsSwimming() && !IsOnGround())))
+            if (InAttack() || InDodge() || Evasion.Busy || IsBlocking() || ((IsSwimming() && !IsOnGround())))
             { detail = "busy"; return false; }
             // Potions are at least 2 seconds apart. The timer is set only after a potion is
             // actually drunk.
@@ -257,7 +257,7 @@ namespace Altarex.Valheim.LivingCompanion
                 || player != Player.m_localPlayer || quote.Player != player
                 || quote.PlayerId != player.GetPlayerID()) { return GiveReason.QuoteStale; }
             if (!CanInteractLocally()) { return GiveReason.OutOfReach; }
-            if (Evasion == null || Evasion.Busy || (this as Character).InDodge() || InAttack()
+            if (Evasion == null || Evasion.Busy || InDodge() || InAttack()
                 || (IsSwimming() && !IsOnGround()) || player.InAttack() || player.InDodge()
                 || (player.IsSwimming() && !player.IsOnGround())) { return GiveReason.ActionBusy; }
             // The amount must be from 1 to the quantity captured in the quote.
@@ -397,7 +397,7 @@ namespace Altarex.Valheim.LivingCompanion
             if (quote == null || quote.Used || quote.Body != this || player == null
                 || player != Player.m_localPlayer || !CanInteractLocally()) { return false; }
             reason = PluginText.T("inventory.the_handover_is_unavailable_during_an_attack_a");
-            if (Evasion == null || Evasion.Busy || (this as Character).InDodge() || InAttack()
+            if (Evasion == null || Evasion.Busy || InDodge() || InAttack()
                 || (IsSwimming() && !IsOnGround()) || player.InAttack() || player.InDodge()
                 || (player.IsSwimming() && !player.IsOnGround())) { return false; }
             reason = PluginText.T("inventory.the_item_or_the_amount_changed_select_the_item");

@@ -296,7 +296,7 @@ namespace Altarex.Valheim.LivingCompanion {
       Player player = Player.m_localPlayer;
       // `!body` also catches a destroyed Unity object that is not yet C# null. The HUD stays
       // hidden while the panel is open.
-      if (uiHudConfig == null || !uiHudConfig.Value || Panel != null || player == null || body == null || !body || ((Character)body).IsDead() || Camera.main == null) {
+      if (uiHudConfig == null || !uiHudConfig.Value || Panel != null || player == null || body == null || !body || body.IsDead() || Camera.main == null) {
         hudAlpha = 0f;
         return;
       }
@@ -315,9 +315,9 @@ namespace Altarex.Valheim.LivingCompanion {
       }
       nextHudFacts = Time.unscaledTime + 0.25f;
       try {
-        hudName = ((Character)body).GetHoverName();
-        float maxHealth = ((Character)body).GetMaxHealth(), maxStamina = ((Character)body).GetMaxStamina();
-        hudHealth = maxHealth > 0f ? Mathf.Clamp01(((Character)body).GetHealth() / maxHealth) : 0f;
+        hudName = body.GetHoverName();
+        float maxHealth = body.GetMaxHealth(), maxStamina = body.GetMaxStamina();
+        hudHealth = maxHealth > 0f ? Mathf.Clamp01(body.GetHealth() / maxHealth) : 0f;
         hudStamina = maxStamina > 0f ? Mathf.Clamp01(body.Stamina / maxStamina) : 0f;
         hudStatus = WorkAdvisorHover.HudFor(body);
         // Only the first line of the status is kept. A newline at index 0 leaves the string whole.
