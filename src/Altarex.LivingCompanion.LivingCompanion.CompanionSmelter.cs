@@ -24,7 +24,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		ZDO zDO = val.GetZDO();
 		SmelterObservation obs = new SmelterObservation(zDO.GetInt(ZDOVars.s_queued), zDO.GetFloat(ZDOVars.s_fuel), zDO.GetInt(ZDOVars.s_spawnAmount));
 		float distance;
-		Vector3 vector = AimPoint(smelter, ((Component)body).transform.position, out distance);
+		Vector3 vector = AimPoint(smelter, body.transform.position, out distance);
 		// A smelter that does not require a roof always counts as roofed.
 		bool roofed = !smelter.m_requiresRoof || (smelter.m_roofCheckPoint != null && global::Cover.IsUnderRoof(smelter.m_roofCheckPoint.position));
 		bool blocked = smelter.m_smokeSpawner != null && smelter.m_smokeSpawner.IsBlocked();
@@ -54,13 +54,13 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 				continue;
 			}
 			flag = true;
-			if (!PrivateArea.CheckAccess(((Component)item).transform.position, 0f, false, false))
+			if (!PrivateArea.CheckAccess(item.transform.position, 0f, false, false))
 			{
 				continue;
 			}
 			flag2 = true;
 			float distance;
-			AimPoint(item, ((Component)body).transform.position, out distance);
+			AimPoint(item, body.transform.position, out distance);
 			list.Add(item);
 			list2.Add(new SmeltCandidate(distance, ObserveOnly(item).Queued, spec.MaxOre));
 		}
@@ -84,7 +84,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 			return true;
 		}
 		move = false;
-		destination = ((Component)this).transform.position;
+		destination = transform.position;
 		stopDistance = 1.5f;
 		text = status;
 		if (feed != null && !feed.Done)
@@ -418,7 +418,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 				wasOwner = false;
 			}
 		}
-		else if (EnsureLoaded() && !((Character)body).IsDead())
+		else if (EnsureLoaded() && !body.IsDead())
 		{
 			RecoverProcessing();
 			DrainProcessingWitness();
@@ -509,7 +509,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		if (memory.Count != 0 && (now || !(Time.time < memoryRetry)))
 		{
 			memoryRetry = Time.time + 1f;
-			CompanionDialogue component = ((Component)this).GetComponent<CompanionDialogue>();
+			CompanionDialogue component = GetComponent<CompanionDialogue>();
 			MemoryItem memoryItem = memory[0];
 			if (component != null && component.EnsureVerifiedGameEvent(memoryItem.Id, MemoryGameEvent.WorkCompleted, body.Commander, memoryItem.Text))
 			{
@@ -564,7 +564,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		// If the smelter's view is invalid, ZDOID.None is stored and only the prefab and position
 		// identify it.
 		ZDOID zDOID = ((component != null && component.IsValid()) ? component.GetZDO().m_uid : ZDOID.None);
-		Vector3 position = ((Component)smelter).transform.position;
+		Vector3 position = smelter.transform.position;
 		return new SmeltRecord
 		{
 			World = ZNet.instance.GetWorldUID(),
@@ -712,7 +712,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		// Example: need 20, usable 5, MaxFuel 10 gives 15, then 10.
 		if (!smeltLoadPlan.Ok && (smeltLoadPlan.Refusal == SmeltReason.NoFuel || smeltLoadPlan.Refusal == SmeltReason.ProtectedFuel) && text2.Length > 0)
 		{
-			CompanionCharcoal component = ((Component)this).GetComponent<CompanionCharcoal>();
+			CompanionCharcoal component = GetComponent<CompanionCharcoal>();
 			if ((object)component != null && component.TryFuelThenSmelt(text2, Math.Max(1, Math.Min(SmeltRules.FuelNeeded(spec, (long)facts.Obs.Queued + (long)Math.Min(num3, spec.MaxOre), facts.Obs.Fuel) - Math.Max(0, EconomyInventory.Count(body.GetInventory(), text2) - Protect(text2)), Math.Max(1, spec.MaxFuel))), amount, spoken, out var telling))
 			{
 				return DialogueExecutionResult.Accepted(telling);
@@ -734,7 +734,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		{
 			sweepJobs++;
 		}
-		AimPoint(smelter, ((Component)body).transform.position, out var distance);
+		AimPoint(smelter, body.transform.position, out var distance);
 		return DialogueExecutionResult.Accepted(F("smelt.order.accepted", num3, Name(text), MachineName(smelter), distance.ToString("0", CultureInfo.InvariantCulture)));
 	}
 }
