@@ -503,9 +503,8 @@ namespace Altarex.Valheim.LivingCompanion
             // The plan supplies only the direction, on the ground plane. The length keeps the
             // caller's, with a floor of 0.5: an away vector of length 0.2 comes back 0.5 long
             // along the plan direction.
-            Vector3 clampedAway = new Vector3(plan.DirX, 0f, plan.DirZ)
+            return new Vector3(plan.DirX, 0f, plan.DirZ)
                 * Mathf.Max(0.5f, away.magnitude);
-            return clampedAway;
         }
 
         /* while a boss retreat is clamped, a target must keep the commander's

@@ -964,7 +964,7 @@ namespace Altarex.Valheim.LivingCompanion
             CraftingStation.FindStationsInRange(required.m_name, transform.position, ChainStationRange, found);
             // More than 64 candidates yields no station rather than a partial choice.
             if (found.Count > 64) return null;
-            var value = found.Where(s => s &&
+            return found.Where(s => s &&
                     Utils.GetPrefabName(s.gameObject) == identity && s.GetComponent<ZNetView>() &&
                     s.GetComponent<ZNetView>().IsValid() && EconomyRules.Finite(s.m_useDistance) && s.m_useDistance > 0 &&
                     !s.m_upgrader && s.m_hasCraftTab && PrivateArea.CheckAccess(s.transform.position, 0, false, false))
@@ -975,7 +975,6 @@ namespace Altarex.Valheim.LivingCompanion
                     : Vector3.Distance(s.transform.position, transform.position))
                 .ThenBy(s => s.GetComponent<ZNetView>().GetZDO().m_uid.ToString(), System.StringComparer.Ordinal)
                 .FirstOrDefault();
-            return value;
         }
 
         private static bool CraftRoof(CraftingStation station)

@@ -382,7 +382,7 @@ namespace Altarex.Valheim.LivingCompanion
             // below the larger of 50 and half the maximum: max 140 gives 70, and max 80 gives 50.
             float maxStamina = Math.Max(1f, body.GetMaxStamina());
             long zdoNonce = view.GetZDO().GetLong("lc_last_command", 0L);
-            var input = new FishingOrderInput
+            return new FishingOrderInput
             {
                 Now = Time.timeAsDouble,
                 Enabled = FishingSettings.Enabled,
@@ -405,7 +405,6 @@ namespace Altarex.Valheim.LivingCompanion
                 AtSite = AtSite(),
                 SearchDue = Time.time >= nextSearch,
             };
-            return input;
         }
 
         internal bool Drive(float dt, SurvivalNeeds needs, out Vector3 destination, out float stopDistance,

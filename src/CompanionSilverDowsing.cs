@@ -297,14 +297,13 @@ namespace Altarex.Valheim.LivingCompanion
         {
             var pick = BestPickaxe();
             var inventory = body.GetInventory();
-            var facts = new MountainTripFacts
+            return new MountainTripFacts
             {
                 BestPickaxeTier = pick != null ? pick.m_shared.m_toolTier : -1,
                 HasFinder = FindItem("Wishbone") != null,
                 Readiness = BiomeReadinessRules.Evaluate(SurvivalBiome.Mountain, body.ReadBiomeGear(0.0)),
                 FreeKilograms = body.MaxCarryWeight() - inventory.GetTotalWeight(),
             };
-            return facts;
         }
 
         private MountainTripFacts CachedTrip()

@@ -126,7 +126,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 !BuildingPlan.FinitePosition(anchorX, anchorY, anchorZ))
                 throw new ArgumentException("Invalid station journal parameters");
             // A fresh 32-digit N-format GUID, the only form ValidId accepts.
-            var journal = new StationJournal
+            return new StationJournal
             {
                 Id = Guid.NewGuid().ToString("N"),
                 NpcId = npcId,
@@ -141,7 +141,6 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 AnchorZ = anchorZ,
                 Status = StationJournalStatus.Active
             };
-            return journal;
         }
 
         /// <summary>

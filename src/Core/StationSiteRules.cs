@@ -124,8 +124,7 @@ public static class StationSiteRules
     public static float Quantize(float yaw)
     {
         if (!Finite(yaw)) return 0;
-        float q = (float)(Math.Round(((yaw % 360 + 360) % 360) / RotationStep) * RotationStep) % 360;
-        return q;
+        return (float)(Math.Round(((yaw % 360 + 360) % 360) / RotationStep) * RotationStep) % 360;
     }
 
     static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);

@@ -15,8 +15,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Death
         public static DeathSkillDecision ForCompanion(double secondsSincePreviousDeath = double.NaN)
         {
             // Kept with factor 0, so Changes is false and Apply returns the journal untouched.
-            var d = new DeathSkillDecision { Kind = DeathSkillLoss.Kept, Factor = 0f, SecondsSincePreviousDeath = secondsSincePreviousDeath };
-            return d;
+            return new DeathSkillDecision { Kind = DeathSkillLoss.Kept, Factor = 0f, SecondsSincePreviousDeath = secondsSincePreviousDeath };
         }
 
         /// <summary>Whether a decision writes a penalty at all. An unchanged decision keeps the
