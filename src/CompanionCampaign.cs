@@ -1170,8 +1170,8 @@ namespace Altarex.Valheim.LivingCompanion
             // An unforced save is skipped within 1 s of the last one. When nothing is dirty it
             // waits 20 s. With the last save at 10.0, a dirty save at 10.5 is skipped, and a clean
             // one is written only after 30.0.
-            if (!force && Time.time - lastSave < 1f) return true;
-            if (!force && !orch.Dirty && Time.time - lastSave < 20f) return true;
+            if (!force && Time.time - lastSave < MinimumSaveGap) return true;
+            if (!force && !orch.Dirty && Time.time - lastSave < SaveSeconds) return true;
 
             try
             {

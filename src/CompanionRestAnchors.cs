@@ -24,7 +24,7 @@ internal sealed class CompanionRestAnchors
         internal readonly long User; internal readonly uint Id; internal readonly float Until;
         internal UnreachableSource(long user, uint id, float until) { User = user; Id = id; Until = until; }
     }
-    readonly List<UnreachableSource> unreachable = new(8);
+    readonly List<UnreachableSource> unreachable = new(MaximumUnreachable);
     internal const float UnreachableSeconds = 60f;
     const int MaximumUnreachable = 8;
     internal string Summary { get; private set; } = PluginText.T("survival.a_functional_resting_place_has_not_been_observed");

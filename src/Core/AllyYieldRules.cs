@@ -1174,7 +1174,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 lingerStreak = Math.Min(lingerStreak + 1, 4);
                 penaltyUntil = Math.Max(
                     penaltyUntil,
-                    now + 30f * lingerStreak);
+                    now + AllyYieldRules.LingerCooldownSeconds * lingerStreak);
             }
             else if (end == YieldEnd.Passed
                 || end == YieldEnd.Returned)

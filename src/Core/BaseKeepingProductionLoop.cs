@@ -224,12 +224,12 @@ namespace Altarex.Valheim.LivingCompanion.Core
         public const int MaximumPoints = 8;
         /// <summary>
         /// True only if every point lies within the sphere around center, boundary included. The
-        /// list must hold 1 to 8 points; the 8 here matches MaximumPoints. The radius must be
+        /// list must hold 1 to MaximumPoints (8) points. The radius must be
         /// finite and in (0, 32].
         /// </summary>
         public static bool Covers(IReadOnlyList<CampaignPoint> points, CampaignPoint center, float radius)
         {
-            if (points == null || points.Count < 1 || points.Count > 8 || !center.Known || !EconomyRules.Finite(radius) || radius <= 0 || radius > 32)
+            if (points == null || points.Count < 1 || points.Count > MaximumPoints || !center.Known || !EconomyRules.Finite(radius) || radius <= 0 || radius > 32)
             {
                 return false;
             }

@@ -143,7 +143,7 @@ public sealed class IdleState
                 Failed += 1;
                 // A failed or timed-out run pauses at least 90 s, even when a shorter pause was
                 // configured.
-                pause = Math.Max(pause, 90.0);
+                pause = Math.Max(pause, FailPauseSeconds);
                 break;
         }
         // Uses Max so a longer pause already in force is never shortened.
@@ -170,7 +170,7 @@ public sealed class IdleState
         // The shared line gap: after a why, a chat also waits 90 s, and NoteChat does the same for
         // a why. For example, a why at 1000 s with a 600 s interval is raised to 900 s, so the
         // next why may come at 1900 s and any line at 1090 s.
-        LineAllowedAt = now + 90.0;
+        LineAllowedAt = now + LineGapSeconds;
     }
 
     public void NoteChat(double now, double intervalSeconds)
@@ -178,7 +178,7 @@ public sealed class IdleState
         if (!Finite(now)) return;
         // Held to 600..7200 s, with non-finite falling back to 600.
         ChatAllowedAt = now + IdleActivityRules.ClampChatInterval(intervalSeconds);
-        LineAllowedAt = now + 90.0;
+        LineAllowedAt = now + LineGapSeconds;
     }
 
     static bool Finite(double v) { return !double.IsNaN(v) && !double.IsInfinity(v); }
@@ -287,12 +287,12 @@ public static class IdleActivityRules
 
     public static double ClampPause(double seconds)
     {
-        return double.IsNaN(seconds) || double.IsInfinity(seconds) ? DefaultPauseSeconds : Math.Max(20.0, Math.Min(900.0, seconds));
+        return double.IsNaN(seconds) || double.IsInfinity(seconds) ? DefaultPauseSeconds : Math.Max(MinimumPauseSeconds, Math.Min(MaximumPauseSeconds, seconds));
     }
 
     public static float ClampQuiet(float seconds)
     {
-        return float.IsNaN(seconds) || float.IsInfinity(seconds) ? DefaultQuietSeconds : Math.Max(30f, Math.Min(MaximumQuietSeconds, seconds));
+        return float.IsNaN(seconds) || float.IsInfinity(seconds) ? DefaultQuietSeconds : Math.Max(MinimumQuietSeconds, Math.Min(MaximumQuietSeconds, seconds));
     }
 
     /// <summary>Chat interval, in seconds: between ten minutes and two hours. Non-finite

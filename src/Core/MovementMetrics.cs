@@ -148,7 +148,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // band it is the intended plateau, and water counts as excluded because wading through
             // it is legitimately slow.
             if (commanderDistance > StuckMinDistance && speed < StuckSpeed && !s.Swimming
-                && !(commanderDistance <= 4.8f && commanderSpeed < 0.3f))
+                && !(commanderDistance <= 4.8f && commanderSpeed < StillCommanderSpeed))
             {
                 stuckRun += dt;
                 r.StuckSeconds += dt;
@@ -168,7 +168,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
 
             // The band is 2.2 to 4.8 m from a commander moving under 0.3 m/s. FirstHoldSeconds is
             // set only by the first such sample.
-            bool inBand = commanderDistance >= 2.2f && commanderDistance <= 4.8f && commanderSpeed < 0.3f;
+            bool inBand = commanderDistance >= 2.2f && commanderDistance <= 4.8f && commanderSpeed < StillCommanderSpeed;
             if (inBand && r.FirstHoldSeconds < 0f)
             {
                 r.FirstHoldSeconds = s.Now - first.Now;

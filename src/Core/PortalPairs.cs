@@ -454,11 +454,10 @@ namespace Altarex.Valheim.LivingCompanion.Core
                         }
                         pair.Ask = (PortalHomeAsk)ask;
 
-                        // These limits must stay equal to MaximumPlaceCharacters and
-                        // MaximumIdCharacters, which Add and ValidId enforce.
-                        if (pair.Tag.Length == 0 || pair.Tag.Length > 24 ||
-                            pair.Place.Length > 24 || pair.FieldId.Length > 40 ||
-                            pair.HomeId.Length > 40)
+                        // The limits Add and ValidId enforce.
+                        if (pair.Tag.Length == 0 || pair.Tag.Length > PortalPairRegistry.MaximumPlaceCharacters ||
+                            pair.Place.Length > PortalPairRegistry.MaximumPlaceCharacters || pair.FieldId.Length > PortalPairRegistry.MaximumIdCharacters ||
+                            pair.HomeId.Length > PortalPairRegistry.MaximumIdCharacters)
                         {
                             throw new InvalidDataException("Portal pair out of bounds");
                         }

@@ -330,7 +330,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                         TargetPrefab = Read(reader, 96),
                         WantedLevel = reader.ReadInt32(),
                         Status = (StationJournalStatus)reader.ReadByte(),
-                        Reason = Read(reader, 240),
+                        Reason = Read(reader, StationJournal.MaximumReason),
                         AnchorX = reader.ReadSingle(),
                         AnchorY = reader.ReadSingle(),
                         AnchorZ = reader.ReadSingle(),

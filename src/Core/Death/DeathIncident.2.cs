@@ -490,8 +490,8 @@ public static class DeathIncidentCodec
                 Z = reader.ReadSingle(),
                 Biome = Text(reader, 40),
                 Task = Text(reader, 80),
-                TaskStatus = Text(reader, 200),
-                LastConfirmedStage = Text(reader, 200),
+                TaskStatus = Text(reader, DeathIncident.MaximumText),
+                LastConfirmedStage = Text(reader, DeathIncident.MaximumText),
                 LastConfirmedAgeSeconds = reader.ReadSingle(),
             };
             result.Lethal = ReadSource(reader);
@@ -512,7 +512,7 @@ public static class DeathIncidentCodec
             result.MaxHealth = reader.ReadSingle();
             result.Stamina = reader.ReadSingle();
             result.MaxStamina = reader.ReadSingle();
-            result.FoodSummary = Text(reader, 200);
+            result.FoodSummary = Text(reader, DeathIncident.MaximumText);
             var effects = reader.ReadByte();
             if (effects > DeathIncident.MaximumEffects)
                 return Fail(out reason, "effects");

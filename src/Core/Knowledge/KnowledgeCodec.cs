@@ -413,7 +413,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Knowledge
             // 12 is the magic, container version, reserved field and schema (4+2+2+4) before the
             // 32-byte digest. The upper bound matches the size check in Encode, so every blob
             // Encode returns passes this check.
-            if (blob == null || blob.Length < 12 + 32 || blob.Length > MaximumBytes)
+            if (blob == null || blob.Length < 12 + DigestBytes || blob.Length > MaximumBytes)
             {
                 throw new InvalidDataException("Invalid knowledge base size");
             }
