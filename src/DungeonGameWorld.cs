@@ -1306,7 +1306,7 @@ namespace Altarex.Valheim.LivingCompanion
             float flat = FlatDistance(here, target);
             // Steered steps are limited to targets within 16 m flat and 2.2 m up or down, with a
             // free line between.
-            if (flat > 16f || Mathf.Abs(target.y - here.y) > 2.2f || !MeshlessLineFree(here, target, flat))
+            if (flat > MeshlessMaxMeters || Mathf.Abs(target.y - here.y) > MeshlessHeightTolerance || !MeshlessLineFree(here, target, flat))
             {
                 MeshlessEnd();
                 return false;
