@@ -215,7 +215,7 @@ namespace Altarex.Valheim.LivingCompanion
         private BiomeGearFacts biomeFacts;
         private SurvivalBiome biomeHere;
         /// <summary>
-        /// Held as an int of SurvivalBiome, starting at Unknown like biomeTarget.
+        /// Held as an int of SurvivalBiome, starting at None like biomeTarget.
         /// </summary>
         private int biomeAvoid = (int)SurvivalBiome.None;
         private SurvivalBiome biomeTarget = SurvivalBiome.None;
