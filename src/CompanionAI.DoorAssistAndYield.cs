@@ -58,7 +58,7 @@ namespace Altarex.Valheim.LivingCompanion
             Vector3 vector;
             vector = DoorCenterOf(door, out floorY);
             Vector3 vector2;
-            vector2 = Flat(((Component)door).transform.forward);
+            vector2 = Flat(door.transform.forward);
             // A forward axis that is nearly vertical has less than 0.1 m of horizontal length,
             // leaving no usable entry normal.
             if (vector2.sqrMagnitude < 0.01f)
@@ -76,7 +76,7 @@ namespace Altarex.Valheim.LivingCompanion
             num = (approach && approachSign != 0f) ? approachSign : ((Vector3.Dot(vector3, vector2) >= 0f) ? 1 : (-1));
             doorActive = door;
             doorView = view;
-            doorActiveId = ((Object)door).GetInstanceID();
+            doorActiveId = door.GetInstanceID();
             doorCenter = vector;
             doorEntry = vector2 * num;
             // Up crossed with entry gives a unit horizontal lateral axis that LateralOf measures
@@ -88,7 +88,7 @@ namespace Altarex.Valheim.LivingCompanion
             doorFront.y = floorY + 0.05f;
             // Must agree with DoorInteractable. A key door, or one that cannot be closed, is never
             // marked closable.
-            doorClosable = ((Object)door.m_keyItem == (Object)null && !door.m_canNotBeClosed);
+            doorClosable = (door.m_keyItem == null && !door.m_canNotBeClosed);
             // If the pass will not start, the latched door is dropped so no stale door or view
             // stays behind.
             if (!doorPass.Begin(now, approach))
@@ -209,7 +209,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
 
                 Door componentInParent;
-                componentInParent = ((Component)val).GetComponentInParent<Door>();
+                componentInParent = val.GetComponentInParent<Door>();
                 if (!componentInParent || !doorSeen.Add(componentInParent))
                 {
                     continue;
@@ -224,7 +224,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
 
                 Vector3 vector3;
-                vector3 = Flat(((Component)componentInParent).transform.forward);
+                vector3 = Flat(componentInParent.transform.forward);
                 if (vector3.sqrMagnitude < 0.01f)
                 {
                     continue;
@@ -307,14 +307,14 @@ namespace Altarex.Valheim.LivingCompanion
                 }
 
                 Door componentInParent;
-                componentInParent = ((Component)val).GetComponentInParent<Door>();
+                componentInParent = val.GetComponentInParent<Door>();
                 if (!componentInParent || !doorSeen.Add(componentInParent))
                 {
                     continue;
                 }
 
                 ZNetView znetView;
-                znetView = ((Component)componentInParent).GetComponent<ZNetView>() ?? ((Component)componentInParent).GetComponentInParent<ZNetView>();
+                znetView = componentInParent.GetComponent<ZNetView>() ?? componentInParent.GetComponentInParent<ZNetView>();
                 // Only closed doors, with state 0, are considered. The view may sit on the door or
                 // on a parent.
                 if (znetView == null || !znetView.IsValid() || znetView.GetZDO().GetInt(ZDOVars.s_state) != 0)
@@ -331,7 +331,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
 
                 Vector3 vector3;
-                vector3 = Flat(((Component)componentInParent).transform.forward);
+                vector3 = Flat(componentInParent.transform.forward);
                 if (vector3.sqrMagnitude < 0.01f)
                 {
                     continue;
@@ -378,7 +378,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
 
                 int num10;
-                num10 = ((Object)componentInParent).GetInstanceID();
+                num10 = componentInParent.GetInstanceID();
                 // A cached verdict skips the budget check. A TooOften verdict is remembered like
                 // any other until the book drops it.
                 if (!doorBook.TryGet(num10, now, out var verdict))
@@ -502,7 +502,7 @@ namespace Altarex.Valheim.LivingCompanion
                 facts.WardKnown = (Player.m_localPlayer != null);
                 // A zero radius at the door position, and no flash, so the check shows nothing to
                 // the player.
-                facts.WardAllows = facts.WardKnown && PrivateArea.CheckAccess(((Component)door).transform.position, 0f, flash: false);
+                facts.WardAllows = facts.WardKnown && PrivateArea.CheckAccess(door.transform.position, 0f, flash: false);
             }
 
             facts.Interactable = DoorInteractable(door, num);
@@ -522,7 +522,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
 
             Animator componentInChildren;
-            componentInChildren = ((Component)door).GetComponentInChildren<Animator>();
+            componentInChildren = door.GetComponentInChildren<Animator>();
             // A door without an animator is never treated as interactable.
             if (componentInChildren == null)
             {
@@ -546,12 +546,12 @@ namespace Altarex.Valheim.LivingCompanion
             }
 
             Vector3 vector;
-            vector = (transform.position - ((Component)doorActive).transform.position).normalized;
+            vector = (transform.position - doorActive.transform.position).normalized;
             bool param;
             // true when the body stands behind the door's forward face, measured from the
             // transform position rather than the collider centre.
-            param = Vector3.Dot(((Component)doorActive).transform.forward, vector) < 0f;
-            doorView.InvokeRPC("UseDoor", (object)param);
+            param = Vector3.Dot(doorActive.transform.forward, vector) < 0f;
+            doorView.InvokeRPC("UseDoor", param);
         }
 
         // Plane coordinate is signed distance along entry normal
@@ -600,7 +600,7 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 frame.CommanderPresent = true;
                 Vector3 vector2;
-                vector2 = ((Component)val).transform.position;
+                vector2 = val.transform.position;
                 frame.CommanderPlane = PlaneOf(vector2);
                 frame.CommanderDistance = Flat(vector2 - doorCenter).magnitude;
             }
@@ -615,7 +615,7 @@ namespace Altarex.Valheim.LivingCompanion
                     continue;
                 }
 
-                if (Flat(((Component)val2).transform.position - doorCenter).magnitude < 1.6f)
+                if (Flat(val2.transform.position - doorCenter).magnitude < 1.6f)
                 {
                     frame.OccupantNearDoor = true;
                     break;
@@ -629,7 +629,7 @@ namespace Altarex.Valheim.LivingCompanion
                 CompanionHumanoid companionHumanoid = val2 as CompanionHumanoid;
                 // Another companion of the same commander within 6 m, more than 0.3 m onto the
                 // entry side, also occupies the doorway.
-                if (!(companionHumanoid == null) && companionHumanoid.Commander == body.Commander && Flat(((Component)val2).transform.position - doorCenter).magnitude < 6f && PlaneOf(((Component)val2).transform.position) > 0.3f)
+                if (!(companionHumanoid == null) && companionHumanoid.Commander == body.Commander && Flat(val2.transform.position - doorCenter).magnitude < 6f && PlaneOf(val2.transform.position) > 0.3f)
                 {
                     frame.OccupantNearDoor = true;
                     break;
@@ -652,7 +652,7 @@ namespace Altarex.Valheim.LivingCompanion
             Vector3 vector;
             vector = transform.position;
             Vector3 vector2;
-            vector2 = ((Component)commander).transform.position;
+            vector2 = commander.transform.position;
             // Observed before the dungeon gate, so the commander's speed stays current even while
             // yielding is off.
             commanderMotion.Observe(now, vector2.x, vector2.z);
@@ -806,7 +806,7 @@ namespace Altarex.Valheim.LivingCompanion
             Vector3 vector;
             vector = transform.position;
             Vector3 vector2;
-            vector2 = ((Component)commander).transform.position;
+            vector2 = commander.transform.position;
             bool abort;
             abort = (observedEnemies > 0 || enemy != null || defenseThreat != null || needs.UnsafeEnvironment || Plugin.IsConversationOpenFor(body) || body.IsSwimming() || body.InAttack() || body.IsBlocking() || body.InDodge() || body.IsStaggering() || (body.Evasion?.Busy ?? false));
             Altarex.Valheim.LivingCompanion.Core.YieldFrame yieldFrame;
@@ -908,7 +908,7 @@ namespace Altarex.Valheim.LivingCompanion
                 }
 
                 Vector3 vector;
-                vector = Flat(((Component)componentInParent).transform.forward);
+                vector = Flat(componentInParent.transform.forward);
                 if (vector.sqrMagnitude < 0.01f)
                 {
                     continue;
@@ -917,8 +917,8 @@ namespace Altarex.Valheim.LivingCompanion
                 vector.Normalize();
                 Vector3 vector2;
                 // Uses the door's pivot position, not the collider centre that DoorCenterOf gives.
-                vector2 = Flat(((Component)componentInParent).transform.position);
-                vector2.y = ((Component)componentInParent).transform.position.y;
+                vector2 = Flat(componentInParent.transform.position);
+                vector2.y = componentInParent.transform.position.y;
                 Vector3 vector3;
                 vector3 = Flat(me - vector2);
                 // Inside when within 0.8 m sideways of the pivot and within 1.2 m
@@ -999,7 +999,7 @@ namespace Altarex.Valheim.LivingCompanion
             }
 
             // No sight through a built wall to the new point
-            if (Physics.Linecast(((Character)body).GetCenterPoint(), point + Vector3.up, mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Linecast(body.GetCenterPoint(), point + Vector3.up, mask, QueryTriggerInteraction.Ignore))
             {
                 return false;
             }
