@@ -55,36 +55,36 @@ namespace Altarex.Valheim.LivingCompanion
         private bool BeginDoorPass(Door door, ZNetView view, float now, bool approach, float approachSign)
         {
             float floorY;
-            Vector3 vector;
-            vector = DoorCenterOf(door, out floorY);
-            Vector3 vector2;
-            vector2 = Flat(door.transform.forward);
+            Vector3 center;
+            center = DoorCenterOf(door, out floorY);
+            Vector3 forward;
+            forward = Flat(door.transform.forward);
             // A forward axis that is nearly vertical has less than 0.1 m of horizontal length,
             // leaving no usable entry normal.
-            if (vector2.sqrMagnitude < 0.01f)
+            if (forward.sqrMagnitude < 0.01f)
             {
                 return false;
             }
 
-            vector2.Normalize();
-            Vector3 vector3;
-            vector3 = Flat(transform.position - vector);
-            float num;
+            forward.Normalize();
+            Vector3 toBody;
+            toBody = Flat(transform.position - center);
+            float side;
             // An unsigned approach takes the body's own side: +1 when it stands on the forward
             // face, else -1. doorEntry then points from the door toward the entry side, so PlaneOf
             // is positive on that side.
-            num = (approach && approachSign != 0f) ? approachSign : ((Vector3.Dot(vector3, vector2) >= 0f) ? 1 : (-1));
+            side = (approach && approachSign != 0f) ? approachSign : ((Vector3.Dot(toBody, forward) >= 0f) ? 1 : (-1));
             doorActive = door;
             doorView = view;
             doorActiveId = door.GetInstanceID();
-            doorCenter = vector;
-            doorEntry = vector2 * num;
+            doorCenter = center;
+            doorEntry = forward * side;
             // Up crossed with entry gives a unit horizontal lateral axis that LateralOf measures
             // along.
             doorTangent = Vector3.Cross(Vector3.up, doorEntry).normalized;
             // A point 1 m out on the entry side, lifted 5 cm above the floor plane so it sits on
             // the walkable surface.
-            doorFront = vector + doorEntry * 1f;
+            doorFront = center + doorEntry * 1f;
             doorFront.y = floorY + 0.05f;
             // Must agree with DoorInteractable. A key door, or one that cannot be closed, is never
             // marked closable.
@@ -189,76 +189,76 @@ namespace Altarex.Valheim.LivingCompanion
         private bool TryFindBlockingDoor(Vector3 target, out Door best)
         {
             best = null;
-            float num;
-            num = float.PositiveInfinity;
-            Vector3 vector;
-            vector = transform.position;
-            int num2;
+            float bestDistance;
+            bestDistance = float.PositiveInfinity;
+            Vector3 position;
+            position = transform.position;
+            int hits;
             // A 3 m sphere centred 1 m above the feet. The hit count can exceed the buffer, hence
             // the Math.Min bound.
-            num2 = Physics.OverlapSphereNonAlloc(vector + Vector3.up, 3.0f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
+            hits = Physics.OverlapSphereNonAlloc(position + Vector3.up, 3.0f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
             // Several colliders of one door collapse to a single visit.
             doorSeen.Clear();
-            for (int i = 0; i < Math.Min(num2, doorBuffer.Length); i++)
+            for (int i = 0; i < Math.Min(hits, doorBuffer.Length); i++)
             {
-                Collider val;
-                val = doorBuffer[i];
-                if (!val)
+                Collider collider;
+                collider = doorBuffer[i];
+                if (!collider)
                 {
                     continue;
                 }
 
-                Door componentInParent;
-                componentInParent = val.GetComponentInParent<Door>();
-                if (!componentInParent || !doorSeen.Add(componentInParent))
+                Door door;
+                door = collider.GetComponentInParent<Door>();
+                if (!door || !doorSeen.Add(door))
                 {
                     continue;
                 }
 
                 float floorY;
-                Vector3 vector2;
-                vector2 = DoorCenterOf(componentInParent, out floorY);
-                if (!DoorRouteRules.RiseOk(vector2.y, floorY, vector.y))
+                Vector3 center;
+                center = DoorCenterOf(door, out floorY);
+                if (!DoorRouteRules.RiseOk(center.y, floorY, position.y))
                 {
                     continue;
                 }
 
-                Vector3 vector3;
-                vector3 = Flat(componentInParent.transform.forward);
-                if (vector3.sqrMagnitude < 0.01f)
+                Vector3 forward;
+                forward = Flat(door.transform.forward);
+                if (forward.sqrMagnitude < 0.01f)
                 {
                     continue;
                 }
 
-                vector3.Normalize();
-                Vector3 vector4;
-                vector4 = Flat(vector - vector2);
-                Vector3 vector5;
-                vector5 = Flat(target - vector2);
-                float num3;
-                num3 = Vector3.Dot(vector4, vector3);
-                float along;
+                forward.Normalize();
+                Vector3 toBody;
+                toBody = Flat(position - center);
+                Vector3 toTarget;
+                toTarget = Flat(target - center);
+                float plane;
+                plane = Vector3.Dot(toBody, forward);
+                float lateral;
                 // Signed lateral offset of the body from the door centre, measured along up
                 // crossed with forward.
-                along = Vector3.Dot(vector4, Vector3.Cross(Vector3.up, vector3));
-                float num4;
+                lateral = Vector3.Dot(toBody, Vector3.Cross(Vector3.up, forward));
+                float side;
                 // Flips both coordinates so the body's side is always positive before BlocksRoute
                 // sees them. Example: body 2 m behind the door gives a dot of -2 and a sign of -1,
                 // so BlocksRoute gets 2, and the target's coordinate flips with it.
-                num4 = ((num3 >= 0f) ? 1 : (-1));
-                if (!DoorPassRules.BlocksRoute(num3 * num4, along * num4, Vector3.Dot(vector5, vector3) * num4))
+                side = ((plane >= 0f) ? 1 : (-1));
+                if (!DoorPassRules.BlocksRoute(plane * side, lateral * side, Vector3.Dot(toTarget, forward) * side))
                 {
                     continue;
                 }
 
-                float magnitude;
-                magnitude = vector4.magnitude;
+                float distance;
+                distance = toBody.magnitude;
                 // The nearest blocking door wins by flat distance. On a tie the first found is
                 // kept.
-                if (magnitude < num)
+                if (distance < bestDistance)
                 {
-                    num = magnitude;
-                    best = componentInParent;
+                    bestDistance = distance;
+                    best = door;
                 }
             }
 
