@@ -272,96 +272,96 @@ namespace Altarex.Valheim.LivingCompanion
         {
             best = null;
             frontSign = 1f;
-            float num;
-            num = float.PositiveInfinity;
-            float num2;
-            num2 = float.PositiveInfinity;
-            string text;
-            text = "";
-            Vector3 vector;
-            vector = transform.position;
+            float bestDistance;
+            bestDistance = float.PositiveInfinity;
+            float refusalDistance;
+            refusalDistance = float.PositiveInfinity;
+            string refusal;
+            refusal = "";
+            Vector3 position;
+            position = transform.position;
             float now;
             now = Time.time;
             // No path worth fixing, or no pathfinder to reason with
-            if (Pathfinding.instance == null || Pathfinding.instance.HavePath(vector, target, m_pathAgentType))
+            if (Pathfinding.instance == null || Pathfinding.instance.HavePath(position, target, m_pathAgentType))
             {
                 return false;
             }
 
-            int num3;
+            int hits;
             // The 12 m radius matches the body-distance cutoff below. Doors beyond the buffer's
             // length are dropped.
-            num3 = Physics.OverlapSphereNonAlloc(vector + Vector3.up, 12f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
+            hits = Physics.OverlapSphereNonAlloc(position + Vector3.up, 12f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
             doorSeen.Clear();
-            int num4;
-            num4 = 0;
-            // The cap counts only doors that pass the distance filter, since num4 rises after it;
+            int checkedDoors;
+            checkedDoors = 0;
+            // The cap counts only doors that pass the distance filter, since checkedDoors rises after it;
             // each counted door costs up to three HavePath queries.
-            for (int i = 0; i < Math.Min(num3, doorBuffer.Length) && num4 < 6; i++)
+            for (int i = 0; i < Math.Min(hits, doorBuffer.Length) && checkedDoors < 6; i++)
             {
-                Collider val;
-                val = doorBuffer[i];
-                if (!val)
+                Collider collider;
+                collider = doorBuffer[i];
+                if (!collider)
                 {
                     continue;
                 }
 
-                Door componentInParent;
-                componentInParent = val.GetComponentInParent<Door>();
-                if (!componentInParent || !doorSeen.Add(componentInParent))
+                Door door;
+                door = collider.GetComponentInParent<Door>();
+                if (!door || !doorSeen.Add(door))
                 {
                     continue;
                 }
 
-                ZNetView znetView;
-                znetView = componentInParent.GetComponent<ZNetView>() ?? componentInParent.GetComponentInParent<ZNetView>();
+                ZNetView view;
+                view = door.GetComponent<ZNetView>() ?? door.GetComponentInParent<ZNetView>();
                 // Only closed doors, with state 0, are considered. The view may sit on the door or
                 // on a parent.
-                if (znetView == null || !znetView.IsValid() || znetView.GetZDO().GetInt(ZDOVars.s_state) != 0)
+                if (view == null || !view.IsValid() || view.GetZDO().GetInt(ZDOVars.s_state) != 0)
                 {
                     continue;
                 }
 
                 float floorY;
-                Vector3 vector2;
-                vector2 = DoorCenterOf(componentInParent, out floorY);
-                if (!DoorRouteRules.RiseOk(vector2.y, floorY, vector.y))
+                Vector3 center;
+                center = DoorCenterOf(door, out floorY);
+                if (!DoorRouteRules.RiseOk(center.y, floorY, position.y))
                 {
                     continue;
                 }
 
-                Vector3 vector3;
-                vector3 = Flat(componentInParent.transform.forward);
-                if (vector3.sqrMagnitude < 0.01f)
+                Vector3 forward;
+                forward = Flat(door.transform.forward);
+                if (forward.sqrMagnitude < 0.01f)
                 {
                     continue;
                 }
 
-                vector3.Normalize();
-                Vector3 vector4;
+                forward.Normalize();
+                Vector3 front;
                 // Probe points 1 m in front of and behind the door centre, both 5 cm above the
                 // floor, so the pathfinder can test reachability of each side.
-                vector4 = vector2 + vector3 * 1f;
-                Vector3 vector5;
-                vector5 = vector2 - vector3 * 1f;
-                vector4.y = (vector5.y = floorY + 0.05f);
-                float num5;
-                num5 = Flat(vector - vector2).magnitude;
-                float num6;
-                num6 = Flat(target - vector2).magnitude;
-                if (num5 > 12f || num6 > 15f)
+                front = center + forward * 1f;
+                Vector3 back;
+                back = center - forward * 1f;
+                front.y = (back.y = floorY + 0.05f);
+                float bodyDistance;
+                bodyDistance = Flat(position - center).magnitude;
+                float targetDistance;
+                targetDistance = Flat(target - center).magnitude;
+                if (bodyDistance > 12f || targetDistance > 15f)
                 {
                     continue;
                 }
 
-                num4++;
-                bool num7;
-                num7 = Pathfinding.instance.HavePath(vector, vector4, m_pathAgentType);
-                bool num8;
-                num8 = Pathfinding.instance.HavePath(vector, vector5, m_pathAgentType);
+                checkedDoors++;
+                bool frontReachable;
+                frontReachable = Pathfinding.instance.HavePath(position, front, m_pathAgentType);
+                bool backReachable;
+                backReachable = Pathfinding.instance.HavePath(position, back, m_pathAgentType);
                 // If both sides are reachable, or neither, this door does not split the route, so
                 // opening it would not help.
-                if (num7 == num8)
+                if (frontReachable == backReachable)
                 {
                     continue;
                 }
@@ -369,52 +369,52 @@ namespace Altarex.Valheim.LivingCompanion
                 Vector3 far;
                 // far is the unreachable side, and only it must lead on to the target. frontSign
                 // is +1 when the forward side is the reachable one.
-                far = (num7 ? vector5 : vector4);
-                float num9;
-                num9 = (num7 ? 1 : (-1));
-                if (!DoorPassRules.IsApproachCandidate(num5, num6, false, true, false, Pathfinding.instance.HavePath(far, target, m_pathAgentType)))
+                far = (frontReachable ? back : front);
+                float reachableSide;
+                reachableSide = (frontReachable ? 1 : (-1));
+                if (!DoorPassRules.IsApproachCandidate(bodyDistance, targetDistance, false, true, false, Pathfinding.instance.HavePath(far, target, m_pathAgentType)))
                 {
                     continue;
                 }
 
-                int num10;
-                num10 = componentInParent.GetInstanceID();
+                int doorId;
+                doorId = door.GetInstanceID();
                 // A cached verdict skips the budget check. A TooOften verdict is remembered like
                 // any other until the book drops it.
-                if (!doorBook.TryGet(num10, now, out var verdict))
+                if (!doorBook.TryGet(doorId, now, out var verdict))
                 {
-                    verdict = DoorPassRules.Evaluate(DoorFactsOf(componentInParent, znetView));
+                    verdict = DoorPassRules.Evaluate(DoorFactsOf(door, view));
                     // An openable door whose open budget is spent is downgraded to TooOften before
                     // it is remembered.
-                    if (verdict == DoorVerdict.Open && doorBook.OpenBudgetSpent(num10, now))
+                    if (verdict == DoorVerdict.Open && doorBook.OpenBudgetSpent(doorId, now))
                     {
                         verdict = DoorVerdict.TooOften;
                     }
 
-                    doorBook.Remember(num10, verdict, now);
+                    doorBook.Remember(doorId, verdict, now);
                 }
 
                 if (verdict == DoorVerdict.Open)
                 {
-                    if (num5 < num)
+                    if (bodyDistance < bestDistance)
                     {
-                        num = num5;
-                        best = componentInParent;
-                        frontSign = num9;
+                        bestDistance = bodyDistance;
+                        best = door;
+                        frontSign = reachableSide;
                     }
                 }
-                else if (DoorPassRules.IsRefusal(verdict) && num5 < num2)
+                else if (DoorPassRules.IsRefusal(verdict) && bodyDistance < refusalDistance)
                 {
-                    num2 = num5;
-                    text = DoorTranslationDefaults.Verdict(verdict, DoorKeyName(componentInParent));
+                    refusalDistance = bodyDistance;
+                    refusal = DoorTranslationDefaults.Verdict(verdict, DoorKeyName(door));
                 }
             }
 
             // Refusals are reported only when no openable door was found, so a usable door always
             // hides a refusal. DoorAssistObserve reads doorRefusedNow to fail the walk at once.
-            if (best == null && text.Length != 0)
+            if (best == null && refusal.Length != 0)
             {
-                DoorRefuse(text, now);
+                DoorRefuse(refusal, now);
                 doorRefusedNow = true;
             }
 
