@@ -482,16 +482,16 @@ namespace Altarex.Valheim.LivingCompanion
                 return facts;
             }
 
-            int num;
-            num = view.GetZDO().GetInt(ZDOVars.s_state);
-            facts.Open = num != 0;
-            string text;
-            text = DoorKeyToken(door);
-            facts.HasKeyItem = text.Length != 0;
+            int state;
+            state = view.GetZDO().GetInt(ZDOVars.s_state);
+            facts.Open = state != 0;
+            string keyToken;
+            keyToken = DoorKeyToken(door);
+            facts.HasKeyItem = keyToken.Length != 0;
             facts.ConsumeKey = door.m_consumeKey;
             if (facts.HasKeyItem)
             {
-                facts.NpcHasKey = body.GetInventory().HaveItem(text, true);
+                facts.NpcHasKey = body.GetInventory().HaveItem(keyToken, true);
             }
 
             facts.CheckWard = door.m_checkGuardStone;
@@ -505,7 +505,7 @@ namespace Altarex.Valheim.LivingCompanion
                 facts.WardAllows = facts.WardKnown && PrivateArea.CheckAccess(door.transform.position, 0f, flash: false);
             }
 
-            facts.Interactable = DoorInteractable(door, num);
+            facts.Interactable = DoorInteractable(door, state);
             return facts;
         }
 
@@ -521,19 +521,19 @@ namespace Altarex.Valheim.LivingCompanion
                 }
             }
 
-            Animator componentInChildren;
-            componentInChildren = door.GetComponentInChildren<Animator>();
+            Animator animator;
+            animator = door.GetComponentInChildren<Animator>();
             // A door without an animator is never treated as interactable.
-            if (componentInChildren == null)
+            if (animator == null)
             {
                 return false;
             }
 
-            AnimatorStateInfo currentAnimatorStateInfo;
-            currentAnimatorStateInfo = componentInChildren.GetCurrentAnimatorStateInfo(0);
+            AnimatorStateInfo stateInfo;
+            stateInfo = animator.GetCurrentAnimatorStateInfo(0);
             // Only a door resting in its open or closed state counts as usable, never one that is
             // mid-swing.
-            return currentAnimatorStateInfo.IsTag("open") || currentAnimatorStateInfo.IsTag("closed");
+            return stateInfo.IsTag("open") || stateInfo.IsTag("closed");
         }
 
         // Toggles the door through its RPC, passing which side the body
@@ -545,13 +545,13 @@ namespace Altarex.Valheim.LivingCompanion
                 return;
             }
 
-            Vector3 vector;
-            vector = (transform.position - doorActive.transform.position).normalized;
-            bool param;
+            Vector3 toBody;
+            toBody = (transform.position - doorActive.transform.position).normalized;
+            bool behind;
             // true when the body stands behind the door's forward face, measured from the
             // transform position rather than the collider centre.
-            param = Vector3.Dot(doorActive.transform.forward, vector) < 0f;
-            doorView.InvokeRPC("UseDoor", param);
+            behind = Vector3.Dot(doorActive.transform.forward, toBody) < 0f;
+            doorView.InvokeRPC("UseDoor", behind);
         }
 
         // Plane coordinate is signed distance along entry normal
@@ -577,45 +577,45 @@ namespace Altarex.Valheim.LivingCompanion
                 Closable = doorClosable,
                 StateOpen = (doorView.GetZDO().GetInt(ZDOVars.s_state) != 0)
             };
-            Vector3 vector;
-            vector = transform.position;
-            frame.NpcPlane = PlaneOf(vector);
-            frame.NpcLateral = LateralOf(vector);
-            frame.NpcDistance = Flat(vector - doorCenter).magnitude;
-            frame.FrontDistance = Flat(vector - doorFront).magnitude;
-            Player val;
-            val = null;
-            foreach (Player allPlayer in Player.GetAllPlayers())
+            Vector3 position;
+            position = transform.position;
+            frame.NpcPlane = PlaneOf(position);
+            frame.NpcLateral = LateralOf(position);
+            frame.NpcDistance = Flat(position - doorCenter).magnitude;
+            frame.FrontDistance = Flat(position - doorFront).magnitude;
+            Player commander;
+            commander = null;
+            foreach (Player player in Player.GetAllPlayers())
             {
                 // The commander is matched by player id. A dead commander counts as absent and
                 // leaves the commander fields at their defaults.
-                if (allPlayer != null && allPlayer.GetPlayerID() == body.Commander && !allPlayer.IsDead())
+                if (player != null && player.GetPlayerID() == body.Commander && !player.IsDead())
                 {
-                    val = allPlayer;
+                    commander = player;
                     break;
                 }
             }
 
-            if (val != null)
+            if (commander != null)
             {
                 frame.CommanderPresent = true;
-                Vector3 vector2;
-                vector2 = val.transform.position;
-                frame.CommanderPlane = PlaneOf(vector2);
-                frame.CommanderDistance = Flat(vector2 - doorCenter).magnitude;
+                Vector3 commanderPosition;
+                commanderPosition = commander.transform.position;
+                frame.CommanderPlane = PlaneOf(commanderPosition);
+                frame.CommanderDistance = Flat(commanderPosition - doorCenter).magnitude;
             }
 
             Character[] allCharacters;
             // Iterates over a copy, so the character list can change without disturbing this loop.
             allCharacters = Character.GetAllCharacters().ToArray();
-            foreach (Character val2 in allCharacters)
+            foreach (Character character in allCharacters)
             {
-                if (val2 == null || val2 == body || val2.IsDead())
+                if (character == null || character == body || character.IsDead())
                 {
                     continue;
                 }
 
-                if (Flat(val2.transform.position - doorCenter).magnitude < 1.6f)
+                if (Flat(character.transform.position - doorCenter).magnitude < 1.6f)
                 {
                     frame.OccupantNearDoor = true;
                     break;
@@ -626,10 +626,10 @@ namespace Altarex.Valheim.LivingCompanion
                     continue;
                 }
 
-                CompanionHumanoid companionHumanoid = val2 as CompanionHumanoid;
+                CompanionHumanoid companion = character as CompanionHumanoid;
                 // Another companion of the same commander within 6 m, more than 0.3 m onto the
                 // entry side, also occupies the doorway.
-                if (!(companionHumanoid == null) && companionHumanoid.Commander == body.Commander && Flat(val2.transform.position - doorCenter).magnitude < 6f && PlaneOf(val2.transform.position) > 0.3f)
+                if (!(companion == null) && companion.Commander == body.Commander && Flat(character.transform.position - doorCenter).magnitude < 6f && PlaneOf(character.transform.position) > 0.3f)
                 {
                     frame.OccupantNearDoor = true;
                     break;
