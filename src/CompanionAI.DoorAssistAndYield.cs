@@ -649,13 +649,13 @@ namespace Altarex.Valheim.LivingCompanion
         {
             float now;
             now = Time.time;
-            Vector3 vector;
-            vector = transform.position;
-            Vector3 vector2;
-            vector2 = commander.transform.position;
+            Vector3 position;
+            position = transform.position;
+            Vector3 commanderPosition;
+            commanderPosition = commander.transform.position;
             // Observed before the dungeon gate, so the commander's speed stays current even while
             // yielding is off.
-            commanderMotion.Observe(now, vector2.x, vector2.z);
+            commanderMotion.Observe(now, commanderPosition.x, commanderPosition.z);
             if (DungeonWalkRecent)
             {
                 // No yielding while walking a dungeon
@@ -687,24 +687,24 @@ namespace Altarex.Valheim.LivingCompanion
             }
 
             yieldEvalAt = now + 0.2f;
-            float num;
-            num = Flat(vector2 - vector).magnitude;
+            float commanderDistance;
+            commanderDistance = Flat(commanderPosition - position).magnitude;
             // The doorway physics probe runs only when the commander is within 6 m.
-            bool flag = num <= 6f && DoorwayProbe(now, vector);
+            bool inDoorway = commanderDistance <= 6f && DoorwayProbe(now, position);
             bool combat;
             combat = observedEnemies > 0 || enemy != null || defenseThreat != null;
-            float num2;
+            float planarSpeed;
             // Planar speed. Without a rigidbody the body counts as still.
-            num2 = ((physicalBody != null) ? Flat(physicalBody.linearVelocity).magnitude : 0f);
+            planarSpeed = ((physicalBody != null) ? Flat(physicalBody.linearVelocity).magnitude : 0f);
             Altarex.Valheim.LivingCompanion.Core.AllyYieldFacts allyYieldFacts;
             allyYieldFacts = default(Altarex.Valheim.LivingCompanion.Core.AllyYieldFacts);
-            allyYieldFacts.CommanderDistance = num;
+            allyYieldFacts.CommanderDistance = commanderDistance;
             allyYieldFacts.CommanderSpeed = commanderMotion.Speed;
-            allyYieldFacts.ClosingSpeed = commanderMotion.ClosingSpeed(vector2.x, vector2.z, vector.x, vector.z);
-            allyYieldFacts.LateralOffset = commanderMotion.Lateral(vector2.x, vector2.z, vector.x, vector.z);
-            allyYieldFacts.InDoorway = flag;
-            allyYieldFacts.CompanionApproaching = (flag && MvCompanionApproaching(vector));
-            allyYieldFacts.Idle = (num2 < 0.35f && body.IsOnGround());
+            allyYieldFacts.ClosingSpeed = commanderMotion.ClosingSpeed(commanderPosition.x, commanderPosition.z, position.x, position.z);
+            allyYieldFacts.LateralOffset = commanderMotion.Lateral(commanderPosition.x, commanderPosition.z, position.x, position.z);
+            allyYieldFacts.InDoorway = inDoorway;
+            allyYieldFacts.CompanionApproaching = (inDoorway && MvCompanionApproaching(position));
+            allyYieldFacts.Idle = (planarSpeed < 0.35f && body.IsOnGround());
             allyYieldFacts.Combat = combat;
             allyYieldFacts.Threat = needs.UnsafeEnvironment;
             allyYieldFacts.WorkAtSource = (body.HasHarvestAttack || body.InAttack());
@@ -719,20 +719,20 @@ namespace Altarex.Valheim.LivingCompanion
                 return false;
             }
 
-            Vector3 vector3;
-            Vector3 vector4;
+            Vector3 linePoint;
+            Vector3 lineDir;
             // Approach uses the commander's heading only while they move. Otherwise the cached
             // doorway axis stands in and the trigger becomes Doorway, and with neither there is no
             // yield.
             if (decision.Trigger == Altarex.Valheim.LivingCompanion.Core.YieldTrigger.Approach && commanderMotion.Moving)
             {
-                vector3 = vector2;
-                vector4 = new Vector3(commanderMotion.VelocityX, 0f, commanderMotion.VelocityZ);
+                linePoint = commanderPosition;
+                lineDir = new Vector3(commanderMotion.VelocityX, 0f, commanderMotion.VelocityZ);
             }
             else if (yieldInDoorway)
             {
-                vector3 = yieldDoorCenter;
-                vector4 = yieldDoorAxis;
+                linePoint = yieldDoorCenter;
+                lineDir = yieldDoorAxis;
                 decision.Trigger = Altarex.Valheim.LivingCompanion.Core.YieldTrigger.Doorway;
             }
             else
@@ -744,58 +744,58 @@ namespace Altarex.Valheim.LivingCompanion
             // yields return to the first spot instead of drifting.
             if (!yieldHomeSet || now - yieldHomeAt > 20f)
             {
-                yieldHome = vector;
+                yieldHome = position;
                 yieldHomeSet = true;
             }
 
             yieldHomeAt = now;
             // Geometry comes from the rules, legality from live ground
-            int num3;
-            num3 = AllyYieldRules.Candidates(
-                vector.x, vector.z,
-                vector4.x, vector4.z,
+            int candidateCount;
+            candidateCount = AllyYieldRules.Candidates(
+                position.x, position.z,
+                lineDir.x, lineDir.z,
                 decision.Trigger == Altarex.Valheim.LivingCompanion.Core.YieldTrigger.Doorway,
                 yieldCandidates);
-            for (int i = 0; i < num3; i++)
+            for (int i = 0; i < candidateCount; i++)
             {
                 Altarex.Valheim.LivingCompanion.Core.YieldCandidate yieldCandidate;
                 yieldCandidate = yieldCandidates[i];
                 // Only safety is kept here. The snapped point is discarded.
-                yieldCandidate.Safe = YieldPointSafe(vector, yieldCandidate.X, yieldCandidate.Z, out Vector3 _);
+                yieldCandidate.Safe = YieldPointSafe(position, yieldCandidate.X, yieldCandidate.Z, out Vector3 _);
                 yieldCandidates[i] = yieldCandidate;
             }
 
-            int num4;
-            num4 = AllyYieldRules.Choose(
+            int chosenIndex;
+            chosenIndex = AllyYieldRules.Choose(
                 yieldCandidates,
-                num3, decision.Trigger,
-                vector3.x, vector3.z,
-                vector4.x, vector4.z,
+                candidateCount, decision.Trigger,
+                linePoint.x, linePoint.z,
+                lineDir.x, lineDir.z,
                 post,
                 yieldHome.x, yieldHome.z);
             // A negative index means no candidate was safe.
-            if (num4 < 0)
+            if (chosenIndex < 0)
             {
                 yieldStatus = DoorTranslationDefaults.Yield(Altarex.Valheim.LivingCompanion.Core.YieldBlock.NoRoom);
                 yieldEvalAt = now + 10f;
                 allyYield.NoteNoRoom(now);
                 body.Status = yieldStatus;
-                CompanionDiagnostics.Record(body, "yield-noroom", "no safe footing among " + num3.ToString() + " candidates");
+                CompanionDiagnostics.Record(body, "yield-noroom", "no safe footing among " + candidateCount.ToString() + " candidates");
                 return false;
             }
 
-            Altarex.Valheim.LivingCompanion.Core.YieldCandidate yieldCandidate2;
-            yieldCandidate2 = yieldCandidates[num4];
+            Altarex.Valheim.LivingCompanion.Core.YieldCandidate chosen;
+            chosen = yieldCandidates[chosenIndex];
             // Rerun for the winner to get its ground-snapped point, since the candidate holds only
             // x and z.
-            YieldPointSafe(vector, yieldCandidate2.X, yieldCandidate2.Z, out yieldTarget);
+            YieldPointSafe(position, chosen.X, chosen.Z, out yieldTarget);
             // Begin can still decline, in which case the body is not claimed.
-            if (!allyYield.Begin(now, decision.Trigger, yieldTarget.x, yieldTarget.z, post, yieldHome.x, yieldHome.z, vector.x, vector.z))
+            if (!allyYield.Begin(now, decision.Trigger, yieldTarget.x, yieldTarget.z, post, yieldHome.x, yieldHome.z, position.x, position.z))
             {
                 return false;
             }
 
-            CompanionDiagnostics.Record(body, "yield-begin", decision.Trigger.ToString() + "; step=" + yieldCandidate2.Distance.ToString("0.0", CultureInfo.InvariantCulture) + "m");
+            CompanionDiagnostics.Record(body, "yield-begin", decision.Trigger.ToString() + "; step=" + chosen.Distance.ToString("0.0", CultureInfo.InvariantCulture) + "m");
             return AllyYieldContinue(commander, post, now);
         }
 
@@ -803,21 +803,21 @@ namespace Altarex.Valheim.LivingCompanion
         // conversation and the evasive arc all win through the Abort fence
         private bool AllyYieldContinue(Player commander, bool post, float now)
         {
-            Vector3 vector;
-            vector = transform.position;
-            Vector3 vector2;
-            vector2 = commander.transform.position;
+            Vector3 position;
+            position = transform.position;
+            Vector3 commanderPosition;
+            commanderPosition = commander.transform.position;
             bool abort;
             abort = (observedEnemies > 0 || enemy != null || defenseThreat != null || needs.UnsafeEnvironment || Plugin.IsConversationOpenFor(body) || body.IsSwimming() || body.InAttack() || body.IsBlocking() || body.InDodge() || body.IsStaggering() || (body.Evasion?.Busy ?? false));
             Altarex.Valheim.LivingCompanion.Core.YieldFrame yieldFrame;
             yieldFrame = new Altarex.Valheim.LivingCompanion.Core.YieldFrame
             {
                 Now = now,
-                NpcX = vector.x,
-                NpcZ = vector.z,
+                NpcX = position.x,
+                NpcZ = position.z,
                 Abort = abort,
-                CommanderDistance = Flat(vector2 - vector).magnitude,
-                ClosingSpeed = commanderMotion.ClosingSpeed(vector2.x, vector2.z, vector.x, vector.z)
+                CommanderDistance = Flat(commanderPosition - position).magnitude,
+                ClosingSpeed = commanderMotion.ClosingSpeed(commanderPosition.x, commanderPosition.z, position.x, position.z)
             };
             Altarex.Valheim.LivingCompanion.Core.YieldStep yieldStep;
             yieldStep = allyYield.Step(yieldFrame);
@@ -825,13 +825,13 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 case Altarex.Valheim.LivingCompanion.Core.YieldAction.MoveToTarget:
                     {
-                        Vector3 vector3;
-                        vector3 = Flat(yieldTarget - vector);
+                        Vector3 toTarget;
+                        toTarget = Flat(yieldTarget - position);
                         // 0.0004 is 2 cm squared. Inside that radius the body stops instead of
                         // steering.
-                        if (vector3.sqrMagnitude > 0.0004f)
+                        if (toTarget.sqrMagnitude > 0.0004f)
                         {
-                            MoveTowards(vector3, false);
+                            MoveTowards(toTarget, false);
                         }
                         else
                         {
@@ -843,11 +843,11 @@ namespace Altarex.Valheim.LivingCompanion
                     }
                 case Altarex.Valheim.LivingCompanion.Core.YieldAction.MoveHome:
                     {
-                        Vector3 vector4;
-                        vector4 = Flat(yieldHome - vector);
-                        if (vector4.sqrMagnitude > 0.0004f)
+                        Vector3 toHome;
+                        toHome = Flat(yieldHome - position);
+                        if (toHome.sqrMagnitude > 0.0004f)
                         {
-                            MoveTowards(vector4, false);
+                            MoveTowards(toHome, false);
                         }
                         else
                         {
