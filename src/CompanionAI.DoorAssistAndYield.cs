@@ -888,10 +888,10 @@ namespace Altarex.Valheim.LivingCompanion
             doorwayCheckAt = now;
             // Cleared before the scan, so a scan that finds no door reports false.
             yieldInDoorway = false;
-            int num;
-            num = Physics.OverlapSphereNonAlloc(me + Vector3.up, 1.5f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
+            int hits;
+            hits = Physics.OverlapSphereNonAlloc(me + Vector3.up, 1.5f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
             doorSeen.Clear();
-            for (int i = 0; i < Math.Min(num, doorBuffer.Length); i++)
+            for (int i = 0; i < Math.Min(hits, doorBuffer.Length); i++)
             {
                 Collider collider;
                 collider = doorBuffer[i];
@@ -900,34 +900,34 @@ namespace Altarex.Valheim.LivingCompanion
                     continue;
                 }
 
-                Door componentInParent;
-                componentInParent = collider.GetComponentInParent<Door>();
-                if (!componentInParent || !doorSeen.Add(componentInParent))
+                Door door;
+                door = collider.GetComponentInParent<Door>();
+                if (!door || !doorSeen.Add(door))
                 {
                     continue;
                 }
 
-                Vector3 vector;
-                vector = Flat(componentInParent.transform.forward);
-                if (vector.sqrMagnitude < 0.01f)
+                Vector3 forward;
+                forward = Flat(door.transform.forward);
+                if (forward.sqrMagnitude < 0.01f)
                 {
                     continue;
                 }
 
-                vector.Normalize();
-                Vector3 vector2;
+                forward.Normalize();
+                Vector3 pivot;
                 // Uses the door's pivot position, not the collider centre that DoorCenterOf gives.
-                vector2 = Flat(componentInParent.transform.position);
-                vector2.y = componentInParent.transform.position.y;
-                Vector3 vector3;
-                vector3 = Flat(me - vector2);
+                pivot = Flat(door.transform.position);
+                pivot.y = door.transform.position.y;
+                Vector3 offset;
+                offset = Flat(me - pivot);
                 // Inside when within 0.8 m sideways of the pivot and within 1.2 m
                 // along the door's axis.
-                if (Mathf.Abs(Vector3.Dot(vector3, Vector3.Cross(Vector3.up, vector))) <= 0.8f && Mathf.Abs(Vector3.Dot(vector3, vector)) <= 1.2f)
+                if (Mathf.Abs(Vector3.Dot(offset, Vector3.Cross(Vector3.up, forward))) <= 0.8f && Mathf.Abs(Vector3.Dot(offset, forward)) <= 1.2f)
                 {
                     yieldInDoorway = true;
-                    yieldDoorCenter = vector2;
-                    yieldDoorAxis = vector;
+                    yieldDoorCenter = pivot;
+                    yieldDoorAxis = forward;
                     return true;
                 }
             }
@@ -947,15 +947,15 @@ namespace Altarex.Valheim.LivingCompanion
                 return false;
             }
 
-            int num;
-            num = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
-            float num2;
-            num2 = from.y;
+            int groundMask;
+            groundMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+            float previousY;
+            previousY = from.y;
             // Four ground samples at 25, 50, 75 and 100 percent of the way. Each casts 2.2 m down
             // from 0.8 m above the line.
             for (int i = 1; i <= 4; i++)
             {
-                if (!Physics.Raycast(Vector3.Lerp(from, point, (float)i / 4f) + Vector3.up * 0.8f, Vector3.down, out var hitInfo, 2.2f, num, QueryTriggerInteraction.Ignore))
+                if (!Physics.Raycast(Vector3.Lerp(from, point, (float)i / 4f) + Vector3.up * 0.8f, Vector3.down, out var hitInfo, 2.2f, groundMask, QueryTriggerInteraction.Ignore))
                 {
                     return false;
                 }
@@ -963,7 +963,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // Rejects a normal with y below 0.75 (about 41 degrees), a step over
                 // 0.4 m between neighbouring samples, or more than 0.5 m of total rise or
                 // drop.
-                if (hitInfo.normal.y < 0.75f || Mathf.Abs(hitInfo.point.y - num2) > 0.4f || Mathf.Abs(hitInfo.point.y - from.y) > 0.5f)
+                if (hitInfo.normal.y < 0.75f || Mathf.Abs(hitInfo.point.y - previousY) > 0.4f || Mathf.Abs(hitInfo.point.y - from.y) > 0.5f)
                 {
                     return false;
                 }
@@ -975,7 +975,7 @@ namespace Altarex.Valheim.LivingCompanion
 
                 // Chained, so each step is measured against the previous sample rather than the
                 // start.
-                num2 = hitInfo.point.y;
+                previousY = hitInfo.point.y;
                 if (i == 4)
                 {
                     // The result is snapped to the ground under the last sample.
@@ -1094,11 +1094,11 @@ namespace Altarex.Valheim.LivingCompanion
         // Appends the portal follower's status, if any
         private void AppendPortalStatus()
         {
-            string text;
-            text = Portal?.StatusSuffix();
-            if (!string.IsNullOrEmpty(text))
+            string suffix;
+            suffix = Portal?.StatusSuffix();
+            if (!string.IsNullOrEmpty(suffix))
             {
-                body.Status += text;
+                body.Status += suffix;
             }
         }
     }
