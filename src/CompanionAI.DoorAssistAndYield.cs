@@ -1004,11 +1004,11 @@ namespace Altarex.Valheim.LivingCompanion
                 return false;
             }
 
-            foreach (Character allCharacter in Character.GetAllCharacters())
+            foreach (Character character in Character.GetAllCharacters())
             {
                 // Any living character other than this body within 1 m flat of the point takes it.
-                if (allCharacter != null && allCharacter != body && !allCharacter.IsDead()
-                    && Flat(allCharacter.transform.position - point).magnitude < 1f)
+                if (character != null && character != body && !character.IsDead()
+                    && Flat(character.transform.position - point).magnitude < 1f)
                 {
                     return false;
                 }
