@@ -55,40 +55,40 @@ namespace Altarex.Valheim.LivingCompanion
         private bool BeginDoorPass(Door door, ZNetView view, float now, bool approach, float approachSign)
         {
             float floorY;
-            Vector3 vector;
-            vector = DoorCenterOf(door, out floorY);
-            Vector3 vector2;
-            vector2 = Flat(((Component)door).transform.forward);
+            Vector3 center;
+            center = DoorCenterOf(door, out floorY);
+            Vector3 forward;
+            forward = Flat(door.transform.forward);
             // A forward axis that is nearly vertical has less than 0.1 m of horizontal length,
             // leaving no usable entry normal.
-            if (vector2.sqrMagnitude < 0.01f)
+            if (forward.sqrMagnitude < 0.01f)
             {
                 return false;
             }
 
-            vector2.Normalize();
-            Vector3 vector3;
-            vector3 = Flat(transform.position - vector);
-            float num;
+            forward.Normalize();
+            Vector3 toBody;
+            toBody = Flat(transform.position - center);
+            float side;
             // An unsigned approach takes the body's own side: +1 when it stands on the forward
             // face, else -1. doorEntry then points from the door toward the entry side, so PlaneOf
             // is positive on that side.
-            num = (approach && approachSign != 0f) ? approachSign : ((Vector3.Dot(vector3, vector2) >= 0f) ? 1 : (-1));
+            side = (approach && approachSign != 0f) ? approachSign : ((Vector3.Dot(toBody, forward) >= 0f) ? 1 : (-1));
             doorActive = door;
             doorView = view;
-            doorActiveId = ((Object)door).GetInstanceID();
-            doorCenter = vector;
-            doorEntry = vector2 * num;
+            doorActiveId = door.GetInstanceID();
+            doorCenter = center;
+            doorEntry = forward * side;
             // Up crossed with entry gives a unit horizontal lateral axis that LateralOf measures
             // along.
             doorTangent = Vector3.Cross(Vector3.up, doorEntry).normalized;
             // A point 1 m out on the entry side, lifted 5 cm above the floor plane so it sits on
             // the walkable surface.
-            doorFront = vector + doorEntry * 1f;
+            doorFront = center + doorEntry * 1f;
             doorFront.y = floorY + 0.05f;
             // Must agree with DoorInteractable. A key door, or one that cannot be closed, is never
             // marked closable.
-            doorClosable = ((Object)door.m_keyItem == (Object)null && !door.m_canNotBeClosed);
+            doorClosable = (door.m_keyItem == null && !door.m_canNotBeClosed);
             // If the pass will not start, the latched door is dropped so no stale door or view
             // stays behind.
             if (!doorPass.Begin(now, approach))
@@ -189,76 +189,76 @@ namespace Altarex.Valheim.LivingCompanion
         private bool TryFindBlockingDoor(Vector3 target, out Door best)
         {
             best = null;
-            float num;
-            num = float.PositiveInfinity;
-            Vector3 vector;
-            vector = transform.position;
-            int num2;
+            float bestDistance;
+            bestDistance = float.PositiveInfinity;
+            Vector3 position;
+            position = transform.position;
+            int hits;
             // A 3 m sphere centred 1 m above the feet. The hit count can exceed the buffer, hence
             // the Math.Min bound.
-            num2 = Physics.OverlapSphereNonAlloc(vector + Vector3.up, 3.0f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
+            hits = Physics.OverlapSphereNonAlloc(position + Vector3.up, 3.0f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
             // Several colliders of one door collapse to a single visit.
             doorSeen.Clear();
-            for (int i = 0; i < Math.Min(num2, doorBuffer.Length); i++)
+            for (int i = 0; i < Math.Min(hits, doorBuffer.Length); i++)
             {
-                Collider val;
-                val = doorBuffer[i];
-                if (!val)
+                Collider collider;
+                collider = doorBuffer[i];
+                if (!collider)
                 {
                     continue;
                 }
 
-                Door componentInParent;
-                componentInParent = ((Component)val).GetComponentInParent<Door>();
-                if (!componentInParent || !doorSeen.Add(componentInParent))
+                Door door;
+                door = collider.GetComponentInParent<Door>();
+                if (!door || !doorSeen.Add(door))
                 {
                     continue;
                 }
 
                 float floorY;
-                Vector3 vector2;
-                vector2 = DoorCenterOf(componentInParent, out floorY);
-                if (!DoorRouteRules.RiseOk(vector2.y, floorY, vector.y))
+                Vector3 center;
+                center = DoorCenterOf(door, out floorY);
+                if (!DoorRouteRules.RiseOk(center.y, floorY, position.y))
                 {
                     continue;
                 }
 
-                Vector3 vector3;
-                vector3 = Flat(((Component)componentInParent).transform.forward);
-                if (vector3.sqrMagnitude < 0.01f)
+                Vector3 forward;
+                forward = Flat(door.transform.forward);
+                if (forward.sqrMagnitude < 0.01f)
                 {
                     continue;
                 }
 
-                vector3.Normalize();
-                Vector3 vector4;
-                vector4 = Flat(vector - vector2);
-                Vector3 vector5;
-                vector5 = Flat(target - vector2);
-                float num3;
-                num3 = Vector3.Dot(vector4, vector3);
-                float along;
+                forward.Normalize();
+                Vector3 toBody;
+                toBody = Flat(position - center);
+                Vector3 toTarget;
+                toTarget = Flat(target - center);
+                float plane;
+                plane = Vector3.Dot(toBody, forward);
+                float lateral;
                 // Signed lateral offset of the body from the door centre, measured along up
                 // crossed with forward.
-                along = Vector3.Dot(vector4, Vector3.Cross(Vector3.up, vector3));
-                float num4;
+                lateral = Vector3.Dot(toBody, Vector3.Cross(Vector3.up, forward));
+                float side;
                 // Flips both coordinates so the body's side is always positive before BlocksRoute
                 // sees them. Example: body 2 m behind the door gives a dot of -2 and a sign of -1,
                 // so BlocksRoute gets 2, and the target's coordinate flips with it.
-                num4 = ((num3 >= 0f) ? 1 : (-1));
-                if (!DoorPassRules.BlocksRoute(num3 * num4, along * num4, Vector3.Dot(vector5, vector3) * num4))
+                side = ((plane >= 0f) ? 1 : (-1));
+                if (!DoorPassRules.BlocksRoute(plane * side, lateral * side, Vector3.Dot(toTarget, forward) * side))
                 {
                     continue;
                 }
 
-                float magnitude;
-                magnitude = vector4.magnitude;
+                float distance;
+                distance = toBody.magnitude;
                 // The nearest blocking door wins by flat distance. On a tie the first found is
                 // kept.
-                if (magnitude < num)
+                if (distance < bestDistance)
                 {
-                    num = magnitude;
-                    best = componentInParent;
+                    bestDistance = distance;
+                    best = door;
                 }
             }
 
@@ -272,96 +272,96 @@ namespace Altarex.Valheim.LivingCompanion
         {
             best = null;
             frontSign = 1f;
-            float num;
-            num = float.PositiveInfinity;
-            float num2;
-            num2 = float.PositiveInfinity;
-            string text;
-            text = "";
-            Vector3 vector;
-            vector = transform.position;
+            float bestDistance;
+            bestDistance = float.PositiveInfinity;
+            float refusalDistance;
+            refusalDistance = float.PositiveInfinity;
+            string refusal;
+            refusal = "";
+            Vector3 position;
+            position = transform.position;
             float now;
             now = Time.time;
             // No path worth fixing, or no pathfinder to reason with
-            if (Pathfinding.instance == null || Pathfinding.instance.HavePath(vector, target, m_pathAgentType))
+            if (Pathfinding.instance == null || Pathfinding.instance.HavePath(position, target, m_pathAgentType))
             {
                 return false;
             }
 
-            int num3;
+            int hits;
             // The 12 m radius matches the body-distance cutoff below. Doors beyond the buffer's
             // length are dropped.
-            num3 = Physics.OverlapSphereNonAlloc(vector + Vector3.up, 12f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
+            hits = Physics.OverlapSphereNonAlloc(position + Vector3.up, 12f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
             doorSeen.Clear();
-            int num4;
-            num4 = 0;
-            // The cap counts only doors that pass the distance filter, since num4 rises after it;
+            int checkedDoors;
+            checkedDoors = 0;
+            // The cap counts only doors that pass the distance filter, since checkedDoors rises after it;
             // each counted door costs up to three HavePath queries.
-            for (int i = 0; i < Math.Min(num3, doorBuffer.Length) && num4 < 6; i++)
+            for (int i = 0; i < Math.Min(hits, doorBuffer.Length) && checkedDoors < 6; i++)
             {
-                Collider val;
-                val = doorBuffer[i];
-                if (!val)
+                Collider collider;
+                collider = doorBuffer[i];
+                if (!collider)
                 {
                     continue;
                 }
 
-                Door componentInParent;
-                componentInParent = ((Component)val).GetComponentInParent<Door>();
-                if (!componentInParent || !doorSeen.Add(componentInParent))
+                Door door;
+                door = collider.GetComponentInParent<Door>();
+                if (!door || !doorSeen.Add(door))
                 {
                     continue;
                 }
 
-                ZNetView znetView;
-                znetView = ((Component)componentInParent).GetComponent<ZNetView>() ?? ((Component)componentInParent).GetComponentInParent<ZNetView>();
+                ZNetView view;
+                view = door.GetComponent<ZNetView>() ?? door.GetComponentInParent<ZNetView>();
                 // Only closed doors, with state 0, are considered. The view may sit on the door or
                 // on a parent.
-                if (znetView == null || !znetView.IsValid() || znetView.GetZDO().GetInt(ZDOVars.s_state) != 0)
+                if (view == null || !view.IsValid() || view.GetZDO().GetInt(ZDOVars.s_state) != 0)
                 {
                     continue;
                 }
 
                 float floorY;
-                Vector3 vector2;
-                vector2 = DoorCenterOf(componentInParent, out floorY);
-                if (!DoorRouteRules.RiseOk(vector2.y, floorY, vector.y))
+                Vector3 center;
+                center = DoorCenterOf(door, out floorY);
+                if (!DoorRouteRules.RiseOk(center.y, floorY, position.y))
                 {
                     continue;
                 }
 
-                Vector3 vector3;
-                vector3 = Flat(((Component)componentInParent).transform.forward);
-                if (vector3.sqrMagnitude < 0.01f)
+                Vector3 forward;
+                forward = Flat(door.transform.forward);
+                if (forward.sqrMagnitude < 0.01f)
                 {
                     continue;
                 }
 
-                vector3.Normalize();
-                Vector3 vector4;
+                forward.Normalize();
+                Vector3 front;
                 // Probe points 1 m in front of and behind the door centre, both 5 cm above the
                 // floor, so the pathfinder can test reachability of each side.
-                vector4 = vector2 + vector3 * 1f;
-                Vector3 vector5;
-                vector5 = vector2 - vector3 * 1f;
-                vector4.y = (vector5.y = floorY + 0.05f);
-                float num5;
-                num5 = Flat(vector - vector2).magnitude;
-                float num6;
-                num6 = Flat(target - vector2).magnitude;
-                if (num5 > 12f || num6 > 15f)
+                front = center + forward * 1f;
+                Vector3 back;
+                back = center - forward * 1f;
+                front.y = (back.y = floorY + 0.05f);
+                float bodyDistance;
+                bodyDistance = Flat(position - center).magnitude;
+                float targetDistance;
+                targetDistance = Flat(target - center).magnitude;
+                if (bodyDistance > 12f || targetDistance > 15f)
                 {
                     continue;
                 }
 
-                num4++;
-                bool num7;
-                num7 = Pathfinding.instance.HavePath(vector, vector4, m_pathAgentType);
-                bool num8;
-                num8 = Pathfinding.instance.HavePath(vector, vector5, m_pathAgentType);
+                checkedDoors++;
+                bool frontReachable;
+                frontReachable = Pathfinding.instance.HavePath(position, front, m_pathAgentType);
+                bool backReachable;
+                backReachable = Pathfinding.instance.HavePath(position, back, m_pathAgentType);
                 // If both sides are reachable, or neither, this door does not split the route, so
                 // opening it would not help.
-                if (num7 == num8)
+                if (frontReachable == backReachable)
                 {
                     continue;
                 }
@@ -369,52 +369,52 @@ namespace Altarex.Valheim.LivingCompanion
                 Vector3 far;
                 // far is the unreachable side, and only it must lead on to the target. frontSign
                 // is +1 when the forward side is the reachable one.
-                far = (num7 ? vector5 : vector4);
-                float num9;
-                num9 = (num7 ? 1 : (-1));
-                if (!DoorPassRules.IsApproachCandidate(num5, num6, false, true, false, Pathfinding.instance.HavePath(far, target, m_pathAgentType)))
+                far = (frontReachable ? back : front);
+                float reachableSide;
+                reachableSide = (frontReachable ? 1 : (-1));
+                if (!DoorPassRules.IsApproachCandidate(bodyDistance, targetDistance, false, true, false, Pathfinding.instance.HavePath(far, target, m_pathAgentType)))
                 {
                     continue;
                 }
 
-                int num10;
-                num10 = ((Object)componentInParent).GetInstanceID();
+                int doorId;
+                doorId = door.GetInstanceID();
                 // A cached verdict skips the budget check. A TooOften verdict is remembered like
                 // any other until the book drops it.
-                if (!doorBook.TryGet(num10, now, out var verdict))
+                if (!doorBook.TryGet(doorId, now, out var verdict))
                 {
-                    verdict = DoorPassRules.Evaluate(DoorFactsOf(componentInParent, znetView));
+                    verdict = DoorPassRules.Evaluate(DoorFactsOf(door, view));
                     // An openable door whose open budget is spent is downgraded to TooOften before
                     // it is remembered.
-                    if (verdict == DoorVerdict.Open && doorBook.OpenBudgetSpent(num10, now))
+                    if (verdict == DoorVerdict.Open && doorBook.OpenBudgetSpent(doorId, now))
                     {
                         verdict = DoorVerdict.TooOften;
                     }
 
-                    doorBook.Remember(num10, verdict, now);
+                    doorBook.Remember(doorId, verdict, now);
                 }
 
                 if (verdict == DoorVerdict.Open)
                 {
-                    if (num5 < num)
+                    if (bodyDistance < bestDistance)
                     {
-                        num = num5;
-                        best = componentInParent;
-                        frontSign = num9;
+                        bestDistance = bodyDistance;
+                        best = door;
+                        frontSign = reachableSide;
                     }
                 }
-                else if (DoorPassRules.IsRefusal(verdict) && num5 < num2)
+                else if (DoorPassRules.IsRefusal(verdict) && bodyDistance < refusalDistance)
                 {
-                    num2 = num5;
-                    text = DoorTranslationDefaults.Verdict(verdict, DoorKeyName(componentInParent));
+                    refusalDistance = bodyDistance;
+                    refusal = DoorTranslationDefaults.Verdict(verdict, DoorKeyName(door));
                 }
             }
 
             // Refusals are reported only when no openable door was found, so a usable door always
             // hides a refusal. DoorAssistObserve reads doorRefusedNow to fail the walk at once.
-            if (best == null && text.Length != 0)
+            if (best == null && refusal.Length != 0)
             {
-                DoorRefuse(text, now);
+                DoorRefuse(refusal, now);
                 doorRefusedNow = true;
             }
 
@@ -482,16 +482,16 @@ namespace Altarex.Valheim.LivingCompanion
                 return facts;
             }
 
-            int num;
-            num = view.GetZDO().GetInt(ZDOVars.s_state);
-            facts.Open = num != 0;
-            string text;
-            text = DoorKeyToken(door);
-            facts.HasKeyItem = text.Length != 0;
+            int state;
+            state = view.GetZDO().GetInt(ZDOVars.s_state);
+            facts.Open = state != 0;
+            string keyToken;
+            keyToken = DoorKeyToken(door);
+            facts.HasKeyItem = keyToken.Length != 0;
             facts.ConsumeKey = door.m_consumeKey;
             if (facts.HasKeyItem)
             {
-                facts.NpcHasKey = body.GetInventory().HaveItem(text, true);
+                facts.NpcHasKey = body.GetInventory().HaveItem(keyToken, true);
             }
 
             facts.CheckWard = door.m_checkGuardStone;
@@ -502,10 +502,10 @@ namespace Altarex.Valheim.LivingCompanion
                 facts.WardKnown = (Player.m_localPlayer != null);
                 // A zero radius at the door position, and no flash, so the check shows nothing to
                 // the player.
-                facts.WardAllows = facts.WardKnown && PrivateArea.CheckAccess(((Component)door).transform.position, 0f, flash: false);
+                facts.WardAllows = facts.WardKnown && PrivateArea.CheckAccess(door.transform.position, 0f, flash: false);
             }
 
-            facts.Interactable = DoorInteractable(door, num);
+            facts.Interactable = DoorInteractable(door, state);
             return facts;
         }
 
@@ -521,19 +521,19 @@ namespace Altarex.Valheim.LivingCompanion
                 }
             }
 
-            Animator componentInChildren;
-            componentInChildren = ((Component)door).GetComponentInChildren<Animator>();
+            Animator animator;
+            animator = door.GetComponentInChildren<Animator>();
             // A door without an animator is never treated as interactable.
-            if (componentInChildren == null)
+            if (animator == null)
             {
                 return false;
             }
 
-            AnimatorStateInfo currentAnimatorStateInfo;
-            currentAnimatorStateInfo = componentInChildren.GetCurrentAnimatorStateInfo(0);
+            AnimatorStateInfo stateInfo;
+            stateInfo = animator.GetCurrentAnimatorStateInfo(0);
             // Only a door resting in its open or closed state counts as usable, never one that is
             // mid-swing.
-            return currentAnimatorStateInfo.IsTag("open") || currentAnimatorStateInfo.IsTag("closed");
+            return stateInfo.IsTag("open") || stateInfo.IsTag("closed");
         }
 
         // Toggles the door through its RPC, passing which side the body
@@ -545,13 +545,13 @@ namespace Altarex.Valheim.LivingCompanion
                 return;
             }
 
-            Vector3 vector;
-            vector = (transform.position - ((Component)doorActive).transform.position).normalized;
-            bool param;
+            Vector3 toBody;
+            toBody = (transform.position - doorActive.transform.position).normalized;
+            bool behind;
             // true when the body stands behind the door's forward face, measured from the
             // transform position rather than the collider centre.
-            param = Vector3.Dot(((Component)doorActive).transform.forward, vector) < 0f;
-            doorView.InvokeRPC("UseDoor", (object)param);
+            behind = Vector3.Dot(doorActive.transform.forward, toBody) < 0f;
+            doorView.InvokeRPC("UseDoor", behind);
         }
 
         // Plane coordinate is signed distance along entry normal
@@ -577,45 +577,45 @@ namespace Altarex.Valheim.LivingCompanion
                 Closable = doorClosable,
                 StateOpen = (doorView.GetZDO().GetInt(ZDOVars.s_state) != 0)
             };
-            Vector3 vector;
-            vector = transform.position;
-            frame.NpcPlane = PlaneOf(vector);
-            frame.NpcLateral = LateralOf(vector);
-            frame.NpcDistance = Flat(vector - doorCenter).magnitude;
-            frame.FrontDistance = Flat(vector - doorFront).magnitude;
-            Player val;
-            val = null;
-            foreach (Player allPlayer in Player.GetAllPlayers())
+            Vector3 position;
+            position = transform.position;
+            frame.NpcPlane = PlaneOf(position);
+            frame.NpcLateral = LateralOf(position);
+            frame.NpcDistance = Flat(position - doorCenter).magnitude;
+            frame.FrontDistance = Flat(position - doorFront).magnitude;
+            Player commander;
+            commander = null;
+            foreach (Player player in Player.GetAllPlayers())
             {
                 // The commander is matched by player id. A dead commander counts as absent and
                 // leaves the commander fields at their defaults.
-                if (allPlayer != null && allPlayer.GetPlayerID() == body.Commander && !allPlayer.IsDead())
+                if (player != null && player.GetPlayerID() == body.Commander && !player.IsDead())
                 {
-                    val = allPlayer;
+                    commander = player;
                     break;
                 }
             }
 
-            if (val != null)
+            if (commander != null)
             {
                 frame.CommanderPresent = true;
-                Vector3 vector2;
-                vector2 = ((Component)val).transform.position;
-                frame.CommanderPlane = PlaneOf(vector2);
-                frame.CommanderDistance = Flat(vector2 - doorCenter).magnitude;
+                Vector3 commanderPosition;
+                commanderPosition = commander.transform.position;
+                frame.CommanderPlane = PlaneOf(commanderPosition);
+                frame.CommanderDistance = Flat(commanderPosition - doorCenter).magnitude;
             }
 
             Character[] allCharacters;
             // Iterates over a copy, so the character list can change without disturbing this loop.
             allCharacters = Character.GetAllCharacters().ToArray();
-            foreach (Character val2 in allCharacters)
+            foreach (Character character in allCharacters)
             {
-                if (val2 == null || val2 == body || val2.IsDead())
+                if (character == null || character == body || character.IsDead())
                 {
                     continue;
                 }
 
-                if (Flat(((Component)val2).transform.position - doorCenter).magnitude < 1.6f)
+                if (Flat(character.transform.position - doorCenter).magnitude < 1.6f)
                 {
                     frame.OccupantNearDoor = true;
                     break;
@@ -626,10 +626,10 @@ namespace Altarex.Valheim.LivingCompanion
                     continue;
                 }
 
-                CompanionHumanoid companionHumanoid = val2 as CompanionHumanoid;
+                CompanionHumanoid companion = character as CompanionHumanoid;
                 // Another companion of the same commander within 6 m, more than 0.3 m onto the
                 // entry side, also occupies the doorway.
-                if (!(companionHumanoid == null) && companionHumanoid.Commander == body.Commander && Flat(((Component)val2).transform.position - doorCenter).magnitude < 6f && PlaneOf(((Component)val2).transform.position) > 0.3f)
+                if (!(companion == null) && companion.Commander == body.Commander && Flat(character.transform.position - doorCenter).magnitude < 6f && PlaneOf(character.transform.position) > 0.3f)
                 {
                     frame.OccupantNearDoor = true;
                     break;
@@ -649,13 +649,13 @@ namespace Altarex.Valheim.LivingCompanion
         {
             float now;
             now = Time.time;
-            Vector3 vector;
-            vector = transform.position;
-            Vector3 vector2;
-            vector2 = ((Component)commander).transform.position;
+            Vector3 position;
+            position = transform.position;
+            Vector3 commanderPosition;
+            commanderPosition = commander.transform.position;
             // Observed before the dungeon gate, so the commander's speed stays current even while
             // yielding is off.
-            commanderMotion.Observe(now, vector2.x, vector2.z);
+            commanderMotion.Observe(now, commanderPosition.x, commanderPosition.z);
             if (DungeonWalkRecent)
             {
                 // No yielding while walking a dungeon
@@ -687,24 +687,24 @@ namespace Altarex.Valheim.LivingCompanion
             }
 
             yieldEvalAt = now + 0.2f;
-            float num;
-            num = Flat(vector2 - vector).magnitude;
+            float commanderDistance;
+            commanderDistance = Flat(commanderPosition - position).magnitude;
             // The doorway physics probe runs only when the commander is within 6 m.
-            bool flag = num <= 6f && DoorwayProbe(now, vector);
+            bool inDoorway = commanderDistance <= 6f && DoorwayProbe(now, position);
             bool combat;
             combat = observedEnemies > 0 || enemy != null || defenseThreat != null;
-            float num2;
+            float planarSpeed;
             // Planar speed. Without a rigidbody the body counts as still.
-            num2 = ((physicalBody != null) ? Flat(physicalBody.linearVelocity).magnitude : 0f);
+            planarSpeed = ((physicalBody != null) ? Flat(physicalBody.linearVelocity).magnitude : 0f);
             Altarex.Valheim.LivingCompanion.Core.AllyYieldFacts allyYieldFacts;
             allyYieldFacts = default(Altarex.Valheim.LivingCompanion.Core.AllyYieldFacts);
-            allyYieldFacts.CommanderDistance = num;
+            allyYieldFacts.CommanderDistance = commanderDistance;
             allyYieldFacts.CommanderSpeed = commanderMotion.Speed;
-            allyYieldFacts.ClosingSpeed = commanderMotion.ClosingSpeed(vector2.x, vector2.z, vector.x, vector.z);
-            allyYieldFacts.LateralOffset = commanderMotion.Lateral(vector2.x, vector2.z, vector.x, vector.z);
-            allyYieldFacts.InDoorway = flag;
-            allyYieldFacts.CompanionApproaching = (flag && MvCompanionApproaching(vector));
-            allyYieldFacts.Idle = (num2 < 0.35f && body.IsOnGround());
+            allyYieldFacts.ClosingSpeed = commanderMotion.ClosingSpeed(commanderPosition.x, commanderPosition.z, position.x, position.z);
+            allyYieldFacts.LateralOffset = commanderMotion.Lateral(commanderPosition.x, commanderPosition.z, position.x, position.z);
+            allyYieldFacts.InDoorway = inDoorway;
+            allyYieldFacts.CompanionApproaching = (inDoorway && MvCompanionApproaching(position));
+            allyYieldFacts.Idle = (planarSpeed < 0.35f && body.IsOnGround());
             allyYieldFacts.Combat = combat;
             allyYieldFacts.Threat = needs.UnsafeEnvironment;
             allyYieldFacts.WorkAtSource = (body.HasHarvestAttack || body.InAttack());
@@ -719,20 +719,20 @@ namespace Altarex.Valheim.LivingCompanion
                 return false;
             }
 
-            Vector3 vector3;
-            Vector3 vector4;
+            Vector3 linePoint;
+            Vector3 lineDir;
             // Approach uses the commander's heading only while they move. Otherwise the cached
             // doorway axis stands in and the trigger becomes Doorway, and with neither there is no
             // yield.
             if (decision.Trigger == Altarex.Valheim.LivingCompanion.Core.YieldTrigger.Approach && commanderMotion.Moving)
             {
-                vector3 = vector2;
-                vector4 = new Vector3(commanderMotion.VelocityX, 0f, commanderMotion.VelocityZ);
+                linePoint = commanderPosition;
+                lineDir = new Vector3(commanderMotion.VelocityX, 0f, commanderMotion.VelocityZ);
             }
             else if (yieldInDoorway)
             {
-                vector3 = yieldDoorCenter;
-                vector4 = yieldDoorAxis;
+                linePoint = yieldDoorCenter;
+                lineDir = yieldDoorAxis;
                 decision.Trigger = Altarex.Valheim.LivingCompanion.Core.YieldTrigger.Doorway;
             }
             else
@@ -744,58 +744,58 @@ namespace Altarex.Valheim.LivingCompanion
             // yields return to the first spot instead of drifting.
             if (!yieldHomeSet || now - yieldHomeAt > 20f)
             {
-                yieldHome = vector;
+                yieldHome = position;
                 yieldHomeSet = true;
             }
 
             yieldHomeAt = now;
             // Geometry comes from the rules, legality from live ground
-            int num3;
-            num3 = AllyYieldRules.Candidates(
-                vector.x, vector.z,
-                vector4.x, vector4.z,
+            int candidateCount;
+            candidateCount = AllyYieldRules.Candidates(
+                position.x, position.z,
+                lineDir.x, lineDir.z,
                 decision.Trigger == Altarex.Valheim.LivingCompanion.Core.YieldTrigger.Doorway,
                 yieldCandidates);
-            for (int i = 0; i < num3; i++)
+            for (int i = 0; i < candidateCount; i++)
             {
                 Altarex.Valheim.LivingCompanion.Core.YieldCandidate yieldCandidate;
                 yieldCandidate = yieldCandidates[i];
                 // Only safety is kept here. The snapped point is discarded.
-                yieldCandidate.Safe = YieldPointSafe(vector, yieldCandidate.X, yieldCandidate.Z, out Vector3 _);
+                yieldCandidate.Safe = YieldPointSafe(position, yieldCandidate.X, yieldCandidate.Z, out Vector3 _);
                 yieldCandidates[i] = yieldCandidate;
             }
 
-            int num4;
-            num4 = AllyYieldRules.Choose(
+            int chosenIndex;
+            chosenIndex = AllyYieldRules.Choose(
                 yieldCandidates,
-                num3, decision.Trigger,
-                vector3.x, vector3.z,
-                vector4.x, vector4.z,
+                candidateCount, decision.Trigger,
+                linePoint.x, linePoint.z,
+                lineDir.x, lineDir.z,
                 post,
                 yieldHome.x, yieldHome.z);
             // A negative index means no candidate was safe.
-            if (num4 < 0)
+            if (chosenIndex < 0)
             {
                 yieldStatus = DoorTranslationDefaults.Yield(Altarex.Valheim.LivingCompanion.Core.YieldBlock.NoRoom);
                 yieldEvalAt = now + 10f;
                 allyYield.NoteNoRoom(now);
                 body.Status = yieldStatus;
-                CompanionDiagnostics.Record(body, "yield-noroom", "no safe footing among " + num3.ToString() + " candidates");
+                CompanionDiagnostics.Record(body, "yield-noroom", "no safe footing among " + candidateCount.ToString() + " candidates");
                 return false;
             }
 
-            Altarex.Valheim.LivingCompanion.Core.YieldCandidate yieldCandidate2;
-            yieldCandidate2 = yieldCandidates[num4];
+            Altarex.Valheim.LivingCompanion.Core.YieldCandidate chosen;
+            chosen = yieldCandidates[chosenIndex];
             // Rerun for the winner to get its ground-snapped point, since the candidate holds only
             // x and z.
-            YieldPointSafe(vector, yieldCandidate2.X, yieldCandidate2.Z, out yieldTarget);
+            YieldPointSafe(position, chosen.X, chosen.Z, out yieldTarget);
             // Begin can still decline, in which case the body is not claimed.
-            if (!allyYield.Begin(now, decision.Trigger, yieldTarget.x, yieldTarget.z, post, yieldHome.x, yieldHome.z, vector.x, vector.z))
+            if (!allyYield.Begin(now, decision.Trigger, yieldTarget.x, yieldTarget.z, post, yieldHome.x, yieldHome.z, position.x, position.z))
             {
                 return false;
             }
 
-            CompanionDiagnostics.Record(body, "yield-begin", decision.Trigger.ToString() + "; step=" + yieldCandidate2.Distance.ToString("0.0", CultureInfo.InvariantCulture) + "m");
+            CompanionDiagnostics.Record(body, "yield-begin", decision.Trigger.ToString() + "; step=" + chosen.Distance.ToString("0.0", CultureInfo.InvariantCulture) + "m");
             return AllyYieldContinue(commander, post, now);
         }
 
@@ -803,21 +803,21 @@ namespace Altarex.Valheim.LivingCompanion
         // conversation and the evasive arc all win through the Abort fence
         private bool AllyYieldContinue(Player commander, bool post, float now)
         {
-            Vector3 vector;
-            vector = transform.position;
-            Vector3 vector2;
-            vector2 = ((Component)commander).transform.position;
+            Vector3 position;
+            position = transform.position;
+            Vector3 commanderPosition;
+            commanderPosition = commander.transform.position;
             bool abort;
             abort = (observedEnemies > 0 || enemy != null || defenseThreat != null || needs.UnsafeEnvironment || Plugin.IsConversationOpenFor(body) || body.IsSwimming() || body.InAttack() || body.IsBlocking() || body.InDodge() || body.IsStaggering() || (body.Evasion?.Busy ?? false));
             Altarex.Valheim.LivingCompanion.Core.YieldFrame yieldFrame;
             yieldFrame = new Altarex.Valheim.LivingCompanion.Core.YieldFrame
             {
                 Now = now,
-                NpcX = vector.x,
-                NpcZ = vector.z,
+                NpcX = position.x,
+                NpcZ = position.z,
                 Abort = abort,
-                CommanderDistance = Flat(vector2 - vector).magnitude,
-                ClosingSpeed = commanderMotion.ClosingSpeed(vector2.x, vector2.z, vector.x, vector.z)
+                CommanderDistance = Flat(commanderPosition - position).magnitude,
+                ClosingSpeed = commanderMotion.ClosingSpeed(commanderPosition.x, commanderPosition.z, position.x, position.z)
             };
             Altarex.Valheim.LivingCompanion.Core.YieldStep yieldStep;
             yieldStep = allyYield.Step(yieldFrame);
@@ -825,13 +825,13 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 case Altarex.Valheim.LivingCompanion.Core.YieldAction.MoveToTarget:
                     {
-                        Vector3 vector3;
-                        vector3 = Flat(yieldTarget - vector);
+                        Vector3 toTarget;
+                        toTarget = Flat(yieldTarget - position);
                         // 0.0004 is 2 cm squared. Inside that radius the body stops instead of
                         // steering.
-                        if (vector3.sqrMagnitude > 0.0004f)
+                        if (toTarget.sqrMagnitude > 0.0004f)
                         {
-                            MoveTowards(vector3, false);
+                            MoveTowards(toTarget, false);
                         }
                         else
                         {
@@ -843,11 +843,11 @@ namespace Altarex.Valheim.LivingCompanion
                     }
                 case Altarex.Valheim.LivingCompanion.Core.YieldAction.MoveHome:
                     {
-                        Vector3 vector4;
-                        vector4 = Flat(yieldHome - vector);
-                        if (vector4.sqrMagnitude > 0.0004f)
+                        Vector3 toHome;
+                        toHome = Flat(yieldHome - position);
+                        if (toHome.sqrMagnitude > 0.0004f)
                         {
-                            MoveTowards(vector4, false);
+                            MoveTowards(toHome, false);
                         }
                         else
                         {
@@ -888,10 +888,10 @@ namespace Altarex.Valheim.LivingCompanion
             doorwayCheckAt = now;
             // Cleared before the scan, so a scan that finds no door reports false.
             yieldInDoorway = false;
-            int num;
-            num = Physics.OverlapSphereNonAlloc(me + Vector3.up, 1.5f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
+            int hits;
+            hits = Physics.OverlapSphereNonAlloc(me + Vector3.up, 1.5f, doorBuffer, DoorMask, QueryTriggerInteraction.Ignore);
             doorSeen.Clear();
-            for (int i = 0; i < Math.Min(num, doorBuffer.Length); i++)
+            for (int i = 0; i < Math.Min(hits, doorBuffer.Length); i++)
             {
                 Collider collider;
                 collider = doorBuffer[i];
@@ -900,34 +900,34 @@ namespace Altarex.Valheim.LivingCompanion
                     continue;
                 }
 
-                Door componentInParent;
-                componentInParent = collider.GetComponentInParent<Door>();
-                if (!componentInParent || !doorSeen.Add(componentInParent))
+                Door door;
+                door = collider.GetComponentInParent<Door>();
+                if (!door || !doorSeen.Add(door))
                 {
                     continue;
                 }
 
-                Vector3 vector;
-                vector = Flat(((Component)componentInParent).transform.forward);
-                if (vector.sqrMagnitude < 0.01f)
+                Vector3 forward;
+                forward = Flat(door.transform.forward);
+                if (forward.sqrMagnitude < 0.01f)
                 {
                     continue;
                 }
 
-                vector.Normalize();
-                Vector3 vector2;
+                forward.Normalize();
+                Vector3 pivot;
                 // Uses the door's pivot position, not the collider centre that DoorCenterOf gives.
-                vector2 = Flat(((Component)componentInParent).transform.position);
-                vector2.y = ((Component)componentInParent).transform.position.y;
-                Vector3 vector3;
-                vector3 = Flat(me - vector2);
+                pivot = Flat(door.transform.position);
+                pivot.y = door.transform.position.y;
+                Vector3 offset;
+                offset = Flat(me - pivot);
                 // Inside when within 0.8 m sideways of the pivot and within 1.2 m
                 // along the door's axis.
-                if (Mathf.Abs(Vector3.Dot(vector3, Vector3.Cross(Vector3.up, vector))) <= 0.8f && Mathf.Abs(Vector3.Dot(vector3, vector)) <= 1.2f)
+                if (Mathf.Abs(Vector3.Dot(offset, Vector3.Cross(Vector3.up, forward))) <= 0.8f && Mathf.Abs(Vector3.Dot(offset, forward)) <= 1.2f)
                 {
                     yieldInDoorway = true;
-                    yieldDoorCenter = vector2;
-                    yieldDoorAxis = vector;
+                    yieldDoorCenter = pivot;
+                    yieldDoorAxis = forward;
                     return true;
                 }
             }
@@ -947,15 +947,15 @@ namespace Altarex.Valheim.LivingCompanion
                 return false;
             }
 
-            int num;
-            num = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
-            float num2;
-            num2 = from.y;
+            int groundMask;
+            groundMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+            float previousY;
+            previousY = from.y;
             // Four ground samples at 25, 50, 75 and 100 percent of the way. Each casts 2.2 m down
             // from 0.8 m above the line.
             for (int i = 1; i <= 4; i++)
             {
-                if (!Physics.Raycast(Vector3.Lerp(from, point, (float)i / 4f) + Vector3.up * 0.8f, Vector3.down, out var hitInfo, 2.2f, num, QueryTriggerInteraction.Ignore))
+                if (!Physics.Raycast(Vector3.Lerp(from, point, (float)i / 4f) + Vector3.up * 0.8f, Vector3.down, out var hitInfo, 2.2f, groundMask, QueryTriggerInteraction.Ignore))
                 {
                     return false;
                 }
@@ -963,7 +963,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // Rejects a normal with y below 0.75 (about 41 degrees), a step over
                 // 0.4 m between neighbouring samples, or more than 0.5 m of total rise or
                 // drop.
-                if (hitInfo.normal.y < 0.75f || Mathf.Abs(hitInfo.point.y - num2) > 0.4f || Mathf.Abs(hitInfo.point.y - from.y) > 0.5f)
+                if (hitInfo.normal.y < 0.75f || Mathf.Abs(hitInfo.point.y - previousY) > 0.4f || Mathf.Abs(hitInfo.point.y - from.y) > 0.5f)
                 {
                     return false;
                 }
@@ -975,7 +975,7 @@ namespace Altarex.Valheim.LivingCompanion
 
                 // Chained, so each step is measured against the previous sample rather than the
                 // start.
-                num2 = hitInfo.point.y;
+                previousY = hitInfo.point.y;
                 if (i == 4)
                 {
                     // The result is snapped to the ground under the last sample.
@@ -999,16 +999,16 @@ namespace Altarex.Valheim.LivingCompanion
             }
 
             // No sight through a built wall to the new point
-            if (Physics.Linecast(((Character)body).GetCenterPoint(), point + Vector3.up, mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Linecast(body.GetCenterPoint(), point + Vector3.up, mask, QueryTriggerInteraction.Ignore))
             {
                 return false;
             }
 
-            foreach (Character allCharacter in Character.GetAllCharacters())
+            foreach (Character character in Character.GetAllCharacters())
             {
                 // Any living character other than this body within 1 m flat of the point takes it.
-                if (allCharacter != null && allCharacter != body && !allCharacter.IsDead()
-                    && Flat(allCharacter.transform.position - point).magnitude < 1f)
+                if (character != null && character != body && !character.IsDead()
+                    && Flat(character.transform.position - point).magnitude < 1f)
                 {
                     return false;
                 }
@@ -1094,11 +1094,11 @@ namespace Altarex.Valheim.LivingCompanion
         // Appends the portal follower's status, if any
         private void AppendPortalStatus()
         {
-            string text;
-            text = Portal?.StatusSuffix();
-            if (!string.IsNullOrEmpty(text))
+            string suffix;
+            suffix = Portal?.StatusSuffix();
+            if (!string.IsNullOrEmpty(suffix))
             {
-                body.Status += text;
+                body.Status += suffix;
             }
         }
     }
