@@ -224,9 +224,8 @@ namespace Altarex.Valheim.LivingCompanion
 			get
 			{
 				// A missing or invalid view yields no permissions at all.
-				bool flag = this.m_nview == null || !this.m_nview.IsValid();
 				RoutinePermissions result;
-				if (flag)
+				if (this.m_nview == null || !this.m_nview.IsValid())
 				{
 					result = RoutinePermissions.None;
 				}
@@ -236,8 +235,7 @@ namespace Altarex.Valheim.LivingCompanion
 					RoutinePermissions permissions = RoutinePermissionCodec.Decode(zdoobject.GetInt("lc_routine_schema", 0), zdoobject.GetInt("lc_routine_perm", 0), zdoobject.GetLong("lc_routine_author", 0L), this.Commander);
 					// When auto-eat is allowed, EatWhenHungry is always reported even if the
 					// stored bits lack it.
-					bool flag2 = this.Survival == null || !this.Survival.AutoEatAllowed;
-					if (flag2)
+					if (this.Survival == null || !this.Survival.AutoEatAllowed)
 					{
 						result = permissions;
 					}
@@ -254,9 +252,8 @@ namespace Altarex.Valheim.LivingCompanion
 		{
 			get
 			{
-				bool flag = this.m_nview == null || !this.m_nview.IsValid();
 				long result;
-				if (flag)
+				if (this.m_nview == null || !this.m_nview.IsValid())
 				{
 					result = 0L;
 				}
@@ -290,8 +287,7 @@ namespace Altarex.Valheim.LivingCompanion
 
 		internal void ClearRoutineMarker()
 		{
-			bool flag = this.m_nview != null && this.m_nview.IsValid() && this.m_nview.IsOwner() && this.RoutineMissionToken != 0L;
-			if (flag)
+			if (this.m_nview != null && this.m_nview.IsValid() && this.m_nview.IsOwner() && this.RoutineMissionToken != 0L)
 			{
 				this.m_nview.GetZDO().Set("lc_routine_task", 0L);
 			}
@@ -299,9 +295,8 @@ namespace Altarex.Valheim.LivingCompanion
 
 		internal int RoutineWorkCyclesToday(int day)
 		{
-			bool flag = this.m_nview == null || !this.m_nview.IsValid() || day < 0;
 			int result;
-			if (flag)
+			if (this.m_nview == null || !this.m_nview.IsValid() || day < 0)
 			{
 				result = 0;
 			}
@@ -310,8 +305,7 @@ namespace Altarex.Valheim.LivingCompanion
 				ZDO zdoobject = this.m_nview.GetZDO();
 				// The counter belongs to one day; a stored day that differs reads as 0 rounds, and
 				// negative stored counts read as 0.
-				bool flag2 = zdoobject.GetInt("lc_routine_work_day", -1) != day;
-				if (flag2)
+				if (zdoobject.GetInt("lc_routine_work_day", -1) != day)
 				{
 					result = 0;
 				}
@@ -326,10 +320,8 @@ namespace Altarex.Valheim.LivingCompanion
 		internal bool TryReadRoutineWorkFilter(out TargetGatherFilter filter)
 		{
 			filter = null;
-			bool flag = this.m_nview == null || !this.m_nview.IsValid() || !this.m_nview.IsOwner() || ZNet.instance == null;
-			bool flag2 = flag;
 			bool result;
-			if (flag2)
+			if (this.m_nview == null || !this.m_nview.IsValid() || !this.m_nview.IsOwner() || ZNet.instance == null)
 			{
 				result = false;
 			}
@@ -339,16 +331,14 @@ namespace Altarex.Valheim.LivingCompanion
 				TargetGatherFilter found = null;
 				// A filter is only usable when the requested command is positive and a gather
 				// target exists for it.
-				bool flag3 = request <= 0L || !this.TryReadGatherTarget(request, out found, out string reason) || found == null;
-				if (flag3)
+				if (request <= 0L || !this.TryReadGatherTarget(request, out found, out string reason) || found == null)
 				{
 					result = false;
 				}
 				else
 				{
 					ForageHarvestPlan plan;
-					bool flag4 = !this.TryReadHarvestPlan(request, out plan, out reason);
-					if (flag4)
+					if (!this.TryReadHarvestPlan(request, out plan, out reason))
 					{
 						result = false;
 					}
@@ -356,8 +346,7 @@ namespace Altarex.Valheim.LivingCompanion
 					{
 						// A harvest plan for the same request means the request is not a plain
 						// gather filter, so it is not used for routine work.
-						bool flag5 = plan != null;
-						if (flag5)
+						if (plan != null)
 						{
 							result = false;
 						}
@@ -376,9 +365,8 @@ namespace Altarex.Valheim.LivingCompanion
 		{
 			ItemDrop drop = ObjectDB.instance?.GetItemPrefab(filter.Prefab)?.GetComponent<ItemDrop>();
 			string name = drop?.m_itemData.m_shared.m_name;
-			bool flag = !string.IsNullOrEmpty(name);
 			int result;
-			if (flag)
+			if (!string.IsNullOrEmpty(name))
 			{
 				result = base.GetInventory().CountItems(name, -1, true);
 			}
@@ -395,10 +383,8 @@ namespace Altarex.Valheim.LivingCompanion
 			reason = CompanionHumanoid.RoutineWord("routine.arm.unavailable");
 			// Arming needs the owner, a ready and error-free state, a local player and no
 			// connected peers; lastCommand at long.MaxValue leaves no room for a larger token.
-			bool flag = this.m_nview == null || !this.m_nview.IsValid() || !this.m_nview.IsOwner() || this.IsDead() || !this.StateReady || this.PersistenceError || this.Survival.Failed || this.InventoryMutationLocked || Player.m_localPlayer == null || ZNet.instance == null || ZNet.instance.GetPeerConnections() != 0 || this.lastCommand == 9223372036854775807L;
-			bool flag2 = flag;
 			bool result;
-			if (flag2)
+			if (this.m_nview == null || !this.m_nview.IsValid() || !this.m_nview.IsOwner() || this.IsDead() || !this.StateReady || this.PersistenceError || this.Survival.Failed || this.InventoryMutationLocked || Player.m_localPlayer == null || ZNet.instance == null || ZNet.instance.GetPeerConnections() != 0 || this.lastCommand == 9223372036854775807L)
 			{
 				result = false;
 			}
@@ -407,16 +393,14 @@ namespace Altarex.Valheim.LivingCompanion
 				CompanionMode currentMode = this.Mode;
 				// Routine work starts only from Follow, Stay or Guard, with WorkNearHome granted
 				// and follow-foraging off.
-				bool flag3 = (this.RoutineRights & RoutinePermissions.WorkNearHome) == RoutinePermissions.None || (currentMode != CompanionMode.Follow && currentMode != CompanionMode.Stay && currentMode != CompanionMode.Guard) || this.FollowForage;
-				if (flag3)
+				if ((this.RoutineRights & RoutinePermissions.WorkNearHome) == RoutinePermissions.None || (currentMode != CompanionMode.Follow && currentMode != CompanionMode.Stay && currentMode != CompanionMode.Guard) || this.FollowForage)
 				{
 					result = false;
 				}
 				else
 				{
 					CompanionForaging foraging = base.GetComponent<CompanionForaging>();
-					bool flag4 = foraging == null || !foraging.ReadyForControl || foraging.InventoryHoldRequired;
-					if (flag4)
+					if (foraging == null || !foraging.ReadyForControl || foraging.InventoryHoldRequired)
 					{
 						result = false;
 					}
@@ -425,8 +409,7 @@ namespace Altarex.Valheim.LivingCompanion
 						ZDO zdo = this.m_nview.GetZDO();
 						// A saved resume mode blocks arming so it is not overwritten; a home is
 						// also required.
-						bool flag5 = zdo.GetInt("lc_resume_mode", -1) >= 0 || !zdo.GetBool("lc_has_home", false);
-						if (flag5)
+						if (zdo.GetInt("lc_resume_mode", -1) >= 0 || !zdo.GetBool("lc_has_home", false))
 						{
 							result = false;
 						}
@@ -434,16 +417,14 @@ namespace Altarex.Valheim.LivingCompanion
 						{
 							// The NaN default makes a missing home fail the finite check below.
 							Vector3 home = zdo.GetVec3("lc_home", new Vector3(float.NaN, float.NaN, float.NaN));
-							bool flag6 = !BuildingPlan.FinitePosition(home.x, home.y, home.z);
-							if (flag6)
+							if (!BuildingPlan.FinitePosition(home.x, home.y, home.z))
 							{
 								result = false;
 							}
 							else
 							{
 								TargetGatherFilter wanted;
-								bool flag7 = !this.TryReadRoutineWorkFilter(out wanted) || wanted == null;
-								if (flag7)
+								if (!this.TryReadRoutineWorkFilter(out wanted) || wanted == null)
 								{
 									reason = CompanionHumanoid.RoutineWord("routine.arm.nofilter");
 									result = false;
@@ -451,8 +432,7 @@ namespace Altarex.Valheim.LivingCompanion
 								else
 								{
 									ItemDrop drop = ObjectDB.instance?.GetItemPrefab(wanted.Prefab)?.GetComponent<ItemDrop>();
-									bool flag8 = drop == null || drop.m_itemData.m_shared.m_questItem;
-									if (flag8)
+									if (drop == null || drop.m_itemData.m_shared.m_questItem)
 									{
 										result = false;
 									}
@@ -493,8 +473,7 @@ namespace Altarex.Valheim.LivingCompanion
 											// token is still the last command, the requested
 											// command equals the token, and the stored bytes read
 											// back identical.
-											bool flag9 = !this.m_nview.IsOwner() || zdo.GetOwner() != owner || zdo.GetLong("lc_last_command", 0L) != token || stored.Task != token || !encoded.AsSpan<byte>().SequenceEqual(zdo.GetByteArray("lc_gather_target_v1", null) ?? Array.Empty<byte>());
-											if (flag9)
+											if (!this.m_nview.IsOwner() || zdo.GetOwner() != owner || zdo.GetLong("lc_last_command", 0L) != token || stored.Task != token || !encoded.AsSpan<byte>().SequenceEqual(zdo.GetByteArray("lc_gather_target_v1", null) ?? Array.Empty<byte>()))
 											{
 												reason = CompanionHumanoid.RoutineWord("routine.arm.unsaved");
 												return false;
@@ -502,8 +481,7 @@ namespace Altarex.Valheim.LivingCompanion
 											zdo.Set("lc_gather_target_pending", false);
 											// The cleared flag is read back as well before the
 											// round is counted.
-											bool flag10 = zdo.GetBool("lc_gather_target_pending", false);
-											if (flag10)
+											if (zdo.GetBool("lc_gather_target_pending", false))
 											{
 												reason = CompanionHumanoid.RoutineWord("routine.arm.unsaved");
 												return false;
@@ -551,9 +529,8 @@ namespace Altarex.Valheim.LivingCompanion
 		internal bool EndRoutineMission(bool danger, bool recovery, bool commanderAvailable, string detail)
 		{
 			long token = this.RoutineMissionToken;
-			bool flag = token == 0L;
 			bool result;
-			if (flag)
+			if (token == 0L)
 			{
 				result = true;
 			}
@@ -562,9 +539,7 @@ namespace Altarex.Valheim.LivingCompanion
 				ZDO zdo = this.m_nview.GetZDO();
 				// If the mode changed or a later command replaced the token, only the stale marker
 				// is cleared.
-				bool flag2 = this.Mode != CompanionMode.Forage || zdo.GetLong("lc_last_command", 0L) != token;
-				bool flag3 = flag2;
-				if (flag3)
+				if (this.Mode != CompanionMode.Forage || zdo.GetLong("lc_last_command", 0L) != token)
 				{
 					zdo.Set("lc_routine_task", 0L);
 					result = true;
@@ -572,8 +547,7 @@ namespace Altarex.Valheim.LivingCompanion
 				else
 				{
 					RoleRecord record = this.ReadRoleRecord();
-					bool flag4 = record.HasMission && record.MissionToken == token;
-					if (flag4)
+					if (record.HasMission && record.MissionToken == token)
 					{
 						// With a matching role record the normal role return is used, and success
 						// also requires that the routine no longer owns the mission.
@@ -584,10 +558,7 @@ namespace Altarex.Valheim.LivingCompanion
 						// A plain command switch is refused in danger, during recovery, while the
 						// inventory is locked, without a local player, or when the token cannot
 						// grow.
-						bool flag5 = danger || recovery || this.InventoryMutationLocked || Player.m_localPlayer == null || this.lastCommand == 9223372036854775807L;
-						bool flag6 = flag5;
-						bool flag7 = flag6;
-						if (flag7)
+						if (danger || recovery || this.InventoryMutationLocked || Player.m_localPlayer == null || this.lastCommand == 9223372036854775807L)
 						{
 							result = false;
 						}
@@ -610,17 +581,15 @@ namespace Altarex.Valheim.LivingCompanion
 
 		internal DialogueExecutionResult ApplyRoutineIntent(string code, bool grant)
 		{
-			bool flag = code == "trips";
 			DialogueExecutionResult result;
-			if (flag)
+			if (code == "trips")
 			{
 				result = ActiveWorldRights.Apply(this, grant);
 			}
 			else
 			{
 				CampaignRights campaignRight;
-				bool flag2 = CampaignRightCodes.TryParse(code, out campaignRight);
-				if (flag2)
+				if (CampaignRightCodes.TryParse(code, out campaignRight))
 				{
 					result = CampaignRightsAccess.Apply(this, campaignRight, grant);
 				}
@@ -628,15 +597,13 @@ namespace Altarex.Valheim.LivingCompanion
 				{
 					RoutinePermissions routinePermission;
 					// Unknown codes, and codes that parse to no permission, are refused.
-					bool flag3 = !DailyRoutineRules.TryParseCode(code, out routinePermission) || routinePermission == RoutinePermissions.None;
-					if (flag3)
+					if (!DailyRoutineRules.TryParseCode(code, out routinePermission) || routinePermission == RoutinePermissions.None)
 					{
 						result = DialogueExecutionResult.Rejected(CompanionHumanoid.RoutineWord("routine.say.refused"));
 					}
 					else
 					{
-						bool flag4 = !this.CanInteractLocally();
-						if (flag4)
+						if (!this.CanInteractLocally())
 						{
 							result = DialogueExecutionResult.Rejected(CompanionHumanoid.RoutineWord("routine.say.unavailable"));
 						}
@@ -646,8 +613,7 @@ namespace Altarex.Valheim.LivingCompanion
 							// Only RestAtHome and WorkNearHome are stored in the routine keys;
 							// EatWhenHungry goes through the auto-eat setting below.
 							RoutinePermissions missionBit = routinePermission & (RoutinePermissions.RestAtHome | RoutinePermissions.WorkNearHome);
-							bool flag5 = missionBit > RoutinePermissions.None;
-							if (flag5)
+							if (missionBit > RoutinePermissions.None)
 							{
 								RoutinePermissions stored = RoutinePermissionCodec.With(RoutinePermissionCodec.Decode(zdo.GetInt("lc_routine_schema", 0), zdo.GetInt("lc_routine_perm", 0), zdo.GetLong("lc_routine_author", 0L), this.Commander), missionBit, grant);
 								// Schema, bits and author are written together so Decode reads
@@ -655,20 +621,17 @@ namespace Altarex.Valheim.LivingCompanion
 								zdo.Set("lc_routine_schema", 1);
 								zdo.Set("lc_routine_perm", RoutinePermissionCodec.Encode(stored));
 								zdo.Set("lc_routine_author", this.Commander);
-								bool flag6 = RoutinePermissionCodec.Decode(zdo.GetInt("lc_routine_schema", 0), zdo.GetInt("lc_routine_perm", 0), zdo.GetLong("lc_routine_author", 0L), this.Commander) != stored;
-								if (flag6)
+								if (RoutinePermissionCodec.Decode(zdo.GetInt("lc_routine_schema", 0), zdo.GetInt("lc_routine_perm", 0), zdo.GetLong("lc_routine_author", 0L), this.Commander) != stored)
 								{
 									return DialogueExecutionResult.Rejected(CompanionHumanoid.RoutineWord("routine.say.refused"));
 								}
 							}
-							bool flag7 = (routinePermission & RoutinePermissions.EatWhenHungry) > RoutinePermissions.None;
-							if (flag7)
+							if ((routinePermission & RoutinePermissions.EatWhenHungry) > RoutinePermissions.None)
 							{
 								this.SetAutoEat(grant);
 								// The setting is read back; a mismatch is refused rather than
 								// reported as applied.
-								bool flag8 = this.Survival.AutoEatAllowed != grant;
-								if (flag8)
+								if (this.Survival.AutoEatAllowed != grant)
 								{
 									return DialogueExecutionResult.Rejected(CompanionHumanoid.RoutineWord("routine.say.refused"));
 								}
@@ -676,8 +639,7 @@ namespace Altarex.Valheim.LivingCompanion
 							this.SaveState();
 							CompanionDiagnostics.Record(this, "routine", "permission " + code + (grant ? " granted" : " withdrawn") + "; now=" + this.RoutineRights.ToString());
 							string reason;
-							bool flag9 = !grant;
-							if (flag9)
+							if (!grant)
 							{
 								// Any code other than all, leave, rest or work falls through to
 								// the eat text.
@@ -685,15 +647,13 @@ namespace Altarex.Valheim.LivingCompanion
 							}
 							else
 							{
-								bool flag10 = code == "rest";
-								if (flag10)
+								if (code == "rest")
 								{
 									reason = CompanionHumanoid.RoutineWord("routine.say.rest_on") + (zdo.GetBool("lc_has_home", false) ? "" : CompanionHumanoid.RoutineWord("routine.say.nohome"));
 								}
 								else
 								{
-									bool flag11 = code == "work";
-									if (flag11)
+									if (code == "work")
 									{
 										string key = "routine.say.work_on";
 										Func<string, string, string, string> textFor = CompanionLocalization.Text;
@@ -702,16 +662,14 @@ namespace Altarex.Valheim.LivingCompanion
 											32f.ToString("0"),
 											2
 										});
-										bool flag12 = !zdo.GetBool("lc_has_home", false);
-										if (flag12)
+										if (!zdo.GetBool("lc_has_home", false))
 										{
 											reason += CompanionHumanoid.RoutineWord("routine.say.nohome");
 										}
 										TargetGatherFilter wanted;
 										// A granted work right is still accepted without a filter;
 										// the reply only warns that rounds cannot start yet.
-										bool flag13 = !this.TryReadRoutineWorkFilter(out wanted) || wanted == null;
-										if (flag13)
+										if (!this.TryReadRoutineWorkFilter(out wanted) || wanted == null)
 										{
 											reason += CompanionHumanoid.RoutineWord("routine.say.nofilter");
 										}
@@ -734,16 +692,14 @@ namespace Altarex.Valheim.LivingCompanion
 		{
 			// Without the AI component only the full summary is built, from permissions alone.
 			CompanionAI ai = base.GetComponent<CompanionAI>();
-			bool flag = ai != null;
 			string result;
-			if (flag)
+			if (ai != null)
 			{
 				result = ai.RoutineSummary(full);
 			}
 			else
 			{
-				bool flag2 = !full;
-				if (flag2)
+				if (!full)
 				{
 					result = "";
 				}
@@ -763,9 +719,8 @@ namespace Altarex.Valheim.LivingCompanion
 		{
 			get
 			{
-				bool flag = this.sitParametersChecked;
 				bool result;
-				if (flag)
+				if (this.sitParametersChecked)
 				{
 					result = this.sitParametersOk;
 				}
@@ -836,8 +791,7 @@ namespace Altarex.Valheim.LivingCompanion
 		{
 			base.transform.position = position;
 			base.transform.rotation = rotation;
-			bool flag = this.m_body != null;
-			if (flag)
+			if (this.m_body != null)
 			{
 				this.m_body.position = position;
 				this.m_body.rotation = rotation;
@@ -854,8 +808,7 @@ namespace Altarex.Valheim.LivingCompanion
 		{
 			base.transform.position = position;
 			base.transform.rotation = rotation;
-			bool flag = this.m_body != null;
-			if (flag)
+			if (this.m_body != null)
 			{
 				this.m_body.position = position;
 				this.m_body.rotation = rotation;
@@ -873,9 +826,8 @@ namespace Altarex.Valheim.LivingCompanion
 			facing.y = 0f;
 			// NaN when either direction has no horizontal length, so callers can tell "no answer"
 			// from 0 degrees.
-			bool flag = toward.sqrMagnitude < 0.0001f || facing.sqrMagnitude < 0.0001f;
 			float result;
-			if (flag)
+			if (toward.sqrMagnitude < 0.0001f || facing.sqrMagnitude < 0.0001f)
 			{
 				result = float.NaN;
 			}
@@ -890,8 +842,7 @@ namespace Altarex.Valheim.LivingCompanion
 		{
 			toward.y = 0f;
 			// A vertical-only direction leaves the look direction unchanged.
-			bool flag = toward.sqrMagnitude > 0.0001f;
-			if (flag)
+			if (toward.sqrMagnitude > 0.0001f)
 			{
 				base.SetLookDir(toward.normalized, 0f);
 			}
@@ -924,9 +875,8 @@ namespace Altarex.Valheim.LivingCompanion
 		internal DialogueExecutionResult ApplySneakIntent(SneakOrder order)
 		{
 			CompanionAI ai = base.GetComponent<CompanionAI>();
-			bool flag = ai == null;
 			DialogueExecutionResult result;
-			if (flag)
+			if (ai == null)
 			{
 				result = DialogueExecutionResult.Rejected(CompanionLocalization.Text("sneak.rejected", "Скрытный шаг сейчас не меняю: исполнитель движения не готов.", "I cannot change my sneaking now: my movement executor is not ready."));
 			}
@@ -958,8 +908,8 @@ namespace Altarex.Valheim.LivingCompanion
 		{
 			string ammoType = base.GetCurrentWeapon()?.m_shared?.m_ammoType ?? "";
 			// Only weapons with an ammo type update the last-shot data.
-			bool flag = ammoType.Length == 0;
-			if (!flag)
+			bool noAmmo = ammoType.Length == 0;
+			if (!noAmmo)
 			{
 				this.LastShotAmmoType = ammoType;
 				this.LastShotPoint = base.transform.position;
@@ -980,8 +930,8 @@ namespace Altarex.Valheim.LivingCompanion
 			{
 				// Only consumable, non-food stacks of the kind with strength 2 or more are
 				// counted, by stack size.
-				bool flag = ((item != null) ? item.m_shared : null) == null || item.m_stack <= 0 || item.m_dropPrefab == null || CombatSupplyRules.KindOf(item.m_dropPrefab.name) != kind || item.m_shared.m_food > 0f || !this.CanConsumeItem(item, true) || BossMeadRules.Strength(item.m_dropPrefab.name) < 2;
-				if (!flag)
+				bool unusable = ((item != null) ? item.m_shared : null) == null || item.m_stack <= 0 || item.m_dropPrefab == null || CombatSupplyRules.KindOf(item.m_dropPrefab.name) != kind || item.m_shared.m_food > 0f || !this.CanConsumeItem(item, true) || BossMeadRules.Strength(item.m_dropPrefab.name) < 2;
+				if (!unusable)
 				{
 					count += item.m_stack;
 				}
@@ -996,15 +946,14 @@ namespace Altarex.Valheim.LivingCompanion
 			int bestRank = int.MinValue;
 			foreach (ItemDrop.ItemData item in this.m_inventory.GetAllItems())
 			{
-				bool flag = ((item != null) ? item.m_shared : null) == null || item.m_stack <= 0 || item.m_dropPrefab == null || CombatSupplyRules.KindOf(item.m_dropPrefab.name) != kind || item.m_shared.m_food > 0f || !this.CanConsumeItem(item, true);
-				if (!flag)
+				bool unusable = ((item != null) ? item.m_shared : null) == null || item.m_stack <= 0 || item.m_dropPrefab == null || CombatSupplyRules.KindOf(item.m_dropPrefab.name) != kind || item.m_shared.m_food > 0f || !this.CanConsumeItem(item, true);
+				if (!unusable)
 				{
 					count += item.m_stack;
 					int rank = CompanionHumanoid.PotionRank(item, strongFirst);
 					// Rank must be strictly higher to replace, so on a tie the first item in
 					// inventory order stays best.
-					bool flag2 = best == null || rank > bestRank;
-					if (flag2)
+					if (best == null || rank > bestRank)
 					{
 						best = item;
 						bestRank = rank;
