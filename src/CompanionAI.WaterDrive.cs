@@ -17,36 +17,36 @@ public sealed partial class CompanionAI
 			mvQueueSince = -1f;
 			return false;
 		}
-		Vector3 vector = Flat(base.transform.position - center);
-		float magnitude = vector.magnitude;
-		int num = 0;
-		int num2 = 0;
-		bool flag = false;
+		Vector3 offset = Flat(base.transform.position - center);
+		float myDistance = offset.magnitude;
+		int lowerRankApproaching = 0;
+		int othersInDoorway = 0;
+		bool commanderInDoorway = false;
 		if (Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == body.Commander)
 		{
 			Vector3 position = Player.m_localPlayer.transform.position;
-			vector = Flat(position - center);
+			offset = Flat(position - center);
 			// Uses the commander's position within 1.4 m of the doorway centre and within 1.2 m
 			// along the door normal.
-			flag = vector.magnitude < 1.4f && Mathf.Abs(Vector3.Dot(Flat(position - center), normal)) < 1.2f;
+			commanderInDoorway = offset.magnitude < 1.4f && Mathf.Abs(Vector3.Dot(Flat(position - center), normal)) < 1.2f;
 		}
 		foreach (CompanionAI mvMate in mvMates)
 		{
 			if (!(mvMate == null))
 			{
-				vector = Flat(mvMate.transform.position - center);
-				float magnitude2 = vector.magnitude;
-				if (magnitude2 < 1.4f)
+				offset = Flat(mvMate.transform.position - center);
+				float mateDistance = offset.magnitude;
+				if (mateDistance < 1.4f)
 				{
-					num2++;
+					othersInDoorway++;
 				}
-				else if (magnitude2 < magnitude - 0.5f && mvMate.mvRank < mvRank && magnitude2 < 4.5f)
+				else if (mateDistance < myDistance - 0.5f && mvMate.mvRank < mvRank && mateDistance < 4.5f)
 				{
-					num++;
+					lowerRankApproaching++;
 				}
 			}
 		}
-		if (!flag && num2 == 0 && num == 0)
+		if (!commanderInDoorway && othersInDoorway == 0 && lowerRankApproaching == 0)
 		{
 			mvQueueSince = -1f;
 			return false;
@@ -59,10 +59,10 @@ public sealed partial class CompanionAI
 		}
 		Altarex.Valheim.LivingCompanion.Core.DoorwayFacts facts = default(Altarex.Valheim.LivingCompanion.Core.DoorwayFacts);
 		facts.Rank = mvRank;
-		facts.CommanderInDoorway = flag;
-		facts.OthersInDoorway = num2;
-		facts.LowerRankApproaching = num;
-		facts.DistanceToDoor = magnitude;
+		facts.CommanderInDoorway = commanderInDoorway;
+		facts.OthersInDoorway = othersInDoorway;
+		facts.LowerRankApproaching = lowerRankApproaching;
+		facts.DistanceToDoor = myDistance;
 		facts.SecondsHeld = now - mvQueueSince;
 		return DoorwayQueueRules.Decide(in facts) == DoorwayAction.Hold;
 	}
@@ -234,24 +234,24 @@ public sealed partial class CompanionAI
 		{
 			return true;
 		}
-		Vector3 position2 = commander.transform.position;
-		Vector3 vector = Flat(position2 - position);
-		float magnitude = vector.magnitude;
+		Vector3 commanderPosition = commander.transform.position;
+		Vector3 toCommander = Flat(commanderPosition - position);
+		float commanderDistance = toCommander.magnitude;
 		// Probing needs the leader at least 5 m away on land, the companion on the ground, and 1.5
 		// s since the last probe.
-		if (magnitude < 5f || commander.IsSwimming() || !body.IsOnGround() || time - mvProbeAt < 1.5f || Pathfinding.instance == null)
+		if (commanderDistance < 5f || commander.IsSwimming() || !body.IsOnGround() || time - mvProbeAt < 1.5f || Pathfinding.instance == null)
 		{
 			return false;
 		}
 		mvProbeAt = time;
-		bool flag = Pathfinding.instance.HavePath(position, position2, Pathfinding.AgentType.HumanoidNoSwim);
-		if (flag)
+		bool dryRoute = Pathfinding.instance.HavePath(position, commanderPosition, Pathfinding.AgentType.HumanoidNoSwim);
+		if (dryRoute)
 		{
 			mvDryCorners.Clear();
 			// A dry path wins if the leader is under 15 m away, if the path can't be fetched, or
 			// if it is no longer than 1.5x the straight distance plus 15 m. For example, at 20 m
 			// any dry path up to 45 m is taken.
-			if (magnitude < 15f || !Pathfinding.instance.GetPath(position, position2, mvDryCorners, Pathfinding.AgentType.HumanoidNoSwim, false, true, false) || MvLength(mvDryCorners) <= magnitude * 1.5f + 15f)
+			if (commanderDistance < 15f || !Pathfinding.instance.GetPath(position, commanderPosition, mvDryCorners, Pathfinding.AgentType.HumanoidNoSwim, false, true, false) || MvLength(mvDryCorners) <= commanderDistance * 1.5f + 15f)
 			{
 				// The probe check is time - mvProbeAt < 1.5, so this pushes the next probe 3 s out
 				// rather than 1.5 s.
@@ -259,14 +259,14 @@ public sealed partial class CompanionAI
 				return false;
 			}
 		}
-		if (!MvAnalyze(position2))
+		if (!MvAnalyze(commanderPosition))
 		{
 			mvProbeAt = time + 2.5f;
 			return false;
 		}
 		// Even a long dry path is kept while it stays within twice the swim route plus 20 m. For
 		// example, a 30 m swim route loses to any dry path up to 80 m.
-		if (flag && MvLength(mvDryCorners) <= MvLength(mvCorners) * 2f + 20f)
+		if (dryRoute && MvLength(mvDryCorners) <= MvLength(mvCorners) * 2f + 20f)
 		{
 			mvProbeAt = time + 2.5f;
 			return false;
@@ -285,7 +285,7 @@ public sealed partial class CompanionAI
 			mvProbeAt = time + 2.5f;
 			return false;
 		}
-		if (MvSwimSerpentNear(position, position2))
+		if (MvSwimSerpentNear(position, commanderPosition))
 		{
 			mvProbeAt = time + 2.5f;
 			CompanionDiagnostics.Record(body, "water-plan", "refused: a sea serpent within " + F1(70f) + " m");
@@ -293,38 +293,38 @@ public sealed partial class CompanionAI
 		}
 		// The entry is the sample just before the first wet one, clamped to 0. The exit is clamped
 		// to the last valid sample.
-		int num = Mathf.Max(0, mvRoute.FirstEntry - 1);
-		int num2 = Mathf.Min(MvSampleCount - 1, mvRoute.FirstExit);
-		mvEntry = mvPoints[num];
-		mvExit = mvPoints[num2];
+		int entryIndex = Mathf.Max(0, mvRoute.FirstEntry - 1);
+		int exitIndex = Mathf.Min(MvSampleCount - 1, mvRoute.FirstExit);
+		mvEntry = mvPoints[entryIndex];
+		mvExit = mvPoints[exitIndex];
 		mvPlanActive = true;
 		mvPlanAt = time;
-		mvPlanGoal = position2;
+		mvPlanGoal = commanderPosition;
 		mvWaiting = mvDecision.Verdict == WaterCrossVerdict.WaitForStamina;
 		mvAtEntry = (mvChoiceMade = (mvSaidSwim = false));
-		CompanionDiagnostics.Record(body, "water-plan", "swim=" + F1(mvRoute.SwimMeters) + " m; first run=" + F1(mvRoute.FirstRunMeters) + " m; verdict=" + mvDecision.Verdict.ToString() + "; need=" + F1(mvDecision.RequiredStamina) + "; stamina=" + F1(body.Stamina) + "; dryRoute=" + flag);
+		CompanionDiagnostics.Record(body, "water-plan", "swim=" + F1(mvRoute.SwimMeters) + " m; first run=" + F1(mvRoute.FirstRunMeters) + " m; verdict=" + mvDecision.Verdict.ToString() + "; need=" + F1(mvDecision.RequiredStamina) + "; stamina=" + F1(body.Stamina) + "; dryRoute=" + dryRoute);
 		return MvPlanTick(dt, commander, time);
 	}
 
 	private static float MvLength(List<Vector3> corners)
 	{
-		float num = 0f;
+		float length = 0f;
 		for (int i = 1; i < corners.Count; i++)
 		{
-			num += Vector3.Distance(corners[i - 1], corners[i]);
+			length += Vector3.Distance(corners[i - 1], corners[i]);
 		}
-		return num;
+		return length;
 	}
 
 	private float MvSwimDrain()
 	{
 		// A non-positive move stamina rate is treated as 1. The 5 fallback is returned unscaled.
-		float num = ((Game.m_moveStaminaRate > 0f) ? Game.m_moveStaminaRate : 1f);
+		float staminaRate = ((Game.m_moveStaminaRate > 0f) ? Game.m_moveStaminaRate : 1f);
 		if (!CompanionSwimPhysiology.TemplateReady)
 		{
 			return 5f;
 		}
-		return Mathf.Max(CompanionSwimPhysiology.NativeUntrainedDrain, CompanionSwimPhysiology.NativeTrainedDrain) * num;
+		return Mathf.Max(CompanionSwimPhysiology.NativeUntrainedDrain, CompanionSwimPhysiology.NativeTrainedDrain) * staminaRate;
 	}
 
 	private bool MvDepthAt(float x, float z, out float ground, out float level, out float depth, bool solid = false)
@@ -355,30 +355,30 @@ public sealed partial class CompanionAI
 			return false;
 		}
 		int n = 0;
-		float num = 0f;
-		Vector3 vector = mvCorners[0];
-		if (!MvSample(vector, ref n))
+		float sinceSample = 0f;
+		Vector3 segmentStart = mvCorners[0];
+		if (!MvSample(segmentStart, ref n))
 		{
 			return false;
 		}
 		for (int i = 1; i < mvCorners.Count && n < MvSamples; i++)
 		{
-			Vector3 vector2 = mvCorners[i];
-			Vector3 vector3 = vector2 - vector;
-			vector3.y = 0f;
-			float magnitude = vector3.magnitude;
-			if (magnitude < 0.01f)
+			Vector3 corner = mvCorners[i];
+			Vector3 segment = corner - segmentStart;
+			segment.y = 0f;
+			float segmentLength = segment.magnitude;
+			if (segmentLength < 0.01f)
 			{
-				vector = vector2;
+				segmentStart = corner;
 				continue;
 			}
-			float num2;
+			float along;
 			// Samples fall every 0.75 m of flat distance, and the leftover is carried across
 			// corners so spacing stays even at joins. For example, a 2 m segment starting fresh
 			// samples at 0.75 and 1.5, leaving 0.5, so the next segment starts at 0.25.
-			for (num2 = 0.75f - num; num2 <= magnitude && n < MvSamples; num2 += 0.75f)
+			for (along = 0.75f - sinceSample; along <= segmentLength && n < MvSamples; along += 0.75f)
 			{
-				Vector3 p = vector + vector3 / magnitude * num2;
+				Vector3 p = segmentStart + segment / segmentLength * along;
 				if (!MvSample(p, ref n))
 				{
 					// A sample that fails, such as an unloaded zone, truncates the route to the
@@ -389,8 +389,8 @@ public sealed partial class CompanionAI
 				}
 			}
 			// Distance walked since the last sample, at the end of this segment.
-			num = magnitude - (num2 - 0.75f);
-			vector = vector2;
+			sinceSample = segmentLength - (along - 0.75f);
+			segmentStart = corner;
 		}
 		MvSampleCount = n;
 		mvRoute = RouteWaterRules.Analyze(mvDepths, n, 0.75f, body.m_swimDepth);
@@ -413,17 +413,17 @@ public sealed partial class CompanionAI
 	private bool MvPlanTick(float dt, Player commander, float now)
 	{
 		Vector3 position = base.transform.position;
-		Vector3 vector = Flat(commander.transform.position - position);
-		float magnitude = vector.magnitude;
+		Vector3 offset = Flat(commander.transform.position - position);
+		float commanderDistance = offset.magnitude;
 		// The plan also ends if the companion went into the water and is now out of it again.
-		if (now - mvPlanAt > 60f || magnitude < 4f || (mvEnteredWater && !body.IsSwimming()))
+		if (now - mvPlanAt > 60f || commanderDistance < 4f || (mvEnteredWater && !body.IsSwimming()))
 		{
 			MvPlanEnd("done");
 			return false;
 		}
-		vector = Flat(commander.transform.position - mvPlanGoal);
+		offset = Flat(commander.transform.position - mvPlanGoal);
 		// The plan is dropped if the leader moved more than 12 m from where it was made.
-		if (vector.magnitude > 12f)
+		if (offset.magnitude > 12f)
 		{
 			MvPlanEnd("the commander moved on");
 			return false;
@@ -435,8 +435,8 @@ public sealed partial class CompanionAI
 		}
 		if (mvAtEntry && mvChoiceMade && !mvEnteredWater)
 		{
-			vector = Flat(mvExit - position);
-			if (vector.magnitude < 1.5f)
+			offset = Flat(mvExit - position);
+			if (offset.magnitude < 1.5f)
 			{
 				MvPlanEnd("reached the far bank");
 				return false;
@@ -448,8 +448,8 @@ public sealed partial class CompanionAI
 			return false;
 		}
 		m_pathAgentType = Pathfinding.AgentType.Humanoid;
-		vector = Flat(mvEntry - position);
-		float magnitude2 = vector.magnitude;
+		offset = Flat(mvEntry - position);
+		float entryDistance = offset.magnitude;
 		Altarex.Valheim.LivingCompanion.Core.WaterCrossInput input = new Altarex.Valheim.LivingCompanion.Core.WaterCrossInput
 		{
 			SwimMeters = mvRoute.SwimMeters,
@@ -494,7 +494,7 @@ public sealed partial class CompanionAI
 				mvPlanAt = now;
 				// The companion walks to the entry only while farther than 2.5 m;
 				// otherwise it stands and recovers.
-				if (magnitude2 > 2.5f)
+				if (entryDistance > 2.5f)
 				{
 					Go(dt, mvEntry, 1.2f, false, null, false, GaitGoal.Follow, false);
 				}
@@ -505,7 +505,7 @@ public sealed partial class CompanionAI
 				return true;
 			}
 		}
-		if (!mvAtEntry && magnitude2 > 1f)
+		if (!mvAtEntry && entryDistance > 1f)
 		{
 			body.Status = MvText("move.water.swim", "Переплываю к тебе: выносливости хватает", "Swimming across to you: the stamina is enough");
 			Go(dt, mvEntry, 0.8f, false, null, false, GaitGoal.Follow, false);
@@ -569,16 +569,16 @@ public sealed partial class CompanionAI
 		{
 			return false;
 		}
-		Vector3 vector = Flat(mvBankPoint - position);
+		Vector3 toBank = Flat(mvBankPoint - position);
 		// Within 0.2 m of the bank point, control goes back to normal movement.
-		if (vector.sqrMagnitude < 0.04f)
+		if (toBank.sqrMagnitude < 0.04f)
 		{
 			return false;
 		}
 		m_pathAgentType = Pathfinding.AgentType.Humanoid;
 		body.Status = MvText("move.water.bank", "Плыву к берегу, на который могу выбраться, ближе к тебе", "Swimming to a bank I can climb out of, toward you");
-		LookTowards(vector);
-		MoveTowards(vector.normalized, false);
+		LookTowards(toBank);
+		MoveTowards(toBank.normalized, false);
 		return true;
 	}
 
@@ -597,11 +597,11 @@ public sealed partial class CompanionAI
 			// 16 directions, 22.5 degrees apart. Each is stepped 1 m at a time out to 30 m. The
 			// first point no deeper than 0.05 m becomes that direction's candidate, and an
 			// unloaded zone ends the direction with no candidate.
-			Vector3 normalized = (Quaternion.Euler(0f, (float)i * 22.5f, 0f) * Vector3.forward).normalized;
-			for (float num = 1f; num <= 30f; num += 1f)
+			Vector3 direction = (Quaternion.Euler(0f, (float)i * 22.5f, 0f) * Vector3.forward).normalized;
+			for (float distance = 1f; distance <= 30f; distance += 1f)
 			{
-				float x = pos.x + normalized.x * num;
-				float z = pos.z + normalized.z * num;
+				float x = pos.x + direction.x * distance;
+				float z = pos.z + direction.z * distance;
 				if (!MvDepthAt(x, z, out var ground, out var _, out var depth))
 				{
 					break;
@@ -610,48 +610,48 @@ public sealed partial class CompanionAI
 				{
 					continue;
 				}
-				int num2 = 0;
+				int profileCount = 0;
 				// Ground heights stepping back toward the swimmer 0.5 m at a time. The profile
-				// stops at the first step closer than 0.25 m or one that can't be sampled, so num2
+				// stops at the first step closer than 0.25 m or one that can't be sampled, so profileCount
 				// may be below mvProfile.Length.
 				for (int j = 0; j < mvProfile.Length; j++)
 				{
-					float d = num - (float)j * 0.5f;
-					if (d >= 0.25f && MvDepthAt(pos.x + normalized.x * d, pos.z + normalized.z * d, out var ground2, out var _, out var _))
+					float d = distance - (float)j * 0.5f;
+					if (d >= 0.25f && MvDepthAt(pos.x + direction.x * d, pos.z + direction.z * d, out var stepGround, out var _, out var _))
 					{
-						mvProfile[num2++] = ground2;
+						mvProfile[profileCount++] = stepGround;
 						continue;
 					}
 					break;
 				}
-				Vector3 vector = new Vector3(x, ground, z);
+				Vector3 bankPoint = new Vector3(x, ground, z);
 				mvBanks[n] = new Altarex.Valheim.LivingCompanion.Core.MovementWaterRules.BankCandidate
 				{
-					SwimDistance = num,
-					GoalDistance = Flat(vector - goal).magnitude,
-					Climbable = MovementWaterRules.BankClimbable(mvProfile, num2, liquidLevel),
-					Reachable = !Physics.Linecast(body.GetCenterPoint(), vector + Vector3.up * 0.5f, mask, QueryTriggerInteraction.Ignore)
+					SwimDistance = distance,
+					GoalDistance = Flat(bankPoint - goal).magnitude,
+					Climbable = MovementWaterRules.BankClimbable(mvProfile, profileCount, liquidLevel),
+					Reachable = !Physics.Linecast(body.GetCenterPoint(), bankPoint + Vector3.up * 0.5f, mask, QueryTriggerInteraction.Ignore)
 				};
 				// mvBanks and mvBankPoints stay index-aligned, and n is capped by MvBankMax.
-				mvBankPoints[n++] = vector;
+				mvBankPoints[n++] = bankPoint;
 				break;
 			}
 		}
 		mvBankCount = n;
 		// If the best bank would not leave a stamina reserve, the choice is rerun with a zero
 		// argument. The first pick stands when that finds nothing.
-		int num3 = MovementWaterRules.ChooseBank(mvBanks, n, MovementWaterRules.GoalWeight);
-		if (num3 >= 0 && !MovementWaterRules.BankKeepsReserve(mvBanks[num3].SwimDistance, body.m_swimSpeed, body.Stamina, body.GetMaxStamina(), MvPlanDrain()))
+		int chosen = MovementWaterRules.ChooseBank(mvBanks, n, MovementWaterRules.GoalWeight);
+		if (chosen >= 0 && !MovementWaterRules.BankKeepsReserve(mvBanks[chosen].SwimDistance, body.m_swimSpeed, body.Stamina, body.GetMaxStamina(), MvPlanDrain()))
 		{
-			int num4 = MovementWaterRules.ChooseBank(mvBanks, n, 0f);
-			if (num4 >= 0)
+			int nearest = MovementWaterRules.ChooseBank(mvBanks, n, 0f);
+			if (nearest >= 0)
 			{
-				num3 = num4;
+				chosen = nearest;
 			}
 		}
-		if (num3 >= 0)
+		if (chosen >= 0)
 		{
-			mvBankPoint = mvBankPoints[num3];
+			mvBankPoint = mvBankPoints[chosen];
 			mvBankValid = true;
 		}
 	}
@@ -662,15 +662,15 @@ public sealed partial class CompanionAI
 		{
 			return MvJumpResult.NotOnGround;
 		}
-		float num = MvJumpCost();
+		float jumpCost = MvJumpCost();
 		// Besides the cost, 20% of max stamina must remain. For example, max 100 with cost 10
 		// needs at least 30. The quote is paid before Jump, so a refused quote never jumps.
-		if (!MovementJumpRules.Finite(num) || body.Stamina < num + 0.2f * body.GetMaxStamina())
+		if (!MovementJumpRules.Finite(jumpCost) || body.Stamina < jumpCost + 0.2f * body.GetMaxStamina())
 		{
 			return MvJumpResult.Tired;
 		}
-		float num2 = ((Game.m_moveStaminaRate > 0f) ? Game.m_moveStaminaRate : 1f);
-		if (!StaminaQuoteRules.TryRaw(num * num2, out var cost) || !body.TryStaminaQuote(cost, out var quote) || !body.TrySpendStaminaQuote(quote))
+		float staminaRate = ((Game.m_moveStaminaRate > 0f) ? Game.m_moveStaminaRate : 1f);
+		if (!StaminaQuoteRules.TryRaw(jumpCost * staminaRate, out var cost) || !body.TryStaminaQuote(cost, out var quote) || !body.TrySpendStaminaQuote(quote))
 		{
 			return MvJumpResult.Refused;
 		}
@@ -680,10 +680,10 @@ public sealed partial class CompanionAI
 
 	private float MvJumpCost()
 	{
-		float num = body.m_jumpStaminaUsage;
+		float baseUsage = body.m_jumpStaminaUsage;
 		// Base cost, minus the movement modifier share, plus the jump modifier share, then status
 		// effects. For example, 10 - 10*0.05 + 10*0.1 = 10.5.
-		float value = num - num * body.GetEquipmentMovementModifier() + num * body.GetEquipmentJumpStaminaModifier();
+		float value = baseUsage - baseUsage * body.GetEquipmentMovementModifier() + baseUsage * body.GetEquipmentJumpStaminaModifier();
 		body.GetSEMan().ModifyJumpStaminaUsage(value, ref value, true);
 		return value;
 	}
@@ -735,14 +735,14 @@ public sealed partial class CompanionAI
 		// Walks back from the takeoff in 0.5 m steps up to 4 m. It returns the last step that was
 		// loaded, shallow enough and within 0.4 m of the takeoff height. If 0.5 and 1.0
 		// pass and 1.5 is too deep, it returns 1.0. It returns 0 if the first step fails.
-		for (float num = 0.5f; num <= 4f; num += 0.5f)
+		for (float back = 0.5f; back <= 4f; back += 0.5f)
 		{
-			Vector3 vector = takeoff - dir * num;
-			if (!MvDepthAt(vector.x, vector.z, out var ground, out var _, out var depth) || depth > threshold || Mathf.Abs(ground - takeoff.y) > 0.4f)
+			Vector3 probe = takeoff - dir * back;
+			if (!MvDepthAt(probe.x, probe.z, out var ground, out var _, out var depth) || depth > threshold || Mathf.Abs(ground - takeoff.y) > 0.4f)
 			{
 				break;
 			}
-			result = num;
+			result = back;
 		}
 		return result;
 	}
@@ -753,26 +753,26 @@ public sealed partial class CompanionAI
 		{
 			return false;
 		}
-		Vector3 vector = Flat(mvExit - mvEntry);
-		if (vector.sqrMagnitude < 1f)
+		Vector3 direction = Flat(mvExit - mvEntry);
+		if (direction.sqrMagnitude < 1f)
 		{
 			return false;
 		}
-		vector.Normalize();
+		direction.Normalize();
 		float threshold = MovementWaterRules.SwimThreshold(body.m_swimDepth);
 		// Depths 3 and 5 samples past the first wet one, which is about 2.25 m and 3.75 m at 0.75
 		// m spacing. Both are clamped to the last sample.
-		int index = Mathf.Min(MvSampleCount - 1, mvRoute.FirstEntry + 3);
-		int index2 = Mathf.Min(MvSampleCount - 1, mvRoute.FirstEntry + 5);
+		int nearIndex = Mathf.Min(MvSampleCount - 1, mvRoute.FirstEntry + 3);
+		int farIndex = Mathf.Min(MvSampleCount - 1, mvRoute.FirstEntry + 5);
 		float liquidLevel = Floating.GetLiquidLevel(mvPoints[mvRoute.FirstEntry], 0f, LiquidType.All);
-		bool flag = MovementJumpRules.EntryJumpAllowed(swimApproved: true, mvEntry.y - liquidLevel, mvDepths[index], mvDepths[index2], threshold, MvRunUp(mvEntry, vector, threshold), body.Stamina, body.GetMaxStamina(), mvDecision.RequiredStamina, MvJumpCost(), body.IsEncumbered());
-		CompanionDiagnostics.Record(body, "water-jump-plan", "entry jump allowed=" + flag + "; drop=" + F1(mvEntry.y - liquidLevel) + "; depth2=" + F1(mvDepths[index]) + "; depth3.5=" + F1(mvDepths[index2]));
-		if (!flag)
+		bool allowed = MovementJumpRules.EntryJumpAllowed(swimApproved: true, mvEntry.y - liquidLevel, mvDepths[nearIndex], mvDepths[farIndex], threshold, MvRunUp(mvEntry, direction, threshold), body.Stamina, body.GetMaxStamina(), mvDecision.RequiredStamina, MvJumpCost(), body.IsEncumbered());
+		CompanionDiagnostics.Record(body, "water-jump-plan", "entry jump allowed=" + allowed + "; drop=" + F1(mvEntry.y - liquidLevel) + "; depth2=" + F1(mvDepths[nearIndex]) + "; depth3.5=" + F1(mvDepths[farIndex]));
+		if (!allowed)
 		{
 			return false;
 		}
 		mvJumpTakeoff = mvEntry;
-		mvJumpDir = vector;
+		mvJumpDir = direction;
 		mvJumpLanding = mvExit;
 		mvJumpGap = 0f;
 		mvJumpActive = true;
@@ -794,21 +794,21 @@ public sealed partial class CompanionAI
 		{
 			return false;
 		}
-		Vector3 vector = Flat(mvExit - mvEntry);
-		if (vector.sqrMagnitude < 0.25f)
+		Vector3 direction = Flat(mvExit - mvEntry);
+		if (direction.sqrMagnitude < 0.25f)
 		{
 			return false;
 		}
-		vector.Normalize();
+		direction.Normalize();
 		float threshold = MovementWaterRules.SwimThreshold(body.m_swimDepth);
 		int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
 		// A surface counts as solid only if a ray from 1.5 m above hits within 3 m, on a surface
 		// no steeper than about 41 degrees (normal.y >= 0.75).
-		bool takeoffSolid = Physics.Raycast(mvEntry + Vector3.up * 1.5f, Vector3.down, out var hitInfo, 3f, mask, QueryTriggerInteraction.Ignore) && hitInfo.normal.y >= 0.75f;
-		bool landingSolid = Physics.Raycast(mvExit + Vector3.up * 1.5f, Vector3.down, out var hitInfo2, 3f, mask, QueryTriggerInteraction.Ignore) && hitInfo2.normal.y >= 0.75f;
+		bool takeoffSolid = Physics.Raycast(mvEntry + Vector3.up * 1.5f, Vector3.down, out var takeoffHit, 3f, mask, QueryTriggerInteraction.Ignore) && takeoffHit.normal.y >= 0.75f;
+		bool landingSolid = Physics.Raycast(mvExit + Vector3.up * 1.5f, Vector3.down, out var landingHit, 3f, mask, QueryTriggerInteraction.Ignore) && landingHit.normal.y >= 0.75f;
 		// The return value is ignored. If the lookup fails, depth stays 0.
 		MvDepthAt(mvExit.x, mvExit.z, out var _, out var _, out var depth);
-		float num = MvRunUp(mvEntry, vector, threshold);
+		float runUp = MvRunUp(mvEntry, direction, threshold);
 		StreamFacts facts = new StreamFacts
 		{
 			GapMeters = mvRoute.FirstRunMeters,
@@ -822,20 +822,20 @@ public sealed partial class CompanionAI
 			Gravity = Mathf.Abs(Physics.gravity.y),
 			RunSpeed = OwnRunSpeed(),
 			JumpForward = body.m_jumpForceForward,
-			RunUpMeters = num,
+			RunUpMeters = runUp,
 			Stamina = body.Stamina,
 			MaxStamina = body.GetMaxStamina(),
 			JumpCost = MvJumpCost(),
 			Encumbered = body.IsEncumbered()
 		};
 		StreamVerdict streamVerdict = MovementJumpRules.Plan(in facts);
-		CompanionDiagnostics.Record(body, "water-jump-plan", "verdict=" + streamVerdict.ToString() + "; gap=" + F1(facts.GapMeters) + "; depth=" + F1(facts.MaxDepth) + "; runUp=" + F1(num) + "; dy=" + F1(facts.LandingDy));
+		CompanionDiagnostics.Record(body, "water-jump-plan", "verdict=" + streamVerdict.ToString() + "; gap=" + F1(facts.GapMeters) + "; depth=" + F1(facts.MaxDepth) + "; runUp=" + F1(runUp) + "; dy=" + F1(facts.LandingDy));
 		if (streamVerdict != StreamVerdict.Jump)
 		{
 			return false;
 		}
 		mvJumpTakeoff = mvEntry;
-		mvJumpDir = vector;
+		mvJumpDir = direction;
 		mvJumpLanding = mvExit;
 		mvJumpGap = facts.GapMeters;
 		mvJumpActive = true;
