@@ -13,34 +13,34 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 
 	private SmelterFacts FactsOf(Smelter smelter)
 	{
-		ZNetView val = ViewOf(smelter);
-		if (val == null || !val.IsValid())
+		ZNetView smelterView = ViewOf(smelter);
+		if (smelterView == null || !smelterView.IsValid())
 		{
 			// The default facts carry Worked false, which tells callers the smelter could not be
 			// read.
 			return default(SmelterFacts);
 		}
 		SmelterSpec spec = SpecOf(smelter);
-		ZDO zDO = val.GetZDO();
-		SmelterObservation obs = new SmelterObservation(zDO.GetInt(ZDOVars.s_queued), zDO.GetFloat(ZDOVars.s_fuel), zDO.GetInt(ZDOVars.s_spawnAmount));
+		ZDO zdo = smelterView.GetZDO();
+		SmelterObservation obs = new SmelterObservation(zdo.GetInt(ZDOVars.s_queued), zdo.GetFloat(ZDOVars.s_fuel), zdo.GetInt(ZDOVars.s_spawnAmount));
 		float distance;
-		Vector3 vector = AimPoint(smelter, body.transform.position, out distance);
+		Vector3 aimPoint = AimPoint(smelter, body.transform.position, out distance);
 		// A smelter that does not require a roof always counts as roofed.
 		bool roofed = !smelter.m_requiresRoof || (smelter.m_roofCheckPoint != null && global::Cover.IsUnderRoof(smelter.m_roofCheckPoint.position));
 		bool blocked = smelter.m_smokeSpawner != null && smelter.m_smokeSpawner.IsBlocked();
-		(bool occluded, bool edge) = Senses(smelter, vector);
+		(bool occluded, bool edge) = Senses(smelter, aimPoint);
 		// Within 2.5 m the smelter counts as reachable without checking a route.
-		bool flag = distance <= 2.5f || MachineRouteReady(smelter, vector);
-		return new SmelterFacts(found: true, spec, obs, distance, occluded, val.IsOwner(), edge, roofed, blocked, flag);
+		bool reachable = distance <= 2.5f || MachineRouteReady(smelter, aimPoint);
+		return new SmelterFacts(found: true, spec, obs, distance, occluded, smelterView.IsOwner(), edge, roofed, blocked, reachable);
 	}
 
 	private Smelter FindFor(string ore, string prefab, out string refusal)
 	{
 		refusal = "";
-		List<Smelter> list = new List<Smelter>();
-		List<SmeltCandidate> list2 = new List<SmeltCandidate>();
-		bool flag = false;
-		bool flag2 = false;
+		List<Smelter> machines = new List<Smelter>();
+		List<SmeltCandidate> candidates = new List<SmeltCandidate>();
+		bool anyFits = false;
+		bool anyAccessible = false;
 		foreach (Smelter item in NearbySmelters(40f))
 		{
 			SmelterSpec spec = SpecOf(item);
@@ -53,26 +53,26 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 			{
 				continue;
 			}
-			flag = true;
+			anyFits = true;
 			if (!PrivateArea.CheckAccess(item.transform.position, 0f, false, false))
 			{
 				continue;
 			}
-			flag2 = true;
+			anyAccessible = true;
 			float distance;
 			AimPoint(item, body.transform.position, out distance);
-			list.Add(item);
-			list2.Add(new SmeltCandidate(distance, ObserveOnly(item).Queued, spec.MaxOre));
+			machines.Add(item);
+			candidates.Add(new SmeltCandidate(distance, ObserveOnly(item).Queued, spec.MaxOre));
 		}
-		int num = SmeltRules.ChooseMachine(list2);
-		if (num < 0)
+		int chosen = SmeltRules.ChooseMachine(candidates);
+		if (chosen < 0)
 		{
 			// The forbidden reason is given only when some smelter fits but none can be accessed.
 			// Otherwise it stays empty and the caller uses its own no-smelter text.
-			refusal = (flag && !flag2) ? ReasonText(SmeltReason.SmelterForbidden) : "";
+			refusal = (anyFits && !anyAccessible) ? ReasonText(SmeltReason.SmelterForbidden) : "";
 			return null;
 		}
-		return list[num];
+		return machines[chosen];
 	}
 
 	internal bool Drive(float dt, bool threat, out bool move, out Vector3 destination, out float stopDistance, out string text)
@@ -163,12 +163,12 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 			return true;
 		case SmeltStepKind.Empty:
 		{
-			Smelter smelter2 = ResolveSmelter(job.Record.SmelterKey);
-			if (smelter2 != null)
+			Smelter machine = ResolveSmelter(job.Record.SmelterKey);
+			if (machine != null)
 			{
 				// The empty RPC is sent only when this peer owns the smelter's view; the job is
 				// marked emptied either way.
-				SendEmptyTo(smelter2);
+				SendEmptyTo(machine);
 			}
 			job.Emptied();
 			text = status;
@@ -195,19 +195,19 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		case SmeltReason.CombatPriority:
 		{
 			Smelter smelter = ResolveSmelter(record.SmelterKey);
-			string arg = MachineName(smelter);
+			string machineName = MachineName(smelter);
 			if (record.Phase == SmeltPhase.Waiting && smelter != null)
 			{
 				SmelterObservation smelterObservation = ObserveOnly(smelter);
-				float num = SpecOf(smelter).SecPerProduct;
+				float secPerProduct = SpecOf(smelter).SecPerProduct;
 				// Seconds left are rounded up. With 3 queued at 2.5 s each, 7.5 is shown as 8.
-				return F("smelt.wait.line", arg, smelterObservation.Queued, Mathf.CeilToInt((float)smelterObservation.Queued * num), smelterObservation.Fuel.ToString("0.0", CultureInfo.InvariantCulture));
+				return F("smelt.wait.line", machineName, smelterObservation.Queued, Mathf.CeilToInt((float)smelterObservation.Queued * secPerProduct), smelterObservation.Fuel.ToString("0.0", CultureInfo.InvariantCulture));
 			}
 			if (record.Phase == SmeltPhase.Collecting)
 			{
-				return F("smelt.collect.line", arg, record.Received, record.Loaded - record.Lost);
+				return F("smelt.collect.line", machineName, record.Received, record.Loaded - record.Lost);
 			}
-			return F("smelt.go", arg, T(SmeltTexts.PhaseKey(record.Phase)));
+			return F("smelt.go", machineName, T(SmeltTexts.PhaseKey(record.Phase)));
 		}
 		default:
 			return ReasonText(reason);
@@ -253,26 +253,25 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		// notices the end.
 		concludedPending = true;
 		navigationReset = true;
-		SmeltRecord smeltRecord = job?.Record;
-		SmeltRecord smeltRecord2 = smeltRecord;
-		if (smeltRecord2 == null)
+		SmeltRecord concluded = job?.Record;
+		if (concluded == null)
 		{
 			text = status;
 			return false;
 		}
 		if (job.Dirty)
 		{
-			SaveRecord(smeltRecord2);
+			SaveRecord(concluded);
 		}
-		lastResult = SmeltTexts.Summary(smeltRecord2, T, Name);
+		lastResult = SmeltTexts.Summary(concluded, T, Name);
 		status = lastResult;
 		text = lastResult;
-		CompanionDiagnostics.Record(body, "smelt-" + smeltRecord2.Phase, "reason=" + smeltRecord2.Reason + "; requested=" + smeltRecord2.Requested + "; loaded=" + smeltRecord2.Loaded + "; received=" + smeltRecord2.Received + "; lost=" + smeltRecord2.Lost + "; expected=" + smeltRecord2.Expected + "; trips=" + smeltRecord2.Trips);
+		CompanionDiagnostics.Record(body, "smelt-" + concluded.Phase, "reason=" + concluded.Reason + "; requested=" + concluded.Requested + "; loaded=" + concluded.Loaded + "; received=" + concluded.Received + "; lost=" + concluded.Lost + "; expected=" + concluded.Expected + "; trips=" + concluded.Trips);
 		// Conclude can run more than once for the same job. concludedReported, reset only in
 		// Begin, limits the sweep decision, memory, hint and message to the first call.
 		if (sweepJobs > 0 && !concludedReported)
 		{
-			sweepNext = SmeltSweep.Continue(smeltRecord2, sweepJobs);
+			sweepNext = SmeltSweep.Continue(concluded, sweepJobs);
 			if (!sweepNext)
 			{
 				sweepJobs = 0;
@@ -281,20 +280,20 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		if (!concludedReported)
 		{
 			concludedReported = true;
-			if (smeltRecord2.Received > 0)
+			if (concluded.Received > 0)
 			{
-				string text2 = F("smelt.memory", MachineName(ResolveSmelter(smeltRecord2.SmelterKey)), smeltRecord2.Received, Name(smeltRecord2.Output));
+				string memoryText = F("smelt.memory", MachineName(ResolveSmelter(concluded.SmelterKey)), concluded.Received, Name(concluded.Output));
 				memory.Add(new MemoryItem
 				{
-					Id = "smelt:" + smeltRecord2.Id + ":" + smeltRecord2.Received,
-					Text = ((text2.Length <= 180) ? text2 : text2.Substring(0, 180))
+					Id = "smelt:" + concluded.Id + ":" + concluded.Received,
+					Text = ((memoryText.Length <= 180) ? memoryText : memoryText.Substring(0, 180))
 				});
 				DeliverMemory(now: true);
 			}
-			CompanionStatusReporter.Note(this, (smeltRecord2.Phase == SmeltPhase.Done) ? ActivityHintKind.Finished : ActivityHintKind.CapacityRefused, lastResult);
+			CompanionStatusReporter.Note(this, (concluded.Phase == SmeltPhase.Done) ? ActivityHintKind.Finished : ActivityHintKind.CapacityRefused, lastResult);
 			// Endings the commander caused, or that come from a reload or the commander's absence,
 			// are not reported aloud.
-			if (smeltRecord2.Reason != SmeltReason.Command && smeltRecord2.Reason != SmeltReason.Cancelled && smeltRecord2.Reason != SmeltReason.Reloaded && smeltRecord2.Reason != SmeltReason.CommanderAway)
+			if (concluded.Reason != SmeltReason.Command && concluded.Reason != SmeltReason.Cancelled && concluded.Reason != SmeltReason.Reloaded && concluded.Reason != SmeltReason.CommanderAway)
 			{
 				// A failed message must not stop the conclusion from returning.
 				try
@@ -314,10 +313,10 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		try
 		{
 			Smelter smelter = ((job == null) ? null : ResolveSmelter(job.Record.SmelterKey));
-			ZNetView val = ((smelter != null) ? ViewOf(smelter) : null);
-			if (val != null && val.IsValid() && !val.IsOwner())
+			ZNetView smelterView = ((smelter != null) ? ViewOf(smelter) : null);
+			if (smelterView != null && smelterView.IsValid() && !smelterView.IsOwner())
 			{
-				val.ClaimOwnership();
+				smelterView.ClaimOwnership();
 			}
 		}
 		catch (Exception)
@@ -397,10 +396,10 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 
 	private void SendEmptyTo(Smelter smelter)
 	{
-		ZNetView val = ViewOf(smelter);
-		if (!(val == null) && val.IsValid() && val.IsOwner())
+		ZNetView smelterView = ViewOf(smelter);
+		if (!(smelterView == null) && smelterView.IsValid() && smelterView.IsOwner())
 		{
-			val.InvokeRPC("RPC_EmptyProcessed", Array.Empty<object>());
+			smelterView.InvokeRPC("RPC_EmptyProcessed", Array.Empty<object>());
 		}
 	}
 
@@ -443,8 +442,8 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 	{
 		// The count is kept before it is reset, so the sweep messages can report how many jobs
 		// ran.
-		int num = sweepJobs;
-		if (num <= 0 || !CommanderGate())
+		int jobsRun = sweepJobs;
+		if (jobsRun <= 0 || !CommanderGate())
 		{
 			sweepJobs = 0;
 			return;
@@ -452,7 +451,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		if (HeldOre(NearbySmelters(40f)).Length == 0)
 		{
 			sweepJobs = 0;
-			Tell(F("smelt.sweep.done", num));
+			Tell(F("smelt.sweep.done", jobsRun));
 			return;
 		}
 		// Amount 0 with nothing spoken makes Order pick held ore and count another sweep job. The
@@ -461,7 +460,7 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		if (!dialogueExecutionResult.Success)
 		{
 			sweepJobs = 0;
-			Tell(F("smelt.sweep.stopped", num, dialogueExecutionResult.Message));
+			Tell(F("smelt.sweep.stopped", jobsRun, dialogueExecutionResult.Message));
 		}
 		else
 		{
@@ -509,9 +508,9 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 		if (memory.Count != 0 && (now || !(Time.time < memoryRetry)))
 		{
 			memoryRetry = Time.time + 1f;
-			CompanionDialogue component = GetComponent<CompanionDialogue>();
+			CompanionDialogue dialogue = GetComponent<CompanionDialogue>();
 			MemoryItem memoryItem = memory[0];
-			if (component != null && component.EnsureVerifiedGameEvent(memoryItem.Id, MemoryGameEvent.WorkCompleted, body.Commander, memoryItem.Text))
+			if (dialogue != null && dialogue.EnsureVerifiedGameEvent(memoryItem.Id, MemoryGameEvent.WorkCompleted, body.Commander, memoryItem.Text))
 			{
 				memory.RemoveAt(0);
 			}
@@ -560,10 +559,10 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 	private SmeltRecord NewRecord(Smelter smelter, string ore, string output, int requested)
 	{
 		SmelterSpec smelterSpec = SpecOf(smelter);
-		ZNetView component = ViewOf(smelter);
+		ZNetView smelterView = ViewOf(smelter);
 		// If the smelter's view is invalid, ZDOID.None is stored and only the prefab and position
 		// identify it.
-		ZDOID zDOID = ((component != null && component.IsValid()) ? component.GetZDO().m_uid : ZDOID.None);
+		ZDOID uid = ((smelterView != null && smelterView.IsValid()) ? smelterView.GetZDO().m_uid : ZDOID.None);
 		Vector3 position = smelter.transform.position;
 		return new SmeltRecord
 		{
@@ -574,8 +573,8 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 			Id = Guid.NewGuid().ToString("N"),
 			Phase = SmeltPhase.Going,
 			Reason = SmeltReason.Ok,
-			SmelterUser = zDOID.UserID,
-			SmelterId = zDOID.ID,
+			SmelterUser = uid.UserID,
+			SmelterId = uid.ID,
 			SmelterPrefab = smelterSpec.Prefab,
 			X = position.x,
 			Y = position.y,
@@ -593,12 +592,12 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 	/// </summary>
 	private int Protect(string item)
 	{
-		foreach (ItemDrop.ItemData allItem in body.GetInventory().GetAllItems())
+		foreach (ItemDrop.ItemData stack in body.GetInventory().GetAllItems())
 		{
-			if (EconomyInventory.Eligible(allItem) && !(EconomyInventory.Prefab(allItem) != item))
+			if (EconomyInventory.Eligible(stack) && !(EconomyInventory.Prefab(stack) != item))
 			{
-				ItemDrop.ItemData.ItemType type = allItem.m_shared.m_itemType;
-				if (type == ItemDrop.ItemData.ItemType.Consumable && (allItem.m_shared.m_food > 0f || allItem.m_shared.m_foodStamina > 0f))
+				ItemDrop.ItemData.ItemType type = stack.m_shared.m_itemType;
+				if (type == ItemDrop.ItemData.ItemType.Consumable && (stack.m_shared.m_food > 0f || stack.m_shared.m_foodStamina > 0f))
 				{
 					return EconomyInventory.Count(body.GetInventory(), item);
 				}
@@ -674,58 +673,58 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 				return DialogueExecutionResult.Rejected(reason);
 			}
 		}
-		List<Smelter> list = NearbySmelters(40f);
+		List<Smelter> smelters = NearbySmelters(40f);
 		string refusal = "";
-		string text = ((spoken.Length > 0) ? ResolveOre(spoken, list, out refusal) : HeldOre(list));
-		if (spoken.Length > 0 && text.Length == 0)
+		string ore = ((spoken.Length > 0) ? ResolveOre(spoken, smelters, out refusal) : HeldOre(smelters));
+		if (spoken.Length > 0 && ore.Length == 0)
 		{
 			return DialogueExecutionResult.Rejected(refusal);
 		}
-		if (text.Length == 0)
+		if (ore.Length == 0)
 		{
-			return DialogueExecutionResult.Rejected((list.Count == 0) ? F("smelt.no_smelter", 40.ToString("0", CultureInfo.InvariantCulture)) : T("smelt.no_ore.any"));
+			return DialogueExecutionResult.Rejected((smelters.Count == 0) ? F("smelt.no_smelter", 40.ToString("0", CultureInfo.InvariantCulture)) : T("smelt.no_ore.any"));
 		}
-		string refusal2;
-		Smelter smelter = FindFor(text, "", out refusal2);
+		string smelterRefusal;
+		Smelter smelter = FindFor(ore, "", out smelterRefusal);
 		if (smelter == null)
 		{
-			return DialogueExecutionResult.Rejected((refusal2.Length > 0) ? refusal2 : F("smelt.no_smelter", 40.ToString("0", CultureInfo.InvariantCulture)));
+			return DialogueExecutionResult.Rejected((smelterRefusal.Length > 0) ? smelterRefusal : F("smelt.no_smelter", 40.ToString("0", CultureInfo.InvariantCulture)));
 		}
 		SmelterSpec spec = SpecOf(smelter);
-		int num = EconomyInventory.Count(body.GetInventory(), text);
-		int num2 = Protect(text);
+		int held = EconomyInventory.Count(body.GetInventory(), ore);
+		int protectedCount = Protect(ore);
 		// Example: 10 held and all 10 protected leaves 0 usable, so the order is refused.
-		if (num - num2 <= 0)
+		if (held - protectedCount <= 0)
 		{
-			return DialogueExecutionResult.Rejected(F("smelt.no_ore", Name(text)));
+			return DialogueExecutionResult.Rejected(F("smelt.no_ore", Name(ore)));
 		}
-		int num3 = SmeltRules.RequestFor(amount, num, num2);
-		if (num3 < 1 || num3 > 40)
+		int request = SmeltRules.RequestFor(amount, held, protectedCount);
+		if (request < 1 || request > 40)
 		{
 			return DialogueExecutionResult.Rejected(F("smelt.amount", 40));
 		}
 		SmelterFacts facts = FactsOf(smelter);
-		string text2 = (spec.UsesFuel ? spec.FuelItem : "");
-		SmeltLoadPlan smeltLoadPlan = SmeltRules.PlanLoad(spec, facts.Obs, text, num3, num, num2, (text2.Length > 0) ? EconomyInventory.Count(body.GetInventory(), text2) : 0, (text2.Length > 0) ? Protect(text2) : 0, 4, 420f);
+		string fuel = (spec.UsesFuel ? spec.FuelItem : "");
+		SmeltLoadPlan smeltLoadPlan = SmeltRules.PlanLoad(spec, facts.Obs, ore, request, held, protectedCount, (fuel.Length > 0) ? EconomyInventory.Count(body.GetInventory(), fuel) : 0, (fuel.Length > 0) ? Protect(fuel) : 0, 4, 420f);
 		// A fuel shortage is handed to the charcoal helper. Fuel asked for = fuel needed for
 		// queued ore plus min(request, MaxOre), minus usable fuel, clamped to 1..max(1, MaxFuel).
 		// Example: need 20, usable 5, MaxFuel 10 gives 15, then 10.
-		if (!smeltLoadPlan.Ok && (smeltLoadPlan.Refusal == SmeltReason.NoFuel || smeltLoadPlan.Refusal == SmeltReason.ProtectedFuel) && text2.Length > 0)
+		if (!smeltLoadPlan.Ok && (smeltLoadPlan.Refusal == SmeltReason.NoFuel || smeltLoadPlan.Refusal == SmeltReason.ProtectedFuel) && fuel.Length > 0)
 		{
-			CompanionCharcoal component = GetComponent<CompanionCharcoal>();
-			if ((object)component != null && component.TryFuelThenSmelt(text2, Math.Max(1, Math.Min(SmeltRules.FuelNeeded(spec, (long)facts.Obs.Queued + (long)Math.Min(num3, spec.MaxOre), facts.Obs.Fuel) - Math.Max(0, EconomyInventory.Count(body.GetInventory(), text2) - Protect(text2)), Math.Max(1, spec.MaxFuel))), amount, spoken, out var telling))
+			CompanionCharcoal charcoal = GetComponent<CompanionCharcoal>();
+			if ((object)charcoal != null && charcoal.TryFuelThenSmelt(fuel, Math.Max(1, Math.Min(SmeltRules.FuelNeeded(spec, (long)facts.Obs.Queued + (long)Math.Min(request, spec.MaxOre), facts.Obs.Fuel) - Math.Max(0, EconomyInventory.Count(body.GetInventory(), fuel) - Protect(fuel)), Math.Max(1, spec.MaxFuel))), amount, spoken, out var telling))
 			{
 				return DialogueExecutionResult.Accepted(telling);
 			}
 		}
 		if (!smeltLoadPlan.Ok)
 		{
-			string text3 = ReasonText(smeltLoadPlan.Refusal);
+			string refusalText = ReasonText(smeltLoadPlan.Refusal);
 			// Capitalises the reason and adds a full stop. ReasonText must return a non-empty
-			// string here, or text3[0] throws.
-			return DialogueExecutionResult.Rejected(char.ToUpperInvariant(text3[0]) + text3.Substring(1) + ".");
+			// string here, or refusalText[0] throws.
+			return DialogueExecutionResult.Rejected(char.ToUpperInvariant(refusalText[0]) + refusalText.Substring(1) + ".");
 		}
-		if (!Begin(smelter, text, spec.OutputOf(text), num3, out var failure))
+		if (!Begin(smelter, ore, spec.OutputOf(ore), request, out var failure))
 		{
 			return DialogueExecutionResult.Rejected(failure);
 		}
@@ -735,6 +734,6 @@ public sealed partial class CompanionSmelter : MonoBehaviour, ISmeltPort
 			sweepJobs++;
 		}
 		AimPoint(smelter, body.transform.position, out var distance);
-		return DialogueExecutionResult.Accepted(F("smelt.order.accepted", num3, Name(text), MachineName(smelter), distance.ToString("0", CultureInfo.InvariantCulture)));
+		return DialogueExecutionResult.Accepted(F("smelt.order.accepted", request, Name(ore), MachineName(smelter), distance.ToString("0", CultureInfo.InvariantCulture)));
 	}
 }
