@@ -19,10 +19,10 @@ namespace Altarex.Valheim.LivingCompanion
             // back to the run-up point.
             if (now - this.mvJumpStart > (this.mvJumpLedge ? 4f : 9f) || this.body.IsDead() || this.MvDanger) { this.MvJumpEnd(false, "timeout or danger"); return false; }
             Vector3 position = base.transform.position;
-            Vector3 v = CompanionAI.Flat(position - this.mvJumpTakeoff);
+            Vector3 fromTakeoff = CompanionAI.Flat(position - this.mvJumpTakeoff);
             // Signed horizontal distance travelled along the jump direction; it is negative while
             // behind the takeoff point.
-            float num = Vector3.Dot(v, this.mvJumpDir);
+            float along = Vector3.Dot(fromTakeoff, this.mvJumpDir);
             if (!this.mvJumpJumped)
             {
                 if (this.body.IsSwimming() || !this.body.IsOnGround()) { this.MvJumpEnd(false, "not on dry ground before the jump"); return false; }
@@ -30,27 +30,27 @@ namespace Altarex.Valheim.LivingCompanion
                 {
                     // The run-up starts 2.4 m behind the takeoff point. Running is set only on
                     // arrival, so the companion does not walk back again.
-                    Vector3 vector2 = this.mvJumpTakeoff - this.mvJumpDir * 2.4f;
-                    if (CompanionAI.Flat(vector2 - position).magnitude > 0.8f)
+                    Vector3 runUpPoint = this.mvJumpTakeoff - this.mvJumpDir * 2.4f;
+                    if (CompanionAI.Flat(runUpPoint - position).magnitude > 0.8f)
                     {
-                        this.Go(dt, vector2, 0.5f, false, null, false, GaitGoal.Follow, false);
+                        this.Go(dt, runUpPoint, 0.5f, false, null, false, GaitGoal.Follow, false);
                         return true;
                     }
                     this.mvJumpRunning = true;
                 }
-                var vector3 = CompanionAI.Flat(this.mvJumpTakeoff + this.mvJumpDir * 1f - position);
+                var aim = CompanionAI.Flat(this.mvJumpTakeoff + this.mvJumpDir * 1f - position);
                 // Once within 0.1 m of the aim point, the plain direction is used so a near-zero
                 // vector is never normalized.
-                if (vector3.sqrMagnitude < 0.01f) vector3 = this.mvJumpDir;
+                if (aim.sqrMagnitude < 0.01f) aim = this.mvJumpDir;
                 this.MvJumpGait();
-                base.LookTowards(vector3);
-                base.MoveTowards(vector3.normalized, !this.mvJumpStanding);
+                base.LookTowards(aim);
+                base.MoveTowards(aim.normalized, !this.mvJumpStanding);
                 // While running, it keeps moving until no more than 0.2 m behind the takeoff
                 // point. Arriving there under 2.25 m/s aborts the jump.
-                if (!this.mvJumpStanding && num < -0.2f) return true;
+                if (!this.mvJumpStanding && along < -0.2f) return true;
                 if (!this.mvJumpStanding && this.MvGroundSpeed() < 2.25f) { this.MvJumpEnd(false, "too slow at the edge"); return false; }
-                var vc2 = this.MvPaidJump();
-                if (vc2 != CompanionAI.MvJumpResult.Jumped) { this.MvJumpEnd(false, "jump refused: " + vc2); return false; }
+                var jumpResult = this.MvPaidJump();
+                if (jumpResult != CompanionAI.MvJumpResult.Jumped) { this.MvJumpEnd(false, "jump refused: " + jumpResult); return false; }
                 this.mvJumpJumped = true;
                 this.mvJumpAirAt = now;
                 return true;
@@ -65,10 +65,10 @@ namespace Altarex.Valheim.LivingCompanion
                 // needs 0.8 m, a water entry needs 1.5 m, and a gap needs its width
                 // plus 0.2 m. For example, a 2 m gap counts only if the companion lands at least
                 // 2.2 m along.
-                bool ok = this.mvJumpLedge ? num >= 0.8f : this.mvJumpEntry ? num >= 1.5f : num >= this.mvJumpGap + 0.2f;
+                bool ok = this.mvJumpLedge ? along >= 0.8f : this.mvJumpEntry ? along >= 1.5f : along >= this.mvJumpGap + 0.2f;
                 // A water entry succeeds only if it ends swimming; every other jump fails if it
                 // ends swimming, however far it went.
-                this.MvJumpEnd((this.mvJumpEntry ? this.body.IsSwimming() : !this.body.IsSwimming()) && ok, "along=" + CompanionAI.F1(num));
+                this.MvJumpEnd((this.mvJumpEntry ? this.body.IsSwimming() : !this.body.IsSwimming()) && ok, "along=" + CompanionAI.F1(along));
             }
             return true;
         }
@@ -141,9 +141,9 @@ namespace Altarex.Valheim.LivingCompanion
                 // Counted before any check, so refused attempts also count as tries in the blocked
                 // report.
                 this.mvJumpTriesRun++;
-                float num;
-                float num2;
-                if (!StuckJumpRules.TurnHeading(this.polishCourse, pos.x, pos.z, out num, out num2))
+                float headX;
+                float headZ;
+                if (!StuckJumpRules.TurnHeading(this.polishCourse, pos.x, pos.z, out headX, out headZ))
                 {
                     this.mvLastJump = JumpOutcome.Refused;
                     return;
@@ -152,11 +152,11 @@ namespace Altarex.Valheim.LivingCompanion
                 float newZ;
                 // The ladder's JumpIndex picks the turn angle, so successive tries aim along
                 // different headings.
-                StuckJumpRules.Rotate(num, num2, StuckJumpRules.AngleDegrees(this.stuckLadder.JumpIndex), out newX, out newZ);
-                var vector = new Vector3(newX, 0f, newZ);
+                StuckJumpRules.Rotate(headX, headZ, StuckJumpRules.AngleDegrees(this.stuckLadder.JumpIndex), out newX, out newZ);
+                var heading = new Vector3(newX, 0f, newZ);
                 // The heading is stored before any refusal, so a later blocked capture reports it
                 // even when no jump happened.
-                this.mvLastHeading = vector;
+                this.mvLastHeading = heading;
 
                 if (this.MvDanger || this.mvJumpActive || this.body.IsSwimming() || !this.body.IsOnGround())
                 {
@@ -169,20 +169,20 @@ namespace Altarex.Valheim.LivingCompanion
                     this.mvLastJumpReason = 3;
                     return;
                 }
-                var probe = this.MvLedgeProbe(pos, vector);
-                float num3 = MovementTerrainRules.JumpApex(this.body.m_jumpForce, Mathf.Abs(Physics.gravity.y), this.body.GetSkillFactor(Skills.SkillType.Jump));
-                bool flag = Pathfinding.instance != null && this.polishHaveCourse && this.polishCourse.Valid;
+                var probe = this.MvLedgeProbe(pos, heading);
+                float apex = MovementTerrainRules.JumpApex(this.body.m_jumpForce, Mathf.Abs(Physics.gravity.y), this.body.GetSkillFactor(Skills.SkillType.Jump));
+                bool haveCourse = Pathfinding.instance != null && this.polishHaveCourse && this.polishCourse.Valid;
                 float natureMeters = 0f;
-                if (flag)
+                if (haveCourse)
                 {
                     // The detour figure is how much longer the remaining course is than the
                     // straight line. A 30 m course to a goal 20 m away gives 10 m. It is clamped
                     // at 0 and stays 0 without a valid course.
-                    float num4 = CompanionAI.Flat(this.polishGoal - pos).magnitude;
-                    float num5 = MovementPathRules.RemainingLength(this.polishCourse, pos.x, pos.z);
-                    natureMeters = Mathf.Max(0f, num5 - num4);
+                    float straight = CompanionAI.Flat(this.polishGoal - pos).magnitude;
+                    float remaining = MovementPathRules.RemainingLength(this.polishCourse, pos.x, pos.z);
+                    natureMeters = Mathf.Max(0f, remaining - straight);
                 }
-                var ledgeGateReason = LedgeJumpGate.Evaluate(in probe, num3, natureMeters, flag, this.body.Stamina, this.body.GetMaxStamina(), this.body.IsEncumbered(), this.body.InWater());
+                var ledgeGateReason = LedgeJumpGate.Evaluate(in probe, apex, natureMeters, haveCourse, this.body.Stamina, this.body.GetMaxStamina(), this.body.IsEncumbered(), this.body.InWater());
                 this.mvLastProbeHeight = probe.Height;
                 this.mvLastJumpReason = (int)ledgeGateReason;
                 CompanionDiagnostics.Record(this.body, "ledge-probe", string.Concat(new string[]
@@ -206,7 +206,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // Standing mode makes MvJumpTick skip the run-up and jump from here. Ledge mode
                 // gives the 4 s timeout and the ledge success distance.
                 this.mvJumpTakeoff = pos;
-                this.mvJumpDir = vector.normalized;
+                this.mvJumpDir = heading.normalized;
                 this.mvJumpLedge = true;
                 this.mvJumpStanding = true;
                 this.mvJumpActive = true;
@@ -242,50 +242,50 @@ namespace Altarex.Valheim.LivingCompanion
                 FarAhead = float.NaN,
                 Height = float.NaN
             };
-            RaycastHit raycastHit;
-            bool flag = Physics.Raycast(feet + Vector3.up * 0.3f, dir, out raycastHit, 1.4f, mask, QueryTriggerInteraction.Ignore);
+            RaycastHit wallHit;
+            bool wallFound = Physics.Raycast(feet + Vector3.up * 0.3f, dir, out wallHit, 1.4f, mask, QueryTriggerInteraction.Ignore);
             // With nothing within 1.4 m at knee height, the probe returns early. RunUpClear is
             // then never computed and keeps its default.
-            if (!flag)
+            if (!wallFound)
             {
                 probe.Height = 0f;
                 return probe;
             }
-            Vector3 vector = feet + dir * (raycastHit.distance + 0.25f);
-            RaycastHit raycastHit2;
-            bool flag2 = Physics.Raycast(vector + Vector3.up * 1.6f, Vector3.down, out raycastHit2, 2.2f, mask, QueryTriggerInteraction.Ignore);
+            Vector3 past = feet + dir * (wallHit.distance + 0.25f);
+            RaycastHit topHit;
+            bool topFound = Physics.Raycast(past + Vector3.up * 1.6f, Vector3.down, out topHit, 2.2f, mask, QueryTriggerInteraction.Ignore);
             // A normal y of at least 0.75 accepts surfaces up to about 41 degrees from flat. The
             // ray starts 1.6 m above the feet and reaches 0.6 m below them.
-            if (flag2 && raycastHit2.normal.y >= 0.75f)
+            if (topFound && topHit.normal.y >= 0.75f)
             {
                 probe.TopFound = true;
-                probe.Height = raycastHit2.point.y - feet.y;
-                float y = raycastHit2.point.y;
-                float num = 0f;
+                probe.Height = topHit.point.y - feet.y;
+                float topY = topHit.point.y;
+                float topDepth = 0f;
                 // Measures how deep the flat top is, in 0.5 m steps up to 3 m. It stops at the
                 // first miss or at a height change over 0.3 m. Hits at 0.5 and 1.0 with a step at
                 // 1.5 give TopDepth 1.0; a miss on the first step leaves 0.
-                for (float num4 = 0.5f; num4 <= 3f; num4 += 0.5f)
+                for (float step = 0.5f; step <= 3f; step += 0.5f)
                 {
-                    RaycastHit raycastHit3;
-                    bool flag3 = Physics.Raycast(vector + dir * num4 + Vector3.up * (probe.Height + 1.2f), Vector3.down, out raycastHit3, 3f, mask, QueryTriggerInteraction.Ignore);
-                    if (!flag3 || Mathf.Abs(raycastHit3.point.y - y) > 0.3f)
+                    RaycastHit stepHit;
+                    bool stepFound = Physics.Raycast(past + dir * step + Vector3.up * (probe.Height + 1.2f), Vector3.down, out stepHit, 3f, mask, QueryTriggerInteraction.Ignore);
+                    if (!stepFound || Mathf.Abs(stepHit.point.y - topY) > 0.3f)
                     {
                         break;
                     }
-                    num = num4;
+                    topDepth = step;
                 }
-                probe.TopDepth = num;
+                probe.TopDepth = topDepth;
                 float feetY = feet.y;
-                probe.Land1 = MvHeightAt(vector + dir * 0.8f, probe.Height, feetY, mask);
-                probe.Land2 = MvHeightAt(vector + dir * 1.5f, probe.Height, feetY, mask);
-                probe.Land3 = MvHeightAt(vector + dir * 2.2f, probe.Height, feetY, mask);
+                probe.Land1 = MvHeightAt(past + dir * 0.8f, probe.Height, feetY, mask);
+                probe.Land2 = MvHeightAt(past + dir * 1.5f, probe.Height, feetY, mask);
+                probe.Land3 = MvHeightAt(past + dir * 2.2f, probe.Height, feetY, mask);
                 // FarAhead is infinite when something stands within 3.2 m ahead at 0.6 m above the
                 // top.
-                probe.FarAhead = (Physics.Raycast(raycastHit2.point + Vector3.up * 0.6f, dir, 3.2f, mask, QueryTriggerInteraction.Ignore) ? float.PositiveInfinity : MvHeightAt(vector + dir * 3f, probe.Height, feetY, mask));
+                probe.FarAhead = (Physics.Raycast(topHit.point + Vector3.up * 0.6f, dir, 3.2f, mask, QueryTriggerInteraction.Ignore) ? float.PositiveInfinity : MvHeightAt(past + dir * 3f, probe.Height, feetY, mask));
                 // A hazard is water or other liquid within 0.1 m of the top, lava, or a fire area.
-                probe.Hazard = (Floating.GetLiquidLevel(raycastHit2.point, 0f, LiquidType.All) > raycastHit2.point.y - 0.1f || (ZoneSystem.instance != null && ZoneSystem.instance.IsLava(raycastHit2.point, false)) || EffectArea.IsPointInsideArea(raycastHit2.point, EffectArea.Type.Fire, 0f) != null);
-                probe.HeadroomClear = !Physics.CheckCapsule(raycastHit2.point + Vector3.up * 0.55f, raycastHit2.point + Vector3.up * 1.45f, 0.4f, mask, QueryTriggerInteraction.Ignore);
+                probe.Hazard = (Floating.GetLiquidLevel(topHit.point, 0f, LiquidType.All) > topHit.point.y - 0.1f || (ZoneSystem.instance != null && ZoneSystem.instance.IsLava(topHit.point, false)) || EffectArea.IsPointInsideArea(topHit.point, EffectArea.Type.Fire, 0f) != null);
+                probe.HeadroomClear = !Physics.CheckCapsule(topHit.point + Vector3.up * 0.55f, topHit.point + Vector3.up * 1.45f, 0.4f, mask, QueryTriggerInteraction.Ignore);
             }
             else
             {
@@ -303,11 +303,11 @@ namespace Altarex.Valheim.LivingCompanion
         /// </summary>
         private static float MvHeightAt(Vector3 point, float topHeight, float feetY, int mask)
         {
-            RaycastHit raycastHit;
-            if (!Physics.Raycast(point + Vector3.up * (topHeight + 1.2f), Vector3.down, out raycastHit, 4.5f, mask, QueryTriggerInteraction.Ignore))
+            RaycastHit hit;
+            if (!Physics.Raycast(point + Vector3.up * (topHeight + 1.2f), Vector3.down, out hit, 4.5f, mask, QueryTriggerInteraction.Ignore))
                 return float.NaN;
-            if (raycastHit.normal.y < 0.75f) return float.NaN;
-            return raycastHit.point.y - feetY;
+            if (hit.normal.y < 0.75f) return float.NaN;
+            return hit.point.y - feetY;
         }
 
         private static bool ObsEnglish
@@ -431,9 +431,9 @@ namespace Altarex.Valheim.LivingCompanion
                 "IronScrap"
             };
             var all = new List<string>();
-            foreach (string text in legacyItems)
+            foreach (string legacyItem in legacyItems)
             {
-                if (NativeHarvestTargets.MayYield(source, text)) all.Add(text);
+                if (NativeHarvestTargets.MayYield(source, legacyItem)) all.Add(legacyItem);
             }
             NativeResourceIndex nativeResourceIndex;
             if (NativeResourceLive.TryGet(out nativeResourceIndex))
@@ -623,13 +623,13 @@ namespace Altarex.Valheim.LivingCompanion
                 "piece",
                 "terrain"
             });
-            RaycastHit raycastHit;
-            if (!Physics.Raycast(base.transform.position + Vector3.up * 0.6f, Vector3.down, out raycastHit, 2.5f, layerMask, QueryTriggerInteraction.Ignore))
+            RaycastHit hit;
+            if (!Physics.Raycast(base.transform.position + Vector3.up * 0.6f, Vector3.down, out hit, 2.5f, layerMask, QueryTriggerInteraction.Ignore))
             {
                 // No ground within 1.9 m below the feet is treated as flat.
                 return 0f;
             }
-            return Vector3.Angle(raycastHit.normal, Vector3.up);
+            return Vector3.Angle(hit.normal, Vector3.up);
         }
 
         /// <summary>
