@@ -223,7 +223,7 @@ public static class CombatPlaybookOverlay
             }
             tacticByPrefab = map;
         }
-        return map.TryGetValue(prefab, out var text) ? text : "";
+        return map.TryGetValue(prefab, out var tactic) ? tactic : "";
     }
 
     private static Dictionary<string, List<PlaybookOverlayLine>> Index()
@@ -235,13 +235,13 @@ public static class CombatPlaybookOverlay
         {
             foreach (var name in line.Prefabs)
             {
-                if (!map.TryGetValue(name, out var list))
+                if (!map.TryGetValue(name, out var lines))
                 {
-                    map[name] = list = new List<PlaybookOverlayLine>();
+                    map[name] = lines = new List<PlaybookOverlayLine>();
                 }
                 // A prefab collects all its lines in table order. Apply walks them in that order,
                 // so for the same field a later line overrides an earlier one.
-                list.Add(line);
+                lines.Add(line);
             }
         }
         byPrefab = map;
@@ -406,22 +406,22 @@ public static class CombatPlaybookOverlay
     {
         // Work on a copy and assign a new array at the end, so the array the entry held before is
         // never written to.
-        var list = new List<PlaybookConsumable>(e.Consumables);
+        var merged = new List<PlaybookConsumable>(e.Consumables);
         foreach (var item in added)
         {
             // Only the first existing consumable of a kind is compared. Any later one of the same
             // kind is left as it was.
-            int at = list.FindIndex(x => x.Kind == item.Kind);
+            int at = merged.FindIndex(x => x.Kind == item.Kind);
             if (at < 0)
             {
-                list.Add(item);
+                merged.Add(item);
             }
-            else if (list[at].Need < item.Need || (list[at].Need == item.Need && !list[at].Overlay))
+            else if (merged[at].Need < item.Need || (merged[at].Need == item.Need && !merged[at].Overlay))
             {
-                list[at] = item;
+                merged[at] = item;
             }
         }
-        e.Consumables = list.ToArray();
+        e.Consumables = merged.ToArray();
     }
 
     /// <summary>
