@@ -199,10 +199,10 @@ namespace Altarex.Valheim.LivingCompanion
                     grave = created; created = null;
                 }
                 // ---- A grave exists; both the live and the resumed path land here.
-                var component = grave.GetComponent<TombStone>();
+                var tombStone = grave.GetComponent<TombStone>();
                 var container = grave.GetComponent<Container>();
                 var graveView = grave.GetComponent<ZNetView>();
-                if (component == null || container == null || graveView == null || !graveView.IsValid()
+                if (tombStone == null || container == null || graveView == null || !graveView.IsValid()
                     || container.GetInventory() == null)
                 {
                     // The grave is recorded but cannot be filled. Settling it keeps the entry from
@@ -235,7 +235,7 @@ namespace Altarex.Valheim.LivingCompanion
                 // already holds items gets the pack added with MoveAll.
                 if (inv.NrOfItems() == 0) inv.MoveInventoryToGrave(m_inventory); else inv.MoveAll(m_inventory);
                 if (freshGrave)
-                    component.Setup(GraveOwnerName(), global::Altarex.Valheim.LivingCompanion.Core.BedSleep
+                    tombStone.Setup(GraveOwnerName(), global::Altarex.Valheim.LivingCompanion.Core.BedSleep
                         .BedClaimRules.NpcOwnerId(Commander));
                 var survived = TallyOf(m_inventory);
                 var inGrave = TallyOf(inv);
