@@ -268,10 +268,10 @@ public sealed class CompanionHusbandry : MonoBehaviour
             return "";
         }
 
-        string text = DescribeCollect();
+        string described = DescribeCollect();
         collect.Cancel();
         FinishCollect(CollectEnd.Cancelled, speak: false);
-        return T("husb.end.cancelled", text);
+        return T("husb.end.cancelled", described);
     }
 
     // ---- collect driving ---------------------------------------------------
@@ -649,10 +649,10 @@ public sealed class CompanionHusbandry : MonoBehaviour
     {
         // Looks the key up in the main texts, then in the hand-feed texts. An unknown key is
         // returned unchanged as the text.
-        return HusbandryTexts.TryGet(key, out HusbandryTexts.Entry text)
-            || HusbandryHandTexts.TryGet(key, out text)
-            ? args.Length > 0 ? CompanionLocalization.Format(key, text.Ru, text.En, args)
-                : CompanionLocalization.Text(key, text.Ru, text.En)
+        return HusbandryTexts.TryGet(key, out HusbandryTexts.Entry entry)
+            || HusbandryHandTexts.TryGet(key, out entry)
+            ? args.Length > 0 ? CompanionLocalization.Format(key, entry.Ru, entry.En, args)
+                : CompanionLocalization.Text(key, entry.Ru, entry.En)
             : key;
     }
 
@@ -804,10 +804,10 @@ public sealed class CompanionHusbandry : MonoBehaviour
 
         if (CommandNonce() != runNonce)
         {
-            string text = Describe();
+            string described = Describe();
             lure.Cancel();
             EndLure(LureEnd.Cancelled);
-            body.TellCommander(T("husb.end.cancelled", text));
+            body.TellCommander(T("husb.end.cancelled", described));
             return new LureAction(LureActionKind.End, LurePhase.Ended, 0f, 0f, 0f, false, LureEnd.Cancelled);
         }
 
@@ -911,10 +911,10 @@ public sealed class CompanionHusbandry : MonoBehaviour
         // Jobs are cancelled in this order, and only the first active one is cancelled.
         if (Luring)
         {
-            string text = Describe();
+            string lureDescribed = Describe();
             lure.Cancel();
             EndLure(LureEnd.Cancelled);
-            return T("husb.end.cancelled", text);
+            return T("husb.end.cancelled", lureDescribed);
         }
 
         if (HandActive)
@@ -1598,7 +1598,7 @@ public sealed class CompanionHusbandry : MonoBehaviour
             return "";
         }
 
-        string text = DescribeHand();
+        string described = DescribeHand();
         hand.Cancel();
         hand = null;
         handPlan = null;
@@ -1613,7 +1613,7 @@ public sealed class CompanionHusbandry : MonoBehaviour
 
         concluded = true;
         CompanionDiagnostics.Record(body, "husbandry", "hand-feed round cancelled");
-        return T("husb.end.cancelled", text);
+        return T("husb.end.cancelled", described);
     }
 
     private HandFeedView BuildHandView()
