@@ -1041,10 +1041,10 @@ public sealed class CompanionPortalBuilder : MonoBehaviour
     private DialogueExecutionResult StartGather(PortalBuildDecision d, PortalBuildMode mode, bool temporary, string name)
     {
         var campaign = GetComponent<CompanionCampaign>();
-        string list = PortalBuildTexts.MissingList(d, ItemName, English, Lookup);
+        string missing = PortalBuildTexts.MissingList(d, ItemName, English, Lookup);
         if (campaign == null)
         {
-            return DialogueExecutionResult.Rejected(Say("portal.build.gather.none", list));
+            return DialogueExecutionResult.Rejected(Say("portal.build.gather.none", missing));
         }
 
         gatherBill.Clear();
@@ -1066,7 +1066,7 @@ public sealed class CompanionPortalBuilder : MonoBehaviour
         orderSpot = transform.position;
         stage = Stage.GatherStart;
         stageSince = Time.time;
-        return DialogueExecutionResult.Accepted(Say("portal.build.gather", list));
+        return DialogueExecutionResult.Accepted(Say("portal.build.gather", missing));
     }
 
     /// <summary>After gathering, the companion must be back near where the portal was asked for (unless it
