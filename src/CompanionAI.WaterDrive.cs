@@ -683,9 +683,9 @@ public sealed partial class CompanionAI
 		float baseUsage = body.m_jumpStaminaUsage;
 		// Base cost, minus the movement modifier share, plus the jump modifier share, then status
 		// effects. For example, 10 - 10*0.05 + 10*0.1 = 10.5.
-		float value = baseUsage - baseUsage * body.GetEquipmentMovementModifier() + baseUsage * body.GetEquipmentJumpStaminaModifier();
-		body.GetSEMan().ModifyJumpStaminaUsage(value, ref value, true);
-		return value;
+		float cost = baseUsage - baseUsage * body.GetEquipmentMovementModifier() + baseUsage * body.GetEquipmentJumpStaminaModifier();
+		body.GetSEMan().ModifyJumpStaminaUsage(cost, ref cost, true);
+		return cost;
 	}
 
 	private void MvJumpGait()
