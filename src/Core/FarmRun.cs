@@ -110,8 +110,11 @@ namespace Altarex.Valheim.LivingCompanion.Core
             // after 455 s if it never returns.
             return stage == Stage.Done ? false
                 : stage == Stage.Returning ? now > returnDeadline + 5
-                : now > deadline + (stage == Stage.Soil ? Math.Max(0, now - soilStarted) : 0) + 90 + 5;
+                : now > deadline + SoilCredit(now) + 90 + 5;
         }
+
+        // Tilling still under way is credited to the deadline, as finished tilling is.
+        private double SoilCredit(double now) => stage == Stage.Soil ? Math.Max(0, now - soilStarted) : 0;
 
         private void Note(FarmRefusal r)
         {
@@ -215,7 +218,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 if (n.Danger || n.Locked) return FarmCommand.Hold();
                 return FarmCommand.Move(Order.Origin, 2f);
             }
-            if (tick.Now > deadline + (stage == Stage.Soil ? Math.Max(0, tick.Now - soilStarted) : 0))
+            if (tick.Now > deadline + SoilCredit(tick.Now))
             {
                 world.AbandonPick();
                 world.AbandonSoil();
