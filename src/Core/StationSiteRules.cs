@@ -107,14 +107,18 @@ public static class StationSiteRules
     /// </summary>
     public static float CandidateLimit(StationSiteRequest request)
     {
-        float baseLimit = request.MaxDistanceFromAnchor > 0 && !float.IsNaN(request.MaxDistanceFromAnchor)
-            ? request.MaxDistanceFromAnchor
-            : DefaultBaseRadius;
+        float baseLimit = BaseLimit(request);
         // An extension must be able to reach its station, or it cannot work.
         if (request.Role == StationSiteRole.Extension && request.Piece.MaxStationDistance > 0)
             baseLimit = Math.Min(baseLimit, request.Piece.MaxStationDistance * 0.9f);
         return baseLimit;
     }
+
+    // The request's distance from the anchor, or DefaultBaseRadius when it gives none.
+    static float BaseLimit(StationSiteRequest request) =>
+        request.MaxDistanceFromAnchor > 0 && !float.IsNaN(request.MaxDistanceFromAnchor)
+            ? request.MaxDistanceFromAnchor
+            : DefaultBaseRadius;
 
     /// <summary>
     /// Wraps any angle into [0, 360) and snaps it to the nearest 22.5° step. The final modulo turns
@@ -196,9 +200,7 @@ public static class StationSiteRules
         }
         if (piece.EmitsFire && f.NearestFlammable < FireClearance)
             return StationSiteVerdict.Refuse(StationSiteRefusal.FireHazard);
-        if (!(f.DistanceToAnchor <= (request.MaxDistanceFromAnchor > 0 && !float.IsNaN(request.MaxDistanceFromAnchor)
-                ? request.MaxDistanceFromAnchor
-                : DefaultBaseRadius) + 0.001f))
+        if (!(f.DistanceToAnchor <= BaseLimit(request) + 0.001f))
             return StationSiteVerdict.Refuse(StationSiteRefusal.TooFarFromBase);
         if (!f.Reachable) return StationSiteVerdict.Refuse(StationSiteRefusal.Unreachable);
 
