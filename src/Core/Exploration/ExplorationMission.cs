@@ -349,10 +349,13 @@ namespace Altarex.Valheim.LivingCompanion.Core.Exploration
         private static void Text(BinaryWriter w, string text, int cap)
         {
             if (text == null) text = "";
-            if (text.Length > cap) text = text.Substring(0, char.IsHighSurrogate(text[cap - 1]) ? cap - 1 : cap);
+            text = Cut(text, cap);
             byte[] bytes = Utf8.GetBytes(text);
             w.Write(bytes.Length); w.Write(bytes);
         }
+        /// <summary>The first cap characters, one fewer where the cut would split a surrogate pair.</summary>
+        internal static string Cut(string text, int cap) =>
+            text.Length <= cap ? text : text.Substring(0, char.IsHighSurrogate(text[cap - 1]) ? cap - 1 : cap);
         private static string Text(BinaryReader r, int cap)
         {
             int length = r.ReadInt32();

@@ -288,7 +288,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Exploration
             if (!m.GateAllowed)
             {
                 // The stored refusal text is capped at 600 characters.
-                m.RefusalText = m.GateText.Length > 600 ? m.GateText.Substring(0, char.IsHighSurrogate(m.GateText[599]) ? 599 : 600) : m.GateText;
+                m.RefusalText = ExplorationMissionCodec.Cut(m.GateText, 600);
                 // A refusal before any visit and under 1 m of travel ends the mission outright and
                 // leaves the island as it is. Any later refusal turns home as TripEnded, which can
                 // resume.

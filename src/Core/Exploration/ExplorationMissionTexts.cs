@@ -219,7 +219,7 @@ namespace Altarex.Valheim.LivingCompanion.Core.Exploration
                 minutes,
                 line);
             // Cuts hard at 600 characters, which can end the text mid-word.
-            return text.Length <= 600 ? text : text.Substring(0, char.IsHighSurrogate(text[599]) ? 599 : 600);
+            return ExplorationMissionCodec.Cut(text, 600);
         }
 
         /// <summary>
