@@ -475,7 +475,6 @@ namespace Altarex.Valheim.LivingCompanion
         }
 
         internal const string HammerItem = "Hammer";
-        internal const string ToolItem = "AxeStone";
         private const int MaximumRetries = 4;
         private const float RetryGapSeconds = 3f;
         private const float FallbackStepSeconds = 0.02f;
