@@ -144,11 +144,14 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 if (s.Running) { r.NearStillRunSeconds += dt; }
             }
 
+            // The band is 2.2 to 4.8 m from a commander moving under 0.3 m/s.
+            bool inBand = commanderDistance >= 2.2f && commanderDistance <= 4.8f && commanderSpeed < StillCommanderSpeed;
+
             // "Stuck" means far from the commander and not getting closer. Inside the keep-away
             // band it is the intended plateau, and water counts as excluded because wading through
             // it is legitimately slow.
             if (commanderDistance > StuckMinDistance && speed < StuckSpeed && !s.Swimming
-                && !(commanderDistance <= 4.8f && commanderSpeed < StillCommanderSpeed))
+                && !inBand)
             {
                 stuckRun += dt;
                 r.StuckSeconds += dt;
@@ -166,9 +169,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
             if (fastNow) { wasMovingFast = true; }
             else if (speed < StillCommanderSpeed) { wasMovingFast = false; }
 
-            // The band is 2.2 to 4.8 m from a commander moving under 0.3 m/s. FirstHoldSeconds is
-            // set only by the first such sample.
-            bool inBand = commanderDistance >= 2.2f && commanderDistance <= 4.8f && commanderSpeed < StillCommanderSpeed;
+            // FirstHoldSeconds is set only by the first sample in the band.
             if (inBand && r.FirstHoldSeconds < 0f)
             {
                 r.FirstHoldSeconds = s.Now - first.Now;
