@@ -36,7 +36,7 @@ public sealed class FieldShelterPlan
     public string Detail = "";
 
     /// <summary>
-    /// Executable needs both the EXECUTING outcome and a blueprint, so an EXECUTING plan without a
+    /// Executable needs both the Ready outcome and a blueprint, so a Ready plan without a
     /// design still cannot be built.
     /// </summary>
     public bool Executable => Outcome == FieldShelterOutcome.Ready && Blueprint != null;

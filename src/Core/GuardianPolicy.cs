@@ -242,7 +242,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                     || counts[i] < 0 || counts[i] > 100000)
                     return false;
             // Values above Gone for the mode, or above Report for either reason, are rejected.
-            if (counts[0] > (int)GuardianMode.Stopped || counts[1] > (int)GuardianReason.NoPath || counts[7] > (int)GuardianReason.NoPath) return false;
+            if (counts[0] > (int)GuardianMode.Gone || counts[1] > (int)GuardianReason.Report || counts[7] > (int)GuardianReason.Report) return false;
             state = new GuardianState
             {
                 Mode = (GuardianMode)counts[0],

@@ -151,7 +151,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         }
 
         /// <summary>
-        /// Known covers every route except Unknown, so a known plan need not be a harvest.
+        /// Known covers every route except None, so a known plan need not be a harvest.
         /// </summary>
         public bool Known => Route != NativeResourceRoute.None;
 

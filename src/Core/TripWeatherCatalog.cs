@@ -172,7 +172,7 @@ public sealed class TripWeatherCatalog
     }
 
     /// <summary>
-    /// bit &amp; (bit - 1) clears the lowest set bit, so only a single flag gives 0. Meadow | Swamp
+    /// bit &amp; (bit - 1) clears the lowest set bit, so only a single flag gives 0. Meadows | Swamp
     /// fails.
     /// </summary>
     public static bool SingleBiome(TripWeatherBiome biome)
