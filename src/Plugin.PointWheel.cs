@@ -94,9 +94,9 @@ namespace Altarex.Valheim.LivingCompanion
             {
                 pointWheelOpen = false;
                 wheelFromInteract = false;
-                ClosePointWheelState();
                 // A tap acts even without a focused body; the other exits need one.
                 if (player != null && (body != null || step.Exit == WheelExit.Tap)) wheel.Guarded(() => FinishPointWheel(step, body, player));
+                ClosePointWheelState();
             }
         }
 

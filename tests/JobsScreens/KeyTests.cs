@@ -23,6 +23,25 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsScreens
             Assert.DoesNotContain("Exception", text);
         }
 
+        // Released on the Guard chip it opened on, the wheel sends the companion to wait at the aimed ground,
+        // not into plain Guard mode.
+        [Fact]
+        public void WheelAimedGround()
+        {
+            string text = Host.Run(Near + "hold Y 20\nframes 2");
+            Assert.Contains("Going there to wait", text);
+            Assert.DoesNotContain("Guard:", text);
+        }
+
+        // Aimed at a door, the wheel opens on its centre: the release sends the companion to the door.
+        [Fact]
+        public void WheelCentreDoor()
+        {
+            string text = Host.Run(Near + "spawn wood_door\nframes 5\nhold Y 20\nframes 2");
+            Assert.Contains("[message] Going to the door: I will open it and pass", text);
+            Assert.DoesNotContain("Aim at something", text);
+        }
+
         // E held on the companion opens the wheel (the tap would open the window on release); Escape leaves it.
         [Fact]
         public void EWheel()
