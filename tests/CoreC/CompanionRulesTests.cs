@@ -122,6 +122,23 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreC
         public void StoredStanceNumberReadsBack(int raw, CombatStance stance) => Assert.Equal(stance, CombatStanceRules.FromInt(raw));
 
         [Theory]
+        [InlineData(true, 2f)]
+        [InlineData(false, 6f)]
+        public void RangedWeaponKeepsDistanceFromFlyingOrLongReach(bool flying, float reach)
+        {
+            var profile = new CreatureTacticsProfile
+            {
+                Id = "Foe", Health = 100f, WalkSpeed = 2f, RunSpeed = 5f, Flying = flying,
+                Attacks = new[] { new CreatureTacticsAttack { Kind = "Horizontal", Range = reach, PhysicalDamage = 20f } },
+                Resistance = new[] { "blunt", "slash", "pierce", "fire", "frost", "lightning", "poison", "spirit" }.ToDictionary(t => t, _ => "Normal"),
+            };
+            var advice = CreatureTacticsRules.Recommend(profile, new CreatureTacticsEquipment { HasRangedWeapon = true });
+            var eval = new DefenseEvaluation(DefenseChoice.Dodge, true, true, 10f, 10f);
+            Assert.True(CreatureTacticsDefenseAdvisor.AdviseDefense(eval, advice, true).KeepDistance);
+            Assert.False(CreatureTacticsDefenseAdvisor.AdviseDefense(eval, advice, false).KeepDistance);
+        }
+
+        [Theory]
         [InlineData(RoleMissionRules.Follow, true)]
         [InlineData(RoleMissionRules.Retreat, true)]
         [InlineData(RoleMissionRules.Equip, false)]
