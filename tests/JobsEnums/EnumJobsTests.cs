@@ -36,6 +36,17 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsEnums
         }
 
         [Fact]
+        public void StockGoalNamesStoneAndFlintInTheNominative()
+        {
+            string text = Host.Run(Base, Host.Say("set home here"), Host.Say("you may put stone in this chest"),
+                Host.Say("накопи 20 камень в сундуке"));
+            Assert.Contains("The chest already holds enough: 20 of 20", text);
+            text = Host.Run(Base, Host.Say("set home here"), Host.Say("накопи 20 кремень в сундуке"));
+            Assert.Contains("there is no permitted chest near the work place", text);
+            Assert.DoesNotContain("Exception", text);
+        }
+
+        [Fact]
         public void BuildingPlans()
         {
             string text = Host.Run(Host.Open, Host.Say("show the platform plan"), Host.Say("show the fence plan"));
