@@ -187,13 +187,14 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 // amount in front ("5 яиц") or behind
 
                 int amount = 1;
+                // "штук" is dropped only when another word would still remain, and before the
+                // number is read, so "яйцо 10 штук" leaves the trailing "10".
+                if (tokens.Count > 1 && (tokens[tokens.Count - 1] == "штук" || tokens[tokens.Count - 1] == "шт" || tokens[tokens.Count - 1] == "штуки"))
+                    tokens.RemoveAt(tokens.Count - 1);
                 // A number is taken only while another word remains, so "купи 5" keeps "5" as the
                 // ware name. A leading number is preferred over a trailing one.
                 if (tokens.Count > 1 && Number(tokens[0], out int front)) { amount = front; tokens.RemoveAt(0); }
                 else if (tokens.Count > 1 && Number(tokens[tokens.Count - 1], out int back)) { amount = back; tokens.RemoveAt(tokens.Count - 1); }
-                // "штук" is dropped only when a ware word would still remain.
-                if (tokens.Count > 1 && (tokens[tokens.Count - 1] == "штук" || tokens[tokens.Count - 1] == "шт" || tokens[tokens.Count - 1] == "штуки"))
-                    tokens.RemoveAt(tokens.Count - 1);
                 // Zero is rejected, and so is any order above 1000.
                 if (tokens.Count == 0 || amount < 1 || amount > 1000) return false;
                 string words = string.Join(" ", tokens);

@@ -27,5 +27,14 @@ namespace Altarex.Valheim.LivingCompanion.Tests.JobsStations
             Assert.Contains("Bought 20 × Wood; spent 40 coins", text);
             Assert.DoesNotContain("Exception", text);
         }
+
+        [Fact]
+        public void BuyWareThenNumberThenPieces()
+        {
+            string text = Run(Open, Say("купи яйцо 10 штук"));
+            Assert.Contains("No trader of this game sells \"Egg\"", text);
+            Assert.DoesNotContain("I do not know that ware", text);
+            Assert.DoesNotContain("Exception", text);
+        }
     }
 }
