@@ -6,7 +6,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
         KeepDistance,
         Military,
         Melee,
-        Ranged,
-        Distance
+        Ranged = KeepDistance,
+        Distance = KeepDistance
     }
 }

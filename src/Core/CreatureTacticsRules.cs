@@ -154,8 +154,8 @@ public static class CreatureTacticsRules
         // The checks run in order: unknown data or no attacks, then flying with a ranged weapon in
         // hand, then an area attack or reach over 4, then plain melee.
         advice.Approach = !complete || attacks.Length == 0 ? CreatureTacticsApproach.Unknown
-            : profile.Flying && equipment.HasRangedWeapon ? CreatureTacticsApproach.Ranged
-            : (advice.HasAreaAttack || advice.MaximumMeleeReach > 4f) ? (equipment.HasRangedWeapon ? CreatureTacticsApproach.Distance : CreatureTacticsApproach.Military)
+            : profile.Flying && equipment.HasRangedWeapon ? CreatureTacticsApproach.KeepDistance
+            : (advice.HasAreaAttack || advice.MaximumMeleeReach > 4f) ? (equipment.HasRangedWeapon ? CreatureTacticsApproach.KeepDistance : CreatureTacticsApproach.Military)
             : CreatureTacticsApproach.Melee;
 
         var preferred = new List<string>();
