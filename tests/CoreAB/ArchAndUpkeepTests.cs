@@ -71,6 +71,50 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreAB
             => Assert.Equal(UpkeepNeed.Urgent, BaseUpkeepRules.PlanCoal(Home(coal: 0, ore: true)).Need);
     }
 
+    public class RefuelTests
+    {
+        [Fact]
+        public void AddFuelThatTakesTwoUnitsEndsNotSavedAndKeepsTheDebitedRecord()
+        {
+            var port = new Hearth { Taken = 2 };
+            BaseKeepingOperationResult result = BaseKeepingOperation.Execute(port);
+            Assert.Equal(BaseKeepingReason.NotSaved, result.Reason);
+            Assert.False(result.Confirmed);
+            Assert.True(BaseKeepingReceiptCodec.TryDecode(port.Wal, 7, "npc1", out var kept));
+            Assert.Equal(BaseKeepingPhase.Debited, kept.Phase);
+        }
+
+        // A fire pit with 5 fuel of 10 and a pack of 5 wood; the add-fuel call takes Taken more wood
+        // from the pack and adds one fuel.
+        sealed class Hearth : IBaseKeepingOperationPort
+        {
+            public int Taken;
+            public byte[] Wal;
+            int wood = 5;
+            float fuel = 5f;
+            byte[] saved;
+            byte[] Pack => new[] { (byte)wood };
+
+            public BaseKeepingOperationSnapshot Observe() => new BaseKeepingOperationSnapshot
+            {
+                World = 7, Author = 3, Command = 1, Current = true, Npc = "npc1", Before = Pack, After = new[] { (byte)(wood - 1) },
+                Spec = new BaseKeepingSpec("fire_pit", "Wood", 5000, 10, true),
+                Facts = new BaseKeepingFacts { Key = "1:2", Fuel = fuel, Enabled = true, RefuelRight = true, Owned = true, Visible = true,
+                    GameAccess = true, InventoryReady = true, Attended = true, SafeFireArea = true, Burning = true, Held = wood },
+            };
+            public bool StillCurrent(BaseKeepingOperationSnapshot scope) => true;
+            public byte[] ReadWal() => Wal;
+            public void WriteWal(byte[] bytes) => Wal = bytes;
+            public byte[] CaptureInventory() => Pack;
+            public bool DebitOne(string prefab) { wood--; return true; }
+            public void SaveInventory() => saved = Pack;
+            public byte[] ReadSavedInventory() => saved;
+            public int Held(string prefab) => wood;
+            public float Fuel() => fuel;
+            public void InvokeAddFuel() { wood -= Taken; fuel += 1f; }
+        }
+    }
+
     public class BossOfferingTests
     {
         static BossAltarFacts Altar(int have, bool stands = false) => new BossAltarFacts
