@@ -299,7 +299,7 @@ namespace Altarex.Valheim.LivingCompanion.Core
                 }
                 pack += trip.FetchKg;
                 trip.PackAfterKg = pack;
-                plan.FetchKg += trip.FetchKg;
+                if (plan.Stages.Count == 0) plan.FetchKg = trip.FetchKg;
                 plan.Stages.Add(trip);
                 if (plan.Unobtainable)
                 {

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Altarex.Valheim.LivingCompanion.Core;
 using Xunit;
 
@@ -29,6 +30,17 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreAB
         [Fact]
         public void MissingInputIsAnInvalidSpec()
             => Assert.Equal(ArchFailure.InvalidSpec, ArchGenerator.Generate(null, ArchStockCatalog.Default, new ArchFlatTerrain()).Failure);
+
+        [Fact]
+        public void StagedPlanGivesTheNextTripsWeight()
+        {
+            // Three pieces of 30 wood at 2 kg with an 80 kg limit (cap 60 kg) and an empty pack: one piece a trip.
+            var piece = new Dictionary<string, int> { ["Wood"] = 30 };
+            ArchStagePlan plan = ArchStaging.Plan(new IReadOnlyDictionary<string, int>[] { piece, piece, piece }, 0, item => 0, 0f, 80f, item => 2f);
+            Assert.Equal(3, plan.Trips);
+            Assert.Equal(60f, plan.Next.FetchKg);
+            Assert.Equal(60f, plan.FetchKg);
+        }
 
         sealed class WaterTerrain : IArchTerrain
         {
