@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Altarex.Valheim.LivingCompanion.Core;
 using Xunit;
 
@@ -29,6 +30,17 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreAB
         [Fact]
         public void MissingInputIsAnInvalidSpec()
             => Assert.Equal(ArchFailure.InvalidSpec, ArchGenerator.Generate(null, ArchStockCatalog.Default, new ArchFlatTerrain()).Failure);
+
+        [Fact]
+        public void StagedPlanGivesTheNextTripsWeight()
+        {
+            // Three pieces of 30 wood at 2 kg with an 80 kg limit (cap 60 kg) and an empty pack: one piece a trip.
+            var piece = new Dictionary<string, int> { ["Wood"] = 30 };
+            ArchStagePlan plan = ArchStaging.Plan(new IReadOnlyDictionary<string, int>[] { piece, piece, piece }, 0, item => 0, 0f, 80f, item => 2f);
+            Assert.Equal(3, plan.Trips);
+            Assert.Equal(60f, plan.Next.FetchKg);
+            Assert.Equal(60f, plan.FetchKg);
+        }
 
         sealed class WaterTerrain : IArchTerrain
         {
@@ -69,6 +81,50 @@ namespace Altarex.Valheim.LivingCompanion.Tests.CoreAB
         [Fact]
         public void OreWaitingWithNoCoalIsUrgent()
             => Assert.Equal(UpkeepNeed.Urgent, BaseUpkeepRules.PlanCoal(Home(coal: 0, ore: true)).Need);
+    }
+
+    public class RefuelTests
+    {
+        [Fact]
+        public void AddFuelThatTakesTwoUnitsEndsNotSavedAndKeepsTheDebitedRecord()
+        {
+            var port = new Hearth { Taken = 2 };
+            BaseKeepingOperationResult result = BaseKeepingOperation.Execute(port);
+            Assert.Equal(BaseKeepingReason.NotSaved, result.Reason);
+            Assert.False(result.Confirmed);
+            Assert.True(BaseKeepingReceiptCodec.TryDecode(port.Wal, 7, "npc1", out var kept));
+            Assert.Equal(BaseKeepingPhase.Debited, kept.Phase);
+        }
+
+        // A fire pit with 5 fuel of 10 and a pack of 5 wood; the add-fuel call takes Taken more wood
+        // from the pack and adds one fuel.
+        sealed class Hearth : IBaseKeepingOperationPort
+        {
+            public int Taken;
+            public byte[] Wal;
+            int wood = 5;
+            float fuel = 5f;
+            byte[] saved;
+            byte[] Pack => new[] { (byte)wood };
+
+            public BaseKeepingOperationSnapshot Observe() => new BaseKeepingOperationSnapshot
+            {
+                World = 7, Author = 3, Command = 1, Current = true, Npc = "npc1", Before = Pack, After = new[] { (byte)(wood - 1) },
+                Spec = new BaseKeepingSpec("fire_pit", "Wood", 5000, 10, true),
+                Facts = new BaseKeepingFacts { Key = "1:2", Fuel = fuel, Enabled = true, RefuelRight = true, Owned = true, Visible = true,
+                    GameAccess = true, InventoryReady = true, Attended = true, SafeFireArea = true, Burning = true, Held = wood },
+            };
+            public bool StillCurrent(BaseKeepingOperationSnapshot scope) => true;
+            public byte[] ReadWal() => Wal;
+            public void WriteWal(byte[] bytes) => Wal = bytes;
+            public byte[] CaptureInventory() => Pack;
+            public bool DebitOne(string prefab) { wood--; return true; }
+            public void SaveInventory() => saved = Pack;
+            public byte[] ReadSavedInventory() => saved;
+            public int Held(string prefab) => wood;
+            public float Fuel() => fuel;
+            public void InvokeAddFuel() { wood -= Taken; fuel += 1f; }
+        }
     }
 
     public class BossOfferingTests
